@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Core.Engine;
+
+namespace K3Host
+{
+    /// <summary>
+    /// Reads commands, one a line, from a file or standard input, does the platform's part for each
+    /// and prints what the plug-ins did. Usage: K3Host [--reset] [script]
+    /// </summary>
+    public static class Program
+    {
+        private static readonly List<FormView> views = new List<FormView>();
+        private static ClientSession client;
+
+        private static FormView View
+        {
+            get { return views.LastOrDefault() ?? throw new InvalidOperationException("no form is open"); }
+        }
+
+        private static ListFormView List
+        {
+            get { return View as ListFormView ?? throw new InvalidOperationException("the open form is not a list"); }
+        }
+
+        public static int Main(string[] args)
+        {
+            Console.OutputEncoding = new UTF8Encoding(false);
+            Database.Create(args.Contains("--reset"));
+            var script = args.FirstOrDefault(a => !a.StartsWith("--"));
+            var input = script == null ? Console.In : new StreamReader(script, Encoding.UTF8);
+            client = new ClientSession { Output = line => Console.WriteLine("  " + line) };
+            string line;
+            while ((line = input.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                Console.WriteLine("> " + line);
+                try
+                {
+                    Run(line);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("  host error: " + ex.Message);
+                }
+            }
+            return 0;
+        }
+
+        private static List<string> Split(string line)
+        {
+            return Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>()
+                .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
+        }
+
+        private static int Row(List<string> a, int index)
+        {
+            return a.Count > index ? int.Parse(a[index]) : -1;
+        }
+
+        private static void Run(string line)
+        {
+            var a = Split(line);
+            var rest = line.Length > a[0].Length ? line.Substring(a[0].Length).Trim() : "";
+            switch (a[0].ToLowerInvariant())
+            {
+                case "user": client.SetUser(long.Parse(a[1])); break;
+                case "org": client.SetOrg(long.Parse(a[1])); break;
+                case "open":
+                    {
+                        var pk = a.Skip(2).FirstOrDefault(x => !x.Contains("="));
+                        var custom = a.Skip(2).Where(x => x.Contains("=")).ToDictionary(x => x.Substring(0, x.IndexOf('=')), x => (object)x.Substring(x.IndexOf('=') + 1));
+                        views.Add(client.Open(a[1], pk, custom));
+                        break;
+                    }
+                case "list":
+                    views.Add(client.OpenList(a[1], rest.Substring(a[1].Length).Trim()));
+                    foreach (var l in View.Show()) Console.WriteLine("  " + l);
+                    break;
+                case "set": View.Model.SetValue(a[1], a[2], Row(a, 3)); break;
+                case "setid": View.Model.SetItemValueByID(a[1], a[2], Row(a, 3)); break;
+                case "setnumber": View.Model.SetItemValueByNumber(a[1], a[2], Row(a, 3)); break;
+                case "newrow": View.Model.CreateNewEntryRow(a[1]); break;
+                case "delrow": View.Model.DeleteEntryRow(a[1], int.Parse(a[2])); break;
+                case "select": List.Select(a.Skip(1).Select(int.Parse).ToArray()); break;
+                case "bar": View.ClickBarItem(a[1]); break;
+                case "entrybar": View.ClickEntryBarItem(a[1]); break;
+                case "button": View.ClickButton(a[1]); break;
+                case "f7": View.F7(a[1], Row(a, 3), a.Count > 2 ? a[2] : null); break;
+                case "custom": View.RaiseCustomEvent(a[1], a[2], a.Count > 3 ? a[3] : null); break;
+                case "op": View.DoOperation(a[1]); break;
+                case "dblclick": List.DoubleClick(int.Parse(a[1])); break;
+                case "cell": View.ClickCell(a[1], int.Parse(a[2])); break;
+                case "reply":
+                    if (!client.Reply(a[1].Equals("yes", StringComparison.OrdinalIgnoreCase))) Console.WriteLine("  no message box is open");
+                    break;
+                case "return":
+                    if (!client.Return(rest)) Console.WriteLine("  no form waits for data");
+                    break;
+                case "show":
+                    foreach (var l in View.Show(a.Count > 1 ? a[1] : null)) Console.WriteLine("  " + l);
+                    break;
+                case "close":
+                    View.Close();
+                    views.RemoveAt(views.Count - 1);
+                    break;
+                default: throw new ArgumentException("unknown command " + a[0]);
+            }
+            if (views.Count > 0 && View.IsClosed) views.RemoveAt(views.Count - 1);
+        }
+    }
+}

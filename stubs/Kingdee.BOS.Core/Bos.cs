@@ -1,0 +1,89 @@
+// Stand-in of the K3 Cloud platform: context, resources, utilities and JSON types.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace Kingdee.BOS
+{
+    public enum DatabaseType { MS_SQL_Server, Oracle }
+
+    public enum KDDbType { String, AnsiString, Int32, Int64, Decimal, DateTime, Boolean }
+
+    public class OrganizationInfo
+    {
+        public long ID { get; set; }
+        public string Name { get; set; }
+    }
+
+    /// <summary>The logged-in user and organisation.</summary>
+    public class Context
+    {
+        public long UserId { get; set; }
+        public string UserName { get; set; }
+        public OrganizationInfo CurrentOrganizationInfo { get; set; } = new OrganizationInfo();
+        public CultureInfo UserLocale { get; set; } = new CultureInfo(2052);
+        public DatabaseType DatabaseType { get; set; } = DatabaseType.MS_SQL_Server;
+    }
+
+    public class LocaleValue
+    {
+        private readonly Dictionary<int, string> values = new Dictionary<int, string>();
+        public LocaleValue(string value, int lcid) { values[lcid] = value; }
+        public string this[int lcid] { get { return values.TryGetValue(lcid, out var v) ? v : null; } set { values[lcid] = value; } }
+        public override string ToString() { return values.Values.FirstOrDefault(); }
+    }
+}
+
+namespace Kingdee.BOS.Resource
+{
+    public enum SubSystemType { BOS, BD, FIN, SCM, MFG }
+
+    public static class ResManager
+    {
+        public static string LoadKDString(string text, string id, string subSystem, params object[] args) { return text; }
+        public static string LoadKDString(string text, string id, SubSystemType subSystem, params object[] args) { return text; }
+    }
+}
+
+namespace Kingdee.BOS.Util
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class HotUpdateAttribute : Attribute { }
+
+    public static class StringUtils
+    {
+        public static bool EqualsIgnoreCase(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
+        public static bool IsNullOrEmptyOrWhiteSpace(this string s) { return string.IsNullOrWhiteSpace(s); }
+    }
+
+    public static class ObjectUtils
+    {
+        public static bool IsNullOrEmpty(object o) { return o == null || o is DBNull || (o is string s && s.Length == 0); }
+    }
+
+    public static class ListUtils
+    {
+        public static bool IsEmpty<T>(IEnumerable<T> list) { return list == null || !list.Any(); }
+    }
+
+    public static class SequentialGuid
+    {
+        public static Guid NewGuid() { return Guid.NewGuid(); }
+    }
+}
+
+namespace Kingdee.BOS.JSON
+{
+    public class JSONObject : Dictionary<string, object>
+    {
+        public void Put(string key, object value) { this[key] = value; }
+        public override string ToString() { return JsonConvert.SerializeObject(this); }
+    }
+
+    public class JSONArray : List<object>
+    {
+        public override string ToString() { return JsonConvert.SerializeObject(this); }
+    }
+}

@@ -1,0 +1,336 @@
+// Stand-in of the K3 Cloud platform: data access on PostgreSQL, with the platform's KSQL translated in a few plain steps.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Core.Metadata.EntityElement;
+using Kingdee.BOS.Core.Metadata.FieldElement;
+using Kingdee.BOS.Orm.DataEntity;
+using Npgsql;
+using NpgsqlTypes;
+
+namespace Kingdee.BOS.App.Data
+{
+    public class SqlParam
+    {
+        public SqlParam(string name, KDDbType type, object value) { Name = name; DbType = type; Value = value; }
+        public string Name { get; private set; }
+        public KDDbType DbType { get; private set; }
+        public object Value { get; private set; }
+    }
+
+    public static class DBUtils
+    {
+        public static int Execute(Context ctx, string strSQL)
+        {
+            return Database.Execute(strSQL);
+        }
+
+        public static DynamicObjectCollection ExecuteDynamicObject(Context ctx, string strSQL, DynamicObjectType dataEntityType = null, IDictionary<string, Type> columnTypes = null, CommandType cmdtype = CommandType.Text, params SqlParam[] paramList)
+        {
+            var table = Database.Query(strSQL, paramList);
+            var type = dataEntityType ?? new DynamicObjectType("QueryResult");
+            var result = new DynamicObjectCollection(type);
+            foreach (DataRow row in table.Rows)
+            {
+                var obj = new DynamicObject(type);
+                foreach (DataColumn col in table.Columns)
+                {
+                    obj[col.ColumnName] = row[col];
+                }
+                result.Add(obj);
+            }
+            return result;
+        }
+    }
+
+    /// <summary>The PostgreSQL database behind the stand-in (K3_DB), and the KSQL rewrite.</summary>
+    public static class Database
+    {
+        public static string ConnectionString
+        {
+            get { return Environment.GetEnvironmentVariable("K3_DB") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=k3"; }
+        }
+
+        /// <summary>Translates KSQL (SQL Server-like) into PostgreSQL.</summary>
+        public static string Translate(string sql)
+        {
+            sql = Regex.Replace(sql, @"\s*WITH\s*\(\s*NOLOCK\s*\)", "", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\[(\w+)\]", "$1");
+            sql = Regex.Replace(sql, @"\bnvarchar\b", "varchar", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bdatetime\b", "timestamp", RegexOptions.IgnoreCase);
+            var top = Regex.Match(sql, @"\bSELECT\s+TOP\s+\(?(\d+)\)?\s+", RegexOptions.IgnoreCase);
+            if (top.Success)
+            {
+                sql = sql.Remove(top.Index, top.Length).Insert(top.Index, "SELECT ").TrimEnd().TrimEnd(';') + " LIMIT " + top.Groups[1].Value;
+            }
+            return sql;
+        }
+
+        public static NpgsqlConnection Open()
+        {
+            var conn = new NpgsqlConnection(ConnectionString);
+            conn.Open();
+            return conn;
+        }
+
+        private static NpgsqlCommand Command(NpgsqlConnection conn, string sql, IEnumerable<SqlParam> ps)
+        {
+            var cmd = new NpgsqlCommand(Translate(sql), conn);
+            foreach (var p in ps ?? Enumerable.Empty<SqlParam>())
+            {
+                // like SQL Server, let the database convert a parameter to the column's type
+                bool asText = p.Value == null || p.DbType == KDDbType.String || p.DbType == KDDbType.AnsiString;
+                cmd.Parameters.Add(asText
+                    ? new NpgsqlParameter(p.Name.TrimStart('@'), NpgsqlDbType.Unknown) { Value = p.Value == null ? DBNull.Value : (object)Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture) }
+                    : new NpgsqlParameter(p.Name.TrimStart('@'), p.Value));
+            }
+            return cmd;
+        }
+
+        public static DataTable Query(string sql, IEnumerable<SqlParam> ps = null)
+        {
+            using (var conn = Open())
+            using (var cmd = Command(conn, sql, ps))
+            using (var reader = cmd.ExecuteReader())
+            {
+                var table = new DataTable();
+                table.Load(reader);
+                return table;
+            }
+        }
+
+        public static int Execute(string sql, IEnumerable<SqlParam> ps = null)
+        {
+            using (var conn = Open())
+            using (var cmd = Command(conn, sql, ps))
+            {
+                return cmd.ExecuteNonQuery();
+            }
+        }
+
+        public static object Scalar(string sql, IEnumerable<SqlParam> ps = null)
+        {
+            using (var conn = Open())
+            using (var cmd = Command(conn, sql, ps))
+            {
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        public static long NextId()
+        {
+            return Convert.ToInt64(Scalar("SELECT nextval('K3_SEQ')"));
+        }
+
+        /// <summary>Creates the database if it is missing (or anew when reset), with the schema of stubs/db/ and db/.</summary>
+        public static void Create(bool reset)
+        {
+            var builder = new NpgsqlConnectionStringBuilder(ConnectionString);
+            var name = builder.Database;
+            builder.Database = "postgres";
+            using (var conn = new NpgsqlConnection(builder.ConnectionString))
+            {
+                conn.Open();
+                bool exists = new NpgsqlCommand("SELECT 1 FROM pg_database WHERE datname=@n", conn) { Parameters = { new NpgsqlParameter("n", name) } }.ExecuteScalar() != null;
+                if (exists && !reset) return;
+                if (exists) new NpgsqlCommand("DROP DATABASE \"" + name + "\" WITH (FORCE)", conn).ExecuteNonQuery();
+                new NpgsqlCommand("CREATE DATABASE \"" + name + "\"", conn).ExecuteNonQuery();
+            }
+            NpgsqlConnection.ClearAllPools();
+            var root = MetadataStore.Root;
+            using (var conn = Open())
+            {
+                foreach (var dir in new[] { Path.Combine(root, "stubs", "db"), Path.Combine(root, "db") })
+                {
+                    foreach (var file in Directory.GetFiles(dir, "*.sql").OrderBy(f => f, StringComparer.Ordinal))
+                    {
+                        new NpgsqlCommand(File.ReadAllText(file), conn).ExecuteNonQuery();
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>Reads and writes a form's objects through its metadata: the head table, one table a entry (keyed to the head's key, ordered by FSEQ).</summary>
+    public static class DataStore
+    {
+        public static List<DynamicObject> Load(BusinessInfo info, string where = null, params SqlParam[] ps)
+        {
+            var head = info.Entrys[0];
+            var result = new List<DynamicObject>();
+            if (head.TableName == null) return result;
+            var rows = Database.Query("SELECT * FROM " + head.TableName + (where == null ? "" : " WHERE " + where) + " ORDER BY " + head.EntryPkFieldName, ps);
+            foreach (DataRow row in rows.Rows)
+            {
+                var obj = new DynamicObject(head.DynamicObjectType);
+                obj["Id"] = Convert.ToInt64(row[head.EntryPkFieldName]);
+                Fill(obj, head, row);
+                foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null))
+                {
+                    var coll = (DynamicObjectCollection)obj[entry.EntryName];
+                    var entryRows = Database.Query("SELECT * FROM " + entry.TableName + " WHERE " + head.EntryPkFieldName + "=@id ORDER BY FSEQ",
+                        new[] { new SqlParam("@id", KDDbType.Int64, obj["Id"]) });
+                    foreach (DataRow er in entryRows.Rows)
+                    {
+                        var item = new DynamicObject(entry.DynamicObjectType) { Parent = obj };
+                        item["Id"] = Convert.ToInt64(er[entry.EntryPkFieldName]);
+                        item["Seq"] = Convert.ToInt32(er["FSEQ"]);
+                        Fill(item, entry, er);
+                        coll.Add(item);
+                    }
+                }
+                result.Add(obj);
+            }
+            return result;
+        }
+
+        private static void Fill(DynamicObject obj, Entity entity, DataRow row)
+        {
+            foreach (var field in entity.Fields.Where(f => f.FieldName != null && row.Table.Columns.Contains(f.FieldName)))
+            {
+                SetFieldValue(obj, field, row[field.FieldName]);
+            }
+        }
+
+        /// <summary>Stores a value by the field's type; a base-data value is the referenced object, its id in "&lt;Name&gt;_Id".</summary>
+        public static void SetFieldValue(DynamicObject obj, Field field, object value)
+        {
+            value = field.Convert(value);
+            if (field is BaseDataField bf)
+            {
+                var reference = value as DynamicObject ?? LoadReference(bf.LookUpObject.FormId, Convert.ToInt64(value ?? 0L));
+                obj[field.PropertyName] = reference;
+                obj[field.PropertyName + "_Id"] = reference == null ? 0L : Convert.ToInt64(reference["Id"]);
+                return;
+            }
+            obj[field.PropertyName] = value;
+        }
+
+        /// <summary>Loads the referenced base-data object (its head fields) by id, or by its number.</summary>
+        public static DynamicObject LoadReference(string formId, long id, string number = null)
+        {
+            if (id == 0 && number == null) return null;
+            var meta = MetadataStore.Load(formId);
+            if (meta == null) return null;
+            var info = meta.BusinessInfo;
+            var numberField = info.Entrys[0].Fields.FirstOrDefault(f => f.PropertyName == "Number");
+            var found = number == null
+                ? Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.Int64, id))
+                : Load(info, numberField.FieldName + "=@no", new SqlParam("@no", KDDbType.String, number));
+            return found.FirstOrDefault();
+        }
+
+        /// <summary>Inserts or updates the object; entries are written anew. New keys come from K3_SEQ.</summary>
+        public static void Save(BusinessInfo info, DynamicObject obj)
+        {
+            var head = info.Entrys[0];
+            bool isNew = Convert.ToInt64(obj["Id"] ?? 0L) == 0;
+            if (isNew) obj["Id"] = Database.NextId();
+            Write(head, obj, head.EntryPkFieldName, isNew, null);
+            foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null))
+            {
+                Database.Execute("DELETE FROM " + entry.TableName + " WHERE " + head.EntryPkFieldName + "=@id", new[] { new SqlParam("@id", KDDbType.Int64, obj["Id"]) });
+                int seq = 1;
+                foreach (var item in (DynamicObjectCollection)obj[entry.EntryName])
+                {
+                    if (Convert.ToInt64(item["Id"] ?? 0L) == 0) item["Id"] = Database.NextId();
+                    item["Seq"] = seq++;
+                    Write(entry, item, entry.EntryPkFieldName, true, new SqlParam("@" + head.EntryPkFieldName, KDDbType.Int64, obj["Id"]));
+                }
+            }
+        }
+
+        private static void Write(Entity entity, DynamicObject obj, string pk, bool insert, SqlParam parentKey)
+        {
+            var ps = new List<SqlParam> { new SqlParam("@" + pk, KDDbType.Int64, obj["Id"]) };
+            if (parentKey != null)
+            {
+                ps.Add(parentKey);
+                ps.Add(new SqlParam("@FSEQ", KDDbType.Int32, obj["Seq"]));
+            }
+            foreach (var field in entity.Fields.Where(f => f.FieldName != null))
+            {
+                var value = field is BaseDataField ? obj[field.PropertyName + "_Id"] ?? 0L : obj[field.PropertyName];
+                ps.Add(new SqlParam("@" + field.FieldName, KDDbType.String, ToText(value)));
+            }
+            var cols = ps.Select(p => p.Name.Substring(1)).ToList();
+            var sql = insert
+                ? string.Format("INSERT INTO {0} ({1}) VALUES ({2})", entity.TableName, string.Join(",", cols), string.Join(",", ps.Select(p => p.Name)))
+                : string.Format("UPDATE {0} SET {1} WHERE {2}=@{2}", entity.TableName, string.Join(",", cols.Skip(1).Select(c => c + "=@" + c)), pk);
+            Database.Execute(sql, ps);
+        }
+
+        /// <summary>A value as text for the database to convert to the column's type.</summary>
+        private static string ToText(object value)
+        {
+            if (value == null) return null;
+            if (value is bool b) return b ? "1" : "0";
+            if (value is DateTime d) return d.ToString("yyyy-MM-dd HH:mm:ss");
+            return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        public static void Delete(BusinessInfo info, IEnumerable<object> ids)
+        {
+            foreach (var id in ids)
+            {
+                foreach (var entity in info.Entrys.Where(e => e.TableName != null))
+                {
+                    Database.Execute("DELETE FROM " + entity.TableName + " WHERE " + info.Entrys[0].EntryPkFieldName + "=@id", new[] { new SqlParam("@id", KDDbType.Int64, Convert.ToInt64(id)) });
+                }
+            }
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core.Permission
+{
+    public class BusinessObject
+    {
+        public string Id { get; set; }
+    }
+
+    public class PermissionAuthResult
+    {
+        public bool Passed { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.ServiceHelper
+{
+    using Kingdee.BOS.App.Data;
+    using Kingdee.BOS.Core.Permission;
+
+    public static class BusinessDataServiceHelper
+    {
+        /// <summary>All objects of the form (selector and filter are not used by the callers here).</summary>
+        public static DynamicObject[] Load(Context ctx, BusinessInfo businessInfo, object selector = null, object filter = null)
+        {
+            return DataStore.Load(businessInfo).ToArray();
+        }
+    }
+
+    public static class SystemParameterServiceHelper
+    {
+        /// <summary>A parameter of a parameter form, kept a row per key in T_BAS_SYSPARAMETER; null when not set.</summary>
+        public static object GetParamter(Context ctx, long orgId, long acctBookId, string formId, string key, long userId = 0)
+        {
+            var value = Database.Scalar("SELECT FVALUE FROM T_BAS_SYSPARAMETER WHERE FORGID=@org AND FACCTBOOKID=@book AND FUSERID=@user AND FPARAMETEROBJID=@form AND FKEY=@key",
+                new[] { new SqlParam("@org", KDDbType.Int64, orgId), new SqlParam("@book", KDDbType.Int64, acctBookId), new SqlParam("@user", KDDbType.Int64, userId),
+                        new SqlParam("@form", KDDbType.String, formId), new SqlParam("@key", KDDbType.String, key) });
+            return value is DBNull ? null : value;
+        }
+    }
+
+    public static class PermissionServiceHelper
+    {
+        /// <summary>Permission checks grant.</summary>
+        public static PermissionAuthResult FuncPermissionAuth(Context ctx, BusinessObject bo, string permissionItemId)
+        {
+            return new PermissionAuthResult { Passed = true };
+        }
+    }
+}

@@ -1,0 +1,585 @@
+// Stand-in of the K3 Cloud platform: the form engine. It opens bills, dynamic forms and lists from metadata with
+// their plug-ins, fires their events as the platform does, and writes what the plug-ins show or do to the session log.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Core.Bill;
+using Kingdee.BOS.Core.Bill.PlugIn;
+using Kingdee.BOS.Core.Bill.PlugIn.Args;
+using Kingdee.BOS.Core.DynamicForm;
+using Kingdee.BOS.Core.DynamicForm.PlugIn;
+using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
+using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
+using Kingdee.BOS.Core.List;
+using Kingdee.BOS.Core.List.PlugIn;
+using Kingdee.BOS.Core.List.PlugIn.Args;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Core.Metadata.EntityElement;
+using Kingdee.BOS.Core.Metadata.FieldElement;
+using Kingdee.BOS.Core.Metadata.FormElement;
+using Kingdee.BOS.JSON;
+using Kingdee.BOS.Orm.DataEntity;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Kingdee.BOS.Core
+{
+    public static class ViewUtils
+    {
+        /// <summary>Asks the client to raise a custom event back on the view; the stand-in's client raises it at once.</summary>
+        public static void FireClientCustomEvents(IDynamicFormView view, string key, string eventName, int delay, JSONObject args)
+        {
+            ((Engine.FormView)view).RaiseCustomEvent(key, eventName, args == null ? null : args.ToString(), true);
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core.Engine
+{
+    /// <summary>One client: the logged-in context, the log of what the forms did, and the message boxes and shown forms waiting for an answer.</summary>
+    public class ClientSession
+    {
+        private readonly List<Tuple<MessageBoxOptions, Action<MessageBoxResult>>> messages = new List<Tuple<MessageBoxOptions, Action<MessageBoxResult>>>();
+        private readonly List<Tuple<DynamicFormShowParameter, Action<FormResult>>> forms = new List<Tuple<DynamicFormShowParameter, Action<FormResult>>>();
+
+        public ClientSession()
+        {
+            Context = new Context();
+            var user = Database.Query("SELECT FUSERID FROM T_SEC_USER ORDER BY FUSERID LIMIT 1");
+            var org = Database.Query("SELECT FORGID FROM T_ORG_ORGANIZATIONS ORDER BY FORGID LIMIT 1");
+            if (user.Rows.Count > 0) SetUser(Convert.ToInt64(user.Rows[0][0]));
+            if (org.Rows.Count > 0) SetOrg(Convert.ToInt64(org.Rows[0][0]));
+        }
+
+        public Context Context { get; private set; }
+        public List<string> Log { get; } = new List<string>();
+        public Action<string> Output { get; set; }
+
+        public void Write(string line)
+        {
+            Log.Add(line);
+            Output?.Invoke(line);
+        }
+
+        public void SetUser(long userId)
+        {
+            var name = Database.Scalar("SELECT FNAME FROM T_SEC_USER WHERE FUSERID=@id", new[] { new SqlParam("@id", KDDbType.Int64, userId) });
+            if (name == null) throw new ArgumentException("no user " + userId);
+            Context.UserId = userId;
+            Context.UserName = Convert.ToString(name);
+        }
+
+        public void SetOrg(long orgId)
+        {
+            var name = Database.Scalar("SELECT FNAME FROM T_ORG_ORGANIZATIONS WHERE FORGID=@id", new[] { new SqlParam("@id", KDDbType.Int64, orgId) });
+            if (name == null) throw new ArgumentException("no organisation " + orgId);
+            Context.CurrentOrganizationInfo = new OrganizationInfo { ID = orgId, Name = Convert.ToString(name) };
+        }
+
+        private static FormMetadata Metadata(string formId)
+        {
+            return MetadataStore.Load(formId) ?? throw new ArgumentException("no metadata for form " + formId);
+        }
+
+        private DynamicFormOpenParameter Parameter(string formId, string pk, IDictionary<string, object> customParams)
+        {
+            var p = new DynamicFormOpenParameter { FormId = formId, PageId = Guid.NewGuid().ToString(), PkValue = pk, Status = pk == null ? OperationStatus.ADDNEW : OperationStatus.EDIT };
+            foreach (var kv in customParams ?? new Dictionary<string, object>()) p.CustomParams[kv.Key] = kv.Value;
+            return p;
+        }
+
+        /// <summary>Opens a bill or dynamic form, new or by its key, with its plug-ins.</summary>
+        public FormView Open(string formId, string pk = null, IDictionary<string, object> customParams = null)
+        {
+            var meta = Metadata(formId);
+            var view = new FormView(this, meta, Parameter(formId, pk, customParams), meta.BusinessInfo.GetForm().PlugIns);
+            view.Start();
+            return view;
+        }
+
+        /// <summary>Opens the list of a form with its list plug-ins, filtered by a condition on its fields.</summary>
+        public ListFormView OpenList(string formId, string filter = null, IDictionary<string, object> customParams = null)
+        {
+            var meta = Metadata(formId);
+            var view = new ListFormView(this, meta, Parameter(formId, null, customParams), filter);
+            view.Start();
+            return view;
+        }
+
+        internal void AddMessage(MessageBoxOptions options, Action<MessageBoxResult> callback) { messages.Add(Tuple.Create(options, callback)); }
+        internal void AddForm(DynamicFormShowParameter param, Action<FormResult> callback) { forms.Add(Tuple.Create(param, callback)); }
+
+        /// <summary>Answers the last open message box; false when none waits.</summary>
+        public bool Reply(bool yes)
+        {
+            if (messages.Count == 0) return false;
+            var m = messages[messages.Count - 1];
+            messages.RemoveAt(messages.Count - 1);
+            var answer = m.Item1 == MessageBoxOptions.YesNo || m.Item1 == MessageBoxOptions.YesNoCancel
+                ? (yes ? MessageBoxResult.Yes : MessageBoxResult.No)
+                : (yes ? MessageBoxResult.OK : MessageBoxResult.Cancel);
+            Guard(() => m.Item2(answer));
+            return true;
+        }
+
+        /// <summary>Returns data from the last form opened by ShowForm: for a list, a JSON array of the chosen keys.</summary>
+        public bool Return(string json)
+        {
+            if (forms.Count == 0) return false;
+            var f = forms[forms.Count - 1];
+            forms.RemoveAt(forms.Count - 1);
+            var token = JToken.Parse(json);
+            object data = token is JValue v ? v.Value : token;
+            if (f.Item1 is ListShowParameter && token is JArray keys)
+            {
+                var info = Metadata(f.Item1.FormId).BusinessInfo;
+                var rows = new ListSelectedRowCollection();
+                foreach (var key in keys.Values<string>())
+                {
+                    var obj = DataStore.Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, key)).FirstOrDefault();
+                    rows.Add(ListFormView.RowOf(info, obj, key, rows.Count));
+                }
+                data = rows;
+            }
+            Guard(() => f.Item2(new FormResult(data)));
+            return true;
+        }
+
+        /// <summary>Runs plug-in code; an exception is shown to the user as the platform does.</summary>
+        internal bool Guard(Action action)
+        {
+            try
+            {
+                action();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                while (ex is TargetInvocationException && ex.InnerException != null) ex = ex.InnerException;
+                Write("error: " + ex.Message);
+                return false;
+            }
+        }
+
+        public static string Display(object value)
+        {
+            switch (value)
+            {
+                case null: return "";
+                case DynamicObject d: return Convert.ToString(d["Number"] ?? d["Name"] ?? d["Id"]);
+                case decimal m: return (m / 1.000000000000000000000000000000000m).ToString(CultureInfo.InvariantCulture);
+                case DateTime t: return t.ToString("yyyy-MM-dd HH:mm:ss");
+                case string s: return s;
+                case bool b: return b ? "true" : "false";
+                case DynamicObjectCollection c: return "[" + c.Count + " rows]";
+                default: return value.GetType().IsPrimitive ? Convert.ToString(value, CultureInfo.InvariantCulture) : JsonConvert.SerializeObject(value);
+            }
+        }
+    }
+
+    /// <summary>A bill or dynamic form view with its plug-ins.</summary>
+    public class FormView : IBillView
+    {
+        private readonly Dictionary<string, Control> controls = new Dictionary<string, Control>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<AbstractDynamicWebFormBuilderPlugIn> builders = new List<AbstractDynamicWebFormBuilderPlugIn>();
+
+        internal FormView(ClientSession client, FormMetadata meta, DynamicFormOpenParameter param, IEnumerable<string> plugIns)
+        {
+            Client = client;
+            BusinessInfo = meta.BusinessInfo;
+            OpenParameter = param;
+            Model = new FormModel(this);
+            foreach (var name in plugIns)
+            {
+                var plugIn = Activator.CreateInstance(Type.GetType(name, true));
+                if (plugIn is AbstractDynamicWebFormBuilderPlugIn builder) builders.Add(builder);
+                else
+                {
+                    ((AbstractDynamicFormPlugIn)plugIn).View = this;
+                    PlugIns.Add((AbstractDynamicFormPlugIn)plugIn);
+                }
+            }
+        }
+
+        public ClientSession Client { get; private set; }
+        public List<AbstractDynamicFormPlugIn> PlugIns { get; } = new List<AbstractDynamicFormPlugIn>();
+        public FormModel Model { get; private set; }
+        IDynamicFormModel IDynamicFormView.Model { get { return Model; } }
+        public string PageId { get { return OpenParameter.PageId; } }
+        public Context Context { get { return Client.Context; } }
+        public BusinessInfo BusinessInfo { get; private set; }
+        public BusinessInfo BillBusinessInfo { get { return BusinessInfo; } }
+        public DynamicFormOpenParameter OpenParameter { get; private set; }
+        public Dictionary<string, object> Session { get; } = new Dictionary<string, object>();
+        public bool IsClosed { get; private set; }
+        public object ReturnData { get; private set; }
+        protected string FormId { get { return BusinessInfo.GetForm().Id; } }
+
+        /// <summary>Runs an event on every plug-in; false when one threw (the error is shown).</summary>
+        public bool Fire(Action<AbstractDynamicFormPlugIn> handler)
+        {
+            foreach (var plugIn in PlugIns.ToList())
+            {
+                if (!Client.Guard(() => handler(plugIn))) return false;
+            }
+            return true;
+        }
+
+        internal virtual void Start()
+        {
+            var kind = BusinessInfo.GetForm().Kind;
+            Client.Write(string.Format("opened {0} ({1}{2})", FormId, kind, OpenParameter.PkValue == null ? ", new" : ", " + OpenParameter.PkValue));
+            var init = new InitializeEventArgs(OpenParameter);
+            Fire(p => p.OnInitialize(init));
+            if (OpenParameter.PkValue != null)
+            {
+                var info = BusinessInfo;
+                Model.DataObject = DataStore.Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, OpenParameter.PkValue)).FirstOrDefault()
+                    ?? throw new ArgumentException("no " + FormId + " with key " + OpenParameter.PkValue);
+            }
+            else
+            {
+                Model.CreateNewData();
+            }
+            BuildControls();
+            Fire(p => p.OnLoad(EventArgs.Empty));
+            Fire(p => p.AfterBindData(EventArgs.Empty));
+        }
+
+        /// <summary>Builds the client description of each entity and field through the builder plug-ins.</summary>
+        private void BuildControls()
+        {
+            if (builders.Count == 0) return;
+            foreach (var key in BusinessInfo.Entrys.Select(e => e.Key).Concat(BusinessInfo.GetFieldList().Select(f => f.Key)))
+            {
+                var control = new JSONObject { { "key", key } };
+                var e = new CreateControlEventArgs(new ControlAppearance { Key = key }, control);
+                foreach (var b in builders) Client.Guard(() => b.CreateControl(e));
+                if (control.Count > 1) Client.Write("control " + key + " " + control);
+            }
+        }
+
+        public void ClickButton(string key) { var e = new ButtonClickEventArgs(key); Fire(p => p.ButtonClick(e)); }
+        public void ClickBarItem(string key) { var e = new BarItemClickEventArgs(key); Fire(p => p.BarItemClick(e)); }
+        public void ClickEntryBarItem(string key) { var e = new BarItemClickEventArgs(key); Fire(p => p.EntryBarItemClick(e)); }
+
+        /// <summary>The lookup button of a field; when no plug-in cancels it and an id is chosen, a base-data field takes it.</summary>
+        public void F7(string fieldKey, int row, string id)
+        {
+            var e = new BeforeF7SelectEventArgs(fieldKey, row);
+            if (!Fire(p => p.BeforeF7Select(e)) || e.Cancel || id == null) return;
+            Model.SetItemValueByID(fieldKey, id, row);
+        }
+
+        public void RaiseCustomEvent(string key, string eventName, string args, bool fromServer = false)
+        {
+            if (fromServer) Client.Write("client event " + key + " " + eventName);
+            var e = new CustomEventsArgs(key, eventName, args);
+            Fire(p => p.CustomEvents(e));
+        }
+
+        public virtual void ClickCell(string fieldKey, int row)
+        {
+            var e = new EntryButtonCellClickEventArgs(fieldKey, row);
+            Fire(p => p.EntryButtonCellClick(e));
+        }
+
+        protected virtual object[] OperationIds()
+        {
+            return Model.DataObject == null ? new object[0] : new[] { Model.DataObject["Id"] };
+        }
+
+        protected virtual DynamicObject[] OperationData()
+        {
+            return Model.DataObject == null ? new DynamicObject[0] : new[] { Model.DataObject };
+        }
+
+        /// <summary>Runs an operation: BeforeDoOperation, BeforeSave, the operation service plug-ins, the save or delete, AfterDoOperation.</summary>
+        public void DoOperation(string code)
+        {
+            var op = new FormOperation(code);
+            var result = new OperationResult();
+            var before = new BeforeDoOperationEventArgs(op, OperationIds(), result);
+            if (!Fire(p => p.BeforeDoOperation(before)) || before.Cancel) return;
+            bool save = code.Equals("Save", StringComparison.OrdinalIgnoreCase);
+            bool delete = code.Equals("Delete", StringComparison.OrdinalIgnoreCase);
+            if (save)
+            {
+                var e = new BeforeSaveEventArgs();
+                if (!Fire(p => (p as AbstractBillPlugIn)?.BeforeSave(e)) || e.Cancel) return;
+            }
+            var data = OperationData();
+            var form = BusinessInfo.GetForm();
+            foreach (var name in form.Operations.TryGetValue(code, out var names) ? names : new List<string>())
+            {
+                var service = (AbstractOperationServicePlugIn)Activator.CreateInstance(Type.GetType(name, true));
+                service.Context = Context;
+                if (!Client.Guard(() => service.BeginOperationTransaction(new BeginOperationTransactionArgs(data)))) return;
+            }
+            if (save)
+            {
+                foreach (var obj in data) DataStore.Save(BusinessInfo, obj);
+                OpenParameter.Status = OperationStatus.EDIT;
+                Client.Write("saved " + FormId + " " + string.Join(",", data.Select(d => d["Id"])));
+            }
+            if (delete)
+            {
+                DataStore.Delete(BusinessInfo, before.Ids);
+                Client.Write("deleted " + FormId + " " + string.Join(",", before.Ids));
+            }
+            var after = new AfterDoOperationEventArgs(op, result);
+            Fire(p => p.AfterDoOperation(after));
+        }
+
+        public void ShowForm(DynamicFormShowParameter param, Action<FormResult> action = null)
+        {
+            var line = "showform " + param.FormId;
+            if (param is BillShowParameter bill) line += " bill status=" + bill.Status + (bill.PKey == null ? "" : " pk=" + bill.PKey);
+            if (param is ListShowParameter list) line += " list" + (list.IsLookUp ? " lookup" : "") + (string.IsNullOrEmpty(list.ListFilterParameter?.Filter) ? "" : " filter=" + list.ListFilterParameter.Filter);
+            if (param.CustomParams.Count > 0) line += " params=" + JsonConvert.SerializeObject(param.CustomParams);
+            Client.Write(line);
+            if (action != null) Client.AddForm(param, action);
+        }
+
+        public void ShowMessage(string msg, MessageBoxOptions options = MessageBoxOptions.OK, Action<MessageBoxResult> action = null, string title = "", MessageBoxType type = MessageBoxType.Notice)
+        {
+            Client.Write("message: " + msg + (options == MessageBoxOptions.OK ? "" : " [" + options + "]"));
+            if (action != null) Client.AddMessage(options, action);
+        }
+
+        public void ShowMessage(string msg, MessageBoxType type) { ShowMessage(msg, MessageBoxOptions.OK, null, "", type); }
+        public void ShowErrMessage(string msg, string title = "", MessageBoxType type = MessageBoxType.Error) { Client.Write("error: " + msg); }
+
+        public void ReturnToParentWindow(object returnData)
+        {
+            ReturnData = returnData;
+            Client.Write("return " + JsonConvert.SerializeObject(returnData));
+        }
+
+        public void ReturnToParentWindow(FormResult result) { ReturnToParentWindow(result.ReturnData); }
+
+        public void AddAction(string actionName, object args) { Client.Write("action " + actionName + " " + JsonConvert.SerializeObject(args)); }
+
+        public Control GetControl(string key)
+        {
+            if (!controls.TryGetValue(key, out var control)) controls[key] = control = new Control { Key = key, Log = Client.Write };
+            return control;
+        }
+
+        public void UpdateView() { }
+        public void UpdateView(string key) { }
+        public void SetFormTitle(LocaleValue title) { Client.Write("title " + title); }
+        public void SetInnerTitle(LocaleValue title) { Client.Write("inner title " + title); }
+
+        public void Close()
+        {
+            IsClosed = true;
+            Client.Write("closed " + FormId);
+        }
+
+        /// <summary>The model's values as lines: head fields, or the rows of an entry.</summary>
+        public virtual IEnumerable<string> Show(string entityKey = null)
+        {
+            var entity = entityKey == null ? BusinessInfo.Entrys[0] : BusinessInfo.GetEntity(entityKey) ?? throw new ArgumentException("no entity " + entityKey);
+            if (Model.DataObject == null) yield break;
+            if (entity is HeadEntity)
+            {
+                foreach (var f in entity.Fields) yield return f.Key + " = " + ClientSession.Display(Model.GetValue(f.Key));
+                yield break;
+            }
+            var rows = (DynamicObjectCollection)Model.DataObject[entity.EntryName];
+            for (int i = 0; i < rows.Count; i++)
+            {
+                yield return entity.Key + "[" + i + "] " + string.Join(" ", entity.Fields.Select(f => f.Key + "=" + ClientSession.Display(rows[i][f.PropertyName])));
+            }
+        }
+    }
+
+    /// <summary>A list view: the rows of the form's head table, with the form's list plug-ins.</summary>
+    public class ListFormView : FormView, IListView
+    {
+        private readonly string filter;
+
+        internal ListFormView(ClientSession client, FormMetadata meta, DynamicFormOpenParameter param, string filter)
+            : base(client, meta, param, meta.BusinessInfo.GetForm().ListPlugIns)
+        {
+            this.filter = string.IsNullOrWhiteSpace(filter) ? null : filter;
+        }
+
+        public List<DynamicObject> Data { get; private set; } = new List<DynamicObject>();
+        public ListSelectedRowCollection SelectedRowsInfo { get; } = new ListSelectedRowCollection();
+        public ListSelectedRow CurrentSelectedRowInfo { get; private set; }
+        public ListSelectedRowCollection CurrentPageRowsInfo { get; } = new ListSelectedRowCollection();
+
+        internal static ListSelectedRow RowOf(BusinessInfo info, DynamicObject obj, string key, int index)
+        {
+            return new ListSelectedRow
+            {
+                PrimaryKeyValue = key,
+                BillNo = info.BillNoField == null || obj == null ? null : Convert.ToString(obj[info.BillNoField.PropertyName]),
+                Number = obj == null ? null : Convert.ToString(obj["Number"]),
+                Selected = true,
+                RowKey = index
+            };
+        }
+
+        internal override void Start()
+        {
+            Client.Write("opened " + FormId + " (list)");
+            var init = new InitializeEventArgs(OpenParameter);
+            Fire(p => p.OnInitialize(init));
+            Refresh();
+            Fire(p => p.OnLoad(EventArgs.Empty));
+        }
+
+        public void Refresh()
+        {
+            Data = DataStore.Load(BusinessInfo, filter);
+            CurrentPageRowsInfo.Clear();
+            SelectedRowsInfo.Clear();
+            for (int i = 0; i < Data.Count; i++)
+            {
+                var row = RowOf(BusinessInfo, Data[i], Convert.ToString(Data[i]["Id"]), i);
+                row.Selected = false;
+                CurrentPageRowsInfo.Add(row);
+            }
+            Fire(p => (p as AbstractListPlugIn)?.AfterGetData());
+        }
+
+        public void Select(params int[] rows)
+        {
+            SelectedRowsInfo.Clear();
+            foreach (var r in CurrentPageRowsInfo) r.Selected = rows.Contains(r.RowKey);
+            SelectedRowsInfo.AddRange(rows.Select(r => CurrentPageRowsInfo[r]));
+            CurrentSelectedRowInfo = SelectedRowsInfo.LastOrDefault();
+        }
+
+        public void DoubleClick(int row)
+        {
+            Select(row);
+            var e = new ListRowDoubleClickArgs(row);
+            Fire(p => (p as AbstractListPlugIn)?.ListRowDoubleClick(e));
+        }
+
+        public override void ClickCell(string fieldKey, int row)
+        {
+            CurrentSelectedRowInfo = CurrentPageRowsInfo[row];
+            base.ClickCell(fieldKey, row);
+        }
+
+        protected override object[] OperationIds() { return SelectedRowsInfo.Select(r => (object)r.PrimaryKeyValue).ToArray(); }
+
+        protected override DynamicObject[] OperationData()
+        {
+            var ids = new HashSet<string>(SelectedRowsInfo.Select(r => r.PrimaryKeyValue));
+            return Data.Where(d => ids.Contains(Convert.ToString(d["Id"]))).ToArray();
+        }
+
+        public override IEnumerable<string> Show(string entityKey = null)
+        {
+            var head = BusinessInfo.Entrys[0];
+            for (int i = 0; i < Data.Count; i++)
+            {
+                yield return "row " + i + ": Id=" + Data[i]["Id"] + " " + string.Join(" ", head.Fields.Select(f => f.Key + "=" + ClientSession.Display(Data[i][f.PropertyName])));
+            }
+        }
+    }
+
+    /// <summary>The data of a view: the head object with its entries; SetValue fires DataChanged on the plug-ins.</summary>
+    public class FormModel : IDynamicFormModel
+    {
+        private readonly FormView view;
+
+        internal FormModel(FormView view) { this.view = view; }
+
+        public BusinessInfo BusinessInfo { get { return view.BusinessInfo; } }
+        public DynamicObject DataObject { get; internal set; }
+
+        internal void CreateNewData()
+        {
+            var head = BusinessInfo.Entrys[0];
+            DataObject = new DynamicObject(head.DynamicObjectType);
+            DataObject["Id"] = 0L;
+            foreach (var f in head.Fields) DataStore.SetFieldValue(DataObject, f, null);
+        }
+
+        private Field FieldOf(string key)
+        {
+            return BusinessInfo.GetField(key) ?? throw new ArgumentException("no field " + key + " in " + BusinessInfo.GetForm().Id);
+        }
+
+        private DynamicObject Target(Field field, int row)
+        {
+            if (DataObject == null) return null;
+            if (field.Entity is HeadEntity) return DataObject;
+            var rows = (DynamicObjectCollection)DataObject[field.Entity.EntryName];
+            row = row < 0 ? 0 : row;
+            return row < rows.Count ? rows[row] : null;
+        }
+
+        public object GetValue(string key, int row = -1)
+        {
+            var field = BusinessInfo.GetField(key);
+            return field == null ? null : Target(field, row)?[field.PropertyName];
+        }
+
+        public void SetValue(string key, object value, int row = -1)
+        {
+            var field = FieldOf(key);
+            var target = Target(field, row) ?? throw new ArgumentException("no row " + row + " for " + key);
+            var idName = field is BaseDataField ? field.PropertyName + "_Id" : field.PropertyName;
+            var old = target[idName];
+            DataStore.SetFieldValue(target, field, value);
+            var now = target[idName];
+            if (Equals(old, now)) return;
+            view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[field.PropertyName]));
+            var e = new DataChangedEventArgs { Field = field, NewValue = now, OldValue = old, Row = row };
+            view.Fire(p => p.DataChanged(e));
+        }
+
+        public void SetItemValueByID(string key, object id, int row) { SetValue(key, Convert.ToInt64(id), row); }
+
+        public void SetItemValueByNumber(string key, string number, int row)
+        {
+            var field = FieldOf(key) as BaseDataField ?? throw new ArgumentException(key + " is not a base-data field");
+            SetValue(key, DataStore.LoadReference(field.LookUpObject.FormId, 0, number) ?? throw new ArgumentException("no " + field.LookUpObject.FormId + " numbered " + number), row);
+        }
+
+        private DynamicObjectCollection Rows(string entityKey)
+        {
+            var entity = BusinessInfo.GetEntity(entityKey) ?? throw new ArgumentException("no entity " + entityKey);
+            return (DynamicObjectCollection)DataObject[entity.EntryName];
+        }
+
+        public int GetEntryRowCount(string entityKey) { return Rows(entityKey).Count; }
+
+        public void CreateNewEntryRow(string entityKey)
+        {
+            var entity = BusinessInfo.GetEntity(entityKey);
+            var rows = Rows(entityKey);
+            var row = new DynamicObject(entity.DynamicObjectType) { Parent = DataObject };
+            row["Id"] = 0L;
+            row["Seq"] = rows.Count + 1;
+            foreach (var f in entity.Fields) DataStore.SetFieldValue(row, f, null);
+            rows.Add(row);
+        }
+
+        public bool DeleteEntryRow(string entityKey, int row)
+        {
+            var rows = Rows(entityKey);
+            if (row < 0 || row >= rows.Count) return false;
+            rows.RemoveAt(row);
+            for (int i = 0; i < rows.Count; i++) rows[i]["Seq"] = i + 1;
+            view.Client.Write("deleted row " + entityKey + "[" + row + "]");
+            return true;
+        }
+
+        public DynamicObjectCollection GetEntityDataObject(Entity entity)
+        {
+            return entity is HeadEntity ? null : (DynamicObjectCollection)DataObject[entity.EntryName];
+        }
+    }
+}

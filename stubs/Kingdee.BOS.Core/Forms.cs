@@ -1,0 +1,191 @@
+// Stand-in of the K3 Cloud platform: the form API that plug-ins see (views, models, show parameters, results).
+using System;
+using System.Collections.Generic;
+using Kingdee.BOS.Core.CommonFilter;
+using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
+using Kingdee.BOS.Core.List;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Core.Metadata.EntityElement;
+using Kingdee.BOS.Orm.DataEntity;
+
+namespace Kingdee.BOS.Core.DynamicForm
+{
+    public enum ShowType { Default, Modal, NonModal, MainNewTabPage, InContainer, Floating }
+    public enum MessageBoxOptions { OK, OKCancel, YesNo, YesNoCancel }
+    public enum MessageBoxResult { None, OK, Cancel, Yes, No }
+    public enum MessageBoxType { Notice, Advise, Error, Warning }
+
+    public class OpenStyle
+    {
+        public ShowType ShowType { get; set; }
+        public string TagetKey { get; set; }
+    }
+
+    public class DynamicFormShowParameter
+    {
+        public string FormId { get; set; }
+        public string PageId { get; set; }
+        public string ParentPageId { get; set; }
+        public string LayoutId { get; set; }
+        public bool MultiSelect { get; set; }
+        public OpenStyle OpenStyle { get; } = new OpenStyle();
+        public Dictionary<string, string> CustomParams { get; } = new Dictionary<string, string>();
+    }
+
+    /// <summary>What a form was opened with.</summary>
+    public class DynamicFormOpenParameter
+    {
+        public string FormId { get; set; }
+        public string PageId { get; set; }
+        public OperationStatus Status { get; set; }
+        public object PkValue { get; set; }
+        public Dictionary<string, object> CustomParams { get; } = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        public object GetCustomParameter(string key) { return CustomParams.TryGetValue(key, out var v) ? v : null; }
+    }
+
+    public class FormResult
+    {
+        public FormResult(object returnData) { ReturnData = returnData; }
+        public object ReturnData { get; set; }
+    }
+
+    public interface IOperationResult
+    {
+        bool IsSuccess { get; set; }
+    }
+
+    public class OperationResult : IOperationResult
+    {
+        public bool IsSuccess { get; set; } = true;
+    }
+
+    public interface IDynamicFormModel
+    {
+        BusinessInfo BusinessInfo { get; }
+        DynamicObject DataObject { get; }
+        object GetValue(string key, int row = -1);
+        void SetValue(string key, object value, int row = -1);
+        void SetItemValueByID(string key, object id, int row);
+        void SetItemValueByNumber(string key, string number, int row);
+        int GetEntryRowCount(string entityKey);
+        void CreateNewEntryRow(string entityKey);
+        bool DeleteEntryRow(string entityKey, int row);
+        DynamicObjectCollection GetEntityDataObject(Entity entity);
+    }
+
+    public interface IDynamicFormView
+    {
+        string PageId { get; }
+        Context Context { get; }
+        IDynamicFormModel Model { get; }
+        BusinessInfo BusinessInfo { get; }
+        BusinessInfo BillBusinessInfo { get; }
+        DynamicFormOpenParameter OpenParameter { get; }
+        Dictionary<string, object> Session { get; }
+        void ShowForm(DynamicFormShowParameter param, Action<FormResult> action = null);
+        void ShowMessage(string msg, MessageBoxOptions options = MessageBoxOptions.OK, Action<MessageBoxResult> action = null, string title = "", MessageBoxType type = MessageBoxType.Notice);
+        void ShowMessage(string msg, MessageBoxType type);
+        void ShowErrMessage(string msg, string title = "", MessageBoxType type = MessageBoxType.Error);
+        void ReturnToParentWindow(object returnData);
+        void ReturnToParentWindow(FormResult result);
+        void AddAction(string actionName, object args);
+        Control GetControl(string key);
+        void UpdateView();
+        void UpdateView(string key);
+        void SetFormTitle(LocaleValue title);
+        void SetInnerTitle(LocaleValue title);
+        void Close();
+    }
+}
+
+namespace Kingdee.BOS.Core.DynamicForm.Operation
+{
+    using Kingdee.BOS.Core.Metadata.FormElement;
+
+    public interface IOperation
+    {
+        FormOperation FormOperation { get; }
+    }
+}
+
+namespace Kingdee.BOS.Core.Metadata.FormElement
+{
+    public class FormOperation : Kingdee.BOS.Core.DynamicForm.Operation.IOperation
+    {
+        public FormOperation(string operation) { Operation = operation; }
+        /// <summary>The operation code (Save, Delete, ArchiveList, ...).</summary>
+        public string Operation { get; private set; }
+        FormOperation Kingdee.BOS.Core.DynamicForm.Operation.IOperation.FormOperation { get { return this; } }
+    }
+}
+
+namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
+{
+    /// <summary>A control of the view; what the plug-in sets is written to the view's log.</summary>
+    public class Control
+    {
+        private string text;
+        internal Action<string> Log { get; set; }
+        public string Key { get; internal set; }
+        public string Text
+        {
+            get { return text; }
+            set { text = value; Log?.Invoke("text " + Key + " = " + value); }
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core.Bill
+{
+    using Kingdee.BOS.Core.DynamicForm;
+
+    public interface IBillView : IDynamicFormView { }
+
+    public class BillShowParameter : DynamicFormShowParameter
+    {
+        public string PKey { get; set; }
+        public string ParentId { get; set; }
+        public OperationStatus Status { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.CommonFilter
+{
+    public class ListRegularFilterParameter
+    {
+        public string Filter { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.List
+{
+    using Kingdee.BOS.Core.DynamicForm;
+
+    public class ListSelectedRow
+    {
+        public string PrimaryKeyValue { get; set; }
+        public string BillNo { get; set; }
+        public string Number { get; set; }
+        public bool Selected { get; set; }
+        public int RowKey { get; set; }
+    }
+
+    public class ListSelectedRowCollection : List<ListSelectedRow> { }
+
+    public interface IListView : IDynamicFormView
+    {
+        ListSelectedRowCollection SelectedRowsInfo { get; }
+        ListSelectedRow CurrentSelectedRowInfo { get; }
+        ListSelectedRowCollection CurrentPageRowsInfo { get; }
+    }
+
+    public class ListShowParameter : DynamicFormShowParameter
+    {
+        public bool IsLookUp { get; set; }
+        public int ListType { get; set; }
+        public bool IsShowUsed { get; set; }
+        public bool IsShowApproved { get; set; }
+        public bool IsShowFilter { get; set; } = true;
+        public ListRegularFilterParameter ListFilterParameter { get; set; } = new ListRegularFilterParameter();
+    }
+}

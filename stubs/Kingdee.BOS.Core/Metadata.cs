@@ -1,0 +1,227 @@
+// Stand-in of the K3 Cloud platform: form metadata, read from metadata/ and stubs/metadata/ (one JSON file a form).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Kingdee.BOS.Core.Metadata.EntityElement;
+using Kingdee.BOS.Core.Metadata.FieldElement;
+using Kingdee.BOS.Orm.DataEntity;
+using Newtonsoft.Json.Linq;
+
+namespace Kingdee.BOS.Core.Metadata
+{
+    public enum OperationStatus { ADDNEW, EDIT, VIEW }
+
+    public class Form
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        /// <summary>bill, dynamic, list, report or wizard.</summary>
+        public string Kind { get; set; }
+        public List<string> PlugIns { get; } = new List<string>();
+        public List<string> ListPlugIns { get; } = new List<string>();
+        /// <summary>Operation code → its operation service plug-ins.</summary>
+        public Dictionary<string, List<string>> Operations { get; } = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+    }
+
+    public class BusinessInfo
+    {
+        private Form form;
+        public List<Entity> Entrys { get; } = new List<Entity>();
+        /// <summary>The field that holds the bill number (ListSelectedRow.BillNo).</summary>
+        public Field BillNoField { get; set; }
+        public Form GetForm() { return form; }
+        internal void SetForm(Form f) { form = f; }
+        public Entity GetEntity(string key) { return Entrys.FirstOrDefault(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase)); }
+        public Field GetField(string key) { return GetFieldList().FirstOrDefault(f => string.Equals(f.Key, key, StringComparison.OrdinalIgnoreCase)); }
+        public List<Field> GetFieldList() { return Entrys.SelectMany(e => e.Fields).ToList(); }
+        public DynamicObjectType GetDynamicObjectType() { return Entrys[0].DynamicObjectType; }
+    }
+
+    public class FormMetadata
+    {
+        public string Id { get; set; }
+        public BusinessInfo BusinessInfo { get; set; }
+    }
+
+    /// <summary>Reads the JSON metadata files of the product (metadata/) and of the platform (stubs/metadata/).</summary>
+    public static class MetadataStore
+    {
+        private static readonly Dictionary<string, FormMetadata> cache = new Dictionary<string, FormMetadata>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The repository root: K3_HOME, else the first folder upwards that holds stubs/metadata.</summary>
+        public static string Root
+        {
+            get
+            {
+                var home = Environment.GetEnvironmentVariable("K3_HOME");
+                if (!string.IsNullOrEmpty(home)) return home;
+                foreach (var start in new[] { AppDomain.CurrentDomain.BaseDirectory, Directory.GetCurrentDirectory() })
+                {
+                    for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
+                    {
+                        if (Directory.Exists(Path.Combine(d.FullName, "stubs", "metadata"))) return d.FullName;
+                    }
+                }
+                throw new DirectoryNotFoundException("stubs/metadata");
+            }
+        }
+
+        public static FormMetadata Load(string formId)
+        {
+            lock (cache)
+            {
+                if (cache.TryGetValue(formId, out var meta)) return meta;
+                var file = new[] { "metadata", Path.Combine("stubs", "metadata") }.Select(d => Path.Combine(Root, d, formId + ".json")).FirstOrDefault(File.Exists);
+                if (file == null) return null;
+                meta = Parse(JObject.Parse(File.ReadAllText(file)));
+                cache[formId] = meta;
+                return meta;
+            }
+        }
+
+        private static FormMetadata Parse(JObject json)
+        {
+            var form = new Form { Id = (string)json["id"], Name = (string)json["name"], Kind = (string)json["kind"] ?? "bill" };
+            form.PlugIns.AddRange(json["plugins"]?.Values<string>() ?? new string[0]);
+            form.ListPlugIns.AddRange(json["listPlugins"]?.Values<string>() ?? new string[0]);
+            foreach (var op in (json["operations"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+            {
+                form.Operations[op.Name] = op.Value.Values<string>().ToList();
+            }
+            var info = new BusinessInfo();
+            info.SetForm(form);
+            var headType = new DynamicObjectType(form.Id);
+            headType.Properties.Add(new DynamicProperty("Id", typeof(long)));
+            foreach (JObject e in json["entities"])
+            {
+                bool isHead = info.Entrys.Count == 0;
+                var key = (string)e["key"];
+                Entity entity = isHead ? (Entity)new HeadEntity() : new EntryEntity();
+                entity.Key = key;
+                entity.EntryName = (string)e["prop"] ?? (isHead ? null : key);
+                entity.TableName = (string)e["table"];
+                entity.EntryPkFieldName = (string)e["pk"] ?? (isHead ? "FID" : "FENTRYID");
+                entity.DynamicObjectType = isHead ? headType : new DynamicObjectType(key);
+                if (!isHead)
+                {
+                    entity.DynamicObjectType.Properties.Add(new DynamicProperty("Id", typeof(long)));
+                    entity.DynamicObjectType.Properties.Add(new DynamicProperty("Seq", typeof(int)));
+                    headType.Properties.Add(new DynamicProperty(entity.EntryName, typeof(DynamicObjectCollection)) { ItemType = entity.DynamicObjectType });
+                }
+                foreach (JObject f in e["fields"] ?? new JArray())
+                {
+                    var type = (string)f["type"] ?? "text";
+                    Field field = type == "base" ? new BaseDataField { LookUpObject = new LookUpObject { FormId = (string)f["lookup"] } } : new Field();
+                    field.Key = (string)f["key"];
+                    field.PropertyName = (string)f["prop"] ?? field.Key.Substring(1);
+                    field.FieldName = f.ContainsKey("column") ? (string)f["column"] : field.Key.ToUpperInvariant();
+                    field.FieldType = type;
+                    field.Entity = entity;
+                    entity.Fields.Add(field);
+                    entity.DynamicObjectType.Properties.Add(new DynamicProperty(field.PropertyName, field.ValueType));
+                    if (field is BaseDataField) entity.DynamicObjectType.Properties.Add(new DynamicProperty(field.PropertyName + "_Id", typeof(long)));
+                }
+                info.Entrys.Add(entity);
+            }
+            if (json["billNo"] != null) info.BillNoField = info.GetField((string)json["billNo"]);
+            return new FormMetadata { Id = form.Id, BusinessInfo = info };
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core.Metadata.EntityElement
+{
+    public class Entity
+    {
+        public string Key { get; set; }
+        /// <summary>Property name of the entry's rows in the head object.</summary>
+        public string EntryName { get; set; }
+        public string TableName { get; set; }
+        public string EntryPkFieldName { get; set; }
+        public List<Field> Fields { get; } = new List<Field>();
+        public DynamicObjectType DynamicObjectType { get; set; }
+    }
+
+    public class HeadEntity : Entity { }
+
+    public class EntryEntity : Entity { }
+}
+
+namespace Kingdee.BOS.Core.Metadata.FieldElement
+{
+    public class Field
+    {
+        public string Key { get; set; }
+        public string PropertyName { get; set; }
+        /// <summary>The table column; null for a field that is not stored.</summary>
+        public string FieldName { get; set; }
+        public Entity Entity { get; set; }
+        /// <summary>text, int, decimal, date, check, combo or base.</summary>
+        public string FieldType { get; set; }
+
+        public Type ValueType
+        {
+            get
+            {
+                switch (FieldType)
+                {
+                    case "int": return typeof(int);
+                    case "decimal": return typeof(decimal);
+                    case "date": return typeof(DateTime);
+                    case "check": return typeof(bool);
+                    case "base": return typeof(DynamicObject);
+                    default: return typeof(string);
+                }
+            }
+        }
+
+        /// <summary>Converts a value to this field's type (base-data fields keep ids as long).</summary>
+        public object Convert(object value)
+        {
+            if (value == null || value is DBNull) return FieldType == "base" || FieldType == "date" ? null : DefaultValue;
+            if (value is Newtonsoft.Json.Linq.JValue jv) value = jv.Value;
+            switch (FieldType)
+            {
+                case "int": return System.Convert.ToInt32(value);
+                case "decimal": return System.Convert.ToDecimal(value);
+                case "date": return System.Convert.ToDateTime(value);
+                case "check": return value is string s ? s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) : System.Convert.ToBoolean(value);
+                case "base": return value is DynamicObject ? value : (object)System.Convert.ToInt64(value);
+                default: return System.Convert.ToString(value);
+            }
+        }
+
+        public object DefaultValue
+        {
+            get
+            {
+                switch (FieldType)
+                {
+                    case "int": return 0;
+                    case "decimal": return 0m;
+                    case "check": return false;
+                    default: return null;
+                }
+            }
+        }
+    }
+
+    public class LookUpObject
+    {
+        public string FormId { get; set; }
+    }
+
+    public class BaseDataField : Field
+    {
+        public LookUpObject LookUpObject { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.Enums
+{
+    public static class BOSEnums
+    {
+        public enum Enu_ListType { BaseList = 1 }
+    }
+}

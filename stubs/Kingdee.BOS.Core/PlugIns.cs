@@ -1,0 +1,220 @@
+// Stand-in of the K3 Cloud platform: plug-in base classes and their event arguments.
+using System;
+using Kingdee.BOS.Core.DynamicForm;
+using Kingdee.BOS.Core.DynamicForm.Operation;
+using Kingdee.BOS.Core.Metadata.FieldElement;
+using Kingdee.BOS.Core.Metadata.FormElement;
+using Kingdee.BOS.JSON;
+using Kingdee.BOS.Orm.DataEntity;
+
+namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
+{
+    public class InitializeEventArgs : EventArgs
+    {
+        public InitializeEventArgs(DynamicFormOpenParameter paramter) { Paramter = paramter; }
+        public DynamicFormOpenParameter Paramter { get; private set; }
+    }
+
+    public class ButtonClickEventArgs : EventArgs
+    {
+        public ButtonClickEventArgs(string key) { Key = key; }
+        public string Key { get; private set; }
+        public bool Cancel { get; set; }
+    }
+
+    public class BarItemClickEventArgs : EventArgs
+    {
+        public BarItemClickEventArgs(string barItemKey) { BarItemKey = barItemKey; }
+        public string BarItemKey { get; private set; }
+        public bool Cancel { get; set; }
+    }
+
+    public class DataChangedEventArgs : EventArgs
+    {
+        public Field Field { get; set; }
+        public object NewValue { get; set; }
+        public object OldValue { get; set; }
+        public int Row { get; set; }
+    }
+
+    public class BeforeF7SelectEventArgs : EventArgs
+    {
+        public BeforeF7SelectEventArgs(string fieldKey, int row) { FieldKey = fieldKey; Row = row; }
+        public string FieldKey { get; private set; }
+        public int Row { get; private set; }
+        public bool Cancel { get; set; }
+    }
+
+    public class BeforeFilterGridF7SelectEventArgs : EventArgs
+    {
+        public BeforeFilterGridF7SelectEventArgs(string fieldKey) { FieldKey = fieldKey; }
+        public string FieldKey { get; private set; }
+        public bool Cancel { get; set; }
+    }
+
+    public class EntryButtonCellClickEventArgs : EventArgs
+    {
+        public EntryButtonCellClickEventArgs(string fieldKey, int row) { FieldKey = fieldKey; Row = row; }
+        public string FieldKey { get; private set; }
+        public int Row { get; private set; }
+        public bool Cancel { get; set; }
+    }
+
+    public class HyperlinkButtonClickArgs : EventArgs
+    {
+        public HyperlinkButtonClickArgs(string key, int row) { Key = key; Row = row; }
+        public string Key { get; private set; }
+        public int Row { get; private set; }
+        public bool Cancel { get; set; }
+    }
+
+    public class CustomEventsArgs : EventArgs
+    {
+        public CustomEventsArgs(string key, string eventName, string eventArgs) { Key = key; EventName = eventName; EventArgs = eventArgs; }
+        public string Key { get; private set; }
+        public string EventName { get; private set; }
+        public string EventArgs { get; private set; }
+    }
+
+    public class BeforeDoOperationEventArgs : EventArgs
+    {
+        public BeforeDoOperationEventArgs(IOperation operation, object[] ids, IOperationResult result) { Operation = operation; Ids = ids; Result = result; }
+        public IOperation Operation { get; private set; }
+        /// <summary>The selected keys, on a list.</summary>
+        public object[] Ids { get; private set; }
+        public IOperationResult Result { get; private set; }
+        public bool Cancel { get; set; }
+    }
+
+    public class AfterDoOperationEventArgs : EventArgs
+    {
+        public AfterDoOperationEventArgs(FormOperation operation, IOperationResult result) { Operation = operation; OperationResult = result; }
+        public FormOperation Operation { get; private set; }
+        public IOperationResult OperationResult { get; private set; }
+    }
+
+    public class BeginOperationTransactionArgs : EventArgs
+    {
+        public BeginOperationTransactionArgs(DynamicObject[] dataEntitys) { DataEntitys = dataEntitys; }
+        public DynamicObject[] DataEntitys { get; private set; }
+    }
+
+    public class ControlAppearance
+    {
+        public string Key { get; set; }
+    }
+
+    public class CreateControlEventArgs : EventArgs
+    {
+        public CreateControlEventArgs(ControlAppearance appearance, JSONObject control) { ControlAppearance = appearance; Control = control; }
+        public ControlAppearance ControlAppearance { get; private set; }
+        /// <summary>The control's client description.</summary>
+        public JSONObject Control { get; private set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.DynamicForm.PlugIn
+{
+    using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
+
+    public abstract class AbstractDynamicFormPlugIn
+    {
+        public IDynamicFormView View { get; internal set; }
+        public IDynamicFormModel Model { get { return View.Model; } }
+        public Context Context { get { return View.Context; } }
+
+        public virtual void OnInitialize(InitializeEventArgs e) { }
+        public virtual void OnLoad(EventArgs e) { }
+        public virtual void AfterBindData(EventArgs e) { }
+        public virtual void ButtonClick(ButtonClickEventArgs e) { }
+        public virtual void BarItemClick(BarItemClickEventArgs e) { }
+        public virtual void EntryBarItemClick(BarItemClickEventArgs e) { }
+        public virtual void DataChanged(DataChangedEventArgs e) { }
+        public virtual void BeforeF7Select(BeforeF7SelectEventArgs e) { }
+        public virtual void EntryButtonCellClick(EntryButtonCellClickEventArgs e) { }
+        public virtual void EntryHyperlinkButtonClick(HyperlinkButtonClickArgs e) { }
+        public virtual void CustomEvents(CustomEventsArgs e) { }
+        public virtual void BeforeDoOperation(BeforeDoOperationEventArgs e) { }
+        public virtual void AfterDoOperation(AfterDoOperationEventArgs e) { }
+    }
+
+    /// <summary>Builds the client description of a form's controls.</summary>
+    public abstract class AbstractDynamicWebFormBuilderPlugIn
+    {
+        public virtual void CreateControl(CreateControlEventArgs e) { }
+    }
+
+    public abstract class AbstractOperationServicePlugIn
+    {
+        public Context Context { get; internal set; }
+        public virtual void BeginOperationTransaction(BeginOperationTransactionArgs e) { }
+    }
+}
+
+namespace Kingdee.BOS.Core.Bill.PlugIn.Args
+{
+    public class BeforeSaveEventArgs : EventArgs
+    {
+        public bool Cancel { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.Bill.PlugIn
+{
+    using Kingdee.BOS.Core.Bill.PlugIn.Args;
+    using Kingdee.BOS.Core.DynamicForm.PlugIn;
+
+    public abstract class AbstractBillPlugIn : AbstractDynamicFormPlugIn
+    {
+        public new IBillView View { get { return (IBillView)base.View; } }
+        public virtual void BeforeSave(BeforeSaveEventArgs e) { }
+    }
+}
+
+namespace Kingdee.BOS.Core.List.PlugIn.Args
+{
+    public class ListRowDoubleClickArgs : EventArgs
+    {
+        public ListRowDoubleClickArgs(int row) { Row = row; }
+        public int Row { get; private set; }
+        public bool Cancel { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.List.PlugIn
+{
+    using Kingdee.BOS.Core.DynamicForm.PlugIn;
+    using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
+    using Kingdee.BOS.Core.List.PlugIn.Args;
+
+    public abstract class AbstractListPlugIn : AbstractDynamicFormPlugIn
+    {
+        public new IListView View { get { return (IListView)base.View; } }
+        public IListView ListView { get { return (IListView)base.View; } }
+        public virtual void ListRowDoubleClick(ListRowDoubleClickArgs e) { }
+        public virtual void AfterGetData() { }
+        public virtual void BeforeFilterGridF7Select(BeforeFilterGridF7SelectEventArgs e) { }
+    }
+}
+
+namespace Kingdee.BOS.Core.NotePrint
+{
+    using System.Collections.Generic;
+
+    public class PrintJobItem
+    {
+        public PrintJobItem(string billId, string templateId) { BillId = billId; TemplateId = templateId; }
+        public string BillId { get; private set; }
+        public string TemplateId { get; private set; }
+    }
+
+    public class PrintJob
+    {
+        public string Id { get; set; }
+        public string FormId { get; set; }
+        public List<PrintJobItem> PrintJobItems { get; set; }
+        public bool IsMergedPrint { get; set; }
+        public string Printer { get; set; }
+        public int BatchPrintPageCount { get; set; }
+    }
+}
