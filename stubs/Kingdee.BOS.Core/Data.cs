@@ -258,6 +258,7 @@ namespace Kingdee.BOS.App.Data
                 ps.Add(new SqlParam("@" + field.FieldName, KDDbType.String, ToText(value)));
             }
             var cols = ps.Select(p => p.Name.Substring(1)).ToList();
+            if (!insert && cols.Count == 1) return;
             var sql = insert
                 ? string.Format("INSERT INTO {0} ({1}) VALUES ({2})", entity.TableName, string.Join(",", cols), string.Join(",", ps.Select(p => p.Name)))
                 : string.Format("UPDATE {0} SET {1} WHERE {2}=@{2}", entity.TableName, string.Join(",", cols.Skip(1).Select(c => c + "=@" + c)), pk);
