@@ -7,9 +7,9 @@ using Newtonsoft.Json;
 
 namespace Kingdee.BOS
 {
-    public enum DatabaseType { MS_SQL_Server, Oracle }
+    public enum DatabaseType { MS_SQL_Server }
 
-    public enum KDDbType { String, AnsiString, Int32, Int64, Decimal, DateTime, Boolean }
+    public enum KDDbType { String, Int32, Int64 }
 
     public class OrganizationInfo
     {
@@ -29,16 +29,15 @@ namespace Kingdee.BOS
 
     public class LocaleValue
     {
-        private readonly Dictionary<int, string> values = new Dictionary<int, string>();
-        public LocaleValue(string value, int lcid) { values[lcid] = value; }
-        public string this[int lcid] { get { return values.TryGetValue(lcid, out var v) ? v : null; } set { values[lcid] = value; } }
-        public override string ToString() { return values.Values.FirstOrDefault(); }
+        private readonly string value;
+        public LocaleValue(string value, int lcid) { this.value = value; }
+        public override string ToString() { return value; }
     }
 }
 
 namespace Kingdee.BOS.Resource
 {
-    public enum SubSystemType { BOS, BD, FIN, SCM, MFG }
+    public enum SubSystemType { FIN }
 
     public static class ResManager
     {

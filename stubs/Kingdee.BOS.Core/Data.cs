@@ -83,7 +83,7 @@ namespace Kingdee.BOS.App.Data
             foreach (var p in ps ?? Enumerable.Empty<SqlParam>())
             {
                 // like SQL Server, let the database convert a parameter to the column's type
-                bool asText = p.Value == null || p.DbType == KDDbType.String || p.DbType == KDDbType.AnsiString;
+                bool asText = p.Value == null || p.DbType == KDDbType.String;
                 cmd.Parameters.Add(asText
                     ? new NpgsqlParameter(p.Name.TrimStart('@'), NpgsqlDbType.Unknown) { Value = p.Value == null ? DBNull.Value : (object)Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture) }
                     : new NpgsqlParameter(p.Name.TrimStart('@'), p.Value));

@@ -420,7 +420,6 @@ namespace Kingdee.BOS.Core.Engine
             {
                 PrimaryKeyValue = key,
                 BillNo = info.BillNoField == null || obj == null ? null : Convert.ToString(obj[info.BillNoField.PropertyName]),
-                Number = obj == null ? null : Convert.ToString(obj["Number"]),
                 Selected = true,
                 RowKey = index
             };

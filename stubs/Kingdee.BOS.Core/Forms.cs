@@ -10,10 +10,10 @@ using Kingdee.BOS.Orm.DataEntity;
 
 namespace Kingdee.BOS.Core.DynamicForm
 {
-    public enum ShowType { Default, Modal, NonModal, MainNewTabPage, InContainer, Floating }
+    public enum ShowType { Default, MainNewTabPage, InContainer }
     public enum MessageBoxOptions { OK, OKCancel, YesNo, YesNoCancel }
     public enum MessageBoxResult { None, OK, Cancel, Yes, No }
-    public enum MessageBoxType { Notice, Advise, Error, Warning }
+    public enum MessageBoxType { Notice, Error }
 
     public class OpenStyle
     {
@@ -165,7 +165,6 @@ namespace Kingdee.BOS.Core.List
     {
         public string PrimaryKeyValue { get; set; }
         public string BillNo { get; set; }
-        public string Number { get; set; }
         public bool Selected { get; set; }
         public int RowKey { get; set; }
     }

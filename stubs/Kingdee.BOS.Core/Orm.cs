@@ -33,7 +33,7 @@ namespace Kingdee.BOS.Orm.DataEntity
             if (type == null) return;
             foreach (var p in type.Properties.Where(p => p.ItemType != null))
             {
-                values[p.Name] = new DynamicObjectCollection(p.ItemType, this);
+                values[p.Name] = new DynamicObjectCollection(p.ItemType);
             }
         }
 
@@ -45,14 +45,11 @@ namespace Kingdee.BOS.Orm.DataEntity
             get { return values.TryGetValue(name, out var v) ? v : null; }
             set { values[name] = value; }
         }
-
-        public bool Contains(string name) { return values.ContainsKey(name); }
     }
 
     public class DynamicObjectCollection : Collection<DynamicObject>
     {
-        public DynamicObjectCollection(DynamicObjectType type, object parent = null) { DynamicCollectionItemPropertyType = type; Parent = parent; }
+        public DynamicObjectCollection(DynamicObjectType type) { DynamicCollectionItemPropertyType = type; }
         public DynamicObjectType DynamicCollectionItemPropertyType { get; private set; }
-        public object Parent { get; private set; }
     }
 }
