@@ -140,7 +140,7 @@ namespace Kingdee.BOS.Core.Engine
                 foreach (var key in keys.Values<string>())
                 {
                     var obj = DataStore.Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, key)).FirstOrDefault();
-                    rows.Add(ListFormView.RowOf(info, obj, key, rows.Count));
+                    rows.Add(ListFormView.RowOf(info, obj, key));
                 }
                 data = rows;
             }
@@ -414,14 +414,13 @@ namespace Kingdee.BOS.Core.Engine
         public ListSelectedRow CurrentSelectedRowInfo { get; private set; }
         public ListSelectedRowCollection CurrentPageRowsInfo { get; } = new ListSelectedRowCollection();
 
-        internal static ListSelectedRow RowOf(BusinessInfo info, DynamicObject obj, string key, int index)
+        internal static ListSelectedRow RowOf(BusinessInfo info, DynamicObject obj, string key)
         {
             return new ListSelectedRow
             {
                 PrimaryKeyValue = key,
                 BillNo = info.BillNoField == null || obj == null ? null : Convert.ToString(obj[info.BillNoField.PropertyName]),
-                Selected = true,
-                RowKey = index
+                Selected = true
             };
         }
 
@@ -441,7 +440,7 @@ namespace Kingdee.BOS.Core.Engine
             SelectedRowsInfo.Clear();
             for (int i = 0; i < Data.Count; i++)
             {
-                var row = RowOf(BusinessInfo, Data[i], Convert.ToString(Data[i]["Id"]), i);
+                var row = RowOf(BusinessInfo, Data[i], Convert.ToString(Data[i]["Id"]));
                 row.Selected = false;
                 CurrentPageRowsInfo.Add(row);
             }
@@ -451,7 +450,7 @@ namespace Kingdee.BOS.Core.Engine
         public void Select(params int[] rows)
         {
             SelectedRowsInfo.Clear();
-            foreach (var r in CurrentPageRowsInfo) r.Selected = rows.Contains(r.RowKey);
+            for (int i = 0; i < CurrentPageRowsInfo.Count; i++) CurrentPageRowsInfo[i].Selected = rows.Contains(i);
             SelectedRowsInfo.AddRange(rows.Select(r => CurrentPageRowsInfo[r]));
             CurrentSelectedRowInfo = SelectedRowsInfo.LastOrDefault();
         }

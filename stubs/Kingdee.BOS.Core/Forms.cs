@@ -166,7 +166,6 @@ namespace Kingdee.BOS.Core.List
         public string PrimaryKeyValue { get; set; }
         public string BillNo { get; set; }
         public bool Selected { get; set; }
-        public int RowKey { get; set; }
     }
 
     public class ListSelectedRowCollection : List<ListSelectedRow> { }

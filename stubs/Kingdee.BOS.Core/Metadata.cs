@@ -15,7 +15,6 @@ namespace Kingdee.BOS.Core.Metadata
     public class Form
     {
         public string Id { get; set; }
-        public string Name { get; set; }
         /// <summary>bill, dynamic, list, report or wizard.</summary>
         public string Kind { get; set; }
         public List<string> PlugIns { get; } = new List<string>();
@@ -82,7 +81,7 @@ namespace Kingdee.BOS.Core.Metadata
 
         private static FormMetadata Parse(JObject json)
         {
-            var form = new Form { Id = (string)json["id"], Name = (string)json["name"], Kind = (string)json["kind"] ?? "bill" };
+            var form = new Form { Id = (string)json["id"], Kind = (string)json["kind"] ?? "bill" };
             form.PlugIns.AddRange(json["plugins"]?.Values<string>() ?? new string[0]);
             form.ListPlugIns.AddRange(json["listPlugins"]?.Values<string>() ?? new string[0]);
             foreach (var op in (json["operations"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
