@@ -70,7 +70,6 @@ namespace K3Host
             var rest = line.Length > a[0].Length ? line.Substring(a[0].Length).Trim() : "";
             switch (a[0].ToLowerInvariant())
             {
-                case "user": client.SetUser(long.Parse(a[1])); break;
                 case "org": client.SetOrg(long.Parse(a[1])); break;
                 case "open":
                     {
@@ -93,7 +92,7 @@ namespace K3Host
                 case "entrybar": View.ClickEntryBarItem(a[1]); break;
                 case "button": View.ClickButton(a[1]); break;
                 case "f7": View.F7(a[1], Row(a, 3), a.Count > 2 ? a[2] : null); break;
-                case "custom": View.RaiseCustomEvent(a[1], a[2], a.Count > 3 ? a[3] : null); break;
+                case "custom": View.RaiseCustomEvent(a[1], a[2]); break;
                 case "op": View.DoOperation(a[1]); break;
                 case "dblclick": List.DoubleClick(int.Parse(a[1])); break;
                 case "cell": View.ClickCell(a[1], int.Parse(a[2])); break;

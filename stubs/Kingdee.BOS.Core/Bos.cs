@@ -7,24 +7,18 @@ using Newtonsoft.Json;
 
 namespace Kingdee.BOS
 {
-    public enum DatabaseType { MS_SQL_Server }
-
-    public enum KDDbType { String, Int32, Int64 }
+    public enum KDDbType { String, Int64 }
 
     public class OrganizationInfo
     {
         public long ID { get; set; }
-        public string Name { get; set; }
     }
 
-    /// <summary>The logged-in user and organisation.</summary>
+    /// <summary>The current organisation and the user's language.</summary>
     public class Context
     {
-        public long UserId { get; set; }
-        public string UserName { get; set; }
         public OrganizationInfo CurrentOrganizationInfo { get; set; } = new OrganizationInfo();
         public CultureInfo UserLocale { get; set; } = new CultureInfo(2052);
-        public DatabaseType DatabaseType { get; set; } = DatabaseType.MS_SQL_Server;
     }
 
     public class LocaleValue

@@ -32,8 +32,8 @@ namespace Kingdee.BOS.App.Data
         public static DynamicObjectCollection ExecuteDynamicObject(Context ctx, string strSQL, DynamicObjectType dataEntityType = null, IDictionary<string, Type> columnTypes = null, CommandType cmdtype = CommandType.Text, params SqlParam[] paramList)
         {
             var table = Database.Query(strSQL, paramList);
-            var type = dataEntityType ?? new DynamicObjectType("QueryResult");
-            var result = new DynamicObjectCollection(type);
+            var type = dataEntityType ?? new DynamicObjectType();
+            var result = new DynamicObjectCollection();
             foreach (DataRow row in table.Rows)
             {
                 var obj = new DynamicObject(type);
@@ -176,7 +176,7 @@ namespace Kingdee.BOS.App.Data
                         new[] { new SqlParam("@id", KDDbType.Int64, obj["Id"]) });
                     foreach (DataRow er in entryRows.Rows)
                     {
-                        var item = new DynamicObject(entry.DynamicObjectType) { Parent = obj };
+                        var item = new DynamicObject(entry.DynamicObjectType);
                         item["Id"] = Convert.ToInt64(er[entry.EntryPkFieldName]);
                         item["Seq"] = Convert.ToInt32(er["FSEQ"]);
                         Fill(item, entry, er);
@@ -250,7 +250,7 @@ namespace Kingdee.BOS.App.Data
             if (parentKey != null)
             {
                 ps.Add(parentKey);
-                ps.Add(new SqlParam("@FSEQ", KDDbType.Int32, obj["Seq"]));
+                ps.Add(new SqlParam("@FSEQ", KDDbType.Int64, obj["Seq"]));
             }
             foreach (var field in entity.Fields.Where(f => f.FieldName != null))
             {
@@ -272,17 +272,6 @@ namespace Kingdee.BOS.App.Data
             if (value is bool b) return b ? "1" : "0";
             if (value is DateTime d) return d.ToString("yyyy-MM-dd HH:mm:ss");
             return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
-        }
-
-        public static void Delete(BusinessInfo info, IEnumerable<object> ids)
-        {
-            foreach (var id in ids)
-            {
-                foreach (var entity in info.Entrys.Where(e => e.TableName != null))
-                {
-                    Database.Execute("DELETE FROM " + entity.TableName + " WHERE " + info.Entrys[0].EntryPkFieldName + "=@id", new[] { new SqlParam("@id", KDDbType.Int64, Convert.ToInt64(id)) });
-                }
-            }
         }
     }
 }

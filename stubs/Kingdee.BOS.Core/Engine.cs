@@ -32,14 +32,14 @@ namespace Kingdee.BOS.Core
         /// <summary>Asks the client to raise a custom event back on the view; the stand-in's client raises it at once.</summary>
         public static void FireClientCustomEvents(IDynamicFormView view, string key, string eventName, int delay, JSONObject args)
         {
-            ((Engine.FormView)view).RaiseCustomEvent(key, eventName, args == null ? null : args.ToString(), true);
+            ((Engine.FormView)view).RaiseCustomEvent(key, eventName, true);
         }
     }
 }
 
 namespace Kingdee.BOS.Core.Engine
 {
-    /// <summary>One client: the logged-in context, the log of what the forms did, and the message boxes and shown forms waiting for an answer.</summary>
+    /// <summary>One client: its context, the log of what the forms did, and the message boxes and shown forms waiting for an answer.</summary>
     public class ClientSession
     {
         private readonly List<Tuple<MessageBoxOptions, Action<MessageBoxResult>>> messages = new List<Tuple<MessageBoxOptions, Action<MessageBoxResult>>>();
@@ -48,9 +48,7 @@ namespace Kingdee.BOS.Core.Engine
         public ClientSession()
         {
             Context = new Context();
-            var user = Database.Query("SELECT FUSERID FROM T_SEC_USER ORDER BY FUSERID LIMIT 1");
             var org = Database.Query("SELECT FORGID FROM T_ORG_ORGANIZATIONS ORDER BY FORGID LIMIT 1");
-            if (user.Rows.Count > 0) SetUser(Convert.ToInt64(user.Rows[0][0]));
             if (org.Rows.Count > 0) SetOrg(Convert.ToInt64(org.Rows[0][0]));
         }
 
@@ -64,19 +62,11 @@ namespace Kingdee.BOS.Core.Engine
             Output?.Invoke(line);
         }
 
-        public void SetUser(long userId)
-        {
-            var name = Database.Scalar("SELECT FNAME FROM T_SEC_USER WHERE FUSERID=@id", new[] { new SqlParam("@id", KDDbType.Int64, userId) });
-            if (name == null) throw new ArgumentException("no user " + userId);
-            Context.UserId = userId;
-            Context.UserName = Convert.ToString(name);
-        }
-
         public void SetOrg(long orgId)
         {
-            var name = Database.Scalar("SELECT FNAME FROM T_ORG_ORGANIZATIONS WHERE FORGID=@id", new[] { new SqlParam("@id", KDDbType.Int64, orgId) });
-            if (name == null) throw new ArgumentException("no organisation " + orgId);
-            Context.CurrentOrganizationInfo = new OrganizationInfo { ID = orgId, Name = Convert.ToString(name) };
+            if (Database.Scalar("SELECT FORGID FROM T_ORG_ORGANIZATIONS WHERE FORGID=@id", new[] { new SqlParam("@id", KDDbType.Int64, orgId) }) == null)
+                throw new ArgumentException("no organisation " + orgId);
+            Context.CurrentOrganizationInfo = new OrganizationInfo { ID = orgId };
         }
 
         private static FormMetadata Metadata(string formId)
@@ -101,10 +91,10 @@ namespace Kingdee.BOS.Core.Engine
         }
 
         /// <summary>Opens the list of a form with its list plug-ins, filtered by a condition on its fields.</summary>
-        public ListFormView OpenList(string formId, string filter = null, IDictionary<string, object> customParams = null)
+        public ListFormView OpenList(string formId, string filter = null)
         {
             var meta = Metadata(formId);
-            var view = new ListFormView(this, meta, Parameter(formId, null, customParams), filter);
+            var view = new ListFormView(this, meta, Parameter(formId, null, null), filter);
             view.Start();
             return view;
         }
@@ -118,10 +108,7 @@ namespace Kingdee.BOS.Core.Engine
             if (messages.Count == 0) return false;
             var m = messages[messages.Count - 1];
             messages.RemoveAt(messages.Count - 1);
-            var answer = m.Item1 == MessageBoxOptions.YesNo || m.Item1 == MessageBoxOptions.YesNoCancel
-                ? (yes ? MessageBoxResult.Yes : MessageBoxResult.No)
-                : (yes ? MessageBoxResult.OK : MessageBoxResult.Cancel);
-            Guard(() => m.Item2(answer));
+            Guard(() => m.Item2(yes ? MessageBoxResult.Yes : MessageBoxResult.No));
             return true;
         }
 
@@ -266,24 +253,24 @@ namespace Kingdee.BOS.Core.Engine
         public void ClickBarItem(string key) { var e = new BarItemClickEventArgs(key); Fire(p => p.BarItemClick(e)); }
         public void ClickEntryBarItem(string key) { var e = new BarItemClickEventArgs(key); Fire(p => p.EntryBarItemClick(e)); }
 
-        /// <summary>The lookup button of a field; when no plug-in cancels it and an id is chosen, a base-data field takes it.</summary>
+        /// <summary>The lookup button of a field; when an id is chosen, a base-data field takes it.</summary>
         public void F7(string fieldKey, int row, string id)
         {
-            var e = new BeforeF7SelectEventArgs(fieldKey, row);
-            if (!Fire(p => p.BeforeF7Select(e)) || e.Cancel || id == null) return;
+            var e = new BeforeF7SelectEventArgs(fieldKey);
+            if (!Fire(p => p.BeforeF7Select(e)) || id == null) return;
             Model.SetItemValueByID(fieldKey, id, row);
         }
 
-        public void RaiseCustomEvent(string key, string eventName, string args, bool fromServer = false)
+        public void RaiseCustomEvent(string key, string eventName, bool fromServer = false)
         {
             if (fromServer) Client.Write("client event " + key + " " + eventName);
-            var e = new CustomEventsArgs(key, eventName, args);
+            var e = new CustomEventsArgs(eventName);
             Fire(p => p.CustomEvents(e));
         }
 
         public virtual void ClickCell(string fieldKey, int row)
         {
-            var e = new EntryButtonCellClickEventArgs(fieldKey, row);
+            var e = new EntryButtonCellClickEventArgs(fieldKey);
             Fire(p => p.EntryButtonCellClick(e));
         }
 
@@ -297,15 +284,14 @@ namespace Kingdee.BOS.Core.Engine
             return Model.DataObject == null ? new DynamicObject[0] : new[] { Model.DataObject };
         }
 
-        /// <summary>Runs an operation: BeforeDoOperation, BeforeSave, the operation service plug-ins, the save or delete, AfterDoOperation.</summary>
+        /// <summary>Runs an operation: BeforeDoOperation, BeforeSave, the operation service plug-ins, the save, AfterDoOperation.</summary>
         public void DoOperation(string code)
         {
             var op = new FormOperation(code);
             var result = new OperationResult();
             var before = new BeforeDoOperationEventArgs(op, OperationIds(), result);
-            if (!Fire(p => p.BeforeDoOperation(before)) || before.Cancel) return;
+            if (!Fire(p => p.BeforeDoOperation(before))) return;
             bool save = code.Equals("Save", StringComparison.OrdinalIgnoreCase);
-            bool delete = code.Equals("Delete", StringComparison.OrdinalIgnoreCase);
             if (save)
             {
                 var e = new BeforeSaveEventArgs();
@@ -324,11 +310,6 @@ namespace Kingdee.BOS.Core.Engine
                 foreach (var obj in data) DataStore.Save(BusinessInfo, obj);
                 OpenParameter.Status = OperationStatus.EDIT;
                 Client.Write("saved " + FormId + " " + string.Join(",", data.Select(d => d["Id"])));
-            }
-            if (delete)
-            {
-                DataStore.Delete(BusinessInfo, before.Ids);
-                Client.Write("deleted " + FormId + " " + string.Join(",", before.Ids));
             }
             var after = new AfterDoOperationEventArgs(op, result);
             Fire(p => p.AfterDoOperation(after));
@@ -458,7 +439,7 @@ namespace Kingdee.BOS.Core.Engine
         public void DoubleClick(int row)
         {
             Select(row);
-            var e = new ListRowDoubleClickArgs(row);
+            var e = new ListRowDoubleClickArgs();
             Fire(p => (p as AbstractListPlugIn)?.ListRowDoubleClick(e));
         }
 
@@ -534,7 +515,7 @@ namespace Kingdee.BOS.Core.Engine
             var now = target[idName];
             if (Equals(old, now)) return;
             view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[field.PropertyName]));
-            var e = new DataChangedEventArgs { Field = field, NewValue = now, OldValue = old, Row = row };
+            var e = new DataChangedEventArgs { Field = field, OldValue = old };
             view.Fire(p => p.DataChanged(e));
         }
 
@@ -558,7 +539,7 @@ namespace Kingdee.BOS.Core.Engine
         {
             var entity = BusinessInfo.GetEntity(entityKey);
             var rows = Rows(entityKey);
-            var row = new DynamicObject(entity.DynamicObjectType) { Parent = DataObject };
+            var row = new DynamicObject(entity.DynamicObjectType);
             row["Id"] = 0L;
             row["Seq"] = rows.Count + 1;
             foreach (var f in entity.Fields) DataStore.SetFieldValue(row, f, null);

@@ -11,8 +11,8 @@ using Kingdee.BOS.Orm.DataEntity;
 namespace Kingdee.BOS.Core.DynamicForm
 {
     public enum ShowType { Default, MainNewTabPage, InContainer }
-    public enum MessageBoxOptions { OK, OKCancel, YesNo, YesNoCancel }
-    public enum MessageBoxResult { None, OK, Cancel, Yes, No }
+    public enum MessageBoxOptions { OK, YesNo }
+    public enum MessageBoxResult { Yes, No }
     public enum MessageBoxType { Notice, Error }
 
     public class OpenStyle
@@ -49,15 +49,9 @@ namespace Kingdee.BOS.Core.DynamicForm
         public object ReturnData { get; set; }
     }
 
-    public interface IOperationResult
-    {
-        bool IsSuccess { get; set; }
-    }
+    public interface IOperationResult { }
 
-    public class OperationResult : IOperationResult
-    {
-        public bool IsSuccess { get; set; } = true;
-    }
+    public class OperationResult : IOperationResult { }
 
     public interface IDynamicFormModel
     {

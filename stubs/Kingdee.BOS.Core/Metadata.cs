@@ -34,12 +34,10 @@ namespace Kingdee.BOS.Core.Metadata
         public Entity GetEntity(string key) { return Entrys.FirstOrDefault(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase)); }
         public Field GetField(string key) { return GetFieldList().FirstOrDefault(f => string.Equals(f.Key, key, StringComparison.OrdinalIgnoreCase)); }
         public List<Field> GetFieldList() { return Entrys.SelectMany(e => e.Fields).ToList(); }
-        public DynamicObjectType GetDynamicObjectType() { return Entrys[0].DynamicObjectType; }
     }
 
     public class FormMetadata
     {
-        public string Id { get; set; }
         public BusinessInfo BusinessInfo { get; set; }
     }
 
@@ -90,8 +88,7 @@ namespace Kingdee.BOS.Core.Metadata
             }
             var info = new BusinessInfo();
             info.SetForm(form);
-            var headType = new DynamicObjectType(form.Id);
-            headType.Properties.Add(new DynamicProperty("Id", typeof(long)));
+            var headType = new DynamicObjectType();
             foreach (JObject e in json["entities"])
             {
                 bool isHead = info.Entrys.Count == 0;
@@ -101,13 +98,8 @@ namespace Kingdee.BOS.Core.Metadata
                 entity.EntryName = (string)e["prop"] ?? (isHead ? null : key);
                 entity.TableName = (string)e["table"];
                 entity.EntryPkFieldName = (string)e["pk"] ?? (isHead ? "FID" : "FENTRYID");
-                entity.DynamicObjectType = isHead ? headType : new DynamicObjectType(key);
-                if (!isHead)
-                {
-                    entity.DynamicObjectType.Properties.Add(new DynamicProperty("Id", typeof(long)));
-                    entity.DynamicObjectType.Properties.Add(new DynamicProperty("Seq", typeof(int)));
-                    headType.Properties.Add(new DynamicProperty(entity.EntryName, typeof(DynamicObjectCollection)) { ItemType = entity.DynamicObjectType });
-                }
+                entity.DynamicObjectType = isHead ? headType : new DynamicObjectType();
+                if (!isHead) headType.EntryNames.Add(entity.EntryName);
                 foreach (JObject f in e["fields"] ?? new JArray())
                 {
                     var type = (string)f["type"] ?? "text";
@@ -118,13 +110,11 @@ namespace Kingdee.BOS.Core.Metadata
                     field.FieldType = type;
                     field.Entity = entity;
                     entity.Fields.Add(field);
-                    entity.DynamicObjectType.Properties.Add(new DynamicProperty(field.PropertyName, field.ValueType));
-                    if (field is BaseDataField) entity.DynamicObjectType.Properties.Add(new DynamicProperty(field.PropertyName + "_Id", typeof(long)));
                 }
                 info.Entrys.Add(entity);
             }
             if (json["billNo"] != null) info.BillNoField = info.GetField((string)json["billNo"]);
-            return new FormMetadata { Id = form.Id, BusinessInfo = info };
+            return new FormMetadata { BusinessInfo = info };
         }
     }
 }
@@ -158,22 +148,6 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         public Entity Entity { get; set; }
         /// <summary>text, int, decimal, date, check, combo or base.</summary>
         public string FieldType { get; set; }
-
-        public Type ValueType
-        {
-            get
-            {
-                switch (FieldType)
-                {
-                    case "int": return typeof(int);
-                    case "decimal": return typeof(decimal);
-                    case "date": return typeof(DateTime);
-                    case "check": return typeof(bool);
-                    case "base": return typeof(DynamicObject);
-                    default: return typeof(string);
-                }
-            }
-        }
 
         /// <summary>Converts a value to this field's type (base-data fields keep ids as long).</summary>
         public object Convert(object value)

@@ -2,24 +2,13 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 
 namespace Kingdee.BOS.Orm.DataEntity
 {
-    public class DynamicProperty
-    {
-        public DynamicProperty(string name, Type propertyType) { Name = name; PropertyType = propertyType; }
-        public string Name { get; private set; }
-        public Type PropertyType { get; private set; }
-        /// <summary>For an entry property: the type of its rows.</summary>
-        public DynamicObjectType ItemType { get; set; }
-    }
-
     public class DynamicObjectType
     {
-        public DynamicObjectType(string name) { Name = name; }
-        public string Name { get; private set; }
-        public List<DynamicProperty> Properties { get; } = new List<DynamicProperty>();
+        /// <summary>The entries' property names: each new object gets an empty collection for them.</summary>
+        public List<string> EntryNames { get; } = new List<string>();
     }
 
     /// <summary>A property bag typed by DynamicObjectType; names are case-insensitive.</summary>
@@ -29,16 +18,8 @@ namespace Kingdee.BOS.Orm.DataEntity
 
         public DynamicObject(DynamicObjectType type)
         {
-            DynamicObjectType = type;
-            if (type == null) return;
-            foreach (var p in type.Properties.Where(p => p.ItemType != null))
-            {
-                values[p.Name] = new DynamicObjectCollection(p.ItemType);
-            }
+            foreach (var name in type.EntryNames) values[name] = new DynamicObjectCollection();
         }
-
-        public DynamicObjectType DynamicObjectType { get; private set; }
-        public DynamicObject Parent { get; set; }
 
         public object this[string name]
         {
@@ -47,9 +28,5 @@ namespace Kingdee.BOS.Orm.DataEntity
         }
     }
 
-    public class DynamicObjectCollection : Collection<DynamicObject>
-    {
-        public DynamicObjectCollection(DynamicObjectType type) { DynamicCollectionItemPropertyType = type; }
-        public DynamicObjectType DynamicCollectionItemPropertyType { get; private set; }
-    }
+    public class DynamicObjectCollection : Collection<DynamicObject> { }
 }

@@ -19,61 +19,45 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
     {
         public ButtonClickEventArgs(string key) { Key = key; }
         public string Key { get; private set; }
-        public bool Cancel { get; set; }
     }
 
     public class BarItemClickEventArgs : EventArgs
     {
         public BarItemClickEventArgs(string barItemKey) { BarItemKey = barItemKey; }
         public string BarItemKey { get; private set; }
-        public bool Cancel { get; set; }
     }
 
     public class DataChangedEventArgs : EventArgs
     {
         public Field Field { get; set; }
-        public object NewValue { get; set; }
         public object OldValue { get; set; }
-        public int Row { get; set; }
     }
 
     public class BeforeF7SelectEventArgs : EventArgs
     {
-        public BeforeF7SelectEventArgs(string fieldKey, int row) { FieldKey = fieldKey; Row = row; }
+        public BeforeF7SelectEventArgs(string fieldKey) { FieldKey = fieldKey; }
         public string FieldKey { get; private set; }
-        public int Row { get; private set; }
-        public bool Cancel { get; set; }
     }
 
     public class BeforeFilterGridF7SelectEventArgs : EventArgs
     {
         public BeforeFilterGridF7SelectEventArgs(string fieldKey) { FieldKey = fieldKey; }
         public string FieldKey { get; private set; }
-        public bool Cancel { get; set; }
     }
 
     public class EntryButtonCellClickEventArgs : EventArgs
     {
-        public EntryButtonCellClickEventArgs(string fieldKey, int row) { FieldKey = fieldKey; Row = row; }
+        public EntryButtonCellClickEventArgs(string fieldKey) { FieldKey = fieldKey; }
         public string FieldKey { get; private set; }
-        public int Row { get; private set; }
         public bool Cancel { get; set; }
     }
 
-    public class HyperlinkButtonClickArgs : EventArgs
-    {
-        public HyperlinkButtonClickArgs(string key, int row) { Key = key; Row = row; }
-        public string Key { get; private set; }
-        public int Row { get; private set; }
-        public bool Cancel { get; set; }
-    }
+    public class HyperlinkButtonClickArgs : EventArgs { }
 
     public class CustomEventsArgs : EventArgs
     {
-        public CustomEventsArgs(string key, string eventName, string eventArgs) { Key = key; EventName = eventName; EventArgs = eventArgs; }
-        public string Key { get; private set; }
+        public CustomEventsArgs(string eventName) { EventName = eventName; }
         public string EventName { get; private set; }
-        public string EventArgs { get; private set; }
     }
 
     public class BeforeDoOperationEventArgs : EventArgs
@@ -83,7 +67,6 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
         /// <summary>The selected keys, on a list.</summary>
         public object[] Ids { get; private set; }
         public IOperationResult Result { get; private set; }
-        public bool Cancel { get; set; }
     }
 
     public class AfterDoOperationEventArgs : EventArgs
@@ -166,19 +149,13 @@ namespace Kingdee.BOS.Core.Bill.PlugIn
 
     public abstract class AbstractBillPlugIn : AbstractDynamicFormPlugIn
     {
-        public new IBillView View { get { return (IBillView)base.View; } }
         public virtual void BeforeSave(BeforeSaveEventArgs e) { }
     }
 }
 
 namespace Kingdee.BOS.Core.List.PlugIn.Args
 {
-    public class ListRowDoubleClickArgs : EventArgs
-    {
-        public ListRowDoubleClickArgs(int row) { Row = row; }
-        public int Row { get; private set; }
-        public bool Cancel { get; set; }
-    }
+    public class ListRowDoubleClickArgs : EventArgs { }
 }
 
 namespace Kingdee.BOS.Core.List.PlugIn
@@ -189,7 +166,6 @@ namespace Kingdee.BOS.Core.List.PlugIn
 
     public abstract class AbstractListPlugIn : AbstractDynamicFormPlugIn
     {
-        public new IListView View { get { return (IListView)base.View; } }
         public IListView ListView { get { return (IListView)base.View; } }
         public virtual void ListRowDoubleClick(ListRowDoubleClickArgs e) { }
         public virtual void AfterGetData() { }
@@ -203,8 +179,7 @@ namespace Kingdee.BOS.Core.NotePrint
 
     public class PrintJobItem
     {
-        public PrintJobItem(string billId, string templateId) { BillId = billId; TemplateId = templateId; }
-        public string BillId { get; private set; }
+        public PrintJobItem(string billId, string templateId) { TemplateId = templateId; }
         public string TemplateId { get; private set; }
     }
 

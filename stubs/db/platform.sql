@@ -1,10 +1,8 @@
 -- Stand-in of the K3 Cloud platform: its tables that the plug-ins read (only the columns they use), and its key sequence.
 CREATE SEQUENCE K3_SEQ START 100001;
 
-CREATE TABLE T_SEC_USER (FUSERID bigint PRIMARY KEY, FNAME varchar(255));
-CREATE TABLE T_ORG_ORGANIZATIONS (FORGID bigint PRIMARY KEY, FNAME varchar(255));
-INSERT INTO T_SEC_USER VALUES (100008, 'administrator');
-INSERT INTO T_ORG_ORGANIZATIONS VALUES (1, '总部');
+CREATE TABLE T_ORG_ORGANIZATIONS (FORGID bigint PRIMARY KEY);
+INSERT INTO T_ORG_ORGANIZATIONS VALUES (1);
 
 -- system parameters of the parameter forms, a row per key
 CREATE TABLE T_BAS_SYSPARAMETER (FORGID bigint, FACCTBOOKID bigint DEFAULT 0, FUSERID bigint DEFAULT 0, FPARAMETEROBJID varchar(100), FKEY varchar(100), FVALUE varchar(2000));
