@@ -102,6 +102,13 @@ namespace K3Host
                 case "return":
                     if (!client.Return(rest)) Console.WriteLine("  no form waits for data");
                     break;
+                case "child":
+                    {
+                        var child = client.OpenShown();
+                        if (child == null) Console.WriteLine("  no form waits for data");
+                        else views.Add(child);
+                        break;
+                    }
                 case "show":
                     foreach (var l in View.Show(a.Count > 1 ? a[1] : null)) Console.WriteLine("  " + l);
                     break;
@@ -111,7 +118,7 @@ namespace K3Host
                     break;
                 default: throw new ArgumentException("unknown command " + a[0]);
             }
-            if (views.Count > 0 && View.IsClosed) views.RemoveAt(views.Count - 1);
+            views.RemoveAll(v => v.IsClosed);
         }
     }
 }

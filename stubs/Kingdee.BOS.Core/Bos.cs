@@ -26,12 +26,13 @@ namespace Kingdee.BOS
         private readonly string value;
         public LocaleValue(string value, int lcid) { this.value = value; }
         public override string ToString() { return value; }
+        public string ToString(CultureInfo locale) { return value; }
     }
 }
 
 namespace Kingdee.BOS.Resource
 {
-    public enum SubSystemType { FIN }
+    public enum SubSystemType { FIN, BASE, SCM }
 
     public static class ResManager
     {
@@ -47,13 +48,14 @@ namespace Kingdee.BOS.Util
 
     public static class StringUtils
     {
-        public static bool EqualsIgnoreCase(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
+        public static bool EqualsIgnoreCase(this string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
         public static bool IsNullOrEmptyOrWhiteSpace(this string s) { return string.IsNullOrWhiteSpace(s); }
     }
 
     public static class ObjectUtils
     {
         public static bool IsNullOrEmpty(object o) { return o == null || o is DBNull || (o is string s && s.Length == 0); }
+        public static bool IsNullOrEmptyOrWhiteSpace(object o) { return IsNullOrEmpty(o) || string.IsNullOrWhiteSpace(Convert.ToString(o)); }
     }
 
     public static class ListUtils
@@ -72,6 +74,7 @@ namespace Kingdee.BOS.JSON
     public class JSONObject : Dictionary<string, object>
     {
         public void Put(string key, object value) { this[key] = value; }
+        public object Get(string key) { return TryGetValue(key, out var v) ? v : null; }
         public override string ToString() { return JsonConvert.SerializeObject(this); }
     }
 

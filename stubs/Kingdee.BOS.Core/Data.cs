@@ -9,6 +9,7 @@ using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
+using Newtonsoft.Json;
 using Npgsql;
 using NpgsqlTypes;
 
@@ -167,7 +168,7 @@ namespace Kingdee.BOS.App.Data
             foreach (DataRow row in rows.Rows)
             {
                 var obj = new DynamicObject(head.DynamicObjectType);
-                obj["Id"] = Convert.ToInt64(row[head.EntryPkFieldName]);
+                obj["Id"] = row[head.EntryPkFieldName] is string key ? (object)key : Convert.ToInt64(row[head.EntryPkFieldName]);
                 Fill(obj, head, row);
                 foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null))
                 {
@@ -202,24 +203,24 @@ namespace Kingdee.BOS.App.Data
             value = field.Convert(value);
             if (field is BaseDataField bf)
             {
-                var reference = value as DynamicObject ?? LoadReference(bf.LookUpObject.FormId, Convert.ToInt64(value ?? 0L));
+                var reference = value as DynamicObject ?? LoadReference(bf.LookUpObject.FormId, value ?? 0L);
                 obj[field.PropertyName] = reference;
-                obj[field.PropertyName + "_Id"] = reference == null ? 0L : Convert.ToInt64(reference["Id"]);
+                obj[field.PropertyName + "_Id"] = reference == null ? 0L : reference["Id"];
                 return;
             }
             obj[field.PropertyName] = value;
         }
 
-        /// <summary>Loads the referenced base-data object (its head fields) by id, or by its number.</summary>
-        public static DynamicObject LoadReference(string formId, long id, string number = null)
+        /// <summary>Loads the referenced base-data object (its head fields) by id (a number, or a text key such as a form id), or by its number.</summary>
+        public static DynamicObject LoadReference(string formId, object id, string number = null)
         {
-            if (id == 0 && number == null) return null;
+            if ((id == null || Equals(id, 0L) || Equals(id, "")) && number == null) return null;
             var meta = MetadataStore.Load(formId);
             if (meta == null) return null;
             var info = meta.BusinessInfo;
             var numberField = info.Entrys[0].Fields.FirstOrDefault(f => f.PropertyName == "Number");
             var found = number == null
-                ? Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.Int64, id))
+                ? Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, id))
                 : Load(info, numberField.FieldName + "=@no", new SqlParam("@no", KDDbType.String, number));
             return found.FirstOrDefault();
         }
@@ -254,8 +255,7 @@ namespace Kingdee.BOS.App.Data
             }
             foreach (var field in entity.Fields.Where(f => f.FieldName != null))
             {
-                var value = field is BaseDataField ? obj[field.PropertyName + "_Id"] ?? 0L : obj[field.PropertyName];
-                ps.Add(new SqlParam("@" + field.FieldName, KDDbType.String, ToText(value)));
+                ps.Add(new SqlParam("@" + field.FieldName, KDDbType.String, ValueOf(obj, field)));
             }
             var cols = ps.Select(p => p.Name.Substring(1)).ToList();
             if (!insert && cols.Count == 1) return;
@@ -263,6 +263,12 @@ namespace Kingdee.BOS.App.Data
                 ? string.Format("INSERT INTO {0} ({1}) VALUES ({2})", entity.TableName, string.Join(",", cols), string.Join(",", ps.Select(p => p.Name)))
                 : string.Format("UPDATE {0} SET {1} WHERE {2}=@{2}", entity.TableName, string.Join(",", cols.Skip(1).Select(c => c + "=@" + c)), pk);
             Database.Execute(sql, ps);
+        }
+
+        /// <summary>A field's value as text for the database (a base-data field: the referenced id).</summary>
+        public static string ValueOf(DynamicObject obj, Field field)
+        {
+            return ToText(field is BaseDataField ? obj[field.PropertyName + "_Id"] ?? 0L : obj[field.PropertyName]);
         }
 
         /// <summary>A value as text for the database to convert to the column's type.</summary>
@@ -301,6 +307,17 @@ namespace Kingdee.BOS.ServiceHelper
         {
             return DataStore.Load(businessInfo).ToArray();
         }
+
+        public static DynamicObject[] LoadFromCache(Context ctx, string formId, List<SelectorItemInfo> selector, OQLFilter filter)
+        {
+            return Load(ctx, MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo);
+        }
+    }
+
+    public static class MetaDataServiceHelper
+    {
+        public static FormMetadata GetFormMetaData(Context ctx, string formId) { return MetadataStore.Load(formId); }
+        public static FormMetadata Load(Context ctx, string formId, bool loadReference = true) { return MetadataStore.Load(formId); }
     }
 
     public static class SystemParameterServiceHelper
@@ -312,6 +329,52 @@ namespace Kingdee.BOS.ServiceHelper
                 new[] { new SqlParam("@org", KDDbType.Int64, orgId), new SqlParam("@book", KDDbType.Int64, acctBookId), new SqlParam("@user", KDDbType.Int64, userId),
                         new SqlParam("@form", KDDbType.String, formId), new SqlParam("@key", KDDbType.String, key) });
             return value is DBNull ? null : value;
+        }
+
+        /// <summary>A parameter form's data for an organisation: head fields from their rows, each entry from one row of JSON.</summary>
+        public static DynamicObject Load(Context ctx, long orgId, long acctBookId, string formId, long userId = 0)
+        {
+            var info = MetadataStore.Load(formId).BusinessInfo;
+            var obj = new DynamicObject(info.Entrys[0].DynamicObjectType);
+            obj["Id"] = 0L;
+            foreach (var f in info.Entrys[0].Fields) DataStore.SetFieldValue(obj, f, GetParamter(ctx, orgId, acctBookId, formId, f.Key, userId));
+            foreach (var entity in info.Entrys.Skip(1))
+            {
+                var json = GetParamter(ctx, orgId, acctBookId, formId, entity.Key, userId) as string;
+                var rows = (DynamicObjectCollection)obj[entity.EntryName];
+                foreach (var values in JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json ?? "[]"))
+                {
+                    var row = new DynamicObject(entity.DynamicObjectType);
+                    row["Seq"] = rows.Count + 1;
+                    foreach (var f in entity.Fields) DataStore.SetFieldValue(row, f, values.TryGetValue(f.Key, out var v) ? v : null);
+                    rows.Add(row);
+                }
+            }
+            return obj;
+        }
+
+        /// <summary>Stores a parameter form's data for an organisation, a row a head field and a row of JSON an entry.</summary>
+        public static void Save(Context ctx, long orgId, long acctBookId, string formId, DynamicObject data, long userId = 0)
+        {
+            var info = MetadataStore.Load(formId).BusinessInfo;
+            var values = new Dictionary<string, object>();
+            foreach (var entity in info.Entrys)
+            {
+                if (entity is HeadEntity)
+                {
+                    foreach (var f in entity.Fields) values[f.Key] = DataStore.ValueOf(data, f);
+                    continue;
+                }
+                values[entity.Key] = JsonConvert.SerializeObject(((DynamicObjectCollection)data[entity.EntryName]).Select(r => entity.Fields.ToDictionary(f => f.Key, f => DataStore.ValueOf(r, f))));
+            }
+            foreach (var kv in values)
+            {
+                var ps = new[] { new SqlParam("@org", KDDbType.Int64, orgId), new SqlParam("@book", KDDbType.Int64, acctBookId), new SqlParam("@user", KDDbType.Int64, userId),
+                                 new SqlParam("@form", KDDbType.String, formId), new SqlParam("@key", KDDbType.String, kv.Key), new SqlParam("@value", KDDbType.String, kv.Value) };
+                const string where = " WHERE FORGID=@org AND FACCTBOOKID=@book AND FUSERID=@user AND FPARAMETEROBJID=@form AND FKEY=@key";
+                Database.Execute("DELETE FROM T_BAS_SYSPARAMETER" + where, ps);
+                Database.Execute("INSERT INTO T_BAS_SYSPARAMETER (FORGID, FACCTBOOKID, FUSERID, FPARAMETEROBJID, FKEY, FVALUE) VALUES (@org, @book, @user, @form, @key, @value)", ps);
+            }
         }
     }
 

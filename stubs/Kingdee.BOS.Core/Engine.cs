@@ -22,6 +22,7 @@ using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.ServiceHelper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -96,6 +97,19 @@ namespace Kingdee.BOS.Core.Engine
             var meta = Metadata(formId);
             var view = new ListFormView(this, meta, Parameter(formId, null, null), filter);
             view.Start();
+            return view;
+        }
+
+        /// <summary>Opens the last form a plug-in showed, with its parameters; what it returns goes to the plug-in's callback when it closes.</summary>
+        public FormView OpenShown()
+        {
+            if (forms.Count == 0) return null;
+            var f = forms[forms.Count - 1];
+            forms.RemoveAt(forms.Count - 1);
+            var custom = f.Item1.CustomParams.ToDictionary(kv => kv.Key, kv => (object)kv.Value);
+            foreach (var kv in f.Item1.CustomComplexParams) custom[kv.Key] = kv.Value;
+            var view = Open(f.Item1.FormId, (f.Item1 as BillShowParameter)?.PKey, custom);
+            view.ParentCallback = f.Item2;
             return view;
         }
 
@@ -203,6 +217,8 @@ namespace Kingdee.BOS.Core.Engine
         public Dictionary<string, object> Session { get; } = new Dictionary<string, object>();
         public bool IsClosed { get; private set; }
         public object ReturnData { get; private set; }
+        /// <summary>The callback of the plug-in that showed this form; it gets ReturnData when the form closes.</summary>
+        internal Action<FormResult> ParentCallback { get; set; }
         protected string FormId { get { return BusinessInfo.GetForm().Id; } }
 
         /// <summary>Runs an event on every plug-in; false when one threw (the error is shown).</summary>
@@ -218,10 +234,14 @@ namespace Kingdee.BOS.Core.Engine
         internal virtual void Start()
         {
             var kind = BusinessInfo.GetForm().Kind;
-            Client.Write(string.Format("opened {0} ({1}{2})", FormId, kind, OpenParameter.PkValue == null ? ", new" : ", " + OpenParameter.PkValue));
+            Client.Write(string.Format("opened {0} ({1}{2})", FormId, kind, kind == "param" ? ", organisation " + ParameterOrgId : OpenParameter.PkValue == null ? ", new" : ", " + OpenParameter.PkValue));
             var init = new InitializeEventArgs(OpenParameter);
             Fire(p => p.OnInitialize(init));
-            if (OpenParameter.PkValue != null)
+            if (kind == "param")
+            {
+                Model.DataObject = SystemParameterServiceHelper.Load(Context, ParameterOrgId, 0, FormId);
+            }
+            else if (OpenParameter.PkValue != null)
             {
                 var info = BusinessInfo;
                 Model.DataObject = DataStore.Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, OpenParameter.PkValue)).FirstOrDefault()
@@ -233,7 +253,14 @@ namespace Kingdee.BOS.Core.Engine
             }
             BuildControls();
             Fire(p => p.OnLoad(EventArgs.Empty));
+            Fire(p => p.BeforeBindData(EventArgs.Empty));
             Fire(p => p.AfterBindData(EventArgs.Empty));
+        }
+
+        /// <summary>A parameter form's organisation: the OrgId it was opened with, else the current one.</summary>
+        private long ParameterOrgId
+        {
+            get { return Convert.ToInt64(OpenParameter.GetCustomParameter("OrgId") ?? Context.CurrentOrganizationInfo.ID); }
         }
 
         /// <summary>Builds the client description of each entity and field through the builder plug-ins.</summary>
@@ -253,12 +280,19 @@ namespace Kingdee.BOS.Core.Engine
         public void ClickBarItem(string key) { var e = new BarItemClickEventArgs(key); Fire(p => p.BarItemClick(e)); }
         public void ClickEntryBarItem(string key) { var e = new BarItemClickEventArgs(key); Fire(p => p.EntryBarItemClick(e)); }
 
-        /// <summary>The lookup button of a field; when an id is chosen, a base-data field takes it.</summary>
+        /// <summary>The lookup button of a field; when an id is chosen, a base-data field takes it. A field with a
+        /// lookup filter opens its lookup list, and takes the row returned from it.</summary>
         public void F7(string fieldKey, int row, string id)
         {
-            var e = new BeforeF7SelectEventArgs(fieldKey);
-            if (!Fire(p => p.BeforeF7Select(e)) || id == null) return;
-            Model.SetItemValueByID(fieldKey, id, row);
+            var e = new BeforeF7SelectEventArgs(fieldKey, row);
+            if (!Fire(p => p.BeforeF7Select(e))) return;
+            if (id != null) Model.SetItemValueByID(fieldKey, id, row);
+            else if (BusinessInfo.GetField(fieldKey) is BaseDataField bf && bf.Filter != null)
+            {
+                var list = new ListShowParameter { FormId = bf.LookUpObject.FormId, IsLookUp = true };
+                list.ListFilterParameter.Filter = bf.Filter;
+                ShowForm(list, r => { if (r.ReturnData is ListSelectedRowCollection rows && rows.Count > 0) Model.SetItemValueByID(fieldKey, rows[0].PrimaryKeyValue, row); });
+            }
         }
 
         public void RaiseCustomEvent(string key, string eventName, bool fromServer = false)
@@ -305,7 +339,12 @@ namespace Kingdee.BOS.Core.Engine
                 service.Context = Context;
                 if (!Client.Guard(() => service.BeginOperationTransaction(new BeginOperationTransactionArgs(data)))) return;
             }
-            if (save)
+            if (save && form.Kind == "param")
+            {
+                SystemParameterServiceHelper.Save(Context, ParameterOrgId, 0, FormId, Model.DataObject);
+                Client.Write("saved " + FormId + " for organisation " + ParameterOrgId);
+            }
+            else if (save)
             {
                 foreach (var obj in data) DataStore.Save(BusinessInfo, obj);
                 OpenParameter.Status = OperationStatus.EDIT;
@@ -313,6 +352,10 @@ namespace Kingdee.BOS.Core.Engine
             }
             var after = new AfterDoOperationEventArgs(op, result);
             Fire(p => p.AfterDoOperation(after));
+            if (after.OperationResult != null && after.OperationResult.IsShowMessage)
+            {
+                foreach (var r in after.OperationResult.OperateResult) Client.Write("result " + r.Name + ": " + r.Message);
+            }
         }
 
         public void ShowForm(DynamicFormShowParameter param, Action<FormResult> action = null)
@@ -344,12 +387,15 @@ namespace Kingdee.BOS.Core.Engine
 
         public void AddAction(string actionName, object args) { Client.Write("action " + actionName + " " + JsonConvert.SerializeObject(args)); }
 
-        public Control GetControl(string key)
+        public Control GetControl(string key) { return GetControl<Control>(key); }
+
+        public T GetControl<T>(string key) where T : Control, new()
         {
-            if (!controls.TryGetValue(key, out var control)) controls[key] = control = new Control { Key = key, Log = Client.Write };
-            return control;
+            if (!controls.TryGetValue(key, out var control) || !(control is T)) controls[key] = control = new T { Key = key, Log = Client.Write };
+            return (T)control;
         }
 
+        public virtual void Refresh() { }
         public void UpdateView() { }
         public void UpdateView(string key) { }
         public void SetFormTitle(LocaleValue title) { Client.Write("title " + title); }
@@ -359,6 +405,7 @@ namespace Kingdee.BOS.Core.Engine
         {
             IsClosed = true;
             Client.Write("closed " + FormId);
+            if (ParentCallback != null) Client.Guard(() => ParentCallback(new FormResult(ReturnData)));
         }
 
         /// <summary>The model's values as lines: head fields, or the rows of an entry.</summary>
@@ -414,7 +461,7 @@ namespace Kingdee.BOS.Core.Engine
             Fire(p => p.OnLoad(EventArgs.Empty));
         }
 
-        public void Refresh()
+        public override void Refresh()
         {
             Data = DataStore.Load(BusinessInfo, filter);
             CurrentPageRowsInfo.Clear();
@@ -474,8 +521,13 @@ namespace Kingdee.BOS.Core.Engine
 
         internal FormModel(FormView view) { this.view = view; }
 
+        private bool initializing;
+
         public BusinessInfo BusinessInfo { get { return view.BusinessInfo; } }
         public DynamicObject DataObject { get; internal set; }
+
+        public void BeginIniti() { initializing = true; }
+        public void EndIniti() { initializing = false; }
 
         internal void CreateNewData()
         {
@@ -499,9 +551,10 @@ namespace Kingdee.BOS.Core.Engine
             return row < rows.Count ? rows[row] : null;
         }
 
-        public object GetValue(string key, int row = -1)
+        public object GetValue(string key, int row = -1) { return GetValue(BusinessInfo.GetField(key), row); }
+
+        public object GetValue(Field field, int row)
         {
-            var field = BusinessInfo.GetField(key);
             return field == null ? null : Target(field, row)?[field.PropertyName];
         }
 
@@ -513,13 +566,13 @@ namespace Kingdee.BOS.Core.Engine
             var old = target[idName];
             DataStore.SetFieldValue(target, field, value);
             var now = target[idName];
-            if (Equals(old, now)) return;
+            if (Equals(old, now) || initializing) return;
             view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[field.PropertyName]));
             var e = new DataChangedEventArgs { Field = field, OldValue = old };
             view.Fire(p => p.DataChanged(e));
         }
 
-        public void SetItemValueByID(string key, object id, int row) { SetValue(key, Convert.ToInt64(id), row); }
+        public void SetItemValueByID(string key, object id, int row) { SetValue(key, id, row); }
 
         public void SetItemValueByNumber(string key, string number, int row)
         {
@@ -535,16 +588,23 @@ namespace Kingdee.BOS.Core.Engine
 
         public int GetEntryRowCount(string entityKey) { return Rows(entityKey).Count; }
 
-        public void CreateNewEntryRow(string entityKey)
+        public void CreateNewEntryRow(string entityKey) { CreateNewEntryRow(BusinessInfo.GetEntity(entityKey), -1); }
+
+        /// <summary>Adds a row at the index (at the end when out of range), then fires AfterCreateNewEntryRow.</summary>
+        public void CreateNewEntryRow(Entity entity, int index)
         {
-            var entity = BusinessInfo.GetEntity(entityKey);
-            var rows = Rows(entityKey);
+            var rows = Rows(entity.Key);
             var row = new DynamicObject(entity.DynamicObjectType);
             row["Id"] = 0L;
-            row["Seq"] = rows.Count + 1;
             foreach (var f in entity.Fields) DataStore.SetFieldValue(row, f, null);
-            rows.Add(row);
+            index = index < 0 || index > rows.Count ? rows.Count : index;
+            rows.Insert(index, row);
+            for (int i = 0; i < rows.Count; i++) rows[i]["Seq"] = i + 1;
+            var e = new CreateNewEntryEventArgs(entity, index);
+            view.Fire(p => p.AfterCreateNewEntryRow(e));
         }
+
+        public void DeleteEntryData(string entityKey) { Rows(entityKey).Clear(); }
 
         public bool DeleteEntryRow(string entityKey, int row)
         {

@@ -6,6 +6,7 @@ using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
 using Kingdee.BOS.Core.List;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
+using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
 
 namespace Kingdee.BOS.Core.DynamicForm
@@ -28,8 +29,12 @@ namespace Kingdee.BOS.Core.DynamicForm
         public string ParentPageId { get; set; }
         public string LayoutId { get; set; }
         public bool MultiSelect { get; set; }
+        public string Caption { get; set; }
+        public int Width { get; set; }
+        public int Height { get; set; }
         public OpenStyle OpenStyle { get; } = new OpenStyle();
         public Dictionary<string, string> CustomParams { get; } = new Dictionary<string, string>();
+        public Dictionary<string, object> CustomComplexParams { get; } = new Dictionary<string, object>();
     }
 
     /// <summary>What a form was opened with.</summary>
@@ -49,20 +54,51 @@ namespace Kingdee.BOS.Core.DynamicForm
         public object ReturnData { get; set; }
     }
 
-    public interface IOperationResult { }
+    public enum MessageType { Normal }
 
-    public class OperationResult : IOperationResult { }
+    /// <summary>One row of an operation's result.</summary>
+    public class OperateResult
+    {
+        public int RowIndex { get; set; }
+        public object PKValue { get; set; }
+        public string Number { get; set; }
+        public string Name { get; set; }
+        public string Message { get; set; }
+        public bool SuccessStatus { get; set; }
+        public MessageType MessageType { get; set; }
+    }
+
+    public interface IOperationResult
+    {
+        List<OperateResult> OperateResult { get; }
+        bool IsSuccess { get; set; }
+        /// <summary>The platform shows the rows of OperateResult after the operation.</summary>
+        bool IsShowMessage { get; set; }
+    }
+
+    public class OperationResult : IOperationResult
+    {
+        public List<OperateResult> OperateResult { get; } = new List<OperateResult>();
+        public bool IsSuccess { get; set; } = true;
+        public bool IsShowMessage { get; set; }
+    }
 
     public interface IDynamicFormModel
     {
         BusinessInfo BusinessInfo { get; }
         DynamicObject DataObject { get; }
         object GetValue(string key, int row = -1);
+        object GetValue(Field field, int row);
         void SetValue(string key, object value, int row = -1);
         void SetItemValueByID(string key, object id, int row);
         void SetItemValueByNumber(string key, string number, int row);
         int GetEntryRowCount(string entityKey);
         void CreateNewEntryRow(string entityKey);
+        void CreateNewEntryRow(Entity entity, int row);
+        void DeleteEntryData(string entityKey);
+        /// <summary>Between BeginIniti and EndIniti values are set without DataChanged.</summary>
+        void BeginIniti();
+        void EndIniti();
         bool DeleteEntryRow(string entityKey, int row);
         DynamicObjectCollection GetEntityDataObject(Entity entity);
     }
@@ -84,6 +120,8 @@ namespace Kingdee.BOS.Core.DynamicForm
         void ReturnToParentWindow(FormResult result);
         void AddAction(string actionName, object args);
         Control GetControl(string key);
+        T GetControl<T>(string key) where T : Control, new();
+        void Refresh();
         void UpdateView();
         void UpdateView(string key);
         void SetFormTitle(LocaleValue title);
@@ -119,12 +157,28 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
     public class Control
     {
         private string text;
+        private bool enabled = true;
         internal Action<string> Log { get; set; }
         public string Key { get; internal set; }
         public string Text
         {
             get { return text; }
             set { text = value; Log?.Invoke("text " + Key + " = " + value); }
+        }
+
+        public bool Enabled
+        {
+            get { return enabled; }
+            set { enabled = value; Log?.Invoke("enabled " + Key + " = " + (value ? "true" : "false")); }
+        }
+    }
+
+    /// <summary>A combo box; its items are written to the view's log.</summary>
+    public class ComboFieldEditor : Control
+    {
+        public void SetComboItems(List<Kingdee.BOS.Core.Metadata.EnumItem> items)
+        {
+            Log?.Invoke("combo " + Key + " = [" + string.Join(", ", (items ?? new List<Kingdee.BOS.Core.Metadata.EnumItem>()).ConvertAll(i => i.Value + " " + i.Caption)) + "]");
         }
     }
 }

@@ -41,6 +41,17 @@ namespace Kingdee.BOS.Core.Metadata
         public BusinessInfo BusinessInfo { get; set; }
     }
 
+    /// <summary>A combo item: value and caption.</summary>
+    public class EnumItem
+    {
+        public string Value { get; set; }
+        public LocaleValue Caption { get; set; }
+    }
+
+    public class SelectorItemInfo { }
+
+    public class OQLFilter { }
+
     /// <summary>Reads the JSON metadata files of the product (metadata/) and of the platform (stubs/metadata/).</summary>
     public static class MetadataStore
     {
@@ -95,6 +106,7 @@ namespace Kingdee.BOS.Core.Metadata
                 var key = (string)e["key"];
                 Entity entity = isHead ? (Entity)new HeadEntity() : new EntryEntity();
                 entity.Key = key;
+                entity.Name = new LocaleValue((string)e["name"] ?? key, 2052);
                 entity.EntryName = (string)e["prop"] ?? (isHead ? null : key);
                 entity.TableName = (string)e["table"];
                 entity.EntryPkFieldName = (string)e["pk"] ?? (isHead ? "FID" : "FENTRYID");
@@ -103,8 +115,10 @@ namespace Kingdee.BOS.Core.Metadata
                 foreach (JObject f in e["fields"] ?? new JArray())
                 {
                     var type = (string)f["type"] ?? "text";
-                    Field field = type == "base" ? new BaseDataField { LookUpObject = new LookUpObject { FormId = (string)f["lookup"] } } : new Field();
+                    Field field = Field.Create(type);
+                    if (field is BaseDataField bf) bf.LookUpObject = new LookUpObject { FormId = (string)f["lookup"] };
                     field.Key = (string)f["key"];
+                    field.Name = new LocaleValue((string)f["name"] ?? field.Key, 2052);
                     field.PropertyName = (string)f["prop"] ?? field.Key.Substring(1);
                     field.FieldName = f.ContainsKey("column") ? (string)f["column"] : field.Key.ToUpperInvariant();
                     field.FieldType = type;
@@ -126,6 +140,7 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
         public string Key { get; set; }
         /// <summary>Property name of the entry's rows in the head object.</summary>
         public string EntryName { get; set; }
+        public LocaleValue Name { get; set; }
         public string TableName { get; set; }
         public string EntryPkFieldName { get; set; }
         public List<Field> Fields { get; } = new List<Field>();
@@ -135,13 +150,34 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
     public class HeadEntity : Entity { }
 
     public class EntryEntity : Entity { }
+
+    public class SubEntryEntity : EntryEntity { }
 }
 
 namespace Kingdee.BOS.Core.Metadata.FieldElement
 {
     public class Field
     {
+        /// <summary>The field class of a metadata type.</summary>
+        public static Field Create(string type)
+        {
+            switch (type)
+            {
+                case "base": return new BaseDataField();
+                case "org": return new OrgField();
+                case "text": return new TextField();
+                case "billno": return new BillNoField();
+                case "decimal": return new DecimalField();
+                case "date": return new DateTimeField();
+                case "check": return new CheckBoxField();
+                case "combo": return new ComboField();
+                default: return new Field();
+            }
+        }
+
         public string Key { get; set; }
+        public LocaleValue Name { get; set; }
+        public string ControlFieldKey { get; set; }
         public string PropertyName { get; set; }
         /// <summary>The table column; null for a field that is not stored.</summary>
         public string FieldName { get; set; }
@@ -152,7 +188,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         /// <summary>Converts a value to this field's type (base-data fields keep ids as long).</summary>
         public object Convert(object value)
         {
-            if (value == null || value is DBNull) return FieldType == "base" || FieldType == "date" ? null : DefaultValue;
+            if (value == null || value is DBNull) return this is BaseDataField || FieldType == "date" ? null : DefaultValue;
             if (value is Newtonsoft.Json.Linq.JValue jv) value = jv.Value;
             switch (FieldType)
             {
@@ -160,7 +196,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
                 case "decimal": return System.Convert.ToDecimal(value);
                 case "date": return System.Convert.ToDateTime(value);
                 case "check": return value is string s ? s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) : System.Convert.ToBoolean(value);
-                case "base": return value is DynamicObject ? value : (object)System.Convert.ToInt64(value);
+                case "base": case "org": return value is DynamicObject || (value is string t && !long.TryParse(t, out _)) ? value : (object)System.Convert.ToInt64(value);
                 default: return System.Convert.ToString(value);
             }
         }
@@ -188,6 +224,33 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     public class BaseDataField : Field
     {
         public LookUpObject LookUpObject { get; set; }
+        /// <summary>The lookup's filter on the referenced form's columns.</summary>
+        public string Filter { get; set; }
+    }
+
+    public class OrgField : BaseDataField { }
+    public class TextField : Field { }
+    public class BillNoField : Field { }
+    public class MultiLangTextField : Field { }
+    public class DecimalField : Field { }
+    public class DateTimeField : Field { }
+    public class CheckBoxField : Field { }
+    public class ComboField : Field { }
+    public class AssistantField : Field { }
+    public class MulAssistantField : Field { }
+    public class BasePropertyField : Field { }
+    public class ItemClassTypeField : Field { }
+    public class ProxyField : Field { }
+
+    public class BDFlexType
+    {
+        public string BaseInfo { get; set; }
+        public string FormId { get; set; }
+    }
+
+    public class RelatedFlexGroupField : Field
+    {
+        public BDFlexType BDFlexType { get; set; } = new BDFlexType();
     }
 }
 

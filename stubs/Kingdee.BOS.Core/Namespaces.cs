@@ -6,3 +6,6 @@ namespace Kingdee.BOS.Contracts { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Interaction { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.SqlBuilder { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Metadata.ControlElement { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Validation { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.BusinessFlow { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.DataEntity.Metadata.FormElement { internal static class NamespaceMarker { } }

@@ -35,8 +35,16 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
 
     public class BeforeF7SelectEventArgs : EventArgs
     {
-        public BeforeF7SelectEventArgs(string fieldKey) { FieldKey = fieldKey; }
+        public BeforeF7SelectEventArgs(string fieldKey, int row) { FieldKey = fieldKey; Row = row; }
         public string FieldKey { get; private set; }
+        public int Row { get; private set; }
+    }
+
+    public class CreateNewEntryEventArgs : EventArgs
+    {
+        public CreateNewEntryEventArgs(Kingdee.BOS.Core.Metadata.EntityElement.Entity entity, int row) { Entity = entity; Row = row; }
+        public Kingdee.BOS.Core.Metadata.EntityElement.Entity Entity { get; private set; }
+        public int Row { get; private set; }
     }
 
     public class BeforeFilterGridF7SelectEventArgs : EventArgs
@@ -73,7 +81,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
     {
         public AfterDoOperationEventArgs(FormOperation operation, IOperationResult result) { Operation = operation; OperationResult = result; }
         public FormOperation Operation { get; private set; }
-        public IOperationResult OperationResult { get; private set; }
+        public IOperationResult OperationResult { get; set; }
     }
 
     public class BeginOperationTransactionArgs : EventArgs
@@ -108,7 +116,9 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn
 
         public virtual void OnInitialize(InitializeEventArgs e) { }
         public virtual void OnLoad(EventArgs e) { }
+        public virtual void BeforeBindData(EventArgs e) { }
         public virtual void AfterBindData(EventArgs e) { }
+        public virtual void AfterCreateNewEntryRow(CreateNewEntryEventArgs e) { }
         public virtual void ButtonClick(ButtonClickEventArgs e) { }
         public virtual void BarItemClick(BarItemClickEventArgs e) { }
         public virtual void EntryBarItemClick(BarItemClickEventArgs e) { }
@@ -132,6 +142,11 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn
         public Context Context { get; internal set; }
         public virtual void BeginOperationTransaction(BeginOperationTransactionArgs e) { }
     }
+}
+
+namespace Kingdee.BOS.Core.DynamicForm.PlugIn.WizardForm
+{
+    public abstract class AbstractWizardFormPlugIn : AbstractDynamicFormPlugIn { }
 }
 
 namespace Kingdee.BOS.Core.Bill.PlugIn.Args
