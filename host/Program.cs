@@ -91,7 +91,7 @@ namespace K3Host
                 case "bar": View.ClickBarItem(a[1]); break;
                 case "entrybar": View.ClickEntryBarItem(a[1]); break;
                 case "button": View.ClickButton(a[1]); break;
-                case "f7": View.F7(a[1], Row(a, 3), a.Count > 2 ? a[2] : null); break;
+                case "f7": View.F7(a[1], Row(a, 3), a.Count > 2 && a[2] != "-" ? a[2] : null); break;
                 case "custom": View.RaiseCustomEvent(a[1], a[2]); break;
                 case "op": View.DoOperation(a[1]); break;
                 case "dblclick": List.DoubleClick(int.Parse(a[1])); break;

@@ -56,7 +56,9 @@ namespace Kingdee.K3.BD.BarCode.Tests
         [Fact]
         public void PrintOperationSendsThePreviewJobWithTheParameterPageCount()
         {
-            Sql("INSERT INTO T_BAS_SYSPARAMETER (FORGID, FPARAMETEROBJID, FKEY, FVALUE) VALUES (1, 'BD_BarCodeParameter', 'FPrintPageCount', '20')");
+            var parameters = Client.Open("BD_BarCodeParameter");
+            parameters.Model.SetValue("FPrintPageCount", 20);
+            parameters.DoOperation("Save");
             var view = Client.Open("BD_BarCodeStatusUpdate");
             new BarCodePrintOperation().BarCodePrintDoAction(null, view.PlugIns[0], new List<string> { "B1", "B2" }, new List<string> { "T1", "T2" }, "preview", "");
             Assert.StartsWith("action printPreview {\"pageID\":\"" + view.PageId + "\",\"printJobId\":", Last("action"));

@@ -56,13 +56,18 @@ namespace Kingdee.BOS.App.Data
             get { return Environment.GetEnvironmentVariable("K3_DB") ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=k3"; }
         }
 
-        /// <summary>Translates KSQL (SQL Server-like) into PostgreSQL.</summary>
+        /// <summary>Translates KSQL (SQL Server-like) into PostgreSQL; text literals are left as they are.</summary>
         public static string Translate(string sql)
         {
-            sql = Regex.Replace(sql, @"\s*WITH\s*\(\s*NOLOCK\s*\)", "", RegexOptions.IgnoreCase);
-            sql = Regex.Replace(sql, @"\[(\w+)\]", "$1");
-            sql = Regex.Replace(sql, @"\bnvarchar\b", "varchar", RegexOptions.IgnoreCase);
-            sql = Regex.Replace(sql, @"\bdatetime\b", "timestamp", RegexOptions.IgnoreCase);
+            var parts = Regex.Split(sql, "('(?:[^']|'')*')");
+            for (int i = 0; i < parts.Length; i += 2)
+            {
+                parts[i] = Regex.Replace(parts[i], @"\s*WITH\s*\(\s*NOLOCK\s*\)", "", RegexOptions.IgnoreCase);
+                parts[i] = Regex.Replace(parts[i], @"\[(\w+)\]", "$1");
+                parts[i] = Regex.Replace(parts[i], @"\bnvarchar\b", "varchar", RegexOptions.IgnoreCase);
+                parts[i] = Regex.Replace(parts[i], @"\bdatetime\b", "timestamp", RegexOptions.IgnoreCase);
+            }
+            sql = string.Join("", parts);
             var top = Regex.Match(sql, @"\bSELECT\s+TOP\s+\(?(\d+)\)?\s+", RegexOptions.IgnoreCase);
             if (top.Success)
             {

@@ -551,7 +551,12 @@ namespace Kingdee.BOS.Core.Engine
             return row < rows.Count ? rows[row] : null;
         }
 
-        public object GetValue(string key, int row = -1) { return GetValue(BusinessInfo.GetField(key), row); }
+        /// <summary>A field's value; a key that is no field reads the head's property of that name (e.g. "FStock_Id").</summary>
+        public object GetValue(string key, int row = -1)
+        {
+            var field = BusinessInfo.GetField(key);
+            return field == null ? DataObject?[key] : GetValue(field, row);
+        }
 
         public object GetValue(Field field, int row)
         {
