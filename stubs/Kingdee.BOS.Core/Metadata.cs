@@ -166,9 +166,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
                 case "base": return new BaseDataField();
                 case "org": return new OrgField();
                 case "text": return new TextField();
-                case "billno": return new BillNoField();
                 case "decimal": return new DecimalField();
-                case "date": return new DateTimeField();
                 case "check": return new CheckBoxField();
                 case "combo": return new ComboField();
                 default: return new Field();
