@@ -9,6 +9,14 @@ namespace Kingdee.BOS
 {
     public enum KDDbType { String, Int64 }
 
+    public class SqlParam
+    {
+        public SqlParam(string name, KDDbType type, object value) { Name = name; DbType = type; Value = value; }
+        public string Name { get; private set; }
+        public KDDbType DbType { get; private set; }
+        public object Value { get; private set; }
+    }
+
     public class OrganizationInfo
     {
         public long ID { get; set; }
@@ -21,18 +29,37 @@ namespace Kingdee.BOS
         public CultureInfo UserLocale { get; set; } = new CultureInfo(2052);
     }
 
-    public class LocaleValue
+    /// <summary>A text of the user's language; it is written to JSON as its text.</summary>
+    [JsonConverter(typeof(LocaleValueConverter))]
+    public class LocaleValue : IComparable
     {
-        private readonly string value;
+        private string value;
         public LocaleValue(string value, int lcid) { this.value = value; }
         public override string ToString() { return value; }
         public string ToString(CultureInfo locale) { return value; }
+        public object Clone() { return new LocaleValue(value, 2052); }
+        public int CompareTo(object other) { return string.CompareOrdinal(value, Convert.ToString(other)); }
+
+        /// <summary>Appends another text after a separator (no separator when this one is empty).</summary>
+        public void Merger(string other, string separator, bool ignoreEmpty = false)
+        {
+            value = string.IsNullOrEmpty(value) ? other : value + separator + other;
+        }
+
+        public void Merger(LocaleValue other, string separator, bool ignoreEmpty = false) { Merger(Convert.ToString(other), separator, ignoreEmpty); }
+    }
+
+    public class LocaleValueConverter : JsonConverter
+    {
+        public override bool CanConvert(Type objectType) { return objectType == typeof(LocaleValue); }
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) { return new LocaleValue((string)reader.Value, 2052); }
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) { writer.WriteValue(value.ToString()); }
     }
 }
 
 namespace Kingdee.BOS.Resource
 {
-    public enum SubSystemType { FIN, BASE, SCM }
+    public enum SubSystemType { FIN, BASE, SCM, BD }
 
     public static class ResManager
     {

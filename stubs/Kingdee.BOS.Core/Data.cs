@@ -15,19 +15,23 @@ using NpgsqlTypes;
 
 namespace Kingdee.BOS.App.Data
 {
-    public class SqlParam
-    {
-        public SqlParam(string name, KDDbType type, object value) { Name = name; DbType = type; Value = value; }
-        public string Name { get; private set; }
-        public KDDbType DbType { get; private set; }
-        public object Value { get; private set; }
-    }
-
     public static class DBUtils
     {
         public static int Execute(Context ctx, string strSQL)
         {
             return Database.Execute(strSQL);
+        }
+
+        /// <summary>The first column of the first row, or the default when there is none.</summary>
+        public static T ExecuteScalar<T>(Context ctx, string strSQL, T defaultValue, params SqlParam[] paramList)
+        {
+            var value = Database.Scalar(strSQL, paramList);
+            return value == null || value is DBNull ? defaultValue : (T)Convert.ChangeType(value, typeof(T));
+        }
+
+        public static IDataReader ExecuteReader(Context ctx, string strSQL, List<SqlParam> paramList)
+        {
+            return Database.Query(strSQL, paramList).CreateDataReader();
         }
 
         public static DynamicObjectCollection ExecuteDynamicObject(Context ctx, string strSQL, DynamicObjectType dataEntityType = null, IDictionary<string, Type> columnTypes = null, CommandType cmdtype = CommandType.Text, params SqlParam[] paramList)
@@ -216,8 +220,8 @@ namespace Kingdee.BOS.App.Data
             obj[field.PropertyName] = value;
         }
 
-        /// <summary>Loads the referenced base-data object (its head fields) by id (a number, or a text key such as a form id), or by its number.</summary>
-        public static DynamicObject LoadReference(string formId, object id, string number = null)
+        /// <summary>Loads the referenced base-data object by id (a number, or a text key such as a form id), or by its number among those the filter leaves.</summary>
+        public static DynamicObject LoadReference(string formId, object id, string number = null, string filter = null)
         {
             if ((id == null || Equals(id, 0L) || Equals(id, "")) && number == null) return null;
             var meta = MetadataStore.Load(formId);
@@ -226,7 +230,7 @@ namespace Kingdee.BOS.App.Data
             var numberField = info.Entrys[0].Fields.FirstOrDefault(f => f.PropertyName == "Number");
             var found = number == null
                 ? Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, id))
-                : Load(info, numberField.FieldName + "=@no", new SqlParam("@no", KDDbType.String, number));
+                : Load(info, numberField.FieldName + "=@no" + (string.IsNullOrWhiteSpace(filter) ? "" : " AND (" + filter + ")"), new SqlParam("@no", KDDbType.String, number));
             return found.FirstOrDefault();
         }
 
@@ -313,6 +317,12 @@ namespace Kingdee.BOS.ServiceHelper
             return DataStore.Load(businessInfo).ToArray();
         }
 
+        /// <summary>The objects of a form that the filter on its head columns leaves.</summary>
+        public static DynamicObject[] Load(Context ctx, string formId, List<SelectorItemInfo> selector, OQLFilter filter)
+        {
+            return DataStore.Load(MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo, filter?.Filter).ToArray();
+        }
+
         public static DynamicObject[] LoadFromCache(Context ctx, string formId, List<SelectorItemInfo> selector, OQLFilter filter)
         {
             return Load(ctx, MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo);
@@ -383,12 +393,69 @@ namespace Kingdee.BOS.ServiceHelper
         }
     }
 
+    public static class BaseDataServiceHelper
+    {
+        /// <summary>Where base data are used: a line for each stored base-data field of any form that refers to one of them.</summary>
+        public static List<string> CheckBaseDataRefInfo(Context ctx, string formId, object[] pks, Type pkFieldType)
+        {
+            var result = new List<string>();
+            foreach (var info in MetadataStore.FormIds().Select(id => MetadataStore.Load(id).BusinessInfo))
+            {
+                foreach (var field in info.GetFieldList().OfType<BaseDataField>().Where(f => f.FieldName != null && f.Entity.TableName != null
+                    && string.Equals(f.LookUpObject.FormId, formId, StringComparison.OrdinalIgnoreCase)))
+                {
+                    foreach (var pk in pks)
+                    {
+                        var sql = "SELECT COUNT(1) FROM " + field.Entity.TableName + " WHERE " + field.FieldName + "=@pk";
+                        if (Convert.ToInt64(Database.Scalar(sql, new[] { new SqlParam("@pk", KDDbType.String, pk) })) > 0) result.Add(info.GetForm().Id + "." + field.Key + " = " + pk);
+                    }
+                }
+            }
+            return result;
+        }
+    }
+
+    public static class TimeServiceHelper
+    {
+        public static DateTime GetUserDateTime(Context ctx) { return DateTime.Now; }
+    }
+
     public static class PermissionServiceHelper
     {
         /// <summary>Permission checks grant.</summary>
         public static PermissionAuthResult FuncPermissionAuth(Context ctx, BusinessObject bo, string permissionItemId)
         {
             return new PermissionAuthResult { Passed = true };
+        }
+    }
+}
+
+namespace Kingdee.BOS.Contracts
+{
+    public interface IDBService
+    {
+        /// <summary>Count new keys for a table.</summary>
+        long[] GetSequenceInt64(Context ctx, string tableName, int count);
+    }
+}
+
+namespace Kingdee.BOS.App
+{
+    using Kingdee.BOS.App.Data;
+    using Kingdee.BOS.Contracts;
+
+    /// <summary>The platform's services by interface.</summary>
+    public static class ServiceHelper
+    {
+        private class DBService : IDBService
+        {
+            public long[] GetSequenceInt64(Context ctx, string tableName, int count) { return Enumerable.Range(0, count).Select(i => Database.NextId()).ToArray(); }
+        }
+
+        public static T GetService<T>() where T : class
+        {
+            if (typeof(T) == typeof(IDBService)) return (T)(object)new DBService();
+            throw new NotSupportedException(typeof(T).Name);
         }
     }
 }

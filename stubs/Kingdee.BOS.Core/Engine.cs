@@ -23,6 +23,7 @@ using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
+using Kingdee.BOS.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -133,7 +134,7 @@ namespace Kingdee.BOS.Core.Engine
             var f = forms[forms.Count - 1];
             forms.RemoveAt(forms.Count - 1);
             var token = JToken.Parse(json);
-            object data = token is JValue v ? v.Value : token;
+            object data = token is JValue v ? v.Value : token is JObject o ? o.ToObject<JSONObject>() : (object)token;
             if (f.Item1 is ListShowParameter && token is JArray keys)
             {
                 var info = Metadata(f.Item1.FormId).BusinessInfo;
@@ -182,9 +183,10 @@ namespace Kingdee.BOS.Core.Engine
     }
 
     /// <summary>A bill or dynamic form view with its plug-ins.</summary>
-    public class FormView : IBillView
+    public class FormView : IBillView, IStyleManager, Kingdee.BOS.Core.DependencyRules.IRuleContainer
     {
         private readonly Dictionary<string, Control> controls = new Dictionary<string, Control>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<Tuple<string, Kingdee.BOS.Core.DependencyRules.RaiseEventType, Action<DynamicObject, object>, string[]>> rules = new List<Tuple<string, Kingdee.BOS.Core.DependencyRules.RaiseEventType, Action<DynamicObject, object>, string[]>>();
         private readonly List<AbstractDynamicWebFormBuilderPlugIn> builders = new List<AbstractDynamicWebFormBuilderPlugIn>();
 
         internal FormView(ClientSession client, FormMetadata meta, DynamicFormOpenParameter param, IEnumerable<string> plugIns)
@@ -251,6 +253,7 @@ namespace Kingdee.BOS.Core.Engine
             {
                 Model.CreateNewData();
             }
+            Fire(p => p.AfterLoadData(EventArgs.Empty));
             BuildControls();
             Fire(p => p.OnLoad(EventArgs.Empty));
             Fire(p => p.BeforeBindData(EventArgs.Empty));
@@ -277,7 +280,11 @@ namespace Kingdee.BOS.Core.Engine
         }
 
         public void ClickButton(string key) { var e = new ButtonClickEventArgs(key); Fire(p => p.ButtonClick(e)); }
-        public void ClickBarItem(string key) { var e = new BarItemClickEventArgs(key); Fire(p => p.BarItemClick(e)); }
+        public void ClickBarItem(string key)
+        {
+            var e = new BarItemClickEventArgs(key);
+            if (Fire(p => p.BarItemClick(e))) Fire(p => p.AfterBarItemClick(new AfterBarItemClickEventArgs(key)));
+        }
         public void ClickEntryBarItem(string key) { var e = new BarItemClickEventArgs(key); Fire(p => p.EntryBarItemClick(e)); }
 
         /// <summary>The lookup button of a field; when an id is chosen, a base-data field takes it. A field with a
@@ -286,11 +293,12 @@ namespace Kingdee.BOS.Core.Engine
         {
             var e = new BeforeF7SelectEventArgs(fieldKey, row);
             if (!Fire(p => p.BeforeF7Select(e))) return;
+            var filter = string.Join(" AND ", new[] { (BusinessInfo.GetField(fieldKey) as BaseDataField)?.Filter, e.ListFilterParameter.Filter }.Where(f => !string.IsNullOrWhiteSpace(f)).Select(f => f.Trim()));
             if (id != null) Model.SetItemValueByID(fieldKey, id, row);
-            else if (BusinessInfo.GetField(fieldKey) is BaseDataField bf && bf.Filter != null)
+            else if (BusinessInfo.GetField(fieldKey) is BaseDataField bf && filter.Length > 0)
             {
                 var list = new ListShowParameter { FormId = bf.LookUpObject.FormId, IsLookUp = true };
-                list.ListFilterParameter.Filter = bf.Filter;
+                list.ListFilterParameter.Filter = filter;
                 ShowForm(list, r => { if (r.ReturnData is ListSelectedRowCollection rows && rows.Count > 0) Model.SetItemValueByID(fieldKey, rows[0].PrimaryKeyValue, row); });
             }
         }
@@ -304,6 +312,7 @@ namespace Kingdee.BOS.Core.Engine
 
         public virtual void ClickCell(string fieldKey, int row)
         {
+            if (!(this is ListFormView)) Model.Focus(BusinessInfo.GetField(fieldKey)?.Entity, row);
             var e = new EntryButtonCellClickEventArgs(fieldKey);
             Fire(p => p.EntryButtonCellClick(e));
         }
@@ -349,6 +358,8 @@ namespace Kingdee.BOS.Core.Engine
                 foreach (var obj in data) DataStore.Save(BusinessInfo, obj);
                 OpenParameter.Status = OperationStatus.EDIT;
                 Client.Write("saved " + FormId + " " + string.Join(",", data.Select(d => d["Id"])));
+                Model.DataChanged = false;
+                Fire(p => (p as AbstractBillPlugIn)?.AfterSave(new AfterSaveEventArgs()));
             }
             var after = new AfterDoOperationEventArgs(op, result);
             Fire(p => p.AfterDoOperation(after));
@@ -375,6 +386,11 @@ namespace Kingdee.BOS.Core.Engine
         }
 
         public void ShowMessage(string msg, MessageBoxType type) { ShowMessage(msg, MessageBoxOptions.OK, null, "", type); }
+        public void ShowWarnningMessage(string msg, string title = "", MessageBoxOptions options = MessageBoxOptions.OK, Action<MessageBoxResult> action = null, MessageBoxType type = MessageBoxType.Notice)
+        {
+            Client.Write("warning: " + msg);
+            if (action != null) Client.AddMessage(options, action);
+        }
         public void ShowErrMessage(string msg, string title = "", MessageBoxType type = MessageBoxType.Error) { Client.Write("error: " + msg); }
 
         public void ReturnToParentWindow(object returnData)
@@ -393,6 +409,27 @@ namespace Kingdee.BOS.Core.Engine
         {
             if (!controls.TryGetValue(key, out var control) || !(control is T)) controls[key] = control = new T { Key = key, Log = Client.Write };
             return (T)control;
+        }
+
+        public Control GetFieldEditor(string key, int row) { return BusinessInfo.GetField(key) is ComboField ? GetControl<ComboFieldEditor>(key) : GetControl(key); }
+        public T GetFieldEditor<T>(string key, int row) where T : Control, new() { return GetControl<T>(key); }
+        public IStyleManager StyleManager { get { return this; } }
+        public void SetEnabled(string key, object controlKey, bool enabled) { GetControl(key).Enabled = enabled; }
+        public Kingdee.BOS.Core.DependencyRules.IRuleContainer RuleContainer { get { return this; } }
+
+        public void AddPluginRule(string entityKey, Kingdee.BOS.Core.DependencyRules.RaiseEventType raiseEventType, Action<DynamicObject, object> action, params string[] fieldKeys)
+        {
+            rules.Add(Tuple.Create(entityKey, raiseEventType, action, fieldKeys));
+        }
+
+        /// <summary>Runs the plug-in rules of an entity on a row: for DataChanged those that name the field.</summary>
+        internal void RunRules(Entity entity, Kingdee.BOS.Core.DependencyRules.RaiseEventType type, DynamicObject row, string fieldKey = null)
+        {
+            foreach (var rule in rules.Where(r => r.Item2 == type && string.Equals(r.Item1, entity.Key, StringComparison.OrdinalIgnoreCase)
+                && (fieldKey == null || r.Item4.Contains(fieldKey, StringComparer.OrdinalIgnoreCase))).ToList())
+            {
+                Client.Guard(() => rule.Item3(row, row));
+            }
         }
 
         public virtual void Refresh() { }
@@ -522,9 +559,21 @@ namespace Kingdee.BOS.Core.Engine
         internal FormModel(FormView view) { this.view = view; }
 
         private bool initializing;
+        private readonly Dictionary<string, int> currentRows = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         public BusinessInfo BusinessInfo { get { return view.BusinessInfo; } }
         public DynamicObject DataObject { get; internal set; }
+        public DynamicFormOpenParameter OpenParameter { get { return view.OpenParameter; } }
+        public bool DataChanged { get; set; }
+        public object GetPKValue() { return DataObject?["Id"]; }
+
+        /// <summary>Gives an entry row the focus.</summary>
+        internal void Focus(Entity entity, int row)
+        {
+            if (entity is EntryEntity) currentRows[entity.Key] = Math.Max(row, 0);
+        }
+
+        public int GetEntryCurrentRowIndex(string entityKey) { return currentRows.TryGetValue(entityKey, out var row) ? row : 0; }
 
         public void BeginIniti() { initializing = true; }
         public void EndIniti() { initializing = false; }
@@ -563,26 +612,38 @@ namespace Kingdee.BOS.Core.Engine
             return field == null ? null : Target(field, row)?[field.PropertyName];
         }
 
+        /// <summary>Sets a value as the user does: BeforeUpdateValue may cancel it, then DataChanged and the plug-in rules run.</summary>
         public void SetValue(string key, object value, int row = -1)
         {
             var field = FieldOf(key);
             var target = Target(field, row) ?? throw new ArgumentException("no row " + row + " for " + key);
             var idName = field is BaseDataField ? field.PropertyName + "_Id" : field.PropertyName;
+            if (!initializing)
+            {
+                var before = new BeforeUpdateValueEventArgs { Key = field.Key, Value = value, Row = row };
+                if (!view.Fire(p => p.BeforeUpdateValue(before)) || before.Cancel) return;
+            }
             var old = target[idName];
             DataStore.SetFieldValue(target, field, value);
             var now = target[idName];
             if (Equals(old, now) || initializing) return;
+            DataChanged = true;
+            Focus(field.Entity, row);
             view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[field.PropertyName]));
-            var e = new DataChangedEventArgs { Field = field, OldValue = old };
+            var e = new DataChangedEventArgs { Field = field, OldValue = old, NewValue = now, Row = Math.Max(row, 0) };
             view.Fire(p => p.DataChanged(e));
+            view.RunRules(field.Entity, Kingdee.BOS.Core.DependencyRules.RaiseEventType.DataChanged, target, field.Key);
         }
 
         public void SetItemValueByID(string key, object id, int row) { SetValue(key, id, row); }
 
+        /// <summary>Sets a base-data field by number, among the objects that BeforeSetItemValueByNumber's filter leaves.</summary>
         public void SetItemValueByNumber(string key, string number, int row)
         {
             var field = FieldOf(key) as BaseDataField ?? throw new ArgumentException(key + " is not a base-data field");
-            SetValue(key, DataStore.LoadReference(field.LookUpObject.FormId, 0, number) ?? throw new ArgumentException("no " + field.LookUpObject.FormId + " numbered " + number), row);
+            var e = new BeforeSetItemValueByNumberArgs { BaseDataFieldKey = field.Key, Row = row };
+            if (!view.Fire(p => p.BeforeSetItemValueByNumber(e))) return;
+            SetValue(key, DataStore.LoadReference(field.LookUpObject.FormId, 0, number, e.Filter) ?? throw new ArgumentException("no " + field.LookUpObject.FormId + " numbered " + number), row);
         }
 
         private DynamicObjectCollection Rows(string entityKey)
@@ -605,8 +666,24 @@ namespace Kingdee.BOS.Core.Engine
             index = index < 0 || index > rows.Count ? rows.Count : index;
             rows.Insert(index, row);
             for (int i = 0; i < rows.Count; i++) rows[i]["Seq"] = i + 1;
+            Focus(entity, index);
+            view.RunRules(entity, Kingdee.BOS.Core.DependencyRules.RaiseEventType.ItemAdded, row);
             var e = new CreateNewEntryEventArgs(entity, index);
             view.Fire(p => p.AfterCreateNewEntryRow(e));
+        }
+
+        public void BatchCreateNewEntryRow(string entityKey, int count)
+        {
+            for (int i = 0; i < count; i++) CreateNewEntryRow(entityKey);
+        }
+
+        public void ClearNoDataRow()
+        {
+            foreach (var entity in BusinessInfo.Entrys.OfType<EntryEntity>())
+            {
+                var rows = Rows(entity.Key);
+                foreach (var row in rows.Where(r => entity.Fields.All(f => ObjectUtils.IsNullOrEmpty(r[f.PropertyName]) || Equals(r[f.PropertyName], f.DefaultValue))).ToList()) rows.Remove(row);
+            }
         }
 
         public void DeleteEntryData(string entityKey) { Rows(entityKey).Clear(); }
@@ -624,6 +701,11 @@ namespace Kingdee.BOS.Core.Engine
         public DynamicObjectCollection GetEntityDataObject(Entity entity)
         {
             return entity is HeadEntity ? null : (DynamicObjectCollection)DataObject[entity.EntryName];
+        }
+
+        public DynamicObject GetEntityDataObject(Entity entity, int row)
+        {
+            return entity is HeadEntity ? DataObject : Target(entity.Fields.First(), row);
         }
     }
 }

@@ -11,7 +11,7 @@ using Kingdee.BOS.Orm.DataEntity;
 
 namespace Kingdee.BOS.Core.DynamicForm
 {
-    public enum ShowType { Default, MainNewTabPage, InContainer }
+    public enum ShowType { Default, MainNewTabPage, InContainer, Modal }
     public enum MessageBoxOptions { OK, YesNo }
     public enum MessageBoxResult { Yes, No }
     public enum MessageBoxType { Notice, Error }
@@ -29,6 +29,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         public string ParentPageId { get; set; }
         public string LayoutId { get; set; }
         public bool MultiSelect { get; set; }
+        public bool Resizable { get; set; }
         public string Caption { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }
@@ -87,6 +88,10 @@ namespace Kingdee.BOS.Core.DynamicForm
     {
         BusinessInfo BusinessInfo { get; }
         DynamicObject DataObject { get; }
+        DynamicFormOpenParameter OpenParameter { get; }
+        /// <summary>Whether the user changed data since it was loaded or saved.</summary>
+        bool DataChanged { get; set; }
+        object GetPKValue();
         object GetValue(string key, int row = -1);
         object GetValue(Field field, int row);
         void SetValue(string key, object value, int row = -1);
@@ -95,12 +100,23 @@ namespace Kingdee.BOS.Core.DynamicForm
         int GetEntryRowCount(string entityKey);
         void CreateNewEntryRow(string entityKey);
         void CreateNewEntryRow(Entity entity, int row);
+        void BatchCreateNewEntryRow(string entityKey, int count);
+        /// <summary>The row of the entry that has the focus.</summary>
+        int GetEntryCurrentRowIndex(string entityKey);
+        /// <summary>Removes the entry rows that hold no value.</summary>
+        void ClearNoDataRow();
         void DeleteEntryData(string entityKey);
         /// <summary>Between BeginIniti and EndIniti values are set without DataChanged.</summary>
         void BeginIniti();
         void EndIniti();
         bool DeleteEntryRow(string entityKey, int row);
         DynamicObjectCollection GetEntityDataObject(Entity entity);
+        DynamicObject GetEntityDataObject(Entity entity, int row);
+    }
+
+    public interface IStyleManager
+    {
+        void SetEnabled(string key, object controlKey, bool enabled);
     }
 
     public interface IDynamicFormView
@@ -121,6 +137,12 @@ namespace Kingdee.BOS.Core.DynamicForm
         void AddAction(string actionName, object args);
         Control GetControl(string key);
         T GetControl<T>(string key) where T : Control, new();
+        /// <summary>A field's editor; a combo field's is a ComboFieldEditor.</summary>
+        Control GetFieldEditor(string key, int row);
+        T GetFieldEditor<T>(string key, int row) where T : Control, new();
+        IStyleManager StyleManager { get; }
+        Kingdee.BOS.Core.DependencyRules.IRuleContainer RuleContainer { get; }
+        void ShowWarnningMessage(string msg, string title = "", MessageBoxOptions options = MessageBoxOptions.OK, Action<MessageBoxResult> action = null, MessageBoxType type = MessageBoxType.Notice);
         void Refresh();
         void UpdateView();
         void UpdateView(string key);
@@ -176,6 +198,8 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
     /// <summary>A combo box; its items are written to the view's log.</summary>
     public class ComboFieldEditor : Control
     {
+        public void SetValue(object value) { Log?.Invoke("value " + Key + " = " + value); }
+
         public void SetComboItems(List<Kingdee.BOS.Core.Metadata.EnumItem> items)
         {
             Log?.Invoke("combo " + Key + " = [" + string.Join(", ", (items ?? new List<Kingdee.BOS.Core.Metadata.EnumItem>()).ConvertAll(i => i.Value + " " + i.Caption)) + "]");
@@ -202,6 +226,22 @@ namespace Kingdee.BOS.Core.CommonFilter
     public class ListRegularFilterParameter
     {
         public string Filter { get; set; }
+        public string OrderBy { get; set; }
+    }
+
+    public class FilterField
+    {
+        public Kingdee.BOS.Core.Metadata.PreInsertData.DataType.SqlStorageType FieldType { get; set; }
+    }
+
+    public class FilterRow
+    {
+        public FilterField FilterField { get; set; }
+    }
+
+    public class FilterObject
+    {
+        public List<FilterRow> FilterRows { get; } = new List<FilterRow>();
     }
 }
 
@@ -233,5 +273,18 @@ namespace Kingdee.BOS.Core.List
         public bool IsShowApproved { get; set; }
         public bool IsShowFilter { get; set; } = true;
         public ListRegularFilterParameter ListFilterParameter { get; set; } = new ListRegularFilterParameter();
+    }
+}
+
+namespace Kingdee.BOS.Core.DependencyRules
+{
+    using Kingdee.BOS.Orm.DataEntity;
+
+    public enum RaiseEventType { DataChanged, ItemAdded }
+
+    /// <summary>Rules a plug-in adds: run on a row when one of the fields changes (DataChanged) or when a row is added (ItemAdded).</summary>
+    public interface IRuleContainer
+    {
+        void AddPluginRule(string entityKey, RaiseEventType raiseEventType, Action<DynamicObject, object> action, params string[] fieldKeys);
     }
 }

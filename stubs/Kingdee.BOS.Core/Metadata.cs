@@ -6,6 +6,7 @@ using System.Linq;
 using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Newtonsoft.Json.Linq;
 
 namespace Kingdee.BOS.Core.Metadata
@@ -21,6 +22,13 @@ namespace Kingdee.BOS.Core.Metadata
         public List<string> ListPlugIns { get; } = new List<string>();
         /// <summary>Operation code → its operation service plug-ins.</summary>
         public Dictionary<string, List<string>> Operations { get; } = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        public Type GetPkFieldType() { return typeof(object); }
+    }
+
+    /// <summary>An element of the metadata, known by its key.</summary>
+    public class AbstractElement
+    {
+        public string Key { get; set; }
     }
 
     public class BusinessInfo
@@ -32,6 +40,7 @@ namespace Kingdee.BOS.Core.Metadata
         public Form GetForm() { return form; }
         internal void SetForm(Form f) { form = f; }
         public Entity GetEntity(string key) { return Entrys.FirstOrDefault(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase)); }
+        public EntryEntity GetEntryEntity(string key) { return GetEntity(key) as EntryEntity; }
         public Field GetField(string key) { return GetFieldList().FirstOrDefault(f => string.Equals(f.Key, key, StringComparison.OrdinalIgnoreCase)); }
         public List<Field> GetFieldList() { return Entrys.SelectMany(e => e.Fields).ToList(); }
     }
@@ -39,18 +48,30 @@ namespace Kingdee.BOS.Core.Metadata
     public class FormMetadata
     {
         public BusinessInfo BusinessInfo { get; set; }
+        /// <summary>100 for a bill.</summary>
+        public int ModelTypeId { get; set; }
     }
 
     /// <summary>A combo item: value and caption.</summary>
     public class EnumItem
     {
+        public static readonly DynamicObjectType EnumItemType = new DynamicObjectType();
+        public EnumItem() { }
+        public EnumItem(DynamicObject data) { }
+        public string EnumId { get; set; }
         public string Value { get; set; }
         public LocaleValue Caption { get; set; }
+        public int Seq { get; set; }
     }
 
     public class SelectorItemInfo { }
 
-    public class OQLFilter { }
+    /// <summary>A condition on the head table's columns.</summary>
+    public class OQLFilter
+    {
+        public string Filter { get; private set; }
+        public static OQLFilter CreateHeadEntityFilter(string filter) { return new OQLFilter { Filter = filter }; }
+    }
 
     /// <summary>Reads the JSON metadata files of the product (metadata/) and of the platform (stubs/metadata/).</summary>
     public static class MetadataStore
@@ -88,9 +109,16 @@ namespace Kingdee.BOS.Core.Metadata
             }
         }
 
+        /// <summary>The ids of all forms.</summary>
+        public static IEnumerable<string> FormIds()
+        {
+            return new[] { "metadata", Path.Combine("stubs", "metadata") }.SelectMany(d => Directory.GetFiles(Path.Combine(Root, d), "*.json")).Select(Path.GetFileNameWithoutExtension);
+        }
+
         private static FormMetadata Parse(JObject json)
         {
             var form = new Form { Id = (string)json["id"], Kind = (string)json["kind"] ?? "bill" };
+            var meta = new FormMetadata { ModelTypeId = form.Kind == "bill" ? 100 : 200 };
             form.PlugIns.AddRange(json["plugins"]?.Values<string>() ?? new string[0]);
             form.ListPlugIns.AddRange(json["listPlugins"]?.Values<string>() ?? new string[0]);
             foreach (var op in (json["operations"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
@@ -111,7 +139,12 @@ namespace Kingdee.BOS.Core.Metadata
                 entity.TableName = (string)e["table"];
                 entity.EntryPkFieldName = (string)e["pk"] ?? (isHead ? "FID" : "FENTRYID");
                 entity.DynamicObjectType = isHead ? headType : new DynamicObjectType();
-                if (!isHead) headType.EntryNames.Add(entity.EntryName);
+                if (!isHead)
+                {
+                    entity.SeqFieldKey = "FSeq";
+                    entity.DynamicProperty = new DynamicProperty { Name = entity.EntryName, PropertyType = typeof(DynamicObjectCollection) };
+                    headType.Properties.Add(entity.DynamicProperty);
+                }
                 foreach (JObject f in e["fields"] ?? new JArray())
                 {
                     var type = (string)f["type"] ?? "text";
@@ -122,13 +155,16 @@ namespace Kingdee.BOS.Core.Metadata
                     field.PropertyName = (string)f["prop"] ?? field.Key.Substring(1);
                     field.FieldName = f.ContainsKey("column") ? (string)f["column"] : field.Key.ToUpperInvariant();
                     field.FieldType = type;
+                    field.Default = f["default"] is JValue d ? d.Value : null;
                     field.Entity = entity;
+                    entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = field.PropertyName, PropertyType = typeof(object) });
                     entity.Fields.Add(field);
                 }
                 info.Entrys.Add(entity);
             }
             if (json["billNo"] != null) info.BillNoField = info.GetField((string)json["billNo"]);
-            return new FormMetadata { BusinessInfo = info };
+            meta.BusinessInfo = info;
+            return meta;
         }
     }
 }
@@ -138,6 +174,9 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
     public class Entity
     {
         public string Key { get; set; }
+        /// <summary>An entry's collection property in the head (null for the head).</summary>
+        public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty DynamicProperty { get; set; }
+        public string SeqFieldKey { get; set; }
         /// <summary>Property name of the entry's rows in the head object.</summary>
         public string EntryName { get; set; }
         public LocaleValue Name { get; set; }
@@ -156,7 +195,7 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
 
 namespace Kingdee.BOS.Core.Metadata.FieldElement
 {
-    public class Field
+    public class Field : Kingdee.BOS.Core.Metadata.AbstractElement
     {
         /// <summary>The field class of a metadata type.</summary>
         public static Field Create(string type)
@@ -169,19 +208,21 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
                 case "decimal": return new DecimalField();
                 case "check": return new CheckBoxField();
                 case "combo": return new ComboField();
+                case "multilang": return new MultiLangTextField();
                 default: return new Field();
             }
         }
 
-        public string Key { get; set; }
         public LocaleValue Name { get; set; }
         public string ControlFieldKey { get; set; }
         public string PropertyName { get; set; }
         /// <summary>The table column; null for a field that is not stored.</summary>
         public string FieldName { get; set; }
         public Entity Entity { get; set; }
-        /// <summary>text, int, decimal, date, check, combo or base.</summary>
+        /// <summary>text, multilang, int, decimal, date, check, combo or base.</summary>
         public string FieldType { get; set; }
+        /// <summary>The metadata's default value of a new object.</summary>
+        public object Default { get; set; }
 
         /// <summary>Converts a value to this field's type (base-data fields keep ids as long).</summary>
         public object Convert(object value)
@@ -203,11 +244,13 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         {
             get
             {
+                if (Default != null) return Convert(Default);
                 switch (FieldType)
                 {
                     case "int": return 0;
                     case "decimal": return 0m;
                     case "check": return false;
+                    case "multilang": return "";
                     default: return null;
                 }
             }
@@ -258,4 +301,9 @@ namespace Kingdee.BOS.Core.Enums
     {
         public enum Enu_ListType { BaseList = 1 }
     }
+}
+
+namespace Kingdee.BOS.Core.Metadata.PreInsertData.DataType
+{
+    public enum SqlStorageType { Sqlvarchar, Sqldatetime, Sqlvbdatetime, Sqldatetimn }
 }

@@ -2,13 +2,15 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
+using Kingdee.BOS.Orm.Metadata.DataEntity;
 
 namespace Kingdee.BOS.Orm.DataEntity
 {
     public class DynamicObjectType
     {
-        /// <summary>The entries' property names: each new object gets an empty collection for them.</summary>
-        public List<string> EntryNames { get; } = new List<string>();
+        /// <summary>The properties of the type: each field's, and each entry's collection.</summary>
+        public DynamicPropertyCollection Properties { get; } = new DynamicPropertyCollection();
     }
 
     /// <summary>A property bag typed by DynamicObjectType; names are case-insensitive.</summary>
@@ -16,10 +18,14 @@ namespace Kingdee.BOS.Orm.DataEntity
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>A new object; each entry of the type gets an empty collection.</summary>
         public DynamicObject(DynamicObjectType type)
         {
-            foreach (var name in type.EntryNames) values[name] = new DynamicObjectCollection();
+            DynamicObjectType = type;
+            foreach (var p in type.Properties.Where(p => p.PropertyType == typeof(DynamicObjectCollection))) values[p.Name] = new DynamicObjectCollection();
         }
+
+        public DynamicObjectType DynamicObjectType { get; private set; }
 
         public object this[string name]
         {
@@ -29,4 +35,20 @@ namespace Kingdee.BOS.Orm.DataEntity
     }
 
     public class DynamicObjectCollection : Collection<DynamicObject> { }
+}
+
+namespace Kingdee.BOS.Orm.Metadata.DataEntity
+{
+    public class DynamicProperty
+    {
+        public string Name { get; set; }
+        public Type PropertyType { get; set; }
+    }
+
+    public class DynamicPropertyCollection : KeyedCollection<string, DynamicProperty>
+    {
+        public DynamicPropertyCollection() : base(StringComparer.OrdinalIgnoreCase) { }
+        protected override string GetKeyForItem(DynamicProperty item) { return item.Name; }
+        public bool ContainsKey(string name) { return Contains(name); }
+    }
 }

@@ -31,6 +31,32 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
     {
         public Field Field { get; set; }
         public object OldValue { get; set; }
+        /// <summary>The new value (a base-data field's: the id).</summary>
+        public object NewValue { get; set; }
+        public int Row { get; set; }
+    }
+
+    public class BeforeUpdateValueEventArgs : EventArgs
+    {
+        public string Key { get; set; }
+        public object Value { get; set; }
+        public int Row { get; set; }
+        public bool Cancel { get; set; }
+    }
+
+    public class AfterBarItemClickEventArgs : EventArgs
+    {
+        public AfterBarItemClickEventArgs(string barItemKey) { BarItemKey = barItemKey; }
+        public string BarItemKey { get; private set; }
+    }
+
+    public class BeforeSetItemValueByNumberArgs : EventArgs
+    {
+        public string BaseDataFieldKey { get; set; }
+        public int Row { get; set; }
+        /// <summary>A condition on the referenced form's columns.</summary>
+        public string Filter { get; set; }
+        public bool IsShowApproved { get; set; }
     }
 
     public class BeforeF7SelectEventArgs : EventArgs
@@ -38,6 +64,8 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
         public BeforeF7SelectEventArgs(string fieldKey, int row) { FieldKey = fieldKey; Row = row; }
         public string FieldKey { get; private set; }
         public int Row { get; private set; }
+        public bool IsShowApproved { get; set; }
+        public Kingdee.BOS.Core.CommonFilter.ListRegularFilterParameter ListFilterParameter { get; } = new Kingdee.BOS.Core.CommonFilter.ListRegularFilterParameter();
     }
 
     public class CreateNewEntryEventArgs : EventArgs
@@ -116,13 +144,17 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn
 
         public virtual void OnInitialize(InitializeEventArgs e) { }
         public virtual void OnLoad(EventArgs e) { }
+        public virtual void AfterLoadData(EventArgs e) { }
         public virtual void BeforeBindData(EventArgs e) { }
         public virtual void AfterBindData(EventArgs e) { }
         public virtual void AfterCreateNewEntryRow(CreateNewEntryEventArgs e) { }
         public virtual void ButtonClick(ButtonClickEventArgs e) { }
         public virtual void BarItemClick(BarItemClickEventArgs e) { }
+        public virtual void AfterBarItemClick(AfterBarItemClickEventArgs e) { }
         public virtual void EntryBarItemClick(BarItemClickEventArgs e) { }
+        public virtual void BeforeUpdateValue(BeforeUpdateValueEventArgs e) { }
         public virtual void DataChanged(DataChangedEventArgs e) { }
+        public virtual void BeforeSetItemValueByNumber(BeforeSetItemValueByNumberArgs e) { }
         public virtual void BeforeF7Select(BeforeF7SelectEventArgs e) { }
         public virtual void EntryButtonCellClick(EntryButtonCellClickEventArgs e) { }
         public virtual void EntryHyperlinkButtonClick(HyperlinkButtonClickArgs e) { }
@@ -155,6 +187,8 @@ namespace Kingdee.BOS.Core.Bill.PlugIn.Args
     {
         public bool Cancel { get; set; }
     }
+
+    public class AfterSaveEventArgs : EventArgs { }
 }
 
 namespace Kingdee.BOS.Core.Bill.PlugIn
@@ -165,6 +199,7 @@ namespace Kingdee.BOS.Core.Bill.PlugIn
     public abstract class AbstractBillPlugIn : AbstractDynamicFormPlugIn
     {
         public virtual void BeforeSave(BeforeSaveEventArgs e) { }
+        public virtual void AfterSave(AfterSaveEventArgs e) { }
     }
 }
 

@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+using Kingdee.BOS;
+
+namespace Kingdee.K3.BD.BarCode.App.Core
+{
+    /// <summary>
+    /// 条码业务日志：按天写入日志目录（环境变量 K3_LOG，默认临时目录下 K3Cloud/Log）
+    /// </summary>
+    public static class UNWLogger
+    {
+        private static readonly object locker = new object();
+
+        public static void Info(Context ctx, string title, string message)
+        {
+            string folder = Environment.GetEnvironmentVariable("K3_LOG") ?? Path.Combine(Path.GetTempPath(), "K3Cloud", "Log");
+            lock (locker)
+            {
+                Directory.CreateDirectory(folder);
+                File.AppendAllText(Path.Combine(folder, "UNW" + DateTime.Now.ToString("yyyyMMdd") + ".log"),
+                    string.Format("{0:yyyy-MM-dd HH:mm:ss} INFO {1}{2}{3}", DateTime.Now, title, message, Environment.NewLine));
+            }
+        }
+    }
+}
