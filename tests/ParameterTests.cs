@@ -72,7 +72,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
         [Fact]
         public void WizardOpensTheSetupFormsAndReportsItemsTheFormsLack()
         {
-            Sql("DELETE FROM T_BD_BARCODEITEM; INSERT INTO T_BD_BARCODEITEM VALUES (5201,'物料','FMATERIALID','BaseData','C','0'),(5202,'批号','FLOT','BillText','C','0'),(5203,'数量','FQTY','DateTime','A','0'),(5204,'预置','FBILLNO','BillText','C','1')");
+            Sql("DELETE FROM T_BD_BARCODEITEM WHERE FID > 100; INSERT INTO T_BD_BARCODEITEM VALUES (5201,'物料','FMATERIALID','BaseData','C','0'),(5202,'批号','FLOT','BillText','C','0'),(5203,'数量','FQTY','DateTime','A','0'),(5204,'预置','FBILLNO','BillText','C','1')");
             var view = Client.Open("BD_BarcodeConfigWizard");
             view.ClickButton("FBTNCREATERULE");
             view.ClickButton("FBTNCHECKSCANCONFIG");

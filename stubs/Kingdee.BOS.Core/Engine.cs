@@ -146,7 +146,7 @@ namespace Kingdee.BOS.Core.Engine
                 }
                 data = rows;
             }
-            Guard(() => f.Item2(new FormResult(data)));
+            Guard(() => f.Item2?.Invoke(new FormResult(data)));
             return true;
         }
 
@@ -376,7 +376,7 @@ namespace Kingdee.BOS.Core.Engine
             if (param is ListShowParameter list) line += " list" + (list.IsLookUp ? " lookup" : "") + (string.IsNullOrEmpty(list.ListFilterParameter?.Filter) ? "" : " filter=" + list.ListFilterParameter.Filter);
             if (param.CustomParams.Count > 0) line += " params=" + JsonConvert.SerializeObject(param.CustomParams);
             Client.Write(line);
-            if (action != null) Client.AddForm(param, action);
+            Client.AddForm(param, action);
         }
 
         public void ShowMessage(string msg, MessageBoxOptions options = MessageBoxOptions.OK, Action<MessageBoxResult> action = null, string title = "", MessageBoxType type = MessageBoxType.Notice)

@@ -40,7 +40,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		{
 			this.billFormID = ((e.Paramter.GetCustomParameter("BillFormID") == null) ? "" : e.Paramter.GetCustomParameter("BillFormID").ToString());
 			this.typeValue = ((e.Paramter.GetCustomParameter("TypeValue") == null) ? "" : e.Paramter.GetCustomParameter("TypeValue").ToString());
-			this.fieldType = ((e.Paramter.GetCustomParameter("fieldType") == null) ? "1" : e.Paramter.GetCustomParameter("FieldType").ToString());
+			this.fieldType = ((e.Paramter.GetCustomParameter("FieldType") == null) ? "1" : e.Paramter.GetCustomParameter("FieldType").ToString());
 			this.fieldKey = ((e.Paramter.GetCustomParameter("FieldKey") == null) ? "" : e.Paramter.GetCustomParameter("FieldKey").ToString());
 		}
 

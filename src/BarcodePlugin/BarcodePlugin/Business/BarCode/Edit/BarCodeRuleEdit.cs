@@ -1090,16 +1090,16 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                 break;
                             case "DATETIME":
                             case "NOWDATE":
-                                filter = string.Format(" FItemType = 'DateTime' )");
+                                filter = string.Format(" FItemType = 'DateTime' ");
                                 break;
                             case "CONST":
-                                filter = string.Format(" FItemType = 'Number' )");
+                                filter = string.Format(" FItemType = 'Number' ");
                                 break;
                             case "RANDOMCODE":
-                                filter = string.Format(" FItemType = 'Random' )");
+                                filter = string.Format(" FItemType = 'Random' ");
                                 break;
                             case "FLOWNO":
-                                filter = string.Format(" FItemType = 'FlowNo' )");
+                                filter = string.Format(" FItemType = 'FlowNo' ");
                                 break;
                         }
                     }
