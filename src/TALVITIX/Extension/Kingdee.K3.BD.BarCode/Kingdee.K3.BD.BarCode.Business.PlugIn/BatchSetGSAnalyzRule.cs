@@ -36,7 +36,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     string rule = Convert.ToString(this.Model.DataObject["GSRule_Id"]);
                     UNWLogger.Info(Context, "GSRule：", rule);
                     _src_rowId = Convert.ToString(View.OpenParameter.GetCustomParameter("_src_rowId"));
-                    if (rule != null && rule != "")
+                    if (rule != null && rule != "" && rule != "0")
                     {
                         UNWLogger.Info(Context, "DistributionMode：", modeText);
                         //选项-选择组织，则获取该组织下所有物料  
