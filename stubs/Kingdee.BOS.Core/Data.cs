@@ -325,7 +325,7 @@ namespace Kingdee.BOS.ServiceHelper
 
         public static DynamicObject[] LoadFromCache(Context ctx, string formId, List<SelectorItemInfo> selector, OQLFilter filter)
         {
-            return Load(ctx, MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo);
+            return Load(ctx, formId, selector, filter);
         }
     }
 

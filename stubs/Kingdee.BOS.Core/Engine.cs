@@ -312,7 +312,7 @@ namespace Kingdee.BOS.Core.Engine
 
         public virtual void ClickCell(string fieldKey, int row)
         {
-            if (!(this is ListFormView)) Model.Focus(BusinessInfo.GetField(fieldKey)?.Entity, row);
+            Model.Focus(BusinessInfo.GetField(fieldKey)?.Entity, row);
             var e = new EntryButtonCellClickEventArgs(fieldKey);
             Fire(p => p.EntryButtonCellClick(e));
         }
@@ -358,7 +358,6 @@ namespace Kingdee.BOS.Core.Engine
                 foreach (var obj in data) DataStore.Save(BusinessInfo, obj);
                 OpenParameter.Status = OperationStatus.EDIT;
                 Client.Write("saved " + FormId + " " + string.Join(",", data.Select(d => d["Id"])));
-                Model.DataChanged = false;
                 Fire(p => (p as AbstractBillPlugIn)?.AfterSave(new AfterSaveEventArgs()));
             }
             var after = new AfterDoOperationEventArgs(op, result);
@@ -386,11 +385,7 @@ namespace Kingdee.BOS.Core.Engine
         }
 
         public void ShowMessage(string msg, MessageBoxType type) { ShowMessage(msg, MessageBoxOptions.OK, null, "", type); }
-        public void ShowWarnningMessage(string msg, string title = "", MessageBoxOptions options = MessageBoxOptions.OK, Action<MessageBoxResult> action = null, MessageBoxType type = MessageBoxType.Notice)
-        {
-            Client.Write("warning: " + msg);
-            if (action != null) Client.AddMessage(options, action);
-        }
+        public void ShowWarnningMessage(string msg) { Client.Write("warning: " + msg); }
         public void ShowErrMessage(string msg, string title = "", MessageBoxType type = MessageBoxType.Error) { Client.Write("error: " + msg); }
 
         public void ReturnToParentWindow(object returnData)
@@ -627,7 +622,6 @@ namespace Kingdee.BOS.Core.Engine
             DataStore.SetFieldValue(target, field, value);
             var now = target[idName];
             if (Equals(old, now) || initializing) return;
-            DataChanged = true;
             Focus(field.Entity, row);
             view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[field.PropertyName]));
             var e = new DataChangedEventArgs { Field = field, OldValue = old, NewValue = now, Row = Math.Max(row, 0) };

@@ -89,7 +89,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         BusinessInfo BusinessInfo { get; }
         DynamicObject DataObject { get; }
         DynamicFormOpenParameter OpenParameter { get; }
-        /// <summary>Whether the user changed data since it was loaded or saved.</summary>
+        /// <summary>Whether the data changed since it was saved (the plug-ins reset it).</summary>
         bool DataChanged { get; set; }
         object GetPKValue();
         object GetValue(string key, int row = -1);
@@ -142,7 +142,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         T GetFieldEditor<T>(string key, int row) where T : Control, new();
         IStyleManager StyleManager { get; }
         Kingdee.BOS.Core.DependencyRules.IRuleContainer RuleContainer { get; }
-        void ShowWarnningMessage(string msg, string title = "", MessageBoxOptions options = MessageBoxOptions.OK, Action<MessageBoxResult> action = null, MessageBoxType type = MessageBoxType.Notice);
+        void ShowWarnningMessage(string msg);
         void Refresh();
         void UpdateView();
         void UpdateView(string key);

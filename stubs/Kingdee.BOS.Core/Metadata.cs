@@ -305,5 +305,5 @@ namespace Kingdee.BOS.Core.Enums
 
 namespace Kingdee.BOS.Core.Metadata.PreInsertData.DataType
 {
-    public enum SqlStorageType { Sqlvarchar, Sqldatetime, Sqlvbdatetime, Sqldatetimn }
+    public enum SqlStorageType { Sqldatetime, Sqlvbdatetime, Sqldatetimn }
 }

@@ -9,7 +9,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
     /// </summary>
     public static class ParsingScriptAccessor
     {
-        private static readonly Regex Call = new Regex(@"\G\s*\.\s*substring\s*\(\s*([^,()]+(?:\(\s*\))?[^,()]*)\s*(?:,\s*([^,()]+(?:\(\s*\))?[^,()]*)\s*)?\)");
+        private static readonly Regex Call = new Regex(@"\G\.substring\((.*?)\)(?=\.|$)");
 
         public static string Execute(string name, string value, string script)
         {
@@ -19,6 +19,7 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                 throw new FormatException("脚本须以变量 " + name + " 开头：" + script);
             }
             string result = value ?? "";
+            int length = result.Length;
             int position = name.Length;
             while (position < script.Length)
             {
@@ -27,10 +28,9 @@ namespace Kingdee.K3.BD.NewCode.Extension.Accessors
                 {
                     throw new FormatException("无法解析脚本：" + script.Substring(position));
                 }
-                int start = Evaluate(match.Groups[1].Value, value.Length);
-                result = match.Groups[2].Success
-                    ? result.Substring(start, Evaluate(match.Groups[2].Value, value.Length) - start)
-                    : result.Substring(start);
+                string[] args = match.Groups[1].Value.Split(',');
+                int start = Evaluate(args[0], length);
+                result = args.Length > 1 ? result.Substring(start, Evaluate(args[1], length) - start) : result.Substring(start);
                 position += match.Length;
             }
             return result;
