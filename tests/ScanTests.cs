@@ -22,7 +22,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
         [Fact]
         public void TaskScanSchemeTakesTheChosenScanConfigNumber()
         {
-            Sql("INSERT INTO T_SCANCONFIGURATION VALUES (4201,'SC4201')");
+            Sql("INSERT INTO T_SCANCONFIGURATION (FID, FBILLNO) VALUES (4201,'SC4201')");
             var view = Client.Open("UN_TaskScanScheme");
             view.F7("FSCANCONFIG", -1, null);
             AssertLogged("showform UN_SCAN list lookup");

@@ -42,6 +42,15 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
+        /// 按内码加载单据（含分录）
+        /// </summary>
+        public static IEnumerable<DynamicObject> LoadBillData(Context ctx, string formId, long id)
+        {
+            string pk = MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo.Entrys[0].EntryPkFieldName;
+            return BusinessDataServiceHelper.Load(ctx, formId, null, OQLFilter.CreateHeadEntityFilter(string.Format("{0}={1}", pk, id)));
+        }
+
+        /// <summary>
         /// 获取组织的条码系统参数：单据参数分录中该单据的行优先，其余取表头
         /// </summary>
         public static BarCodeSysParamsModel GetBarCodeBillSystemParameters(Context ctx, long orgId, string formId)

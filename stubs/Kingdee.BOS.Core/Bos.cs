@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 namespace Kingdee.BOS
 {
-    public enum KDDbType { String, Int64 }
+    public enum KDDbType { String, Int64, udt_nvarchartable }
 
     public class SqlParam
     {
@@ -63,6 +63,7 @@ namespace Kingdee.BOS.Resource
 
     public static class ResManager
     {
+        public static string LoadKDString(string text, string id) { return text; }
         public static string LoadKDString(string text, string id, string subSystem, params object[] args) { return text; }
         public static string LoadKDString(string text, string id, SubSystemType subSystem, params object[] args) { return text; }
     }
@@ -77,6 +78,7 @@ namespace Kingdee.BOS.Util
     {
         public static bool EqualsIgnoreCase(this string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
         public static bool IsNullOrEmptyOrWhiteSpace(this string s) { return string.IsNullOrWhiteSpace(s); }
+        public static bool IsEmpty(string s) { return string.IsNullOrEmpty(s); }
     }
 
     public static class ObjectUtils
@@ -87,7 +89,7 @@ namespace Kingdee.BOS.Util
 
     public static class ListUtils
     {
-        public static bool IsEmpty<T>(IEnumerable<T> list) { return list == null || !list.Any(); }
+        public static bool IsEmpty<T>(this IEnumerable<T> list) { return list == null || !list.Any(); }
     }
 
     public static class SequentialGuid

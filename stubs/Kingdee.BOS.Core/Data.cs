@@ -9,6 +9,7 @@ using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Newtonsoft.Json;
 using Npgsql;
 using NpgsqlTypes;
@@ -27,6 +28,14 @@ namespace Kingdee.BOS.App.Data
         {
             var value = Database.Scalar(strSQL, paramList);
             return value == null || value is DBNull ? defaultValue : (T)Convert.ChangeType(value, typeof(T));
+        }
+
+        public static IEnumerable<IDataRecord> ExecuteEnumerable(Context ctx, string strSQL, CommandType cmdtype, params SqlParam[] paramList)
+        {
+            using (var reader = Database.Query(strSQL, paramList).CreateDataReader())
+            {
+                while (reader.Read()) yield return reader;
+            }
         }
 
         public static IDataReader ExecuteReader(Context ctx, string strSQL, List<SqlParam> paramList)
@@ -70,6 +79,7 @@ namespace Kingdee.BOS.App.Data
                 parts[i] = Regex.Replace(parts[i], @"\[(\w+)\]", "$1");
                 parts[i] = Regex.Replace(parts[i], @"\bnvarchar\b", "varchar", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bdatetime\b", "timestamp", RegexOptions.IgnoreCase);
+                parts[i] = Regex.Replace(parts[i], @"\bTABLE\s*\(\s*(fn_StrSplit\s*\(@\w+\s*,)", "ROWS FROM($1", RegexOptions.IgnoreCase);
             }
             sql = string.Join("", parts);
             var top = Regex.Match(sql, @"\bSELECT\s+TOP\s+\(?(\d+)\)?\s+", RegexOptions.IgnoreCase);
@@ -93,6 +103,11 @@ namespace Kingdee.BOS.App.Data
             foreach (var p in ps ?? Enumerable.Empty<SqlParam>())
             {
                 // like SQL Server, let the database convert a parameter to the column's type
+                if (p.DbType == KDDbType.udt_nvarchartable)
+                {
+                    cmd.Parameters.Add(new NpgsqlParameter(p.Name.TrimStart('@'), NpgsqlDbType.Array | NpgsqlDbType.Text) { Value = ((System.Collections.IEnumerable)p.Value).Cast<object>().Select(Convert.ToString).ToArray() });
+                    continue;
+                }
                 bool asText = p.Value == null || p.DbType == KDDbType.String;
                 cmd.Parameters.Add(asText
                     ? new NpgsqlParameter(p.Name.TrimStart('@'), NpgsqlDbType.Unknown) { Value = p.Value == null ? DBNull.Value : (object)Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture) }
@@ -317,15 +332,48 @@ namespace Kingdee.BOS.ServiceHelper
             return DataStore.Load(businessInfo).ToArray();
         }
 
-        /// <summary>The objects of a form that the filter on its head columns leaves.</summary>
+        /// <summary>The objects of a form that the filter on its columns leaves: on the head's, else on an entry's (an object with such a row).</summary>
         public static DynamicObject[] Load(Context ctx, string formId, List<SelectorItemInfo> selector, OQLFilter filter)
         {
-            return DataStore.Load(MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo, filter?.Filter).ToArray();
+            var info = MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo;
+            try
+            {
+                return DataStore.Load(info, filter?.Filter).ToArray();
+            }
+            catch (PostgresException ex) when (ex.SqlState == "42703" && info.Entrys.Count > 1)
+            {
+                var head = info.Entrys[0];
+                return DataStore.Load(info, string.Join(" OR ", info.Entrys.Skip(1).Where(e => e.TableName != null).Select(e => string.Format("EXISTS (SELECT 1 FROM {0} E WHERE E.{1}={2}.{1} AND ({3}))", e.TableName, head.EntryPkFieldName, head.TableName, filter.Filter)))).ToArray();
+            }
+        }
+
+        /// <summary>The object of the form whose head has this type, by its key.</summary>
+        public static DynamicObject LoadSingle(Context ctx, object pk, DynamicObjectType type)
+        {
+            var info = MetadataStore.FormIds().Select(id => MetadataStore.Load(id).BusinessInfo).First(i => i.Entrys[0].DynamicObjectType == type);
+            return DataStore.Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, pk)).FirstOrDefault();
         }
 
         public static DynamicObject[] LoadFromCache(Context ctx, string formId, List<SelectorItemInfo> selector, OQLFilter filter)
         {
             return Load(ctx, formId, selector, filter);
+        }
+    }
+
+    public static class QueryServiceHelper
+    {
+        /// <summary>The chosen fields of the form's objects that the filter leaves.</summary>
+        public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, Kingdee.BOS.Core.SqlBuilder.QueryBuilderParemeter arg)
+        {
+            var result = new DynamicObjectCollection();
+            var type = new DynamicObjectType();
+            foreach (var obj in BusinessDataServiceHelper.Load(ctx, arg.FormId, arg.SelectItems, OQLFilter.CreateHeadEntityFilter(arg.FilterClauseWihtKey)))
+            {
+                var row = new DynamicObject(type);
+                foreach (var item in arg.SelectItems) row[item.Key] = obj[item.Key.Substring(1)];
+                result.Add(row);
+            }
+            return result;
         }
     }
 
@@ -457,5 +505,61 @@ namespace Kingdee.BOS.App
             if (typeof(T) == typeof(IDBService)) return (T)(object)new DBService();
             throw new NotSupportedException(typeof(T).Name);
         }
+    }
+}
+
+namespace Kingdee.BOS.Core.SqlBuilder
+{
+    public class QueryBuilderParemeter
+    {
+        public string FormId { get; set; }
+        public List<SelectorItemInfo> SelectItems { get; set; }
+        public string FilterClauseWihtKey { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Core
+{
+    /// <summary>A row of a data entity with its entity.</summary>
+    public class ExtendedDataEntity
+    {
+        public DynamicObject DataEntity { get; set; }
+        public object this[string name] { get { return DataEntity[name]; } }
+    }
+
+    /// <summary>The rows of objects by entity.</summary>
+    public class ExtendedDataEntitySet
+    {
+        private readonly Dictionary<string, List<ExtendedDataEntity>> rows = new Dictionary<string, List<ExtendedDataEntity>>(StringComparer.OrdinalIgnoreCase);
+
+        public void Parse(DynamicObject[] objects, BusinessInfo info)
+        {
+            foreach (var entity in info.Entrys)
+            {
+                rows[entity.Key] = objects.SelectMany(o => entity is HeadEntity ? new[] { o } : ((DynamicObjectCollection)o[entity.EntryName]).AsEnumerable())
+                    .Select(o => new ExtendedDataEntity { DataEntity = o }).ToList();
+            }
+        }
+
+        public ExtendedDataEntity[] FindByEntityKey(string key) { return rows.TryGetValue(key, out var r) ? r.ToArray() : new ExtendedDataEntity[0]; }
+    }
+}
+
+namespace Kingdee.BOS.ServiceHelper.FileServer
+{
+    /// <summary>No file server is set up beside the stand-in.</summary>
+    public static class FileServerHelper
+    {
+        public static bool UsedFileServer(Kingdee.BOS.Context ctx) { return false; }
+    }
+}
+
+namespace Kingdee.K3.SCM.App.Core.Util
+{
+    /// <summary>Stand-in of the K3 Cloud supply-chain module's SQL helper.</summary>
+    public static class SCMCommonUtil
+    {
+        /// <summary>The optimiser hint on the size of a split list; none on this database.</summary>
+        public static string GetCardinalityString(Kingdee.BOS.Context ctx, string alias, int count) { return ""; }
     }
 }

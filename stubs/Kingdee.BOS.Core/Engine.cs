@@ -22,6 +22,7 @@ using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
 using Newtonsoft.Json;
@@ -141,7 +142,7 @@ namespace Kingdee.BOS.Core.Engine
                 var rows = new ListSelectedRowCollection();
                 foreach (var key in keys.Values<string>())
                 {
-                    var obj = DataStore.Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, key)).FirstOrDefault();
+                    var obj = DataStore.Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, key.Split(':')[0])).FirstOrDefault();
                     rows.Add(ListFormView.RowOf(info, obj, key));
                 }
                 data = rows;
@@ -292,7 +293,7 @@ namespace Kingdee.BOS.Core.Engine
         public void F7(string fieldKey, int row, string id)
         {
             var e = new BeforeF7SelectEventArgs(fieldKey, row);
-            if (!Fire(p => p.BeforeF7Select(e))) return;
+            if (!Fire(p => p.BeforeF7Select(e)) || e.Cancel) return;
             var filter = string.Join(" AND ", new[] { (BusinessInfo.GetField(fieldKey) as BaseDataField)?.Filter, e.ListFilterParameter.Filter }.Where(f => !string.IsNullOrWhiteSpace(f)).Select(f => f.Trim()));
             if (id != null) Model.SetItemValueByID(fieldKey, id, row);
             else if (BusinessInfo.GetField(fieldKey) is BaseDataField bf && filter.Length > 0)
@@ -328,17 +329,17 @@ namespace Kingdee.BOS.Core.Engine
         }
 
         /// <summary>Runs an operation: BeforeDoOperation, BeforeSave, the operation service plug-ins, the save, AfterDoOperation.</summary>
-        public void DoOperation(string code)
+        public bool DoOperation(string code)
         {
             var op = new FormOperation(code);
             var result = new OperationResult();
             var before = new BeforeDoOperationEventArgs(op, OperationIds(), result);
-            if (!Fire(p => p.BeforeDoOperation(before))) return;
+            if (!Fire(p => p.BeforeDoOperation(before))) return false;
             bool save = code.Equals("Save", StringComparison.OrdinalIgnoreCase);
             if (save)
             {
-                var e = new BeforeSaveEventArgs();
-                if (!Fire(p => (p as AbstractBillPlugIn)?.BeforeSave(e)) || e.Cancel) return;
+                var e = new BeforeSaveEventArgs(OperationData());
+                if (!Fire(p => (p as AbstractBillPlugIn)?.BeforeSave(e)) || e.Cancel) return false;
             }
             var data = OperationData();
             var form = BusinessInfo.GetForm();
@@ -346,7 +347,7 @@ namespace Kingdee.BOS.Core.Engine
             {
                 var service = (AbstractOperationServicePlugIn)Activator.CreateInstance(Type.GetType(name, true));
                 service.Context = Context;
-                if (!Client.Guard(() => service.BeginOperationTransaction(new BeginOperationTransactionArgs(data)))) return;
+                if (!Client.Guard(() => service.BeginOperationTransaction(new BeginOperationTransactionArgs(data)))) return false;
             }
             if (save && form.Kind == "param")
             {
@@ -366,6 +367,7 @@ namespace Kingdee.BOS.Core.Engine
             {
                 foreach (var r in after.OperationResult.OperateResult) Client.Write("result " + r.Name + ": " + r.Message);
             }
+            return true;
         }
 
         public void ShowForm(DynamicFormShowParameter param, Action<FormResult> action = null)
@@ -386,6 +388,7 @@ namespace Kingdee.BOS.Core.Engine
 
         public void ShowMessage(string msg, MessageBoxType type) { ShowMessage(msg, MessageBoxOptions.OK, null, "", type); }
         public void ShowWarnningMessage(string msg) { Client.Write("warning: " + msg); }
+        public void ShowWarnningMessage(string msg, string title, MessageBoxOptions options, Action<MessageBoxResult> action, MessageBoxType type) { ShowWarnningMessage(msg); }
         public void ShowErrMessage(string msg, string title = "", MessageBoxType type = MessageBoxType.Error) { Client.Write("error: " + msg); }
 
         public void ReturnToParentWindow(object returnData)
@@ -406,7 +409,24 @@ namespace Kingdee.BOS.Core.Engine
             return (T)control;
         }
 
-        public Control GetFieldEditor(string key, int row) { return BusinessInfo.GetField(key) is ComboField ? GetControl<ComboFieldEditor>(key) : GetControl(key); }
+        /// <summary>A field's editor; an entry field's is the cell of the row (key[row]).</summary>
+        public FieldEditor GetFieldEditor(string key, int row)
+        {
+            var field = BusinessInfo.GetField(key);
+            if (!(field?.Entity is HeadEntity) && row >= 0) key += "[" + row + "]";
+            return field is ComboField ? GetControl<ComboFieldEditor>(key) : GetControl<FieldEditor>(key);
+        }
+
+        public Control GetBarItem(string entityKey, string barItemKey) { return GetControl(barItemKey); }
+        public bool InvokeFormOperation(string operationCode) { return DoOperation(operationCode); }
+        public void InvokeFieldUpdateService(string key, int row) { }
+
+        public void DoubleClickRow(string entityKey, int row)
+        {
+            Model.Focus(BusinessInfo.GetEntity(entityKey), row);
+            var e = new EntityRowClickEventArgs(entityKey, row);
+            Fire(p => p.EntityRowDoubleClick(e));
+        }
         public T GetFieldEditor<T>(string key, int row) where T : Control, new() { return GetControl<T>(key); }
         public IStyleManager StyleManager { get { return this; } }
         public void SetEnabled(string key, object controlKey, bool enabled) { GetControl(key).Enabled = enabled; }
@@ -474,11 +494,17 @@ namespace Kingdee.BOS.Core.Engine
         public ListSelectedRow CurrentSelectedRowInfo { get; private set; }
         public ListSelectedRowCollection CurrentPageRowsInfo { get; } = new ListSelectedRowCollection();
 
+        /// <summary>A list row: its key (KEY:ENTRYKEY for an entry row) and its data, which also holds the key under the key column's name.</summary>
         internal static ListSelectedRow RowOf(BusinessInfo info, DynamicObject obj, string key)
         {
+            var entryKey = key.Contains(":") ? key.Substring(key.IndexOf(':') + 1) : null;
+            key = entryKey == null ? key : key.Substring(0, key.IndexOf(':'));
+            if (obj != null) obj[info.Entrys[0].EntryPkFieldName] = obj["Id"];
             return new ListSelectedRow
             {
                 PrimaryKeyValue = key,
+                EntryPrimaryKeyValue = entryKey,
+                DataRow = new DynamicObjectDataRow(obj),
                 BillNo = info.BillNoField == null || obj == null ? null : Convert.ToString(obj[info.BillNoField.PropertyName]),
                 Selected = true
             };
@@ -691,6 +717,10 @@ namespace Kingdee.BOS.Core.Engine
             view.Client.Write("deleted row " + entityKey + "[" + row + "]");
             return true;
         }
+
+        public Context Context { get { return view.Context; } }
+        public void InsertEntryRow(string entityKey, int row) { CreateNewEntryRow(BusinessInfo.GetEntity(entityKey), row); }
+        public int GetRowIndex(Entity entity, DynamicObject row) { return Rows(entity.Key).IndexOf(row); }
 
         public DynamicObjectCollection GetEntityDataObject(Entity entity)
         {

@@ -14,7 +14,7 @@ namespace Kingdee.BOS.Core.DynamicForm
     public enum ShowType { Default, MainNewTabPage, InContainer, Modal }
     public enum MessageBoxOptions { OK, YesNo }
     public enum MessageBoxResult { Yes, No }
-    public enum MessageBoxType { Notice, Error }
+    public enum MessageBoxType { Notice, Error, Advise }
 
     public class OpenStyle
     {
@@ -89,6 +89,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         BusinessInfo BusinessInfo { get; }
         DynamicObject DataObject { get; }
         DynamicFormOpenParameter OpenParameter { get; }
+        Context Context { get; }
         /// <summary>Whether the data changed since it was saved (the plug-ins reset it).</summary>
         bool DataChanged { get; set; }
         object GetPKValue();
@@ -100,6 +101,8 @@ namespace Kingdee.BOS.Core.DynamicForm
         int GetEntryRowCount(string entityKey);
         void CreateNewEntryRow(string entityKey);
         void CreateNewEntryRow(Entity entity, int row);
+        void InsertEntryRow(string entityKey, int row);
+        int GetRowIndex(Entity entity, DynamicObject row);
         void BatchCreateNewEntryRow(string entityKey, int count);
         /// <summary>The row of the entry that has the focus.</summary>
         int GetEntryCurrentRowIndex(string entityKey);
@@ -138,11 +141,18 @@ namespace Kingdee.BOS.Core.DynamicForm
         Control GetControl(string key);
         T GetControl<T>(string key) where T : Control, new();
         /// <summary>A field's editor; a combo field's is a ComboFieldEditor.</summary>
-        Control GetFieldEditor(string key, int row);
+        FieldEditor GetFieldEditor(string key, int row);
+        /// <summary>An item of an entry's toolbar.</summary>
+        Control GetBarItem(string entityKey, string barItemKey);
+        /// <summary>Runs an operation of the form as its button does.</summary>
+        bool InvokeFormOperation(string operationCode);
+        /// <summary>Runs the value-update rules the metadata sets on a field.</summary>
+        void InvokeFieldUpdateService(string key, int row);
         T GetFieldEditor<T>(string key, int row) where T : Control, new();
         IStyleManager StyleManager { get; }
         Kingdee.BOS.Core.DependencyRules.IRuleContainer RuleContainer { get; }
         void ShowWarnningMessage(string msg);
+        void ShowWarnningMessage(string msg, string title, MessageBoxOptions options, Action<MessageBoxResult> action, MessageBoxType type);
         void Refresh();
         void UpdateView();
         void UpdateView(string key);
@@ -195,8 +205,12 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
         }
     }
 
+    public class FieldEditor : Control { }
+
+    public class EntryGrid : Control { }
+
     /// <summary>A combo box; its items are written to the view's log.</summary>
-    public class ComboFieldEditor : Control
+    public class ComboFieldEditor : FieldEditor
     {
         public void SetValue(object value) { Log?.Invoke("value " + Key + " = " + value); }
 
@@ -249,9 +263,19 @@ namespace Kingdee.BOS.Core.List
 {
     using Kingdee.BOS.Core.DynamicForm;
 
+    /// <summary>The data of a selected list row.</summary>
+    public class DynamicObjectDataRow
+    {
+        public DynamicObjectDataRow(Kingdee.BOS.Orm.DataEntity.DynamicObject obj) { DynamicObject = obj; }
+        public Kingdee.BOS.Orm.DataEntity.DynamicObject DynamicObject { get; private set; }
+    }
+
     public class ListSelectedRow
     {
         public string PrimaryKeyValue { get; set; }
+        /// <summary>The key of the entry row (a list of entry rows).</summary>
+        public string EntryPrimaryKeyValue { get; set; }
+        public object DataRow { get; set; }
         public string BillNo { get; set; }
         public bool Selected { get; set; }
     }

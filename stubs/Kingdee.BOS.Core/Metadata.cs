@@ -23,6 +23,13 @@ namespace Kingdee.BOS.Core.Metadata
         /// <summary>Operation code → its operation service plug-ins.</summary>
         public Dictionary<string, List<string>> Operations { get; } = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         public Type GetPkFieldType() { return typeof(object); }
+        public LinkSet LinkSet { get; } = new LinkSet();
+    }
+
+    /// <summary>The entities that hold a bill's links to its source rows.</summary>
+    public class LinkSet
+    {
+        public List<Entity> LinkEntitys { get; } = new List<Entity>();
     }
 
     /// <summary>An element of the metadata, known by its key.</summary>
@@ -37,6 +44,9 @@ namespace Kingdee.BOS.Core.Metadata
         public List<Entity> Entrys { get; } = new List<Entity>();
         /// <summary>The field that holds the bill number (ListSelectedRow.BillNo).</summary>
         public Field BillNoField { get; set; }
+        public Field GetBillNoField() { return BillNoField; }
+        /// <summary>The organisation field that owns the bill.</summary>
+        public OrgField MainOrgField { get; set; }
         public Form GetForm() { return form; }
         internal void SetForm(Form f) { form = f; }
         public Entity GetEntity(string key) { return Entrys.FirstOrDefault(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase)); }
@@ -50,6 +60,7 @@ namespace Kingdee.BOS.Core.Metadata
         public BusinessInfo BusinessInfo { get; set; }
         /// <summary>100 for a bill.</summary>
         public int ModelTypeId { get; set; }
+        public LocaleValue Name { get; set; }
     }
 
     /// <summary>A combo item: value and caption.</summary>
@@ -64,7 +75,12 @@ namespace Kingdee.BOS.Core.Metadata
         public int Seq { get; set; }
     }
 
-    public class SelectorItemInfo { }
+    public class SelectorItemInfo
+    {
+        public SelectorItemInfo(string key) { Key = key; }
+        public string Key { get; private set; }
+        public static List<SelectorItemInfo> CreateItems(string keys) { return keys.Split(',').Select(k => new SelectorItemInfo(k.Trim())).ToList(); }
+    }
 
     /// <summary>A condition on the head table's columns.</summary>
     public class OQLFilter
@@ -118,7 +134,7 @@ namespace Kingdee.BOS.Core.Metadata
         private static FormMetadata Parse(JObject json)
         {
             var form = new Form { Id = (string)json["id"], Kind = (string)json["kind"] ?? "bill" };
-            var meta = new FormMetadata { ModelTypeId = form.Kind == "bill" ? 100 : 200 };
+            var meta = new FormMetadata { ModelTypeId = form.Kind == "bill" ? 100 : 200, Name = new LocaleValue((string)json["name"] ?? form.Id, 2052) };
             form.PlugIns.AddRange(json["plugins"]?.Values<string>() ?? new string[0]);
             form.ListPlugIns.AddRange(json["listPlugins"]?.Values<string>() ?? new string[0]);
             foreach (var op in (json["operations"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
@@ -136,6 +152,7 @@ namespace Kingdee.BOS.Core.Metadata
                 entity.Key = key;
                 entity.Name = new LocaleValue((string)e["name"] ?? key, 2052);
                 entity.EntryName = (string)e["prop"] ?? (isHead ? null : key);
+                entity.EntityType = isHead ? 0 : e["sub"] != null ? 2 : 1;
                 entity.TableName = (string)e["table"];
                 entity.EntryPkFieldName = (string)e["pk"] ?? (isHead ? "FID" : "FENTRYID");
                 entity.DynamicObjectType = isHead ? headType : new DynamicObjectType();
@@ -149,18 +166,25 @@ namespace Kingdee.BOS.Core.Metadata
                 {
                     var type = (string)f["type"] ?? "text";
                     Field field = Field.Create(type);
-                    if (field is BaseDataField bf) bf.LookUpObject = new LookUpObject { FormId = (string)f["lookup"] };
+                    if (field is BaseDataField bf)
+                    {
+                        bf.LookUpObject = new LookUpObject { FormId = (string)f["lookup"] };
+                        bf.OrgFieldKey = (string)f["orgField"];
+                    }
                     field.Key = (string)f["key"];
                     field.Name = new LocaleValue((string)f["name"] ?? field.Key, 2052);
-                    field.PropertyName = (string)f["prop"] ?? field.Key.Substring(1);
+                    field.PropertyName = (string)f["prop"] ?? ((bool?)e["keyProps"] == true ? field.Key : field.Key.Substring(1));
                     field.FieldName = f.ContainsKey("column") ? (string)f["column"] : field.Key.ToUpperInvariant();
                     field.FieldType = type;
                     field.Default = f["default"] is JValue d ? d.Value : null;
                     field.Entity = entity;
-                    entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = field.PropertyName, PropertyType = typeof(object) });
+                    field.DynamicProperty = new DynamicProperty { Name = field.PropertyName, PropertyType = typeof(object) };
+                    entity.DynamicObjectType.Properties.Add(field.DynamicProperty);
+                    if (f["main"] != null) { info.MainOrgField = (OrgField)field; info.MainOrgField.IsMain = true; }
                     entity.Fields.Add(field);
                 }
                 info.Entrys.Add(entity);
+                if (e["link"] != null) form.LinkSet.LinkEntitys.Add(entity);
             }
             if (json["billNo"] != null) info.BillNoField = info.GetField((string)json["billNo"]);
             meta.BusinessInfo = info;
@@ -182,6 +206,8 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
         public LocaleValue Name { get; set; }
         public string TableName { get; set; }
         public string EntryPkFieldName { get; set; }
+        /// <summary>0 the head, 1 an entry, 2 a sub-entry.</summary>
+        public int EntityType { get; set; }
         public List<Field> Fields { get; } = new List<Field>();
         public DynamicObjectType DynamicObjectType { get; set; }
     }
@@ -203,6 +229,9 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
             switch (type)
             {
                 case "base": return new BaseDataField();
+                case "qty": return new QtyField();
+                case "lot": return new LotField();
+                case "date": return new DateField();
                 case "org": return new OrgField();
                 case "text": return new TextField();
                 case "decimal": return new DecimalField();
@@ -219,6 +248,9 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         /// <summary>The table column; null for a field that is not stored.</summary>
         public string FieldName { get; set; }
         public Entity Entity { get; set; }
+        public string EntityKey { get { return Entity.Key; } }
+        public object GetFieldValue(DynamicObject obj) { return obj[PropertyName]; }
+        public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty DynamicProperty { get; set; }
         /// <summary>text, multilang, int, decimal, date, check, combo or base.</summary>
         public string FieldType { get; set; }
         /// <summary>The metadata's default value of a new object.</summary>
@@ -232,7 +264,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
             switch (FieldType)
             {
                 case "int": return System.Convert.ToInt32(value);
-                case "decimal": return System.Convert.ToDecimal(value);
+                case "decimal": case "qty": return System.Convert.ToDecimal(value);
                 case "date": return System.Convert.ToDateTime(value);
                 case "check": return value is string s ? s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) : System.Convert.ToBoolean(value);
                 case "base": case "org": return value is DynamicObject || (value is string t && !long.TryParse(t, out _)) ? value : (object)System.Convert.ToInt64(value);
@@ -248,7 +280,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
                 switch (FieldType)
                 {
                     case "int": return 0;
-                    case "decimal": return 0m;
+                    case "decimal": case "qty": return 0m;
                     case "check": return false;
                     case "multilang": return "";
                     default: return null;
@@ -260,16 +292,34 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     public class LookUpObject
     {
         public string FormId { get; set; }
+        public string TableName { get { return MetadataStore.Load(FormId).BusinessInfo.Entrys[0].TableName; } }
+        public string PkFieldName { get { return MetadataStore.Load(FormId).BusinessInfo.Entrys[0].EntryPkFieldName; } }
     }
 
     public class BaseDataField : Field
     {
         public LookUpObject LookUpObject { get; set; }
+        /// <summary>The organisation field whose organisation the data belong to.</summary>
+        public string OrgFieldKey { get; set; }
+        public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicObjectType RefFormDynamicObjectType { get { return MetadataStore.Load(LookUpObject.FormId).BusinessInfo.Entrys[0].DynamicObjectType; } }
         /// <summary>The lookup's filter on the referenced form's columns.</summary>
         public string Filter { get; set; }
     }
 
-    public class OrgField : BaseDataField { }
+    public class OrgField : BaseDataField
+    {
+        internal bool IsMain { get; set; }
+        public bool IsMainOrgField() { return IsMain; }
+    }
+    public class QtyField : DecimalField { }
+    public class LotField : BaseDataField { }
+    public class DateField : DateTimeField { }
+    public class ItemClassField : Field
+    {
+        /// <summary>The field that holds the form the value refers to.</summary>
+        public Field ControlField { get; set; }
+    }
+    public class BaseDataPropertyField : Field { }
     public class TextField : Field { }
     public class BillNoField : Field { }
     public class MultiLangTextField : Field { }
@@ -291,6 +341,8 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
 
     public class RelatedFlexGroupField : Field
     {
+        /// <summary>The key of the base-data field whose flex group this field shows.</summary>
+        public string RelatedBaseDataFlexGroupField { get; set; }
         public BDFlexType BDFlexType { get; set; } = new BDFlexType();
     }
 }
@@ -299,7 +351,7 @@ namespace Kingdee.BOS.Core.Enums
 {
     public static class BOSEnums
     {
-        public enum Enu_ListType { BaseList = 1 }
+        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3 }
     }
 }
 

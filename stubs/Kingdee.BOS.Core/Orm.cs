@@ -7,12 +7,6 @@ using Kingdee.BOS.Orm.Metadata.DataEntity;
 
 namespace Kingdee.BOS.Orm.DataEntity
 {
-    public class DynamicObjectType
-    {
-        /// <summary>The properties of the type: each field's, and each entry's collection.</summary>
-        public DynamicPropertyCollection Properties { get; } = new DynamicPropertyCollection();
-    }
-
     /// <summary>A property bag typed by DynamicObjectType; names are case-insensitive.</summary>
     public class DynamicObject
     {
@@ -22,10 +16,12 @@ namespace Kingdee.BOS.Orm.DataEntity
         public DynamicObject(DynamicObjectType type)
         {
             DynamicObjectType = type;
-            foreach (var p in type.Properties.Where(p => p.PropertyType == typeof(DynamicObjectCollection))) values[p.Name] = new DynamicObjectCollection();
+            foreach (var p in type.Properties.Where(p => p.PropertyType == typeof(DynamicObjectCollection))) values[p.Name] = new DynamicObjectCollection { Owner = this };
         }
 
         public DynamicObjectType DynamicObjectType { get; private set; }
+        /// <summary>The object whose entry holds this row.</summary>
+        public object Parent { get; internal set; }
 
         public object this[string name]
         {
@@ -34,15 +30,33 @@ namespace Kingdee.BOS.Orm.DataEntity
         }
     }
 
-    public class DynamicObjectCollection : Collection<DynamicObject> { }
+    public class DynamicObjectCollection : Collection<DynamicObject>
+    {
+        internal DynamicObject Owner { get; set; }
+
+        protected override void InsertItem(int index, DynamicObject item)
+        {
+            if (Owner != null) item.Parent = Owner;
+            base.InsertItem(index, item);
+        }
+    }
 }
 
 namespace Kingdee.BOS.Orm.Metadata.DataEntity
 {
+    using Kingdee.BOS.Orm.DataEntity;
+
+    public class DynamicObjectType
+    {
+        /// <summary>The properties of the type: each field's, and each entry's collection.</summary>
+        public DynamicPropertyCollection Properties { get; } = new DynamicPropertyCollection();
+    }
+
     public class DynamicProperty
     {
         public string Name { get; set; }
         public Type PropertyType { get; set; }
+        public object GetValue(DynamicObject obj) { return obj[Name]; }
     }
 
     public class DynamicPropertyCollection : KeyedCollection<string, DynamicProperty>

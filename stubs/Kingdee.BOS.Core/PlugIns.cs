@@ -65,6 +65,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
         public string FieldKey { get; private set; }
         public int Row { get; private set; }
         public bool IsShowApproved { get; set; }
+        public bool Cancel { get; set; }
         public Kingdee.BOS.Core.CommonFilter.ListRegularFilterParameter ListFilterParameter { get; } = new Kingdee.BOS.Core.CommonFilter.ListRegularFilterParameter();
     }
 
@@ -72,6 +73,15 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
     {
         public CreateNewEntryEventArgs(Kingdee.BOS.Core.Metadata.EntityElement.Entity entity, int row) { Entity = entity; Row = row; }
         public Kingdee.BOS.Core.Metadata.EntityElement.Entity Entity { get; private set; }
+        public int Row { get; private set; }
+    }
+
+    public class BeforeCreateNewEntryEventArgs : EventArgs { }
+
+    public class EntityRowClickEventArgs : EventArgs
+    {
+        public EntityRowClickEventArgs(string key, int row) { Key = key; Row = row; }
+        public string Key { get; private set; }
         public int Row { get; private set; }
     }
 
@@ -147,7 +157,9 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn
         public virtual void AfterLoadData(EventArgs e) { }
         public virtual void BeforeBindData(EventArgs e) { }
         public virtual void AfterBindData(EventArgs e) { }
+        public virtual void BeforeCreateNewEntryRow(BeforeCreateNewEntryEventArgs e) { }
         public virtual void AfterCreateNewEntryRow(CreateNewEntryEventArgs e) { }
+        public virtual void EntityRowDoubleClick(EntityRowClickEventArgs e) { }
         public virtual void ButtonClick(ButtonClickEventArgs e) { }
         public virtual void BarItemClick(BarItemClickEventArgs e) { }
         public virtual void AfterBarItemClick(AfterBarItemClickEventArgs e) { }
@@ -185,6 +197,8 @@ namespace Kingdee.BOS.Core.Bill.PlugIn.Args
 {
     public class BeforeSaveEventArgs : EventArgs
     {
+        public BeforeSaveEventArgs(Kingdee.BOS.Orm.DataEntity.DynamicObject[] objects) { DynamicObjects = objects; }
+        public Kingdee.BOS.Orm.DataEntity.DynamicObject[] DynamicObjects { get; private set; }
         public bool Cancel { get; set; }
     }
 
@@ -198,6 +212,7 @@ namespace Kingdee.BOS.Core.Bill.PlugIn
 
     public abstract class AbstractBillPlugIn : AbstractDynamicFormPlugIn
     {
+        public new Kingdee.BOS.Core.Bill.IBillView View { get { return (Kingdee.BOS.Core.Bill.IBillView)base.View; } }
         public virtual void BeforeSave(BeforeSaveEventArgs e) { }
         public virtual void AfterSave(AfterSaveEventArgs e) { }
     }

@@ -22,9 +22,15 @@ CREATE TABLE T_STK_INSTOCKENTRY (FENTRYID bigint PRIMARY KEY, FID bigint, FSEQ i
 -- business objects (forms) and their print templates (FFORBIDSTATUS 'B': forbidden)
 CREATE TABLE T_META_OBJECTTYPE (FID varchar(100) PRIMARY KEY);
 CREATE TABLE T_META_NOTETEMPLATE (FID varchar(100) PRIMARY KEY, FFORMID varchar(100), FNAME varchar(255), FFORBIDSTATUS char(1) DEFAULT 'A');
-CREATE TABLE T_BD_FLEXAUXPROPERTY (FID bigint PRIMARY KEY, FNUMBER varchar(255));
+CREATE TABLE T_BD_FLEXAUXPROPERTY (FID bigint PRIMARY KEY, FNUMBER varchar(255), FDOCUMENTSTATUS char(1) DEFAULT 'C', FFORBIDDERID bigint DEFAULT 0);
+-- bill types of the forms
+CREATE TABLE T_BAS_BILLTYPE (FBILLTYPEID varchar(100) PRIMARY KEY, FNUMBER varchar(255), FBILLFORMID varchar(100));
 CREATE TABLE T_BD_CUSTOMER (FCUSTID bigint PRIMARY KEY, FNUMBER varchar(255));
 
+-- SQL Server's case-insensitive comparison, for the columns the plug-ins compare to keys written in another case
+CREATE COLLATION K3_CI (provider = icu, locale = 'und-u-ks-level2', deterministic = false);
 -- SQL Server's '+' on text: concatenation
 CREATE FUNCTION K3_TEXTADD(text, text) RETURNS text AS 'SELECT $1 || $2' LANGUAGE SQL IMMUTABLE;
 CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = K3_TEXTADD);
+-- fn_StrSplit: the rows of a list parameter (udt_nvarchartable), read as TABLE(fn_StrSplit(@list, ',', n))
+CREATE FUNCTION fn_StrSplit(text[], varchar, int) RETURNS TABLE(FID text) AS 'SELECT unnest($1)' LANGUAGE SQL IMMUTABLE;
