@@ -94,7 +94,10 @@ namespace K3Host
                 case "f7": View.F7(a[1], Row(a, 3), a.Count > 2 && a[2] != "-" ? a[2] : null); break;
                 case "custom": View.RaiseCustomEvent(a[1], a[2]); break;
                 case "op": View.DoOperation(a[1]); break;
-                case "dblclick": List.DoubleClick(int.Parse(a[1])); break;
+                case "dblclick":
+                    if (a.Count > 2) View.DoubleClickRow(a[2], int.Parse(a[1]));
+                    else List.DoubleClick(int.Parse(a[1]));
+                    break;
                 case "cell": View.ClickCell(a[1], int.Parse(a[2])); break;
                 case "reply":
                     if (!client.Reply(a[1].Equals("yes", StringComparison.OrdinalIgnoreCase))) Console.WriteLine("  no message box is open");

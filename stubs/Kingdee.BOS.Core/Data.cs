@@ -229,7 +229,7 @@ namespace Kingdee.BOS.App.Data
             {
                 var reference = value as DynamicObject ?? LoadReference(bf.LookUpObject.FormId, value ?? 0L);
                 obj[field.PropertyName] = reference;
-                obj[field.PropertyName + "_Id"] = reference == null ? 0L : reference["Id"];
+                obj[field.PropertyName + "_Id"] = reference != null ? reference["Id"] : MetadataStore.Load(bf.LookUpObject.FormId)?.BusinessInfo.GetForm().TextKey == true ? (object)"" : 0L;
                 return;
             }
             obj[field.PropertyName] = value;

@@ -637,7 +637,8 @@ namespace Kingdee.BOS.Core.Engine
         public void SetValue(string key, object value, int row = -1)
         {
             var field = FieldOf(key);
-            var target = Target(field, row) ?? throw new ArgumentException("no row " + row + " for " + key);
+            var target = Target(field, row);
+            if (target == null) return;
             var idName = field is BaseDataField ? field.PropertyName + "_Id" : field.PropertyName;
             if (!initializing)
             {

@@ -18,6 +18,8 @@ namespace Kingdee.BOS.Core.Metadata
         public string Id { get; set; }
         /// <summary>bill, dynamic, list, report or wizard.</summary>
         public string Kind { get; set; }
+        /// <summary>The objects are keyed by text (an empty reference's id is "").</summary>
+        public bool TextKey { get; set; }
         public List<string> PlugIns { get; } = new List<string>();
         public List<string> ListPlugIns { get; } = new List<string>();
         /// <summary>Operation code → its operation service plug-ins.</summary>
@@ -133,7 +135,7 @@ namespace Kingdee.BOS.Core.Metadata
 
         private static FormMetadata Parse(JObject json)
         {
-            var form = new Form { Id = (string)json["id"], Kind = (string)json["kind"] ?? "bill" };
+            var form = new Form { Id = (string)json["id"], Kind = (string)json["kind"] ?? "bill", TextKey = (bool?)json["textKey"] == true };
             var meta = new FormMetadata { ModelTypeId = form.Kind == "bill" ? 100 : 200, Name = new LocaleValue((string)json["name"] ?? form.Id, 2052) };
             form.PlugIns.AddRange(json["plugins"]?.Values<string>() ?? new string[0]);
             form.ListPlugIns.AddRange(json["listPlugins"]?.Values<string>() ?? new string[0]);
@@ -234,6 +236,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
                 case "date": return new DateField();
                 case "org": return new OrgField();
                 case "text": return new TextField();
+                case "billno": return new BillNoField();
                 case "decimal": return new DecimalField();
                 case "check": return new CheckBoxField();
                 case "combo": return new ComboField();
@@ -251,7 +254,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         public string EntityKey { get { return Entity.Key; } }
         public object GetFieldValue(DynamicObject obj) { return obj[PropertyName]; }
         public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty DynamicProperty { get; set; }
-        /// <summary>text, multilang, int, decimal, date, check, combo or base.</summary>
+        /// <summary>text, billno, multilang, int, decimal, qty, date, check, combo, base, org or lot.</summary>
         public string FieldType { get; set; }
         /// <summary>The metadata's default value of a new object.</summary>
         public object Default { get; set; }

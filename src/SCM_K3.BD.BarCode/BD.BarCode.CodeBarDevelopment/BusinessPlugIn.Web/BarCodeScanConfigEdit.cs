@@ -77,6 +77,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     {
                         var srcFieldKey = Convert.ToString(barInfo[0]["FFIELDKEY"]);
                         var fieldName = Convert.ToString(barInfo[0]["FFIELDNAME"]);
+                        View.Model.CreateNewEntryRow("FEntitySourceField");
                         View.Model.SetValue("FSrcFieldKey", srcFieldKey, 0);
                         View.Model.SetValue("FSrcFieldNameL", fieldName, 0);
                         View.Model.SetValue("FSrcIndex", 1, 0);

@@ -163,9 +163,9 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 var authCode = Convert.ToString(this.View.Model.GetValue("FAuthCode"));
                 var FOpTransferScanMode = Convert.ToString(this.View.Model.GetValue("FOpTransferScanMode"));
                 var FPdaScanAndPrint = Convert.ToBoolean(this.View.Model.GetValue("FPdaScanAndPrint"));
-                var FLocaUserFilterSrcMsg = Convert.ToBoolean(this.View.Model.GetValue("FLocaUserFilterSrcMsg "));
+                var FLocaUserFilterSrcMsg = Convert.ToBoolean(this.View.Model.GetValue("FLocaUserFilterSrcMsg"));
                 var FRatios = Convert.ToString(this.View.Model.GetValue("FRatios"));
-                var FCheckEntryQtyRatio = Convert.ToBoolean(this.View.Model.GetValue("FCheckEntryQtyRatio "));
+                var FCheckEntryQtyRatio = Convert.ToBoolean(this.View.Model.GetValue("FCheckEntryQtyRatio"));
                 var dataFormSource = Convert.ToBoolean(this.View.Model.GetValue("FDataFormSource"));
                 var FQueryInventorySet = Convert.ToString(this.View.Model.GetValue("FQueryInventorySet"));
                 var isMatchAuth = Convert.ToBoolean(this.View.Model.GetValue("FIsmatchAuth"));
