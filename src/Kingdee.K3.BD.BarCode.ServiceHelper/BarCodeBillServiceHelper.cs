@@ -35,13 +35,20 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             CreateBillModel model = Fill(ctx, new CreateBillModel(), configId);
             model.TargetFieldList = MetaDataServiceHelper.Load(ctx, model.TargetBillFormId).BusinessInfo.GetFieldList();
             model.IsHavingSource = model.IsCheck || model.SourceBillFormId != model.TargetBillFormId;
-            string sql = @"SELECT E.FFIELDKEY, I.FBARCODEFIELDKEY FROM T_BD_BARCODEITEMENTRY E INNER JOIN T_BD_BARCODEITEM I ON E.FID=I.FID WHERE E.FBILLFORMID=@FBILLFORMID";
-            model.BarCodeFieldKeys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (DynamicObject row in DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, new SqlParam("@FBILLFORMID", KDDbType.String, model.TargetBillFormId)))
-            {
-                model.BarCodeFieldKeys[Convert.ToString(row["FFIELDKEY"])] = Convert.ToString(row["FBARCODEFIELDKEY"]);
-            }
+            model.BarCodeFieldKeys = BarCodeFieldKeys(ctx, model.TargetBillFormId);
             return model;
+        }
+
+        /// <summary>单据字段标识 → 其条码属性的字段标识</summary>
+        private static Dictionary<string, string> BarCodeFieldKeys(Context ctx, string formId)
+        {
+            string sql = @"SELECT E.FFIELDKEY, I.FBARCODEFIELDKEY FROM T_BD_BARCODEITEMENTRY E INNER JOIN T_BD_BARCODEITEM I ON E.FID=I.FID WHERE E.FBILLFORMID=@FBILLFORMID";
+            Dictionary<string, string> keys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (DynamicObject row in DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, new SqlParam("@FBILLFORMID", KDDbType.String, formId)))
+            {
+                keys[Convert.ToString(row["FFIELDKEY"])] = Convert.ToString(row["FBARCODEFIELDKEY"]);
+            }
+            return keys;
         }
 
         private static T Fill<T>(Context ctx, T model, long configId) where T : BarCodeScanConfigModel
@@ -79,7 +86,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
-        /// 下推生成目标单草稿（不保存）：每张源单一张目标单，选中的源单分录各生成一行；同标识字段携带源单值，
+        /// 下推生成目标单草稿（不保存）：每张源单一张目标单，选中的源单分录各生成一行；同标识或映射同一条码属性的字段携带源单值，
         /// 目标单有 FSrcBillId、FSrcEntryId、FSrcBillNo 字段时记下来源
         /// </summary>
         public static DynamicObject[] CreatePushDraftBill(Context ctx, string tgtBillType, Dictionary<string, List<string>> entryIdsByHead, string srcFormId, string tgtFormId,
@@ -89,13 +96,15 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             BusinessInfo tgt = MetaDataServiceHelper.Load(ctx, tgtFormId).BusinessInfo;
             Entity srcEntry = src.GetEntity(srcEntityKey);
             Entity tgtEntry = tgt.Entrys.OfType<EntryEntity>().First();
+            Dictionary<string, string> srcItems = BarCodeFieldKeys(ctx, srcFormId), tgtItems = BarCodeFieldKeys(ctx, tgtFormId);
+            Func<Field, string> sourceKey = f => tgtItems.TryGetValue(f.Key, out string item) ? srcItems.Where(p => StringComparer.OrdinalIgnoreCase.Equals(p.Value, item)).Select(p => p.Key).FirstOrDefault() : null;
             List<DynamicObject> bills = new List<DynamicObject>();
             foreach (var pair in entryIdsByHead)
             {
                 DynamicObject srcBill = BusinessDataServiceHelper.Load(ctx, srcFormId, null, OQLFilter.CreateHeadEntityFilter(src.Entrys[0].EntryPkFieldName + "=" + Convert.ToInt64(pair.Key))).First();
                 DynamicObject bill = new DynamicObject(tgt.Entrys[0].DynamicObjectType);
                 bill["Id"] = 0L;
-                Copy(ctx, src.Entrys[0], srcBill, tgt.Entrys[0], bill);
+                Copy(ctx, src.Entrys[0], srcBill, tgt.Entrys[0], bill, sourceKey);
                 Field billType = tgt.GetField("FBillTypeID");
                 if (billType != null) SetValue(ctx, bill, billType, tgtBillType);
                 var rows = (DynamicObjectCollection)bill[tgtEntry.EntryName];
@@ -103,7 +112,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 {
                     DynamicObject row = new DynamicObject(tgtEntry.DynamicObjectType);
                     row["Id"] = 0L;
-                    Copy(ctx, srcEntry, srcRow, tgtEntry, row);
+                    Copy(ctx, srcEntry, srcRow, tgtEntry, row, sourceKey);
                     Set(ctx, tgt, row, "FSrcBillId", srcBill["Id"]);
                     Set(ctx, tgt, row, "FSrcEntryId", srcRow["Id"]);
                     Set(ctx, tgt, row, "FSrcBillNo", src.GetBillNoField() == null ? null : srcBill[src.GetBillNoField().PropertyName]);
@@ -114,11 +123,12 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             return bills.ToArray();
         }
 
-        private static void Copy(Context ctx, Entity from, DynamicObject source, Entity to, DynamicObject target)
+        private static void Copy(Context ctx, Entity from, DynamicObject source, Entity to, DynamicObject target, Func<Field, string> sourceKey)
         {
-            foreach (Field field in to.Fields)
+            foreach (Field field in to.Fields.Where(f => !(f is BillNoField)))
             {
-                Field same = from.Fields.FirstOrDefault(f => StringComparer.OrdinalIgnoreCase.Equals(f.Key, field.Key));
+                Field same = from.Fields.FirstOrDefault(f => StringComparer.OrdinalIgnoreCase.Equals(f.Key, field.Key))
+                    ?? from.Fields.FirstOrDefault(f => StringComparer.OrdinalIgnoreCase.Equals(f.Key, sourceKey(field)));
                 object value = same == null ? null : same is BaseDataField ? source[same.PropertyName + "_Id"] : source[same.PropertyName];
                 SetValue(ctx, target, field, value);
             }
@@ -145,7 +155,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
 
         /// <summary>
         /// 由目标单（校验模式为源单）的一行生成扫描任务行：任务字段取目标单同标识字段，
-        /// 或映射到同名条码属性的目标字段；来源字段 FSrcBillId、FSrcEntryId、FSrcBillNo
+        /// 或映射到同名条码属性的目标字段；来源字段 FSrcBillId、FSrcEntryId、FSourceBillNo
         /// </summary>
         public static void packTaskEntry(Context ctx, IBillView view, CreateBillModel args, List<Field> taskFields, Dictionary<long, string> srcNos,
             Dictionary<long, DynamicObject> srcBills, DynamicObject tgtBill, DynamicObject tgtEntry, long orgId)
@@ -162,7 +172,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 {
                     case "FSRCBILLID": value = srcBillId; break;
                     case "FSRCENTRYID": value = srcEntryId; break;
-                    case "FSRCBILLNO": value = srcNos.TryGetValue(srcBillId, out string no) ? no : null; break;
+                    case "FSOURCEBILLNO": value = srcNos.TryGetValue(srcBillId, out string no) ? no : null; break;
                     default:
                         string mapped = args.BarCodeFieldKeys.Where(p => StringComparer.OrdinalIgnoreCase.Equals(p.Value, field.Key)).Select(p => p.Key)
                             .FirstOrDefault(k => args.ScanConfigEntryObjs.Any(e => StringComparer.OrdinalIgnoreCase.Equals(Convert.ToString(e["FFieldKey"]), k)));
