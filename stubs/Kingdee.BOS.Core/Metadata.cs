@@ -324,7 +324,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     }
     public class BaseDataPropertyField : Field { }
     public class TextField : Field { }
-    public class BillNoField : Field { }
+    public class BillNoField : TextField { }
     public class MultiLangTextField : Field { }
     public class DecimalField : Field { }
     public class DateTimeField : Field { }
