@@ -154,7 +154,7 @@ namespace Kingdee.BOS.Core.Metadata
                 entity.Key = key;
                 entity.Name = new LocaleValue((string)e["name"] ?? key, 2052);
                 entity.EntryName = (string)e["prop"] ?? (isHead ? null : key);
-                entity.EntityType = isHead ? 0 : e["sub"] != null ? 2 : 1;
+                entity.EntityType = isHead ? 0 : 1;
                 entity.TableName = (string)e["table"];
                 entity.EntryPkFieldName = (string)e["pk"] ?? (isHead ? "FID" : "FENTRYID");
                 entity.DynamicObjectType = isHead ? headType : new DynamicObjectType();
@@ -208,7 +208,7 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
         public LocaleValue Name { get; set; }
         public string TableName { get; set; }
         public string EntryPkFieldName { get; set; }
-        /// <summary>0 the head, 1 an entry, 2 a sub-entry.</summary>
+        /// <summary>0 the head, 1 an entry.</summary>
         public int EntityType { get; set; }
         public List<Field> Fields { get; } = new List<Field>();
         public DynamicObjectType DynamicObjectType { get; set; }
