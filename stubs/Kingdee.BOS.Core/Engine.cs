@@ -681,6 +681,7 @@ namespace Kingdee.BOS.Core.Engine
         public void CreateNewEntryRow(Entity entity, int index)
         {
             var rows = Rows(entity.Key);
+            view.Fire(p => p.BeforeCreateNewEntryRow(new BeforeCreateNewEntryEventArgs()));
             var row = new DynamicObject(entity.DynamicObjectType);
             row["Id"] = 0L;
             foreach (var f in entity.Fields) DataStore.SetFieldValue(row, f, null);

@@ -168,11 +168,7 @@ namespace Kingdee.BOS.Core.Metadata
                 {
                     var type = (string)f["type"] ?? "text";
                     Field field = Field.Create(type);
-                    if (field is BaseDataField bf)
-                    {
-                        bf.LookUpObject = new LookUpObject { FormId = (string)f["lookup"] };
-                        bf.OrgFieldKey = (string)f["orgField"];
-                    }
+                    if (field is BaseDataField bf) bf.LookUpObject = new LookUpObject { FormId = (string)f["lookup"] };
                     field.Key = (string)f["key"];
                     field.Name = new LocaleValue((string)f["name"] ?? field.Key, 2052);
                     field.PropertyName = (string)f["prop"] ?? ((bool?)e["keyProps"] == true ? field.Key : field.Key.Substring(1));
@@ -232,7 +228,6 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
             {
                 case "base": return new BaseDataField();
                 case "qty": return new QtyField();
-                case "lot": return new LotField();
                 case "date": return new DateField();
                 case "org": return new OrgField();
                 case "text": return new TextField();
@@ -254,7 +249,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         public string EntityKey { get { return Entity.Key; } }
         public object GetFieldValue(DynamicObject obj) { return obj[PropertyName]; }
         public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty DynamicProperty { get; set; }
-        /// <summary>text, billno, multilang, int, decimal, qty, date, check, combo, base, org or lot.</summary>
+        /// <summary>text, billno, multilang, int, decimal, qty, date, check, combo, base or org.</summary>
         public string FieldType { get; set; }
         /// <summary>The metadata's default value of a new object.</summary>
         public object Default { get; set; }
