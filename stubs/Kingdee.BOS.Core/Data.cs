@@ -173,7 +173,7 @@ namespace Kingdee.BOS.App.Data
                 {
                     foreach (var file in Directory.GetFiles(dir, "*.sql").OrderBy(f => f, StringComparer.Ordinal))
                     {
-                        new NpgsqlCommand(File.ReadAllText(file), conn).ExecuteNonQuery();
+                        new NpgsqlCommand(System.IO.File.ReadAllText(file), conn).ExecuteNonQuery();
                     }
                 }
             }
@@ -523,7 +523,11 @@ namespace Kingdee.BOS.Core
     /// <summary>A row of a data entity with its entity.</summary>
     public class ExtendedDataEntity
     {
+        public ExtendedDataEntity() { }
+        public ExtendedDataEntity(DynamicObject dataEntity, int dataEntityIndex, int rowIndex) { DataEntity = dataEntity; DataEntityIndex = dataEntityIndex; RowIndex = rowIndex; }
         public DynamicObject DataEntity { get; set; }
+        public int DataEntityIndex { get; set; }
+        public int RowIndex { get; set; }
         public object this[string name] { get { return DataEntity[name]; } }
     }
 
@@ -537,7 +541,7 @@ namespace Kingdee.BOS.Core
             foreach (var entity in info.Entrys)
             {
                 rows[entity.Key] = objects.SelectMany(o => entity is HeadEntity ? new[] { o } : ((DynamicObjectCollection)o[entity.EntryName]).AsEnumerable())
-                    .Select(o => new ExtendedDataEntity { DataEntity = o }).ToList();
+                    .Select((o, i) => new ExtendedDataEntity { DataEntity = o, RowIndex = i }).ToList();
             }
         }
 

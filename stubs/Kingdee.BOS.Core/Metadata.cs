@@ -119,9 +119,9 @@ namespace Kingdee.BOS.Core.Metadata
             lock (cache)
             {
                 if (cache.TryGetValue(formId, out var meta)) return meta;
-                var file = new[] { "metadata", Path.Combine("stubs", "metadata") }.Select(d => Path.Combine(Root, d, formId + ".json")).FirstOrDefault(File.Exists);
+                var file = new[] { "metadata", Path.Combine("stubs", "metadata") }.Select(d => Path.Combine(Root, d, formId + ".json")).FirstOrDefault(System.IO.File.Exists);
                 if (file == null) return null;
-                meta = Parse(JObject.Parse(File.ReadAllText(file)));
+                meta = Parse(JObject.Parse(System.IO.File.ReadAllText(file)));
                 cache[formId] = meta;
                 return meta;
             }
