@@ -92,7 +92,7 @@ namespace K3Host
                 case "entrybar": View.ClickEntryBarItem(a[1]); break;
                 case "button": View.ClickButton(a[1]); break;
                 case "f7": View.F7(a[1], Row(a, 3), a.Count > 2 && a[2] != "-" ? a[2] : null); break;
-                case "custom": View.RaiseCustomEvent(a[1], a[2]); break;
+                case "custom": View.RaiseCustomEvent(a[1], a[2], false, a.Count > 3 ? string.Join(" ", a.Skip(3)) : null); break;
                 case "op": View.DoOperation(a[1]); break;
                 case "dblclick":
                     if (a.Count > 2) View.DoubleClickRow(a[2], int.Parse(a[1]));

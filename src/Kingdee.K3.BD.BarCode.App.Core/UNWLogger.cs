@@ -13,12 +13,22 @@ namespace Kingdee.K3.BD.BarCode.App.Core
 
         public static void Info(Context ctx, string title, string message)
         {
+            Write("INFO", title, message);
+        }
+
+        public static void Error(Context ctx, string title, string message, Exception ex)
+        {
+            Write("ERROR", title, message + Environment.NewLine + ex);
+        }
+
+        internal static void Write(string level, string title, string message)
+        {
             string folder = Environment.GetEnvironmentVariable("K3_LOG") ?? Path.Combine(Path.GetTempPath(), "K3Cloud", "Log");
             lock (locker)
             {
                 Directory.CreateDirectory(folder);
                 File.AppendAllText(Path.Combine(folder, "UNW" + DateTime.Now.ToString("yyyyMMdd") + ".log"),
-                    string.Format("{0:yyyy-MM-dd HH:mm:ss} INFO {1}{2}{3}", DateTime.Now, title, message, Environment.NewLine));
+                    string.Format("{0:yyyy-MM-dd HH:mm:ss} {1} {2}{3}{4}", DateTime.Now, level, title, message, Environment.NewLine));
             }
         }
     }

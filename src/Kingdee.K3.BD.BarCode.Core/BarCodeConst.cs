@@ -30,5 +30,12 @@ namespace Kingdee.K3.BD.BarCode.Core
             { "STK_StockConvert", "3" },
             { "STK_LOTADJUST", "3" }
         };
+
+        /// <summary>
+        /// 分录主字段不是物料的单据：其主字段的条码项（两种写法）；其余单据取物料条码项
+        /// </summary>
+        public static readonly Dictionary<string, string> FORMIDTOENTRYMAINFIELD = new Dictionary<string, string>();
+
+        public static readonly Dictionary<string, string> FORMIDTOENTRYMAINFIELD2 = new Dictionary<string, string>();
     }
 }

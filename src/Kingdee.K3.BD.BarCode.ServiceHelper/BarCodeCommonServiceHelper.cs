@@ -36,6 +36,78 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         /// <summary>
         /// 单据名称只能选择设置了条码属性的单据
         /// </summary>
+        /// <summary>
+        /// 组织、用户、辅助属性策略下的标签模板：未另设这些策略时即单据的全部有效模板
+        /// </summary>
+        public static List<EnumItem> GetValidNoteTemplatesByBillId_Org(Context ctx, string formId) { return GetValidNoteTemplatesByBillId(ctx, formId); }
+
+        public static List<EnumItem> GetValidNoteTemplatesByBillId_User(Context ctx, string formId) { return GetValidNoteTemplatesByBillId(ctx, formId); }
+
+        public static List<EnumItem> GetValidNoteTemplatesByBillId_Assist(Context ctx, string formId, string assistId) { return GetValidNoteTemplatesByBillId(ctx, formId); }
+
+        /// <summary>
+        /// 客户策略（BD_BarCodeTemplateCustPolicy）中该客户的有效标签模板
+        /// </summary>
+        public static List<EnumItem> GetValidNoteTemplatesByBillId_Customer(Context ctx, string formId, long custId)
+        {
+            var custTemplates = DBUtils.ExecuteDynamicObject(ctx, @"SELECT E.FBARCODEMODEL FROM T_BD_TEMPLCUSTPOLICYENTRY E
+                INNER JOIN T_BD_TEMPLATECUSTPOLICY H ON H.FID=E.FID WHERE H.FCUSTOMER=@cust ORDER BY E.FSEQ", null, null, CommandType.Text,
+                new SqlParam("@cust", KDDbType.Int64, custId)).Select(t => Convert.ToString(t["FBARCODEMODEL"])).ToList();
+            return GetValidNoteTemplatesByBillId(ctx, formId).Where(t => custTemplates.Contains(t.Value)).ToList();
+        }
+
+        /// <summary>
+        /// 条码规则中条码项对应到源单的字段：条码字段 → 源单字段（基础资料子属性为 "字段^子字段"）
+        /// </summary>
+        public static Dictionary<string, string> GetBarCodeItemFieldDic(Context ctx, string formId, long ruleId)
+        {
+            string sql = @"SELECT T.FBARCODEFIELDKEY, E.FFIELDKEY FROM T_BD_BARCODERULEENTRY R
+                INNER JOIN T_BD_BARCODEITEM T ON T.FID=R.FBARCODEPROPERTYID
+                INNER JOIN T_BD_BARCODEITEMENTRY E ON E.FID=T.FID AND E.FBILLFORMID=@formId
+                WHERE R.FID=@ruleId AND E.FFIELDKEY<>'' ORDER BY R.FSEQ";
+            var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var row in DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text,
+                new SqlParam("@formId", KDDbType.String, formId), new SqlParam("@ruleId", KDDbType.Int64, ruleId)))
+            {
+                string key = Convert.ToString(row["FBARCODEFIELDKEY"]);
+                if (!map.ContainsKey(key)) map[key] = Convert.ToString(row["FFIELDKEY"]);
+            }
+            return map;
+        }
+
+        /// <summary>
+        /// 字段取值规则：其编码 → 内码（其条码项的字段对应并入条码规则的）
+        /// </summary>
+        public static Dictionary<string, long> GetFieldRules(Context ctx, long fieldRuleId)
+        {
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT FID, FNUMBER FROM T_BD_BARCODERULE WHERE FID=@id", null, null, CommandType.Text,
+                new SqlParam("@id", KDDbType.Int64, fieldRuleId)).ToDictionary(r => Convert.ToString(r["FNUMBER"]), r => Convert.ToInt64(r["FID"]));
+        }
+
+        /// <summary>
+        /// 源单默认的条码规则：适用该单据的第一个规则（0 为无）
+        /// </summary>
+        public static long GetDefRuleIdbyFormId(Context ctx, string formId)
+        {
+            return DBUtils.ExecuteScalar<long>(ctx, "SELECT MIN(FID) FROM T_BD_BARCODERULETOBILL WHERE FBILLID=@formId", 0L, new SqlParam("@formId", KDDbType.String, formId));
+        }
+
+        /// <summary>
+        /// 默认的包装条码规则（0 为无）
+        /// </summary>
+        public static long GetDefaultPackageRule(Context ctx)
+        {
+            return DBUtils.ExecuteScalar<long>(ctx, "SELECT MIN(FID) FROM T_BD_BARCODERULE WHERE FISDEFAULTPACKRULE=1", 0L);
+        }
+
+        /// <summary>
+        /// 即时库存行作为条码打印的源单数据包
+        /// </summary>
+        public static DynamicObject[] GetInventoryDatas(Context ctx, DynamicObject[] inventoryRows)
+        {
+            return inventoryRows;
+        }
+
         public static void GetBarCodeBillFilter(Context ctx, BaseDataField field)
         {
             field.Filter = "FID IN (SELECT FBILLFORMID FROM T_BD_BARCODEITEMENTRY)";

@@ -7,7 +7,9 @@ using Newtonsoft.Json;
 
 namespace Kingdee.BOS
 {
-    public enum KDDbType { String, Int64, udt_nvarchartable }
+    public enum KDDbType { String, Int32, Int64, DateTime, udt_nvarchartable, udt_inttable }
+
+    public enum DatabaseType { MS_SQL_Server, Oracle }
 
     public class SqlParam
     {
@@ -27,6 +29,11 @@ namespace Kingdee.BOS
     {
         public OrganizationInfo CurrentOrganizationInfo { get; set; } = new OrganizationInfo();
         public CultureInfo UserLocale { get; set; } = new CultureInfo(2052);
+        public long UserId { get; set; } = 1;
+        /// <summary>The client's address.</summary>
+        public string IpAddress { get; set; } = "127.0.0.1";
+        /// <summary>The SQL the platform speaks (the stand-in database takes the T-SQL forms the plug-ins write).</summary>
+        public DatabaseType DatabaseType { get { return DatabaseType.MS_SQL_Server; } }
     }
 
     /// <summary>A text of the user's language; it is written to JSON as its text.</summary>
@@ -59,7 +66,7 @@ namespace Kingdee.BOS
 
 namespace Kingdee.BOS.Resource
 {
-    public enum SubSystemType { FIN, BASE, SCM, BD }
+    public enum SubSystemType { FIN, BASE, SCM, BD, SCMC }
 
     public static class ResManager
     {
@@ -83,8 +90,15 @@ namespace Kingdee.BOS.Util
 
     public static class ObjectUtils
     {
-        public static bool IsNullOrEmpty(object o) { return o == null || o is DBNull || (o is string s && s.Length == 0); }
-        public static bool IsNullOrEmptyOrWhiteSpace(object o) { return IsNullOrEmpty(o) || string.IsNullOrWhiteSpace(Convert.ToString(o)); }
+        public static bool IsNullOrEmpty(this object o) { return o == null || o is DBNull || (o is string s && s.Length == 0); }
+        public static bool IsNullOrEmptyOrWhiteSpace(this object o) { return IsNullOrEmpty(o) || string.IsNullOrWhiteSpace(Convert.ToString(o)); }
+        public static string Object2String(object o) { return o == null || o is DBNull ? "" : Convert.ToString(o); }
+    }
+
+    public static class DynamicObjectUtils
+    {
+        /// <summary>Whether the object's type has the property.</summary>
+        public static bool Contains(this Kingdee.BOS.Orm.DataEntity.DynamicObject obj, string name) { return obj.DynamicObjectType.Properties.Contains(name); }
     }
 
     public static class ListUtils
@@ -104,6 +118,8 @@ namespace Kingdee.BOS.JSON
     {
         public void Put(string key, object value) { this[key] = value; }
         public object Get(string key) { return TryGetValue(key, out var v) ? v : null; }
+        public T GetValue<T>(string key, T defaultValue) { var v = Get(key); return v == null ? defaultValue : (T)System.Convert.ChangeType(v is Newtonsoft.Json.Linq.JValue j ? j.Value : v, typeof(T)); }
+        public static JSONObject Parse(string json) { return JsonConvert.DeserializeObject<JSONObject>(json); }
         public override string ToString() { return JsonConvert.SerializeObject(this); }
     }
 

@@ -23,6 +23,11 @@ namespace Kingdee.BOS.App.Data
             return Database.Execute(strSQL);
         }
 
+        public static int Execute(Context ctx, string strSQL, List<SqlParam> paramList)
+        {
+            return Database.Execute(strSQL, paramList);
+        }
+
         /// <summary>The first column of the first row, or the default when there is none.</summary>
         public static T ExecuteScalar<T>(Context ctx, string strSQL, T defaultValue, params SqlParam[] paramList)
         {
@@ -72,6 +77,7 @@ namespace Kingdee.BOS.App.Data
         /// <summary>Translates KSQL (SQL Server-like) into PostgreSQL; text literals are left as they are.</summary>
         public static string Translate(string sql)
         {
+            sql = Regex.Replace(sql, @"\bIF\s+NOT\s+EXISTS\s*\(\s*SELECT\s+1\s+FROM\s+KSQL_USERTABLES\s+WHERE\s+KSQL_TABNAME\s*=\s*'(\w+)'\s*\)\s*CREATE\s+TABLE\s+\1\b", "CREATE TABLE IF NOT EXISTS $1", RegexOptions.IgnoreCase);
             var parts = Regex.Split(sql, "('(?:[^']|'')*')");
             for (int i = 0; i < parts.Length; i += 2)
             {
@@ -106,6 +112,11 @@ namespace Kingdee.BOS.App.Data
                 if (p.DbType == KDDbType.udt_nvarchartable)
                 {
                     cmd.Parameters.Add(new NpgsqlParameter(p.Name.TrimStart('@'), NpgsqlDbType.Array | NpgsqlDbType.Text) { Value = ((System.Collections.IEnumerable)p.Value).Cast<object>().Select(Convert.ToString).ToArray() });
+                    continue;
+                }
+                if (p.DbType == KDDbType.udt_inttable)
+                {
+                    cmd.Parameters.Add(new NpgsqlParameter(p.Name.TrimStart('@'), NpgsqlDbType.Array | NpgsqlDbType.Bigint) { Value = ((System.Collections.IEnumerable)p.Value).Cast<object>().Select(Convert.ToInt64).ToArray() });
                     continue;
                 }
                 bool asText = p.Value == null || p.DbType == KDDbType.String;
@@ -347,10 +358,32 @@ namespace Kingdee.BOS.ServiceHelper
             }
         }
 
+        public static DynamicObject[] Load(Context ctx, object[] pks, DynamicObjectType type)
+        {
+            return pks.Select(pk => LoadSingle(ctx, pk, type)).Where(o => o != null).ToArray();
+        }
+
+        public static DynamicObject[] Load(Context ctx, DynamicObjectType type, object filter) { return DataStore.Load(FormOf(type)).ToArray(); }
+
+        public static DynamicObject LoadSingle(Context ctx, object pk, BusinessInfo info) { return LoadSingle(ctx, pk, info.GetDynamicObjectType()); }
+
+        /// <summary>Saves the object as the form's Save operation does (no operation plug-ins).</summary>
+        public static void Save(Context ctx, BusinessInfo info, DynamicObject obj, Kingdee.BOS.Orm.OperateOption option = null, string operationNumber = "")
+        {
+            DataStore.Save(info, obj);
+        }
+
+        public static void Save(Context ctx, DynamicObject obj) { Save(ctx, FormOf(obj.DynamicObjectType), obj); }
+
+        private static BusinessInfo FormOf(DynamicObjectType type)
+        {
+            return MetadataStore.FormIds().Select(id => MetadataStore.Load(id).BusinessInfo).First(i => i.Entrys[0].DynamicObjectType == type);
+        }
+
         /// <summary>The object of the form whose head has this type, by its key.</summary>
         public static DynamicObject LoadSingle(Context ctx, object pk, DynamicObjectType type)
         {
-            var info = MetadataStore.FormIds().Select(id => MetadataStore.Load(id).BusinessInfo).First(i => i.Entrys[0].DynamicObjectType == type);
+            var info = FormOf(type);
             return DataStore.Load(info, info.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, pk)).FirstOrDefault();
         }
 
@@ -475,6 +508,12 @@ namespace Kingdee.BOS.ServiceHelper
         {
             return new PermissionAuthResult { Passed = true };
         }
+
+        /// <summary>The organisations where the user holds the permission: all.</summary>
+        public static List<long> GetPermissionOrg(Context ctx, BusinessObject bo, string permissionItemId)
+        {
+            return Database.Query("SELECT FORGID FROM T_ORG_ORGANIZATIONS").Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).ToList();
+        }
     }
 }
 
@@ -484,6 +523,8 @@ namespace Kingdee.BOS.Contracts
     {
         /// <summary>Count new keys for a table.</summary>
         long[] GetSequenceInt64(Context ctx, string tableName, int count);
+        /// <summary>Gives the objects without a key a new one.</summary>
+        void AutoSetPrimaryKey(Context ctx, DynamicObject[] objects, DynamicObjectType type);
     }
 }
 
@@ -498,6 +539,10 @@ namespace Kingdee.BOS.App
         private class DBService : IDBService
         {
             public long[] GetSequenceInt64(Context ctx, string tableName, int count) { return Enumerable.Range(0, count).Select(i => Database.NextId()).ToArray(); }
+            public void AutoSetPrimaryKey(Context ctx, DynamicObject[] objects, DynamicObjectType type)
+            {
+                foreach (var obj in objects.Where(o => Convert.ToInt64(o["Id"] ?? 0L) == 0)) obj["Id"] = Database.NextId();
+            }
         }
 
         public static T GetService<T>() where T : class

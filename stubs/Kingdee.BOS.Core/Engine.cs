@@ -37,6 +37,13 @@ namespace Kingdee.BOS.Core
         {
             ((Engine.FormView)view).RaiseCustomEvent(key, eventName, true);
         }
+
+        /// <summary>Shows a progress form while a task runs; the stand-in's client writes its caption.</summary>
+        public static DynamicFormShowParameter ShowProcessForm(IDynamicFormView view, Action<FormResult> closed, bool showRate, string caption)
+        {
+            ((Engine.FormView)view).Client.Write("progress " + caption);
+            return new DynamicFormShowParameter { FormId = "BOS_ProcessForm", PageId = Guid.NewGuid().ToString() };
+        }
     }
 }
 
@@ -57,6 +64,8 @@ namespace Kingdee.BOS.Core.Engine
 
         public Context Context { get; private set; }
         public List<string> Log { get; } = new List<string>();
+        /// <summary>The forms open in this client by page id.</summary>
+        internal Dictionary<string, FormView> Views { get; } = new Dictionary<string, FormView>();
         public Action<string> Output { get; set; }
 
         public void Write(string line)
@@ -195,6 +204,7 @@ namespace Kingdee.BOS.Core.Engine
             Client = client;
             BusinessInfo = meta.BusinessInfo;
             OpenParameter = param;
+            client.Views[param.PageId] = this;
             Model = new FormModel(this);
             foreach (var name in plugIns)
             {
@@ -304,16 +314,16 @@ namespace Kingdee.BOS.Core.Engine
             }
         }
 
-        public void RaiseCustomEvent(string key, string eventName, bool fromServer = false)
+        public void RaiseCustomEvent(string key, string eventName, bool fromServer = false, string eventArgs = null)
         {
             if (fromServer) Client.Write("client event " + key + " " + eventName);
-            var e = new CustomEventsArgs(eventName);
+            var e = new CustomEventsArgs(key, eventName, eventArgs);
             Fire(p => p.CustomEvents(e));
         }
 
         public virtual void ClickCell(string fieldKey, int row)
         {
-            Model.Focus(BusinessInfo.GetField(fieldKey)?.Entity, row);
+            Model.Focus(BusinessInfo.GetField(fieldKey)?.Entity, row, fieldKey);
             var e = new EntryButtonCellClickEventArgs(fieldKey);
             Fire(p => p.EntryButtonCellClick(e));
         }
@@ -450,6 +460,12 @@ namespace Kingdee.BOS.Core.Engine
         public virtual void Refresh() { }
         public void UpdateView() { }
         public void UpdateView(string key) { }
+        public void UpdateView(string key, int row) { }
+        public IDynamicFormView GetView(string pageId) { return pageId != null && Client.Views.TryGetValue(pageId, out var v) && !v.IsClosed ? v : null; }
+        public Control GetMainBarItem(string barItemKey) { return GetControl(barItemKey); }
+        public void ShowNotificationMessage(string msg) { Client.Write("notification: " + msg); }
+        public void SendDynamicFormAction(IDynamicFormView view) { }
+        public void SetEnabled(Entity entity, object controlKey, bool enabled) { GetControl(entity.Key).Enabled = enabled; }
         public void SetFormTitle(LocaleValue title) { Client.Write("title " + title); }
         public void SetInnerTitle(LocaleValue title) { Client.Write("inner title " + title); }
 
@@ -589,10 +605,16 @@ namespace Kingdee.BOS.Core.Engine
         public object GetPKValue() { return DataObject?["Id"]; }
 
         /// <summary>Gives an entry row the focus.</summary>
-        internal void Focus(Entity entity, int row)
+        internal void Focus(Entity entity, int row, string fieldKey = null)
         {
             if (entity is EntryEntity) currentRows[entity.Key] = Math.Max(row, 0);
+            if (entity is EntryEntity && fieldKey != null) currentFields[entity.Key] = fieldKey;
         }
+
+        private readonly Dictionary<string, string> currentFields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public string GetEntryCurrentFieldKey(string entityKey) { return currentFields.TryGetValue(entityKey, out var key) ? key : null; }
+        public BusinessInfo BillBusinessInfo { get { return BusinessInfo; } }
+        public void Save() { view.DoOperation("Save"); }
 
         public int GetEntryCurrentRowIndex(string entityKey) { return currentRows.TryGetValue(entityKey, out var row) ? row : 0; }
 
@@ -628,7 +650,7 @@ namespace Kingdee.BOS.Core.Engine
             return field == null ? DataObject?[key] : GetValue(field, row);
         }
 
-        public object GetValue(Field field, int row)
+        public object GetValue(Field field, int row = -1)
         {
             return field == null ? null : Target(field, row)?[field.PropertyName];
         }

@@ -16,9 +16,12 @@ namespace Kingdee.BOS.Core.DynamicForm
     public enum MessageBoxResult { Yes, No }
     public enum MessageBoxType { Notice, Error, Advise }
 
+    public enum OpenType { Default }
+
     public class OpenStyle
     {
         public ShowType ShowType { get; set; }
+        public OpenType OpenType { get; set; }
         public string TagetKey { get; set; }
     }
 
@@ -45,6 +48,8 @@ namespace Kingdee.BOS.Core.DynamicForm
         public string PageId { get; set; }
         public OperationStatus Status { get; set; }
         public object PkValue { get; set; }
+        /// <summary>The sub-system the form was opened from.</summary>
+        public string SubSystemId { get; set; }
         public Dictionary<string, object> CustomParams { get; } = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         public object GetCustomParameter(string key) { return CustomParams.TryGetValue(key, out var v) ? v : null; }
     }
@@ -87,14 +92,19 @@ namespace Kingdee.BOS.Core.DynamicForm
     public interface IDynamicFormModel
     {
         BusinessInfo BusinessInfo { get; }
+        BusinessInfo BillBusinessInfo { get; }
         DynamicObject DataObject { get; }
+        /// <summary>Saves the bill as its Save operation does.</summary>
+        void Save();
+        /// <summary>The field of the entry that has the focus.</summary>
+        string GetEntryCurrentFieldKey(string entityKey);
         DynamicFormOpenParameter OpenParameter { get; }
         Context Context { get; }
         /// <summary>Whether the data changed since it was saved (the plug-ins reset it).</summary>
         bool DataChanged { get; set; }
         object GetPKValue();
         object GetValue(string key, int row = -1);
-        object GetValue(Field field, int row);
+        object GetValue(Field field, int row = -1);
         void SetValue(string key, object value, int row = -1);
         void SetItemValueByID(string key, object id, int row);
         void SetItemValueByNumber(string key, string number, int row);
@@ -120,6 +130,7 @@ namespace Kingdee.BOS.Core.DynamicForm
     public interface IStyleManager
     {
         void SetEnabled(string key, object controlKey, bool enabled);
+        void SetEnabled(Entity entity, object controlKey, bool enabled);
     }
 
     public interface IDynamicFormView
@@ -156,6 +167,14 @@ namespace Kingdee.BOS.Core.DynamicForm
         void Refresh();
         void UpdateView();
         void UpdateView(string key);
+        void UpdateView(string key, int row);
+        /// <summary>A form this client has open, by its page id (null when none).</summary>
+        IDynamicFormView GetView(string pageId);
+        /// <summary>An item of the form's main toolbar.</summary>
+        Control GetMainBarItem(string barItemKey);
+        void ShowNotificationMessage(string msg);
+        /// <summary>Sends what another form did to the client.</summary>
+        void SendDynamicFormAction(IDynamicFormView view);
         void SetFormTitle(LocaleValue title);
         void SetInnerTitle(LocaleValue title);
         void Close();
@@ -203,11 +222,29 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
             get { return enabled; }
             set { enabled = value; Log?.Invoke("enabled " + Key + " = " + (value ? "true" : "false")); }
         }
+
+        public bool Visible
+        {
+            get { return visible; }
+            set { visible = value; Log?.Invoke("visible " + Key + " = " + (value ? "true" : "false")); }
+        }
+        private bool visible = true;
     }
 
     public class FieldEditor : Control { }
 
-    public class EntryGrid : Control { }
+    public class EntryGrid : Control
+    {
+        /// <summary>The rows the user selected (the host's selectrows command).</summary>
+        public int[] SelectedRows { get; set; } = new int[0];
+        public int[] GetSelectedRows() { return SelectedRows; }
+        public void SetForecolor(string fieldKey, string color, int row) { Log?.Invoke("forecolor " + fieldKey + "[" + row + "] = " + color); }
+    }
+
+    public class TabControl : Control
+    {
+        public int SelectedIndex { get; set; }
+    }
 
     /// <summary>A combo box; its items are written to the view's log.</summary>
     public class ComboFieldEditor : FieldEditor
@@ -276,6 +313,9 @@ namespace Kingdee.BOS.Core.List
         /// <summary>The key of the entry row (a list of entry rows).</summary>
         public string EntryPrimaryKeyValue { get; set; }
         public object DataRow { get; set; }
+        /// <summary>The entry the row key belongs to.</summary>
+        public string EntryEntityKey { get; set; }
+        public Dictionary<string, string> FieldValues { get; } = new Dictionary<string, string>();
         public string BillNo { get; set; }
         public bool Selected { get; set; }
     }
@@ -296,6 +336,7 @@ namespace Kingdee.BOS.Core.List
         public bool IsShowUsed { get; set; }
         public bool IsShowApproved { get; set; }
         public bool IsShowFilter { get; set; } = true;
+        public bool IsIsolationOrg { get; set; }
         public ListRegularFilterParameter ListFilterParameter { get; set; } = new ListRegularFilterParameter();
     }
 }

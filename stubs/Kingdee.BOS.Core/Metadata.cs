@@ -25,6 +25,8 @@ namespace Kingdee.BOS.Core.Metadata
         /// <summary>Operation code → its operation service plug-ins.</summary>
         public Dictionary<string, List<string>> Operations { get; } = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         public Type GetPkFieldType() { return typeof(object); }
+        public string PkFieldName { get { return "FID"; } }
+        public EnumPkFieldType PkFieldType { get { return TextKey ? EnumPkFieldType.String : EnumPkFieldType.Long; } }
         public LinkSet LinkSet { get; } = new LinkSet();
     }
 
@@ -55,6 +57,24 @@ namespace Kingdee.BOS.Core.Metadata
         public EntryEntity GetEntryEntity(string key) { return GetEntity(key) as EntryEntity; }
         public Field GetField(string key) { return GetFieldList().FirstOrDefault(f => string.Equals(f.Key, key, StringComparison.OrdinalIgnoreCase)); }
         public List<Field> GetFieldList() { return Entrys.SelectMany(e => e.Fields).ToList(); }
+        public Entity GetEntity(int index) { return Entrys[index]; }
+        public bool ContainsKey(string key) { return GetField(key) != null || GetEntity(key) != null; }
+        /// <summary>The head's type.</summary>
+        public DynamicObjectType GetDynamicObjectType() { return Entrys[0].DynamicObjectType; }
+    }
+
+    public enum EnumPkFieldType { String, Int, Long }
+
+    /// <summary>Entity.EntityType values.</summary>
+    public static class EntityType
+    {
+        public const int Main = 0;
+    }
+
+    /// <summary>The items of a combo field.</summary>
+    public class EnumObject
+    {
+        public List<EnumItem> Items { get; } = new List<EnumItem>();
     }
 
     public class FormMetadata
@@ -145,7 +165,7 @@ namespace Kingdee.BOS.Core.Metadata
             }
             var info = new BusinessInfo();
             info.SetForm(form);
-            var headType = new DynamicObjectType();
+            var headType = new DynamicObjectType { Name = form.Id };
             foreach (JObject e in json["entities"])
             {
                 bool isHead = info.Entrys.Count == 0;
@@ -157,11 +177,11 @@ namespace Kingdee.BOS.Core.Metadata
                 entity.EntityType = isHead ? 0 : 1;
                 entity.TableName = (string)e["table"];
                 entity.EntryPkFieldName = (string)e["pk"] ?? (isHead ? "FID" : "FENTRYID");
-                entity.DynamicObjectType = isHead ? headType : new DynamicObjectType();
+                entity.DynamicObjectType = isHead ? headType : new DynamicObjectType { Name = entity.EntryName };
                 if (!isHead)
                 {
                     entity.SeqFieldKey = "FSeq";
-                    entity.DynamicProperty = new DynamicProperty { Name = entity.EntryName, PropertyType = typeof(DynamicObjectCollection) };
+                    entity.DynamicProperty = new DynamicProperty { Name = entity.EntryName, PropertyType = typeof(DynamicObjectCollection), ItemType = entity.DynamicObjectType };
                     headType.Properties.Add(entity.DynamicProperty);
                 }
                 foreach (JObject f in e["fields"] ?? new JArray())
@@ -214,7 +234,10 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
 
     public class EntryEntity : Entity { }
 
-    public class SubEntryEntity : EntryEntity { }
+    public class SubEntryEntity : EntryEntity
+    {
+        public Entity ParentEntity { get; set; }
+    }
 }
 
 namespace Kingdee.BOS.Core.Metadata.FieldElement
@@ -246,7 +269,14 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         /// <summary>The table column; null for a field that is not stored.</summary>
         public string FieldName { get; set; }
         public Entity Entity { get; set; }
-        public string EntityKey { get { return Entity.Key; } }
+        public string EntityKey { get { return Entity?.Key ?? entityKey; } set { entityKey = value; } }
+        private string entityKey;
+        public bool MustInput { get; set; }
+        public bool IsMustInput() { return MustInput; }
+        public string TableName { get { return Entity?.TableName; } }
+        public int Tabindex { get; set; }
+        /// <summary>The field that holds the form the value refers to.</summary>
+        public Field ControlField { get; set; }
         public object GetFieldValue(DynamicObject obj) { return obj[PropertyName]; }
         public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty DynamicProperty { get; set; }
         /// <summary>text, billno, multilang, int, decimal, qty, date, check, combo, base or org.</summary>
@@ -290,6 +320,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     public class LookUpObject
     {
         public string FormId { get; set; }
+        public string Name { get { return FormId; } }
         public string TableName { get { return MetadataStore.Load(FormId).BusinessInfo.Entrys[0].TableName; } }
         public string PkFieldName { get { return MetadataStore.Load(FormId).BusinessInfo.Entrys[0].EntryPkFieldName; } }
     }
@@ -297,6 +328,9 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     public class BaseDataField : Field
     {
         public LookUpObject LookUpObject { get; set; }
+        /// <summary>The property that holds the id ("Prop_Id").</summary>
+        public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty RefIDDynamicProperty { get { return new Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty { Name = PropertyName + "_Id" }; } }
+        public Field NumberProperty { get { return new Field { PropertyName = "Number" }; } }
         /// <summary>The organisation field whose organisation the data belong to.</summary>
         public string OrgFieldKey { get; set; }
         public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicObjectType RefFormDynamicObjectType { get { return MetadataStore.Load(LookUpObject.FormId).BusinessInfo.Entrys[0].DynamicObjectType; } }
@@ -310,13 +344,17 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         public bool IsMainOrgField() { return IsMain; }
     }
     public class QtyField : DecimalField { }
-    public class LotField : BaseDataField { }
-    public class DateField : DateTimeField { }
-    public class ItemClassField : Field
+    public class LotField : BaseDataField
     {
-        /// <summary>The field that holds the form the value refers to.</summary>
-        public Field ControlField { get; set; }
+        public enum Enum_InputModel { Input = 0, LookUp = 1 }
+        public Enum_InputModel InputModel { get; set; } = Enum_InputModel.LookUp;
+        /// <summary>The property that holds the typed lot number.</summary>
+        public string TextPropertyName { get { return PropertyName + "_Text"; } }
     }
+    public class MulBaseDataField : BaseDataField { }
+    public class GroupField : BaseDataField { }
+    public class DateField : DateTimeField { }
+    public class ItemClassField : Field { }
     public class BaseDataPropertyField : Field { }
     public class TextField : Field { }
     public class BillNoField : TextField { }
@@ -324,7 +362,10 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     public class DecimalField : Field { }
     public class DateTimeField : Field { }
     public class CheckBoxField : Field { }
-    public class ComboField : Field { }
+    public class ComboField : Field
+    {
+        public EnumObject EnumObject { get; set; } = new EnumObject();
+    }
     public class AssistantField : Field { }
     public class MulAssistantField : Field { }
     public class BasePropertyField : Field { }
@@ -342,6 +383,19 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         /// <summary>The key of the base-data field whose flex group this field shows.</summary>
         public string RelatedBaseDataFlexGroupField { get; set; }
         public BDFlexType BDFlexType { get; set; } = new BDFlexType();
+        /// <summary>The form of the flex values.</summary>
+        public BusinessInfo RelateFlexBusinessInfo { get { return MetadataStore.Load(BDFlexType.FormId ?? "BD_FLEXVALUESDETAIL").BusinessInfo; } }
+
+        /// <summary>Adds the value of one flex field of the data to the array.</summary>
+        public void GetBindSinleValue(string key, DynamicObject data, Kingdee.BOS.JSON.JSONArray values, int row, bool withName)
+        {
+            var field = RelateFlexBusinessInfo.GetField(key);
+            var value = field == null || data == null ? null : data[field.PropertyName];
+            if (value is DynamicObject d) value = d["Number"] ?? d["Name"];
+            if (value != null && System.Convert.ToString(value).Length > 0) values.Add(value);
+        }
+
+        public string GetDisplayName(Kingdee.BOS.JSON.JSONArray values, string separator) { return string.Join(separator, values); }
     }
 }
 
@@ -349,7 +403,7 @@ namespace Kingdee.BOS.Core.Enums
 {
     public static class BOSEnums
     {
-        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3 }
+        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3, SelBill = 4, NoShowAnyToolBar = 5 }
     }
 }
 

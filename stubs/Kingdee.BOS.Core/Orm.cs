@@ -16,7 +16,7 @@ namespace Kingdee.BOS.Orm.DataEntity
         public DynamicObject(DynamicObjectType type)
         {
             DynamicObjectType = type;
-            foreach (var p in type.Properties.Where(p => p.PropertyType == typeof(DynamicObjectCollection))) values[p.Name] = new DynamicObjectCollection { Owner = this };
+            foreach (var p in type.Properties.Where(p => p.PropertyType == typeof(DynamicObjectCollection))) values[p.Name] = new DynamicObjectCollection(p.ItemType, this);
         }
 
         public DynamicObjectType DynamicObjectType { get; private set; }
@@ -28,11 +28,27 @@ namespace Kingdee.BOS.Orm.DataEntity
             get { return values.TryGetValue(name, out var v) ? v : null; }
             set { values[name] = value; }
         }
+
+        public object this[DynamicProperty property] { get { return this[property.Name]; } set { this[property.Name] = value; } }
+
+        public DynamicObjectType GetDataEntityType() { return DynamicObjectType; }
     }
 
     public class DynamicObjectCollection : Collection<DynamicObject>
     {
+        public DynamicObjectCollection() { }
+        public DynamicObjectCollection(DynamicObjectType itemType, object parent = null) { DynamicCollectionItemPropertyType = itemType; Owner = parent as DynamicObject; }
+
         internal DynamicObject Owner { get; set; }
+        /// <summary>The type of the rows.</summary>
+        public DynamicObjectType DynamicCollectionItemPropertyType { get; internal set; }
+
+        public void Sort<TKey>(Func<DynamicObject, TKey> keySelector, IComparer<TKey> comparer)
+        {
+            var sorted = this.OrderBy(keySelector, comparer ?? Comparer<TKey>.Default).ToList();
+            Items.Clear();
+            foreach (var row in sorted) Items.Add(row);
+        }
 
         protected override void InsertItem(int index, DynamicObject item)
         {
@@ -46,8 +62,16 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
 {
     using Kingdee.BOS.Orm.DataEntity;
 
-    public class DynamicObjectType
+    public interface IMetadata
     {
+        string Name { get; }
+    }
+
+    public class DynamicObjectType : IMetadata
+    {
+        /// <summary>An entry's property name; a form's id.</summary>
+        public string Name { get; set; }
+        public DynamicProperty PrimaryKey { get { return Properties.Contains("Id") ? Properties["Id"] : null; } }
         /// <summary>The properties of the type: each field's, and each entry's collection.</summary>
         public DynamicPropertyCollection Properties { get; } = new DynamicPropertyCollection();
     }
@@ -56,7 +80,12 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
     {
         public string Name { get; set; }
         public Type PropertyType { get; set; }
+        /// <summary>The row type of an entry's collection property.</summary>
+        public DynamicObjectType ItemType { get; set; }
+        public bool IsReadOnly { get; set; }
         public object GetValue(DynamicObject obj) { return obj[Name]; }
+        public T GetValue<T>(DynamicObject obj) { return (T)obj[Name]; }
+        public void SetValue(DynamicObject obj, object value) { obj[Name] = value; }
     }
 
     public class DynamicPropertyCollection : KeyedCollection<string, DynamicProperty>

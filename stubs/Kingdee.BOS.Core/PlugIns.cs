@@ -9,6 +9,25 @@ using Kingdee.BOS.Orm.DataEntity;
 
 namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
 {
+    public class AfterSaveEventArgs : EventArgs { }
+
+    /// <summary>The print service asks the plug-in for the rows of one data source of a label.</summary>
+    public class PreparePrintDataEventArgs : EventArgs
+    {
+        public string DataSourceId { get; set; }
+        public string[] BillIds { get; set; }
+        /// <summary>The template's field names of this data source.</summary>
+        public System.Collections.Generic.List<string> Fields { get; set; }
+        public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicObjectType DynamicObjectType { get; set; }
+        public DynamicObject[] DataObjects { get; set; }
+    }
+
+    /// <summary>After a client print job: the client's result (JSON).</summary>
+    public class AfterPrintEventArgs : EventArgs
+    {
+        public string Result { get; set; }
+    }
+
     public class InitializeEventArgs : EventArgs
     {
         public InitializeEventArgs(DynamicFormOpenParameter paramter) { Paramter = paramter; }
@@ -25,6 +44,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
     {
         public BarItemClickEventArgs(string barItemKey) { BarItemKey = barItemKey; }
         public string BarItemKey { get; private set; }
+        public bool Cancel { get; set; }
     }
 
     public class DataChangedEventArgs : EventArgs
@@ -102,8 +122,10 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
 
     public class CustomEventsArgs : EventArgs
     {
-        public CustomEventsArgs(string eventName) { EventName = eventName; }
+        public CustomEventsArgs(string key, string eventName, string eventArgs) { Key = key; EventName = eventName; EventArgs = eventArgs; }
+        public string Key { get; private set; }
         public string EventName { get; private set; }
+        public string EventArgs { get; private set; }
     }
 
     public class BeforeDoOperationEventArgs : EventArgs
@@ -171,6 +193,8 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn
         public virtual void EntryButtonCellClick(EntryButtonCellClickEventArgs e) { }
         public virtual void EntryHyperlinkButtonClick(HyperlinkButtonClickArgs e) { }
         public virtual void CustomEvents(CustomEventsArgs e) { }
+        public virtual void OnPrepareNotePrintData(PreparePrintDataEventArgs e) { }
+        public virtual void OnAfterPrint(AfterPrintEventArgs e) { }
         public virtual void BeforeDoOperation(BeforeDoOperationEventArgs e) { }
         public virtual void AfterDoOperation(AfterDoOperationEventArgs e) { }
     }
@@ -201,8 +225,6 @@ namespace Kingdee.BOS.Core.Bill.PlugIn.Args
         public Kingdee.BOS.Orm.DataEntity.DynamicObject[] DynamicObjects { get; private set; }
         public bool Cancel { get; set; }
     }
-
-    public class AfterSaveEventArgs : EventArgs { }
 }
 
 namespace Kingdee.BOS.Core.Bill.PlugIn
@@ -214,7 +236,7 @@ namespace Kingdee.BOS.Core.Bill.PlugIn
     {
         public new Kingdee.BOS.Core.Bill.IBillView View { get { return (Kingdee.BOS.Core.Bill.IBillView)base.View; } }
         public virtual void BeforeSave(BeforeSaveEventArgs e) { }
-        public virtual void AfterSave(AfterSaveEventArgs e) { }
+        public virtual void AfterSave(Kingdee.BOS.Core.DynamicForm.PlugIn.Args.AfterSaveEventArgs e) { }
     }
 }
 

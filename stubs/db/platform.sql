@@ -21,7 +21,7 @@ CREATE TABLE T_STK_INSTOCK (FID bigint PRIMARY KEY, FBILLNO varchar(255), FBILLT
 CREATE TABLE T_STK_INSTOCKENTRY (FENTRYID bigint PRIMARY KEY, FID bigint, FSEQ int, FSCANQTY numeric(23,10), FMATERIALID bigint, FLOT varchar(255),
   FREALQTY numeric(23,10), FSRCBILLNO varchar(255), FSRCBILLID bigint, FSRCENTRYID bigint);
 -- the stock on hand by material and lot
-CREATE TABLE T_STK_INVENTORY (FMATERIALID bigint, FLOT varchar(255), FPRODUCEDATE timestamp, FBASEQTY numeric(23,10));
+CREATE TABLE T_STK_INVENTORY (FMATERIALID bigint, FLOT varchar(255), FPRODUCEDATE timestamp, FBASEQTY numeric(23,10), FID varchar(36), FBASELOCKQTY numeric(23,10));
 
 -- business objects (forms) and their print templates (FFORBIDSTATUS 'B': forbidden)
 CREATE TABLE T_META_OBJECTTYPE (FID varchar(100) PRIMARY KEY);
@@ -39,3 +39,7 @@ CREATE FUNCTION K3_TEXTADD(text, text) RETURNS text AS 'SELECT $1 || $2' LANGUAG
 CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = K3_TEXTADD);
 -- fn_StrSplit: the rows of a list parameter (udt_nvarchartable), read as TABLE(fn_StrSplit(@list, ',', n))
 CREATE FUNCTION fn_StrSplit(text[], varchar, int) RETURNS TABLE(FID text) AS 'SELECT unnest($1)' LANGUAGE SQL IMMUTABLE;
+-- SQL Server's clock and catalogue as the plug-ins' SQL names them
+CREATE FUNCTION getdate() RETURNS timestamp LANGUAGE sql AS 'SELECT localtimestamp';
+CREATE VIEW KSQL_USERCOLUMNS AS SELECT upper(table_name) AS KSQL_COL_TABNAME, upper(column_name) AS KSQL_COL_NAME FROM information_schema.columns WHERE table_schema='public';
+CREATE TABLE T_BD_UNITCONVERTRATE (FCURRENTUNITID bigint, FDESTUNITID bigint, FCONVERTNUMERATOR numeric(23,10), FCONVERTDENOMINATOR numeric(23,10));

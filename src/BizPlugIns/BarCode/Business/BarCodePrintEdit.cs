@@ -27,7 +27,7 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Web;
-using RuleType = Kingdee.K3.BD.BarCode.Core.Formula.RuleType;
+using RuleType = Kingdee.K3.BD.BarCode.Core.BarCodeExplainTypeEnum;
 
 namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 {

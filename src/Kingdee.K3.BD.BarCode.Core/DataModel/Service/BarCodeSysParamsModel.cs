@@ -18,6 +18,7 @@ namespace Kingdee.K3.BD.BarCode.Core.DataModel.Service
         public bool AutoCreatePaking { get; set; }
         public bool AutoSavePrintRecord { get; set; }
         public string CreateCountRule { get; set; }
+        public string FCreateOrder { get; set; }
         public bool FAutoCreateBarCode { get; set; }
         public string FBarcodeOrderType { get; set; }
         public string FCaculateCount { get; set; }

@@ -409,12 +409,12 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                             if (key != sentryName && item.DynamicObjectType.Properties.Contains(key))
                             {
                                 var entryRow = item[key] as DynamicObjectCollection;
-                                foreach (DynamicObject row in entryRow)
+                                foreach (DynamicObject entryItem in entryRow)
                                 {
                                     //物料都要处理（新增物料用户多次会导致重复新增一条数据）
-                                    if (!sourceIdDic.Values.Contains(Convert.ToString(row["Id"])))
+                                    if (!sourceIdDic.Values.Contains(Convert.ToString(entryItem["Id"])))
                                     {
-                                        sourceIdDic.Add(sourceIdDic.Count(), Convert.ToString(row["Id"]));
+                                        sourceIdDic.Add(sourceIdDic.Count(), Convert.ToString(entryItem["Id"]));
                                     }
                                 }
                             }
@@ -540,5 +540,37 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
         }
 
         #endregion
-    }
+    
+        /// <summary>
+        /// 汇总打印：同一单据中除数量外取值相同的行合为一行，数量相加，源单行信息以逗号相连
+        /// </summary>
+        private DynamicObjectCollection MergeSourceBill(Kingdee.BOS.Orm.Metadata.DataEntity.DynamicObjectType rowType, DynamicObject[] rows, Dictionary<string, BarCodeBillCorrespondInfo> dicIdx)
+        {
+            return MergeRows(rowType, rows, dicIdx, false);
+        }
+
+        /// <summary>
+        /// 合并源单：不同单据中除数量、单据编号、行号外取值相同的行合为一行
+        /// </summary>
+        private DynamicObjectCollection MergeEntries(Kingdee.BOS.Orm.Metadata.DataEntity.DynamicObjectType rowType, DynamicObjectCollection rows, Dictionary<string, BarCodeBillCorrespondInfo> dicIdx)
+        {
+            return MergeRows(rowType, rows.ToArray(), dicIdx, true);
+        }
+
+        private DynamicObjectCollection MergeRows(Kingdee.BOS.Orm.Metadata.DataEntity.DynamicObjectType rowType, DynamicObject[] rows, Dictionary<string, BarCodeBillCorrespondInfo> dicIdx, bool acrossBills)
+        {
+            var fields = dicIdx.Values.Select(p => p.BarCodeField).Where(f => f != null).ToList();
+            var sumFields = fields.Where(f => f is Kingdee.BOS.Core.Metadata.FieldElement.DecimalField).ToList();
+            var keyFields = fields.Except(sumFields).Where(f => !acrossBills || !(f.Key.Equals("FBILLCODE", StringComparison.OrdinalIgnoreCase) || f.Key.Equals("FBILLSEQ", StringComparison.OrdinalIgnoreCase))).ToList();
+            var result = new DynamicObjectCollection(rowType, null);
+            foreach (var group in rows.GroupBy(r => string.Join("|", keyFields.Select(f => Convert.ToString(r[f is Kingdee.BOS.Core.Metadata.FieldElement.BaseDataField ? f.PropertyName + "_Id" : f.PropertyName])))))
+            {
+                DynamicObject first = group.First();
+                foreach (var f in sumFields) first[f.PropertyName] = group.Sum(r => Convert.ToDecimal(r[f.PropertyName] ?? 0m));
+                if (first.DynamicObjectType.Properties.Contains("SrcEntryInfo")) first["SrcEntryInfo"] = string.Join(",", group.Select(r => Convert.ToString(r["SrcEntryInfo"])).Where(v => v.Length > 0));
+                result.Add(first);
+            }
+            return result;
+        }
+}
 }

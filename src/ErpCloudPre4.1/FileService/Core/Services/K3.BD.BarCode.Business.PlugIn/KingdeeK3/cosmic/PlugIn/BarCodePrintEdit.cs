@@ -425,6 +425,21 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				}
 			}
 		}
-	}
+	
+		/// <summary>复制时已加到末尾的行数</summary>
+		private int rowIndex;
+
+		/// <summary>复制前的行数</summary>
+		private int count;
+
+		/// <summary>
+		/// 把一行选中的源单行复制到分录末尾
+		/// </summary>
+		private void CopySelectedRow(int selectedRow)
+		{
+			Kingdee.BOS.Core.Bill.AssociatedCopyRowUtil.CopyRow(base.View, "FEntityToBill", selectedRow, this.count + this.rowIndex, false);
+			this.rowIndex++;
+		}
+}
 
 }

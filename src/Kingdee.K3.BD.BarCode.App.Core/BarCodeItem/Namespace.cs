@@ -1,4 +1,0 @@
-// The product's namespace of server-side barcode item services; files name it in a using before any of its classes is in the build.
-namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
-{
-}

@@ -1,4 +1,0 @@
-// The product's namespace of new-code utilities; files name it in a using before any of its classes is in the build.
-namespace Kingdee.K3.BD.NewCode.Core.Utils
-{
-}
