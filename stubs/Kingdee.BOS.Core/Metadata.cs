@@ -198,6 +198,7 @@ namespace Kingdee.BOS.Core.Metadata
                     field.Entity = entity;
                     field.DynamicProperty = new DynamicProperty { Name = field.PropertyName, PropertyType = typeof(object) };
                     entity.DynamicObjectType.Properties.Add(field.DynamicProperty);
+                    if (field is BaseDataField) entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = field.PropertyName + "_Id", PropertyType = typeof(object) });
                     if (f["main"] != null) { info.MainOrgField = (OrgField)field; info.MainOrgField.IsMain = true; }
                     entity.Fields.Add(field);
                 }
