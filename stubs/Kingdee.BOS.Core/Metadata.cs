@@ -173,7 +173,7 @@ namespace Kingdee.BOS.Core.Metadata
                 Entity entity = isHead ? (Entity)new HeadEntity() : new EntryEntity();
                 entity.Key = key;
                 entity.Name = new LocaleValue((string)e["name"] ?? key, 2052);
-                entity.EntryName = (string)e["prop"] ?? (isHead ? null : key);
+                entity.EntryName = (string)e["prop"] ?? key;
                 entity.EntityType = isHead ? 0 : 1;
                 entity.TableName = (string)e["table"];
                 entity.EntryPkFieldName = (string)e["pk"] ?? (isHead ? "FID" : "FENTRYID");

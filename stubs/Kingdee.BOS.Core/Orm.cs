@@ -71,7 +71,7 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
     {
         /// <summary>An entry's property name; a form's id.</summary>
         public string Name { get; set; }
-        public DynamicProperty PrimaryKey { get { return Properties.Contains("Id") ? Properties["Id"] : null; } }
+        public DynamicProperty PrimaryKey { get { return new DynamicProperty { Name = "Id" }; } }
         /// <summary>The properties of the type: each field's, and each entry's collection.</summary>
         public DynamicPropertyCollection Properties { get; } = new DynamicPropertyCollection();
     }

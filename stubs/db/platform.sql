@@ -39,7 +39,11 @@ CREATE FUNCTION K3_TEXTADD(text, text) RETURNS text AS 'SELECT $1 || $2' LANGUAG
 CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = K3_TEXTADD);
 -- fn_StrSplit: the rows of a list parameter (udt_nvarchartable), read as TABLE(fn_StrSplit(@list, ',', n))
 CREATE FUNCTION fn_StrSplit(text[], varchar, int) RETURNS TABLE(FID text) AS 'SELECT unnest($1)' LANGUAGE SQL IMMUTABLE;
+CREATE FUNCTION fn_StrSplit(bigint[], varchar, int) RETURNS TABLE(FID bigint) AS 'SELECT unnest($1)' LANGUAGE SQL IMMUTABLE;
 -- SQL Server's clock and catalogue as the plug-ins' SQL names them
 CREATE FUNCTION getdate() RETURNS timestamp LANGUAGE sql AS 'SELECT localtimestamp';
 CREATE VIEW KSQL_USERCOLUMNS AS SELECT upper(table_name) AS KSQL_COL_TABNAME, upper(column_name) AS KSQL_COL_NAME FROM information_schema.columns WHERE table_schema='public';
 CREATE TABLE T_BD_UNITCONVERTRATE (FCURRENTUNITID bigint, FDESTUNITID bigint, FCONVERTNUMERATOR numeric(23,10), FCONVERTDENOMINATOR numeric(23,10));
+CREATE TABLE T_BAS_SYSTEMPROFILE (FORGID bigint DEFAULT 0, FCATEGORY varchar(100), FKEY varchar(100), FVALUE varchar(255));
+CREATE TABLE T_BD_MATERIALSTOCK (FMATERIALID bigint, FISSNMANAGE char(1), FISBATCHMANAGE char(1), FISKFPERIOD char(1));
+CREATE TABLE T_BD_MATERIALPURCHASE (FMATERIALID bigint, FBOXQTY numeric(23,10));
