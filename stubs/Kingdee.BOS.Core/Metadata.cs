@@ -181,6 +181,7 @@ namespace Kingdee.BOS.Core.Metadata
                 if (!isHead)
                 {
                     entity.SeqFieldKey = "FSeq";
+                    entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = "Seq", PropertyType = typeof(int) });
                     entity.DynamicProperty = new DynamicProperty { Name = entity.EntryName, PropertyType = typeof(DynamicObjectCollection), ItemType = entity.DynamicObjectType };
                     headType.Properties.Add(entity.DynamicProperty);
                 }
