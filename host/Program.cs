@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core.Engine;
+using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
 
 namespace K3Host
 {
@@ -87,7 +88,10 @@ namespace K3Host
                 case "setnumber": View.Model.SetItemValueByNumber(a[1], a[2], Row(a, 3)); break;
                 case "newrow": View.Model.CreateNewEntryRow(a[1]); break;
                 case "delrow": View.Model.DeleteEntryRow(a[1], int.Parse(a[2])); break;
-                case "select": List.Select(a.Skip(1).Select(int.Parse).ToArray()); break;
+                case "select":
+                    if (View is ListFormView) List.Select(a.Skip(1).Select(int.Parse).ToArray());
+                    else View.GetControl<EntryGrid>(a[1]).SelectedRows = a.Skip(2).Select(int.Parse).ToArray();
+                    break;
                 case "bar": View.ClickBarItem(a[1]); break;
                 case "entrybar": View.ClickEntryBarItem(a[1]); break;
                 case "button": View.ClickButton(a[1]); break;

@@ -85,6 +85,7 @@ namespace Kingdee.BOS.App.Data
                 parts[i] = Regex.Replace(parts[i], @"\[(\w+)\]", "$1");
                 parts[i] = Regex.Replace(parts[i], @"\bnvarchar\b", "varchar", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bdatetime\b", "timestamp", RegexOptions.IgnoreCase);
+                parts[i] = Regex.Replace(parts[i], @"\bISNULL\s*\(", "COALESCE(", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bTHEN\s+UPDATE\s+SET\s+\w+\.", "THEN UPDATE SET ", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bTABLE\s*\(\s*(fn_StrSplit\s*\(@\w+\s*,)", "ROWS FROM($1", RegexOptions.IgnoreCase);
             }
