@@ -716,9 +716,12 @@ namespace Kingdee.BOS.Core.Engine
             view.Fire(p => p.AfterCreateNewEntryRow(e));
         }
 
+        /// <summary>Adds rows at the end; the focused row stays.</summary>
         public void BatchCreateNewEntryRow(string entityKey, int count)
         {
+            bool focused = currentRows.TryGetValue(entityKey, out var row);
             for (int i = 0; i < count; i++) CreateNewEntryRow(entityKey);
+            if (focused) currentRows[entityKey] = row; else currentRows.Remove(entityKey);
         }
 
         public void ClearNoDataRow()
