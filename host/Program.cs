@@ -93,6 +93,7 @@ namespace K3Host
                     else View.GetControl<EntryGrid>(a[1]).SelectedRows = a.Skip(2).Select(int.Parse).ToArray();
                     break;
                 case "bar": View.ClickBarItem(a[1]); break;
+                case "print": View.Print(a.Count > 1 && a[1] == "preview"); break;
                 case "entrybar": View.ClickEntryBarItem(a[1]); break;
                 case "button": View.ClickButton(a[1]); break;
                 case "f7": View.F7(a[1], Row(a, 3), a.Count > 2 && a[2] != "-" ? a[2] : null); break;

@@ -298,6 +298,31 @@ namespace Kingdee.BOS.Core.Engine
         }
         public void ClickEntryBarItem(string key) { var e = new BarItemClickEventArgs(key); Fire(p => p.EntryBarItemClick(e)); }
 
+        /// <summary>The client runs the last print job: the plug-ins supply each label's data (every entity a data source,
+        /// its fields the template's), then, unless it is a preview, hear that each job printed.</summary>
+        public void Print(bool preview)
+        {
+            var jobs = Session.Values.OfType<List<Kingdee.BOS.Core.NotePrint.PrintJob>>().LastOrDefault();
+            if (jobs == null) { Client.Write("no print job"); return; }
+            foreach (var item in jobs.SelectMany(j => j.PrintJobItems))
+            {
+                foreach (var entity in BusinessInfo.Entrys)
+                {
+                    var type = new DynamicObjectType();
+                    foreach (var f in entity.Fields) type.Properties.Add(new DynamicProperty { Name = f.Key, PropertyType = typeof(object) });
+                    var e = new PreparePrintDataEventArgs { DataSourceId = entity.Key, BillIds = new[] { item.BillId }, Fields = entity.Fields.Select(f => f.Key).ToList(), DynamicObjectType = type };
+                    Fire(p => p.OnPrepareNotePrintData(e));
+                    foreach (var o in e.DataObjects ?? new DynamicObject[0])
+                    {
+                        Client.Write("label " + item.TemplateId + " " + string.Join(" ", e.Fields.Where(k => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(o[k])).Select(k => k + "=" + ClientSession.Display(o[k]))));
+                    }
+                }
+            }
+            if (preview) return;
+            var result = new AfterPrintEventArgs { Result = JsonConvert.SerializeObject(new { Items = jobs.Select(j => new { isSuccessfull = true }) }) };
+            Fire(p => p.OnAfterPrint(result));
+        }
+
         /// <summary>The lookup button of a field; when an id is chosen, a base-data field takes it. A field with a
         /// lookup filter opens its lookup list, and takes the row returned from it.</summary>
         public void F7(string fieldKey, int row, string id)

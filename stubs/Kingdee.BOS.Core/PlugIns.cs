@@ -266,7 +266,8 @@ namespace Kingdee.BOS.Core.NotePrint
 
     public class PrintJobItem
     {
-        public PrintJobItem(string billId, string templateId) { TemplateId = templateId; }
+        public PrintJobItem(string billId, string templateId) { BillId = billId; TemplateId = templateId; }
+        public string BillId { get; private set; }
         public string TemplateId { get; private set; }
     }
 
