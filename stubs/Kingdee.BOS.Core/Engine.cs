@@ -111,7 +111,7 @@ namespace Kingdee.BOS.Core.Engine
             return view;
         }
 
-        /// <summary>Opens the last form a plug-in showed, with its parameters; what it returns goes to the plug-in's callback when it closes.</summary>
+        /// <summary>Opens the last form (or list, filtered) a plug-in showed, with its parameters; what it returns goes to the plug-in's callback when it closes.</summary>
         public FormView OpenShown()
         {
             if (forms.Count == 0) return null;
@@ -119,7 +119,7 @@ namespace Kingdee.BOS.Core.Engine
             forms.RemoveAt(forms.Count - 1);
             var custom = f.Item1.CustomParams.ToDictionary(kv => kv.Key, kv => (object)kv.Value);
             foreach (var kv in f.Item1.CustomComplexParams) custom[kv.Key] = kv.Value;
-            var view = Open(f.Item1.FormId, (f.Item1 as BillShowParameter)?.PKey, custom);
+            var view = f.Item1 is ListShowParameter list ? OpenList(list.FormId, list.ListFilterParameter?.Filter) : Open(f.Item1.FormId, (f.Item1 as BillShowParameter)?.PKey, custom);
             view.ParentCallback = f.Item2;
             return view;
         }

@@ -48,7 +48,8 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
                 foreach (string column in columns)
                 {
                     Field field = rowFields.FirstOrDefault(f => string.Equals(f.FieldName, column, StringComparison.OrdinalIgnoreCase));
-                    object value = field == null ? null : row[field is BaseDataField ? field.PropertyName + "_Id" : field.PropertyName];
+                    if (field == null) continue;
+                    object value = row[field is BaseDataField ? field.PropertyName + "_Id" : field.PropertyName];
                     pars.Add(new SqlParam("@" + column, value is long || value is int ? KDDbType.Int64 : KDDbType.String, value));
                 }
                 string names = string.Join(",", pars.Select(p => p.Name.Substring(1)));
