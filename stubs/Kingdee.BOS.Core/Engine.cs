@@ -637,7 +637,7 @@ namespace Kingdee.BOS.Core.Engine
         }
 
         private readonly Dictionary<string, string> currentFields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        public string GetEntryCurrentFieldKey(string entityKey) { return currentFields.TryGetValue(entityKey, out var key) ? key : null; }
+        public string GetEntryCurrentFieldKey(string entityKey) { return currentFields.TryGetValue(entityKey, out var key) ? key : ""; }
         public BusinessInfo BillBusinessInfo { get { return BusinessInfo; } }
         public void Save() { view.DoOperation("Save"); }
 
