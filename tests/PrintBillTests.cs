@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
 using Kingdee.BOS.Core.Engine;
 using Xunit;
 
@@ -7,10 +9,13 @@ namespace Kingdee.K3.BD.BarCode.Tests
     /// <summary>The barcode print bill (BD_BarCodePrint): source rows from a purchase order, barcodes by rule.</summary>
     public class PrintBillTests : K3Test, IDisposable
     {
-        /// <summary>The order's field map would make other forms' checks see a second item on FBillNo.</summary>
-        public void Dispose() { Sql("DELETE FROM T_BD_BARCODEITEMENTRY WHERE FID IN (4,8890,8891,8892) AND FENTRYID BETWEEN 88000 AND 89999"); }
+        /// <summary>The order's field map and the default pack rule would make other forms' checks see a second one.</summary>
+        public void Dispose()
+        {
+            Sql("DELETE FROM T_BD_BARCODEITEMENTRY WHERE FID IN (4,8890,8891,8892) AND FENTRYID BETWEEN 88000 AND 89999; UPDATE T_BD_BARCODERULE SET FISDEFAULTPACKRULE='0' WHERE FID=8870");
+        }
 
-        /// <summary>Purchase order PO{id} with one row of 25 of material M{id}; rule R{id}: "PO" + 4-digit flow number, material, qty, bill no and row no.</summary>
+        /// <summary>Purchase order PO{id} with one row of 25 of material M{id}; rule R{id}: "B{id}-" + 4-digit flow number, material, qty, bill no and row no.</summary>
         private static void Source(long id, decimal qty = 25)
         {
             Sql(string.Format(@"INSERT INTO T_META_NOTETEMPLATE VALUES ('TPL8','BD_BarCodePrint','物料标签','A') ON CONFLICT DO NOTHING;
@@ -23,7 +28,7 @@ INSERT INTO T_BD_BARCODEITEMENTRY VALUES ({0}1,4,1,'PUR_PurchaseOrder','','FMate
  ({0}3,8891,1,'PUR_PurchaseOrder','','FBillNo','单据编号'),({0}4,8892,1,'PUR_PurchaseOrder','','POOrderEntryFSEQ','行号');
 INSERT INTO T_BD_BARCODERULE (FID, FNUMBER, FBARCODETYPE, FRULETYPE, FWIRTEBACKBARCODESIGN) VALUES ({0},'R{0}','MaterialBarCode','Normal','1');
 INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FALIGNTYPE, FADDCHAR, FPROJECTVALUE, FCODEITEM) VALUES
- ({0}1,{0},1,41,0,'R','','PO','1'),({0}2,{0},2,47,4,'R','0','','1'),({0}3,{0},3,4,0,'R','','','0'),({0}4,{0},4,8890,0,'R','','','0'),({0}5,{0},5,8891,0,'R','','','0'),({0}6,{0},6,8892,0,'R','','','0');
+ ({0}1,{0},1,41,0,'R','','B{0}-','1'),({0}2,{0},2,47,4,'R','0','','1'),({0}3,{0},3,4,0,'R','','','0'),({0}4,{0},4,8890,0,'R','','','0'),({0}5,{0},5,8891,0,'R','','','0'),({0}6,{0},6,8892,0,'R','','','0');
 INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID) VALUES ({0}1,{0},1,'PUR_PurchaseOrder')", id, qty));
         }
 
@@ -38,6 +43,16 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID) VALUES ({0}1,{
             return view;
         }
 
+        /// <summary>The picked row ticked, in packs of {pack}, with its barcodes generated.</summary>
+        private FormView Generated(long id, decimal pack)
+        {
+            var view = Picked(id);
+            view.Model.SetValue("FMinPackCount", pack, 0);
+            view.Model.SetValue("FBillCheckBox", true, 0);
+            view.ClickEntryBarItem("tbCreBarCodeRow");
+            return view;
+        }
+
         [Fact]
         public void GeneratesTheTickedRowsBarcodesAndMarksTheSourceRow()
         {
@@ -49,10 +64,151 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID) VALUES ({0}1,{
             AssertLogged("message: 条码生成成功");
             Assert.Equal(1, view.Model.GetEntryRowCount("FEntityToBar"));
             string code = (string)view.Model.GetValue("FBARCODE", 0);
-            Assert.Matches("^PO\\d{4}$", code);
+            Assert.Matches("^B8801-\\d{4}$", code);
             Assert.Equal(25m, view.Model.GetValue("FQtyToBar", 0));
             Assert.Equal("PO8801|1|8801|25", Scalar("SELECT FBILLCODE||'|'||FBILLSEQ||'|'||FMATERIALID||'|'||FQTY::int FROM T_BD_BARCODEMAIN WHERE FBARCODE='" + code + "'"));
             Assert.Equal("1", Scalar("SELECT FISCREBARCODE FROM T_PUR_POORDERENTRY WHERE FENTRYID=88011"));
+        }
+    
+        [Fact]
+        public void GenerationRefusesWithoutATickedRow()
+        {
+            Source(8802);
+            var view = Picked(8802);
+            view.ClickEntryBarItem("tbCreBarCodeRow");
+            Assert.Equal(0, view.Model.GetEntryRowCount("FEntityToBar"));
+            Assert.Equal(0L, Scalar("SELECT COUNT(1) FROM T_BD_BARCODEMAIN WHERE FBILLCODE='PO8802'"));
+        }
+
+        [Fact]
+        public void OneCodePerPackTheLastHoldingTheRest()
+        {
+            Source(8803);
+            var view = Generated(8803, 10);
+            Assert.Equal(new object[] { 10m, 10m, 5m }, Enumerable.Range(0, 3).Select(r => view.Model.GetValue("FQtyToBar", r)));
+            Assert.Equal(true, view.Model.GetValue("FIsLastBox", 2));
+            Assert.Equal(3L, Scalar("SELECT COUNT(DISTINCT FBARCODE) FROM T_BD_BARCODEMAIN WHERE FBILLCODE='PO8803'"));
+        }
+
+        [Fact]
+        public void SplitMovesPacksIntoACopiedRow()
+        {
+            Source(8804);
+            var view = Picked(8804);
+            view.Model.SetValue("FBillCheckBox", true, 0);
+            view.ClickEntryBarItem("tbSplitCopyRow");
+            var split = Client.OpenShown();
+            split.Model.SetValue("FMinPackCount", 5);
+            split.Model.SetValue("FPackCount", 2);
+            split.ClickButton("FBTNOK");
+            Assert.Equal(new object[] { 15m, 10m }, new[] { view.Model.GetValue("FQty", 0), view.Model.GetValue("FQty", 1) });
+            Assert.Equal(5m, view.Model.GetValue("FMinPackCount", 1));
+            Assert.Equal(2m, Convert.ToDecimal(view.Model.GetValue("FCreateNumber", 1)));
+            Assert.Equal("PO8804", view.Model.GetValue("FBILLCODE", 1));
+        }
+
+        [Fact]
+        public void CopyRowAppendsTheSelectedRowsAndRefusesWithoutOne()
+        {
+            Source(8805);
+            var view = Picked(8805);
+            view.ClickEntryBarItem("COPYROW");
+            AssertLogged("warning: 请先选择需要复制的源单明细行！");
+            view.GetControl<EntryGrid>("FEntityToBill").SelectedRows = new[] { 0 };
+            view.ClickEntryBarItem("COPYROW");
+            Assert.Equal(2, view.Model.GetEntryRowCount("FEntityToBill"));
+            Assert.Equal("PO8805", view.Model.GetValue("FBILLCODE", 1));
+        }
+
+        [Fact]
+        public void EachLotClickGivesAllRowsTheNextLot()
+        {
+            Source(8806);
+            var view = Picked(8806);
+            view.ClickEntryBarItem("tbCreateBarcodeLot");
+            string first = (string)view.Model.GetValue("FBCLOT", 0);
+            view.ClickEntryBarItem("tbCreateBarcodeLot");
+            Assert.Equal((int.Parse(first) + 1).ToString("000000"), view.Model.GetValue("FBCLOT", 0));
+            Assert.Equal(int.Parse(first) + 1, Convert.ToInt32(Scalar("SELECT MAX(FBCLOT) FROM T_UN_BARCODELOT")));
+        }
+
+        [Fact]
+        public void PackingBoxesTheTickedBarcodesUnderTheDefaultPackRule()
+        {
+            Source(8807);
+            Sql(@"UPDATE T_BD_BARCODERULE SET FISDEFAULTPACKRULE='0';
+INSERT INTO T_BD_BARCODERULE (FID, FNUMBER, FBARCODETYPE, FRULETYPE, FISDEFAULTPACKRULE) VALUES (8870,'R8870','BoxBarCode','Normal','1');
+INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FALIGNTYPE, FADDCHAR, FPROJECTVALUE, FCODEITEM) VALUES (88701,8870,1,41,0,'R','','PK','1'),(88702,8870,2,47,3,'R','0','','1')");
+            var view = Generated(8807, 10);
+            view.Model.SetValue("FBarCodeCheck", true, 0);
+            view.Model.SetValue("FBarCodeCheck", true, 1);
+            view.ClickEntryBarItem("tbBarcodePacking");
+            string package = (string)Scalar("SELECT FPACKAGING FROM T_UN_PACKAGING WHERE FPACKAGING LIKE 'PK%' ORDER BY FID DESC LIMIT 1");
+            Assert.Equal("20|2", Scalar("SELECT FSUMQTY::int||'|'||FENTRYCOUNT FROM T_UN_PACKAGING WHERE FPACKAGING='" + package + "'"));
+            Assert.Equal(2L, Scalar("SELECT COUNT(1) FROM T_BD_BARCODEMAIN WHERE FPACKAGEBARCODE='" + package + "' AND FBILLCODE='PO8807'"));
+            Assert.StartsWith("showform UN_Packaging bill status=VIEW pk=", Last("showform"));
+        }
+
+        [Fact]
+        public void PrintGivesEachLabelItsDataAndCountsThePrints()
+        {
+            Source(8808);
+            var view = Generated(8808, 10);
+            view.Model.SetValue("FBarCodeCheck", true, 0);
+            view.Model.SetValue("FPrintNumber", 2, 0);
+            view.Model.SetValue("FPrintAddress", "Zebra");
+            view.ClickEntryBarItem("tbPrintBarCode");
+            Assert.Contains("\"printerAddress\":\"zebra\"", Last("action print"));
+            string code = (string)view.Model.GetValue("FBARCODE", 0);
+            view.Print(false);
+            Assert.Equal(2, Client.Log.Count(l => l.StartsWith("label TPL8 ") && l.Contains("FBARCODE=" + code + " ")));
+            Assert.Equal(2, Convert.ToInt32(Scalar("SELECT FPRINTCOUNT FROM T_BD_BARCODEMAIN WHERE FBARCODE='" + code + "'")));
+        }
+
+        [Fact]
+        public void PrintRefusesWithoutATickedBarcode()
+        {
+            Source(8809);
+            var view = Generated(8809, 25);
+            view.ClickEntryBarItem("tbPrintBarCode");
+            AssertNotLogged("action print");
+        }
+
+        [Fact]
+        public void PoolHoldsTheTickedBarcodesUnderOnePrintKey()
+        {
+            Source(8810);
+            var view = Generated(8810, 10);
+            view.Model.SetValue("FBarCodeCheck", true, 2);
+            view.Model.SetValue("FPrintNumber", 1, 2);
+            view.ClickEntryBarItem("tbButtonSaving");
+            var pool = Client.OpenShown();
+            Assert.Equal("opened BD_BarCodePool (list)", Last("opened"));
+            Assert.Equal(view.Model.GetValue("FBARCODE", 2), Assert.Single(((ListFormView)pool).Data)["BARCODE"]);
+        }
+
+        [Fact]
+        public void ChosenPrinterIsRememberedForTheNextBill()
+        {
+            var view = Client.Open("BD_BarCodePrint");
+            view.ClickButton("FBTNSELECTPRINTER");
+            AssertLogged("action SelectPrinterExt [0]");
+            view.RaiseCustomEvent("FPrintAddress", "SELECTPRINTER", false, "{\"Data\":\"{\\\"Selected\\\":true,\\\"PrinterName\\\":\\\"TSC 244\\\"}\"}");
+            Assert.Equal("TSC 244", view.Model.GetValue("FPrintAddress"));
+            Assert.Equal("TSC 244", Client.Open("BD_BarCodePrint").Model.GetValue("FPrintAddress"));
+        }
+
+        [Fact]
+        public void BatchFillCopiesTheFocusedFieldRuleDown()
+        {
+            Source(8811);
+            var view = Picked(8811);
+            view.GetControl<EntryGrid>("FEntityToBill").SelectedRows = new[] { 0 };
+            view.ClickEntryBarItem("COPYROW");
+            view.Model.SetItemValueByID("FBARCODEFIELDRULEToBill", "8811", 1);
+            view.ClickCell("FBARCODEFIELDRULEToBill", 1);
+            view.ClickEntryBarItem("tbBatchFill");
+            Assert.Equal(8811L, Convert.ToInt64(((Kingdee.BOS.Orm.DataEntity.DynamicObject)view.Model.GetValue("FBARCODEFIELDRULEToBill", 0))["Id"]));
         }
     }
 }
