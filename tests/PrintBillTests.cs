@@ -12,7 +12,8 @@ namespace Kingdee.K3.BD.BarCode.Tests
         /// <summary>The order's field map and the default pack rule would make other forms' checks see a second one.</summary>
         public void Dispose()
         {
-            Sql("DELETE FROM T_BD_BARCODEITEMENTRY WHERE FID IN (4,8890,8891,8892) AND FENTRYID BETWEEN 88000 AND 89999; UPDATE T_BD_BARCODERULE SET FISDEFAULTPACKRULE='0' WHERE FID=8870");
+            Sql("DELETE FROM T_BD_BARCODEITEMENTRY WHERE FID IN (4,8890,8891,8892) AND FENTRYID BETWEEN 88000 AND 89999; UPDATE T_BD_BARCODERULE SET FISDEFAULTPACKRULE='0' WHERE FID=8870;"
+                + "DELETE FROM T_BAS_SYSPARAMETER WHERE FPARAMETEROBJID='BD_BarCodeParameter' AND FKEY IN ('FAutoCreateBarCode','FAllowScanCreate')");
         }
 
         /// <summary>Purchase order PO{id} with one row of 25 of material M{id}; rule R{id}: "B{id}-" + 4-digit flow number, material, qty, bill no and row no.</summary>
@@ -70,6 +71,36 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID) VALUES ({0}1,{
             Assert.Equal("1", Scalar("SELECT FISCREBARCODE FROM T_PUR_POORDERENTRY WHERE FENTRYID=88011"));
         }
     
+        [Fact]
+        public void OpenedFromTheSourceBillItFillsAndGeneratesWhenTheParameterSays()
+        {
+            Source(8812);
+            Sql("INSERT INTO T_BAS_SYSPARAMETER (FORGID, FPARAMETEROBJID, FKEY, FVALUE) VALUES (1,'BD_BarCodeParameter','FAutoCreateBarCode','True')");
+            var rows = new Kingdee.BOS.Core.List.ListSelectedRowCollection { new Kingdee.BOS.Core.List.ListSelectedRow { PrimaryKeyValue = "8812", EntryPrimaryKeyValue = "88121", Selected = true } };
+            var view = Client.Open("BD_BarCodePrint", null, new System.Collections.Generic.Dictionary<string, object> {
+                { "isFromBill", "1" }, { "SourceFormId", "PUR_PurchaseOrder" }, { "SourceId", "8812" }, { "RuleId", "8812" }, { "SelectedRows", rows } });
+            Assert.Equal("PO8812", view.Model.GetValue("FBILLCODE", 0));
+            Assert.Equal(1, view.Model.GetEntryRowCount("FEntityToBar"));
+            Assert.Equal("1", Scalar("SELECT FISCREBARCODE FROM T_PUR_POORDERENTRY WHERE FENTRYID=88121"));
+        }
+
+        [Fact]
+        public void RepeatedGenerationIsAskedOrBlockedAsTheParameterSays()
+        {
+            Source(8813);
+            Generated(8813, 25);
+            Sql("INSERT INTO T_BAS_SYSPARAMETER (FORGID, FPARAMETEROBJID, FKEY, FVALUE) VALUES (1,'BD_BarCodeParameter','FAllowScanCreate','2')");
+            Generated(8813, 25);
+            AssertLogged("message: 当前行【1】对应的单据和物料已经生成过条码！ [YesNo]");
+            Client.Reply(true);
+            Assert.Equal(2L, Scalar("SELECT COUNT(1) FROM T_BD_BARCODEMAIN WHERE FBILLCODE='PO8813'"));
+            Sql("UPDATE T_BAS_SYSPARAMETER SET FVALUE='3' WHERE FKEY='FAllowScanCreate'");
+            var view = Generated(8813, 25);
+            AssertLogged("message: 当前行【1】对应的单据和物料已经生成过条码！");
+            Assert.Equal(0, view.Model.GetEntryRowCount("FEntityToBar"));
+            Assert.Equal(2L, Scalar("SELECT COUNT(1) FROM T_BD_BARCODEMAIN WHERE FBILLCODE='PO8813'"));
+        }
+
         [Fact]
         public void GenerationRefusesWithoutATickedRow()
         {
