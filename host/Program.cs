@@ -97,7 +97,14 @@ namespace K3Host
                 case "entrybar": View.ClickEntryBarItem(a[1]); break;
                 case "button": View.ClickButton(a[1]); break;
                 case "f7": View.F7(a[1], Row(a, 3), a.Count > 2 && a[2] != "-" ? a[2] : null); break;
-                case "custom": View.RaiseCustomEvent(a[1], a[2], false, a.Count > 3 ? string.Join(" ", a.Skip(3)) : null); break;
+                case "custom":
+                    {
+                        // "^": the open form's client raises the event on the form that showed it
+                        var target = a[1] == "^" ? views[views.Count - 2] : View;
+                        if (a[1] == "^") a.RemoveAt(1);
+                        target.RaiseCustomEvent(a[1], a[2], false, a.Count > 3 ? string.Join(" ", a.Skip(3)) : null);
+                        break;
+                    }
                 case "op": View.DoOperation(a[1]); break;
                 case "dblclick":
                     if (a.Count > 2) View.DoubleClickRow(a[2], int.Parse(a[1]));

@@ -102,6 +102,20 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID) VALUES ({0}1,{
         }
 
         [Fact]
+        public void RowsCollectedInTheSourceListComeBackByItsEvent()
+        {
+            Source(8814);
+            var view = Client.Open("BD_BarCodePrint");
+            view.Model.SetItemValueByID("FBillId", "PUR_PurchaseOrder", -1);
+            view.ClickBarItem("tbChooseBill");
+            var list = (ListFormView)Client.OpenShown();
+            list.Select(list.Data.FindIndex(r => Convert.ToInt64(r["Id"]) == 8814));
+            view.RaiseCustomEvent("FBillHead", "RETURNANDCLEARDATACOLLECTION");
+            Assert.Equal("PO8814", view.Model.GetValue("FBILLCODE", 0));
+            Assert.True(list.IsClosed);
+        }
+
+        [Fact]
         public void GenerationRefusesWithoutATickedRow()
         {
             Source(8802);

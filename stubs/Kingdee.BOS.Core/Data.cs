@@ -201,7 +201,7 @@ namespace Kingdee.BOS.App.Data
             var head = info.Entrys[0];
             var result = new List<DynamicObject>();
             if (head.TableName == null) return result;
-            var rows = Database.Query("SELECT * FROM " + head.TableName + (where == null ? "" : " WHERE " + where) + " ORDER BY " + head.EntryPkFieldName, ps);
+            var rows = Database.Query("SELECT * FROM " + head.TableName + " t0" + (where == null ? "" : " WHERE " + where) + " ORDER BY " + head.EntryPkFieldName, ps);
             foreach (DataRow row in rows.Rows)
             {
                 var obj = new DynamicObject(head.DynamicObjectType);
@@ -356,7 +356,7 @@ namespace Kingdee.BOS.ServiceHelper
             catch (PostgresException ex) when (ex.SqlState == "42703" && info.Entrys.Count > 1)
             {
                 var head = info.Entrys[0];
-                return DataStore.Load(info, string.Join(" OR ", info.Entrys.Skip(1).Where(e => e.TableName != null).Select(e => string.Format("EXISTS (SELECT 1 FROM {0} E WHERE E.{1}={2}.{1} AND ({3}))", e.TableName, head.EntryPkFieldName, head.TableName, filter.Filter)))).ToArray();
+                return DataStore.Load(info, string.Join(" OR ", info.Entrys.Skip(1).Where(e => e.TableName != null).Select(e => string.Format("EXISTS (SELECT 1 FROM {0} E WHERE E.{1}=t0.{1} AND ({2}))", e.TableName, head.EntryPkFieldName, filter.Filter)))).ToArray();
             }
         }
 

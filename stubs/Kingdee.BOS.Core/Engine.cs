@@ -120,6 +120,7 @@ namespace Kingdee.BOS.Core.Engine
             var custom = f.Item1.CustomParams.ToDictionary(kv => kv.Key, kv => (object)kv.Value);
             foreach (var kv in f.Item1.CustomComplexParams) custom[kv.Key] = kv.Value;
             var view = f.Item1 is ListShowParameter list ? OpenList(list.FormId, list.ListFilterParameter?.Filter) : Open(f.Item1.FormId, (f.Item1 as BillShowParameter)?.PKey, custom);
+            if (!string.IsNullOrEmpty(f.Item1.PageId)) Views[f.Item1.PageId] = view;
             view.ParentCallback = f.Item2;
             return view;
         }
@@ -580,6 +581,11 @@ namespace Kingdee.BOS.Core.Engine
             for (int i = 0; i < CurrentPageRowsInfo.Count; i++) CurrentPageRowsInfo[i].Selected = rows.Contains(i);
             SelectedRowsInfo.AddRange(rows.Select(r => CurrentPageRowsInfo[r]));
             CurrentSelectedRowInfo = SelectedRowsInfo.LastOrDefault();
+            // the client's data collection of a lookup list: the rows chosen so far, by key
+            var collected = Session.TryGetValue("Data_Collection", out var c) && c is Dictionary<string, ListSelectedRow> d ? d : new Dictionary<string, ListSelectedRow>();
+            foreach (var row in SelectedRowsInfo) collected[row.PrimaryKeyValue + ":" + row.EntryPrimaryKeyValue] = row;
+            Session["Data_Collection"] = collected;
+            Session["returnData"] = new Dictionary<string, object> { { "ReturnData", collected } };
         }
 
         public void DoubleClick(int row)
