@@ -116,6 +116,22 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID) VALUES ({0}1,{
         }
 
         [Fact]
+        public void ACustomersTemplatesAndRulesReplaceTheOthers()
+        {
+            Source(8815);
+            Sql(@"INSERT INTO T_BD_CUSTOMER VALUES (8815,'C8815',8815); INSERT INTO T_META_NOTETEMPLATE VALUES ('TPC8815','BD_BarCodePrint','客户标签','A');
+INSERT INTO T_BD_TEMPLATECUSTPOLICY VALUES (8815,8815); INSERT INTO T_BD_TEMPLCUSTPOLICYENTRY VALUES (8815,8815,1,'TPC8815','',8815)");
+            var view = Client.Open("BD_BarCodePrint");
+            view.Model.SetItemValueByID("FBillId", "PUR_PurchaseOrder", -1);
+            view.Model.SetValue("FTempRadioGroup", "1");
+            view.Model.SetItemValueByID("FCustomer", "8815", -1);
+            AssertLogged("combo FBarCodeModel = [TPC8815 客户标签]");
+            Assert.Equal("R8815", ((Kingdee.BOS.Orm.DataEntity.DynamicObject)view.Model.GetValue("FBarCodeRule"))["Number"]);
+            view.F7("FBarCodeRule", -1, null);
+            Assert.Equal("showform BD_BarCodeRule list lookup filter=FID IN (8815)", Last("showform"));
+        }
+
+        [Fact]
         public void GenerationRefusesWithoutATickedRow()
         {
             Source(8802);

@@ -30,7 +30,7 @@ CREATE TABLE T_META_NOTETEMPLATE (FID varchar(100) PRIMARY KEY, FFORMID varchar(
 CREATE TABLE T_BD_FLEXAUXPROPERTY (FID bigint PRIMARY KEY, FNUMBER varchar(255), FDOCUMENTSTATUS char(1) DEFAULT 'C', FFORBIDDERID bigint DEFAULT 0);
 -- bill types of the forms
 CREATE TABLE T_BAS_BILLTYPE (FBILLTYPEID varchar(100) PRIMARY KEY, FNUMBER varchar(255), FBILLFORMID varchar(100));
-CREATE TABLE T_BD_CUSTOMER (FCUSTID bigint PRIMARY KEY, FNUMBER varchar(255));
+CREATE TABLE T_BD_CUSTOMER (FCUSTID bigint PRIMARY KEY, FNUMBER varchar(255), FMASTERID bigint);
 
 -- SQL Server's case-insensitive comparison, for the columns the plug-ins compare to keys written in another case
 CREATE COLLATION K3_CI (provider = icu, locale = 'und-u-ks-level2', deterministic = false);
