@@ -22,7 +22,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
             Sql(string.Format(@"INSERT INTO T_META_NOTETEMPLATE VALUES ('TPL8','BD_BarCodePrint','物料标签','A') ON CONFLICT DO NOTHING;
 INSERT INTO T_META_OBJECTTYPE VALUES ('PUR_PurchaseOrder') ON CONFLICT DO NOTHING;
 INSERT INTO T_BD_BARCODEITEM VALUES (8890,'数量','FQty','Other','C','1','BCI8890','1'),(8891,'单据编号','FBILLCODE','BillText','C','1','BCI8891','1'),(8892,'行号','FBILLSEQ','BillText','C','1','BCI8892','1') ON CONFLICT DO NOTHING;
-INSERT INTO T_BD_MATERIAL VALUES ({0},'M{0}',1,0);
+INSERT INTO T_BD_MATERIAL VALUES ({0},'M{0}',1,0,'N{0}');
 INSERT INTO T_PUR_POORDER VALUES ({0},'PO{0}','',1,'C');
 INSERT INTO T_PUR_POORDERENTRY (FENTRYID, FID, FSEQ, FMATERIALID, FQTY) VALUES ({0}1,{0},1,{0},{1});
 INSERT INTO T_BD_BARCODEITEMENTRY VALUES ({0}1,4,1,'PUR_PurchaseOrder','','FMaterialId','物料'),({0}2,8890,1,'PUR_PurchaseOrder','','FQty','数量'),
@@ -211,18 +211,19 @@ INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLEN
         }
 
         [Fact]
-        public void PrintGivesEachLabelItsDataAndCountsThePrints()
+        public void PrintGivesEachLabelItsDataInTheMaterialsCopiesAndCountsThem()
         {
             Source(8808);
+            Sql("INSERT INTO T_BD_MATERIALPURCHASE (FMATERIALID, FENTRYID, FMINPACKCOUNT, FPRINTCOUNT) VALUES (8808, 88080, 10, 2)");
             var view = Generated(8808, 10);
+            Assert.Equal(2, Convert.ToInt32(view.Model.GetValue("FPrintNumber", 0)));
             view.Model.SetValue("FBarCodeCheck", true, 0);
-            view.Model.SetValue("FPrintNumber", 2, 0);
             view.Model.SetValue("FPrintAddress", "Zebra");
             view.ClickEntryBarItem("tbPrintBarCode");
             Assert.Contains("\"printerAddress\":\"zebra\"", Last("action print"));
             string code = (string)view.Model.GetValue("FBARCODE", 0);
             view.Print(false);
-            Assert.Equal(2, Client.Log.Count(l => l.StartsWith("label TPL8 ") && l.Contains("FBARCODE=" + code + " ")));
+            Assert.Equal(2, Client.Log.Count(l => l.StartsWith("label TPL8 ") && l.Contains("FBARCODE=" + code + " FMaterialIdToBar=N8808 FQtyToBar=10 ")));
             Assert.Equal(2, Convert.ToInt32(Scalar("SELECT FPRINTCOUNT FROM T_BD_BARCODEMAIN WHERE FBARCODE='" + code + "'")));
         }
 

@@ -91,6 +91,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                     BarCodeCorrespondingValue corresponding = new BarCodeCorrespondingValue { RandomCode = "", FlowNo = "", ShortFlowNo = "", GuidCode = Guid.NewGuid().ToString() };
                     Dictionary<string, string> fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     string code = BuildCode(ctx, info, rule, items, row, codeQty, now, analytic, counters, corresponding, fields) + ruleSuffix;
+                    CarryRowValues(info, rule, row, fields);
                     corresponding.BarCode = code;
                     codes.Add(code);
                     result.CodeQtyDic[code] = codeQty;
@@ -112,6 +113,22 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             SaveBarCodes(ctx, info, ruleId, created, result);
             result.AllDataRight = true;
             return result;
+        }
+
+        /// <summary>
+        /// 条码带出的源单行内容：规则中取自单据行的条码项（参与编码与否），按条码明细中对应字段（字段标识 + "ToBar"）的属性名带出
+        /// </summary>
+        private static void CarryRowValues(BusinessInfo info, DynamicObject rule, DynamicObject row, Dictionary<string, string> fields)
+        {
+            foreach (DynamicObject item in (DynamicObjectCollection)rule["BD_BARCODERULEENTRY"])
+            {
+                if (!(item["BarCodePropertyId"] is DynamicObject property) || Array.IndexOf(rowTypes, Convert.ToString(property["Type"]).ToUpperInvariant()) < 0) continue;
+                string key = Convert.ToString(property["BarCodeFieldKey"]);
+                Field target = info.GetFieldList().FirstOrDefault(f => StringUtils.EqualsIgnoreCase(f.Key, key + "ToBar"));
+                if (target == null || fields.ContainsKey(target.PropertyName)) continue;
+                object value = Value(info, row, key);
+                fields[target.PropertyName] = Convert.ToString(value is DynamicObject data ? data["Id"] : value);
+            }
         }
 
         private static BarCodeCreateResult Fail(BarCodeCreateResult result, string message)
