@@ -16,7 +16,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
                 + "DELETE FROM T_BAS_SYSPARAMETER WHERE FPARAMETEROBJID='BD_BarCodeParameter' AND FKEY IN ('FAutoCreateBarCode','FAllowScanCreate')");
         }
 
-        /// <summary>Purchase order PO{id} with one row of 25 of material M{id}; rule R{id}: "B{id}-" + 4-digit flow number, material, qty, bill no and row no.</summary>
+        /// <summary>Purchase order PO{id} with one row of 25 of material M{id}; rule R{id}: "B{id}-" + 4-digit flow number, material, qty, bill no and row no, written back to the order row's FBarCode.</summary>
         private static void Source(long id, decimal qty = 25)
         {
             Sql(string.Format(@"INSERT INTO T_META_NOTETEMPLATE VALUES ('TPL8','BD_BarCodePrint','物料标签','A') ON CONFLICT DO NOTHING;
@@ -30,7 +30,7 @@ INSERT INTO T_BD_BARCODEITEMENTRY VALUES ({0}1,4,1,'PUR_PurchaseOrder','','FMate
 INSERT INTO T_BD_BARCODERULE (FID, FNUMBER, FBARCODETYPE, FRULETYPE, FWIRTEBACKBARCODESIGN) VALUES ({0},'R{0}','MaterialBarCode','Normal','1');
 INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FALIGNTYPE, FADDCHAR, FPROJECTVALUE, FCODEITEM) VALUES
  ({0}1,{0},1,41,0,'R','','B{0}-','1'),({0}2,{0},2,47,4,'R','0','','1'),({0}3,{0},3,4,0,'R','','','0'),({0}4,{0},4,8890,0,'R','','','0'),({0}5,{0},5,8891,0,'R','','','0'),({0}6,{0},6,8892,0,'R','','','0');
-INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID) VALUES ({0}1,{0},1,'PUR_PurchaseOrder')", id, qty));
+INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID, FFIELDKEY) VALUES ({0}1,{0},1,'PUR_PurchaseOrder','FBarCode')", id, qty));
         }
 
         /// <summary>A print bill with the order's row picked from the order list under rule R{id}.</summary>
@@ -55,7 +55,7 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID) VALUES ({0}1,{
         }
 
         [Fact]
-        public void GeneratesTheTickedRowsBarcodesAndMarksTheSourceRow()
+        public void GeneratesTheTickedRowsBarcodesAndWritesThemBackToTheSourceRow()
         {
             Source(8801);
             var view = Picked(8801);
@@ -68,7 +68,7 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID) VALUES ({0}1,{
             Assert.Matches("^B8801-\\d{4}$", code);
             Assert.Equal(25m, view.Model.GetValue("FQtyToBar", 0));
             Assert.Equal("PO8801|1|8801|25", Scalar("SELECT FBILLCODE||'|'||FBILLSEQ||'|'||FMATERIALID||'|'||FQTY::int FROM T_BD_BARCODEMAIN WHERE FBARCODE='" + code + "'"));
-            Assert.Equal("1", Scalar("SELECT FISCREBARCODE FROM T_PUR_POORDERENTRY WHERE FENTRYID=88011"));
+            Assert.Equal("1|" + code, Scalar("SELECT FISCREBARCODE||'|'||FBARCODE FROM T_PUR_POORDERENTRY WHERE FENTRYID=88011"));
         }
     
         [Fact]

@@ -129,7 +129,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
             view.F7("FField", 0, null);
             AssertLogged("showform BarCodeField params={\"BillFormID\":\"PUR_PurchaseOrder\",\"TypeValue\":\"BillText\",\"FieldType\":\"1\",\"FieldKey\":\"\"}");
             var picker = Client.OpenShown();
-            AssertLogged("combo FField = [ , FBillNo FBillHead.FBillNo, FDocumentStatus FBillHead.FDocumentStatus]");
+            AssertLogged("combo FField = [ , FBillNo FBillHead.FBillNo, FDocumentStatus FBillHead.FDocumentStatus, FBarCode FPOOrderEntry.FBarCode]");
             picker.Model.SetValue("FField", "FBillNo");
             picker.ClickButton("FBTNOK");
             picker.Close();
