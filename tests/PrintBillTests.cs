@@ -13,7 +13,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
         public void Dispose()
         {
             Sql("DELETE FROM T_BD_BARCODEITEMENTRY WHERE FID IN (4,8890,8891,8892) AND FENTRYID BETWEEN 88000 AND 89999; UPDATE T_BD_BARCODERULE SET FISDEFAULTPACKRULE='0' WHERE FID=8870;"
-                + "DELETE FROM T_BAS_SYSPARAMETER WHERE FPARAMETEROBJID='BD_BarCodeParameter' AND FKEY IN ('FAutoCreateBarCode','FAllowScanCreate')");
+                + "DELETE FROM T_BAS_SYSPARAMETER WHERE FPARAMETEROBJID='BD_BarCodeParameter' AND FKEY IN ('FAutoCreateBarCode','FAllowScanCreate','FIsPrintNoCanPrint')");
         }
 
         /// <summary>Purchase order PO{id} with one row of 25 of material M{id}; rule R{id}: "B{id}-" + 4-digit flow number, material, qty, bill no and row no, written back to the order row's FBarCode.</summary>
@@ -228,12 +228,18 @@ INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLEN
         }
 
         [Fact]
-        public void PrintRefusesWithoutATickedBarcode()
+        public void PrintedLabelsAreMarkedAndNotPrintedAgainWhenTheParameterSays()
         {
-            Source(8809);
-            var view = Generated(8809, 25);
+            Source(8816);
+            Sql("INSERT INTO T_BAS_SYSPARAMETER (FORGID, FPARAMETEROBJID, FKEY, FVALUE) VALUES (1,'BD_BarCodeParameter','FIsPrintNoCanPrint','True')");
+            var view = Generated(8816, 25);
+            view.Model.SetValue("FBarCodeCheck", true, 0);
+            view.Model.SetValue("FPrintAddress", "Zebra");
             view.ClickEntryBarItem("tbPrintBarCode");
-            AssertNotLogged("action print");
+            view.Print(false);
+            Assert.Equal("1", Scalar("SELECT E.FISPRINTED FROM T_BD_BARCODEPRINTENTRYBAR E WHERE E.FBARCODE='" + view.Model.GetValue("FBARCODE", 0) + "'"));
+            view.ClickEntryBarItem("tbPrintBarCode");
+            AssertLogged("warning: 请先选择打印数据行！");
         }
 
         [Fact]
