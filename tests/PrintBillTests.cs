@@ -132,6 +132,18 @@ INSERT INTO T_BD_TEMPLATECUSTPOLICY VALUES (8815,8815); INSERT INTO T_BD_TEMPLCU
         }
 
         [Fact]
+        public void NewStartsAnEmptyBillWithoutTheSourceForm()
+        {
+            Source(8817);
+            var view = Picked(8817);
+            view.ClickBarItem("tbNew");
+            Assert.Equal(0, view.Model.GetEntryRowCount("FEntityToBill"));
+            Assert.Null(view.Model.GetValue("FBillId"));
+            view.ClickBarItem("tbChooseBill");
+            AssertLogged("warning: 请先录入源业务对象！");
+        }
+
+        [Fact]
         public void GenerationRefusesWithoutATickedRow()
         {
             Source(8802);

@@ -126,8 +126,8 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 string key = Convert.ToString(property["BarCodeFieldKey"]);
                 Field target = info.GetFieldList().FirstOrDefault(f => StringUtils.EqualsIgnoreCase(f.Key, key + "ToBar"));
                 if (target == null || fields.ContainsKey(target.PropertyName)) continue;
-                object value = Value(info, row, key);
-                fields[target.PropertyName] = Convert.ToString(value is DynamicObject data ? data["Id"] : value);
+                string value = Convert.ToString(Value(info, row, key) is DynamicObject data ? data["Id"] : Value(info, row, key));
+                if (value != "") fields[target.PropertyName] = value;
             }
         }
 

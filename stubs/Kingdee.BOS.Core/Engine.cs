@@ -295,7 +295,10 @@ namespace Kingdee.BOS.Core.Engine
         public void ClickBarItem(string key)
         {
             var e = new BarItemClickEventArgs(key);
-            if (Fire(p => p.BarItemClick(e))) Fire(p => p.AfterBarItemClick(new AfterBarItemClickEventArgs(key)));
+            if (!Fire(p => p.BarItemClick(e)) || e.Cancel) return;
+            // the bill's standard "new" button runs the New operation
+            if (key.Equals("tbNew", StringComparison.OrdinalIgnoreCase)) DoOperation("New");
+            Fire(p => p.AfterBarItemClick(new AfterBarItemClickEventArgs(key)));
         }
         public void ClickEntryBarItem(string key) { var e = new BarItemClickEventArgs(key); Fire(p => p.EntryBarItemClick(e)); }
 
@@ -384,6 +387,13 @@ namespace Kingdee.BOS.Core.Engine
                 var service = (AbstractOperationServicePlugIn)Activator.CreateInstance(Type.GetType(name, true));
                 service.Context = Context;
                 if (!Client.Guard(() => service.BeginOperationTransaction(new BeginOperationTransactionArgs(data)))) return false;
+            }
+            if (code.Equals("New", StringComparison.OrdinalIgnoreCase))
+            {
+                Model.CreateNewData();
+                OpenParameter.Status = OperationStatus.ADDNEW;
+                Fire(p => p.BeforeBindData(EventArgs.Empty));
+                Fire(p => p.AfterBindData(EventArgs.Empty));
             }
             if (save && form.Kind == "param")
             {
