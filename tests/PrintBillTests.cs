@@ -144,6 +144,23 @@ INSERT INTO T_BD_TEMPLATECUSTPOLICY VALUES (8815,8815); INSERT INTO T_BD_TEMPLCU
         }
 
         [Fact]
+        public void SummedGenerationGivesRowsOfTheSameCodeOneBarcodeOfTheirTotal()
+        {
+            Source(8818);
+            Sql("DELETE FROM T_BD_BARCODERULEENTRY WHERE FID=8818 AND FSEQ IN (2,5,6); UPDATE T_BD_BARCODERULEENTRY SET FCODEITEM='1' WHERE FID=8818 AND FSEQ=3; UPDATE T_BD_BARCODERULETOBILL SET FFIELDKEY='' WHERE FID=8818");
+            var view = Picked(8818);
+            view.GetControl<EntryGrid>("FEntityToBill").SelectedRows = new[] { 0 };
+            view.ClickEntryBarItem("COPYROW");
+            view.Model.SetValue("FBillCheckBox", true, 0);
+            view.Model.SetValue("FBillCheckBox", true, 1);
+            view.ClickEntryBarItem("tbCreBarCodeSum");
+            Assert.Equal(1, view.Model.GetEntryRowCount("FEntityToBar"));
+            Assert.Equal("B8818-M8818", view.Model.GetValue("FBARCODE", 0));
+            Assert.Equal(50m, view.Model.GetValue("FQtyToBar", 0));
+            Assert.Equal(50, Convert.ToInt32(Scalar("SELECT FQTY FROM T_BD_BARCODEMAIN WHERE FBARCODE='B8818-M8818'")));
+        }
+
+        [Fact]
         public void GenerationRefusesWithoutATickedRow()
         {
             Source(8802);

@@ -94,7 +94,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                     CarryRowValues(info, rule, row, fields);
                     corresponding.BarCode = code;
                     codes.Add(code);
-                    result.CodeQtyDic[code] = codeQty;
+                    result.CodeQtyDic[code] = (result.CodeQtyDic.TryGetValue(code, out decimal summed) ? summed : 0m) + codeQty;
                     fieldCodes[code] = fields;
                     correspondings.Add(corresponding);
                     if (securityCode)
@@ -322,7 +322,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                     object material = row["MaterialId_Id"] ?? (Value(info, row, "FMaterialId") as DynamicObject)?["Id"];
                     string seq = Convert.ToString(Value(info, row, "FBILLSEQ"));
                     object[] columns = { ids[i], rows[i][0], Convert.ToString(Value(info, row, "FBILLCODE")), string.IsNullOrWhiteSpace(seq) ? null : seq,
-                        material == null || Convert.ToString(material) == "" ? 0L : material, rows[i][2], ruleId, ctx.CurrentOrganizationInfo.ID };
+                        material == null || Convert.ToString(material) == "" ? 0L : material, result.CodeQtyDic[(string)rows[i][0]], ruleId, ctx.CurrentOrganizationInfo.ID };
                     values.Add("(" + string.Join(",", columns.Select((c, k) => "@p" + i + "_" + k)) + ")");
                     ps.AddRange(columns.Select((c, k) => new SqlParam("@p" + i + "_" + k, KDDbType.String, c)));
                 }
