@@ -39,6 +39,60 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             return model;
         }
 
+        /// <summary>
+        /// 由条码行生成目标单：扫描配置映射的目标字段取条码行上对应条码属性的值（条码明细字段为属性标识 + "ToBar"），
+        /// 表头字段取第一行的值，单据体每个条码一行；成功返回空，否则为错误信息
+        /// </summary>
+        public static string CreateBill(Context ctx, CreateBillArgs args)
+        {
+            List<Dictionary<string, object>> rows = (args.BarcodeInfoList ?? new List<DynamicObject>()).Select(bar =>
+            {
+                Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "FBARCODE", bar["BarCode"] } };
+                foreach (var property in bar.DynamicObjectType.Properties.Where(p => p.Name.EndsWith("ToBar")))
+                {
+                    string name = property.Name;
+                    values["F" + name.Substring(0, name.Length - 5)] = bar.DynamicObjectType.Properties.Contains(name + "_Id") ? bar[name + "_Id"] : bar[name];
+                }
+                return values;
+            }).ToList();
+            return SaveTargetBill(ctx, (CreateBillModel)args, rows);
+        }
+
+        /// <summary>
+        /// 按条码属性值生成并保存目标单，每组值一行单据体
+        /// </summary>
+        public static string SaveTargetBill(Context ctx, CreateBillModel model, List<Dictionary<string, object>> rows)
+        {
+            if (rows.Count == 0) return "无可生成单据的条码!";
+            BusinessInfo info = MetaDataServiceHelper.Load(ctx, model.TargetBillFormId).BusinessInfo;
+            var fields = model.ScanConfigEntryObjs.Select(e => info.GetField(Convert.ToString(e["FFieldKey"]))).Where(f => f != null && model.BarCodeFieldKeys.ContainsKey(f.Key)).ToList();
+            DynamicObject bill = new DynamicObject(info.GetDynamicObjectType());
+            Entity entry = fields.Select(f => f.Entity).FirstOrDefault(e => e is EntryEntity) ?? info.Entrys.OfType<EntryEntity>().FirstOrDefault();
+            foreach (Dictionary<string, object> values in rows)
+            {
+                DynamicObject entryRow = entry == null ? null : new DynamicObject(entry.DynamicObjectType);
+                if (entryRow != null) ((DynamicObjectCollection)bill[entry.EntryName]).Add(entryRow);
+                foreach (Field field in fields)
+                {
+                    if (!values.TryGetValue(model.BarCodeFieldKeys[field.Key], out object value)) continue;
+                    DynamicObject target = field.Entity == entry ? entryRow : bill;
+                    if (target == null || (target == bill && values != rows[0])) continue;
+                    target[field is BaseDataField ? field.PropertyName + "_Id" : field.PropertyName] = value;
+                }
+            }
+            BusinessDataServiceHelper.Save(ctx, info, bill);
+            return "";
+        }
+
+        /// <summary>
+        /// 源单的条码是否已装箱（生成单据后要回写包装）
+        /// </summary>
+        public static bool IsPackingMaterial(Context ctx, string formId, string billNo)
+        {
+            return DBUtils.ExecuteScalar<int>(ctx, "SELECT COUNT(1) FROM T_BD_BARCODEMAIN WHERE FBILLCODE=@billNo AND COALESCE(FPACKAGEBARCODE,'')<>''", 0,
+                new SqlParam("@billNo", KDDbType.String, billNo ?? "")) > 0;
+        }
+
         /// <summary>单据字段标识 → 其条码属性的字段标识</summary>
         private static Dictionary<string, string> BarCodeFieldKeys(Context ctx, string formId)
         {

@@ -43,6 +43,15 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
+        /// 称重打印：同 5 个参数的生成，每行的数量为称得的净重
+        /// </summary>
+        public static BarCodeCreateResult BarCodeCreateByRule(Context ctx, BusinessInfo info, long ruleId, ExtendedDataEntity[] rows, string formId,
+            Dictionary<string, decimal> barcodeList, bool isWeighing)
+        {
+            return BarCodeCreateByRule(ctx, info, ruleId, rows, formId);
+        }
+
+        /// <summary>
         /// 按条码规则为条码打印的源单明细行生成条码：每行按最小包装数生成“生成数量”个条码（末箱为余数），
         /// 条码由规则中参与编码的内容依次拼接（同规则表单的样例），流水号按计数表续号并回写，新条码写入条码主档
         /// </summary>

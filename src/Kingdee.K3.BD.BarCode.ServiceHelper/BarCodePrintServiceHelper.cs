@@ -17,20 +17,30 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         /// </summary>
         public static string GetDefaultPrinter(Context ctx, long userId, long orgId, string ip, string printType)
         {
-            string sql = "SELECT FPRINTADDRESS FROM T_BD_BARCODEPRINTADDRESS WHERE FUSERID=@userId AND FORGID=@orgId AND FIP=@ip";
+            string sql = "SELECT FPRINTADDRESS FROM T_BD_BARCODEPRINTADDRESS WHERE FUSERID=@userId AND FORGID=@orgId AND FIP=@ip AND FTYPE=@type";
             return DBUtils.ExecuteScalar<string>(ctx, sql, "", new SqlParam("@userId", KDDbType.Int64, userId),
-                new SqlParam("@orgId", KDDbType.Int64, orgId), new SqlParam("@ip", KDDbType.String, ip ?? ""));
+                new SqlParam("@orgId", KDDbType.Int64, orgId), new SqlParam("@ip", KDDbType.String, ip ?? ""), new SqlParam("@type", KDDbType.String, printType ?? ""));
         }
 
         /// <summary>
         /// 记住用户在组织、客户端地址下选择的打印机
         /// </summary>
-        public static void SavePrintAddress(Context ctx, string printAddress, long userId, long orgId, string ip)
+        /// <param name="printType">打印机类型：空为条码，"1" 箱码，"2" 客户标签</param>
+        public static void SavePrintAddress(Context ctx, string printAddress, long userId, long orgId, string ip, string printType = null)
         {
             SqlParam[] pars = { new SqlParam("@userId", KDDbType.Int64, userId), new SqlParam("@orgId", KDDbType.Int64, orgId),
-                new SqlParam("@ip", KDDbType.String, ip ?? ""), new SqlParam("@printer", KDDbType.String, printAddress ?? "") };
-            DBUtils.Execute(ctx, "DELETE FROM T_BD_BARCODEPRINTADDRESS WHERE FUSERID=@userId AND FORGID=@orgId AND FIP=@ip", pars.ToList());
-            DBUtils.Execute(ctx, "INSERT INTO T_BD_BARCODEPRINTADDRESS (FUSERID, FORGID, FIP, FPRINTADDRESS) VALUES (@userId, @orgId, @ip, @printer)", pars.ToList());
+                new SqlParam("@ip", KDDbType.String, ip ?? ""), new SqlParam("@printer", KDDbType.String, printAddress ?? ""), new SqlParam("@type", KDDbType.String, printType ?? "") };
+            DBUtils.Execute(ctx, "DELETE FROM T_BD_BARCODEPRINTADDRESS WHERE FUSERID=@userId AND FORGID=@orgId AND FIP=@ip AND FTYPE=@type", pars.ToList());
+            DBUtils.Execute(ctx, "INSERT INTO T_BD_BARCODEPRINTADDRESS (FUSERID, FORGID, FIP, FPRINTADDRESS, FTYPE) VALUES (@userId, @orgId, @ip, @printer, @type)", pars.ToList());
+        }
+
+        /// <summary>
+        /// 单据中已生成过条码的物料：条码主档中该单据编号下这些物料的行（FBILLCODE, FMATERIALID）
+        /// </summary>
+        public static DynamicObjectCollection IsPrintedBarCodes(Context ctx, string billNo, string materialIds, string formId)
+        {
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT DISTINCT FBILLCODE, FMATERIALID FROM T_BD_BARCODEMAIN WHERE FBILLCODE=@billNo AND FMATERIALID IN (SELECT FID FROM TABLE(fn_StrSplit(@ids,',',1)) SS)",
+                null, null, CommandType.Text, new SqlParam("@billNo", KDDbType.String, billNo ?? ""), new SqlParam("@ids", KDDbType.udt_inttable, (materialIds ?? "").Split(',').Where(p => p != "").Select(long.Parse).ToArray()));
         }
 
         /// <summary>

@@ -34,7 +34,11 @@ namespace Kingdee.BOS
         public string IpAddress { get; set; } = "127.0.0.1";
         /// <summary>The SQL the platform speaks (the stand-in database takes the T-SQL forms the plug-ins write).</summary>
         public DatabaseType DatabaseType { get { return DatabaseType.MS_SQL_Server; } }
+        /// <summary>The kind of client (web, desktop or mobile).</summary>
+        public ClientType ClientType { get; set; } = ClientType.WPF;
     }
+
+    public enum ClientType { WPF, Html, Pocket }
 
     /// <summary>A text of the user's language; it is written to JSON as its text.</summary>
     [JsonConverter(typeof(LocaleValueConverter))]
@@ -42,6 +46,7 @@ namespace Kingdee.BOS
     {
         private string value;
         public LocaleValue(string value, int lcid) { this.value = value; }
+        public LocaleValue(string value) : this(value, 2052) { }
         public override string ToString() { return value; }
         public string ToString(CultureInfo locale) { return value; }
         public object Clone() { return new LocaleValue(value, 2052); }
@@ -66,7 +71,7 @@ namespace Kingdee.BOS
 
 namespace Kingdee.BOS.Resource
 {
-    public enum SubSystemType { FIN, BASE, SCM, BD, SCMC }
+    public enum SubSystemType { FIN, BASE, SCM, BD, SCMC, MFG }
 
     public static class ResManager
     {

@@ -16,12 +16,28 @@ using NpgsqlTypes;
 
 namespace Kingdee.BOS.App.Data
 {
+    /// <summary>A transaction scope of the platform; the stand-in database writes each statement at once (no rollback).</summary>
+    public class KDTransactionScope : IDisposable
+    {
+        public KDTransactionScope(System.Transactions.TransactionScopeOption option) { }
+        public void Complete() { }
+        public void Dispose() { }
+    }
+
+    /// <summary>The platform's database session scope; the stand-in has one connection a call.</summary>
+    public class SessionScope : IDisposable
+    {
+        public void Dispose() { }
+    }
+
     public static class DBUtils
     {
         public static int Execute(Context ctx, string strSQL)
         {
             return Database.Execute(strSQL);
         }
+
+        public static int Execute(Context ctx, string strSQL, params SqlParam[] paramList) { return Execute(ctx, strSQL, paramList.ToList()); }
 
         public static int Execute(Context ctx, string strSQL, List<SqlParam> paramList)
         {
@@ -263,6 +279,17 @@ namespace Kingdee.BOS.App.Data
         }
 
         /// <summary>Inserts or updates the object; entries are written anew. New keys come from K3_SEQ.</summary>
+        /// <summary>Deletes an object's head row and its entry rows.</summary>
+        public static void Delete(BusinessInfo info, object pk)
+        {
+            var head = info.Entrys[0];
+            foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null && e.TableName != head.TableName))
+            {
+                Database.Execute("DELETE FROM " + entry.TableName + " WHERE " + head.EntryPkFieldName + "=@id", new[] { new SqlParam("@id", KDDbType.String, pk) });
+            }
+            Database.Execute("DELETE FROM " + head.TableName + " WHERE " + head.EntryPkFieldName + "=@id", new[] { new SqlParam("@id", KDDbType.String, pk) });
+        }
+
         public static void Save(BusinessInfo info, DynamicObject obj)
         {
             var head = info.Entrys[0];
@@ -368,6 +395,15 @@ namespace Kingdee.BOS.ServiceHelper
         public static DynamicObject[] Load(Context ctx, DynamicObjectType type, object filter) { return DataStore.Load(FormOf(type)).ToArray(); }
 
         public static DynamicObject LoadSingle(Context ctx, object pk, BusinessInfo info) { return LoadSingle(ctx, pk, info.GetDynamicObjectType()); }
+        public static DynamicObject LoadSingle(Context ctx, object pk, BusinessInfo info, Kingdee.BOS.Orm.OperateOption option) { return LoadSingle(ctx, pk, info); }
+        public static DynamicObject LoadSingle(Context ctx, object pk, DynamicObjectType type, Kingdee.BOS.Orm.OperateOption option) { return LoadSingle(ctx, pk, type); }
+        public static DynamicObject[] Load(Context ctx, object[] pks, DynamicObjectType type, Kingdee.BOS.Orm.OperateOption option) { return Load(ctx, pks, type); }
+
+        /// <summary>Deletes the objects (and their entry rows) by key.</summary>
+        public static void Delete(Context ctx, BusinessInfo info, object[] pks)
+        {
+            foreach (var pk in pks) DataStore.Delete(info, pk);
+        }
 
         /// <summary>Saves the object as the form's Save operation does (no operation plug-ins).</summary>
         public static void Save(Context ctx, BusinessInfo info, DynamicObject obj, Kingdee.BOS.Orm.OperateOption option = null, string operationNumber = "")

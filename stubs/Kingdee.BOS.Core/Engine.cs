@@ -434,7 +434,8 @@ namespace Kingdee.BOS.Core.Engine
 
         public void ShowMessage(string msg, MessageBoxType type) { ShowMessage(msg, MessageBoxOptions.OK, null, "", type); }
         public void ShowWarnningMessage(string msg) { Client.Write("warning: " + msg); }
-        public void ShowWarnningMessage(string msg, string title, MessageBoxOptions options, Action<MessageBoxResult> action, MessageBoxType type) { ShowWarnningMessage(msg); }
+        public void ShowWarnningMessage(string msg, MessageBoxType type) { ShowWarnningMessage(msg); }
+        public void ShowWarnningMessage(string msg, string title, MessageBoxOptions options = MessageBoxOptions.OK, Action<MessageBoxResult> action = null, MessageBoxType type = MessageBoxType.Notice) { ShowWarnningMessage(msg); }
         public void ShowErrMessage(string msg, string title = "", MessageBoxType type = MessageBoxType.Error) { Client.Write("error: " + msg); }
 
         public void ReturnToParentWindow(object returnData)
@@ -465,6 +466,7 @@ namespace Kingdee.BOS.Core.Engine
 
         public Control GetBarItem(string entityKey, string barItemKey) { return GetControl(barItemKey); }
         public bool InvokeFormOperation(string operationCode) { return DoOperation(operationCode); }
+        public bool InvokeFormOperation(FormOperationEnum operation) { Client.Write("operation " + operation); return true; }
         public void InvokeFieldUpdateService(string key, int row) { }
 
         public void DoubleClickRow(string entityKey, int row)
@@ -656,6 +658,7 @@ namespace Kingdee.BOS.Core.Engine
         public string GetEntryCurrentFieldKey(string entityKey) { return currentFields.TryGetValue(entityKey, out var key) ? key : ""; }
         public BusinessInfo BillBusinessInfo { get { return BusinessInfo; } }
         public void Save() { view.DoOperation("Save"); }
+        public void Save(Kingdee.BOS.Orm.OperateOption option) { Save(); }
 
         public int GetEntryCurrentRowIndex(string entityKey) { return currentRows.TryGetValue(entityKey, out var row) ? row : 0; }
 
@@ -720,6 +723,15 @@ namespace Kingdee.BOS.Core.Engine
         }
 
         public void SetItemValueByID(string key, object id, int row) { SetValue(key, id, row); }
+        public void SetItemValueByID(string key, object id) { SetValue(key, id, -1); }
+
+        public bool TryGetEntryCurrentRow(string entityKey, out DynamicObject row, out int rowIndex)
+        {
+            rowIndex = GetEntryCurrentRowIndex(entityKey);
+            var rows = Rows(entityKey);
+            row = rowIndex < rows.Count ? rows[rowIndex] : null;
+            return row != null;
+        }
 
         /// <summary>Sets a base-data field by number, among the objects that BeforeSetItemValueByNumber's filter leaves.</summary>
         public void SetItemValueByNumber(string key, string number, int row)
@@ -744,7 +756,8 @@ namespace Kingdee.BOS.Core.Engine
         public void CreateNewEntryRow(Entity entity, int index)
         {
             var rows = Rows(entity.Key);
-            view.Fire(p => p.BeforeCreateNewEntryRow(new BeforeCreateNewEntryEventArgs()));
+            var before = new BeforeCreateNewEntryEventArgs(entity);
+            if (!view.Fire(p => p.BeforeCreateNewEntryRow(before)) || before.Cancel) return;
             var row = new DynamicObject(entity.DynamicObjectType);
             row["Id"] = 0L;
             foreach (var f in entity.Fields) DataStore.SetFieldValue(row, f, null);

@@ -11,12 +11,36 @@ using Kingdee.BOS.Orm.DataEntity;
 
 namespace Kingdee.BOS.Core.DynamicForm
 {
+    /// <summary>The client serial control's port settings (the scale's port).</summary>
+    public class KDSerialPortConfig
+    {
+        public string PortName { get; set; }
+        public int Rate { get; set; }
+        public int Bits { get; set; }
+        public int Parity { get; set; }
+        public int StopBits { get; set; }
+        public int Timeout { get; set; }
+        public string EncodingName { get; set; }
+        /// <summary>The frame's end characters, or the scale's frame configuration.</summary>
+        public string RecDataEndingChars { get; set; }
+    }
+
+    /// <summary>Data the client read from the serial port.</summary>
+    public class KDSerialPortEventArgs : EventArgs
+    {
+        public KDSerialPortEventArgs(object value) { Value = value; }
+        public object Value { get; private set; }
+    }
+
     public enum ShowType { Default, MainNewTabPage, InContainer, Modal }
     public enum MessageBoxOptions { OK, YesNo }
     public enum MessageBoxResult { Yes, No }
     public enum MessageBoxType { Notice, Error, Advise }
 
     public enum OpenType { Default }
+
+    /// <summary>The platform's standard form operations.</summary>
+    public enum FormOperationEnum { Refresh }
 
     public class OpenStyle
     {
@@ -96,6 +120,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         DynamicObject DataObject { get; }
         /// <summary>Saves the bill as its Save operation does.</summary>
         void Save();
+        void Save(Kingdee.BOS.Orm.OperateOption option);
         /// <summary>The field of the entry that has the focus.</summary>
         string GetEntryCurrentFieldKey(string entityKey);
         DynamicFormOpenParameter OpenParameter { get; }
@@ -107,6 +132,9 @@ namespace Kingdee.BOS.Core.DynamicForm
         object GetValue(Field field, int row = -1);
         void SetValue(string key, object value, int row = -1);
         void SetItemValueByID(string key, object id, int row);
+        void SetItemValueByID(string key, object id);
+        /// <summary>The focused row of an entry and its index; false when the entry has none.</summary>
+        bool TryGetEntryCurrentRow(string entityKey, out DynamicObject row, out int rowIndex);
         void SetItemValueByNumber(string key, string number, int row);
         int GetEntryRowCount(string entityKey);
         void CreateNewEntryRow(string entityKey);
@@ -157,13 +185,15 @@ namespace Kingdee.BOS.Core.DynamicForm
         Control GetBarItem(string entityKey, string barItemKey);
         /// <summary>Runs an operation of the form as its button does.</summary>
         bool InvokeFormOperation(string operationCode);
+        bool InvokeFormOperation(FormOperationEnum operation);
         /// <summary>Runs the value-update rules the metadata sets on a field.</summary>
         void InvokeFieldUpdateService(string key, int row);
         T GetFieldEditor<T>(string key, int row) where T : Control, new();
         IStyleManager StyleManager { get; }
         Kingdee.BOS.Core.DependencyRules.IRuleContainer RuleContainer { get; }
         void ShowWarnningMessage(string msg);
-        void ShowWarnningMessage(string msg, string title, MessageBoxOptions options, Action<MessageBoxResult> action, MessageBoxType type);
+        void ShowWarnningMessage(string msg, MessageBoxType type);
+        void ShowWarnningMessage(string msg, string title, MessageBoxOptions options = MessageBoxOptions.OK, Action<MessageBoxResult> action = null, MessageBoxType type = MessageBoxType.Notice);
         void Refresh();
         void UpdateView();
         void UpdateView(string key);
@@ -229,6 +259,12 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
             set { visible = value; Log?.Invoke("visible " + Key + " = " + (value ? "true" : "false")); }
         }
         private bool visible = true;
+
+        /// <summary>Sets a property of a custom client control.</summary>
+        public void SetCustomPropertyValue(string name, object value) { Log?.Invoke("control " + Key + "." + name + " = " + Newtonsoft.Json.JsonConvert.SerializeObject(value)); }
+
+        /// <summary>Calls a method of the client control.</summary>
+        public void InvokeControlMethod(string method, params object[] args) { Log?.Invoke("invoke " + Key + " " + method + " " + Newtonsoft.Json.JsonConvert.SerializeObject(args)); }
     }
 
     public class FieldEditor : Control { }
@@ -274,7 +310,12 @@ namespace Kingdee.BOS.Core.Bill
 
 namespace Kingdee.BOS.Core.CommonFilter
 {
-    public class ListRegularFilterParameter
+    public interface IRegularFilterParameter
+    {
+        string Filter { get; set; }
+    }
+
+    public class ListRegularFilterParameter : IRegularFilterParameter
     {
         public string Filter { get; set; }
         public string OrderBy { get; set; }
@@ -337,6 +378,7 @@ namespace Kingdee.BOS.Core.List
         public bool IsShowApproved { get; set; }
         public bool IsShowFilter { get; set; } = true;
         public bool IsIsolationOrg { get; set; }
+        public long UseOrgId { get; set; }
         public ListRegularFilterParameter ListFilterParameter { get; set; } = new ListRegularFilterParameter();
     }
 }

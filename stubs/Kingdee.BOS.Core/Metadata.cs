@@ -63,12 +63,13 @@ namespace Kingdee.BOS.Core.Metadata
         public DynamicObjectType GetDynamicObjectType() { return Entrys[0].DynamicObjectType; }
     }
 
-    public enum EnumPkFieldType { String, Int, Long }
+    public enum EnumPkFieldType { String, Int, Long, Varchar = String }
 
     /// <summary>Entity.EntityType values.</summary>
     public static class EntityType
     {
         public const int Main = 0;
+        public const int ENTRY = 1;
     }
 
     /// <summary>The items of a combo field.</summary>
@@ -348,7 +349,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     public class QtyField : DecimalField { }
     public class LotField : BaseDataField
     {
-        public enum Enum_InputModel { Input = 0, LookUp = 1 }
+        public enum Enum_InputModel { Input = 0, LookUp = 1, Text = Input, EOM_Text = Input }
         public Enum_InputModel InputModel { get; set; } = Enum_InputModel.LookUp;
         /// <summary>The property that holds the typed lot number.</summary>
         public string TextPropertyName { get { return PropertyName + "_Text"; } }
@@ -370,7 +371,11 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     }
     public class AssistantField : Field { }
     public class MulAssistantField : Field { }
-    public class BasePropertyField : Field { }
+    public class BasePropertyField : Field
+    {
+        /// <summary>The field of the base data the property shows.</summary>
+        public Field SourceField { get; set; }
+    }
     public class ItemClassTypeField : Field { }
     public class ProxyField : Field { }
 

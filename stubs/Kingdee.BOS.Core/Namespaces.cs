@@ -72,3 +72,14 @@ namespace Kingdee.K3.SCM.App.Stock.Report.BlanketOrderDiffReport { internal stat
 namespace Kingdee.K3.SCM.App.Stock.Report.Model { internal static class NamespaceMarker { } }
 namespace Kingdee.K3.SCM.ServiceHelper { internal static class NamespaceMarker { } }
 namespace Kingdee.K3.SCM.ServiceHelper.BarCode { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.App.Core.Utils { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Contracts.DynamicForm.PlugIn.Args { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Client { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Metadata.ReportElement { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.MulBusinessFlow { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.NumberRule { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Util { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Util.Pagination { internal static class NamespaceMarker { } }
+namespace Kingdee.K3.Core.SCM.Weight { internal static class NamespaceMarker { } }
+namespace Kingdee.K3.Core.SCM.Weight.Request { internal static class NamespaceMarker { } }
+namespace Kingdee.K3.SCM.App.Core.Para { internal static class NamespaceMarker { } }

@@ -96,7 +96,12 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
         public int Row { get; private set; }
     }
 
-    public class BeforeCreateNewEntryEventArgs : EventArgs { }
+    public class BeforeCreateNewEntryEventArgs : EventArgs
+    {
+        public BeforeCreateNewEntryEventArgs(Kingdee.BOS.Core.Metadata.EntityElement.Entity entity) { Entity = entity; }
+        public Kingdee.BOS.Core.Metadata.EntityElement.Entity Entity { get; private set; }
+        public bool Cancel { get; set; }
+    }
 
     public class EntityRowClickEventArgs : EventArgs
     {
@@ -193,6 +198,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn
         public virtual void EntryButtonCellClick(EntryButtonCellClickEventArgs e) { }
         public virtual void EntryHyperlinkButtonClick(HyperlinkButtonClickArgs e) { }
         public virtual void CustomEvents(CustomEventsArgs e) { }
+        public virtual void PortDataReceived(Kingdee.BOS.Core.DynamicForm.KDSerialPortEventArgs e) { }
         public virtual void OnPrepareNotePrintData(PreparePrintDataEventArgs e) { }
         public virtual void OnAfterPrint(AfterPrintEventArgs e) { }
         public virtual void BeforeDoOperation(BeforeDoOperationEventArgs e) { }

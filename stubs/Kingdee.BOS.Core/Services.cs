@@ -14,6 +14,11 @@ using Kingdee.BOS.Orm.Metadata.DataEntity;
 
 namespace Kingdee.BOS.Orm
 {
+    public static class OperateOptionUtils
+    {
+        public static void SetCacheMetadata(Kingdee.BOS.Orm.OperateOption option, bool value) { }
+    }
+
     public class OperateOption
     {
         public static OperateOption Create() { return new OperateOption(); }
@@ -21,6 +26,8 @@ namespace Kingdee.BOS.Orm
 
     public static class OrmUtils
     {
+        public static object GetPrimaryKeyValue(DynamicObject obj, bool throwOnNull) { return obj["Id"]; }
+
         /// <summary>A copy of the object and its entry rows; the keys are cleared when asked.</summary>
         public static object Clone(DynamicObject source, bool onlyDbProperty, bool clearPrimaryKeyValue)
         {
@@ -43,10 +50,6 @@ namespace Kingdee.BOS.Orm
 
 namespace Kingdee.BOS.Core
 {
-    public static class OperateOptionUtils
-    {
-        public static void SetCacheMetadata(Kingdee.BOS.Orm.OperateOption option, bool value) { }
-    }
 }
 
 namespace Kingdee.BOS.KDThread

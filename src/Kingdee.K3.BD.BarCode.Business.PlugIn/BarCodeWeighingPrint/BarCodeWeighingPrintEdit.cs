@@ -15,6 +15,11 @@ using Kingdee.K3.BD.BarCode.ServiceHelper;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
+using Kingdee.BOS;
+using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Core.List;
+using Kingdee.BOS.ServiceHelper;
 
 namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 {
@@ -371,5 +376,200 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
         }
 
         #endregion
+
+        public override void OnInitialize(InitializeEventArgs e)
+        {
+            base.OnInitialize(e);
+            _permissionConst = this.View.BillBusinessInfo.GetForm().Id;
+            _noteTemplates = BarCodeCommonServiceHelper.GetValidNoteTemplatesByBillId(this.View.Context, "BD_BarCodePrint");
+            InitBillNameFilter();
+            InitCustParam(e);
+        }
+
+        /// <summary>
+        /// 源单的默认条码规则
+        /// </summary>
+        public void SetDefRuleId()
+        {
+            _sRuleId = string.IsNullOrEmpty(_sFormId) ? 0 : Convert.ToInt32(BarCodeCommonServiceHelper.GetDefRuleIdbyFormId(this.View.Context, _sFormId));
+            this.View.Model.SetValue("FBARCODERULE", _sRuleId);
+        }
+
+        /// <summary>
+        /// 生成件数：数量按最小包装数向上取整
+        /// </summary>
+        private void CalcCreateNumber(int row)
+        {
+            decimal qty = Convert.ToDecimal(this.View.Model.GetValue("FQty", row));
+            decimal minPackCount = Convert.ToDecimal(this.View.Model.GetValue("FMinPackCount", row));
+            if (qty > 0 && minPackCount > 0)
+            {
+                this.View.Model.SetValue("FCreateNumber", Math.Ceiling(qty / minPackCount), row);
+            }
+        }
+
+        /// <summary>
+        /// 可生成数量：源单行数量减去该行已生成条码的数量
+        /// </summary>
+        private void CalcCanCreateQty(int row)
+        {
+            decimal qty = Convert.ToDecimal(this.View.Model.GetValue("FQty", row));
+            decimal created = DBUtils.ExecuteScalar<decimal>(this.Context, "SELECT COALESCE(SUM(FQTY),0) FROM T_BD_BARCODEMAIN WHERE FBILLCODE=@billNo AND FBILLSEQ=@seq", 0m,
+                new SqlParam("@billNo", KDDbType.String, Convert.ToString(this.View.Model.GetValue("FBILLCODE", row))),
+                new SqlParam("@seq", KDDbType.String, Convert.ToString(this.View.Model.GetValue("FBILLSEQ", row))));
+            this.View.Model.SetValue("FCanCreateQty", qty - created, row);
+        }
+
+        /// <summary>
+        /// 控制生成数量时，生成数量须大于零且不超过可生成数量
+        /// </summary>
+        private void CheckCreateQty(int row)
+        {
+            if (!_controlCreateNumber) return;
+            decimal qty = Convert.ToDecimal(this.View.Model.GetValue("FQty", row));
+            if (qty <= 0)
+            {
+                throw new Exception(string.Format(ResManager.LoadKDString("第【{0}】行，生成数量必须大于零！", "84111187b34f44be", "APP_ISVPAAC2016062210550"), row + 1));
+            }
+            if (qty > Convert.ToDecimal(this.View.Model.GetValue("FCanCreateQty", row)))
+            {
+                throw new Exception(string.Format(ResManager.LoadKDString("第【{0}】行，生成数量超过可生成数量！", "ca891099848e4078", "APP_ISVPAAC2016062210550"), row + 1));
+            }
+        }
+
+        /// <summary>
+        /// 十六进制文本转字节（"0D0A" → 13,10）
+        /// </summary>
+        public static byte[] HexStringToBinary(string hex)
+        {
+            hex = (hex ?? "").Replace(" ", "");
+            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+        }
+
+        /// <summary>
+        /// 打印或预览条码：给定的条码行，未给定时为勾选的行；箱码用箱码打印机和模板
+        /// </summary>
+        private void PrintBarCode(string printType, List<int> rows)
+        {
+            Entity entity = this.View.BusinessInfo.GetEntity("FEntityToBar");
+            DynamicObjectCollection barRows = this.Model.GetEntityDataObject(entity);
+            printDatas = rows == null ? barRows.Where(p => Convert.ToBoolean(p["BarCodeCheck"])).ToList() : rows.Where(r => r >= 0 && r < barRows.Count).Select(r => barRows[r]).ToList();
+            newPrintDatas = new List<DynamicObject>();
+            if (printDatas.Count == 0)
+            {
+                this.View.ShowWarnningMessage(ResManager.LoadKDString("请先选择打印数据行！", "0011019000003158", SubSystemType.BD));
+                return;
+            }
+            bool box = printDatas.All(p => Convert.ToBoolean(p["FIsPackage"]) && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(p["Packaging"]) && Convert.ToString(p["Packaging"]) == Convert.ToString(p["BarCode"]));
+            string printAddress = Convert.ToString(this.View.Model.GetValue(box ? "FBoxPrintAddress" : "FPrintAddress")).Trim();
+            if (printType == "print" && string.IsNullOrWhiteSpace(printAddress))
+            {
+                this.View.ShowNotificationMessage(ResManager.LoadKDString("请填写打印机名称！", "0011019000003156", SubSystemType.BD));
+                return;
+            }
+            string defaultModel = Convert.ToString(this.View.Model.GetValue(box ? "FBarCodeBoxModel" : "FBarCodeModel"));
+            List<string> ids = new List<string>(), models = new List<string>();
+            foreach (DynamicObject row in printDatas)
+            {
+                string model = Convert.ToString(row["BARCODEMODEL"]);
+                for (int i = 0; i < Math.Max(Convert.ToInt32(row["PrintNumber"]), 1); i++)
+                {
+                    ids.Add(newPrintDatas.Count.ToString());
+                    newPrintDatas.Add(row);
+                    models.Add(string.IsNullOrWhiteSpace(model) ? defaultModel : model);
+                }
+            }
+            new BarCodePrintOperation().BarCodePrintDoAction(this, null, ids, models, printType, printAddress.ToLowerInvariant());
+            printOperationType = printType;
+        }
+
+        /// <summary>
+        /// 勾选的条码存入条码池并打开条码池列表
+        /// </summary>
+        private void SavingPrintBarCode()
+        {
+            Entity entity = this.View.BusinessInfo.GetEntity("FEntityToBar");
+            DynamicObject[] rows = this.Model.GetEntityDataObject(entity).Where(p => Convert.ToBoolean(p["BarCodeCheck"])).ToArray();
+            if (rows.Length == 0)
+            {
+                this.View.ShowWarnningMessage(ResManager.LoadKDString("请先选择打印数据行！", "0011019000003158", SubSystemType.BD));
+                return;
+            }
+            string key = this.View.Model.GetPKValue() + DateTime.Now.ToString("yyyyMMddhhmmssfff");
+            FormMetadata pool = (FormMetadata)MetaDataServiceHelper.Load(this.Context, "BD_BarCodePool", true);
+            List<Field> poolFields = pool.BusinessInfo.GetEntity(0).Fields;
+            var barcoder = new Kingdee.K3.BD.BarCode.App.Core.BarCodeItem.BarCoder();
+            barcoder.DeleteBarCodePool(this.Context, key);
+            barcoder.CreateBarCodePool(this.Context, key, rows, entity.Fields, pool, pool.BusinessInfo.GetDynamicObjectType(), poolFields,
+                string.Join(",", poolFields.Select(f => f.FieldName).Where(f => f != "FPRINTID" && f != "FPRINTSEQ")));
+            ListShowParameter param = new ListShowParameter { FormId = "BD_BarCodePool", ParentPageId = this.View.PageId };
+            param.ListFilterParameter.Filter = string.Format("FPRINTID='{0}'", key);
+            this.View.ShowForm(param);
+        }
+
+        /// <summary>
+        /// 记住所选打印机（类型：空为条码，"1" 箱码，"2" 客户标签）
+        /// </summary>
+        private void SavePrintAddress(string printAddress, string printType)
+        {
+            if (string.IsNullOrWhiteSpace(printAddress)) return;
+            BarCodePrintServiceHelper.SavePrintAddress(this.Context, printAddress, this.Context.UserId, this.Context.CurrentOrganizationInfo.ID, this.Context.IpAddress, printType);
+        }
+
+        /// <summary>
+        /// 打印成功后累加条码主档的打印次数
+        /// </summary>
+        private void UpdatePrintCountAfterPrintOP()
+        {
+            foreach (DynamicObject row in printDatas)
+            {
+                DynamicObject rule = row["BarCodeRule"] as DynamicObject;
+                BarCodePrintServiceHelper.UpdatePrintCountToMain(this.Context, Convert.ToString(row["BarCode"]), this.Context.UserId, DateTime.Now,
+                    rule == null ? 0 : Convert.ToInt64(rule["Id"]), Math.Max(Convert.ToInt32(row["PrintNumber"]), 1), 1);
+            }
+        }
+
+        /// <summary>
+        /// 生成单据前：删除该源单条码下已无明细的包装记录
+        /// </summary>
+        private void DeleteRedundancyPackInfo(string billNo)
+        {
+            DBUtils.Execute(this.Context, @"DELETE FROM T_UN_PACKAGING WHERE NOT EXISTS (SELECT 1 FROM T_UN_PACKAGINGENTRY E WHERE E.FID=T_UN_PACKAGING.FID)
+                AND FPACKAGING IN (SELECT FBARCODE FROM T_BD_BARCODEMAIN WHERE FBILLCODE=@billNo)", new SqlParam("@billNo", KDDbType.String, billNo ?? ""));
+        }
+
+        /// <summary>
+        /// 生成单据后：重算该源单条码所在包装的总数量和明细数
+        /// </summary>
+        private void UpdatePackInfo(string billNo)
+        {
+            DBUtils.Execute(this.Context, @"UPDATE T_UN_PACKAGING SET FSUMQTY=(SELECT COALESCE(SUM(E.FQTY),0) FROM T_UN_PACKAGINGENTRY E WHERE E.FID=T_UN_PACKAGING.FID),
+                FENTRYCOUNT=(SELECT COUNT(1) FROM T_UN_PACKAGINGENTRY E WHERE E.FID=T_UN_PACKAGING.FID)
+                WHERE FPACKAGING IN (SELECT FBARCODE FROM T_BD_BARCODEMAIN WHERE FBILLCODE=@billNo)", new SqlParam("@billNo", KDDbType.String, billNo ?? ""));
+        }
+
+        /// <summary>
+        /// 装箱生成单据后清空界面数据
+        /// </summary>
+        private void ClearDataAfterPacking()
+        {
+            this.View.Model.DeleteEntryData("FEntityToBill");
+            this.View.Model.DeleteEntryData("FEntityToBar");
+            this.View.UpdateView("FEntityToBill");
+            this.View.UpdateView("FEntityToBar");
+        }
+
+        /// <summary>
+        /// 源单行没有条码时才可修改可生成数量
+        /// </summary>
+        private void CheckCanCreateNumberEditAble()
+        {
+            DynamicObjectCollection bars = this.Model.GetEntityDataObject(this.View.BusinessInfo.GetEntity("FEntityToBar"));
+            for (int i = 0; i < this.Model.GetEntryRowCount("FEntityToBill"); i++)
+            {
+                string seq = Convert.ToString(this.View.Model.GetValue("FBILLSEQ", i));
+                this.View.GetFieldEditor("FCanCreateQty", i).Enabled = !bars.Any(p => Convert.ToString(p["BillSeqToBar"]) == seq);
+            }
+        }
     }
 }

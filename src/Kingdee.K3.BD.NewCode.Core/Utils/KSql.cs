@@ -14,5 +14,10 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
         {
             return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text);
         }
+
+        public static DynamicObjectCollection ExecuteDynamicObject(Context ctx, string sql, params SqlParam[] ps)
+        {
+            return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, ps);
+        }
     }
 }

@@ -23,6 +23,7 @@ namespace Kingdee.K3.BD.BarCode.Core.DataModel.Service
         public string FBarcodeOrderType { get; set; }
         public string FCaculateCount { get; set; }
         public bool FControlCreateNumber { get; set; }
+        public bool FIsDelBarFromList { get; set; }
         public string FCreateIsolation { get; set; }
         public string FGeneratorType { get; set; }
         public bool FOpenBarPrintChainReq { get; set; }

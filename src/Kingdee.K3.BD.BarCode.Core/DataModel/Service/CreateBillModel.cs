@@ -6,7 +6,7 @@ namespace Kingdee.K3.BD.BarCode.Core.DataModel.Service
     /// <summary>
     /// 按扫描配置生成目标单的参数
     /// </summary>
-    public class CreateBillModel : BarCodeScanConfigModel
+    public class CreateBillModel : CreateBillArgs
     {
         /// <summary>目标单的字段</summary>
         public List<Field> TargetFieldList { get; set; }

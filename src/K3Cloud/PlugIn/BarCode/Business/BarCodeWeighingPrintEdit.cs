@@ -35,7 +35,6 @@ using System.Text.RegularExpressions;
 
 namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 {
-    [Description("条码称重打印表单插件")]
     public partial class BarCodeWeighingPrintEdit : AbstractBillPlugIn
     {       
         public void SetBarCodeValue(List<KeyValuePair<int, Dictionary<string, List<string>>>> AllBoxContrastNumbers, List<KeyValuePair<int, Dictionary<string, string>>> securityCodes, string sType, List<KeyValuePair<int, Dictionary<string, Dictionary<string, string>>>> fieldCodes, Dictionary<string, decimal> qtyDic, List<KeyValuePair<int, List<BarCodeCorrespondingValue>>> BarCodeCorrespondings, ref List<int> newRowIndex, List<string> existedNumbers = null, Dictionary<string, decimal> barcodeDic = null, string type=null)
@@ -387,7 +386,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     }
                     if (barcodeDic != null)
                     {
-                        EntityElement entity = this.View.BusinessInfo.GetEntity("FEntityToBar");
+                        Entity entity = this.View.BusinessInfo.GetEntity("FEntityToBar");
                         foreach (KeyValuePair<string, decimal> keyValuePair in barcodeDic)
                         {
                             var row = this.Model.GetEntityDataObject(entity).Where(p => Convert.ToString(p["BarCode"]).EqualsIgnoreCase(Convert.ToString(keyValuePair.Key))).FirstOrDefault();

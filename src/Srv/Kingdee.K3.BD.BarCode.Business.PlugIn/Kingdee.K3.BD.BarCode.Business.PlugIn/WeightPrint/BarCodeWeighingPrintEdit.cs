@@ -1,6 +1,5 @@
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Context;
 using Kingdee.BOS.Contracts.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Bill.PlugIn;
@@ -22,7 +21,6 @@ using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
-using Kingdee.K3.BD.BarCode.Business.BusinessObject;
 using Kingdee.K3.BD.BarCode.Business.Service.BarCode;
 using Kingdee.K3.BD.BarCode.Business.Service.Contract;
 using Kingdee.K3.BD.BarCode.Core;

@@ -339,7 +339,7 @@ WHERE
                     return;
                 }
                 //生成条码
-                this.SetBillData(this._sRuleId, this._sFieldRuleId);
+                this.SetBillData(this._sRuleId, this._sFieldRuleId, -1);
                 var barcoderule = Model.GetValue("FBarCodeRule") as DynamicObject;
                 if (Convert.ToBoolean(barcoderule["FIsAutoGenerateLot"]))
                 {

@@ -110,7 +110,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 if (strResult.Substring(0, 2) == "2B")
                 {
                     decimal strValue = new decimal(0);
-                    str = this.HexStringToASCII(strResult);
+                    str = HexStringToASCII(strResult);
                     string metroSectionCode = str.Substring(1, str.Length - 3).Trim();
                     if (str.Length != 12)
                     {
