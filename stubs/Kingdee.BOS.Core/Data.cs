@@ -279,6 +279,16 @@ namespace Kingdee.BOS.App.Data
         }
 
         /// <summary>Inserts or updates the object; entries are written anew. New keys come from K3_SEQ.</summary>
+        /// <summary>A new bill gets its creator and creation time (fields FCreatorId, FCreateDate) as the platform sets them.</summary>
+        public static void Stamp(Context ctx, BusinessInfo info, DynamicObject obj)
+        {
+            if (Convert.ToInt64(obj["Id"] ?? 0L) != 0) return;
+            foreach (var f in info.Entrys[0].Fields.Where(f => f.Key == "FCreatorId" || f.Key == "FCreateDate"))
+            {
+                obj[f.PropertyName] = f.Key == "FCreatorId" ? (object)ctx.UserId : DateTime.Now;
+            }
+        }
+
         /// <summary>Deletes an object's head row and its entry rows.</summary>
         public static void Delete(BusinessInfo info, object pk)
         {
@@ -408,6 +418,7 @@ namespace Kingdee.BOS.ServiceHelper
         /// <summary>Saves the object as the form's Save operation does (no operation plug-ins).</summary>
         public static void Save(Context ctx, BusinessInfo info, DynamicObject obj, Kingdee.BOS.Orm.OperateOption option = null, string operationNumber = "")
         {
+            DataStore.Stamp(ctx, info, obj);
             DataStore.Save(info, obj);
         }
 

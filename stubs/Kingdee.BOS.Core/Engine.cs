@@ -402,7 +402,7 @@ namespace Kingdee.BOS.Core.Engine
             }
             else if (save)
             {
-                foreach (var obj in data) DataStore.Save(BusinessInfo, obj);
+                foreach (var obj in data) { DataStore.Stamp(Context, BusinessInfo, obj); DataStore.Save(BusinessInfo, obj); }
                 OpenParameter.Status = OperationStatus.EDIT;
                 Client.Write("saved " + FormId + " " + string.Join(",", data.Select(d => d["Id"])));
                 Fire(p => (p as AbstractBillPlugIn)?.AfterSave(new AfterSaveEventArgs()));
