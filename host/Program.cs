@@ -94,6 +94,7 @@ namespace K3Host
                     break;
                 case "bar": View.ClickBarItem(a[1]); break;
                 case "print": View.Print(a.Count > 1 && a[1] == "preview"); break;
+                case "port": View.PortData(rest); break;
                 case "entrybar": View.ClickEntryBarItem(a[1]); break;
                 case "button": View.ClickButton(a[1]); break;
                 case "f7": View.F7(a[1], Row(a, 3), a.Count > 2 && a[2] != "-" ? a[2] : null); break;

@@ -343,6 +343,22 @@ namespace Kingdee.BOS.Core.Engine
             }
         }
 
+        /// <summary>The client control whose serial port the plug-in opened (its frames come as its DataReceived events).</summary>
+        private string portControl;
+
+        private void OnControlInvoked(Control control, string method, object[] args)
+        {
+            if (method == "DoCustomMethod" && args.Length > 0 && Equals(args[0], "OpenPort")) portControl = control.Key;
+        }
+
+        /// <summary>A frame read from the scale's serial port: the DataReceived event of the client control that opened
+        /// the port, else the platform's PortDataReceived.</summary>
+        public void PortData(string data)
+        {
+            if (portControl != null) RaiseCustomEvent(portControl, "DataReceived", false, data);
+            else Fire(p => p.PortDataReceived(new KDSerialPortEventArgs(data)));
+        }
+
         public void RaiseCustomEvent(string key, string eventName, bool fromServer = false, string eventArgs = null)
         {
             if (fromServer) Client.Write("client event " + key + " " + eventName);
@@ -452,7 +468,7 @@ namespace Kingdee.BOS.Core.Engine
 
         public T GetControl<T>(string key) where T : Control, new()
         {
-            if (!controls.TryGetValue(key, out var control) || !(control is T)) controls[key] = control = new T { Key = key, Log = Client.Write };
+            if (!controls.TryGetValue(key, out var control) || !(control is T)) controls[key] = control = new T { Key = key, Log = Client.Write, Invoked = OnControlInvoked };
             return (T)control;
         }
 

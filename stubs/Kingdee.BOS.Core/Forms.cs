@@ -264,7 +264,13 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
         public void SetCustomPropertyValue(string name, object value) { Log?.Invoke("control " + Key + "." + name + " = " + Newtonsoft.Json.JsonConvert.SerializeObject(value)); }
 
         /// <summary>Calls a method of the client control.</summary>
-        public void InvokeControlMethod(string method, params object[] args) { Log?.Invoke("invoke " + Key + " " + method + " " + Newtonsoft.Json.JsonConvert.SerializeObject(args)); }
+        public void InvokeControlMethod(string method, params object[] args)
+        {
+            Log?.Invoke("invoke " + Key + " " + method + " " + Newtonsoft.Json.JsonConvert.SerializeObject(args));
+            Invoked?.Invoke(this, method, args);
+        }
+
+        internal Action<Control, string, object[]> Invoked { get; set; }
     }
 
     public class FieldEditor : Control { }
