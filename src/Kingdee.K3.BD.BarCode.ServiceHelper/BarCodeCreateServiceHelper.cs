@@ -9,6 +9,7 @@ using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FieldElement;
+using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
@@ -43,11 +44,21 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
-        /// 称重打印：同 5 个参数的生成，每行的数量为称得的净重
+        /// 称重打印：一次称重每行生成一个条码，数量为行上称得的净重
         /// </summary>
         public static BarCodeCreateResult BarCodeCreateByRule(Context ctx, BusinessInfo info, long ruleId, ExtendedDataEntity[] rows, string formId,
             Dictionary<string, decimal> barcodeList, bool isWeighing)
         {
+            if (isWeighing)
+            {
+                rows = rows.Select(row =>
+                {
+                    DynamicObject weighed = (DynamicObject)OrmUtils.Clone(row.DataEntity, false, false);
+                    weighed["CreateNumber"] = 1;
+                    weighed["MinPackCount"] = weighed["Qty"];
+                    return new ExtendedDataEntity(weighed, row.DataEntityIndex, row.RowIndex);
+                }).ToArray();
+            }
             return BarCodeCreateByRule(ctx, info, ruleId, rows, formId);
         }
 
