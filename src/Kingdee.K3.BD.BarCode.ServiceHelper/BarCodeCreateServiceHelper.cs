@@ -44,22 +44,57 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
-        /// 称重打印：一次称重每行生成一个条码，数量为行上称得的净重
+        /// 称重打印：一次称重每行生成一个条码，数量为行上称得的净重；行上要装箱（装箱数 1）时，
+        /// 未装箱的条码（barcodeList）与新条码按行的包装规则装成一箱，箱码在前、新条码为其明细
         /// </summary>
         public static BarCodeCreateResult BarCodeCreateByRule(Context ctx, BusinessInfo info, long ruleId, ExtendedDataEntity[] rows, string formId,
             Dictionary<string, decimal> barcodeList, bool isWeighing)
         {
-            if (isWeighing)
+            ExtendedDataEntity[] weighed = !isWeighing ? rows : rows.Select(row =>
             {
-                rows = rows.Select(row =>
-                {
-                    DynamicObject weighed = (DynamicObject)OrmUtils.Clone(row.DataEntity, false, false);
-                    weighed["CreateNumber"] = 1;
-                    weighed["MinPackCount"] = weighed["Qty"];
-                    return new ExtendedDataEntity(weighed, row.DataEntityIndex, row.RowIndex);
-                }).ToArray();
+                DynamicObject copy = (DynamicObject)OrmUtils.Clone(row.DataEntity, false, false);
+                copy["CreateNumber"] = 1;
+                copy["MinPackCount"] = copy["Qty"];
+                return new ExtendedDataEntity(copy, row.DataEntityIndex, row.RowIndex);
+            }).ToArray();
+            BarCodeCreateResult result = BarCodeCreateByRule(ctx, info, ruleId, weighed, formId);
+            for (int i = 0; isWeighing && barcodeList != null && result.AllDataRight && i < rows.Length; i++)
+            {
+                if (ToInt(Value(info, rows[i].DataEntity, "FCreateBoxNumber")) < 1) continue;
+                List<string> codes = result.BoxContrastNumbers[i].Value[""];
+                Dictionary<string, decimal> children = new Dictionary<string, decimal>(barcodeList);
+                codes.ForEach(code => children[code] = result.CodeQtyDic[code]);
+                BarCodeCreateResult box = CreatePackageBarCode(ctx, info, rows[i], formId, children);
+                if (!box.AllDataRight) return box;
+                string boxCode = box.BoxContrastNumbers[0].Value.Keys.First();
+                result.BoxContrastNumbers[i] = new KeyValuePair<int, Dictionary<string, List<string>>>(i, new Dictionary<string, List<string>> { { boxCode, codes } });
+                result.CodeQtyDic[boxCode] = box.CodeQtyDic[boxCode];
+                result.BarCodeCorrespondings[i].Value.AddRange(box.BarCodeCorrespondings[0].Value);
+                result.FieldCodes[i].Value[boxCode] = box.FieldCodes[0].Value[boxCode];
             }
-            return BarCodeCreateByRule(ctx, info, ruleId, rows, formId);
+            return result;
+        }
+
+        /// <summary>
+        /// 为一组条码生成一个箱码：按行的箱码规则（没有时为默认包装规则）生成，箱中数量为各条码数量之和，
+        /// 子条码记到该箱下（T_BD_BARCODEMAIN.FPACKAGEBARCODE）
+        /// </summary>
+        public static BarCodeCreateResult CreatePackageBarCode(Context ctx, BusinessInfo info, ExtendedDataEntity row, string formId, Dictionary<string, decimal> children)
+        {
+            DynamicObject box = (DynamicObject)OrmUtils.Clone(row.DataEntity, false, true);
+            long ruleId = Value(info, box, "FBARCODEBOXRULEToBill") is DynamicObject rule ? Convert.ToInt64(rule["Id"]) : BarCodeCommonServiceHelper.GetDefaultPackageRule(ctx);
+            decimal qty = children.Values.Sum();
+            box["CreateNumber"] = 1;
+            box["Qty"] = qty;
+            box["MinPackCount"] = qty;
+            BarCodeCreateResult result = BarCodeCreateByRule(ctx, info, ruleId, new[] { new ExtendedDataEntity(box, 0, 0) }, formId);
+            if (!result.AllDataRight) return result;
+            string boxCode = result.BoxContrastNumbers[0].Value[""][0];
+            result.BoxContrastNumbers[0] = new KeyValuePair<int, Dictionary<string, List<string>>>(0, new Dictionary<string, List<string>> { { boxCode, children.Keys.ToList() } });
+            foreach (var child in children) result.CodeQtyDic[child.Key] = child.Value;
+            DBUtils.Execute(ctx, "UPDATE T_BD_BARCODEMAIN SET FPACKAGEBARCODE=@box WHERE FBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)",
+                new List<SqlParam> { new SqlParam("@box", KDDbType.String, boxCode), new SqlParam("@codes", KDDbType.udt_nvarchartable, children.Keys.ToArray()) });
+            return result;
         }
 
         /// <summary>

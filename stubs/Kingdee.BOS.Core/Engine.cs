@@ -786,12 +786,12 @@ namespace Kingdee.BOS.Core.Engine
             view.Fire(p => p.AfterCreateNewEntryRow(e));
         }
 
-        /// <summary>Adds rows at the end; the focused row stays.</summary>
+        /// <summary>Adds rows at the end; the first of them gets the focus.</summary>
         public void BatchCreateNewEntryRow(string entityKey, int count)
         {
-            bool focused = currentRows.TryGetValue(entityKey, out var row);
+            int first = Rows(entityKey).Count;
             for (int i = 0; i < count; i++) CreateNewEntryRow(entityKey);
-            if (focused) currentRows[entityKey] = row; else currentRows.Remove(entityKey);
+            if (count > 0) currentRows[entityKey] = first;
         }
 
         public void ClearNoDataRow()

@@ -8,7 +8,6 @@ using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.Core;
-using Kingdee.BOS.Orm;
 using Kingdee.K3.BD.BarCode.Core;
 using Kingdee.K3.BD.BarCode.ServiceHelper;
 
@@ -62,25 +61,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core.BarCodeItem
         }
 
         /// <summary>
-        /// 为一组条码生成一个箱码：按行的箱码规则（没有时为默认包装规则）生成，箱中数量为各条码数量之和，
-        /// 子条码记到该箱下（T_BD_BARCODEMAIN.FPACKAGEBARCODE）
+        /// 为一组条码生成一个箱码（见 BarCodeCreateServiceHelper.CreatePackageBarCode）
         /// </summary>
         public BarCodeCreateResult CreatePackageBarCode(Context ctx, BusinessInfo info, ExtendedDataEntity row, string formId, Dictionary<string, decimal> children)
         {
-            DynamicObject box = (DynamicObject)OrmUtils.Clone(row.DataEntity, false, true);
-            long ruleId = box["BARCODEBOXRULE"] is DynamicObject rule ? Convert.ToInt64(rule["Id"]) : BarCodeCommonServiceHelper.GetDefaultPackageRule(ctx);
-            decimal qty = children.Values.Sum();
-            box["CreateNumber"] = 1;
-            box["Qty"] = qty;
-            box["MinPackCount"] = qty;
-            BarCodeCreateResult result = BarCodeCreateServiceHelper.BarCodeCreateByRule(ctx, info, ruleId, new[] { new ExtendedDataEntity(box, 0, 0) }, formId);
-            if (!result.AllDataRight) return result;
-            string boxCode = result.BoxContrastNumbers[0].Value[""][0];
-            result.BoxContrastNumbers[0] = new KeyValuePair<int, Dictionary<string, List<string>>>(0, new Dictionary<string, List<string>> { { boxCode, children.Keys.ToList() } });
-            foreach (var child in children) result.CodeQtyDic[child.Key] = child.Value;
-            DBUtils.Execute(ctx, "UPDATE T_BD_BARCODEMAIN SET FPACKAGEBARCODE=@box WHERE FBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)",
-                new List<SqlParam> { new SqlParam("@box", KDDbType.String, boxCode), new SqlParam("@codes", KDDbType.udt_nvarchartable, children.Keys.ToArray()) });
-            return result;
+            return BarCodeCreateServiceHelper.CreatePackageBarCode(ctx, info, row, formId, children);
         }
     }
 }

@@ -460,7 +460,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 this.View.ShowWarnningMessage(ResManager.LoadKDString("请先选择打印数据行！", "0011019000003158", SubSystemType.BD));
                 return;
             }
-            bool box = printDatas.All(p => Convert.ToBoolean(p["FIsPackage"]) && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(p["Packaging"]) && Convert.ToString(p["Packaging"]) == Convert.ToString(p["BarCode"]));
+            bool box = printDatas.All(p => barRows.Any(o => o != p && Convert.ToString(o["Packaging"]) == Convert.ToString(p["BarCode"])));
             string printAddress = Convert.ToString(this.View.Model.GetValue(box ? "FBoxPrintAddress" : "FPrintAddress")).Trim();
             if (printType == "print" && string.IsNullOrWhiteSpace(printAddress))
             {
