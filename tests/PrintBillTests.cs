@@ -6,8 +6,8 @@ using Xunit;
 
 namespace Kingdee.K3.BD.BarCode.Tests
 {
-    /// <summary>The barcode print bill (BD_BarCodePrint): source rows from a purchase order, barcodes by rule.</summary>
-    public class PrintBillTests : K3Test, IDisposable
+    /// <summary>Purchase orders and rules that the print and weighing bills take their rows from.</summary>
+    public abstract class SourceTest : K3Test, IDisposable
     {
         /// <summary>The order's field map and the default pack rule would make other forms' checks see a second one.</summary>
         public void Dispose()
@@ -17,7 +17,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
         }
 
         /// <summary>Purchase order PO{id} with one row of 25 of material M{id}; rule R{id}: "B{id}-" + 4-digit flow number, material, qty, bill no and row no, written back to the order row's FBarCode.</summary>
-        private static void Source(long id, decimal qty = 25)
+        protected static void Source(long id, decimal qty = 25)
         {
             Sql(string.Format(@"INSERT INTO T_META_NOTETEMPLATE VALUES ('TPL8','BD_BarCodePrint','物料标签','A') ON CONFLICT DO NOTHING;
 INSERT INTO T_META_OBJECTTYPE VALUES ('PUR_PurchaseOrder') ON CONFLICT DO NOTHING;
@@ -32,7 +32,11 @@ INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLEN
  ({0}1,{0},1,41,0,'R','','B{0}-','1'),({0}2,{0},2,47,4,'R','0','','1'),({0}3,{0},3,4,0,'R','','','0'),({0}4,{0},4,8890,0,'R','','','0'),({0}5,{0},5,8891,0,'R','','','0'),({0}6,{0},6,8892,0,'R','','','0');
 INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID, FFIELDKEY) VALUES ({0}1,{0},1,'PUR_PurchaseOrder','FBarCode')", id, qty));
         }
+    }
 
+    /// <summary>The barcode print bill (BD_BarCodePrint): source rows from a purchase order, barcodes by rule.</summary>
+    public class PrintBillTests : SourceTest
+    {
         /// <summary>A print bill with the order's row picked from the order list under rule R{id}.</summary>
         private FormView Picked(long id)
         {
