@@ -730,7 +730,8 @@ namespace Kingdee.BOS.Core.Engine
             var old = target[idName];
             DataStore.SetFieldValue(target, field, value);
             var now = target[idName];
-            if (Equals(old, now) || initializing) return;
+            // an empty text is no value: "" over null is no change
+            if (Equals(old, now) || (old ?? "").Equals("") && (now ?? "").Equals("") || initializing) return;
             Focus(field.Entity, row);
             view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[field.PropertyName]));
             var e = new DataChangedEventArgs { Field = field, OldValue = old, NewValue = now, Row = Math.Max(row, 0) };
