@@ -66,7 +66,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 codes.ForEach(code => children[code] = result.CodeQtyDic[code]);
                 BarCodeCreateResult box = CreatePackageBarCode(ctx, info, rows[i], formId, children);
                 if (!box.AllDataRight) return box;
-                string boxCode = box.BoxContrastNumbers[0].Value.Keys.First();
+                string boxCode = box.BoxContrastNumbers[0].Value[""][0];
                 result.BoxContrastNumbers[i] = new KeyValuePair<int, Dictionary<string, List<string>>>(i, new Dictionary<string, List<string>> { { boxCode, codes } });
                 result.CodeQtyDic[boxCode] = box.CodeQtyDic[boxCode];
                 result.BarCodeCorrespondings[i].Value.AddRange(box.BarCodeCorrespondings[0].Value);
@@ -77,7 +77,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
 
         /// <summary>
         /// 为一组条码生成一个箱码：按行的箱码规则（没有时为默认包装规则）生成，箱中数量为各条码数量之和，
-        /// 子条码记到该箱下（T_BD_BARCODEMAIN.FPACKAGEBARCODE）
+        /// 子条码记到该箱下（T_BD_BARCODEMAIN.FPACKAGEBARCODE）；结果中只有箱码一行
         /// </summary>
         public static BarCodeCreateResult CreatePackageBarCode(Context ctx, BusinessInfo info, ExtendedDataEntity row, string formId, Dictionary<string, decimal> children)
         {
@@ -90,7 +90,6 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             BarCodeCreateResult result = BarCodeCreateByRule(ctx, info, ruleId, new[] { new ExtendedDataEntity(box, 0, 0) }, formId);
             if (!result.AllDataRight) return result;
             string boxCode = result.BoxContrastNumbers[0].Value[""][0];
-            result.BoxContrastNumbers[0] = new KeyValuePair<int, Dictionary<string, List<string>>>(0, new Dictionary<string, List<string>> { { boxCode, children.Keys.ToList() } });
             foreach (var child in children) result.CodeQtyDic[child.Key] = child.Value;
             DBUtils.Execute(ctx, "UPDATE T_BD_BARCODEMAIN SET FPACKAGEBARCODE=@box WHERE FBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)",
                 new List<SqlParam> { new SqlParam("@box", KDDbType.String, boxCode), new SqlParam("@codes", KDDbType.udt_nvarchartable, children.Keys.ToArray()) });
