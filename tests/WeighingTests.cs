@@ -62,6 +62,10 @@ INSERT INTO T_SCANCONFIGURATION (FID, FNAME, FSOURCEEBILL, FTARGETBILL, FBARCODE
             view.ClickBarItem("tbOpenCustPort");
             view.PortData("2B303031322E333435200D0A");
             Assert.Equal(12.345m, view.Model.GetValue("FWeighQty"));
+            var serial = Client.Open("UN_BarCodeWeighingPrint");
+            serial.ClickBarItem("tbOpenPort");
+            serial.PortData("2B30303031322E3334356B670D0A");
+            Assert.Equal(12.345m, serial.Model.GetValue("FWeighQty"));
         }
 
         [Fact]
@@ -102,6 +106,70 @@ INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLEN
             Assert.Equal("X8925-001", view.Model.GetValue("FBARCODE", 2));
             Assert.Equal(18m, view.Model.GetValue("FBoxQtyToBar", 2));
             Assert.Equal(2L, Scalar("SELECT COUNT(1) FROM T_BD_BARCODEMAIN WHERE FPACKAGEBARCODE='X8925-001'"));
+        }
+    
+        /// <summary>Two weighings (10 and 8) on the order's row.</summary>
+        private FormView WeighedTwice(long id, string boxRule = null)
+        {
+            var view = Weighing(id, boxRule);
+            view.PortData(Ind570Ten);
+            view.ClickButton("FBTNWEIGHTING");
+            view.PortData(Ind570Eight);
+            view.ClickButton("FBTNWEIGHTING");
+            return view;
+        }
+
+        [Fact]
+        public void PackagingBoxesTheUnpackedBarcodes()
+        {
+            Sql(@"INSERT INTO T_BD_BARCODERULE (FID, FNUMBER, FBARCODETYPE, FRULETYPE) VALUES (8927,'R8927','BoxBarCode','Normal');
+INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FALIGNTYPE, FADDCHAR, FPROJECTVALUE, FCODEITEM) VALUES (89271,8927,1,41,0,'R','','X8927-','1'),(89272,8927,2,47,3,'R','0','','1')");
+            var view = WeighedTwice(8926, "8927");
+            view.Model.SetValue("FAutoPacking", true);
+            view.DoOperation("CreatePackaging");
+            Assert.Equal(3, view.Model.GetEntryRowCount("FEntityToBar"));
+            Assert.Equal("X8927-001", view.Model.GetValue("FBARCODE", 2));
+            Assert.Equal("X8927-001", view.Model.GetValue("FPackaging", 0));
+            Assert.Equal("18|2", Scalar("SELECT (SELECT FQTY::int FROM T_BD_BARCODEMAIN WHERE FBARCODE='X8927-001')||'|'||COUNT(1) FROM T_BD_BARCODEMAIN WHERE FPACKAGEBARCODE='X8927-001'"));
+        }
+
+        [Fact]
+        public void DeletingABarcodeGivesItsQtyBack()
+        {
+            var view = WeighedTwice(8928);
+            string code = (string)view.Model.GetValue("FBARCODE", 1);
+            view.Model.SetValue("FBarCodeCheck", true, 1);
+            view.ClickEntryBarItem("tbDeleteBarCode");
+            Client.Reply(true);
+            Assert.Equal(1, view.Model.GetEntryRowCount("FEntityToBar"));
+            Assert.Equal(15m, view.Model.GetValue("FCanCreateQty", 0));
+            Assert.Equal(0L, Scalar("SELECT COUNT(1) FROM T_BD_BARCODEMAIN WHERE FBARCODE='" + code + "'"));
+        }
+
+        [Fact]
+        public void CreateBillMakesTheScanConfigurationsTargetFromTheBarcodes()
+        {
+            Sql(@"INSERT INTO T_BD_BARCODEITEMENTRY VALUES (88990,4,2,'STK_InStock','','FMaterialId','物料'),(88991,8890,2,'STK_InStock','','FRealQty','实收数量') ON CONFLICT DO NOTHING;
+INSERT INTO T_SCANCONFIGURATIONENTRY (FENTRYID, FID, FSEQ, FFIELDKEY, FFIELDNAME, FUNINDEX, FISMATCH) VALUES (89601,8960,1,'FMaterialId','物料',1,'1'),(89602,8960,2,'FRealQty','实收数量',2,'0') ON CONFLICT DO NOTHING");
+            var view = WeighedTwice(8929);
+            view.DoOperation("Save");
+            view.DoOperation("CreateBill");
+            Client.Reply(true);
+            Assert.Equal("10,8", Scalar("SELECT STRING_AGG(FREALQTY::int::text, ',' ORDER BY FSEQ) FROM T_STK_INSTOCKENTRY WHERE FMATERIALID=8929"));
+        }
+
+        [Fact]
+        public void EachPrinterIsRememberedByItsKind()
+        {
+            Scales();
+            var view = Client.Open("UN_BarCodeWeighingPrint");
+            view.ClickButton("FBTNSELECTPRINTER1");
+            AssertLogged("action SelectPrinterExt [1]");
+            view.RaiseCustomEvent("FPrintAddress", "SELECTPRINTER", false, "{\"RetType\":\"1\",\"Data\":\"{\\\"Selected\\\":true,\\\"PrinterName\\\":\\\"Box 8930\\\"}\"}");
+            view.Model.SetValue("FPrintAddress", "Label 8930");
+            var again = Client.Open("UN_BarCodeWeighingPrint");
+            Assert.Equal("Box 8930", again.Model.GetValue("FBoxPrintAddress"));
+            Assert.Equal("Label 8930", again.Model.GetValue("FPrintAddress"));
         }
     }
 }
