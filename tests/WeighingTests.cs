@@ -80,6 +80,7 @@ INSERT INTO T_SCANCONFIGURATION (FID, FNAME, FSOURCEEBILL, FTARGETBILL, FBARCODE
             Assert.Equal("9.5|PO8922", Scalar("SELECT TRIM(TRAILING '.' FROM TRIM(TRAILING '0' FROM FQTY::text))||'|'||FBILLCODE FROM T_BD_BARCODEMAIN WHERE FBARCODE='" + code + "'"));
             Assert.Equal(15.5m, view.Model.GetValue("FCanCreateQty", 0));
             Assert.Contains("\"printerAddress\":\"zebra\"", Last("action print"));
+            Assert.Equal(code, Scalar("SELECT FBARCODE FROM T_PUR_POORDERENTRY WHERE FENTRYID=89221"));
         }
 
         [Fact]
@@ -170,6 +171,33 @@ INSERT INTO T_SCANCONFIGURATIONENTRY (FENTRYID, FID, FSEQ, FFIELDKEY, FFIELDNAME
             var again = Client.Open("UN_BarCodeWeighingPrint");
             Assert.Equal("Box 8930", again.Model.GetValue("FBoxPrintAddress"));
             Assert.Equal("Label 8930", again.Model.GetValue("FPrintAddress"));
+        }
+    
+        [Fact]
+        public void ClearReloadAndNewStartFromTheLastSavedSettings()
+        {
+            var view = Weighing(8931);
+            view.DoOperation("Save");
+            view.ClickEntryBarItem("tbDeleteList");
+            Assert.Equal(0, view.Model.GetEntryRowCount("FEntityToBill"));
+            view.Model.SetValue("FSrcBillNo", "PO8931");
+            view.ClickEntryBarItem("tbGetNewData");
+            Assert.Equal("PO8931", view.Model.GetValue("FBILLCODE", 0));
+            view.ClickBarItem("tbNew");
+            Assert.Equal(0, view.Model.GetEntryRowCount("FEntityToBill"));
+            Assert.Equal("R8931", ((Kingdee.BOS.Orm.DataEntity.DynamicObject)view.Model.GetValue("FBarCodeRule"))["Number"]);
+        }
+
+        [Fact]
+        public void ACustomersTemplatesReplaceTheOthers()
+        {
+            Scales();
+            Sql(@"INSERT INTO T_BD_CUSTOMER VALUES (8932,'C8932',8932); INSERT INTO T_META_NOTETEMPLATE VALUES ('TPC8932','BD_BarCodePrint','客户8932','A');
+INSERT INTO T_BD_TEMPLATECUSTPOLICY VALUES (8932,8932); INSERT INTO T_BD_TEMPLCUSTPOLICYENTRY VALUES (8932,8932,1,'TPC8932','',0)");
+            var view = Client.Open("UN_BarCodeWeighingPrint");
+            view.Model.SetValue("FTempRadioGroup", "1");
+            view.Model.SetItemValueByID("FCustomer", "8932", -1);
+            AssertLogged("combo FBarCodeCustModel = [TPC8932 客户8932]");
         }
     }
 }

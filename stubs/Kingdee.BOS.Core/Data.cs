@@ -350,7 +350,7 @@ namespace Kingdee.BOS.App.Data
         {
             if (value == null) return null;
             if (value is bool b) return b ? "1" : "0";
-            if (value is DateTime d) return d.ToString("yyyy-MM-dd HH:mm:ss");
+            if (value is DateTime d) return d.ToString("yyyy-MM-dd HH:mm:ss.fff");
             return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
