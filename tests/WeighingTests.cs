@@ -44,6 +44,12 @@ INSERT INTO T_SCANCONFIGURATION (FID, FNAME, FSOURCEEBILL, FTARGETBILL, FBARCODE
             Assert.Equal(8960, Convert.ToInt32(view.Model.GetValue("FScanConfigId")));
             AssertLogged("changed FSourceeBill = PUR_PurchaseOrder");
             AssertLogged("changed FElectronicScale = METTLERIND570");
+            Sql("INSERT INTO T_SCANCONFIGURATION (FID, FNAME, FSOURCEEBILL, FTARGETBILL) VALUES (8961,'称重入库2','PUR_PurchaseOrder','STK_InStock') ON CONFLICT DO NOTHING");
+            view.F7("FScanConfig", -1, null);
+            Client.Return("[\"8961\"]");
+            Assert.Equal(8961, Convert.ToInt32(view.Model.GetValue("FScanConfigId")));
+            view.F7("FBarCodeRule", -1, null);
+            Assert.Contains("WHERE FBILLID = 'PUR_PurchaseOrder'", Last("showform BD_BarCodeRule"));
         }
 
         [Fact]
@@ -81,6 +87,19 @@ INSERT INTO T_SCANCONFIGURATION (FID, FNAME, FSOURCEEBILL, FTARGETBILL, FBARCODE
             Assert.Equal(15.5m, view.Model.GetValue("FCanCreateQty", 0));
             Assert.Contains("\"printerAddress\":\"zebra\"", Last("action print"));
             Assert.Equal(code, Scalar("SELECT FBARCODE FROM T_PUR_POORDERENTRY WHERE FENTRYID=89221"));
+        }
+
+        [Fact]
+        public void NegativeWeightTareAndCartonAreRefused()
+        {
+            Scales();
+            var view = Client.Open("UN_BarCodeWeighingPrint");
+            view.Model.SetValue("FWeighQty", -1m);
+            AssertLogged("error: 毛重不可小于0");
+            view.Model.SetValue("FTare", -2m);
+            AssertLogged("error: 皮重不可小于0");
+            view.Model.SetValue("FCartonSize", -1);
+            AssertLogged("error: 装箱件数不可小于0");
         }
 
         [Fact]
