@@ -7,7 +7,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
     /// <summary>The weighing print bill (UN_BarCodeWeighingPrint) and the electronic scale.</summary>
     public class WeighingTests : SourceTest
     {
-        /// <summary>Frames of 10.00 (IND570), 12.34 (XK3190-A9) and 12.345 (TDP-A), in hex as the port gives them.</summary>
+        /// <summary>IND570 frames of 10.00 and 8.00, in hex as the port gives them.</summary>
         private const string Ind570Ten = "02242020203030313030303030303030300D", Ind570Eight = "02242020203030303830303030303030300D";
 
         /// <summary>Three scale models (8901 the default), a scan configuration for weighing orders into receipts.</summary>

@@ -278,7 +278,6 @@ namespace Kingdee.BOS.App.Data
             return found.FirstOrDefault();
         }
 
-        /// <summary>Inserts or updates the object; entries are written anew. New keys come from K3_SEQ.</summary>
         /// <summary>A new bill gets its creator and creation time (fields FCreatorId, FCreateDate) as the platform sets them.</summary>
         public static void Stamp(Context ctx, BusinessInfo info, DynamicObject obj)
         {
@@ -300,6 +299,7 @@ namespace Kingdee.BOS.App.Data
             Database.Execute("DELETE FROM " + head.TableName + " WHERE " + head.EntryPkFieldName + "=@id", new[] { new SqlParam("@id", KDDbType.String, pk) });
         }
 
+        /// <summary>Inserts or updates the object; entries are written anew. New keys come from K3_SEQ.</summary>
         public static void Save(BusinessInfo info, DynamicObject obj)
         {
             var head = info.Entrys[0];

@@ -739,8 +739,7 @@ namespace Kingdee.BOS.Core.Engine
             view.RunRules(field.Entity, Kingdee.BOS.Core.DependencyRules.RaiseEventType.DataChanged, target, field.Key);
         }
 
-        public void SetItemValueByID(string key, object id, int row) { SetValue(key, id, row); }
-        public void SetItemValueByID(string key, object id) { SetValue(key, id, -1); }
+        public void SetItemValueByID(string key, object id, int row = -1) { SetValue(key, id, row); }
 
         public bool TryGetEntryCurrentRow(string entityKey, out DynamicObject row, out int rowIndex)
         {

@@ -131,8 +131,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         object GetValue(string key, int row = -1);
         object GetValue(Field field, int row = -1);
         void SetValue(string key, object value, int row = -1);
-        void SetItemValueByID(string key, object id, int row);
-        void SetItemValueByID(string key, object id);
+        void SetItemValueByID(string key, object id, int row = -1);
         /// <summary>The focused row of an entry and its index; false when the entry has none.</summary>
         bool TryGetEntryCurrentRow(string entityKey, out DynamicObject row, out int rowIndex);
         void SetItemValueByNumber(string key, string number, int row);
