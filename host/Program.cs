@@ -130,7 +130,6 @@ namespace K3Host
                     break;
                 case "close":
                     View.Close();
-                    views.RemoveAt(views.Count - 1);
                     break;
                 default: throw new ArgumentException("unknown command " + a[0]);
             }

@@ -117,7 +117,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
             AssertLogged("showform UN_ScanConfigFiledsInfo params={\"FORMID\":\"BD_BarCodeMainFile\"}");
             var picker = Client.OpenShown();
             var keys = Enumerable.Range(0, picker.Model.GetEntryRowCount("FFieldInfo")).Select(i => picker.Model.GetValue("FFieldKey", i)).ToList();
-            Assert.Equal(new object[] { "FBILLCODE", "FBarCode", "FMaterialId", "FQty", "FCreateOrgId" }, keys);
+            Assert.Equal(new object[] { "FBILLCODE", "FBarCode", "FMaterialId", "FQty", "FLot", "FStockId", "FBillDate", "FBarCodeRule", "FCreateOrgId" }, keys);
             picker.ClickBarItem("tbButton_OK");
             AssertLogged("message: 字段选择错误，请重新选择！");
             picker.Model.SetValue("FIsSelect", true, keys.IndexOf("FBarCode"));
@@ -133,9 +133,9 @@ namespace Kingdee.K3.BD.BarCode.Tests
         public void FieldListLeavesOutTheIgnoredFieldTypes()
         {
             var picker = Client.Open("UN_ScanConfigFiledsInfo", null, new Dictionary<string, object>
-                { { "FORMID", "BD_BarCodeMainFile" }, { "IgnoreFieldType", new List<string> { "BaseDataField", "DecimalField" } } });
+                { { "FORMID", "BD_BarCodeMainFile" }, { "IgnoreFieldType", new List<string> { "BaseDataField", "QtyField" } } });
             var keys = Enumerable.Range(0, picker.Model.GetEntryRowCount("FFieldInfo")).Select(i => picker.Model.GetValue("FFieldKey", i));
-            Assert.Equal(new object[] { "FBILLCODE", "FBarCode", "FCreateOrgId" }, keys);
+            Assert.Equal(new object[] { "FBILLCODE", "FBarCode", "FLot", "FBillDate", "FCreateOrgId" }, keys);
         }
     }
 }

@@ -94,7 +94,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>单据字段标识 → 其条码属性的字段标识</summary>
-        private static Dictionary<string, string> BarCodeFieldKeys(Context ctx, string formId)
+        internal static Dictionary<string, string> BarCodeFieldKeys(Context ctx, string formId)
         {
             string sql = @"SELECT E.FFIELDKEY, I.FBARCODEFIELDKEY FROM T_BD_BARCODEITEMENTRY E INNER JOIN T_BD_BARCODEITEM I ON E.FID=I.FID WHERE E.FBILLFORMID=@FBILLFORMID";
             Dictionary<string, string> keys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -188,14 +188,14 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             }
         }
 
-        private static void Set(Context ctx, BusinessInfo info, DynamicObject row, string key, object value)
+        internal static void Set(Context ctx, BusinessInfo info, DynamicObject row, string key, object value)
         {
             Field field = info.GetField(key);
             if (field != null) SetValue(ctx, row, field, value);
         }
 
         /// <summary>基础资料字段存引用对象及其内码</summary>
-        private static void SetValue(Context ctx, DynamicObject obj, Field field, object value)
+        internal static void SetValue(Context ctx, DynamicObject obj, Field field, object value)
         {
             if (field is BaseDataField baseField)
             {

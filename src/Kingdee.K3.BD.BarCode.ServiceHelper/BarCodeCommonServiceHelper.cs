@@ -8,6 +8,7 @@ using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
+using Kingdee.K3.BD.BarCode.Core;
 using Kingdee.K3.BD.BarCode.Core.DataModel.Service;
 
 namespace Kingdee.K3.BD.BarCode.ServiceHelper
@@ -120,6 +121,37 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         {
             string pk = MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo.Entrys[0].EntryPkFieldName;
             return BusinessDataServiceHelper.Load(ctx, formId, null, OQLFilter.CreateHeadEntityFilter(string.Format("{0}={1}", pk, id)));
+        }
+
+        /// <summary>
+        /// 按内码取条码规则（含规则内容与适用单据）
+        /// </summary>
+        public static DynamicObject[] GetBarCodeRuleById(Context ctx, long ruleId)
+        {
+            return BusinessDataServiceHelper.Load(ctx, "BD_BarCodeRule", null, OQLFilter.CreateHeadEntityFilter("FID=" + ruleId));
+        }
+
+        /// <summary>
+        /// 条码能否出库扫描：出库类单据（BarCodeConst.KEY2INVTYPE 为 2）不能再扫已出库（库存状态 2）的条码
+        /// </summary>
+        public static bool IsCanOutScan(Context ctx, string barcode, string formId)
+        {
+            if (!BarCodeConst.KEY2INVTYPE.TryGetValue(formId ?? "", out string invType) || invType != "2") return true;
+            return DBUtils.ExecuteScalar<string>(ctx, "SELECT FBARCODEINVSTATUS FROM T_BD_BARCODEMAIN WHERE FBARCODE=@FBARCODE", "",
+                new SqlParam("@FBARCODE", KDDbType.String, barcode)) != "2";
+        }
+
+        /// <summary>
+        /// 先进先出：物料在仓库中处于该库存状态的其他条码里最早的收货日期，没有时为空
+        /// </summary>
+        public static string GetBillDateByMaterial(Context ctx, string materialNo, string stockNo, string barcode, string invStatus)
+        {
+            string sql = @"SELECT MIN(B.FBILLDATE) FBILLDATE FROM T_BD_BARCODEMAIN B INNER JOIN T_BD_MATERIAL M ON B.FMATERIALID=M.FMATERIALID
+                INNER JOIN T_BD_STOCK S ON B.FSTOCKID=S.FSTOCKID WHERE M.FNUMBER=@MATERIAL AND S.FNUMBER=@STOCK AND B.FBARCODEINVSTATUS=@STATUS AND B.FBARCODE<>@FBARCODE";
+            DynamicObjectCollection rows = DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, new SqlParam("@MATERIAL", KDDbType.String, materialNo),
+                new SqlParam("@STOCK", KDDbType.String, stockNo), new SqlParam("@STATUS", KDDbType.String, invStatus), new SqlParam("@FBARCODE", KDDbType.String, barcode));
+            object date = rows.Count == 0 ? null : rows[0]["FBILLDATE"];
+            return date == null || date is DBNull ? "" : Convert.ToString(date);
         }
 
         /// <summary>

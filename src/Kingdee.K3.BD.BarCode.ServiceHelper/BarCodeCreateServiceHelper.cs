@@ -26,7 +26,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         private static readonly Random random = new Random();
 
         /// <summary>取自单据行的条码属性类型（值按条码属性的字段标识取行上的同名属性）</summary>
-        private static readonly string[] rowTypes = { "BILLTEXT", "CONST", "DATETIME", "NUMBER", "SEQ", "BASEDATA", "ASSISTANTDATA", "BASEDATAITEM", "OTHER" };
+        internal static readonly string[] rowTypes = { "BILLTEXT", "CONST", "DATETIME", "NUMBER", "SEQ", "BASEDATA", "ASSISTANTDATA", "BASEDATAITEM", "OTHER" };
 
         /// <summary>流水号类型 → T_BD_BARCODEFLOWNUM.FTYPE 及其计数周期的日期格式</summary>
         private static readonly Dictionary<string, string[]> flowTypes = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
@@ -289,7 +289,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             return row[name] ?? (row.DynamicObjectType.Properties.Contains(name + "_Text") ? row[name + "_Text"] : null);
         }
 
-        private static string TextFormat(string format, string value)
+        internal static string TextFormat(string format, string value)
         {
             if (StringUtils.EqualsIgnoreCase(format, "AllUpperCase")) return value.ToUpper();
             if (StringUtils.EqualsIgnoreCase(format, "AllLowerCase")) return value.ToLower();
@@ -307,7 +307,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>不足长度时按对齐方式用补位字符补足：右对齐补在左边，左对齐补在右边</summary>
-        private static string Pad(string value, DynamicObject item)
+        internal static string Pad(string value, DynamicObject item)
         {
             string addChar = Convert.ToString(item["AddChar"]);
             int length = ToInt(item["Length"]);

@@ -4,6 +4,13 @@ using System.Data;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Core.Metadata.EntityElement;
+using Kingdee.BOS.Core.Metadata.FieldElement;
+using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Resource;
+using Kingdee.BOS.ServiceHelper;
+using Kingdee.K3.BD.BarCode.Core;
 
 namespace Kingdee.K3.BD.BarCode.ServiceHelper
 {
@@ -20,6 +27,100 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             string sql = "SELECT FBILLTYPEID FROM T_BAS_BILLTYPE WHERE FBILLFORMID=@FBILLFORMID ORDER BY FBILLTYPEID";
             return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, new SqlParam("@FBILLFORMID", KDDbType.String, formId))
                 .Select(t => Convert.ToString(t["FBILLTYPEID"])).ToList();
+        }
+
+        /// <summary>
+        /// 单据类型编码所属的单据（表单标识）
+        /// </summary>
+        public static string GetBillNameByBillTypeNumber(Context ctx, string billTypeNumber)
+        {
+            return DBUtils.ExecuteScalar<string>(ctx, "SELECT FBILLFORMID FROM T_BAS_BILLTYPE WHERE FNUMBER=@FNUMBER", "", new SqlParam("@FNUMBER", KDDbType.String, billTypeNumber));
+        }
+
+        /// <summary>
+        /// 记下用户在扫描界面上次的选择：条码规则、源单、生成单据及其单据类型
+        /// </summary>
+        public static void SaveDefaultToDB(Context ctx, long userId, string formId, long ruleId, string srcFormId, string tgtFormId, string tgtBillType)
+        {
+            List<SqlParam> ps = new List<SqlParam> { new SqlParam("@FUSERID", KDDbType.Int64, userId), new SqlParam("@FFORMID", KDDbType.String, formId),
+                new SqlParam("@FBARCODERULEID", KDDbType.Int64, ruleId), new SqlParam("@FSOURCEBILLID", KDDbType.String, srcFormId ?? ""),
+                new SqlParam("@FCREATEDBILLID", KDDbType.String, tgtFormId ?? ""), new SqlParam("@FCREATEDBILLTYPE", KDDbType.String, tgtBillType ?? "") };
+            DBUtils.Execute(ctx, "DELETE FROM T_BD_BARCODESCANDEFAULT WHERE FUSERID=@FUSERID AND FFORMID=@FFORMID", ps);
+            DBUtils.Execute(ctx, @"INSERT INTO T_BD_BARCODESCANDEFAULT (FUSERID, FFORMID, FBARCODERULEID, FSOURCEBILLID, FCREATEDBILLID, FCREATEDBILLTYPE)
+                VALUES (@FUSERID, @FFORMID, @FBARCODERULEID, @FSOURCEBILLID, @FCREATEDBILLID, @FCREATEDBILLTYPE)", ps);
+        }
+
+        /// <summary>
+        /// 用户在扫描界面上次的选择（FBarCodeRuleID、FSOURCEBILLID、FCREATEDBILLID、FCREATEDBILLTYPE），没有时为空
+        /// </summary>
+        public static Dictionary<string, string> GetDefaultFromDB(Context ctx, long userId, string formId)
+        {
+            DynamicObject row = DBUtils.ExecuteDynamicObject(ctx, "SELECT * FROM T_BD_BARCODESCANDEFAULT WHERE FUSERID=@FUSERID AND FFORMID=@FFORMID", null, null, CommandType.Text,
+                new SqlParam("@FUSERID", KDDbType.Int64, userId), new SqlParam("@FFORMID", KDDbType.String, formId)).FirstOrDefault();
+            Dictionary<string, string> values = new Dictionary<string, string>();
+            if (row == null) return values;
+            values["FBarCodeRuleID"] = Convert.ToString(row["FBARCODERULEID"]);
+            foreach (string key in new[] { "FSOURCEBILLID", "FCREATEDBILLID", "FCREATEDBILLTYPE" }) values[key] = Convert.ToString(row[key]);
+            return values;
+        }
+
+        /// <summary>
+        /// 由扫描汇总生成目标单：每个汇总行一行单据体，目标字段取同一条码属性的汇总字段（FSum + 条码属性字段标识去掉 F），
+        /// 匹配了源单的行记下来源（FSrcBillId、FSrcEntryId、FSrcBillNo）；单据状态按“审核 / 保存”为 C / A，否则暂存 Z；
+        /// 汇总行的条码按目标单的库存类型回写库存状态（入库 1，出库 2）。返回每张单据的提示、内码（billid）与编号（billno）
+        /// </summary>
+        /// <param name="isFromPda">PDA 端生成（桌面扫描为 false，生成方式相同）</param>
+        public static List<Dictionary<string, string>> CreateNewBillBySource(Context ctx, string tgtFormId, string tgtBillType, string srcFormId, string srcBillId,
+            long ruleId, long scanId, BusinessInfo scanInfo, DynamicObjectCollection sumRows, Dictionary<int, Dictionary<string, decimal>> rowCodeQtys,
+            Dictionary<int, Dictionary<string, string>> rowCodeSerials, bool isFromPda, bool isSave, bool isAudit)
+        {
+            BusinessInfo info = MetaDataServiceHelper.Load(ctx, tgtFormId).BusinessInfo;
+            Dictionary<string, string> items = BarCodeBillServiceHelper.BarCodeFieldKeys(ctx, tgtFormId);
+            Entity entry = info.Entrys.OfType<EntryEntity>().First();
+            DynamicObject bill = new DynamicObject(info.Entrys[0].DynamicObjectType);
+            bill["Id"] = 0L;
+            BarCodeBillServiceHelper.Set(ctx, info, bill, "FBillTypeID", tgtBillType);
+            if (info.MainOrgField != null) BarCodeBillServiceHelper.SetValue(ctx, bill, info.MainOrgField, ctx.CurrentOrganizationInfo.ID);
+            BarCodeBillServiceHelper.Set(ctx, info, bill, "FDocumentStatus", isAudit ? "C" : isSave ? "A" : "Z");
+            string srcBillNo = null;
+            if (!string.IsNullOrWhiteSpace(srcBillId) && srcFormId != tgtFormId)
+            {
+                BusinessInfo src = MetaDataServiceHelper.Load(ctx, srcFormId).BusinessInfo;
+                DynamicObject srcBill = BusinessDataServiceHelper.Load(ctx, srcFormId, null, OQLFilter.CreateHeadEntityFilter(src.Entrys[0].EntryPkFieldName + "=" + Convert.ToInt64(srcBillId))).FirstOrDefault();
+                srcBillNo = srcBill == null || src.GetBillNoField() == null ? null : Convert.ToString(srcBill[src.GetBillNoField().PropertyName]);
+            }
+            DynamicObjectCollection rows = (DynamicObjectCollection)bill[entry.EntryName];
+            foreach (DynamicObject sum in sumRows)
+            {
+                DynamicObject row = new DynamicObject(entry.DynamicObjectType);
+                row["Id"] = 0L;
+                foreach (Field field in info.GetFieldList().Where(f => items.ContainsKey(f.Key) && (f.Entity == entry || rows.Count == 0 && f.Entity is HeadEntity)))
+                {
+                    Field sumField = scanInfo.GetField("FSum" + items[field.Key].Substring(1));
+                    if (sumField == null) continue;
+                    object value = sumField is BaseDataField ? sum[sumField.PropertyName + "_Id"] : sum[sumField.PropertyName];
+                    BarCodeBillServiceHelper.SetValue(ctx, field.Entity == entry ? row : bill, field, value);
+                }
+                if (Convert.ToInt64(sum["SUMBILLENTRYID"]) != 0 && srcBillNo != null)
+                {
+                    BarCodeBillServiceHelper.Set(ctx, info, row, "FSrcBillId", sum["SUMBILLID"]);
+                    BarCodeBillServiceHelper.Set(ctx, info, row, "FSrcEntryId", sum["SUMBILLENTRYID"]);
+                    BarCodeBillServiceHelper.Set(ctx, info, row, "FSrcBillNo", srcBillNo);
+                }
+                rows.Add(row);
+            }
+            BusinessDataServiceHelper.Save(ctx, info, bill);
+            string billNo = info.GetBillNoField() == null ? "" : Convert.ToString(bill[info.GetBillNoField().PropertyName]);
+            if (BarCodeConst.KEY2INVTYPE.TryGetValue(tgtFormId, out string invType) && (invType == "1" || invType == "2"))
+            {
+                foreach (string barcode in rowCodeQtys.Values.SelectMany(p => p.Keys).Distinct())
+                {
+                    DBUtils.Execute(ctx, "UPDATE T_BD_BARCODEMAIN SET FBARCODEINVSTATUS=@STATUS WHERE FBARCODE=@FBARCODE",
+                        new SqlParam("@STATUS", KDDbType.String, invType), new SqlParam("@FBARCODE", KDDbType.String, barcode));
+                }
+            }
+            string message = string.Format(ResManager.LoadKDString("生成单据【{0}】成功，共{1}行。", "7c2e9a4d1b6f4e83", "APP_ISVPAAC2016062210550"), billNo, rows.Count);
+            return new List<Dictionary<string, string>> { new Dictionary<string, string> { { "message", message }, { "billid", Convert.ToString(bill["Id"]) }, { "billno", billNo } } };
         }
     }
 }

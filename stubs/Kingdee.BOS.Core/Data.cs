@@ -64,9 +64,9 @@ namespace Kingdee.BOS.App.Data
             return Database.Query(strSQL, paramList).CreateDataReader();
         }
 
-        public static DynamicObjectCollection ExecuteDynamicObject(Context ctx, string strSQL, DynamicObjectType dataEntityType = null, IDictionary<string, Type> columnTypes = null, CommandType cmdtype = CommandType.Text, params SqlParam[] paramList)
+        public static DynamicObjectCollection ExecuteDynamicObject(Context ctx, string strSQL, DynamicObjectType dataEntityType = null, IDictionary<string, Type> columnTypes = null, CommandType cmdtype = CommandType.Text, params SqlParam[] parameters)
         {
-            var table = Database.Query(strSQL, paramList);
+            var table = Database.Query(strSQL, parameters);
             var type = dataEntityType ?? new DynamicObjectType();
             var result = new DynamicObjectCollection();
             foreach (DataRow row in table.Rows)
@@ -305,6 +305,8 @@ namespace Kingdee.BOS.App.Data
             var head = info.Entrys[0];
             bool isNew = Convert.ToInt64(obj["Id"] ?? 0L) == 0;
             if (isNew) obj["Id"] = Database.NextId();
+            // a new bill without a number gets one from the form's coding rule: the form id and the key
+            if (isNew && info.BillNoField != null && string.IsNullOrEmpty(Convert.ToString(obj[info.BillNoField.PropertyName]))) obj[info.BillNoField.PropertyName] = info.GetForm().Id + obj["Id"];
             Write(head, obj, head.EntryPkFieldName, isNew, null);
             foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null))
             {

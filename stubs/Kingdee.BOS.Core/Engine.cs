@@ -264,6 +264,7 @@ namespace Kingdee.BOS.Core.Engine
             else
             {
                 Model.CreateNewData();
+                Fire(p => p.AfterCreateNewData(EventArgs.Empty));
             }
             Fire(p => p.AfterLoadData(EventArgs.Empty));
             BuildControls();
@@ -300,7 +301,11 @@ namespace Kingdee.BOS.Core.Engine
             if (key.Equals("tbNew", StringComparison.OrdinalIgnoreCase)) DoOperation("New");
             Fire(p => p.AfterBarItemClick(new AfterBarItemClickEventArgs(key)));
         }
-        public void ClickEntryBarItem(string key) { var e = new BarItemClickEventArgs(key); Fire(p => p.EntryBarItemClick(e)); }
+        public void ClickEntryBarItem(string key)
+        {
+            var e = new BarItemClickEventArgs(key);
+            if (Fire(p => p.EntryBarItemClick(e)) && !e.Cancel) Fire(p => p.AfterEntryBarItemClick(new AfterBarItemClickEventArgs(key)));
+        }
 
         /// <summary>The client runs the last print job: the plug-ins supply each label's data (every entity a data source,
         /// its fields the template's), then, unless it is a preview, hear that each job printed.</summary>
@@ -389,7 +394,7 @@ namespace Kingdee.BOS.Core.Engine
             var op = new FormOperation(code);
             var result = new OperationResult();
             var before = new BeforeDoOperationEventArgs(op, OperationIds(), result);
-            if (!Fire(p => p.BeforeDoOperation(before))) return false;
+            if (!Fire(p => p.BeforeDoOperation(before)) || before.Cancel) return false;
             bool save = code.Equals("Save", StringComparison.OrdinalIgnoreCase);
             if (save)
             {
@@ -408,6 +413,7 @@ namespace Kingdee.BOS.Core.Engine
             {
                 Model.CreateNewData();
                 OpenParameter.Status = OperationStatus.ADDNEW;
+                Fire(p => p.AfterCreateNewData(EventArgs.Empty));
                 Fire(p => p.BeforeBindData(EventArgs.Empty));
                 Fire(p => p.AfterBindData(EventArgs.Empty));
             }
@@ -429,6 +435,8 @@ namespace Kingdee.BOS.Core.Engine
             {
                 foreach (var r in after.OperationResult.OperateResult) Client.Write("result " + r.Name + ": " + r.Message);
             }
+            // the form's close button is the Close operation
+            if (code.Equals("Close", StringComparison.OrdinalIgnoreCase)) Close();
             return true;
         }
 
@@ -482,7 +490,12 @@ namespace Kingdee.BOS.Core.Engine
 
         public Control GetBarItem(string entityKey, string barItemKey) { return GetControl(barItemKey); }
         public bool InvokeFormOperation(string operationCode) { return DoOperation(operationCode); }
-        public bool InvokeFormOperation(FormOperationEnum operation) { Client.Write("operation " + operation); return true; }
+        public bool InvokeFormOperation(FormOperationEnum operation)
+        {
+            if (operation == FormOperationEnum.Save) return DoOperation("Save");
+            Client.Write("operation " + operation);
+            return true;
+        }
         public void InvokeFieldUpdateService(string key, int row) { }
 
         public void DoubleClickRow(string entityKey, int row)
@@ -525,6 +538,8 @@ namespace Kingdee.BOS.Core.Engine
 
         public void Close()
         {
+            var e = new BeforeClosedEventArgs();
+            if (!Fire(p => p.BeforeClosed(e)) || e.Cancel) return;
             IsClosed = true;
             Client.Write("closed " + FormId);
             if (ParentCallback != null) Client.Guard(() => ParentCallback(new FormResult(ReturnData)));
@@ -765,18 +780,34 @@ namespace Kingdee.BOS.Core.Engine
         }
 
         public int GetEntryRowCount(string entityKey) { return Rows(entityKey).Count; }
+        public object GetEntryPKValue(string entityKey, int row) { return Rows(entityKey)[row]["Id"]; }
+
+        public void CopyEntryRow(string entityKey, int row, int newRow, bool isCopyLinkEntry)
+        {
+            var entity = BusinessInfo.GetEntity(entityKey);
+            var copy = new DynamicObject(entity.DynamicObjectType);
+            foreach (var p in entity.DynamicObjectType.Properties) copy[p.Name] = Rows(entityKey)[row][p.Name];
+            copy["Id"] = 0L;
+            CreateNewEntryRow(entity, newRow, copy);
+            view.Client.Write("copied row " + entityKey + "[" + row + "] to [" + GetEntryCurrentRowIndex(entityKey) + "]");
+        }
 
         public void CreateNewEntryRow(string entityKey) { CreateNewEntryRow(BusinessInfo.GetEntity(entityKey), -1); }
 
         /// <summary>Adds a row at the index (at the end when out of range), then fires AfterCreateNewEntryRow.</summary>
-        public void CreateNewEntryRow(Entity entity, int index)
+        public void CreateNewEntryRow(Entity entity, int index) { CreateNewEntryRow(entity, index, null); }
+
+        public void CreateNewEntryRow(Entity entity, int index, DynamicObject row)
         {
             var rows = Rows(entity.Key);
             var before = new BeforeCreateNewEntryEventArgs(entity);
             if (!view.Fire(p => p.BeforeCreateNewEntryRow(before)) || before.Cancel) return;
-            var row = new DynamicObject(entity.DynamicObjectType);
-            row["Id"] = 0L;
-            foreach (var f in entity.Fields) DataStore.SetFieldValue(row, f, null);
+            if (row == null)
+            {
+                row = new DynamicObject(entity.DynamicObjectType);
+                row["Id"] = 0L;
+                foreach (var f in entity.Fields) DataStore.SetFieldValue(row, f, null);
+            }
             index = index < 0 || index > rows.Count ? rows.Count : index;
             rows.Insert(index, row);
             for (int i = 0; i < rows.Count; i++) rows[i]["Seq"] = i + 1;
@@ -809,9 +840,12 @@ namespace Kingdee.BOS.Core.Engine
         {
             var rows = Rows(entityKey);
             if (row < 0 || row >= rows.Count) return false;
+            var data = rows[row];
             rows.RemoveAt(row);
             for (int i = 0; i < rows.Count; i++) rows[i]["Seq"] = i + 1;
             view.Client.Write("deleted row " + entityKey + "[" + row + "]");
+            var e = new AfterDeleteRowEventArgs(entityKey, row, data);
+            view.Fire(p => p.AfterDeleteRow(e));
             return true;
         }
 

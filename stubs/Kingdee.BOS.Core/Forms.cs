@@ -32,7 +32,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         public object Value { get; private set; }
     }
 
-    public enum ShowType { Default, MainNewTabPage, InContainer, Modal }
+    public enum ShowType { Default, MainNewTabPage, InContainer, Modal, NewTabPage }
     public enum MessageBoxOptions { OK, YesNo }
     public enum MessageBoxResult { Yes, No }
     public enum MessageBoxType { Notice, Error, Advise }
@@ -40,7 +40,7 @@ namespace Kingdee.BOS.Core.DynamicForm
     public enum OpenType { Default }
 
     /// <summary>The platform's standard form operations.</summary>
-    public enum FormOperationEnum { Refresh }
+    public enum FormOperationEnum { Refresh, Save }
 
     public class OpenStyle
     {
@@ -138,6 +138,11 @@ namespace Kingdee.BOS.Core.DynamicForm
         int GetEntryRowCount(string entityKey);
         void CreateNewEntryRow(string entityKey);
         void CreateNewEntryRow(Entity entity, int row);
+        /// <summary>Adds the row's data at the index.</summary>
+        void CreateNewEntryRow(Entity entity, int row, DynamicObject data);
+        /// <summary>Copies a row's values to a new row at the index.</summary>
+        void CopyEntryRow(string entityKey, int row, int newRow, bool isCopyLinkEntry);
+        object GetEntryPKValue(string entityKey, int row);
         void InsertEntryRow(string entityKey, int row);
         int GetRowIndex(Entity entity, DynamicObject row);
         void BatchCreateNewEntryRow(string entityKey, int count);
@@ -246,6 +251,8 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
             set { text = value; Log?.Invoke("text " + Key + " = " + value); }
         }
 
+        public void SetFocus() { }
+
         public bool Enabled
         {
             get { return enabled; }
@@ -280,6 +287,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
         public int[] SelectedRows { get; set; } = new int[0];
         public int[] GetSelectedRows() { return SelectedRows; }
         public void SetForecolor(string fieldKey, string color, int row) { Log?.Invoke("forecolor " + fieldKey + "[" + row + "] = " + color); }
+        public void SetFocusRowIndex(int row) { Log?.Invoke("focus " + Key + "[" + row + "]"); }
     }
 
     public class TabControl : Control
@@ -374,6 +382,8 @@ namespace Kingdee.BOS.Core.List
         ListSelectedRow CurrentSelectedRowInfo { get; }
         ListSelectedRowCollection CurrentPageRowsInfo { get; }
     }
+
+    public class ListSelBillShowParameter : ListShowParameter { }
 
     public class ListShowParameter : DynamicFormShowParameter
     {

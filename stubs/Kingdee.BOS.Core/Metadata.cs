@@ -42,6 +42,17 @@ namespace Kingdee.BOS.Core.Metadata
         public string Key { get; set; }
     }
 
+    public static class FormConst
+    {
+        /// <summary>The property of a base-data object that holds its master id.</summary>
+        public const string MASTER_ID = "msterID";
+    }
+
+    public class Element : AbstractElement
+    {
+        public LocaleValue Name { get; set; }
+    }
+
     public class BusinessInfo
     {
         private Form form;
@@ -222,6 +233,8 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
         /// <summary>An entry's collection property in the head (null for the head).</summary>
         public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty DynamicProperty { get; set; }
         public string SeqFieldKey { get; set; }
+        /// <summary>An entry's row number property.</summary>
+        public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty SeqDynamicProperty { get { return this is HeadEntity ? null : DynamicObjectType.Properties["Seq"]; } }
         /// <summary>Property name of the entry's rows in the head object.</summary>
         public string EntryName { get; set; }
         public LocaleValue Name { get; set; }
@@ -235,7 +248,10 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
 
     public class HeadEntity : Entity { }
 
-    public class EntryEntity : Entity { }
+    public class EntryEntity : Entity
+    {
+        public bool IsKeyEntry { get; set; }
+    }
 
     public class SubEntryEntity : EntryEntity
     {
@@ -245,7 +261,7 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
 
 namespace Kingdee.BOS.Core.Metadata.FieldElement
 {
-    public class Field : Kingdee.BOS.Core.Metadata.AbstractElement
+    public class Field : Kingdee.BOS.Core.Metadata.Element
     {
         /// <summary>The field class of a metadata type.</summary>
         public static Field Create(string type)
@@ -266,7 +282,6 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
             }
         }
 
-        public LocaleValue Name { get; set; }
         public string ControlFieldKey { get; set; }
         public string PropertyName { get; set; }
         /// <summary>The table column; null for a field that is not stored.</summary>
@@ -392,6 +407,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         public BDFlexType BDFlexType { get; set; } = new BDFlexType();
         /// <summary>The form of the flex values.</summary>
         public BusinessInfo RelateFlexBusinessInfo { get { return MetadataStore.Load(BDFlexType.FormId ?? "BD_FLEXVALUESDETAIL").BusinessInfo; } }
+        public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicObjectType RefFormDynamicObjectType { get { return RelateFlexBusinessInfo.Entrys[0].DynamicObjectType; } }
 
         /// <summary>Adds the value of one flex field of the data to the array.</summary>
         public void GetBindSinleValue(string key, DynamicObject data, Kingdee.BOS.JSON.JSONArray values, int row, bool withName)
@@ -410,7 +426,7 @@ namespace Kingdee.BOS.Core.Enums
 {
     public static class BOSEnums
     {
-        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3, SelBill = 4, NoShowAnyToolBar = 5 }
+        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3, SelBill = 4, NoShowAnyToolBar = 5, BD = 6, LOOKUPREFDATA_LISTWINFORM = 7 }
     }
 }
 

@@ -83,3 +83,4 @@ namespace Kingdee.BOS.Util.Pagination { internal static class NamespaceMarker { 
 namespace Kingdee.K3.Core.SCM.Weight { internal static class NamespaceMarker { } }
 namespace Kingdee.K3.Core.SCM.Weight.Request { internal static class NamespaceMarker { } }
 namespace Kingdee.K3.SCM.App.Core.Para { internal static class NamespaceMarker { } }
+namespace Kingdee.K3.SCM.ServiceHelper.StoreSingle { internal static class NamespaceMarker { } }

@@ -34,6 +34,20 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
         public DynamicFormOpenParameter Paramter { get; private set; }
     }
 
+    public class BeforeClosedEventArgs : EventArgs
+    {
+        public bool Cancel { get; set; }
+    }
+
+    /// <summary>After an entry row is deleted: the entity, the row's index and its data.</summary>
+    public class AfterDeleteRowEventArgs : EventArgs
+    {
+        public AfterDeleteRowEventArgs(string entityKey, int row, DynamicObject dataEntity) { EntityKey = entityKey; Row = row; DataEntity = dataEntity; }
+        public string EntityKey { get; private set; }
+        public int Row { get; private set; }
+        public DynamicObject DataEntity { get; private set; }
+    }
+
     public class ButtonClickEventArgs : EventArgs
     {
         public ButtonClickEventArgs(string key) { Key = key; }
@@ -140,6 +154,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
         /// <summary>The selected keys, on a list.</summary>
         public object[] Ids { get; private set; }
         public IOperationResult Result { get; private set; }
+        public bool Cancel { get; set; }
     }
 
     public class AfterDoOperationEventArgs : EventArgs
@@ -191,6 +206,10 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn
         public virtual void BarItemClick(BarItemClickEventArgs e) { }
         public virtual void AfterBarItemClick(AfterBarItemClickEventArgs e) { }
         public virtual void EntryBarItemClick(BarItemClickEventArgs e) { }
+        public virtual void AfterEntryBarItemClick(AfterBarItemClickEventArgs e) { }
+        public virtual void AfterCreateNewData(EventArgs e) { }
+        public virtual void AfterDeleteRow(AfterDeleteRowEventArgs e) { }
+        public virtual void BeforeClosed(BeforeClosedEventArgs e) { }
         public virtual void BeforeUpdateValue(BeforeUpdateValueEventArgs e) { }
         public virtual void DataChanged(DataChangedEventArgs e) { }
         public virtual void BeforeSetItemValueByNumber(BeforeSetItemValueByNumberArgs e) { }

@@ -1587,7 +1587,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     var entryInfo = this.doSourceBillInfo[srcEntryKey] as DynamicObjectCollection;
 
                     DynamicObject doMatchedInfo = entryInfo.Where(p =>
-                    isMatchWhereValue(p, doMaterial, ref msg)).FirstOrDefault();
+                    isMatchWhereValueByOperation(p, doMaterial, ref msg)).FirstOrDefault();
                     if (ObjectUtils.IsNullOrEmpty(doMatchedInfo))
                     {
                         this.View.ShowMessage(ResManager.LoadKDString(msg, "0011019000003240", SubSystemType.BD), MessageBoxType.Notice);
