@@ -129,7 +129,8 @@ namespace K3Host
                     foreach (var l in View.Show(a.Count > 1 ? a[1] : null)) Console.WriteLine("  " + l);
                     break;
                 case "close":
-                    View.Close();
+                    // the form's close button runs its Close operation
+                    View.DoOperation("Close");
                     break;
                 default: throw new ArgumentException("unknown command " + a[0]);
             }

@@ -119,7 +119,7 @@ namespace Kingdee.BOS.Core.Engine
             forms.RemoveAt(forms.Count - 1);
             var custom = f.Item1.CustomParams.ToDictionary(kv => kv.Key, kv => (object)kv.Value);
             foreach (var kv in f.Item1.CustomComplexParams) custom[kv.Key] = kv.Value;
-            var view = f.Item1 is ListShowParameter list ? OpenList(list.FormId, list.ListFilterParameter?.Filter) : Open(f.Item1.FormId, (f.Item1 as BillShowParameter)?.PKey, custom);
+            var view = f.Item1 is ListShowParameter list ? OpenList(list.FormId, list.ListFilterParameter?.Filter) : Open(f.Item1.FormId, f.Item1 is BillShowParameter bill && bill.Status != OperationStatus.ADDNEW ? bill.PKey : null, custom);
             if (!string.IsNullOrEmpty(f.Item1.PageId)) Views[f.Item1.PageId] = view;
             view.ParentCallback = f.Item2;
             return view;
@@ -271,6 +271,8 @@ namespace Kingdee.BOS.Core.Engine
             Fire(p => p.OnLoad(EventArgs.Empty));
             Fire(p => p.BeforeBindData(EventArgs.Empty));
             Fire(p => p.AfterBindData(EventArgs.Empty));
+            // what the form set while it opened is no change of the user's
+            Model.DataChanged = false;
         }
 
         /// <summary>A parameter form's organisation: the OrgId it was opened with, else the current one.</summary>
@@ -416,6 +418,7 @@ namespace Kingdee.BOS.Core.Engine
                 Fire(p => p.AfterCreateNewData(EventArgs.Empty));
                 Fire(p => p.BeforeBindData(EventArgs.Empty));
                 Fire(p => p.AfterBindData(EventArgs.Empty));
+                Model.DataChanged = false;
             }
             if (save && form.Kind == "param")
             {
@@ -426,6 +429,7 @@ namespace Kingdee.BOS.Core.Engine
             {
                 foreach (var obj in data) { DataStore.Stamp(Context, BusinessInfo, obj); DataStore.Save(BusinessInfo, obj); }
                 OpenParameter.Status = OperationStatus.EDIT;
+                Model.DataChanged = false;
                 Client.Write("saved " + FormId + " " + string.Join(",", data.Select(d => d["Id"])));
                 Fire(p => (p as AbstractBillPlugIn)?.AfterSave(new AfterSaveEventArgs()));
             }
@@ -748,6 +752,7 @@ namespace Kingdee.BOS.Core.Engine
             // an empty text is no value: "" over null is no change
             if (Equals(old, now) || (old ?? "").Equals("") && (now ?? "").Equals("") || initializing) return;
             Focus(field.Entity, row);
+            DataChanged = true;
             view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[field.PropertyName]));
             var e = new DataChangedEventArgs { Field = field, OldValue = old, NewValue = now, Row = Math.Max(row, 0) };
             view.Fire(p => p.DataChanged(e));

@@ -37,6 +37,9 @@ CREATE COLLATION K3_CI (provider = icu, locale = 'und-u-ks-level2', deterministi
 -- SQL Server's '+' on text: concatenation
 CREATE FUNCTION K3_TEXTADD(text, text) RETURNS text AS 'SELECT $1 || $2' LANGUAGE SQL IMMUTABLE;
 CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = K3_TEXTADD);
+-- SQL Server compares a char column with a number by converting the text
+CREATE FUNCTION K3_CHAREQINT(bpchar, int) RETURNS boolean AS 'SELECT $1::text = $2::text' LANGUAGE SQL IMMUTABLE;
+CREATE OPERATOR = (LEFTARG = bpchar, RIGHTARG = int, FUNCTION = K3_CHAREQINT);
 -- fn_StrSplit: the rows of a list parameter (udt_nvarchartable), read as TABLE(fn_StrSplit(@list, ',', n))
 CREATE FUNCTION fn_StrSplit(text[], varchar, int) RETURNS TABLE(FID text) AS 'SELECT unnest($1)' LANGUAGE SQL IMMUTABLE;
 CREATE FUNCTION fn_StrSplit(bigint[], varchar, int) RETURNS TABLE(FID bigint) AS 'SELECT unnest($1)' LANGUAGE SQL IMMUTABLE;
