@@ -33,7 +33,7 @@ DELETE FROM T_BD_BARCODESCANDEFAULT;");
         public void Dispose()
         {
             Sql(@"DELETE FROM T_BD_MATERIAL WHERE FMATERIALID IN (10101,10102,10103); DELETE FROM T_BD_STOCK WHERE FSTOCKID=10111;
-DELETE FROM T_BAS_BILLTYPE WHERE FBILLTYPEID='BT10_IN'; DELETE FROM T_BD_BARCODEITEM WHERE FID=10121; DELETE FROM T_BD_BARCODEITEMENTRY WHERE FENTRYID BETWEEN 10131 AND 10135;
+DELETE FROM T_BAS_BILLTYPE WHERE FBILLTYPEID IN ('BT10_IN','BT10_OUT'); DELETE FROM T_BD_BARCODEITEM WHERE FID=10121; DELETE FROM T_BD_BARCODEITEMENTRY WHERE FENTRYID BETWEEN 10131 AND 10135;
 DELETE FROM T_BD_BARCODERULE WHERE FID IN (10141,10142); DELETE FROM T_BD_BARCODERULEENTRY WHERE FID=10141; DELETE FROM T_BD_BARCODERULETOBILL WHERE FID=10141;
 DELETE FROM T_BD_BARCODEMAIN WHERE FID BETWEEN 10191 AND 10195; DELETE FROM T_PUR_POORDER WHERE FID=10151; DELETE FROM T_PUR_POORDERENTRY WHERE FID=10151;
 DELETE FROM T_STK_INSTOCKENTRY WHERE FID IN (SELECT FID FROM T_STK_INSTOCK WHERE FBILLTYPEID='BT10_IN'); DELETE FROM T_STK_INSTOCK WHERE FBILLTYPEID='BT10_IN';
@@ -104,6 +104,29 @@ DELETE FROM T_SCANCONFIGURATION WHERE FID=10171; DELETE FROM T_SCANCONFIGURATION
             view.Model.SetValue("FScanCode", "B10-1");
             AssertLogged("notification: 不允许条码重复扫描！");
             Assert.Equal(2, view.Model.GetEntryRowCount("FScanDetailEntity"));
+        }
+
+        [Fact]
+        public void LookupsKeepToBarcodeBillsTheRuleBillsAndTheTargetBillTypes()
+        {
+            var view = OpenScan(null);
+            view.F7("FSourceBillName", -1, null);
+            AssertLogged("showform BOS_ObjectType list lookup filter=FID IN (SELECT FBILLFORMID FROM T_BD_BARCODEITEMENTRY)");
+            view.Model.SetValue("FCKBarCodeRule", true);
+            view.F7("FCreatedBillName", -1, null);
+            AssertLogged("notification: 请先选择条码规则！");
+            view.Model.SetItemValueByID("FBarCodeRule", 10141);
+            view.F7("FCreatedBillName", -1, null);
+            AssertLogged("showform BOS_ObjectType list lookup filter=FID IN (SELECT FBILLFORMID FROM T_BD_BARCODEITEMENTRY) AND FID IN ('STK_InStock','PUR_PurchaseOrder','SAL_OUTSTOCK')");
+            view.F7("FCreatedBillType", -1, null);
+            AssertLogged("message: 请先选择生成单据名称！");
+            view.Model.SetItemValueByID("FCreatedBillName", "STK_InStock");
+            view.F7("FCreatedBillType", -1, null);
+            Assert.Contains(Client.Log, l => l.StartsWith("showform BOS_BillType list lookup filter=FBILLTYPEID IN (") && l.Contains("'BT10_IN'"));
+            view.Model.SetValue("FDefaultScanNumber", 0);
+            Assert.Equal(1, view.Model.GetValue("FDefaultScanNumber"));
+            view.Model.SetValue("FCKBarCodeRule", false);
+            Assert.Null(view.Model.GetValue("FBarCodeRule"));
         }
 
         [Fact]
@@ -196,6 +219,20 @@ DELETE FROM T_SCANCONFIGURATION WHERE FID=10171; DELETE FROM T_SCANCONFIGURATION
         }
 
         [Fact]
+        public void AFailedGenerationClosesTheScanAsFailed()
+        {
+            Sql("INSERT INTO T_BAS_BILLTYPE VALUES ('BT10_OUT','CK10','SAL_OUTSTOCK')");
+            var view = OpenScan("SAL_OUTSTOCK");
+            view.Model.SetItemValueByID("FCreatedBillType", "BT10_OUT");
+            view.Model.SetValue("FScanCode", "B10-1");
+            view.DoOperation("Save");
+            view.ClickBarItem("tbSplitSubmit");
+            Assert.StartsWith("error: 生成单据失败！", Last("error:"));
+            view.DoOperation("Close");
+            Assert.Equal("C", Scalar("SELECT FDOCUMENTSTATUS FROM T_BD_BARCODESCAN WHERE FID=" + view.Model.GetPKValue()));
+        }
+
+        [Fact]
         public void ClearEmptiesTheScanAndCloseSavesItIntoTheScanLog()
         {
             Params("[{\"FBillName\":\"PUR_PurchaseOrder\",\"FAutoSaveScanRecord\":\"1\"}]");
@@ -210,6 +247,8 @@ DELETE FROM T_SCANCONFIGURATION WHERE FID=10171; DELETE FROM T_SCANCONFIGURATION
             AssertLogged("showform BD_BarCodeScanLog list");
             view.DoOperation("Close");
             Assert.True(view.IsClosed);
+            var log = System.IO.Path.Combine(Environment.GetEnvironmentVariable("K3_LOG") ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "K3Cloud", "Log"), "UNW" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+            Assert.Matches("ScanEdit\\[[-0-9a-f]+\\] end, \\d+ ms", System.IO.File.ReadAllLines(log).Last());
             Assert.Equal("B10-1", Scalar("SELECT FBARCODE FROM T_BD_BARCODESCANENTRY WHERE FID=" + view.Model.GetPKValue()));
             Assert.Contains(Client.OpenShown().Show(), l => l.Contains("Id=" + view.Model.GetPKValue() + " FDocumentStatus=Z FCreatedBillName=STK_InStock"));
         }
