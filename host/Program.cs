@@ -72,6 +72,8 @@ namespace K3Host
             switch (a[0].ToLowerInvariant())
             {
                 case "org": client.SetOrg(long.Parse(a[1])); break;
+                case "subsystem": client.SubSystemId = a.Count > 1 ? a[1] : null; break;
+                case "user": client.Context.UserId = long.Parse(a[1]); break;
                 case "open":
                     {
                         var pk = a.Skip(2).FirstOrDefault(x => !x.Contains("="));

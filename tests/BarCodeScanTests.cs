@@ -59,7 +59,8 @@ DELETE FROM T_SCANCONFIGURATION WHERE FID=10171; DELETE FROM T_SCANCONFIGURATION
 
         private static string Row(FormView view, int row)
         {
-            return string.Join(" ", new[] { "FBarCode", "FMaterialId", "FLot", "FStockId", "FQty", "FIsValidCode" }.Select(k => ClientSession.Display(view.Model.GetValue(k, row))));
+            return string.Join(" ", new[] { "FBarCode", "FMaterialId", "FLot", "FStockId", "FQty", "FIsValidCode" }.Select(k => ClientSession.Display(k == "FLot"
+                ? ((DynamicObjectCollection)view.Model.DataObject["FScanDetailEntity"])[row]["Lot_Text"] : view.Model.GetValue(k, row))));
         }
 
         [Fact]

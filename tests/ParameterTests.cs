@@ -81,7 +81,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
             view.DoOperation("FieldCheck");
             var results = Client.Log.Where(l => l.StartsWith("result ")).ToList();
             Assert.Equal(2, results.Count);
-            Assert.Equal("result 条码属性FLOT-批号: 【条码打印-源单明细】缺少此字段;【条码打印-条码明细】缺少此字段;", results[0]);
+            Assert.Equal("result 条码属性FLOT-批号: 【条码打印-源单明细】缺少此字段;【条码打印-条码明细】缺少此字段;【条码扫描-扫描明细】此字段元素类型不一致;【条码扫描-扫描汇总】此字段元素类型不一致;", results[0]);
             Assert.StartsWith("result 条码属性FQTY-数量:  条码属性未审核。【条码打印-源单明细】此字段元素类型不一致;", results[1]);
         }
     }

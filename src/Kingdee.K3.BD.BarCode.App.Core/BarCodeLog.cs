@@ -24,6 +24,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             UNWLogger.Write("DEBUG", title, message);
         }
 
+        public static void Error(string title, string message, Exception ex)
+        {
+            UNWLogger.Write("ERROR", title, message + Environment.NewLine + ex);
+        }
+
         /// <summary>
         /// 开始一段进度日志（如一次扫描界面的使用），记下功能、来源和会话标识
         /// </summary>

@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Orm.DataEntity;
@@ -32,6 +33,28 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, new SqlParam("@FFORMID", KDDbType.String, formId))
                 .Select(t => new EnumItem { Value = Convert.ToString(t["FID"]), Caption = new LocaleValue(Convert.ToString(t["FNAME"]), ctx.UserLocale.LCID) })
                 .ToList();
+        }
+
+        /// <summary>
+        /// 获取子系统（如 BARCODE）有效的套打模板，作为下拉列表项
+        /// </summary>
+        public static List<EnumItem> GetValidNoteTemplatesBySubSys(Context ctx, string subSystemId)
+        {
+            string sql = "SELECT FID, FNAME FROM T_META_NOTETEMPLATE WHERE FSUBSYSID=@FSUBSYSID AND FFORBIDSTATUS='A' ORDER BY FID";
+            return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, new SqlParam("@FSUBSYSID", KDDbType.String, subSystemId))
+                .Select(t => new EnumItem { Value = Convert.ToString(t["FID"]), Caption = new LocaleValue(Convert.ToString(t["FNAME"]), ctx.UserLocale.LCID) })
+                .ToList();
+        }
+
+        /// <summary>
+        /// 修复条码主档的内码序列：取号前保证新内码大于主档已有的最大内码
+        /// </summary>
+        public static void RepairBarCodeSeq(Context ctx)
+        {
+            long max = DBUtils.ExecuteScalar<long>(ctx, "SELECT COALESCE(MAX(FID), 100) FROM T_BD_BARCODEMAIN", 100L);
+            IDBService service = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
+            long next = service.GetSequenceInt64(ctx, "T_BD_BARCODEMAIN", 1)[0];
+            if (next < max) service.GetSequenceInt64(ctx, "T_BD_BARCODEMAIN", (int)(max - next));
         }
 
         /// <summary>

@@ -365,6 +365,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             HashSet<string> skip = new HashSet<string>(result.ExistedNumbers);
             List<object[]> rows = created.Where(p => skip.Add((string)p[0])).ToList();
             if (rows.Count == 0) return;
+            string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             long[] ids = Kingdee.BOS.App.ServiceHelper.GetService<Kingdee.BOS.Contracts.IDBService>().GetSequenceInt64(ctx, "T_BD_BARCODEMAIN", rows.Count);
             for (int start = 0; start < rows.Count; start += 200)
             {
@@ -376,11 +377,11 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                     object material = row["MaterialId_Id"] ?? (Value(info, row, "FMaterialId") as DynamicObject)?["Id"];
                     string seq = Convert.ToString(Value(info, row, "FBILLSEQ"));
                     object[] columns = { ids[i], rows[i][0], Convert.ToString(Value(info, row, "FBILLCODE")), string.IsNullOrWhiteSpace(seq) ? null : seq,
-                        material == null || Convert.ToString(material) == "" ? 0L : material, result.CodeQtyDic[(string)rows[i][0]], ruleId, ctx.CurrentOrganizationInfo.ID };
+                        material == null || Convert.ToString(material) == "" ? 0L : material, result.CodeQtyDic[(string)rows[i][0]], ruleId, ctx.CurrentOrganizationInfo.ID, ctx.UserId, now };
                     values.Add("(" + string.Join(",", columns.Select((c, k) => "@p" + i + "_" + k)) + ")");
                     ps.AddRange(columns.Select((c, k) => new SqlParam("@p" + i + "_" + k, KDDbType.String, c)));
                 }
-                DBUtils.Execute(ctx, "INSERT INTO T_BD_BARCODEMAIN (FID, FBARCODE, FBILLCODE, FBILLSEQ, FMATERIALID, FQTY, FBARCODERULE, FCREATEORGID) VALUES " + string.Join(",", values), ps);
+                DBUtils.Execute(ctx, "INSERT INTO T_BD_BARCODEMAIN (FID, FBARCODE, FBILLCODE, FBILLSEQ, FMATERIALID, FQTY, FBARCODERULE, FCREATEORGID, FCREATORID, FCREATEDATE) VALUES " + string.Join(",", values), ps);
             }
         }
 

@@ -149,6 +149,11 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         /// <summary>主档字段取拆出的文本：基础资料按编码取，数量、日期按类型转换</summary>
         private static void SetText(Context ctx, DynamicObject result, Field field, string text)
         {
+            if (field is LotField lot)
+            {
+                result[lot.TextPropertyName] = text;
+                return;
+            }
             if (field is BaseDataField baseField)
             {
                 DynamicObject data = BusinessDataServiceHelper.Load(ctx, baseField.LookUpObject.FormId, null,

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -25,8 +26,9 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             foreach (BarCodeBoxUpArgs arg in args)
             {
                 long id = dbService.GetSequenceInt64(ctx, "T_UN_PACKAGING", 1)[0];
-                DBUtils.Execute(ctx, "INSERT INTO T_UN_PACKAGING (FID, FPACKAGING) VALUES (@id, @code)",
-                    new List<SqlParam> { new SqlParam("@id", KDDbType.Int64, id), new SqlParam("@code", KDDbType.String, arg.PackageBarCode) });
+                DBUtils.Execute(ctx, "INSERT INTO T_UN_PACKAGING (FID, FPACKAGING, FCREATORID, FCREATEDATE) VALUES (@id, @code, @user, @date)",
+                    new List<SqlParam> { new SqlParam("@id", KDDbType.Int64, id), new SqlParam("@code", KDDbType.String, arg.PackageBarCode),
+                        new SqlParam("@user", KDDbType.Int64, ctx.UserId), new SqlParam("@date", KDDbType.DateTime, DateTime.Now) });
                 packagingIds.Add(id.ToString());
                 tables[0].Rows.Add(arg.PackageBarCode);
                 for (int i = 0; i < arg.ListChilds.Count; i++)

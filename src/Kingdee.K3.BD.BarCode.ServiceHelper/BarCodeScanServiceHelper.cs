@@ -98,7 +98,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 {
                     Field sumField = scanInfo.GetField("FSum" + items[field.Key].Substring(1));
                     if (sumField == null) continue;
-                    object value = sumField is BaseDataField ? sum[sumField.PropertyName + "_Id"] : sum[sumField.PropertyName];
+                    object value = sumField is LotField lot ? sum[lot.TextPropertyName] : sumField is BaseDataField ? sum[sumField.PropertyName + "_Id"] : sum[sumField.PropertyName];
                     BarCodeBillServiceHelper.SetValue(ctx, field.Entity == entry ? row : bill, field, value);
                 }
                 if (Convert.ToInt64(sum["SUMBILLENTRYID"]) != 0 && srcBillNo != null)

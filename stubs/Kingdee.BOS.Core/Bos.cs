@@ -91,6 +91,12 @@ namespace Kingdee.BOS.Util
         public static bool EqualsIgnoreCase(this string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
         public static bool IsNullOrEmptyOrWhiteSpace(this string s) { return string.IsNullOrWhiteSpace(s); }
         public static bool IsEmpty(string s) { return string.IsNullOrEmpty(s); }
+        /// <summary>Joins two filter conditions with the operator; an empty one is left out.</summary>
+        public static string JoinFilterString(string a, string b, string op)
+        {
+            if (string.IsNullOrWhiteSpace(a)) return b ?? "";
+            return string.IsNullOrWhiteSpace(b) ? a : "(" + a + ") " + op + " (" + b + ")";
+        }
     }
 
     public static class ObjectUtils

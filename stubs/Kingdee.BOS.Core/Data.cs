@@ -39,6 +39,12 @@ namespace Kingdee.BOS.App.Data
 
         public static int Execute(Context ctx, string strSQL, params SqlParam[] paramList) { return Execute(ctx, strSQL, paramList.ToList()); }
 
+        /// <summary>Runs the statements one by one.</summary>
+        public static void ExecuteBatch(Context ctx, List<string> sqls, int batchSize)
+        {
+            foreach (var sql in sqls) Execute(ctx, sql);
+        }
+
         public static int Execute(Context ctx, string strSQL, List<SqlParam> paramList)
         {
             return Database.Execute(strSQL, paramList);
@@ -97,6 +103,8 @@ namespace Kingdee.BOS.App.Data
             var parts = Regex.Split(sql, "('(?:[^']|'')*')");
             for (int i = 0; i < parts.Length; i += 2)
             {
+                // SQL Server takes a no-break space for a space
+                parts[i] = parts[i].Replace('\u00A0', ' ');
                 parts[i] = Regex.Replace(parts[i], @"\s*WITH\s*\(\s*NOLOCK\s*\)", "", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\[(\w+)\]", "$1");
                 parts[i] = Regex.Replace(parts[i], @"\bnvarchar\b", "varchar", RegexOptions.IgnoreCase);
@@ -253,6 +261,16 @@ namespace Kingdee.BOS.App.Data
         /// <summary>Stores a value by the field's type; a base-data value is the referenced object, its id in "&lt;Name&gt;_Id".</summary>
         public static void SetFieldValue(DynamicObject obj, Field field, object value)
         {
+            if (field is LotField lot)
+            {
+                // a lot is kept as its number (text); its object is the lot master of that number, when there is one
+                var text = value is DynamicObject l ? Convert.ToString(l["Number"]) : value == null || value is DBNull ? "" : Convert.ToString(value);
+                var master = value as DynamicObject ?? (text == "" ? null : LoadReference(lot.LookUpObject.FormId, null, text));
+                obj[lot.TextPropertyName] = text;
+                obj[field.PropertyName] = master;
+                obj[field.PropertyName + "_Id"] = master?["Id"] ?? 0L;
+                return;
+            }
             value = field.Convert(value);
             if (field is BaseDataField bf)
             {
@@ -344,6 +362,7 @@ namespace Kingdee.BOS.App.Data
         /// <summary>A field's value as text for the database (a base-data field: the referenced id).</summary>
         public static string ValueOf(DynamicObject obj, Field field)
         {
+            if (field is LotField lot) return ToText(obj[lot.TextPropertyName]);
             return ToText(field is BaseDataField ? obj[field.PropertyName + "_Id"] ?? 0L : obj[field.PropertyName]);
         }
 
@@ -425,6 +444,7 @@ namespace Kingdee.BOS.ServiceHelper
         }
 
         public static void Save(Context ctx, DynamicObject obj) { Save(ctx, FormOf(obj.DynamicObjectType), obj); }
+        public static void Save(Context ctx, DynamicObject[] objs) { foreach (var obj in objs) Save(ctx, obj); }
 
         private static BusinessInfo FormOf(DynamicObjectType type)
         {
@@ -576,6 +596,7 @@ namespace Kingdee.BOS.Contracts
         long[] GetSequenceInt64(Context ctx, string tableName, int count);
         /// <summary>Gives the objects without a key a new one.</summary>
         void AutoSetPrimaryKey(Context ctx, DynamicObject[] objects, DynamicObjectType type);
+        string[] CreateTemporaryTableName(Context ctx, int count);
     }
 }
 
@@ -590,6 +611,7 @@ namespace Kingdee.BOS.App
         private class DBService : IDBService
         {
             public long[] GetSequenceInt64(Context ctx, string tableName, int count) { return Enumerable.Range(0, count).Select(i => Database.NextId()).ToArray(); }
+            public string[] CreateTemporaryTableName(Context ctx, int count) { return Kingdee.BOS.ServiceHelper.DBServiceHelper.CreateTemporaryTableName(ctx, count); }
             public void AutoSetPrimaryKey(Context ctx, DynamicObject[] objects, DynamicObjectType type)
             {
                 foreach (var obj in objects.Where(o => Convert.ToInt64(o["Id"] ?? 0L) == 0)) obj["Id"] = Database.NextId();

@@ -67,6 +67,8 @@ namespace Kingdee.BOS.Core.Engine
         /// <summary>The forms open in this client by page id.</summary>
         internal Dictionary<string, FormView> Views { get; } = new Dictionary<string, FormView>();
         public Action<string> Output { get; set; }
+        /// <summary>The subsystem the client opens forms from (SCP: the supplier portal); empty for the ERP client.</summary>
+        public string SubSystemId { get; set; }
 
         public void Write(string line)
         {
@@ -88,7 +90,7 @@ namespace Kingdee.BOS.Core.Engine
 
         private DynamicFormOpenParameter Parameter(string formId, string pk, IDictionary<string, object> customParams)
         {
-            var p = new DynamicFormOpenParameter { FormId = formId, PageId = Guid.NewGuid().ToString(), PkValue = pk, Status = pk == null ? OperationStatus.ADDNEW : OperationStatus.EDIT };
+            var p = new DynamicFormOpenParameter { FormId = formId, PageId = Guid.NewGuid().ToString(), PkValue = pk, Status = pk == null ? OperationStatus.ADDNEW : OperationStatus.EDIT, SubSystemId = SubSystemId };
             foreach (var kv in customParams ?? new Dictionary<string, object>()) p.CustomParams[kv.Key] = kv.Value;
             return p;
         }
@@ -313,25 +315,58 @@ namespace Kingdee.BOS.Core.Engine
         /// its fields the template's), then, unless it is a preview, hear that each job printed.</summary>
         public void Print(bool preview)
         {
-            var jobs = Session.Values.OfType<List<Kingdee.BOS.Core.NotePrint.PrintJob>>().LastOrDefault();
+            var jobs = Session.Values.OfType<List<Kingdee.BOS.Core.NotePrint.PrintJob>>().LastOrDefault() ?? DefaultPrintJob();
             if (jobs == null) { Client.Write("no print job"); return; }
             foreach (var item in jobs.SelectMany(j => j.PrintJobItems))
             {
+                var bill = DataStore.Load(BusinessInfo, BusinessInfo.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, item.BillId)).FirstOrDefault();
                 foreach (var entity in BusinessInfo.Entrys)
                 {
+                    // a template binds each field, and a base-data field's number as KEY.FNumber (its data column KEY_FNumber)
+                    var fields = entity.Fields.Select(f => f.Key).Concat(entity.Fields.OfType<BaseDataField>().Select(f => f.Key + ".FNumber")).ToList();
                     var type = new DynamicObjectType();
-                    foreach (var f in entity.Fields) type.Properties.Add(new DynamicProperty { Name = f.Key, PropertyType = typeof(object) });
-                    var e = new PreparePrintDataEventArgs { DataSourceId = entity.Key, BillIds = new[] { item.BillId }, Fields = entity.Fields.Select(f => f.Key).ToList(), DynamicObjectType = type };
+                    foreach (var k in new[] { "FID", "FEntryID" }.Concat(fields)) type.Properties.Add(new DynamicProperty { Name = k.Replace('.', '_'), PropertyType = typeof(object) });
+                    var e = new PreparePrintDataEventArgs { DataSourceId = entity.Key, BillIds = new[] { item.BillId }, Fields = fields, DynamicObjectType = type, DataObjects = PrintRows(bill, entity, type) };
                     Fire(p => p.OnPrepareNotePrintData(e));
                     foreach (var o in e.DataObjects ?? new DynamicObject[0])
                     {
-                        Client.Write("label " + item.TemplateId + " " + string.Join(" ", e.Fields.Where(k => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(o[k])).Select(k => k + "=" + ClientSession.Display(o[k]))));
+                        Client.Write("label " + item.TemplateId + " " + string.Join(" ", e.Fields.Where(k => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(o[k.Replace('.', '_')])).Select(k => k + "=" + ClientSession.Display(o[k.Replace('.', '_')]))));
                     }
                 }
             }
             if (preview) return;
             var result = new AfterPrintEventArgs { Result = JsonConvert.SerializeObject(new { Items = jobs.Select(j => new { isSuccessfull = true }) }) };
+            result.NoteIDPairs.AddRange(jobs.SelectMany(j => j.PrintJobItems).Select(i => new KeyValuePair<string, string>(i.BillId, i.TemplateId)));
             Fire(p => p.OnAfterPrint(result));
+        }
+
+        /// <summary>The form's print button: the selected rows of a list, or the bill, with the form's first template.</summary>
+        private List<Kingdee.BOS.Core.NotePrint.PrintJob> DefaultPrintJob()
+        {
+            var ids = this is ListFormView list ? list.SelectedRowsInfo.Select(r => r.PrimaryKeyValue).ToList() : Model.DataObject == null || Convert.ToString(Model.GetPKValue()) == "0" ? new List<string>() : new List<string> { Convert.ToString(Model.GetPKValue()) };
+            if (ids.Count == 0) return null;
+            var template = Convert.ToString(Database.Scalar("SELECT MIN(FID) FROM T_META_NOTETEMPLATE WHERE FFORMID=@form", new[] { new SqlParam("@form", KDDbType.String, FormId) }));
+            return new List<Kingdee.BOS.Core.NotePrint.PrintJob> { new Kingdee.BOS.Core.NotePrint.PrintJob { FormId = FormId, PrintJobItems = ids.Select(id => new Kingdee.BOS.Core.NotePrint.PrintJobItem(id, template)).ToList() } };
+        }
+
+        /// <summary>The data the platform gives a data source: the bill's head, or a row per entry row, by the template's fields.</summary>
+        private static DynamicObject[] PrintRows(DynamicObject bill, Entity entity, DynamicObjectType type)
+        {
+            if (bill == null) return new DynamicObject[0];
+            var rows = entity is HeadEntity ? new List<DynamicObject> { bill } : ((DynamicObjectCollection)bill[entity.EntryName]).ToList();
+            return rows.Select(r =>
+            {
+                var o = new DynamicObject(type);
+                o["FID"] = bill["Id"];
+                o["FEntryID"] = r == bill ? null : r["Id"];
+                foreach (var f in entity.Fields)
+                {
+                    var value = f is LotField lot ? r[lot.TextPropertyName] : r[f.PropertyName];
+                    o[f.Key] = value is DynamicObject d ? d["Number"] ?? d["Name"] ?? d["Id"] : value;
+                    if (f is BaseDataField) o[f.Key + "_FNumber"] = (r[f.PropertyName] as DynamicObject)?["Number"];
+                }
+                return o;
+            }).ToArray();
         }
 
         /// <summary>The lookup button of a field; when an id is chosen, a base-data field takes it. A field with a
@@ -439,8 +474,9 @@ namespace Kingdee.BOS.Core.Engine
             {
                 foreach (var r in after.OperationResult.OperateResult) Client.Write("result " + r.Name + ": " + r.Message);
             }
-            // the form's close button is the Close operation
+            // the form's close button is the Close operation; the print buttons print
             if (code.Equals("Close", StringComparison.OrdinalIgnoreCase)) Close();
+            if (code.Equals("Print", StringComparison.OrdinalIgnoreCase) || code.Equals("PrintPreview", StringComparison.OrdinalIgnoreCase)) Print(code.Length > 5);
             return true;
         }
 
@@ -528,7 +564,13 @@ namespace Kingdee.BOS.Core.Engine
             }
         }
 
-        public virtual void Refresh() { }
+        /// <summary>Reloads a saved bill from the database.</summary>
+        public virtual void Refresh()
+        {
+            var pk = Convert.ToString(Model.GetPKValue());
+            if (BusinessInfo.Entrys[0].TableName == null || pk == "" || pk == "0" || BusinessInfo.GetForm().Kind == "param") return;
+            Model.DataObject = DataStore.Load(BusinessInfo, BusinessInfo.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, pk)).FirstOrDefault() ?? Model.DataObject;
+        }
         public void UpdateView() { }
         public void UpdateView(string key) { }
         public void UpdateView(string key, int row) { }
@@ -556,13 +598,13 @@ namespace Kingdee.BOS.Core.Engine
             if (Model.DataObject == null) yield break;
             if (entity is HeadEntity)
             {
-                foreach (var f in entity.Fields) yield return f.Key + " = " + ClientSession.Display(Model.GetValue(f.Key));
+                foreach (var f in entity.Fields) yield return f.Key + " = " + ClientSession.Display(f is LotField lot ? Model.DataObject[lot.TextPropertyName] : Model.GetValue(f.Key));
                 yield break;
             }
             var rows = (DynamicObjectCollection)Model.DataObject[entity.EntryName];
             for (int i = 0; i < rows.Count; i++)
             {
-                yield return entity.Key + "[" + i + "] " + string.Join(" ", entity.Fields.Select(f => f.Key + "=" + ClientSession.Display(rows[i][f.PropertyName])));
+                yield return entity.Key + "[" + i + "] " + string.Join(" ", entity.Fields.Select(f => f.Key + "=" + ClientSession.Display(rows[i][f is LotField lot ? lot.TextPropertyName : f.PropertyName])));
             }
         }
     }
@@ -589,11 +631,17 @@ namespace Kingdee.BOS.Core.Engine
             var entryKey = key.Contains(":") ? key.Substring(key.IndexOf(':') + 1) : null;
             key = entryKey == null ? key : key.Substring(0, key.IndexOf(':'));
             if (obj != null) obj[info.Entrys[0].EntryPkFieldName] = obj["Id"];
+            // a list's columns are also named by field key (a base-data field's id: KEY_Id)
+            foreach (var f in obj == null ? new Field[0] : info.Entrys[0].Fields.Where(f => !f.Key.Equals(f.PropertyName, StringComparison.OrdinalIgnoreCase)))
+            {
+                obj[f.Key] = obj[f.PropertyName];
+                if (f is BaseDataField) obj[f.Key + "_Id"] = obj[f.PropertyName + "_Id"];
+            }
             return new ListSelectedRow
             {
                 PrimaryKeyValue = key,
                 EntryPrimaryKeyValue = entryKey,
-                DataRow = new DynamicObjectDataRow(obj),
+                DataRow = new DynamicObjectDataRow(obj, info),
                 BillNo = info.BillNoField == null || obj == null ? null : Convert.ToString(obj[info.BillNoField.PropertyName]),
                 Selected = true
             };
@@ -610,7 +658,9 @@ namespace Kingdee.BOS.Core.Engine
 
         public override void Refresh()
         {
-            Data = DataStore.Load(BusinessInfo, filter);
+            var e = new FilterArgs { FilterString = filter };
+            Fire(p => (p as AbstractListPlugIn)?.PrepareFilterParameter(e));
+            Data = DataStore.Load(BusinessInfo, string.IsNullOrWhiteSpace(e.FilterString) ? null : e.FilterString);
             CurrentPageRowsInfo.Clear();
             SelectedRowsInfo.Clear();
             for (int i = 0; i < Data.Count; i++)
@@ -661,7 +711,7 @@ namespace Kingdee.BOS.Core.Engine
             var head = BusinessInfo.Entrys[0];
             for (int i = 0; i < Data.Count; i++)
             {
-                yield return "row " + i + ": Id=" + Data[i]["Id"] + " " + string.Join(" ", head.Fields.Select(f => f.Key + "=" + ClientSession.Display(Data[i][f.PropertyName])));
+                yield return "row " + i + ": Id=" + Data[i]["Id"] + " " + string.Join(" ", head.Fields.Select(f => f.Key + "=" + ClientSession.Display(Data[i][f is LotField lot ? lot.TextPropertyName : f.PropertyName])));
             }
         }
     }
@@ -740,7 +790,7 @@ namespace Kingdee.BOS.Core.Engine
             var field = FieldOf(key);
             var target = Target(field, row);
             if (target == null) return;
-            var idName = field is BaseDataField ? field.PropertyName + "_Id" : field.PropertyName;
+            var idName = field is LotField lot ? lot.TextPropertyName : field is BaseDataField ? field.PropertyName + "_Id" : field.PropertyName;
             if (!initializing)
             {
                 var before = new BeforeUpdateValueEventArgs { Key = field.Key, Value = value, Row = row };
@@ -753,7 +803,7 @@ namespace Kingdee.BOS.Core.Engine
             if (Equals(old, now) || (old ?? "").Equals("") && (now ?? "").Equals("") || initializing) return;
             Focus(field.Entity, row);
             DataChanged = true;
-            view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[field.PropertyName]));
+            view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[field is LotField ? idName : field.PropertyName]));
             var e = new DataChangedEventArgs { Field = field, OldValue = old, NewValue = now, Row = Math.Max(row, 0) };
             view.Fire(p => p.DataChanged(e));
             view.RunRules(field.Entity, Kingdee.BOS.Core.DependencyRules.RaiseEventType.DataChanged, target, field.Key);

@@ -229,7 +229,14 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
 {
     public class FormOperation : Kingdee.BOS.Core.DynamicForm.Operation.IOperation
     {
+        public const long Operation_Print = 1, Operation_PrintPreview = 2, Operation_PatchSelectedPrint = 3, Operation_PatchSelectedPrintPreview = 4,
+            Operation_PatchAllPrint = 5, Operation_PatchAllPrintPreview = 6;
+        private static readonly string[] printCodes = { "Print", "PrintPreview", "PatchSelectedPrint", "PatchSelectedPrintPreview", "PatchAllPrint", "PatchAllPrintPreview" };
+
         public FormOperation(string operation) { Operation = operation; }
+        /// <summary>The platform's id of a standard operation (the print operations); 0 for others.</summary>
+        public long OperationId { get { return Array.FindIndex(printCodes, c => c.Equals(Operation, StringComparison.OrdinalIgnoreCase)) + 1; } }
+        public override string ToString() { return Operation; }
         /// <summary>The operation code (Save, Delete, ArchiveList, ...).</summary>
         public string Operation { get; private set; }
         FormOperation Kingdee.BOS.Core.DynamicForm.Operation.IOperation.FormOperation { get { return this; } }
@@ -355,10 +362,23 @@ namespace Kingdee.BOS.Core.List
     using Kingdee.BOS.Core.DynamicForm;
 
     /// <summary>The data of a selected list row.</summary>
+    /// <summary>A list row's data; its columns are named by field key (a base-data field's id: KEY_Id).</summary>
     public class DynamicObjectDataRow
     {
-        public DynamicObjectDataRow(Kingdee.BOS.Orm.DataEntity.DynamicObject obj) { DynamicObject = obj; }
+        private readonly BusinessInfo info;
+
+        public DynamicObjectDataRow(Kingdee.BOS.Orm.DataEntity.DynamicObject obj, BusinessInfo info = null) { DynamicObject = obj; this.info = info; }
         public Kingdee.BOS.Orm.DataEntity.DynamicObject DynamicObject { get; private set; }
+
+        private string Property(string column)
+        {
+            bool id = column.EndsWith("_Id", StringComparison.OrdinalIgnoreCase);
+            var field = info?.GetField(id ? column.Substring(0, column.Length - 3) : column);
+            return field == null ? column : field.PropertyName + (id ? "_Id" : "");
+        }
+
+        public object this[string column] { get { return DynamicObject?[Property(column)]; } }
+        public bool ColumnContains(string column) { return DynamicObject != null && DynamicObject.DynamicObjectType.Properties.Contains(Property(column)); }
     }
 
     public class ListSelectedRow
@@ -366,7 +386,7 @@ namespace Kingdee.BOS.Core.List
         public string PrimaryKeyValue { get; set; }
         /// <summary>The key of the entry row (a list of entry rows).</summary>
         public string EntryPrimaryKeyValue { get; set; }
-        public object DataRow { get; set; }
+        public DynamicObjectDataRow DataRow { get; set; }
         /// <summary>The entry the row key belongs to.</summary>
         public string EntryEntityKey { get; set; }
         public Dictionary<string, string> FieldValues { get; } = new Dictionary<string, string>();

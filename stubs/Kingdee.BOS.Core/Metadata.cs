@@ -212,6 +212,11 @@ namespace Kingdee.BOS.Core.Metadata
                     field.DynamicProperty = new DynamicProperty { Name = field.PropertyName, PropertyType = typeof(object) };
                     entity.DynamicObjectType.Properties.Add(field.DynamicProperty);
                     if (field is BaseDataField) entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = field.PropertyName + "_Id", PropertyType = typeof(object) });
+                    if (field is LotField lot)
+                    {
+                        lot.LookUpObject.FormId = lot.LookUpObject.FormId ?? "BD_BatchMainFile";
+                        entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = lot.TextPropertyName, PropertyType = typeof(string) });
+                    }
                     if (f["main"] != null) { info.MainOrgField = (OrgField)field; info.MainOrgField.IsMain = true; }
                     entity.Fields.Add(field);
                 }
@@ -278,6 +283,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
                 case "check": return new CheckBoxField();
                 case "combo": return new ComboField();
                 case "multilang": return new MultiLangTextField();
+                case "lot": return new LotField();
                 default: return new Field();
             }
         }

@@ -84,3 +84,8 @@ namespace Kingdee.K3.Core.SCM.Weight { internal static class NamespaceMarker { }
 namespace Kingdee.K3.Core.SCM.Weight.Request { internal static class NamespaceMarker { } }
 namespace Kingdee.K3.SCM.App.Core.Para { internal static class NamespaceMarker { } }
 namespace Kingdee.K3.SCM.ServiceHelper.StoreSingle { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Model.Report.PrintManagement { internal static class NamespaceMarker { } }
+namespace Kingdee.K3.SCM.App.Stock.Report.Mark { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.ReportCommonEntity { internal static class NamespaceMarker { } }
+namespace Kingdee.K3.Core.SCM.Enums { internal static class NamespaceMarker { } }
+namespace Kingdee.K3.Core.SCM.NoteTemplate { internal static class NamespaceMarker { } }

@@ -26,6 +26,8 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
     public class AfterPrintEventArgs : EventArgs
     {
         public string Result { get; set; }
+        /// <summary>The printed bills and their templates.</summary>
+        public System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> NoteIDPairs { get; set; } = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
     }
 
     public class InitializeEventArgs : EventArgs
@@ -268,6 +270,12 @@ namespace Kingdee.BOS.Core.Bill.PlugIn
 namespace Kingdee.BOS.Core.List.PlugIn.Args
 {
     public class ListRowDoubleClickArgs : EventArgs { }
+
+    /// <summary>The list's filter before it queries: plug-ins add to FilterString.</summary>
+    public class FilterArgs : EventArgs
+    {
+        public string FilterString { get; set; }
+    }
 }
 
 namespace Kingdee.BOS.Core.List.PlugIn
@@ -282,6 +290,7 @@ namespace Kingdee.BOS.Core.List.PlugIn
         public virtual void ListRowDoubleClick(ListRowDoubleClickArgs e) { }
         public virtual void AfterGetData() { }
         public virtual void BeforeFilterGridF7Select(BeforeFilterGridF7SelectEventArgs e) { }
+        public virtual void PrepareFilterParameter(FilterArgs e) { }
     }
 }
 

@@ -238,3 +238,37 @@ namespace Kingdee.K3.SCM.ServiceHelper
         }
     }
 }
+
+namespace Kingdee.BOS.Collections.Generic
+{
+    /// <summary>The platform's list of objects to write.</summary>
+    public class ForWriteList<T> : System.Collections.Generic.List<T> { }
+}
+
+namespace Kingdee.K3.FIN.ServiceHelper
+{
+    using System.Collections.Generic;
+    using System.Data;
+    using System.Linq;
+    using Kingdee.BOS;
+    using Kingdee.BOS.App.Data;
+
+    public static class CommonServiceHelper
+    {
+        /// <summary>The organisations where the user holds the permission item on the form; permission checks grant: all of them.</summary>
+        public static List<long> GetPermissionOrgIdList(Context ctx, string formId, string permissionItemId)
+        {
+            return Database.Query("SELECT FORGID FROM T_ORG_ORGANIZATIONS ORDER BY FORGID").Rows.Cast<DataRow>().Select(r => System.Convert.ToInt64(r[0])).ToList();
+        }
+    }
+
+    public static class SupplierServiceHelper
+    {
+        /// <summary>The suppliers (of those organisations) whose portal users include the user (T_SCP_USERDATA by supplier master id).</summary>
+        public static List<long> GetSupplierIdsByUserIdAndOrgIds(Context ctx, long userId, List<long> orgIds)
+        {
+            var sql = "SELECT S.FSUPPLIERID FROM T_BD_SUPPLIER S INNER JOIN T_SCP_USERDATA U ON U.FSUPPLIERID=S.FMASTERID WHERE U.FUSERID=@user AND S.FUSEORGID IN (" + string.Join(",", orgIds) + ")";
+            return Database.Query(sql, new[] { new SqlParam("@user", KDDbType.Int64, userId) }).Rows.Cast<DataRow>().Select(r => System.Convert.ToInt64(r[0])).ToList();
+        }
+    }
+}

@@ -8,6 +8,8 @@ using Kingdee.BOS.Core.List;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
+using CommonFilter = Kingdee.BOS.Core.CommonFilter;
+using Enums = Kingdee.BOS.Core.Enums;
 using System;
 using System.ComponentModel;
 
