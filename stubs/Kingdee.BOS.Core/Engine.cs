@@ -756,6 +756,17 @@ namespace Kingdee.BOS.Core.Engine
             DataObject = new DynamicObject(head.DynamicObjectType);
             DataObject["Id"] = 0L;
             foreach (var f in head.Fields) DataStore.SetFieldValue(DataObject, f, null);
+            foreach (var entry in BusinessInfo.Entrys.Where(e => e.NewRows > 0))
+            {
+                for (int i = 0; i < entry.NewRows; i++)
+                {
+                    var row = new DynamicObject(entry.DynamicObjectType);
+                    row["Id"] = 0L;
+                    row["Seq"] = i + 1;
+                    foreach (var f in entry.Fields) DataStore.SetFieldValue(row, f, null);
+                    ((DynamicObjectCollection)DataObject[entry.EntryName]).Add(row);
+                }
+            }
         }
 
         private Field FieldOf(string key)

@@ -187,6 +187,7 @@ namespace Kingdee.BOS.Core.Metadata
                 entity.Name = new LocaleValue((string)e["name"] ?? key, 2052);
                 entity.EntryName = (string)e["prop"] ?? key;
                 entity.EntityType = isHead ? 0 : 1;
+                entity.NewRows = (int?)e["newRows"] ?? 0;
                 entity.TableName = (string)e["table"];
                 entity.EntryPkFieldName = (string)e["pk"] ?? (isHead ? "FID" : "FENTRYID");
                 entity.DynamicObjectType = isHead ? headType : new DynamicObjectType { Name = entity.EntryName };
@@ -238,6 +239,8 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
         /// <summary>An entry's collection property in the head (null for the head).</summary>
         public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty DynamicProperty { get; set; }
         public string SeqFieldKey { get; set; }
+        /// <summary>The empty rows an entry gets on a new bill (metadata "newRows").</summary>
+        public int NewRows { get; set; }
         /// <summary>An entry's row number property.</summary>
         public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty SeqDynamicProperty { get { return this is HeadEntity ? null : DynamicObjectType.Properties["Seq"]; } }
         /// <summary>Property name of the entry's rows in the head object.</summary>
