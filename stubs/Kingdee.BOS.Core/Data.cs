@@ -352,11 +352,10 @@ namespace Kingdee.BOS.App.Data
                 ps.Add(new SqlParam("@" + field.FieldName, KDDbType.String, ValueOf(obj, field)));
             }
             var cols = ps.Select(p => p.Name.Substring(1)).ToList();
-            if (!insert && cols.Count == 1) return;
-            var sql = insert
-                ? string.Format("INSERT INTO {0} ({1}) VALUES ({2})", entity.TableName, string.Join(",", cols), string.Join(",", ps.Select(p => p.Name)))
-                : string.Format("UPDATE {0} SET {1} WHERE {2}=@{2}", entity.TableName, string.Join(",", cols.Skip(1).Select(c => c + "=@" + c)), pk);
-            Database.Execute(sql, ps);
+            // an object with a key is updated; one whose key a plug-in gave (no row yet) is inserted
+            if (!insert && (cols.Count == 1 ? Database.Scalar(string.Format("SELECT 1 FROM {0} WHERE {1}=@{1}", entity.TableName, pk), ps) != null
+                : Database.Execute(string.Format("UPDATE {0} SET {1} WHERE {2}=@{2}", entity.TableName, string.Join(",", cols.Skip(1).Select(c => c + "=@" + c)), pk), ps) > 0)) return;
+            Database.Execute(string.Format("INSERT INTO {0} ({1}) VALUES ({2})", entity.TableName, string.Join(",", cols), string.Join(",", ps.Select(p => p.Name))), ps);
         }
 
         /// <summary>A field's value as text for the database (a base-data field: the referenced id).</summary>
