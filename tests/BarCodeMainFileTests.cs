@@ -18,7 +18,7 @@ INSERT INTO T_BD_BARCODEMAIN (FID,FBARCODE,FMATERIALID,FQTY,FLOT,FBARCODERULE,FB
  (11041,'B11-1',11001,5,'L1',11031,'2',11011,'2001-01-05',0,'1',11041),(11042,'B11-2',11001,3,'L2',11031,'1',11014,'2001-01-06',2,'1',11042),
  (11043,'B11-3',11001,2,'L3',11032,'2',11011,'2001-01-07',0,'1',11043);
 INSERT INTO T_UN_PACKAGING VALUES (11051,'PK11-1',8,2,1,'2001-01-05'),(11052,'PK11-2',2,1,1,'2001-02-01');
-INSERT INTO T_UN_PACKAGINGENTRY VALUES (110511,11051,1,11041,'B11-1',5,11001,'L1'),(110512,11051,2,11042,'B11-2',3,11001,'L2'),(110521,11052,1,11043,'B11-3',2,11001,'L3');");
+INSERT INTO T_UN_PACKAGINGENTRY VALUES (110511,11051,1,'B11-1',5,11001,'L1'),(110512,11051,2,'B11-2',3,11001,'L2'),(110521,11052,1,'B11-3',2,11001,'L3');");
         }
 
         public void Dispose()
@@ -156,11 +156,11 @@ INSERT INTO T_UN_BARCODELOG (FID,FFORMID,FBEGINTIME) VALUES (11071,'UN_BarCodeLo
             var list = Client.OpenList("UN_Packaging", "FID=11051");
             list.Select(0);
             list.DoOperation("Print");
-            AssertLogged("label T11PK FBarCode=B11-2 FMaterialId=M11001 FLot=L2 FQty=3 FMaterialId.FNumber=M11001 FLot.FNumber=L2");
+            AssertLogged("label T11PK FEntryBarCode=B11-2 FMaterialId=M11001 FLot=L2 FQty=3 FMaterialId.FNumber=M11001 FLot.FNumber=L2");
             list.DoOperation("ArchiveList");
             AssertLogged("showform UN_ArchivePackaging list");
             Client.Open("UN_Packaging", "11052").DoOperation("Print");
-            AssertLogged("label T11PK FBarCode=B11-3 FMaterialId=M11001 FLot=L3 FQty=2 FMaterialId.FNumber=M11001 FLot.FNumber=L3");
+            AssertLogged("label T11PK FEntryBarCode=B11-3 FMaterialId=M11001 FLot=L3 FQty=2 FMaterialId.FNumber=M11001 FLot.FNumber=L3");
         }
 
         [Fact]

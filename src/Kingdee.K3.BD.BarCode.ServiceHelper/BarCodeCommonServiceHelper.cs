@@ -67,6 +67,8 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
 
         public static List<EnumItem> GetValidNoteTemplatesByBillId_User(Context ctx, string formId) { return GetValidNoteTemplatesByBillId(ctx, formId); }
 
+        public static List<EnumItem> GetValidNoteTemplatesByBillIdDefine_Org(Context ctx, string formId) { return GetValidNoteTemplatesByBillId(ctx, formId); }
+
         public static List<EnumItem> GetValidNoteTemplatesByBillId_Assist(Context ctx, string formId, string assistId) { return GetValidNoteTemplatesByBillId(ctx, formId); }
 
         /// <summary>

@@ -12,6 +12,7 @@ using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
 using Kingdee.K3.BD.BarCode.Core;
 using Kingdee.K3.BD.BarCode.Core.DataModel.Service;
+using Newtonsoft.Json.Linq;
 
 namespace Kingdee.K3.BD.BarCode.ServiceHelper
 {
@@ -59,6 +60,45 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 results.Add(main);
             }
             return results;
+        }
+
+        /// <summary>
+        /// 装箱扫描的解析：包装条码（T_UN_PACKAGING）先给出 {type: packagebarcode, value}，IsDetail 非 0 时再列出箱中的子条码，
+        /// 否则给出箱本身；其余条码按 ExplainBatchBarCode 解析。每项 {type, value, barcodeQty, materialNumber, isPackageBarCode}
+        /// </summary>
+        public static JArray PackingBarcodeExplain(BarcodeExplainArgs args)
+        {
+            Context ctx = args.Context;
+            JArray result = new JArray();
+            foreach (string barcode in args.Barcodes ?? new List<string> { args.Barcode })
+            {
+                DynamicObject package = DBUtils.ExecuteDynamicObject(ctx, "SELECT FID, FSUMQTY FROM T_UN_PACKAGING WHERE FPACKAGING=@code", null, null, System.Data.CommandType.Text,
+                    new SqlParam("@code", KDDbType.String, barcode)).FirstOrDefault();
+                if (package == null)
+                {
+                    DynamicObject main = ExplainBatchBarCode(new BarcodeExplainArgs { Context = ctx, Barcode = barcode, BarcodeRule = args.BarcodeRule }).First();
+                    result.Add(PackingItem("barcode", barcode, Convert.ToDecimal(main["Qty"] ?? 0m), Convert.ToString((main["MaterialId"] as DynamicObject)?["Number"]), false));
+                    continue;
+                }
+                result.Add(new JObject { ["type"] = "packagebarcode", ["value"] = barcode });
+                if (args.IsDetail == 0)
+                {
+                    result.Add(PackingItem("barcode", barcode, Convert.ToDecimal(package["FSUMQTY"] ?? 0m), "", true));
+                    continue;
+                }
+                string sql = @"SELECT E.FENTRYBARCODE, E.FQTY, M.FNUMBER, (SELECT COUNT(1) FROM T_UN_PACKAGING C WHERE C.FPACKAGING=E.FENTRYBARCODE) FISPACKAGE
+                    FROM T_UN_PACKAGINGENTRY E LEFT JOIN T_BD_MATERIAL M ON M.FMATERIALID=E.FMATERIALID WHERE E.FID=@id ORDER BY E.FSEQ";
+                foreach (DynamicObject child in DBUtils.ExecuteDynamicObject(ctx, sql, null, null, System.Data.CommandType.Text, new SqlParam("@id", KDDbType.Int64, package["FID"])))
+                {
+                    result.Add(PackingItem("barcode", Convert.ToString(child["FENTRYBARCODE"]), Convert.ToDecimal(child["FQTY"] ?? 0m), Convert.ToString(child["FNUMBER"]), Convert.ToInt32(child["FISPACKAGE"]) > 0));
+                }
+            }
+            return result;
+        }
+
+        private static JObject PackingItem(string type, string barcode, decimal qty, string materialNumber, bool isPackage)
+        {
+            return new JObject { ["type"] = type, ["value"] = barcode, ["barcodeQty"] = qty, ["materialNumber"] = materialNumber, ["isPackageBarCode"] = isPackage ? "1" : "0" };
         }
 
         private static DynamicObject ExplainByRules(Context ctx, BusinessInfo info, string barcode, long ruleId)

@@ -7,7 +7,14 @@ using Kingdee.BOS;
 using Kingdee.BOS.App;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
+using Kingdee.BOS.Core;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.ServiceHelper;
+using Kingdee.K3.BD.BarCode.Core;
 using Kingdee.K3.BD.BarCode.Core.DataModel.Service;
+using Kingdee.K3.BD.BarCode.Core.DataModel.WebApi;
+using Newtonsoft.Json.Linq;
 
 namespace Kingdee.K3.BD.BarCode.ServiceHelper
 {
@@ -35,11 +42,60 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 {
                     long entryId = dbService.GetSequenceInt64(ctx, "T_UN_PACKAGINGENTRY", 1)[0];
                     tables[1].Rows.Add((int)id, (int)entryId, arg.ListChilds[i]);
-                    sql.AppendFormat("INSERT INTO T_UN_PACKAGINGENTRY (FENTRYID, FID, FSEQ, FENTRYBARCODE, FBARCODE, FQTY) SELECT {0}, {1}, {2}, MAX(FID), '{3}', {4} FROM T_BD_BARCODEMAIN WHERE FBARCODE='{3}';",
+                    sql.AppendFormat("INSERT INTO T_UN_PACKAGINGENTRY (FENTRYID, FID, FSEQ, FENTRYBARCODE, FQTY, FMATERIALID, FLOT) SELECT {0}, {1}, {2}, '{3}', {4}, MAX(FMATERIALID), MAX(FLOT) FROM T_BD_BARCODEMAIN WHERE FBARCODE='{3}';",
                         entryId, id, i + 1, arg.ListChilds[i].Replace("'", "''"), i < arg.ListChildsQty.Count ? arg.ListChildsQty[i] : 0m);
                 }
             }
             return sql;
+        }
+
+        /// <summary>
+        /// 重装箱：_Info 的每组条码装入一个新箱（默认包装规则生成箱码）。条码先从原箱移出（原箱重算数量，空箱删除），
+        /// 再写入新箱的包装单及分录，条码主档记下箱码；返回新箱码，失败时返回原因
+        /// </summary>
+        public static ServiceOutArgs InvokeRePackAndPrintOfPda(Context ctx, BarcodeImportArgs args)
+        {
+            List<string> boxes = new List<string>();
+            foreach (JObject group in (args._Info ?? new JArray()).OfType<JObject>())
+            {
+                Dictionary<string, decimal> children = (group["_items"] as JArray ?? new JArray()).GroupBy(i => (string)i["_value"])
+                    .ToDictionary(g => g.Key, g => g.Sum(i => decimal.TryParse((string)i["_qty"], out decimal qty) ? qty : 0m));
+                if (children.Count == 0) continue;
+                SqlParam codes = new SqlParam("@codes", KDDbType.udt_nvarchartable, children.Keys.ToArray());
+                const string inCodes = "FENTRYBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)";
+                List<long> oldIds = DBUtils.ExecuteDynamicObject(ctx, "SELECT DISTINCT FID FROM T_UN_PACKAGINGENTRY WHERE " + inCodes, null, null, CommandType.Text, codes)
+                    .Select(r => Convert.ToInt64(r["FID"])).ToList();
+                DBUtils.Execute(ctx, "DELETE FROM T_UN_PACKAGINGENTRY WHERE " + inCodes, codes);
+                if (oldIds.Count > 0)
+                {
+                    string ids = string.Join(",", oldIds);
+                    DBUtils.Execute(ctx, string.Format(@"UPDATE T_UN_PACKAGING SET FSUMQTY=(SELECT COALESCE(SUM(E.FQTY),0) FROM T_UN_PACKAGINGENTRY E WHERE E.FID=T_UN_PACKAGING.FID),
+                        FENTRYCOUNT=(SELECT COUNT(1) FROM T_UN_PACKAGINGENTRY E WHERE E.FID=T_UN_PACKAGING.FID) WHERE FID IN ({0});
+                        DELETE FROM T_UN_PACKAGING WHERE FID IN ({0}) AND FENTRYCOUNT=0;", ids));
+                }
+                BusinessInfo info = MetaDataServiceHelper.Load(ctx, "BD_BarCodePrint").BusinessInfo;
+                DynamicObject row = new DynamicObject(info.GetEntity("FEntityToBill").DynamicObjectType);
+                BarCodeCreateResult created = BarCodeCreateServiceHelper.CreatePackageBarCode(ctx, info, new ExtendedDataEntity(row, 0, 0), "BD_BarCodePrint", children);
+                if (!created.AllDataRight) return new ServiceOutArgs { _code = OutCodeItem.Fail, _msg = created.ErrInfo };
+                string box = created.BoxContrastNumbers[0].Value[""][0];
+                IDBService dbService = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
+                long id = dbService.GetSequenceInt64(ctx, "T_UN_PACKAGING", 1)[0];
+                DBUtils.Execute(ctx, "INSERT INTO T_UN_PACKAGING (FID, FPACKAGING, FSUMQTY, FENTRYCOUNT, FCREATORID, FCREATEDATE) VALUES (@id, @box, @qty, @count, @user, @date)",
+                    new SqlParam("@id", KDDbType.Int64, id), new SqlParam("@box", KDDbType.String, box), new SqlParam("@qty", KDDbType.String, children.Values.Sum()),
+                    new SqlParam("@count", KDDbType.Int32, children.Count), new SqlParam("@user", KDDbType.Int64, ctx.UserId), new SqlParam("@date", KDDbType.DateTime, DateTime.Now));
+                int seq = 0;
+                foreach (var child in children)
+                {
+                    DBUtils.Execute(ctx, @"INSERT INTO T_UN_PACKAGINGENTRY (FENTRYID, FID, FSEQ, FENTRYBARCODE, FQTY, FMATERIALID, FLOT)
+                        SELECT @entry, @id, @seq, @code, @qty, MAX(FMATERIALID), MAX(FLOT) FROM T_BD_BARCODEMAIN WHERE FBARCODE=@barcode",
+                        new SqlParam("@entry", KDDbType.Int64, dbService.GetSequenceInt64(ctx, "T_UN_PACKAGINGENTRY", 1)[0]), new SqlParam("@id", KDDbType.Int64, id),
+                        new SqlParam("@seq", KDDbType.Int32, ++seq), new SqlParam("@code", KDDbType.String, child.Key), new SqlParam("@qty", KDDbType.String, child.Value),
+                        new SqlParam("@barcode", KDDbType.String, child.Key));
+                }
+                boxes.Add(box);
+            }
+            if (boxes.Count == 0) return new ServiceOutArgs { _code = OutCodeItem.Fail, _msg = "没有需要重装箱的条码！" };
+            return new ServiceOutArgs { _code = OutCodeItem.Sucess, _msg = string.Join(",", boxes) };
         }
 
         /// <summary>

@@ -70,7 +70,7 @@ namespace Kingdee.BOS.App.Data
             return Database.Query(strSQL, paramList).CreateDataReader();
         }
 
-        public static DynamicObjectCollection ExecuteDynamicObject(Context ctx, string strSQL, DynamicObjectType dataEntityType = null, IDictionary<string, Type> columnTypes = null, CommandType cmdtype = CommandType.Text, params SqlParam[] parameters)
+        public static DynamicObjectCollection ExecuteDynamicObject(Context ctx, string strSQL, DynamicObjectType dataEntityType = null, IDictionary<string, Type> columnTypes = null, CommandType commandType = CommandType.Text, params SqlParam[] parameters)
         {
             var table = Database.Query(strSQL, parameters);
             var type = dataEntityType ?? new DynamicObjectType();
@@ -103,10 +103,11 @@ namespace Kingdee.BOS.App.Data
             var parts = Regex.Split(sql, "('(?:[^']|'')*')");
             for (int i = 0; i < parts.Length; i += 2)
             {
-                // SQL Server takes a no-break space for a space
+                // SQL Server takes a no-break space for a space, and names a column as SELECT name=expression
                 parts[i] = parts[i].Replace('\u00A0', ' ');
+                parts[i] = Regex.Replace(parts[i], @"\bSELECT\s+(\w+)\s*=\s*([^,]+?)\s+FROM\b", "SELECT $2 AS $1 FROM", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\s*WITH\s*\(\s*NOLOCK\s*\)", "", RegexOptions.IgnoreCase);
-                parts[i] = Regex.Replace(parts[i], @"\[(\w+)\]", "$1");
+                parts[i] = Regex.Replace(parts[i], @"(\w?)\[(\w+)\]", m => m.Groups[1].Value + (m.Groups[1].Value.Length > 0 ? " " : "") + m.Groups[2].Value);
                 parts[i] = Regex.Replace(parts[i], @"\bnvarchar\b", "varchar", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bdatetime\b", "timestamp", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bISNULL\s*\(", "COALESCE(", RegexOptions.IgnoreCase);

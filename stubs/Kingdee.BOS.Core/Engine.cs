@@ -817,6 +817,7 @@ namespace Kingdee.BOS.Core.Engine
             view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[field is LotField ? idName : field.PropertyName]));
             var e = new DataChangedEventArgs { Field = field, OldValue = old, NewValue = now, Row = Math.Max(row, 0) };
             view.Fire(p => p.DataChanged(e));
+            if (field.Entity.AutoNewRow && Math.Max(row, 0) == GetEntryRowCount(field.Entity.Key) - 1) CreateNewEntryRow(field.Entity, -1);
             view.RunRules(field.Entity, Kingdee.BOS.Core.DependencyRules.RaiseEventType.DataChanged, target, field.Key);
         }
 

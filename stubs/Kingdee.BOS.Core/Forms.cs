@@ -286,7 +286,12 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
         internal Action<Control, string, object[]> Invoked { get; set; }
     }
 
-    public class FieldEditor : Control { }
+    public interface IFieldEditor
+    {
+        bool Enabled { get; set; }
+    }
+
+    public class FieldEditor : Control, IFieldEditor { }
 
     public class EntryGrid : Control
     {

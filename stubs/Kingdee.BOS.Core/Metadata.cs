@@ -188,6 +188,7 @@ namespace Kingdee.BOS.Core.Metadata
                 entity.EntryName = (string)e["prop"] ?? key;
                 entity.EntityType = isHead ? 0 : 1;
                 entity.NewRows = (int?)e["newRows"] ?? 0;
+                entity.AutoNewRow = (bool?)e["autoNewRow"] ?? false;
                 entity.TableName = (string)e["table"];
                 entity.EntryPkFieldName = (string)e["pk"] ?? (isHead ? "FID" : "FENTRYID");
                 entity.DynamicObjectType = isHead ? headType : new DynamicObjectType { Name = entity.EntryName };
@@ -241,6 +242,8 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
         public string SeqFieldKey { get; set; }
         /// <summary>The empty rows an entry gets on a new bill (metadata "newRows").</summary>
         public int NewRows { get; set; }
+        /// <summary>A value put in an entry's last row adds an empty row after it (metadata "autoNewRow").</summary>
+        public bool AutoNewRow { get; set; }
         /// <summary>An entry's row number property.</summary>
         public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty SeqDynamicProperty { get { return this is HeadEntity ? null : DynamicObjectType.Properties["Seq"]; } }
         /// <summary>Property name of the entry's rows in the head object.</summary>
@@ -373,7 +376,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     public class QtyField : DecimalField { }
     public class LotField : BaseDataField
     {
-        public enum Enum_InputModel { Input = 0, LookUp = 1, Text = Input, EOM_Text = Input }
+        public enum Enum_InputModel { Input = 0, LookUp = 1, Text = Input, EOM_Text = Input, OnlyText = 2 }
         public Enum_InputModel InputModel { get; set; } = Enum_InputModel.LookUp;
         /// <summary>The property that holds the typed lot number.</summary>
         public string TextPropertyName { get { return PropertyName + "_Text"; } }
@@ -435,7 +438,7 @@ namespace Kingdee.BOS.Core.Enums
 {
     public static class BOSEnums
     {
-        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3, SelBill = 4, NoShowAnyToolBar = 5, BD = 6, LOOKUPREFDATA_LISTWINFORM = 7 }
+        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3, SelBill = 4, NoShowAnyToolBar = 5, BD = 6, LOOKUPREFDATA_LISTWINFORM = 7, PageDefaultStyle = 8, NoPagerList = 9, List = 10 }
     }
 }
 

@@ -50,6 +50,12 @@ namespace Kingdee.BOS.Orm.DataEntity
             foreach (var row in sorted) Items.Add(row);
         }
 
+        /// <summary>Runs the action on each row with its index, as long as the index is in the collection.</summary>
+        public void ForEach(Action<DynamicObject, int> action)
+        {
+            for (int i = 0; i < Count; i++) action(this[i], i);
+        }
+
         protected override void InsertItem(int index, DynamicObject item)
         {
             if (Owner != null) item.Parent = Owner;

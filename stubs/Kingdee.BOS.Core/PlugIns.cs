@@ -54,6 +54,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
     {
         public ButtonClickEventArgs(string key) { Key = key; }
         public string Key { get; private set; }
+        public bool Cancel { get; set; }
     }
 
     public class BarItemClickEventArgs : EventArgs

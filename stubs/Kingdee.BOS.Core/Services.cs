@@ -272,3 +272,24 @@ namespace Kingdee.K3.FIN.ServiceHelper
         }
     }
 }
+
+namespace Kingdee.BOS.ServiceHelper
+{
+    using System.Linq;
+    using Kingdee.BOS.App.Data;
+    using Kingdee.BOS.Core.Metadata;
+    using Kingdee.BOS.Orm.DataEntity;
+
+    public static class FlexServiceHelper
+    {
+        /// <summary>The id of the stored flex value combination with the same values as the data, 0 when there is none.</summary>
+        public static long GetFlexDataId(Context ctx, DynamicObject flexData, string formId)
+        {
+            var head = MetadataStore.Load(formId ?? "BD_FLEXVALUESDETAIL").BusinessInfo.Entrys[0];
+            var fields = head.Fields.Where(f => f.FieldName != null).ToList();
+            var ps = fields.Select(f => new SqlParam("@" + f.FieldName, KDDbType.String, DataStore.ValueOf(flexData, f))).ToArray();
+            var where = fields.Count == 0 ? "1=0" : string.Join(" AND ", fields.Select(f => "CAST(" + f.FieldName + " AS varchar)=@" + f.FieldName));
+            return System.Convert.ToInt64(Database.Scalar("SELECT MIN(" + head.EntryPkFieldName + ") FROM " + head.TableName + " WHERE " + where, ps) ?? 0L);
+        }
+    }
+}

@@ -24,5 +24,14 @@ namespace Kingdee.K3.BD.BarCode.Core.DataModel.Service
 
         /// <summary>源单编号</summary>
         public string BillNo { get; set; }
+
+        /// <summary>装箱类型（3 重装箱）</summary>
+        public string BoxType { get; set; }
+
+        /// <summary>非 0 时包装条码展开为其中的子条码</summary>
+        public int IsDetail { get; set; }
+
+        /// <summary>主业务组织</summary>
+        public long MainOrgId { get; set; }
     }
 }

@@ -991,5 +991,78 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             var rqty = DBUtils.ExecuteScalar<decimal>(this.Context, xsql, 0, lstParam.ToArray());
             return rqty;
         }
+
+        /// <summary>
+        /// 确认拆分：拆分行作为新条码写入条码主档（其余内容同主条码），主条码减去拆出的数量，
+        /// 记下主条码的拆分流水号（t_UN_BarCodeSplit）和拆分日志
+        /// </summary>
+        private bool SaveBarCodeMain()
+        {
+            string mainBarCode = Convert.ToString(View.Model.GetValue("FMainBarCode"));
+            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(mainBarCode))
+            {
+                View.ShowErrMessage(ResManager.LoadKDString("请先输入主条码信息", "05ecd979e3b9409e", "APP_ISVPAAC2016062210550"));
+                return false;
+            }
+            Entity entity = View.BusinessInfo.GetEntity("FEntity");
+            var rows = this.View.Model.GetEntityDataObject(entity).Where(p => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(p["FBarCode"])).ToList();
+            if (rows.Count == 0)
+            {
+                View.ShowErrMessage(ResManager.LoadKDString("请先拆分条码", "3d7f1b9e5a2c4e60", "APP_ISVPAAC2016062210550"));
+                return false;
+            }
+            decimal splitQty = rows.Sum(p => Convert.ToDecimal(p["FQty"]));
+            var lstParam = new List<SqlParam> { new SqlParam("@barcode", KDDbType.String, mainBarCode) };
+            DynamicObject main = DBUtils.ExecuteDynamicObject(this.Context, "SELECT * FROM T_BD_BARCODEMAIN WHERE FBARCODE=@barcode", null, null, System.Data.CommandType.Text, lstParam.ToArray()).FirstOrDefault();
+            string existed = ConvertList2String(rows.Select(p => Convert.ToString(p["FBarCode"])).ToList());
+            if (DBUtils.ExecuteScalar<int>(this.Context, "SELECT COUNT(1) FROM T_BD_BARCODEMAIN WHERE FBARCODE IN (" + existed + ")", 0) > 0)
+            {
+                View.ShowErrMessage(ResManager.LoadKDString("拆分的条码已存在于条码主档", "5f0a2d8c6e3b4a15", "APP_ISVPAAC2016062210550"));
+                return false;
+            }
+
+            //拆分条码写入主档，内容取主条码的各字段
+            IDBService service = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
+            long[] ids = service.GetSequenceInt64(Context, "T_BD_BARCODEMAIN", rows.Count);
+            var dicFields = new Dictionary<string, List<filedMsg>>();
+            var dicQty = new Dictionary<string, decimal>();
+            List<string> columns = GetBarMainFieldName().Where(c => c != "FBARCODE" && c != "FQTY").ToList();
+            for (int i = 0; i < rows.Count; i++)
+            {
+                string barcode = Convert.ToString(rows[i]["FBarCode"]);
+                decimal qty = Convert.ToDecimal(rows[i]["FQty"]);
+                DBUtils.Execute(this.Context, "INSERT INTO T_BD_BARCODEMAIN (FID, FBARCODE, FQTY) VALUES (@id, @barcode, @qty)", new List<SqlParam>
+                    { new SqlParam("@id", KDDbType.Int64, ids[i]), new SqlParam("@barcode", KDDbType.String, barcode), new SqlParam("@qty", KDDbType.String, qty) });
+                dicFields[barcode] = columns.Where(c => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(main[c]))
+                    .Select(c => new filedMsg { filedName = c, value = main[c] is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss") : Convert.ToString(main[c], System.Globalization.CultureInfo.InvariantCulture) }).ToList();
+                dicQty[barcode] = qty;
+            }
+            ResetBarCodeMainFiled(dicFields);
+
+            //主条码减去拆出的数量（按个数拆分时各行数量的舍入不使其为负）
+            decimal mainQty = Math.Max(Convert.ToDecimal(main["FQTY"]) - splitQty, 0m);
+            DBUtils.Execute(this.Context, "UPDATE T_BD_BARCODEMAIN SET FQTY=@qty WHERE FBARCODE=@barcode", new List<SqlParam>
+                { new SqlParam("@qty", KDDbType.String, mainQty), new SqlParam("@barcode", KDDbType.String, mainBarCode) });
+            dicQty[mainBarCode] = mainQty;
+            ResetBaseQty(dicQty);
+            ResetAuxiliaryOty(dicQty);
+
+            //拆分流水号与拆分日志
+            if (DBUtils.ExecuteScalar<int>(this.Context, "SELECT COUNT(1) FROM t_UN_BarCodeSplit WHERE FMAINBARCODE=@barcode", 0, lstParam.ToArray()) == 0)
+            {
+                DBUtils.Execute(this.Context, "INSERT INTO t_UN_BarCodeSplit (FID, FMAINBARCODE, FLOWNO) VALUES (@id, @barcode, @lowNo)", new List<SqlParam>
+                    { new SqlParam("@id", KDDbType.Int64, service.GetSequenceInt64(Context, "t_UN_BarCodeSplit", 1)[0]), new SqlParam("@barcode", KDDbType.String, mainBarCode), new SqlParam("@lowNo", KDDbType.Int64, _lowNo) });
+            }
+            else
+            {
+                UpdateMainBarCodeMaxFlow(mainBarCode);
+            }
+            WriteBarcodeSplitLog(mainBarCode, rows.Count);
+
+            splitBarcode = rows.Select(p => Convert.ToString(p["FBarCode"])).ToList();
+            View.Model.SetValue("FMainBarCodeQty", GetBarcodeMainQty(mainBarCode));
+            View.ShowMessage(ResManager.LoadKDString("拆分成功！", "2a9c7e1f3b5d4c08", "APP_ISVPAAC2016062210550"));
+            return true;
+        }
     }
 }
