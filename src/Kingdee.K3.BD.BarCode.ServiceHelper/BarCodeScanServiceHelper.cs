@@ -38,6 +38,78 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
+        /// 条码的禁用状态和库存状态（FFORBIDSTATUS、FBARCODEINVSTATUS），条码不存在时为 null
+        /// </summary>
+        public static DynamicObject GetBarCodeForbidAndInvStatus(Context ctx, string barcode)
+        {
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT COALESCE(FFORBIDSTATUS,'A') FFORBIDSTATUS, COALESCE(FBARCODEINVSTATUS,'') FBARCODEINVSTATUS FROM T_BD_BARCODEMAIN WHERE FBARCODE=@FBARCODE",
+                null, null, CommandType.Text, new SqlParam("@FBARCODE", KDDbType.String, barcode)).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// 设置条码的库存状态（1 在库，2 出库）；清除累计扣减量时 FOUTQTY 归零
+        /// </summary>
+        public static void UpdateBarCodeInvStatus(Context ctx, List<string> barcodes, string invStatus, bool clearOutQty)
+        {
+            if (barcodes == null || barcodes.Count == 0) return;
+            DBUtils.Execute(ctx, "UPDATE T_BD_BARCODEMAIN SET FBARCODEINVSTATUS=@status" + (clearOutQty ? ", FOUTQTY=0" : "") + " WHERE FBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)",
+                new SqlParam("@status", KDDbType.String, invStatus), new SqlParam("@codes", KDDbType.udt_nvarchartable, barcodes.ToArray()));
+        }
+
+        /// <summary>
+        /// 盘点明细行确认在库：条码置为在库
+        /// </summary>
+        /// <param name="rowId">盘点条码明细行内码（记入日志）</param>
+        public static void UpdateBarCodeInvStatus(Context ctx, long rowId, string barcode, bool clearOutQty)
+        {
+            UpdateBarCodeInvStatus(ctx, new List<string> { barcode }, "1", clearOutQty);
+            Kingdee.K3.BD.BarCode.App.Core.UNWLogger.Info(ctx, "UpdateBarCodeInvStatus", string.Format("row {0}: {1} in stock", rowId, barcode));
+        }
+
+        /// <summary>
+        /// 禁用条码（FFORBIDSTATUS 置为 B）
+        /// </summary>
+        public static void UpdateBarCodeForbidStatus(Context ctx, List<string> barcodes)
+        {
+            if (barcodes == null || barcodes.Count == 0) return;
+            DBUtils.Execute(ctx, "UPDATE T_BD_BARCODEMAIN SET FFORBIDSTATUS='B', FFORBIDUSERID=@user, FFORBIDDATE=@date WHERE FBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)",
+                new SqlParam("@user", KDDbType.Int64, ctx.UserId), new SqlParam("@date", KDDbType.DateTime, DateTime.Now), new SqlParam("@codes", KDDbType.udt_nvarchartable, barcodes.ToArray()));
+        }
+
+        /// <summary>
+        /// 盘点明细行确认在库：解除条码的禁用
+        /// </summary>
+        /// <param name="rowId">盘点条码明细行内码（记入日志）</param>
+        public static void UpdateBarCodeForbidStatus(Context ctx, long rowId, string barcode)
+        {
+            DBUtils.Execute(ctx, "UPDATE T_BD_BARCODEMAIN SET FFORBIDSTATUS='A', FFORBIDUSERID=0, FFORBIDDATE=NULL WHERE FBARCODE=@FBARCODE", new SqlParam("@FBARCODE", KDDbType.String, barcode));
+            Kingdee.K3.BD.BarCode.App.Core.UNWLogger.Info(ctx, "UpdateBarCodeForbidStatus", string.Format("row {0}: {1} enabled", rowId, barcode));
+        }
+
+        /// <summary>
+        /// 按条码更新条码主档的仓库、仓位：条码 → { StockId, StockLocId }（只更新给出的项）
+        /// </summary>
+        public static void UpdateBarCodeStock(Context ctx, Dictionary<string, Dictionary<string, long>> stocks)
+        {
+            foreach (var item in stocks)
+            {
+                List<string> sets = new List<string>();
+                List<SqlParam> ps = new List<SqlParam> { new SqlParam("@FBARCODE", KDDbType.String, item.Key) };
+                if (item.Value.TryGetValue("StockId", out long stockId))
+                {
+                    sets.Add("FSTOCKID=@stock");
+                    ps.Add(new SqlParam("@stock", KDDbType.Int64, stockId));
+                }
+                if (item.Value.TryGetValue("StockLocId", out long locId))
+                {
+                    sets.Add("FSTOCKLOCID=@loc");
+                    ps.Add(new SqlParam("@loc", KDDbType.Int64, locId));
+                }
+                if (sets.Count > 0) DBUtils.Execute(ctx, "UPDATE T_BD_BARCODEMAIN SET " + string.Join(",", sets) + " WHERE FBARCODE=@FBARCODE", ps);
+            }
+        }
+
+        /// <summary>
         /// 记下用户在扫描界面上次的选择：条码规则、源单、生成单据及其单据类型
         /// </summary>
         public static void SaveDefaultToDB(Context ctx, long userId, string formId, long ruleId, string srcFormId, string tgtFormId, string tgtBillType)

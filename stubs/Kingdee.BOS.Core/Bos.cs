@@ -99,6 +99,15 @@ namespace Kingdee.BOS.Util
         }
     }
 
+    public static class PropertyUtil
+    {
+        /// <summary>A public property's value of an object, by name; null when it has none.</summary>
+        public static object GetPropertyValue(object obj, string name)
+        {
+            return obj?.GetType().GetProperty(name)?.GetValue(obj);
+        }
+    }
+
     public static class ObjectUtils
     {
         public static bool IsNullOrEmpty(this object o) { return o == null || o is DBNull || (o is string s && s.Length == 0); }

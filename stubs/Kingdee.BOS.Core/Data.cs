@@ -39,6 +39,13 @@ namespace Kingdee.BOS.App.Data
 
         public static int Execute(Context ctx, string strSQL, params SqlParam[] paramList) { return Execute(ctx, strSQL, paramList.ToList()); }
 
+        public static DataSet ExecuteDataSet(Context ctx, string strSQL)
+        {
+            var set = new DataSet();
+            set.Tables.Add(Database.Query(strSQL));
+            return set;
+        }
+
         /// <summary>Runs the statements one by one.</summary>
         public static void ExecuteBatch(Context ctx, List<string> sqls, int batchSize)
         {
@@ -112,6 +119,7 @@ namespace Kingdee.BOS.App.Data
                 parts[i] = Regex.Replace(parts[i], @"\bdatetime\b", "timestamp", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bISNULL\s*\(", "COALESCE(", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bTHEN\s+UPDATE\s+SET\s+\w+\.", "THEN UPDATE SET ", RegexOptions.IgnoreCase);
+                if (Regex.IsMatch(sql, @"\bMERGE\b", RegexOptions.IgnoreCase)) parts[i] = Regex.Replace(parts[i], @",\s*[A-Za-z_]\w*\.(\w+)\s*=", ", $1=");
                 parts[i] = Regex.Replace(parts[i], @"\bTABLE\s*\(\s*(fn_StrSplit\s*\(@\w+\s*,)", "ROWS FROM($1", RegexOptions.IgnoreCase);
             }
             sql = string.Join("", parts);
@@ -388,6 +396,16 @@ namespace Kingdee.BOS.Core.Permission
     {
         public bool Passed { get; set; }
     }
+
+    /// <summary>A saved filter scheme (data rule): its row in a table, and the condition it holds.</summary>
+    public class DataRule
+    {
+        public string Id { get; set; }
+        public string DataRuleFormId { get; set; }
+        public string DataRuleTable { get; set; }
+        public string PrimaryKey { get; set; }
+        public string FilterString { get; set; }
+    }
 }
 
 namespace Kingdee.BOS.ServiceHelper
@@ -574,6 +592,14 @@ namespace Kingdee.BOS.ServiceHelper
 
     public static class PermissionServiceHelper
     {
+        /// <summary>The condition of a saved filter scheme (the row's FFILTERSTRING).</summary>
+        public static DataRule GetDataRule(Context ctx, DataRule rule)
+        {
+            rule.FilterString = Convert.ToString(Database.Scalar(string.Format("SELECT FFILTERSTRING FROM {0} WHERE {1}=@id", rule.DataRuleTable, rule.PrimaryKey),
+                new[] { new SqlParam("@id", KDDbType.String, rule.Id) }));
+            return rule;
+        }
+
         /// <summary>Permission checks grant.</summary>
         public static PermissionAuthResult FuncPermissionAuth(Context ctx, BusinessObject bo, string permissionItemId)
         {

@@ -446,6 +446,13 @@ namespace Kingdee.BOS.Core.Engine
                 service.Context = Context;
                 if (!Client.Guard(() => service.BeginOperationTransaction(new BeginOperationTransactionArgs(data)))) return false;
             }
+            if (code.Equals("Delete", StringComparison.OrdinalIgnoreCase))
+            {
+                // the standard Delete: the keys the plug-ins left
+                foreach (var id in before.Ids ?? new object[0]) DataStore.Delete(BusinessInfo, id);
+                Client.Write("deleted " + FormId + " " + string.Join(",", before.Ids ?? new object[0]));
+                Refresh();
+            }
             if (code.Equals("New", StringComparison.OrdinalIgnoreCase))
             {
                 Model.CreateNewData();
@@ -470,7 +477,7 @@ namespace Kingdee.BOS.Core.Engine
             }
             var after = new AfterDoOperationEventArgs(op, result);
             Fire(p => p.AfterDoOperation(after));
-            if (after.OperationResult != null && after.OperationResult.IsShowMessage)
+            if (after.OperationResult != null && (after.OperationResult.IsShowMessage || after.OperationResult.OperateResult.Count > 0))
             {
                 foreach (var r in after.OperationResult.OperateResult) Client.Write("result " + r.Name + ": " + r.Message);
             }
@@ -663,11 +670,38 @@ namespace Kingdee.BOS.Core.Engine
             Data = DataStore.Load(BusinessInfo, string.IsNullOrWhiteSpace(e.FilterString) ? null : e.FilterString);
             CurrentPageRowsInfo.Clear();
             SelectedRowsInfo.Clear();
+            var entry = BusinessInfo.GetForm().ListEntity == null ? null : BusinessInfo.GetEntity(BusinessInfo.GetForm().ListEntity);
+            var rowType = new DynamicObjectType();
+            foreach (var f in entry == null ? new Field[0] : BusinessInfo.Entrys[0].Fields.Concat(entry.Fields))
+            {
+                rowType.Properties.Add(new DynamicProperty { Name = f.Key, PropertyType = typeof(object) });
+                if (f is BaseDataField) rowType.Properties.Add(new DynamicProperty { Name = f.Key + "_Id", PropertyType = typeof(object) });
+            }
             for (int i = 0; i < Data.Count; i++)
             {
-                var row = RowOf(BusinessInfo, Data[i], Convert.ToString(Data[i]["Id"]));
-                row.Selected = false;
-                CurrentPageRowsInfo.Add(row);
+                if (entry == null)
+                {
+                    var row = RowOf(BusinessInfo, Data[i], Convert.ToString(Data[i]["Id"]));
+                    row.Selected = false;
+                    CurrentPageRowsInfo.Add(row);
+                    continue;
+                }
+                // a list of entry rows: each row's data holds the head's and the entry row's columns, named by field key
+                foreach (var item in (DynamicObjectCollection)Data[i][entry.EntryName])
+                {
+                    var data = new DynamicObject(rowType);
+                    data["Id"] = Data[i]["Id"];
+                    foreach (var f in BusinessInfo.Entrys[0].Fields.Concat(entry.Fields))
+                    {
+                        var source = f.Entity == entry ? item : Data[i];
+                        data[f.PropertyName] = data[f.Key] = source[f is LotField lot ? lot.TextPropertyName : f.PropertyName];
+                        data[f.PropertyName + "_Id"] = data[f.Key + "_Id"] = source[f.PropertyName + "_Id"];
+                    }
+                    var row = RowOf(BusinessInfo, data, Data[i]["Id"] + ":" + item["Id"]);
+                    row.EntryEntityKey = entry.Key;
+                    row.Selected = false;
+                    CurrentPageRowsInfo.Add(row);
+                }
             }
             Fire(p => (p as AbstractListPlugIn)?.AfterGetData());
         }
@@ -709,6 +743,16 @@ namespace Kingdee.BOS.Core.Engine
         public override IEnumerable<string> Show(string entityKey = null)
         {
             var head = BusinessInfo.Entrys[0];
+            if (BusinessInfo.GetForm().ListEntity != null)
+            {
+                var fields = head.Fields.Concat(BusinessInfo.GetEntity(BusinessInfo.GetForm().ListEntity).Fields).ToList();
+                for (int i = 0; i < CurrentPageRowsInfo.Count; i++)
+                {
+                    var r = CurrentPageRowsInfo[i];
+                    yield return "row " + i + ": Id=" + r.PrimaryKeyValue + ":" + r.EntryPrimaryKeyValue + " " + string.Join(" ", fields.Select(f => f.Key + "=" + ClientSession.Display(r.DataRow[f.Key])));
+                }
+                yield break;
+            }
             for (int i = 0; i < Data.Count; i++)
             {
                 yield return "row " + i + ": Id=" + Data[i]["Id"] + " " + string.Join(" ", head.Fields.Select(f => f.Key + "=" + ClientSession.Display(Data[i][f is LotField lot ? lot.TextPropertyName : f.PropertyName])));

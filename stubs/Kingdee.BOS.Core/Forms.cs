@@ -84,7 +84,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         public object ReturnData { get; set; }
     }
 
-    public enum MessageType { Normal }
+    public enum MessageType { Normal, Info }
 
     /// <summary>One row of an operation's result.</summary>
     public class OperateResult

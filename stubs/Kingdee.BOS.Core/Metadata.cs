@@ -20,6 +20,8 @@ namespace Kingdee.BOS.Core.Metadata
         public string Kind { get; set; }
         /// <summary>The objects are keyed by text (an empty reference's id is "").</summary>
         public bool TextKey { get; set; }
+        /// <summary>The entry whose rows the list shows, one list row each (metadata "listEntity"); null: the heads.</summary>
+        public string ListEntity { get; set; }
         public List<string> PlugIns { get; } = new List<string>();
         public List<string> ListPlugIns { get; } = new List<string>();
         /// <summary>Operation code → its operation service plug-ins.</summary>
@@ -167,7 +169,7 @@ namespace Kingdee.BOS.Core.Metadata
 
         private static FormMetadata Parse(JObject json)
         {
-            var form = new Form { Id = (string)json["id"], Kind = (string)json["kind"] ?? "bill", TextKey = (bool?)json["textKey"] == true };
+            var form = new Form { Id = (string)json["id"], Kind = (string)json["kind"] ?? "bill", TextKey = (bool?)json["textKey"] == true, ListEntity = (string)json["listEntity"] };
             var meta = new FormMetadata { ModelTypeId = form.Kind == "bill" ? 100 : 200, Name = new LocaleValue((string)json["name"] ?? form.Id, 2052) };
             form.PlugIns.AddRange(json["plugins"]?.Values<string>() ?? new string[0]);
             form.ListPlugIns.AddRange(json["listPlugins"]?.Values<string>() ?? new string[0]);

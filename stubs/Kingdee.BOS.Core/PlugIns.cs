@@ -155,7 +155,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
         public BeforeDoOperationEventArgs(IOperation operation, object[] ids, IOperationResult result) { Operation = operation; Ids = ids; Result = result; }
         public IOperation Operation { get; private set; }
         /// <summary>The selected keys, on a list.</summary>
-        public object[] Ids { get; private set; }
+        public object[] Ids { get; set; }
         public IOperationResult Result { get; private set; }
         public bool Cancel { get; set; }
     }

@@ -26,7 +26,8 @@ CREATE TABLE T_STK_INSTOCK (FID bigint PRIMARY KEY, FBILLNO varchar(255), FBILLT
 CREATE TABLE T_STK_INSTOCKENTRY (FENTRYID bigint PRIMARY KEY, FID bigint, FSEQ int, FSCANQTY numeric(23,10), FMATERIALID bigint, FLOT varchar(255),
   FREALQTY numeric(23,10), FSRCBILLNO varchar(255), FSRCBILLID bigint, FSRCENTRYID bigint);
 -- the stock on hand by material and lot
-CREATE TABLE T_STK_INVENTORY (FMATERIALID bigint, FLOT varchar(255), FPRODUCEDATE timestamp, FBASEQTY numeric(23,10), FID varchar(36), FBASELOCKQTY numeric(23,10));
+CREATE TABLE T_STK_INVENTORY (FMATERIALID bigint, FLOT varchar(255), FPRODUCEDATE timestamp, FBASEQTY numeric(23,10), FID varchar(36), FBASELOCKQTY numeric(23,10),
+  FSTOCKID bigint, FSTOCKLOCID bigint);
 
 -- business objects (forms) and their print templates (FFORBIDSTATUS 'B': forbidden)
 CREATE TABLE T_META_OBJECTTYPE (FID varchar(100) PRIMARY KEY, FMODELTYPEID int);

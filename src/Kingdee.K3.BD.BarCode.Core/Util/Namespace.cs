@@ -1,0 +1,4 @@
+// The product's namespace of barcode core utilities; files name it in a using before any of its classes is in the build.
+namespace Kingdee.K3.BD.BarCode.Core.Util
+{
+}
