@@ -49,7 +49,7 @@ FROM T_BD_BARCODEMAIN WHERE FID BETWEEN 13031 AND 13039"));
         [Fact]
         public void AsyncDetailDeletesUncommittedRowsAndConfirmsInStock()
         {
-            Sql("INSERT INTO T_BAS_SYSPARAMETER (FORGID, FPARAMETEROBJID, FKEY, FVALUE) VALUES (1,'BD_BarCodeParameter','FCheckStore','True'),(1,'BD_BarCodeParameter','FUpdateClearOutQty','True')");
+            Sql("DELETE FROM T_BAS_SYSPARAMETER WHERE FPARAMETEROBJID='BD_BarCodeParameter' AND FKEY IN ('FCheckStore','FUpdateClearOutQty'); INSERT INTO T_BAS_SYSPARAMETER (FORGID, FPARAMETEROBJID, FKEY, FVALUE) VALUES (1,'BD_BarCodeParameter','FCheckStore','True'),(1,'BD_BarCodeParameter','FUpdateClearOutQty','True')");
             var list = Client.OpenList("BD_AsyncBillScanBarCode", "FID BETWEEN 13051 AND 13053");
             list.Select(1, 2);
             list.DoOperation("Delete");
