@@ -82,7 +82,18 @@ namespace K3Host
                         break;
                     }
                 case "list":
-                    views.Add(client.OpenList(a[1], rest.Substring(a[1].Length).Trim()));
+                    {
+                        // list FORMID [with KEY=VALUE ...] [FILTER]
+                        var filter = rest.Substring(a[1].Length).Trim();
+                        var custom = new Dictionary<string, object>();
+                        if (a.Count > 2 && a[2] == "with")
+                        {
+                            var pars = a.Skip(3).TakeWhile(x => x.Contains("=")).ToList();
+                            foreach (var x in pars) custom[x.Substring(0, x.IndexOf('='))] = x.Substring(x.IndexOf('=') + 1);
+                            filter = string.Join(" ", a.Skip(3 + pars.Count));
+                        }
+                        views.Add(client.OpenList(a[1], filter, custom));
+                    }
                     foreach (var l in View.Show()) Console.WriteLine("  " + l);
                     break;
                 case "set": View.Model.SetValue(a[1], a[2], Row(a, 3)); break;

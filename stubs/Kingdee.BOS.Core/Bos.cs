@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 namespace Kingdee.BOS
 {
-    public enum KDDbType { String, Int32, Int64, DateTime, udt_nvarchartable, udt_inttable }
+    public enum KDDbType { String, Int32, Int64, DateTime, udt_nvarchartable, udt_inttable, Object }
 
     public enum DatabaseType { MS_SQL_Server, Oracle }
 
@@ -29,6 +29,7 @@ namespace Kingdee.BOS
     {
         public OrganizationInfo CurrentOrganizationInfo { get; set; } = new OrganizationInfo();
         public CultureInfo UserLocale { get; set; } = new CultureInfo(2052);
+        public CultureInfo DefaultLocale { get; set; } = new CultureInfo(2052);
         public long UserId { get; set; } = 1;
         /// <summary>The client's address.</summary>
         public string IpAddress { get; set; } = "127.0.0.1";
@@ -49,6 +50,8 @@ namespace Kingdee.BOS
         public LocaleValue(string value) : this(value, 2052) { }
         public override string ToString() { return value; }
         public string ToString(CultureInfo locale) { return value; }
+        /// <summary>A caption given as a text of the user's language.</summary>
+        public static implicit operator string(LocaleValue text) { return text?.value; }
         public object Clone() { return new LocaleValue(value, 2052); }
         public int CompareTo(object other) { return string.CompareOrdinal(value, Convert.ToString(other)); }
 

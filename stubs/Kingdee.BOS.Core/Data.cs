@@ -106,6 +106,7 @@ namespace Kingdee.BOS.App.Data
         /// <summary>Translates KSQL (SQL Server-like) into PostgreSQL; text literals are left as they are.</summary>
         public static string Translate(string sql)
         {
+            sql = MergeToUpdate(sql);
             sql = Regex.Replace(sql, @"\bIF\s+NOT\s+EXISTS\s*\(\s*SELECT\s+1\s+FROM\s+KSQL_USERTABLES\s+WHERE\s+KSQL_TABNAME\s*=\s*'(\w+)'\s*\)\s*CREATE\s+TABLE\s+\1\b", "CREATE TABLE IF NOT EXISTS $1", RegexOptions.IgnoreCase);
             var parts = Regex.Split(sql, "('(?:[^']|'')*')");
             for (int i = 0; i < parts.Length; i += 2)
@@ -131,6 +132,38 @@ namespace Kingdee.BOS.App.Data
             return sql;
         }
 
+        /// <summary>A MERGE that only updates matched rows becomes UPDATE ... FROM, whose row count the driver reports.</summary>
+        private static string MergeToUpdate(string sql)
+        {
+            int start = 0;
+            Match m;
+            while ((m = Regex.Match(sql.Substring(start), @"\bMERGE\s+INTO\s+(\w+)\s+(?:AS\s+)?(\w+)\s+USING\s*", RegexOptions.IgnoreCase)).Success)
+            {
+                int begin = start + m.Index, pos = start + m.Index + m.Length, depth = 0, end = pos;
+                if (pos < sql.Length && sql[pos] == '(')
+                {
+                    for (end = pos; end < sql.Length; end++)
+                    {
+                        if (sql[end] == '(') depth++;
+                        if (sql[end] == ')' && --depth == 0) break;
+                    }
+                    end++;
+                }
+                else end = Regex.Match(sql.Substring(pos), @"^\w+").Length + pos;
+                var rest = Regex.Match(sql.Substring(end), @"^\s*(?:AS\s+)?(\w+)\s+ON\s+(.+?)\s+WHEN\s+MATCHED\s+THEN\s+UPDATE\s+SET\s+([^;]+?)\s*(;|$)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                if (!rest.Success || Regex.IsMatch(rest.Groups[3].Value, @"\bWHEN\s+NOT\s+MATCHED\b", RegexOptions.IgnoreCase))
+                {
+                    start = end;
+                    continue;
+                }
+                var update = string.Format("UPDATE {0} AS {1} SET {2} FROM {3} AS {4} WHERE {5}{6}", m.Groups[1].Value, m.Groups[2].Value, rest.Groups[3].Value,
+                    sql.Substring(pos, end - pos), rest.Groups[1].Value, rest.Groups[2].Value, rest.Groups[4].Value);
+                sql = sql.Substring(0, begin) + update + sql.Substring(end + rest.Length);
+                start = begin + update.Length;
+            }
+            return sql;
+        }
+
         public static NpgsqlConnection Open()
         {
             var conn = new NpgsqlConnection(ConnectionString);
@@ -147,6 +180,15 @@ namespace Kingdee.BOS.App.Data
                 if (p.DbType == KDDbType.udt_nvarchartable)
                 {
                     cmd.Parameters.Add(new NpgsqlParameter(p.Name.TrimStart('@'), NpgsqlDbType.Array | NpgsqlDbType.Text) { Value = ((System.Collections.IEnumerable)p.Value).Cast<object>().Select(Convert.ToString).ToArray() });
+                    continue;
+                }
+                // an array object is a list parameter: numbers as a bigint list, others as text
+                if (p.DbType == KDDbType.Object && p.Value is Array array)
+                {
+                    var items = array.Cast<object>().ToArray();
+                    bool numbers = items.All(i => long.TryParse(Convert.ToString(i), out _));
+                    cmd.Parameters.Add(numbers ? new NpgsqlParameter(p.Name.TrimStart('@'), NpgsqlDbType.Array | NpgsqlDbType.Bigint) { Value = items.Select(Convert.ToInt64).ToArray() }
+                        : new NpgsqlParameter(p.Name.TrimStart('@'), NpgsqlDbType.Array | NpgsqlDbType.Text) { Value = items.Select(Convert.ToString).ToArray() });
                     continue;
                 }
                 if (p.DbType == KDDbType.udt_inttable)
@@ -484,6 +526,11 @@ namespace Kingdee.BOS.ServiceHelper
 
     public static class QueryServiceHelper
     {
+        public static Kingdee.BOS.Core.SqlBuilder.QueryObject GetQueryObject(Context ctx, Kingdee.BOS.Core.SqlBuilder.QueryBuilderParemeter arg)
+        {
+            return new Kingdee.BOS.Core.SqlBuilder.QueryObject { FormId = arg.FormId, SelectItems = arg.SelectItems, Filter = arg.FilterClauseWihtKey, IsDistincted = arg.IsDistincted, Limit = arg.Limit };
+        }
+
         /// <summary>The chosen fields of the form's objects that the filter leaves.</summary>
         public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, Kingdee.BOS.Core.SqlBuilder.QueryBuilderParemeter arg)
         {
@@ -659,6 +706,22 @@ namespace Kingdee.BOS.Core.SqlBuilder
         public string FormId { get; set; }
         public List<SelectorItemInfo> SelectItems { get; set; }
         public string FilterClauseWihtKey { get; set; }
+        public int StartRow { get; set; }
+        /// <summary>The most rows to read; 0 for all.</summary>
+        public int Limit { get; set; }
+        public bool IsDistincted { get; set; }
+        /// <summary>Sets the chosen fields: field keys, a base-data field's property as KEY.FPROPERTY, each with an optional AS alias.</summary>
+        public void CreateItems(string keys) { SelectItems = SelectorItemInfo.CreateItems(keys); }
+    }
+
+    /// <summary>A query of a form's data: its form, the chosen fields, the filter on field keys.</summary>
+    public class QueryObject
+    {
+        public string FormId { get; set; }
+        public List<SelectorItemInfo> SelectItems { get; set; }
+        public string Filter { get; set; }
+        public bool IsDistincted { get; set; }
+        public int Limit { get; set; }
     }
 }
 

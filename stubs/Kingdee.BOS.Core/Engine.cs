@@ -105,10 +105,10 @@ namespace Kingdee.BOS.Core.Engine
         }
 
         /// <summary>Opens the list of a form with its list plug-ins, filtered by a condition on its fields.</summary>
-        public ListFormView OpenList(string formId, string filter = null)
+        public ListFormView OpenList(string formId, string filter = null, IDictionary<string, object> customParams = null)
         {
             var meta = Metadata(formId);
-            var view = new ListFormView(this, meta, Parameter(formId, null, null), filter);
+            var view = new ListFormView(this, meta, Parameter(formId, null, customParams), filter);
             view.Start();
             return view;
         }
@@ -136,7 +136,8 @@ namespace Kingdee.BOS.Core.Engine
             if (messages.Count == 0) return false;
             var m = messages[messages.Count - 1];
             messages.RemoveAt(messages.Count - 1);
-            Guard(() => m.Item2(yes ? MessageBoxResult.Yes : MessageBoxResult.No));
+            var ok = m.Item1 == MessageBoxOptions.OKCancel;
+            Guard(() => m.Item2(yes ? (ok ? MessageBoxResult.OK : MessageBoxResult.Yes) : (ok ? MessageBoxResult.Cancel : MessageBoxResult.No)));
             return true;
         }
 
@@ -794,7 +795,12 @@ namespace Kingdee.BOS.Core.Engine
         public void BeginIniti() { initializing = true; }
         public void EndIniti() { initializing = false; }
 
-        internal void CreateNewData()
+        public void Load(object pk)
+        {
+            DataObject = DataStore.Load(BusinessInfo, BusinessInfo.Entrys[0].EntryPkFieldName + "=@id", new SqlParam("@id", KDDbType.String, pk)).FirstOrDefault() ?? DataObject;
+        }
+
+        public void CreateNewData()
         {
             var head = BusinessInfo.Entrys[0];
             DataObject = new DynamicObject(head.DynamicObjectType);

@@ -33,8 +33,8 @@ namespace Kingdee.BOS.Core.DynamicForm
     }
 
     public enum ShowType { Default, MainNewTabPage, InContainer, Modal, NewTabPage }
-    public enum MessageBoxOptions { OK, YesNo }
-    public enum MessageBoxResult { Yes, No }
+    public enum MessageBoxOptions { OK, YesNo, OKCancel }
+    public enum MessageBoxResult { Yes, No, OK, Cancel }
     public enum MessageBoxType { Notice, Error, Advise }
 
     public enum OpenType { Default }
@@ -76,6 +76,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         public string SubSystemId { get; set; }
         public Dictionary<string, object> CustomParams { get; } = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         public object GetCustomParameter(string key) { return CustomParams.TryGetValue(key, out var v) ? v : null; }
+        public void SetCustomParameter(string key, object value) { CustomParams[key] = value; }
     }
 
     public class FormResult
@@ -140,6 +141,9 @@ namespace Kingdee.BOS.Core.DynamicForm
         void CreateNewEntryRow(Entity entity, int row);
         /// <summary>Adds the row's data at the index.</summary>
         void CreateNewEntryRow(Entity entity, int row, DynamicObject data);
+        /// <summary>Loads the saved object of the key into the model.</summary>
+        void Load(object pk);
+        void CreateNewData();
         /// <summary>Copies a row's values to a new row at the index.</summary>
         void CopyEntryRow(string entityKey, int row, int newRow, bool isCopyLinkEntry);
         object GetEntryPKValue(string entityKey, int row);

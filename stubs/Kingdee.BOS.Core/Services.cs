@@ -77,6 +77,8 @@ namespace Kingdee.BOS.ServiceHelper
 {
     public static class DBServiceHelper
     {
+        public static T ExecuteScalar<T>(Context ctx, string sql, T defaultValue, params SqlParam[] ps) { return DBUtils.ExecuteScalar(ctx, sql, defaultValue, ps); }
+
         /// <summary>Fills each base-data property of the objects from its id ("Prop_Id").</summary>
         public static void LoadReferenceObject(Context ctx, DynamicObject[] objects, DynamicObjectType type, bool onlyDbProperty)
         {

@@ -10,6 +10,11 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
     /// </summary>
     public static class KSql
     {
+        public static int Execute(Context ctx, string sql)
+        {
+            return DBUtils.Execute(ctx, sql);
+        }
+
         public static DynamicObjectCollection ExecuteDynamicObject(Context ctx, string sql)
         {
             return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text);
