@@ -156,7 +156,8 @@ namespace Kingdee.BOS.App.Data
                     start = end;
                     continue;
                 }
-                var update = string.Format("UPDATE {0} AS {1} SET {2} FROM {3} AS {4} WHERE {5}{6}", m.Groups[1].Value, m.Groups[2].Value, rest.Groups[3].Value,
+                var sets = Regex.Replace(rest.Groups[3].Value, @"(^|,)\s*\w+\.(\w+)\s*=", "$1 $2=");
+                var update = string.Format("UPDATE {0} AS {1} SET {2} FROM {3} AS {4} WHERE {5}{6}", m.Groups[1].Value, m.Groups[2].Value, sets,
                     sql.Substring(pos, end - pos), rest.Groups[1].Value, rest.Groups[2].Value, rest.Groups[4].Value);
                 sql = sql.Substring(0, begin) + update + sql.Substring(end + rest.Length);
                 start = begin + update.Length;
