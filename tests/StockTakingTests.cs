@@ -22,7 +22,8 @@ INSERT INTO T_BD_ASYNCBILLSCANBARCODE VALUES (13051,'B13-1','',0,'1','J',13011,N
             Sql(@"DELETE FROM T_BD_MATERIAL WHERE FMATERIALID=13001; DELETE FROM T_BD_STOCK WHERE FSTOCKID IN (13011,13012); DELETE FROM T_BAS_FLEXVALUESDETAIL WHERE FID=13021;
 DELETE FROM T_BD_BARCODEMAIN WHERE FID BETWEEN 13031 AND 13039; DELETE FROM T_BD_BARCODEINVENTORYDATA WHERE FID=13041; DELETE FROM T_BD_BARCODEINVENTORYDATAENTRY WHERE FID=13041;
 DELETE FROM T_BD_ASYNCBILLSCANBARCODE WHERE FID BETWEEN 13051 AND 13053; DELETE FROM T_STK_INVENTORY WHERE FID='INV13'; DELETE FROM T_UN_SCANRSHEAD WHERE FID=13061;
-DELETE FROM T_UN_UPDATEMAINSET WHERE FID=13071; DELETE FROM T_BAS_SYSPARAMETER WHERE FPARAMETEROBJID='BD_BarCodeParameter' AND FKEY IN ('FCheckStore','FUpdateClearOutQty');");
+DELETE FROM T_UN_UPDATEMAINSET; DELETE FROM T_UN_BARCODESTOCKTAKING WHERE FID=13081; DELETE FROM T_UN_BARCODESTOCKTAKING_ME WHERE FID=13081;
+DELETE FROM T_UN_BARCODESTOCKTAKING_CE WHERE FID=13081; DELETE FROM T_UN_PICKCONDITION WHERE FID=13091; DELETE FROM T_UN_INVERTYLOSS WHERE FMATHID='13081'; DELETE FROM T_UN_CREATEINVENTORYLOSS; DELETE FROM T_BAS_SYSPARAMETER WHERE FPARAMETEROBJID='BD_BarCodeParameter' AND FKEY IN ('FCheckStore','FUpdateClearOutQty');");
         }
 
         private static string Master()
@@ -86,6 +87,39 @@ FROM T_BD_BARCODEMAIN WHERE FID BETWEEN 13031 AND 13039"));
             status.ClickButton("FSUBMIT");
             Client.Reply(true);
             Assert.Equal("2 true", Scalar("SELECT FBARCODEINVSTATUS || ' ' || (FMODIFYDATE IS NOT NULL) FROM T_BD_BARCODEMAIN WHERE FID=13033"));
+        }
+
+        [Fact]
+        public void ProfitLossTableComparesBooksWithTheCountAndItsListUpdatesTheMasterFile()
+        {
+            Sql(@"UPDATE T_BD_BARCODEMAIN SET FBARCODETYPE='MaterialBarCode' WHERE FID BETWEEN 13031 AND 13033;
+INSERT INTO T_BD_BARCODEMAIN (FID,FBARCODE,FMATERIALID,FQTY,FBARCODETYPE) VALUES (13034,'PK13',13001,8,'PackageBarCode');
+INSERT INTO T_UN_BARCODESTOCKTAKING VALUES (13081,'PDZX13','STK13');
+INSERT INTO T_UN_BARCODESTOCKTAKING_ME VALUES (130811,13081,13001,13012,13021);
+INSERT INTO T_UN_BARCODESTOCKTAKING_CE VALUES (130821,13081,1,'B13-1',6,130811),(130822,13081,2,'B13-9',1,130811);
+INSERT INTO T_UN_PICKCONDITION VALUES (13091,'S13','BD_BarCodeMainFile','FMATERIALID=13001');
+DELETE FROM T_UN_UPDATEMAINSET;");
+            var create = Client.Open("UN_CreateInventoryLoss", null, new System.Collections.Generic.Dictionary<string, object> { { "ID", "13081" } });
+            Assert.Contains(Client.Log, l => l.StartsWith("showform BusinessFilter bill status=ADDNEW"));
+            create.Model.SetValue("FSchemaId", "S13");
+            create.DoOperation("Save");
+            Client.Reply(true);
+            AssertLogged("message: 创建成功！");
+            Assert.Equal("B13-1 1 0,B13-2 0 0,B13-3 0 0,B13-9 1 1,PK13 0 0", Scalar("SELECT string_agg(FBARCODE || ' ' || FISBOOK || ' ' || FISGAIN, ',' ORDER BY FBARCODE) FROM T_UN_INVERTYLOSS WHERE FMATHID='13081'"));
+            var list = Client.OpenList("UN_TMPDPKB", "FMATHID='13081'", new System.Collections.Generic.Dictionary<string, object> { { "ID", "13081" } });
+            list.Select(1);
+            list.DoOperation("UpdateFilter");
+            Assert.Contains(Client.Log, l => l.StartsWith("error: 当前用户没有设置对应的更新主档设置"));
+            list.DoOperation("UpdateMainSet");
+            var settings = Client.OpenShown();
+            settings.DoOperation("Save");
+            list.Select(1);
+            list.DoOperation("UpdateFilter");
+            AssertLogged("message: 所选条码更新主档成功！");
+            list.DoOperation("UpdateAll");
+            AssertLogged("message: 全部条码更新主档成功！");
+            Assert.Equal("B13-1 1 6 0 13012 13021,B13-2 2 3 0 13011 ,B13-3 2 2 0 13012 ,PK13 2 8 0 - ", Scalar(@"SELECT string_agg(FBARCODE || ' ' || COALESCE(FBARCODEINVSTATUS,'-') || ' ' || round(FQTY) || ' ' || round(COALESCE(FOUTQTY,0)) || ' ' || COALESCE(FSTOCKID || '','-') || ' ' || COALESCE(FSTOCKLOCID || '',''), ',' ORDER BY FID)
+FROM T_BD_BARCODEMAIN WHERE FID BETWEEN 13031 AND 13039"));
         }
 
         [Fact]

@@ -42,8 +42,14 @@ namespace Kingdee.K3.BD.NewCode.Core.Utils
                 joins.Add(string.Format(" LEFT JOIN {0} {1} ON {1}.{2}=t0.{3}", refInfo.Entrys[0].TableName, joinAlias, refInfo.Entrys[0].EntryPkFieldName, field.FieldName));
                 columns.Add(string.Format("{0}.{1} AS {2}", joinAlias, refField.FieldName, alias));
             }
+            //过滤条件中的字段标识取表头的列
+            string filter = query.Filter ?? "";
+            foreach (Field field in info.Entrys[0].Fields.Where(f => f.FieldName != null))
+            {
+                filter = Regex.Replace(filter, @"(?<![\w.'])" + field.Key + @"\b(?!')", "t0." + field.FieldName, RegexOptions.IgnoreCase);
+            }
             return string.Format("SELECT {0}{1} FROM {2} t0{3}{4}{5}", query.IsDistincted ? "DISTINCT " : "", string.Join(", ", columns), info.Entrys[0].TableName, string.Concat(joins),
-                string.IsNullOrWhiteSpace(query.Filter) ? "" : " WHERE " + query.Filter, query.Limit > 0 ? " LIMIT " + query.Limit : "");
+                string.IsNullOrWhiteSpace(filter) ? "" : " WHERE " + filter, query.Limit > 0 ? " LIMIT " + query.Limit : "");
         }
     }
 }
