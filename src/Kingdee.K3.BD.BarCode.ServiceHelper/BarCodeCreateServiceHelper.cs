@@ -26,7 +26,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         private static readonly Random random = new Random();
 
         /// <summary>取自单据行的条码属性类型（值按条码属性的字段标识取行上的同名属性）</summary>
-        internal static readonly string[] rowTypes = { "BILLTEXT", "CONST", "DATETIME", "NUMBER", "SEQ", "BASEDATA", "ASSISTANTDATA", "BASEDATAITEM", "OTHER" };
+        private static readonly string[] rowTypes = { "BILLTEXT", "CONST", "DATETIME", "NUMBER", "SEQ", "BASEDATA", "ASSISTANTDATA", "BASEDATAITEM", "OTHER" };
 
         /// <summary>流水号类型 → T_BD_BARCODEFLOWNUM.FTYPE 及其计数周期的日期格式</summary>
         private static readonly Dictionary<string, string[]> flowTypes = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)

@@ -78,20 +78,16 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 BarCodeCreateResult created = BarCodeCreateServiceHelper.CreatePackageBarCode(ctx, info, new ExtendedDataEntity(row, 0, 0), "BD_BarCodePrint", children);
                 if (!created.AllDataRight) return new ServiceOutArgs { _code = OutCodeItem.Fail, _msg = created.ErrInfo };
                 string box = created.BoxContrastNumbers[0].Value[""][0];
-                IDBService dbService = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>();
-                long id = dbService.GetSequenceInt64(ctx, "T_UN_PACKAGING", 1)[0];
-                DBUtils.Execute(ctx, "INSERT INTO T_UN_PACKAGING (FID, FPACKAGING, FSUMQTY, FENTRYCOUNT, FCREATORID, FCREATEDATE) VALUES (@id, @box, @qty, @count, @user, @date)",
-                    new SqlParam("@id", KDDbType.Int64, id), new SqlParam("@box", KDDbType.String, box), new SqlParam("@qty", KDDbType.String, children.Values.Sum()),
-                    new SqlParam("@count", KDDbType.Int32, children.Count), new SqlParam("@user", KDDbType.Int64, ctx.UserId), new SqlParam("@date", KDDbType.DateTime, DateTime.Now));
-                int seq = 0;
-                foreach (var child in children)
-                {
-                    DBUtils.Execute(ctx, @"INSERT INTO T_UN_PACKAGINGENTRY (FENTRYID, FID, FSEQ, FENTRYBARCODE, FQTY, FMATERIALID, FLOT)
-                        SELECT @entry, @id, @seq, @code, @qty, MAX(FMATERIALID), MAX(FLOT) FROM T_BD_BARCODEMAIN WHERE FBARCODE=@barcode",
-                        new SqlParam("@entry", KDDbType.Int64, dbService.GetSequenceInt64(ctx, "T_UN_PACKAGINGENTRY", 1)[0]), new SqlParam("@id", KDDbType.Int64, id),
-                        new SqlParam("@seq", KDDbType.Int32, ++seq), new SqlParam("@code", KDDbType.String, child.Key), new SqlParam("@qty", KDDbType.String, child.Value),
-                        new SqlParam("@barcode", KDDbType.String, child.Key));
-                }
+                List<string> packagingIds = new List<string>();
+                List<DataTable> tables = new List<DataTable> { new DataTable(), new DataTable() };
+                tables[0].Columns.Add("FPACKAGING");
+                tables[1].Columns.Add("FID", typeof(int));
+                tables[1].Columns.Add("FENTRYID", typeof(int));
+                tables[1].Columns.Add("FBARCODE");
+                BarCodeBoxUpArgs boxUp = new BarCodeBoxUpArgs { PackageBarCode = box, ListChilds = children.Keys.ToList(), ListChildsQty = children.Values.ToList() };
+                DBUtils.Execute(ctx, GetPackInfoSQL(ctx, new List<BarCodeBoxUpArgs> { boxUp }, ref packagingIds, ref tables).ToString());
+                DBUtils.Execute(ctx, "UPDATE T_UN_PACKAGING SET FSUMQTY=@qty, FENTRYCOUNT=@count WHERE FID=@id", new SqlParam("@qty", KDDbType.String, children.Values.Sum()),
+                    new SqlParam("@count", KDDbType.Int32, children.Count), new SqlParam("@id", KDDbType.Int64, Convert.ToInt64(packagingIds[0])));
                 boxes.Add(box);
             }
             if (boxes.Count == 0) return new ServiceOutArgs { _code = OutCodeItem.Fail, _msg = "没有需要重装箱的条码！" };

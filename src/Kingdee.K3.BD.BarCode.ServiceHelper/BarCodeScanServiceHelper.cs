@@ -185,11 +185,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             string billNo = info.GetBillNoField() == null ? "" : Convert.ToString(bill[info.GetBillNoField().PropertyName]);
             if (BarCodeConst.KEY2INVTYPE.TryGetValue(tgtFormId, out string invType) && (invType == "1" || invType == "2"))
             {
-                foreach (string barcode in rowCodeQtys.Values.SelectMany(p => p.Keys).Distinct())
-                {
-                    DBUtils.Execute(ctx, "UPDATE T_BD_BARCODEMAIN SET FBARCODEINVSTATUS=@STATUS WHERE FBARCODE=@FBARCODE",
-                        new SqlParam("@STATUS", KDDbType.String, invType), new SqlParam("@FBARCODE", KDDbType.String, barcode));
-                }
+                UpdateBarCodeInvStatus(ctx, rowCodeQtys.Values.SelectMany(p => p.Keys).Distinct().ToList(), invType, false);
             }
             string message = string.Format(ResManager.LoadKDString("生成单据【{0}】成功，共{1}行。", "7c2e9a4d1b6f4e83", "APP_ISVPAAC2016062210550"), billNo, rows.Count);
             return new List<Dictionary<string, string>> { new Dictionary<string, string> { { "message", message }, { "billid", Convert.ToString(bill["Id"]) }, { "billno", billNo } } };

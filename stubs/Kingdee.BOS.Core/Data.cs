@@ -120,7 +120,6 @@ namespace Kingdee.BOS.App.Data
                 parts[i] = Regex.Replace(parts[i], @"\bdatetime\b", "timestamp", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bISNULL\s*\(", "COALESCE(", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bTHEN\s+UPDATE\s+SET\s+\w+\.", "THEN UPDATE SET ", RegexOptions.IgnoreCase);
-                if (Regex.IsMatch(sql, @"\bMERGE\b", RegexOptions.IgnoreCase)) parts[i] = Regex.Replace(parts[i], @",\s*[A-Za-z_]\w*\.(\w+)\s*=", ", $1=");
                 parts[i] = Regex.Replace(parts[i], @"\bTABLE\s*\(\s*(fn_StrSplit\s*\(@\w+\s*,)", "ROWS FROM($1", RegexOptions.IgnoreCase);
             }
             sql = string.Join("", parts);

@@ -362,7 +362,7 @@ namespace Kingdee.BOS.Core.Engine
                 o["FEntryID"] = r == bill ? null : r["Id"];
                 foreach (var f in entity.Fields)
                 {
-                    var value = f is LotField lot ? r[lot.TextPropertyName] : r[f.PropertyName];
+                    var value = r[ShownProperty(f)];
                     o[f.Key] = value is DynamicObject d ? d["Number"] ?? d["Name"] ?? d["Id"] : value;
                     if (f is BaseDataField) o[f.Key + "_FNumber"] = (r[f.PropertyName] as DynamicObject)?["Number"];
                 }
@@ -599,6 +599,12 @@ namespace Kingdee.BOS.Core.Engine
             if (ParentCallback != null) Client.Guard(() => ParentCallback(new FormResult(ReturnData)));
         }
 
+        /// <summary>The property that shows a field's value: a lot's number, else the field's own.</summary>
+        internal static string ShownProperty(Field f)
+        {
+            return f is LotField lot ? lot.TextPropertyName : f.PropertyName;
+        }
+
         /// <summary>The model's values as lines: head fields, or the rows of an entry.</summary>
         public virtual IEnumerable<string> Show(string entityKey = null)
         {
@@ -606,13 +612,13 @@ namespace Kingdee.BOS.Core.Engine
             if (Model.DataObject == null) yield break;
             if (entity is HeadEntity)
             {
-                foreach (var f in entity.Fields) yield return f.Key + " = " + ClientSession.Display(f is LotField lot ? Model.DataObject[lot.TextPropertyName] : Model.GetValue(f.Key));
+                foreach (var f in entity.Fields) yield return f.Key + " = " + ClientSession.Display(Model.DataObject[ShownProperty(f)]);
                 yield break;
             }
             var rows = (DynamicObjectCollection)Model.DataObject[entity.EntryName];
             for (int i = 0; i < rows.Count; i++)
             {
-                yield return entity.Key + "[" + i + "] " + string.Join(" ", entity.Fields.Select(f => f.Key + "=" + ClientSession.Display(rows[i][f is LotField lot ? lot.TextPropertyName : f.PropertyName])));
+                yield return entity.Key + "[" + i + "] " + string.Join(" ", entity.Fields.Select(f => f.Key + "=" + ClientSession.Display(rows[i][ShownProperty(f)])));
             }
         }
     }
@@ -695,7 +701,7 @@ namespace Kingdee.BOS.Core.Engine
                     foreach (var f in BusinessInfo.Entrys[0].Fields.Concat(entry.Fields))
                     {
                         var source = f.Entity == entry ? item : Data[i];
-                        data[f.PropertyName] = data[f.Key] = source[f is LotField lot ? lot.TextPropertyName : f.PropertyName];
+                        data[f.PropertyName] = data[f.Key] = source[ShownProperty(f)];
                         data[f.PropertyName + "_Id"] = data[f.Key + "_Id"] = source[f.PropertyName + "_Id"];
                     }
                     var row = RowOf(BusinessInfo, data, Data[i]["Id"] + ":" + item["Id"]);
@@ -756,7 +762,7 @@ namespace Kingdee.BOS.Core.Engine
             }
             for (int i = 0; i < Data.Count; i++)
             {
-                yield return "row " + i + ": Id=" + Data[i]["Id"] + " " + string.Join(" ", head.Fields.Select(f => f.Key + "=" + ClientSession.Display(Data[i][f is LotField lot ? lot.TextPropertyName : f.PropertyName])));
+                yield return "row " + i + ": Id=" + Data[i]["Id"] + " " + string.Join(" ", head.Fields.Select(f => f.Key + "=" + ClientSession.Display(Data[i][ShownProperty(f)])));
             }
         }
     }
@@ -864,7 +870,7 @@ namespace Kingdee.BOS.Core.Engine
             if (Equals(old, now) || (old ?? "").Equals("") && (now ?? "").Equals("") || initializing) return;
             Focus(field.Entity, row);
             DataChanged = true;
-            view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[field is LotField ? idName : field.PropertyName]));
+            view.Client.Write("changed " + key + (field.Entity is HeadEntity ? "" : "[" + Math.Max(row, 0) + "]") + " = " + ClientSession.Display(target[FormView.ShownProperty(field)]));
             var e = new DataChangedEventArgs { Field = field, OldValue = old, NewValue = now, Row = Math.Max(row, 0) };
             view.Fire(p => p.DataChanged(e));
             if (field.Entity.AutoNewRow && Math.Max(row, 0) == GetEntryRowCount(field.Entity.Key) - 1) CreateNewEntryRow(field.Entity, -1);
