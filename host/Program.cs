@@ -45,6 +45,7 @@ namespace K3Host
                 try
                 {
                     Run(line);
+                    ClientSession.WaitBackground();
                 }
                 catch (Exception ex)
                 {

@@ -68,7 +68,7 @@ FROM T_BD_BARCODEMAIN WHERE FID BETWEEN 13031 AND 13039"));
         [Fact]
         public void StockAndScanRecordListsUpdateTheMasterFileThroughTheirPickers()
         {
-            Sql("INSERT INTO T_STK_INVENTORY VALUES (13001,'L1','2026-01-01',5,'INV13',0,13012,13021); INSERT INTO T_UN_SCANRSHEAD VALUES (13061,'B13-3','2026-12-01','STK_InStock',2,NULL)");
+            Sql("INSERT INTO T_STK_INVENTORY VALUES (13001,0,'2026-01-01',5,'INV13',0,13012,13021); INSERT INTO T_UN_SCANRSHEAD VALUES (13061,'B13-3','2026-12-01','STK_InStock',2,NULL)");
             var stock = Client.OpenList("STK_Inventory", "FID='INV13'");
             stock.Select(0);
             stock.DoOperation("InvUpdateMain");

@@ -16,6 +16,11 @@ namespace Kingdee.K3.BD.BarCode.App.Core
             Write("INFO", title, message);
         }
 
+        public static void Debug(Context ctx, string title, string message)
+        {
+            Write("DEBUG", title, message);
+        }
+
         public static void Error(Context ctx, string title, string message, Exception ex)
         {
             Write("ERROR", title, message + Environment.NewLine + ex);

@@ -11,6 +11,8 @@ namespace Kingdee.K3.BD.BarCode.Core
         PackageBarCode = 1,
         /// <summary>序列号条码</summary>
         SNBarCode = 2,
+        /// <summary>外部条码</summary>
+        Outer = 3,
         /// <summary>库位条码</summary>
         StockBarCode = 4,
         /// <summary>批号条码</summary>

@@ -20,6 +20,14 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
     public static class BarCodeBillServiceHelper
     {
         /// <summary>
+        /// 服务端打开单据（不经客户端）：按内码加载数据的单据视图（IBillView）
+        /// </summary>
+        public static object CreateEditFormObject(Context ctx, long pk, string formId, FormMetadata formMetadata, Kingdee.BOS.Core.Metadata.Form form)
+        {
+            return new Kingdee.BOS.Core.Engine.ClientSession(ctx).Open(form.Id ?? formId, Convert.ToString(pk));
+        }
+
+        /// <summary>
         /// 获取扫描配置，字段映射行按顺序号排列
         /// </summary>
         public static BarCodeScanConfigModel GetScanConfig(Context ctx, long configId)

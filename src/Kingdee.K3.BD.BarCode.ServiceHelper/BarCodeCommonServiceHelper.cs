@@ -180,6 +180,17 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
+        /// 文本的 MD5（UTF-8，32 位小写十六进制）
+        /// </summary>
+        public static string GetMD5(Context ctx, string text)
+        {
+            using (var md5 = System.Security.Cryptography.MD5.Create())
+            {
+                return string.Concat(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text ?? "")).Select(b => b.ToString("x2")));
+            }
+        }
+
+        /// <summary>
         /// 获取组织的条码系统参数：单据参数分录中该单据的行优先，其余取表头
         /// </summary>
         public static BarCodeSysParamsModel GetBarCodeBillSystemParameters(Context ctx, long orgId, string formId)

@@ -47,6 +47,26 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
+        /// 条码所在的包装条码：条码 → 包装条码（不在包装中的条码不在结果中）
+        /// </summary>
+        public static Dictionary<string, string> GetPackingBarcode(Context ctx, List<string> barcodes)
+        {
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT E.FENTRYBARCODE, P.FPACKAGING FROM T_UN_PACKAGINGENTRY E INNER JOIN T_UN_PACKAGING P ON P.FID=E.FID WHERE E.FENTRYBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)",
+                null, null, CommandType.Text, new SqlParam("@codes", KDDbType.udt_nvarchartable, barcodes.ToArray()))
+                .GroupBy(t => Convert.ToString(t["FENTRYBARCODE"])).ToDictionary(g => g.Key, g => Convert.ToString(g.First()["FPACKAGING"]));
+        }
+
+        /// <summary>
+        /// 条码主档上的批号文本：条码 → 批号
+        /// </summary>
+        public static Dictionary<string, string> GetBarcodeLotDic(Context ctx, List<string> barcodes)
+        {
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT FBARCODE, COALESCE(FLOT,'') FLOT FROM T_BD_BARCODEMAIN WHERE FBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)",
+                null, null, CommandType.Text, new SqlParam("@codes", KDDbType.udt_nvarchartable, barcodes.ToArray()))
+                .GroupBy(t => Convert.ToString(t["FBARCODE"])).ToDictionary(g => g.Key, g => Convert.ToString(g.First()["FLOT"]));
+        }
+
+        /// <summary>
         /// 设置条码的库存状态（1 在库，2 出库）；清除累计扣减量时 FOUTQTY 归零
         /// </summary>
         public static void UpdateBarCodeInvStatus(Context ctx, List<string> barcodes, string invStatus, bool clearOutQty)

@@ -30,7 +30,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         /// </summary>
         public static void PackTaskEntryByLotFIFO(Context ctx, IBillView view, DynamicObjectCollection taskRows)
         {
-            const string sql = "SELECT FLOT FROM T_STK_INVENTORY WHERE FMATERIALID=@FMATERIALID AND FBASEQTY>0 ORDER BY FPRODUCEDATE, FLOT";
+            const string sql = "SELECT L.FNUMBER FROM T_STK_INVENTORY I INNER JOIN T_BD_LOTMASTER L ON L.FLOTID=I.FLOT WHERE I.FMATERIALID=@FMATERIALID AND I.FBASEQTY>0 ORDER BY I.FPRODUCEDATE, L.FNUMBER";
             for (int row = 0; row < taskRows.Count; row++)
             {
                 long materialId = Convert.ToInt64(taskRows[row]["MaterialId_Id"] ?? 0L);

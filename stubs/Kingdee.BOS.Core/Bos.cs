@@ -89,6 +89,12 @@ namespace Kingdee.BOS.Util
     [AttributeUsage(AttributeTargets.Class)]
     public class HotUpdateAttribute : Attribute { }
 
+    /// <summary>The platform's serializer of objects (a context) to JSON.</summary>
+    public static class KDObjectConverter
+    {
+        public static string SerializeObject(object obj) { return Newtonsoft.Json.JsonConvert.SerializeObject(obj); }
+    }
+
     public static class StringUtils
     {
         public static bool EqualsIgnoreCase(this string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }

@@ -282,23 +282,54 @@ namespace Kingdee.BOS.App.Data
                 var obj = new DynamicObject(head.DynamicObjectType);
                 obj["Id"] = row[head.EntryPkFieldName] is string key ? (object)key : Convert.ToInt64(row[head.EntryPkFieldName]);
                 Fill(obj, head, row);
-                foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null))
-                {
-                    var coll = (DynamicObjectCollection)obj[entry.EntryName];
-                    var entryRows = Database.Query("SELECT * FROM " + entry.TableName + " WHERE " + head.EntryPkFieldName + "=@id ORDER BY FSEQ",
-                        new[] { new SqlParam("@id", KDDbType.Int64, obj["Id"]) });
-                    foreach (DataRow er in entryRows.Rows)
-                    {
-                        var item = new DynamicObject(entry.DynamicObjectType);
-                        item["Id"] = Convert.ToInt64(er[entry.EntryPkFieldName]);
-                        item["Seq"] = Convert.ToInt32(er["FSEQ"]);
-                        Fill(item, entry, er);
-                        coll.Add(item);
-                    }
-                }
+                foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null && !(e is SubEntryEntity))) LoadRows(info, entry, obj, head.EntryPkFieldName);
                 result.Add(obj);
             }
             return result;
+        }
+
+        /// <summary>Loads the rows of an entry whose parent key column holds the parent's key, and their sub-entries' rows.</summary>
+        private static void LoadRows(BusinessInfo info, Entity entry, DynamicObject parent, string parentKey)
+        {
+            var coll = (DynamicObjectCollection)parent[entry.EntryName];
+            var entryRows = Database.Query("SELECT * FROM " + entry.TableName + " WHERE " + parentKey + "=@id ORDER BY FSEQ", new[] { new SqlParam("@id", KDDbType.Int64, parent["Id"]) });
+            foreach (DataRow er in entryRows.Rows)
+            {
+                var item = new DynamicObject(entry.DynamicObjectType);
+                item["Id"] = Convert.ToInt64(er[entry.EntryPkFieldName]);
+                item["Seq"] = Convert.ToInt32(er["FSEQ"]);
+                Fill(item, entry, er);
+                coll.Add(item);
+                foreach (var sub in info.Entrys.OfType<SubEntryEntity>().Where(s => s.ParentEntity == entry && s.TableName != null)) LoadRows(info, sub, item, entry.EntryPkFieldName);
+            }
+        }
+
+        /// <summary>Writes the rows of an entry anew under the parent's key, and their sub-entries' rows.</summary>
+        private static void WriteRows(BusinessInfo info, Entity entry, DynamicObject parent, string parentKey)
+        {
+            int seq = 1;
+            foreach (var item in (DynamicObjectCollection)parent[entry.EntryName])
+            {
+                if (Convert.ToInt64(item["Id"] ?? 0L) == 0) item["Id"] = Database.NextId();
+                item["Seq"] = seq++;
+                Write(entry, item, entry.EntryPkFieldName, true, new SqlParam("@" + parentKey, KDDbType.Int64, parent["Id"]));
+                foreach (var sub in info.Entrys.OfType<SubEntryEntity>().Where(s => s.ParentEntity == entry && s.TableName != null)) WriteRows(info, sub, item, entry.EntryPkFieldName);
+            }
+        }
+
+        /// <summary>Deletes a bill's entry rows: the sub-entries' rows first.</summary>
+        private static void DeleteRows(BusinessInfo info, object pk)
+        {
+            var head = info.Entrys[0];
+            foreach (var sub in info.Entrys.OfType<SubEntryEntity>().Where(s => s.TableName != null))
+            {
+                Database.Execute(string.Format("DELETE FROM {0} WHERE {1} IN (SELECT {1} FROM {2} WHERE {3}=@id)", sub.TableName, sub.ParentEntity.EntryPkFieldName, sub.ParentEntity.TableName, head.EntryPkFieldName),
+                    new[] { new SqlParam("@id", KDDbType.String, pk) });
+            }
+            foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null && e.TableName != head.TableName && !(e is SubEntryEntity)))
+            {
+                Database.Execute("DELETE FROM " + entry.TableName + " WHERE " + head.EntryPkFieldName + "=@id", new[] { new SqlParam("@id", KDDbType.String, pk) });
+            }
         }
 
         private static void Fill(DynamicObject obj, Entity entity, DataRow row)
@@ -323,11 +354,12 @@ namespace Kingdee.BOS.App.Data
                 return;
             }
             value = field.Convert(value);
-            if (field is BaseDataField bf)
+            if (field is BaseDataField || field is RelatedFlexGroupField)
             {
-                var reference = value as DynamicObject ?? LoadReference(bf.LookUpObject.FormId, value ?? 0L);
+                var refFormId = (field as BaseDataField)?.LookUpObject.FormId ?? ((RelatedFlexGroupField)field).RelateFlexBusinessInfo.GetForm().Id;
+                var reference = value as DynamicObject ?? LoadReference(refFormId, value ?? 0L);
                 obj[field.PropertyName] = reference;
-                obj[field.PropertyName + "_Id"] = reference != null ? reference["Id"] : MetadataStore.Load(bf.LookUpObject.FormId)?.BusinessInfo.GetForm().TextKey == true ? (object)"" : 0L;
+                obj[field.PropertyName + "_Id"] = reference != null ? reference["Id"] : MetadataStore.Load(refFormId)?.BusinessInfo.GetForm().TextKey == true ? (object)"" : 0L;
                 return;
             }
             obj[field.PropertyName] = value;
@@ -361,10 +393,7 @@ namespace Kingdee.BOS.App.Data
         public static void Delete(BusinessInfo info, object pk)
         {
             var head = info.Entrys[0];
-            foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null && e.TableName != head.TableName))
-            {
-                Database.Execute("DELETE FROM " + entry.TableName + " WHERE " + head.EntryPkFieldName + "=@id", new[] { new SqlParam("@id", KDDbType.String, pk) });
-            }
+            DeleteRows(info, pk);
             Database.Execute("DELETE FROM " + head.TableName + " WHERE " + head.EntryPkFieldName + "=@id", new[] { new SqlParam("@id", KDDbType.String, pk) });
         }
 
@@ -377,17 +406,8 @@ namespace Kingdee.BOS.App.Data
             // a new bill without a number gets one from the form's coding rule: the form id and the key
             if (isNew && info.BillNoField != null && string.IsNullOrEmpty(Convert.ToString(obj[info.BillNoField.PropertyName]))) obj[info.BillNoField.PropertyName] = info.GetForm().Id + obj["Id"];
             Write(head, obj, head.EntryPkFieldName, isNew, null);
-            foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null))
-            {
-                Database.Execute("DELETE FROM " + entry.TableName + " WHERE " + head.EntryPkFieldName + "=@id", new[] { new SqlParam("@id", KDDbType.Int64, obj["Id"]) });
-                int seq = 1;
-                foreach (var item in (DynamicObjectCollection)obj[entry.EntryName])
-                {
-                    if (Convert.ToInt64(item["Id"] ?? 0L) == 0) item["Id"] = Database.NextId();
-                    item["Seq"] = seq++;
-                    Write(entry, item, entry.EntryPkFieldName, true, new SqlParam("@" + head.EntryPkFieldName, KDDbType.Int64, obj["Id"]));
-                }
-            }
+            DeleteRows(info, obj["Id"]);
+            foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null && !(e is SubEntryEntity))) WriteRows(info, entry, obj, head.EntryPkFieldName);
         }
 
         private static void Write(Entity entity, DynamicObject obj, string pk, bool insert, SqlParam parentKey)
@@ -413,7 +433,7 @@ namespace Kingdee.BOS.App.Data
         public static string ValueOf(DynamicObject obj, Field field)
         {
             if (field is LotField lot) return ToText(obj[lot.TextPropertyName]);
-            return ToText(field is BaseDataField ? obj[field.PropertyName + "_Id"] ?? 0L : obj[field.PropertyName]);
+            return ToText(field is BaseDataField || field is RelatedFlexGroupField ? obj[field.PropertyName + "_Id"] ?? 0L : obj[field.PropertyName]);
         }
 
         /// <summary>A value as text for the database to convert to the column's type.</summary>
@@ -483,7 +503,23 @@ namespace Kingdee.BOS.ServiceHelper
             return pks.Select(pk => LoadSingle(ctx, pk, type)).Where(o => o != null).ToArray();
         }
 
-        public static DynamicObject[] Load(Context ctx, DynamicObjectType type, object filter) { return DataStore.Load(FormOf(type)).ToArray(); }
+        /// <summary>The objects of the form; a query parameter's filter on field keys (KEY.FPROPERTY of base data, .Id its key) is applied.</summary>
+        public static DynamicObject[] Load(Context ctx, DynamicObjectType type, object filter)
+        {
+            var info = FormOf(type);
+            var where = (filter as Kingdee.BOS.Core.SqlBuilder.QueryBuilderParemeter)?.FilterClauseWihtKey;
+            if (string.IsNullOrWhiteSpace(where)) return DataStore.Load(info).ToArray();
+            // KEY.FPROPERTY[.Id]: the column of the referenced object's row
+            where = System.Text.RegularExpressions.Regex.Replace(where, @"\b(F\w+)\.(F\w+)(\.Id)?\b", m =>
+            {
+                var field = info.GetField(m.Groups[1].Value) as BaseDataField;
+                var lookup = field == null ? null : MetadataStore.Load(field.LookUpObject.FormId)?.BusinessInfo;
+                var target = lookup?.GetField(m.Groups[2].Value);
+                if (target == null) return m.Value;
+                return string.Format("(SELECT r.{0} FROM {1} r WHERE r.{2}=t0.{3})", target.FieldName, lookup.Entrys[0].TableName, lookup.Entrys[0].EntryPkFieldName, field.FieldName);
+            });
+            return DataStore.Load(info, where).ToArray();
+        }
 
         public static DynamicObject LoadSingle(Context ctx, object pk, BusinessInfo info) { return LoadSingle(ctx, pk, info.GetDynamicObjectType()); }
         public static DynamicObject LoadSingle(Context ctx, object pk, BusinessInfo info, Kingdee.BOS.Orm.OperateOption option) { return LoadSingle(ctx, pk, info); }
@@ -671,6 +707,12 @@ namespace Kingdee.BOS.Contracts
         void AutoSetPrimaryKey(Context ctx, DynamicObject[] objects, DynamicObjectType type);
         string[] CreateTemporaryTableName(Context ctx, int count);
     }
+
+    /// <summary>The Save operation run on the server.</summary>
+    public interface ISaveService
+    {
+        Kingdee.BOS.Core.DynamicForm.IOperationResult Save(Context ctx, Kingdee.BOS.Core.Metadata.BusinessInfo info, DynamicObject[] objs, Kingdee.BOS.Orm.OperateOption option, string operationNumber);
+    }
 }
 
 namespace Kingdee.BOS.App
@@ -691,9 +733,24 @@ namespace Kingdee.BOS.App
             }
         }
 
+        private class SaveService : ISaveService
+        {
+            public Kingdee.BOS.Core.DynamicForm.IOperationResult Save(Context ctx, Kingdee.BOS.Core.Metadata.BusinessInfo info, DynamicObject[] objs, Kingdee.BOS.Orm.OperateOption option, string operationNumber)
+            {
+                var result = new Kingdee.BOS.Core.DynamicForm.OperationResult();
+                foreach (var obj in objs)
+                {
+                    Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Save(ctx, info, obj, option);
+                    result.OperateResult.Add(new Kingdee.BOS.Core.DynamicForm.OperateResult { PKValue = obj["Id"], SuccessStatus = true, Message = "保存成功" });
+                }
+                return result;
+            }
+        }
+
         public static T GetService<T>() where T : class
         {
             if (typeof(T) == typeof(IDBService)) return (T)(object)new DBService();
+            if (typeof(T) == typeof(ISaveService)) return (T)(object)new SaveService();
             throw new NotSupportedException(typeof(T).Name);
         }
     }

@@ -55,6 +55,22 @@ namespace Kingdee.BOS.Core.Engine
         private readonly List<Tuple<MessageBoxOptions, Action<MessageBoxResult>>> messages = new List<Tuple<MessageBoxOptions, Action<MessageBoxResult>>>();
         private readonly List<Tuple<DynamicFormShowParameter, Action<FormResult>>> forms = new List<Tuple<DynamicFormShowParameter, Action<FormResult>>>();
 
+        /// <summary>Waits until the work the plug-ins queued in the background is done, as the user waits before refreshing.</summary>
+        public static void WaitBackground()
+        {
+            var until = DateTime.Now.AddMinutes(1);
+            System.Threading.ThreadPool.GetMaxThreads(out int max, out _);
+            while (DateTime.Now < until)
+            {
+                System.Threading.Thread.Sleep(50);
+                System.Threading.ThreadPool.GetAvailableThreads(out int available, out _);
+                if (available == max) return;
+            }
+        }
+
+        /// <summary>A client of the given context, as the server opens a bill view for it.</summary>
+        public ClientSession(Context ctx) { Context = ctx; }
+
         public ClientSession()
         {
             Context = new Context();
@@ -197,7 +213,7 @@ namespace Kingdee.BOS.Core.Engine
     }
 
     /// <summary>A bill or dynamic form view with its plug-ins.</summary>
-    public class FormView : IBillView, IStyleManager, Kingdee.BOS.Core.DependencyRules.IRuleContainer
+    public class FormView : IBillView, IDynamicFormViewService, IStyleManager, Kingdee.BOS.Core.DependencyRules.IRuleContainer
     {
         private readonly Dictionary<string, Control> controls = new Dictionary<string, Control>(StringComparer.OrdinalIgnoreCase);
         private readonly List<Tuple<string, Kingdee.BOS.Core.DependencyRules.RaiseEventType, Action<DynamicObject, object>, string[]>> rules = new List<Tuple<string, Kingdee.BOS.Core.DependencyRules.RaiseEventType, Action<DynamicObject, object>, string[]>>();
@@ -545,6 +561,7 @@ namespace Kingdee.BOS.Core.Engine
             return true;
         }
         public void InvokeFieldUpdateService(string key, int row) { }
+        public void SetItemValueByID(string key, object id, int row) { Model.SetItemValueByID(key, id, row); }
 
         public void DoubleClickRow(string entityKey, int row)
         {
@@ -644,12 +661,31 @@ namespace Kingdee.BOS.Core.Engine
         {
             var entryKey = key.Contains(":") ? key.Substring(key.IndexOf(':') + 1) : null;
             key = entryKey == null ? key : key.Substring(0, key.IndexOf(':'));
-            if (obj != null) obj[info.Entrys[0].EntryPkFieldName] = obj["Id"];
-            // a list's columns are also named by field key (a base-data field's id: KEY_Id)
-            foreach (var f in obj == null ? new Field[0] : info.Entrys[0].Fields.Where(f => !f.Key.Equals(f.PropertyName, StringComparison.OrdinalIgnoreCase)))
+            if (obj != null)
             {
-                obj[f.Key] = obj[f.PropertyName];
-                if (f is BaseDataField) obj[f.Key + "_Id"] = obj[f.PropertyName + "_Id"];
+                // a list's columns are also named by field key (a base-data field's id: KEY_Id, its object: KEY_Ref)
+                var type = new DynamicObjectType { Name = obj.DynamicObjectType.Name };
+                var columns = new DynamicObject(type);
+                foreach (var p in obj.DynamicObjectType.Properties)
+                {
+                    type.Properties.Add(p);
+                    columns[p.Name] = obj[p.Name];
+                }
+                columns["Id"] = obj["Id"];
+                void Column(string name, object value)
+                {
+                    if (!type.Properties.Contains(name)) type.Properties.Add(new DynamicProperty { Name = name, PropertyType = typeof(object) });
+                    columns[name] = value;
+                }
+                Column(info.Entrys[0].EntryPkFieldName, obj["Id"]);
+                foreach (var f in info.Entrys[0].Fields)
+                {
+                    Column(f.Key, obj[f.PropertyName]);
+                    if (!(f is BaseDataField || f is RelatedFlexGroupField)) continue;
+                    Column(f.Key + "_Id", obj[f.PropertyName + "_Id"]);
+                    Column(f.Key + "_Ref", obj[f.PropertyName]);
+                }
+                obj = columns;
             }
             return new ListSelectedRow
             {
@@ -682,7 +718,7 @@ namespace Kingdee.BOS.Core.Engine
             foreach (var f in entry == null ? new Field[0] : BusinessInfo.Entrys[0].Fields.Concat(entry.Fields))
             {
                 rowType.Properties.Add(new DynamicProperty { Name = f.Key, PropertyType = typeof(object) });
-                if (f is BaseDataField) rowType.Properties.Add(new DynamicProperty { Name = f.Key + "_Id", PropertyType = typeof(object) });
+                if (f is BaseDataField || f is RelatedFlexGroupField) rowType.Properties.Add(new DynamicProperty { Name = f.Key + "_Id", PropertyType = typeof(object) });
             }
             for (int i = 0; i < Data.Count; i++)
             {
@@ -834,7 +870,7 @@ namespace Kingdee.BOS.Core.Engine
         {
             if (DataObject == null) return null;
             if (field.Entity is HeadEntity) return DataObject;
-            var rows = (DynamicObjectCollection)DataObject[field.Entity.EntryName];
+            var rows = Rows(field.Entity);
             row = row < 0 ? 0 : row;
             return row < rows.Count ? rows[row] : null;
         }
@@ -857,7 +893,7 @@ namespace Kingdee.BOS.Core.Engine
             var field = FieldOf(key);
             var target = Target(field, row);
             if (target == null) return;
-            var idName = field is LotField lot ? lot.TextPropertyName : field is BaseDataField ? field.PropertyName + "_Id" : field.PropertyName;
+            var idName = field is LotField lot ? lot.TextPropertyName : field is BaseDataField || field is RelatedFlexGroupField ? field.PropertyName + "_Id" : field.PropertyName;
             if (!initializing)
             {
                 var before = new BeforeUpdateValueEventArgs { Key = field.Key, Value = value, Row = row };
@@ -899,7 +935,25 @@ namespace Kingdee.BOS.Core.Engine
         private DynamicObjectCollection Rows(string entityKey)
         {
             var entity = BusinessInfo.GetEntity(entityKey) ?? throw new ArgumentException("no entity " + entityKey);
-            return (DynamicObjectCollection)DataObject[entity.EntryName];
+            return Rows(entity);
+        }
+
+        /// <summary>An entry's rows; a sub-entry's are those of its parent's current row.</summary>
+        private DynamicObjectCollection Rows(Entity entity)
+        {
+            if (!(entity is SubEntryEntity sub)) return (DynamicObjectCollection)DataObject[entity.EntryName];
+            var parents = Rows(sub.ParentEntity);
+            var current = GetEntryCurrentRowIndex(sub.ParentEntity.Key);
+            return current < parents.Count ? (DynamicObjectCollection)parents[current][entity.EntryName] : new DynamicObjectCollection();
+        }
+
+        public void SetEntryCurrentRowIndex(string entityKey, int row) { Focus(BusinessInfo.GetEntity(entityKey), row); }
+
+        public void CreateNewEntryRow(DynamicObject parentRow, Entity entity, int index)
+        {
+            var parents = Rows(((SubEntryEntity)entity).ParentEntity);
+            SetEntryCurrentRowIndex(((SubEntryEntity)entity).ParentEntity.Key, parents.IndexOf(parentRow));
+            CreateNewEntryRow(entity, index);
         }
 
         public int GetEntryRowCount(string entityKey) { return Rows(entityKey).Count; }

@@ -105,6 +105,8 @@ namespace Kingdee.BOS.Core.DynamicForm
         bool IsSuccess { get; set; }
         /// <summary>The platform shows the rows of OperateResult after the operation.</summary>
         bool IsShowMessage { get; set; }
+        /// <summary>Adds the validation errors to OperateResult (the stand-in's operations report theirs there already).</summary>
+        void MergeValidateErrors();
     }
 
     public class OperationResult : IOperationResult
@@ -112,6 +114,13 @@ namespace Kingdee.BOS.Core.DynamicForm
         public List<OperateResult> OperateResult { get; } = new List<OperateResult>();
         public bool IsSuccess { get; set; } = true;
         public bool IsShowMessage { get; set; }
+        public void MergeValidateErrors() { }
+    }
+
+    /// <summary>A view's value service: sets a field by id as the client does.</summary>
+    public interface IDynamicFormViewService
+    {
+        void SetItemValueByID(string key, object id, int row);
     }
 
     public interface IDynamicFormModel
@@ -152,6 +161,9 @@ namespace Kingdee.BOS.Core.DynamicForm
         void BatchCreateNewEntryRow(string entityKey, int count);
         /// <summary>The row of the entry that has the focus.</summary>
         int GetEntryCurrentRowIndex(string entityKey);
+        void SetEntryCurrentRowIndex(string entityKey, int row);
+        /// <summary>Adds a row at the index to a sub-entry of the parent row.</summary>
+        void CreateNewEntryRow(DynamicObject parentRow, Entity entity, int row);
         /// <summary>Removes the entry rows that hold no value.</summary>
         void ClearNoDataRow();
         void DeleteEntryData(string entityKey);
@@ -348,6 +360,8 @@ namespace Kingdee.BOS.Core.CommonFilter
     {
         public string Filter { get; set; }
         public string OrderBy { get; set; }
+        /// <summary>The columns the list shows.</summary>
+        public List<string> SelectFields { get; set; }
     }
 
     public class FilterField
@@ -437,5 +451,28 @@ namespace Kingdee.BOS.Core.DependencyRules
     public interface IRuleContainer
     {
         void AddPluginRule(string entityKey, RaiseEventType raiseEventType, Action<DynamicObject, object> action, params string[] fieldKeys);
+    }
+}
+
+namespace Kingdee.BOS.Core.Report
+{
+    /// <summary>What a report is opened with.</summary>
+    public class SysReportShowParameter : Kingdee.BOS.Core.DynamicForm.DynamicFormShowParameter
+    {
+        public bool IsShowFilter { get; set; } = true;
+    }
+}
+
+namespace Kingdee.BOS.Core.Interaction
+{
+    public class InteractionContext
+    {
+        public string SimpleMessage { get; set; }
+    }
+
+    /// <summary>An operation result that waits for the user's answer.</summary>
+    public interface IInteractionResult
+    {
+        InteractionContext InteractionContext { get; }
     }
 }

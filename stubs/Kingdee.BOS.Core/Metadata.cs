@@ -184,7 +184,9 @@ namespace Kingdee.BOS.Core.Metadata
             {
                 bool isHead = info.Entrys.Count == 0;
                 var key = (string)e["key"];
-                Entity entity = isHead ? (Entity)new HeadEntity() : new EntryEntity();
+                // a sub-entry ("parent": the entry key) keeps its rows in each row of its parent entry
+                var parent = (string)e["parent"] == null ? null : info.GetEntity((string)e["parent"]);
+                Entity entity = isHead ? (Entity)new HeadEntity() : parent != null ? new SubEntryEntity { ParentEntity = parent } : new EntryEntity();
                 entity.Key = key;
                 entity.Name = new LocaleValue((string)e["name"] ?? key, 2052);
                 entity.EntryName = (string)e["prop"] ?? key;
@@ -199,13 +201,14 @@ namespace Kingdee.BOS.Core.Metadata
                     entity.SeqFieldKey = "FSeq";
                     entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = "Seq", PropertyType = typeof(int) });
                     entity.DynamicProperty = new DynamicProperty { Name = entity.EntryName, PropertyType = typeof(DynamicObjectCollection), ItemType = entity.DynamicObjectType };
-                    headType.Properties.Add(entity.DynamicProperty);
+                    (parent?.DynamicObjectType ?? headType).Properties.Add(entity.DynamicProperty);
                 }
                 foreach (JObject f in e["fields"] ?? new JArray())
                 {
                     var type = (string)f["type"] ?? "text";
                     Field field = Field.Create(type);
                     if (field is BaseDataField bf) bf.LookUpObject = new LookUpObject { FormId = (string)f["lookup"] };
+                    if (field is RelatedFlexGroupField flex) flex.BDFlexType.FormId = (string)f["lookup"];
                     field.Key = (string)f["key"];
                     field.Name = new LocaleValue((string)f["name"] ?? field.Key, 2052);
                     field.PropertyName = (string)f["prop"] ?? ((bool?)e["keyProps"] == true ? field.Key : field.Key.Substring(1));
@@ -215,7 +218,7 @@ namespace Kingdee.BOS.Core.Metadata
                     field.Entity = entity;
                     field.DynamicProperty = new DynamicProperty { Name = field.PropertyName, PropertyType = typeof(object) };
                     entity.DynamicObjectType.Properties.Add(field.DynamicProperty);
-                    if (field is BaseDataField) entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = field.PropertyName + "_Id", PropertyType = typeof(object) });
+                    if (field is BaseDataField || field is RelatedFlexGroupField) entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = field.PropertyName + "_Id", PropertyType = typeof(object) });
                     if (field is LotField lot)
                     {
                         lot.LookUpObject.FormId = lot.LookUpObject.FormId ?? "BD_BatchMainFile";
@@ -292,6 +295,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
                 case "combo": return new ComboField();
                 case "multilang": return new MultiLangTextField();
                 case "lot": return new LotField();
+                case "flex": return new RelatedFlexGroupField();
                 default: return new Field();
             }
         }
@@ -311,7 +315,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         public Field ControlField { get; set; }
         public object GetFieldValue(DynamicObject obj) { return obj[PropertyName]; }
         public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty DynamicProperty { get; set; }
-        /// <summary>text, billno, multilang, int, decimal, qty, date, check, combo, base or org.</summary>
+        /// <summary>text, billno, multilang, int, decimal, qty, date, check, combo, base, org, lot or flex.</summary>
         public string FieldType { get; set; }
         /// <summary>The metadata's default value of a new object.</summary>
         public object Default { get; set; }
@@ -319,7 +323,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         /// <summary>Converts a value to this field's type (base-data fields keep ids as long).</summary>
         public object Convert(object value)
         {
-            if (value == null || value is DBNull) return this is BaseDataField || FieldType == "date" ? null : DefaultValue;
+            if (value == null || value is DBNull) return this is BaseDataField || this is RelatedFlexGroupField || FieldType == "date" ? null : DefaultValue;
             if (value is Newtonsoft.Json.Linq.JValue jv) value = jv.Value;
             switch (FieldType)
             {
@@ -327,7 +331,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
                 case "decimal": case "qty": return System.Convert.ToDecimal(value);
                 case "date": return System.Convert.ToDateTime(value);
                 case "check": return value is string s ? s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) : System.Convert.ToBoolean(value);
-                case "base": case "org": return value is DynamicObject || (value is string t && !long.TryParse(t, out _)) ? value : (object)System.Convert.ToInt64(value);
+                case "base": case "org": case "flex": return value is DynamicObject || (value is string t && !long.TryParse(t, out _)) ? value : (object)System.Convert.ToInt64(value);
                 default: return System.Convert.ToString(value);
             }
         }
@@ -378,7 +382,7 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     public class QtyField : DecimalField { }
     public class LotField : BaseDataField
     {
-        public enum Enum_InputModel { Input = 0, LookUp = 1, Text = Input, EOM_Text = Input, OnlyText = 2 }
+        public enum Enum_InputModel { Input = 0, LookUp = 1, Text = Input, EOM_Text = Input, OnlyText = 2, NO = 3 }
         public Enum_InputModel InputModel { get; set; } = Enum_InputModel.LookUp;
         /// <summary>The property that holds the typed lot number.</summary>
         public string TextPropertyName { get { return PropertyName + "_Text"; } }
@@ -422,6 +426,8 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         /// <summary>The form of the flex values.</summary>
         public BusinessInfo RelateFlexBusinessInfo { get { return MetadataStore.Load(BDFlexType.FormId ?? "BD_FLEXVALUESDETAIL").BusinessInfo; } }
         public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicObjectType RefFormDynamicObjectType { get { return RelateFlexBusinessInfo.Entrys[0].DynamicObjectType; } }
+        /// <summary>The property that holds the id of the flex value.</summary>
+        public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty RefIDDynamicProperty { get { return new Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty { Name = PropertyName + "_Id" }; } }
 
         /// <summary>Adds the value of one flex field of the data to the array.</summary>
         public void GetBindSinleValue(string key, DynamicObject data, Kingdee.BOS.JSON.JSONArray values, int row, bool withName)
@@ -440,7 +446,7 @@ namespace Kingdee.BOS.Core.Enums
 {
     public static class BOSEnums
     {
-        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3, SelBill = 4, NoShowAnyToolBar = 5, BD = 6, LOOKUPREFDATA_LISTWINFORM = 7, PageDefaultStyle = 8, NoPagerList = 9, List = 10 }
+        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3, SelBill = 4, NoShowAnyToolBar = 5, BD = 6, LOOKUPREFDATA_LISTWINFORM = 7, PageDefaultStyle = 8, NoPagerList = 9, List = 10, DetailList = 11, ListF7Bill = 12 }
     }
 }
 

@@ -1,7 +1,6 @@
 // Stand-in of the K3 Cloud platform: namespaces that the plug-in files name only in a using.
 // A namespace exists in an assembly only through a type, so each holds an internal marker type.
 namespace Kingdee.BOS.App.Core { internal static class NamespaceMarker { } }
-namespace Kingdee.BOS.Core.Interaction { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Metadata.ControlElement { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Validation { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.BusinessFlow { internal static class NamespaceMarker { } }
@@ -12,7 +11,6 @@ namespace Kingdee.BOS.KDThread { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.BusinessFlow.PlugIn.Args { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Metadata.ConvertElement { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.MulBaseData { internal static class NamespaceMarker { } }
-namespace Kingdee.BOS.Core.Report { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Contracts.Report { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Web.Handlers { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Web.Import { internal static class NamespaceMarker { } }

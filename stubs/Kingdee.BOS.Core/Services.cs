@@ -17,11 +17,14 @@ namespace Kingdee.BOS.Orm
     public static class OperateOptionUtils
     {
         public static void SetCacheMetadata(Kingdee.BOS.Orm.OperateOption option, bool value) { }
+        public static void SetIgnoreWarning(Kingdee.BOS.Orm.OperateOption option, bool value) { }
     }
 
     public class OperateOption
     {
         public static OperateOption Create() { return new OperateOption(); }
+        public void SetIgnoreInteractionFlag(bool value) { }
+        public void AddInteractionFlag(string flag) { }
     }
 
     public static class OrmUtils

@@ -1872,5 +1872,36 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			}
 			this.View.ShowMessage(ResManager.LoadKDString("无可更新数据！", "bda4d0197f1f482a", "APP_ISVPAAC2016062210550"));
 		}
+
+		/// <summary>
+		/// 按盘点条码更新盘点作业表分录：每组条码（物料、辅助属性、仓库、仓位、批号、日期相同）对应匹配到的分录行，
+		/// 未匹配的新增一行并按条码信息赋值；实盘数量为该组条码数量之和，启用序列号的物料更新序列号分录
+		/// </summary>
+		private void UpdateStockCountEntry(Context context, object bv, FormMetadata stockCountFormMeta, string[] tableName, string stkCountId)
+		{
+			var billView = bv as IBillView;
+			var entity = stockCountFormMeta.BusinessInfo.GetEntryEntity("FBillEntry");
+			var entryDatas = billView.Model.GetEntityDataObject(entity);
+			var groups = DBUtils.ExecuteDynamicObject(context, string.Format("SELECT FGROUPID, FMATCHENTRYID, FISSNMANAGE FROM {0} ORDER BY FGROUPID", tableName[2]));
+			var barcodeDatas = DBUtils.ExecuteDynamicObject(context, string.Format("SELECT * FROM {0} ORDER BY FENTRYID", tableName[1])).ToList();
+			foreach (var group in groups)
+			{
+				var groupDatas = barcodeDatas.Where(p => Convert.ToString(p["FGROUPID"]) == Convert.ToString(group["FGROUPID"])).ToList();
+				string matchEntryId = Convert.ToString(group["FMATCHENTRYID"]).Trim();
+				int rowIndex = entryDatas.ToList().FindIndex(p => Convert.ToString(p["Id"]) == matchEntryId);
+				if (rowIndex < 0)
+				{
+					billView.Model.CreateNewEntryRow(entity.Key);
+					rowIndex = billView.Model.GetEntryRowCount(entity.Key) - 1;
+					this.SetNewEntryRowInfo(bv, entryDatas[rowIndex], rowIndex, groupDatas);
+				}
+				billView.Model.SetValue("FCountQty", groupDatas.Sum(p => Convert.ToDecimal(p["FQTY"])), rowIndex);
+				billView.InvokeFieldUpdateService("FCountQty", rowIndex);
+				if (Convert.ToString(group["FISSNMANAGE"]).Trim() == "1")
+				{
+					this.SetSerialNo(context, bv, entity, entryDatas[rowIndex], rowIndex, groupDatas);
+				}
+			}
+		}
 	}
 }
