@@ -121,6 +121,8 @@ namespace Kingdee.BOS.App.Data
                 parts[i] = Regex.Replace(parts[i], @"\bISNULL\s*\(", "COALESCE(", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bTHEN\s+UPDATE\s+SET\s+\w+\.", "THEN UPDATE SET ", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\bTABLE\s*\(\s*(fn_StrSplit\s*\(@\w+\s*,)", "ROWS FROM($1", RegexOptions.IgnoreCase);
+                // SQL Server runs statements one after another without a separating semicolon
+                parts[i] = Regex.Replace(parts[i], @"(?<=[^;\s])(\s*\n\s*)(?=INSERT\s+INTO\b)", ";$1", RegexOptions.IgnoreCase);
             }
             sql = string.Join("", parts);
             var top = Regex.Match(sql, @"\bSELECT\s+TOP\s+\(?(\d+)\)?\s+", RegexOptions.IgnoreCase);
