@@ -75,6 +75,14 @@ namespace K3Host
                 case "org": client.SetOrg(long.Parse(a[1])); break;
                 case "subsystem": client.SubSystemId = a.Count > 1 ? a[1] : null; break;
                 case "user": client.Context.UserId = long.Parse(a[1]); break;
+                case "schedule":
+                    {
+                        // schedule CLASS: the platform's scheduler runs the schedule plug-in in the client's context
+                        var type = typeof(Kingdee.K3.BD.BarCode.Business.PlugIn.BarcodeInventoryDataEdit).Assembly.GetTypes().First(t => t.Name == a[1] && typeof(Kingdee.BOS.Contracts.IScheduleService).IsAssignableFrom(t));
+                        ((Kingdee.BOS.Contracts.IScheduleService)Activator.CreateInstance(type)).Run(client.Context, new Kingdee.BOS.Core.Schedule { Id = a[1] });
+                        Console.WriteLine("  ran schedule " + a[1]);
+                        break;
+                    }
                 case "open":
                     {
                         var pk = a.Skip(2).FirstOrDefault(x => !x.Contains("="));

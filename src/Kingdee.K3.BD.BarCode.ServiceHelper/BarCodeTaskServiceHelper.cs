@@ -40,5 +40,16 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 view.Model.SetValue("FIsLotFIFO", first == lot, row);
             }
         }
+    
+
+        /// <summary>
+        /// 由全部未生成的任务备货清单（FStockUpType 为 Task，非异常条码）生成单据
+        /// </summary>
+        public static string StockUpListCreateBill(Context ctx)
+        {
+            DynamicObject[] stockUps = BusinessDataServiceHelper.Load(ctx, BarCodeStockUpServiceHelper.StockUpFormId, null,
+                OQLFilter.CreateHeadEntityFilter("FSTOCKUPTYPE='Task' AND FCREATESTATUS<>'1' AND FISERRORBARCODE<>'1'"));
+            return BarCodeStockUpServiceHelper.CreateBillByGeneralStockUp(ctx, stockUps);
+        }
     }
 }

@@ -22,6 +22,7 @@ namespace Kingdee.BOS
     public class OrganizationInfo
     {
         public long ID { get; set; }
+        public string Name { get; set; }
     }
 
     /// <summary>The current organisation and the user's language.</summary>
@@ -31,6 +32,9 @@ namespace Kingdee.BOS
         public CultureInfo UserLocale { get; set; } = new CultureInfo(2052);
         public CultureInfo DefaultLocale { get; set; } = new CultureInfo(2052);
         public long UserId { get; set; } = 1;
+        public string UserName { get; set; }
+        /// <summary>The data centre (database) of the session.</summary>
+        public string DBId { get; set; } = "K3";
         /// <summary>The client's address.</summary>
         public string IpAddress { get; set; } = "127.0.0.1";
         /// <summary>The SQL the platform speaks (the stand-in database takes the T-SQL forms the plug-ins write).</summary>
@@ -93,6 +97,7 @@ namespace Kingdee.BOS.Util
     public static class KDObjectConverter
     {
         public static string SerializeObject(object obj) { return Newtonsoft.Json.JsonConvert.SerializeObject(obj); }
+        public static T DeserializeObject<T>(string json) { return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json); }
     }
 
     public static class StringUtils
@@ -154,6 +159,13 @@ namespace Kingdee.BOS.JSON
 
     public class JSONArray : List<object>
     {
+        public JSONArray() { }
+        /// <summary>The array of a JSON text; its objects are JSONObjects.</summary>
+        public JSONArray(string json)
+        {
+            foreach (var item in Newtonsoft.Json.Linq.JArray.Parse(json)) Add(item is Newtonsoft.Json.Linq.JObject o ? o.ToObject<JSONObject>() : (object)item.ToString());
+        }
+
         public override string ToString() { return JsonConvert.SerializeObject(this); }
     }
 }

@@ -479,24 +479,30 @@ namespace Kingdee.BOS.ServiceHelper
 
     public static class BusinessDataServiceHelper
     {
-        /// <summary>All objects of the form (selector and filter are not used by the callers here).</summary>
+        /// <summary>The objects of the form that the filter (OQLFilter, on its head's columns) leaves; the selector is not used.</summary>
         public static DynamicObject[] Load(Context ctx, BusinessInfo businessInfo, object selector = null, object filter = null)
         {
-            return DataStore.Load(businessInfo).ToArray();
+            return DataStore.Load(businessInfo, (filter as OQLFilter)?.Filter).ToArray();
         }
 
         /// <summary>The objects of a form that the filter on its columns leaves: on the head's, else on an entry's (an object with such a row).</summary>
         public static DynamicObject[] Load(Context ctx, string formId, List<SelectorItemInfo> selector, OQLFilter filter)
         {
+            return LoadWhere(ctx, formId, filter?.Filter);
+        }
+
+        /// <summary>The objects of a form that the condition on its columns leaves: on the head's, else on an entry's (an object with such a row).</summary>
+        internal static DynamicObject[] LoadWhere(Context ctx, string formId, string filter, params SqlParam[] ps)
+        {
             var info = MetaDataServiceHelper.GetFormMetaData(ctx, formId).BusinessInfo;
             try
             {
-                return DataStore.Load(info, filter?.Filter).ToArray();
+                return DataStore.Load(info, filter, ps).ToArray();
             }
             catch (PostgresException ex) when (ex.SqlState == "42703" && info.Entrys.Count > 1)
             {
                 var head = info.Entrys[0];
-                return DataStore.Load(info, string.Join(" OR ", info.Entrys.Skip(1).Where(e => e.TableName != null).Select(e => string.Format("EXISTS (SELECT 1 FROM {0} E WHERE E.{1}=t0.{1} AND ({2}))", e.TableName, head.EntryPkFieldName, filter.Filter)))).ToArray();
+                return DataStore.Load(info, string.Join(" OR ", info.Entrys.Skip(1).Where(e => e.TableName != null).Select(e => string.Format("EXISTS (SELECT 1 FROM {0} E WHERE E.{1}=t0.{1} AND ({2}))", e.TableName, head.EntryPkFieldName, filter))), ps).ToArray();
             }
         }
 
@@ -570,11 +576,11 @@ namespace Kingdee.BOS.ServiceHelper
         }
 
         /// <summary>The chosen fields of the form's objects that the filter leaves.</summary>
-        public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, Kingdee.BOS.Core.SqlBuilder.QueryBuilderParemeter arg)
+        public static DynamicObjectCollection GetDynamicObjectCollection(Context ctx, Kingdee.BOS.Core.SqlBuilder.QueryBuilderParemeter arg, List<SqlParam> paramList = null)
         {
             var result = new DynamicObjectCollection();
             var type = new DynamicObjectType();
-            foreach (var obj in BusinessDataServiceHelper.Load(ctx, arg.FormId, arg.SelectItems, OQLFilter.CreateHeadEntityFilter(arg.FilterClauseWihtKey)))
+            foreach (var obj in BusinessDataServiceHelper.LoadWhere(ctx, arg.FormId, arg.FilterClauseWihtKey, (paramList ?? new List<SqlParam>()).ToArray()))
             {
                 var row = new DynamicObject(type);
                 foreach (var item in arg.SelectItems) row[item.Key] = obj[item.Key.Substring(1)];
@@ -699,6 +705,15 @@ namespace Kingdee.BOS.ServiceHelper
     }
 }
 
+namespace Kingdee.BOS.Core
+{
+    /// <summary>A schedule of the platform's scheduler.</summary>
+    public class Schedule
+    {
+        public string Id { get; set; }
+    }
+}
+
 namespace Kingdee.BOS.Contracts
 {
     public interface IDBService
@@ -708,6 +723,12 @@ namespace Kingdee.BOS.Contracts
         /// <summary>Gives the objects without a key a new one.</summary>
         void AutoSetPrimaryKey(Context ctx, DynamicObject[] objects, DynamicObjectType type);
         string[] CreateTemporaryTableName(Context ctx, int count);
+    }
+
+    /// <summary>A schedule's plug-in: the platform's scheduler calls Run.</summary>
+    public interface IScheduleService
+    {
+        void Run(Context ctx, Kingdee.BOS.Core.Schedule schedule);
     }
 
     /// <summary>The Save operation run on the server.</summary>

@@ -73,6 +73,7 @@ namespace Kingdee.BOS.Core.Engine
 
         public ClientSession()
         {
+            Kingdee.BOS.Util.PathUtils.EnterSite();
             Context = new Context();
             var org = Database.Query("SELECT FORGID FROM T_ORG_ORGANIZATIONS ORDER BY FORGID LIMIT 1");
             if (org.Rows.Count > 0) SetOrg(Convert.ToInt64(org.Rows[0][0]));

@@ -85,7 +85,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         public object ReturnData { get; set; }
     }
 
-    public enum MessageType { Normal, Info }
+    public enum MessageType { Normal, Info, Warning }
 
     /// <summary>One row of an operation's result.</summary>
     public class OperateResult
@@ -99,9 +99,11 @@ namespace Kingdee.BOS.Core.DynamicForm
         public MessageType MessageType { get; set; }
     }
 
+    public class OperateResultCollection : List<OperateResult> { }
+
     public interface IOperationResult
     {
-        List<OperateResult> OperateResult { get; }
+        OperateResultCollection OperateResult { get; }
         bool IsSuccess { get; set; }
         /// <summary>The platform shows the rows of OperateResult after the operation.</summary>
         bool IsShowMessage { get; set; }
@@ -111,7 +113,7 @@ namespace Kingdee.BOS.Core.DynamicForm
 
     public class OperationResult : IOperationResult
     {
-        public List<OperateResult> OperateResult { get; } = new List<OperateResult>();
+        public OperateResultCollection OperateResult { get; } = new OperateResultCollection();
         public bool IsSuccess { get; set; } = true;
         public bool IsShowMessage { get; set; }
         public void MergeValidateErrors() { }
@@ -255,6 +257,7 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
         public override string ToString() { return Operation; }
         /// <summary>The operation code (Save, Delete, ArchiveList, ...).</summary>
         public string Operation { get; private set; }
+        public string Id { get { return Operation; } }
         FormOperation Kingdee.BOS.Core.DynamicForm.Operation.IOperation.FormOperation { get { return this; } }
     }
 }
