@@ -180,6 +180,16 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
+        /// 弹性域的字段：1 辅助属性（T_BD_FLEXAUXPROPERTY，未禁用的），键为其在弹性域值表上的字段标识（FF + 内码），值为名称
+        /// </summary>
+        public static Dictionary<string, string> GetFlexValues(Context ctx, int flexType)
+        {
+            if (flexType != 1) return new Dictionary<string, string>();
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT FID, COALESCE(FNAME, FNUMBER) FNAME FROM T_BD_FLEXAUXPROPERTY WHERE FDOCUMENTSTATUS='C' AND FFORBIDDERID=0 ORDER BY FID")
+                .ToDictionary(row => "FF" + row["FID"], row => Convert.ToString(row["FNAME"]));
+        }
+
+        /// <summary>
         /// 文本的 MD5（UTF-8，32 位小写十六进制）
         /// </summary>
         public static string GetMD5(Context ctx, string text)

@@ -47,6 +47,17 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
+        /// 生产入库单的领料单（同一生产订单的生产领料单）单号 FBILLNO；没有时为 null
+        /// </summary>
+        public static DynamicObjectCollection GetPrdPickMtrlBillNo(Context ctx, string prdInstockFid)
+        {
+            DynamicObjectCollection bills = DBUtils.ExecuteDynamicObject(ctx, @"SELECT DISTINCT P.FBILLNO FROM T_PRD_PICKMTRL P INNER JOIN T_PRD_PICKMTRLDATA D ON D.FID=P.FID
+                WHERE D.FMOBILLNO IN (SELECT FMOBILLNO FROM T_PRD_INSTOCKENTRY WHERE FID=@id) ORDER BY P.FBILLNO", null, null, CommandType.Text,
+                new SqlParam("@id", KDDbType.Int64, Convert.ToInt64(string.IsNullOrWhiteSpace(prdInstockFid) ? "0" : prdInstockFid)));
+            return bills.Count == 0 ? null : bills;
+        }
+
+        /// <summary>
         /// 条码所在的包装条码：条码 → 包装条码（不在包装中的条码不在结果中）
         /// </summary>
         public static Dictionary<string, string> GetPackingBarcode(Context ctx, List<string> barcodes)

@@ -78,7 +78,7 @@ namespace Kingdee.BOS
 
 namespace Kingdee.BOS.Resource
 {
-    public enum SubSystemType { FIN, BASE, SCM, BD, SCMC, MFG }
+    public enum SubSystemType { FIN, BASE, SCM, BD, SCMC, MFG, BOS, REPORTMGR }
 
     public static class ResManager
     {

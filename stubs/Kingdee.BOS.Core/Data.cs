@@ -46,6 +46,16 @@ namespace Kingdee.BOS.App.Data
             return set;
         }
 
+        /// <summary>A session's temporary table of the columns "(...)"; its name.</summary>
+        public static string CreateSessionTemplateTable(Context ctx, string name, string columns)
+        {
+            var table = name + "_" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+            Execute(ctx, "CREATE TABLE " + table + " " + columns);
+            return table;
+        }
+
+        public static void DropSessionTemplateTable(Context ctx, string name) { Execute(ctx, "DROP TABLE IF EXISTS " + name); }
+
         /// <summary>Runs the statements one by one.</summary>
         public static void ExecuteBatch(Context ctx, List<string> sqls, int batchSize)
         {
@@ -580,7 +590,7 @@ namespace Kingdee.BOS.ServiceHelper
         {
             var result = new DynamicObjectCollection();
             var type = new DynamicObjectType();
-            foreach (var obj in BusinessDataServiceHelper.LoadWhere(ctx, arg.FormId, arg.FilterClauseWihtKey, (paramList ?? new List<SqlParam>()).ToArray()))
+            foreach (var obj in BusinessDataServiceHelper.LoadWhere(ctx, arg.FormId, arg.FilterClauseWihtKey, (paramList ?? arg.SqlParams).ToArray()))
             {
                 var row = new DynamicObject(type);
                 foreach (var item in arg.SelectItems) row[item.Key] = obj[item.Key.Substring(1)];
@@ -725,6 +735,38 @@ namespace Kingdee.BOS.Contracts
         string[] CreateTemporaryTableName(Context ctx, int count);
     }
 
+    /// <summary>Loads an object of a form by its key.</summary>
+    public interface IViewService
+    {
+        DynamicObject LoadSingle(Context ctx, object pk, DynamicObjectType type);
+    }
+
+    public interface IMetaDataService
+    {
+        object Load(Context ctx, string formId, bool loadReference = true);
+    }
+
+    /// <summary>The platform's services by interface, for a context.</summary>
+    public static class ServiceFactory
+    {
+        private class ViewService : IViewService
+        {
+            public DynamicObject LoadSingle(Context ctx, object pk, DynamicObjectType type) { return Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(ctx, pk, type); }
+        }
+
+        private class MetaDataService : IMetaDataService
+        {
+            public object Load(Context ctx, string formId, bool loadReference = true) { return Kingdee.BOS.Core.Metadata.MetadataStore.Load(formId); }
+        }
+
+        public static T GetService<T>(Context ctx) where T : class
+        {
+            if (typeof(T) == typeof(IViewService)) return (T)(object)new ViewService();
+            if (typeof(T) == typeof(IMetaDataService)) return (T)(object)new MetaDataService();
+            throw new NotSupportedException(typeof(T).Name);
+        }
+    }
+
     /// <summary>A schedule's plug-in: the platform's scheduler calls Run.</summary>
     public interface IScheduleService
     {
@@ -784,8 +826,11 @@ namespace Kingdee.BOS.Core.SqlBuilder
     public class QueryBuilderParemeter
     {
         public string FormId { get; set; }
-        public List<SelectorItemInfo> SelectItems { get; set; }
+        public List<SelectorItemInfo> SelectItems { get; set; } = new List<SelectorItemInfo>();
         public string FilterClauseWihtKey { get; set; }
+        public Kingdee.BOS.Core.Metadata.BusinessInfo BusinessInfo { get; set; }
+        /// <summary>The parameters of the filter.</summary>
+        public List<SqlParam> SqlParams { get; } = new List<SqlParam>();
         public int StartRow { get; set; }
         /// <summary>The most rows to read; 0 for all.</summary>
         public int Limit { get; set; }

@@ -121,6 +121,35 @@ namespace Kingdee.BOS.Core.Engine
             return view;
         }
 
+        /// <summary>Opens a report: its filter form, else the report at once.</summary>
+        public FormView OpenReport(string formId, IDictionary<string, object> customParams = null)
+        {
+            var filter = Metadata(formId).BusinessInfo.GetForm().Filter;
+            if (filter == null) return RunReport(formId, null, customParams);
+            var view = Open(filter, null, customParams);
+            view.ReportFormId = formId;
+            return view;
+        }
+
+        /// <summary>Runs a report with the filter form's values and the opener's parameters (and filter).</summary>
+        internal ReportView RunReport(string formId, DynamicObject customFilter, IDictionary<string, object> customParams, object openerFilter = null)
+        {
+            var meta = Metadata(formId);
+            var view = new ReportView(this, meta, Parameter(formId, null, customParams));
+            var p = new Kingdee.BOS.Core.Report.RptParams();
+            p.FilterParameter.CustomFilter = customFilter ?? new DynamicObject(new DynamicObjectType());
+            foreach (JObject c in meta.BusinessInfo.GetForm().Columns ?? new JArray())
+            {
+                p.FilterParameter.ColumnInfo.Add(new Kingdee.BOS.Core.CommonFilter.ColumnField { FieldName = (string)c["key"], Caption = new LocaleValue((string)c["name"]), ColIndex = p.FilterParameter.ColumnInfo.Count });
+            }
+            foreach (var key in (meta.BusinessInfo.GetForm().Summary ?? new JArray()).Values<string>()) p.FilterParameter.SummaryRows.Add(new Kingdee.BOS.Core.CommonFilter.SummaryField { FieldName = key });
+            var open = (customParams ?? new Dictionary<string, object>()).ToDictionary(kv => kv.Key, kv => kv.Value);
+            if (openerFilter != null) open["sysreportfilterparameter"] = openerFilter;
+            p.CustomParams["OpenParameter"] = open;
+            view.Run(p);
+            return view;
+        }
+
         /// <summary>Opens the list of a form with its list plug-ins, filtered by a condition on its fields.</summary>
         public ListFormView OpenList(string formId, string filter = null, IDictionary<string, object> customParams = null)
         {
@@ -138,7 +167,9 @@ namespace Kingdee.BOS.Core.Engine
             forms.RemoveAt(forms.Count - 1);
             var custom = f.Item1.CustomParams.ToDictionary(kv => kv.Key, kv => (object)kv.Value);
             foreach (var kv in f.Item1.CustomComplexParams) custom[kv.Key] = kv.Value;
-            var view = f.Item1 is ListShowParameter list ? OpenList(list.FormId, list.ListFilterParameter?.Filter) : Open(f.Item1.FormId, f.Item1 is BillShowParameter bill && bill.Status != OperationStatus.ADDNEW ? bill.PKey : null, custom);
+            var view = f.Item1 is ListShowParameter list ? OpenList(list.FormId, list.ListFilterParameter?.Filter)
+                : f.Item1 is Kingdee.BOS.Core.Report.SysReportShowParameter report ? (report.IsShowFilter ? OpenReport(report.FormId, custom) : RunReport(report.FormId, null, custom, report.ReportFilterParameter))
+                : Open(f.Item1.FormId, f.Item1 is BillShowParameter bill && bill.Status != OperationStatus.ADDNEW ? bill.PKey : null, custom);
             if (!string.IsNullOrEmpty(f.Item1.PageId)) Views[f.Item1.PageId] = view;
             view.ParentCallback = f.Item2;
             return view;
@@ -314,7 +345,17 @@ namespace Kingdee.BOS.Core.Engine
             }
         }
 
-        public void ClickButton(string key) { var e = new ButtonClickEventArgs(key); Fire(p => p.ButtonClick(e)); }
+        public void ClickButton(string key)
+        {
+            var e = new ButtonClickEventArgs(key);
+            if (!Fire(p => p.ButtonClick(e)) || e.Cancel || ReportFormId == null || !key.Equals("FBTNOK", StringComparison.OrdinalIgnoreCase)) return;
+            // a report's filter form: OK runs the report with the form's values
+            IsClosed = true;
+            Client.RunReport(ReportFormId, Model.DataObject, OpenParameter.CustomParams);
+        }
+
+        /// <summary>The report whose filter form this is.</summary>
+        internal string ReportFormId { get; set; }
         public void ClickBarItem(string key)
         {
             var e = new BarItemClickEventArgs(key);
@@ -522,6 +563,7 @@ namespace Kingdee.BOS.Core.Engine
         }
 
         public void ShowMessage(string msg, MessageBoxType type) { ShowMessage(msg, MessageBoxOptions.OK, null, "", type); }
+        public void ShowMessage(string msg, MessageBoxOptions options, string title, MessageBoxType type) { ShowMessage(msg, options, null, title, type); }
         public void ShowWarnningMessage(string msg) { Client.Write("warning: " + msg); }
         public void ShowWarnningMessage(string msg, MessageBoxType type) { ShowWarnningMessage(msg); }
         public void ShowWarnningMessage(string msg, string title, MessageBoxOptions options = MessageBoxOptions.OK, Action<MessageBoxResult> action = null, MessageBoxType type = MessageBoxType.Notice) { ShowWarnningMessage(msg); }
@@ -805,8 +847,11 @@ namespace Kingdee.BOS.Core.Engine
     }
 
     /// <summary>The data of a view: the head object with its entries; SetValue fires DataChanged on the plug-ins.</summary>
-    public class FormModel : IDynamicFormModel
+    public class FormModel : IDynamicFormModel, Kingdee.BOS.Core.Report.ISysReportModel
     {
+        /// <summary>A report's rows.</summary>
+        public System.Data.DataTable DataSource { get; internal set; }
+
         private readonly FormView view;
 
         internal FormModel(FormView view) { this.view = view; }

@@ -32,7 +32,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         public object Value { get; private set; }
     }
 
-    public enum ShowType { Default, MainNewTabPage, InContainer, Modal, NewTabPage }
+    public enum ShowType { Default, MainNewTabPage, InContainer, Modal, NewTabPage, BillHistory, Floating }
     public enum MessageBoxOptions { OK, YesNo, OKCancel }
     public enum MessageBoxResult { Yes, No, OK, Cancel }
     public enum MessageBoxType { Notice, Error, Advise }
@@ -195,6 +195,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         void ShowForm(DynamicFormShowParameter param, Action<FormResult> action = null);
         void ShowMessage(string msg, MessageBoxOptions options = MessageBoxOptions.OK, Action<MessageBoxResult> action = null, string title = "", MessageBoxType type = MessageBoxType.Notice);
         void ShowMessage(string msg, MessageBoxType type);
+        void ShowMessage(string msg, MessageBoxOptions options, string title, MessageBoxType type);
         void ShowErrMessage(string msg, string title = "", MessageBoxType type = MessageBoxType.Error);
         void ReturnToParentWindow(object returnData);
         void ReturnToParentWindow(FormResult result);
@@ -463,6 +464,8 @@ namespace Kingdee.BOS.Core.Report
     public class SysReportShowParameter : Kingdee.BOS.Core.DynamicForm.DynamicFormShowParameter
     {
         public bool IsShowFilter { get; set; } = true;
+        /// <summary>The opener's filter, handed to the service as CustomParams["OpenParameter"]["sysreportfilterparameter"].</summary>
+        public Kingdee.BOS.Core.CommonFilter.ListRegularFilterParameter ReportFilterParameter { get; } = new Kingdee.BOS.Core.CommonFilter.ListRegularFilterParameter { Filter = "" };
     }
 }
 

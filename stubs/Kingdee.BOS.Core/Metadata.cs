@@ -22,6 +22,12 @@ namespace Kingdee.BOS.Core.Metadata
         public bool TextKey { get; set; }
         /// <summary>The entry whose rows the list shows, one list row each (metadata "listEntity"); null: the heads.</summary>
         public string ListEntity { get; set; }
+        /// <summary>A report's data service class (metadata "service") and filter form (metadata "filter").</summary>
+        public string Service { get; set; }
+        public string Filter { get; set; }
+        /// <summary>A report's columns and summed columns of the filter scheme (metadata "columns": [{key, name}], "summary": [key]).</summary>
+        public JArray Columns { get; set; }
+        public JArray Summary { get; set; }
         public List<string> PlugIns { get; } = new List<string>();
         public List<string> ListPlugIns { get; } = new List<string>();
         /// <summary>Operation code → its operation service plug-ins.</summary>
@@ -169,7 +175,8 @@ namespace Kingdee.BOS.Core.Metadata
 
         private static FormMetadata Parse(JObject json)
         {
-            var form = new Form { Id = (string)json["id"], Kind = (string)json["kind"] ?? "bill", TextKey = (bool?)json["textKey"] == true, ListEntity = (string)json["listEntity"] };
+            var form = new Form { Id = (string)json["id"], Kind = (string)json["kind"] ?? "bill", TextKey = (bool?)json["textKey"] == true, ListEntity = (string)json["listEntity"],
+                Service = (string)json["service"], Filter = (string)json["filter"], Columns = json["columns"] as JArray, Summary = json["summary"] as JArray };
             var meta = new FormMetadata { ModelTypeId = form.Kind == "bill" ? 100 : 200, Name = new LocaleValue((string)json["name"] ?? form.Id, 2052) };
             form.PlugIns.AddRange(json["plugins"]?.Values<string>() ?? new string[0]);
             form.ListPlugIns.AddRange(json["listPlugins"]?.Values<string>() ?? new string[0]);
@@ -446,7 +453,8 @@ namespace Kingdee.BOS.Core.Enums
 {
     public static class BOSEnums
     {
-        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3, SelBill = 4, NoShowAnyToolBar = 5, BD = 6, LOOKUPREFDATA_LISTWINFORM = 7, PageDefaultStyle = 8, NoPagerList = 9, List = 10, DetailList = 11, ListF7Bill = 12 }
+        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3, SelBill = 4, NoShowAnyToolBar = 5, BD = 6, LOOKUPREFDATA_LISTWINFORM = 7, PageDefaultStyle = 8, NoPagerList = 9, List = 10, DetailList = 11, ListF7Bill = 12, AllOrHistory = 13 }
+        public enum Enu_SummaryType { SUM = 1 }
     }
 }
 

@@ -11,7 +11,6 @@ namespace Kingdee.BOS.KDThread { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.BusinessFlow.PlugIn.Args { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Metadata.ConvertElement { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.MulBaseData { internal static class NamespaceMarker { } }
-namespace Kingdee.BOS.Contracts.Report { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Web.Handlers { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Web.Import { internal static class NamespaceMarker { } }
 namespace Kingdee.K3.BD.ServiceHelper { internal static class NamespaceMarker { } }

@@ -30,6 +30,8 @@ namespace Kingdee.BOS.Orm.DataEntity
         }
 
         public object this[DynamicProperty property] { get { return this[property.Name]; } set { this[property.Name] = value; } }
+        /// <summary>The value at the index, in the order the values were set (a query row's columns).</summary>
+        public object this[int index] { get { return values.Values.ElementAt(index); } }
 
         public DynamicObjectType GetDataEntityType() { return DynamicObjectType; }
     }

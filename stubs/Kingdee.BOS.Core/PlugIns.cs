@@ -137,6 +137,8 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.Args
     {
         public EntryButtonCellClickEventArgs(string fieldKey) { FieldKey = fieldKey; }
         public string FieldKey { get; private set; }
+        /// <summary>The row (of a report: 1-based).</summary>
+        public int Row { get; set; }
         public bool Cancel { get; set; }
     }
 
