@@ -46,6 +46,8 @@ namespace K3Host
                 {
                     Run(line);
                     ClientSession.WaitBackground();
+                    // a report run by its filter form's OK is the form the user now works in
+                    if (client.LastReport != null && !views.Contains(client.LastReport)) views.Add(client.LastReport);
                 }
                 catch (Exception ex)
                 {
@@ -110,8 +112,17 @@ namespace K3Host
                 case "setnumber": View.Model.SetItemValueByNumber(a[1], a[2], Row(a, 3)); break;
                 case "newrow": View.Model.CreateNewEntryRow(a[1]); break;
                 case "delrow": View.Model.DeleteEntryRow(a[1], int.Parse(a[2])); break;
+                case "report":
+                    {
+                        // report FORMID [with KEY=VALUE ...]: its filter form, else the report with the parameters
+                        var custom = a.Skip(3).Where(x => a.Count > 2 && a[2] == "with" && x.Contains("=")).ToDictionary(x => x.Substring(0, x.IndexOf('=')), x => (object)x.Substring(x.IndexOf('=') + 1));
+                        var view = client.OpenReport(a[1], custom);
+                        if (!views.Contains(view)) views.Add(view);
+                        break;
+                    }
                 case "select":
-                    if (View is ListFormView) List.Select(a.Skip(1).Select(int.Parse).ToArray());
+                    if (View is ReportView report) report.SelectedDataRows = a.Skip(1).Select(r => report.Model.DataSource.Rows[int.Parse(r)]).ToArray();
+                    else if (View is ListFormView) List.Select(a.Skip(1).Select(int.Parse).ToArray());
                     else View.GetControl<EntryGrid>(a[1]).SelectedRows = a.Skip(2).Select(int.Parse).ToArray();
                     break;
                 case "bar": View.ClickBarItem(a[1]); break;

@@ -116,14 +116,14 @@ namespace Kingdee.BOS.App.Data
         /// <summary>Translates KSQL (SQL Server-like) into PostgreSQL; text literals are left as they are.</summary>
         public static string Translate(string sql)
         {
-            sql = MergeToUpdate(sql);
+            sql = MergeToUpdate(StripComments(sql));
             sql = Regex.Replace(sql, @"\bIF\s+NOT\s+EXISTS\s*\(\s*SELECT\s+1\s+FROM\s+KSQL_USERTABLES\s+WHERE\s+KSQL_TABNAME\s*=\s*'(\w+)'\s*\)\s*CREATE\s+TABLE\s+\1\b", "CREATE TABLE IF NOT EXISTS $1", RegexOptions.IgnoreCase);
             var parts = Regex.Split(sql, "('(?:[^']|'')*')");
             for (int i = 0; i < parts.Length; i += 2)
             {
                 // SQL Server takes a no-break space for a space, and names a column as SELECT name=expression
                 parts[i] = parts[i].Replace('\u00A0', ' ');
-                parts[i] = Regex.Replace(parts[i], @"\bSELECT\s+(\w+)\s*=\s*([^,]+?)\s+FROM\b", "SELECT $2 AS $1 FROM", RegexOptions.IgnoreCase);
+                parts[i] = Regex.Replace(parts[i], @"\bSELECT\s+(\w+)\s*=\s*(?!\()([^,]+?)\s+FROM\b", "SELECT $2 AS $1 FROM", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"\s*WITH\s*\(\s*NOLOCK\s*\)", "", RegexOptions.IgnoreCase);
                 parts[i] = Regex.Replace(parts[i], @"(\w?)\[(\w+)\]", m => m.Groups[1].Value + (m.Groups[1].Value.Length > 0 ? " " : "") + m.Groups[2].Value);
                 parts[i] = Regex.Replace(parts[i], @"\bnvarchar\b", "varchar", RegexOptions.IgnoreCase);
@@ -135,10 +135,83 @@ namespace Kingdee.BOS.App.Data
                 parts[i] = Regex.Replace(parts[i], @"(?<=[^;\s])(\s*\n\s*)(?=INSERT\s+INTO\b)", ";$1", RegexOptions.IgnoreCase);
             }
             sql = string.Join("", parts);
-            var top = Regex.Match(sql, @"\bSELECT\s+TOP\s+\(?(\d+)\)?\s+", RegexOptions.IgnoreCase);
-            if (top.Success)
+            sql = Regex.Replace(sql, @"\bIF\s+NOT\s+EXISTS\s*\(\s*SELECT\s+1\s+FROM\s+KSQL_INDEXES\s+WHERE\s+KSQL_INDNAME\s*=\s*'(\w+)'\s*\)\s*CREATE\s+INDEX\s+\1\b", "CREATE INDEX IF NOT EXISTS $1", RegexOptions.IgnoreCase);
+            // a select list's name=(subquery) and CONVERT(type, value)
+            sql = Rewrite(sql, @"(?<=(?:\bSELECT|,)\s*)(\w+)\s*=\s*\(", (m, inner) => "(" + inner + ") AS " + m.Groups[1].Value,
+                before => Regex.Matches(SameLevel(before), @"\b(SELECT|SET|WHERE|ON|AND|OR|VALUES|WHEN)\b", RegexOptions.IgnoreCase).Cast<Match>().LastOrDefault()?.Value.ToUpperInvariant() == "SELECT");
+            sql = Rewrite(sql, @"\bCONVERT\s*\(\s*(\w+(?:\s*\(\s*\d+\s*\))?)\s*,", (m, inner) => "CAST(" + inner + " AS " + m.Groups[1].Value + ")");
+            // TOP n: LIMIT n at the end of its (sub)query
+            Match top;
+            while ((top = Regex.Match(sql, @"\bSELECT\s+TOP\s+\(?(\d+)\)?\s+", RegexOptions.IgnoreCase)).Success)
             {
-                sql = sql.Remove(top.Index, top.Length).Insert(top.Index, "SELECT ").TrimEnd().TrimEnd(';') + " LIMIT " + top.Groups[1].Value;
+                int depth = 0, end = sql.Length;
+                for (int i = top.Index; i < sql.Length; i++)
+                {
+                    if (sql[i] == '(') depth++;
+                    if (sql[i] == ')' && --depth < 0) { end = i; break; }
+                }
+                var body = sql.Substring(top.Index + top.Length, end - top.Index - top.Length);
+                var tail = end == sql.Length && body.TrimEnd().EndsWith(";") ? ";" : "";
+                sql = sql.Substring(0, top.Index) + "SELECT " + body.TrimEnd().TrimEnd(';') + " LIMIT " + top.Groups[1].Value + tail + sql.Substring(end);
+            }
+            return sql;
+        }
+
+        /// <summary>The statement without its line comments (-- to the end of the line, outside text literals).</summary>
+        private static string StripComments(string sql)
+        {
+            var text = new System.Text.StringBuilder();
+            bool literal = false;
+            for (int i = 0; i < sql.Length; i++)
+            {
+                if (sql[i] == '\'') literal = !literal;
+                if (!literal && sql[i] == '-' && i + 1 < sql.Length && sql[i + 1] == '-')
+                {
+                    while (i < sql.Length && sql[i] != '\n') i++;
+                    if (i < sql.Length) text.Append('\n');
+                    continue;
+                }
+                text.Append(sql[i]);
+            }
+            return text.ToString();
+        }
+
+        /// <summary>The text before a point that is at its parenthesis level (inner groups left out), back to the group that holds it.</summary>
+        private static string SameLevel(string before)
+        {
+            var kept = new System.Text.StringBuilder();
+            int depth = 0;
+            for (int i = before.Length - 1; i >= 0; i--)
+            {
+                if (before[i] == ')') depth++;
+                else if (before[i] == '(' && --depth < 0) break;
+                else if (depth == 0) kept.Insert(0, before[i]);
+            }
+            return kept.ToString();
+        }
+
+        /// <summary>Rewrites each match whose pattern ends with an opening parenthesis, given the text up to its closing one.</summary>
+        private static string Rewrite(string sql, string pattern, Func<Match, string, string> replace, Func<string, bool> applies = null)
+        {
+            Match m;
+            int start = 0;
+            while ((m = Regex.Match(sql.Substring(start), pattern, RegexOptions.IgnoreCase)).Success)
+            {
+                if (applies != null && !applies(sql.Substring(0, start + m.Index)))
+                {
+                    start += m.Index + m.Length;
+                    continue;
+                }
+                int open = start + m.Index + m.Length - 1, depth = 0, close = open;
+                for (; close < sql.Length; close++)
+                {
+                    if (sql[close] == '(') depth++;
+                    if (sql[close] == ')' && --depth == 0) break;
+                }
+                if (close >= sql.Length) break;
+                var text = replace(m, sql.Substring(open + 1, close - open - 1));
+                sql = sql.Substring(0, start + m.Index) + text + sql.Substring(close + 1);
+                start = start + m.Index + text.Length;
             }
             return sql;
         }

@@ -121,6 +121,9 @@ namespace Kingdee.BOS.Core.Engine
             return view;
         }
 
+        /// <summary>The last report run.</summary>
+        public ReportView LastReport { get; private set; }
+
         /// <summary>Opens a report: its filter form, else the report at once.</summary>
         public FormView OpenReport(string formId, IDictionary<string, object> customParams = null)
         {
@@ -146,6 +149,7 @@ namespace Kingdee.BOS.Core.Engine
             var open = (customParams ?? new Dictionary<string, object>()).ToDictionary(kv => kv.Key, kv => kv.Value);
             if (openerFilter != null) open["sysreportfilterparameter"] = openerFilter;
             p.CustomParams["OpenParameter"] = open;
+            LastReport = view;
             view.Run(p);
             return view;
         }
