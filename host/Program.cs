@@ -120,6 +120,7 @@ namespace K3Host
                         if (!views.Contains(view)) views.Add(view);
                         break;
                     }
+                case "page": ((ReportView)View).ShowPage(int.Parse(a[1])); break;
                 case "select":
                     if (View is ReportView report) report.SelectedDataRows = a.Skip(1).Select(r => report.Model.DataSource.Rows[int.Parse(r)]).ToArray();
                     else if (View is ListFormView) List.Select(a.Skip(1).Select(int.Parse).ToArray());

@@ -46,12 +46,12 @@ namespace Kingdee.BOS.App.Data
             return set;
         }
 
-        /// <summary>A session's temporary table of the columns "(...)"; its name.</summary>
+        /// <summary>A session's temporary table of the name and the columns "(...)" (made anew); its name.</summary>
         public static string CreateSessionTemplateTable(Context ctx, string name, string columns)
         {
-            var table = name + "_" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
-            Execute(ctx, "CREATE TABLE " + table + " " + columns);
-            return table;
+            Execute(ctx, "DROP TABLE IF EXISTS " + name);
+            Execute(ctx, "CREATE TABLE " + name + " " + columns);
+            return name;
         }
 
         public static void DropSessionTemplateTable(Context ctx, string name) { Execute(ctx, "DROP TABLE IF EXISTS " + name); }

@@ -28,6 +28,8 @@ namespace Kingdee.BOS.Core.Metadata
         /// <summary>A report's columns and summed columns of the filter scheme (metadata "columns": [{key, name}], "summary": [key]).</summary>
         public JArray Columns { get; set; }
         public JArray Summary { get; set; }
+        /// <summary>The rows of a report page (metadata "pageSize"; 0: one page).</summary>
+        public int PageSize { get; set; }
         public List<string> PlugIns { get; } = new List<string>();
         public List<string> ListPlugIns { get; } = new List<string>();
         /// <summary>Operation code → its operation service plug-ins.</summary>
@@ -176,7 +178,7 @@ namespace Kingdee.BOS.Core.Metadata
         private static FormMetadata Parse(JObject json)
         {
             var form = new Form { Id = (string)json["id"], Kind = (string)json["kind"] ?? "bill", TextKey = (bool?)json["textKey"] == true, ListEntity = (string)json["listEntity"],
-                Service = (string)json["service"], Filter = (string)json["filter"], Columns = json["columns"] as JArray, Summary = json["summary"] as JArray };
+                Service = (string)json["service"], Filter = (string)json["filter"], Columns = json["columns"] as JArray, Summary = json["summary"] as JArray, PageSize = (int?)json["pageSize"] ?? 0 };
             var meta = new FormMetadata { ModelTypeId = form.Kind == "bill" ? 100 : 200, Name = new LocaleValue((string)json["name"] ?? form.Id, 2052) };
             form.PlugIns.AddRange(json["plugins"]?.Values<string>() ?? new string[0]);
             form.ListPlugIns.AddRange(json["listPlugins"]?.Values<string>() ?? new string[0]);

@@ -218,18 +218,35 @@ namespace Kingdee.BOS.Core.Engine
                 foreach (var t in titles.Titles) Client.Write("title " + t.Key + " = " + t.Value);
                 var headers = service.GetReportHeaders(p);
                 Client.Write("columns " + string.Join(" | ", headers.Children.OrderBy(h => h.Index).Select(h => h.Key + " " + h.Caption)));
-                Model.DataSource = service.PageData(p);
                 Client.Write("rows " + service.GetRowsCount(p));
-                var keys = headers.Children.Select(h => h.Key).Where(k => Model.DataSource.Columns.Contains(k)).ToList();
-                for (int i = 0; i < Model.DataSource.Rows.Count; i++)
-                {
-                    var row = Model.DataSource.Rows[i];
-                    Client.Write("row " + i + ": " + string.Join(" ", keys.Select(k => k + "=" + ClientSession.Display(row[k] is DBNull ? null : row[k]))));
-                }
-                service.CloseReport();
+                var sums = service.GetSummaryColumnInfo(p);
+                if (sums.Count > 0) Client.Write("total " + string.Join(" ", sums.Select(s => s.FieldName + "=" + ClientSession.Display(Database.Scalar("SELECT SUM(" + s.FieldName + ") FROM " + service.TableName)))));
+                this.service = service;
+                this.headers = headers;
+                this.p = p;
+                ShowPage(1);
             })) return;
             Fire(p2 => p2.OnLoad(EventArgs.Empty));
             Fire(p2 => p2.AfterBindData(EventArgs.Empty));
+        }
+
+        private SysReportBaseService service;
+        private ReportHeader headers;
+        private RptParams p;
+
+        /// <summary>Shows a page of the rows (the report form's "pageSize" rows a page; all without it).</summary>
+        public void ShowPage(int page)
+        {
+            int size = BusinessInfo.GetForm().PageSize;
+            p.StartRow = size == 0 ? 1 : (page - 1) * size + 1;
+            p.EndRow = size == 0 ? -1 : page * size;
+            Model.DataSource = service.PageData(p);
+            var keys = headers.Children.Select(h => h.Key).Where(k => Model.DataSource.Columns.Contains(k)).ToList();
+            for (int i = 0; i < Model.DataSource.Rows.Count; i++)
+            {
+                var row = Model.DataSource.Rows[i];
+                Client.Write("row " + i + ": " + string.Join(" ", keys.Select(k => k + "=" + ClientSession.Display(row[k] is DBNull ? null : row[k]))));
+            }
         }
 
         /// <summary>A bill-number cell of a report row: EntryButtonCellClick with the 1-based row.</summary>
