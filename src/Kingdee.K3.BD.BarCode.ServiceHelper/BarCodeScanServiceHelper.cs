@@ -72,7 +72,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         /// </summary>
         public static Dictionary<string, string> GetBarcodeLotDic(Context ctx, List<string> barcodes)
         {
-            return DBUtils.ExecuteDynamicObject(ctx, "SELECT FBARCODE, COALESCE(FLOT,'') FLOT FROM T_BD_BARCODEMAIN WHERE FBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)",
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT FBARCODE, COALESCE(FLOT_TEXT,'') FLOT FROM T_BD_BARCODEMAIN WHERE FBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)",
                 null, null, CommandType.Text, new SqlParam("@codes", KDDbType.udt_nvarchartable, barcodes.ToArray()))
                 .GroupBy(t => Convert.ToString(t["FBARCODE"])).ToDictionary(g => g.Key, g => Convert.ToString(g.First()["FLOT"]));
         }

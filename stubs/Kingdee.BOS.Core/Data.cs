@@ -139,7 +139,7 @@ namespace Kingdee.BOS.App.Data
             // a select list's name=(subquery) and CONVERT(type, value)
             sql = Rewrite(sql, @"(?<=(?:\bSELECT|,)\s*)(\w+)\s*=\s*\(", (m, inner) => "(" + inner + ") AS " + m.Groups[1].Value,
                 before => Regex.Matches(SameLevel(before), @"\b(SELECT|SET|WHERE|ON|AND|OR|VALUES|WHEN)\b", RegexOptions.IgnoreCase).Cast<Match>().LastOrDefault()?.Value.ToUpperInvariant() == "SELECT");
-            sql = Rewrite(sql, @"\bCONVERT\s*\(\s*(\w+(?:\s*\(\s*\d+\s*\))?)\s*,", (m, inner) => "CAST(" + inner + " AS " + m.Groups[1].Value + ")");
+            sql = Rewrite(sql, @"\bCONVERT\s*\(", (m, inner) => "CAST(" + inner.Substring(inner.IndexOf(',') + 1) + " AS " + inner.Substring(0, inner.IndexOf(',')).Trim() + ")");
             // TOP n: LIMIT n at the end of its (sub)query
             Match top;
             while ((top = Regex.Match(sql, @"\bSELECT\s+TOP\s+\(?(\d+)\)?\s+", RegexOptions.IgnoreCase)).Success)

@@ -241,11 +241,19 @@ namespace Kingdee.BOS.Core.Engine
             p.StartRow = size == 0 ? 1 : (page - 1) * size + 1;
             p.EndRow = size == 0 ? -1 : page * size;
             Model.DataSource = service.PageData(p);
-            var keys = headers.Children.Select(h => h.Key).Where(k => Model.DataSource.Columns.Contains(k)).ToList();
+            // the header columns first, then the table's other columns; a column shown instead of another (DspInsteadColumns) gives its value
+            var columns = Model.DataSource.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
+            var keys = headers.Children.Select(h => h.Key).Where(k => Model.DataSource.Columns.Contains(k))
+                .Concat(columns.Where(c => !headers.Children.Any(h => h.Key.Equals(c, StringComparison.OrdinalIgnoreCase)) && !c.Equals(service.ReportProperty.IdentityFieldName, StringComparison.OrdinalIgnoreCase))).ToList();
+            var instead = new Dictionary<string, string>(service.ReportProperty.DspInsteadColumnsInfo.DefaultDspInsteadColumns ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < Model.DataSource.Rows.Count; i++)
             {
                 var row = Model.DataSource.Rows[i];
-                Client.Write("row " + i + ": " + string.Join(" ", keys.Select(k => k + "=" + ClientSession.Display(row[k] is DBNull ? null : row[k]))));
+                Client.Write("row " + i + ": " + string.Join(" ", keys.Select(k =>
+                {
+                    var value = row[instead.TryGetValue(k, out var shown) && Model.DataSource.Columns.Contains(shown) ? shown : k];
+                    return k.ToUpperInvariant() + "=" + ClientSession.Display(value is DBNull ? null : value);
+                })));
             }
         }
 

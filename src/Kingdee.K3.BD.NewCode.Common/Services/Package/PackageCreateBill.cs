@@ -26,7 +26,7 @@ namespace Kingdee.K3.BD.NewCode.Common.Services.Package
             if (list == null) return string.Format(ResManager.LoadKDString("打包清单{0}不存在；", "4b8d2e6a1c3f4e57", "APP_ISVPAAC2016062210550"), packListId);
             string billNo = Convert.ToString(list["FBILLNO"]);
             if (Convert.ToString(list["FISCOMPLETE"]) == "1") return string.Format(ResManager.LoadKDString("打包清单【{0}】已生成单据；", "9e1f3a5c7b2d4f68", "APP_ISVPAAC2016062210550"), billNo);
-            string sql = @"SELECT M.FBARCODE, M.FMATERIALID, M.FQTY, M.FLOT, M.FSTOCKID FROM T_UN_PCPACKLISTENTRY E INNER JOIN T_BD_BARCODEMAIN M ON E.FBARCODE=M.FBARCODE
+            string sql = @"SELECT M.FBARCODE, M.FMATERIALID, M.FQTY, M.FLOT_TEXT AS FLOT, M.FSTOCKID FROM T_UN_PCPACKLISTENTRY E INNER JOIN T_BD_BARCODEMAIN M ON E.FBARCODE=M.FBARCODE
                 WHERE E.FID=@FID ORDER BY E.FSEQ";
             List<Dictionary<string, object>> rows = DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, new SqlParam("@FID", KDDbType.Int64, packListId))
                 .Select(m => new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
