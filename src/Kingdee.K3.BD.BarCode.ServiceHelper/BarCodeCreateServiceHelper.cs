@@ -15,6 +15,7 @@ using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
 using Kingdee.K3.BD.BarCode.Core;
+using Kingdee.K3.BD.BarCode.Core.DataModel.Service;
 
 namespace Kingdee.K3.BD.BarCode.ServiceHelper
 {
@@ -167,6 +168,105 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             SaveBarCodes(ctx, info, ruleId, created, result);
             result.AllDataRight = true;
             return result;
+        }
+
+        /// <summary>
+        /// 由单据生成条码打印的源单明细行：单据体中最小包装数大于 0 的每行一行（物料、数量取条码项目“物料”“数量”对应的字段，
+        /// 最小包装数、中箱数、大箱数取行上的 MinPackCount、FCenterBoxQty、FBigBoxQty），生成数量为数量按最小包装数分的个数
+        /// </summary>
+        public static ExtendedDataEntity[] BarCodeCreatePrintByRule(Context ctx, BarCodeCreateArgs args, List<DynamicObject> bills)
+        {
+            BusinessInfo print = MetaDataServiceHelper.Load(ctx, "BD_BarCodePrint").BusinessInfo;
+            BusinessInfo source = MetaDataServiceHelper.Load(ctx, args.BillFormId).BusinessInfo;
+            Dictionary<string, string> items = BarCodeBillServiceHelper.BarCodeFieldKeys(ctx, args.BillFormId);
+            Field material = source.GetField(items.FirstOrDefault(i => StringUtils.EqualsIgnoreCase(i.Value, "FMaterialId")).Key ?? "FMaterialId");
+            Field qty = source.GetField(items.FirstOrDefault(i => StringUtils.EqualsIgnoreCase(i.Value, "FQty")).Key ?? "FQty");
+            List<ExtendedDataEntity> rows = new List<ExtendedDataEntity>();
+            foreach (DynamicObject bill in bills)
+            {
+                foreach (DynamicObject entry in (DynamicObjectCollection)bill[material.Entity.EntryName])
+                {
+                    decimal minPack = ToDecimal(entry["MinPackCount"]), total = ToDecimal(entry[qty.PropertyName]);
+                    if (minPack <= 0 || total <= 0) continue;
+                    DynamicObject row = new DynamicObject(print.GetEntity("FEntityToBill").DynamicObjectType);
+                    BarCodeBillServiceHelper.Set(ctx, print, row, "FMaterialId", entry[material.PropertyName + "_Id"]);
+                    BarCodeBillServiceHelper.Set(ctx, print, row, "FQty", total);
+                    BarCodeBillServiceHelper.Set(ctx, print, row, "FMinPackCount", minPack);
+                    BarCodeBillServiceHelper.Set(ctx, print, row, "FCreateNumber", (int)Math.Ceiling(total / minPack));
+                    BarCodeBillServiceHelper.Set(ctx, print, row, "FCenterBoxQty", ToDecimal(entry["FCenterBoxQty"]));
+                    BarCodeBillServiceHelper.Set(ctx, print, row, "FBigBoxQty", ToDecimal(entry["FBigBoxQty"]));
+                    BarCodeBillServiceHelper.Set(ctx, print, row, "FBILLCODE", source.GetBillNoField() == null ? "" : Convert.ToString(bill[source.GetBillNoField().PropertyName]));
+                    BarCodeBillServiceHelper.Set(ctx, print, row, "FBILLSEQ", Convert.ToString(entry["Seq"]));
+                    row["FBillTypeId"] = Convert.ToString(bill["BillTypeID_Id"]);
+                    rows.Add(new ExtendedDataEntity(row, rows.Count, rows.Count));
+                }
+            }
+            return rows.ToArray();
+        }
+
+        /// <summary>
+        /// 按三层规则生成条码：第 1 层按行的最小包装数生成；有第 2 层规则时每“中箱数”个条码装一中箱，有第 3 层规则时每“大箱数”个
+        /// 中箱（无中箱时为条码）装一大箱；各层条码记来源渠道、单据类型与该层标签模板，箱中条码记所在包装
+        /// </summary>
+        public static BarCodeCreateResult BarCodeCreateByRule(Context ctx, BarCodeCreateArgs args, ExtendedDataEntity[] rows)
+        {
+            BusinessInfo print = MetaDataServiceHelper.Load(ctx, "BD_BarCodePrint").BusinessInfo;
+            BarCodeCreateResult result = BarCodeCreateByRule(ctx, print, args.BarCodeRuleId1st, rows, args.BillFormId);
+            if (!result.AllDataRight) return result;
+            for (int i = 0; i < rows.Length; i++)
+            {
+                DynamicObject row = rows[i].DataEntity;
+                string[] codes = result.CodeNumbers.First(c => c.Key == i).Value;
+                Mark(ctx, args, codes, args.BarCodeTemplate1st, row);
+                Dictionary<string, decimal> level = codes.ToDictionary(c => c, c => result.CodeQtyDic[c]);
+                foreach (var box in new[] { Tuple.Create(args.BarCodeRuleId2nd, "FCenterBoxQty", args.BarCodeTemplate2nd), Tuple.Create(args.BarCodeRuleId3rd, "FBigBoxQty", args.BarCodeTemplate3rd) })
+                {
+                    int size = (int)ToDecimal(Value(print, row, box.Item2));
+                    if (box.Item1 == 0 || size <= 0) continue;
+                    Dictionary<string, decimal> boxes = new Dictionary<string, decimal>();
+                    foreach (var chunk in level.Select((c, n) => new { c, n }).GroupBy(x => x.n / size, x => x.c))
+                    {
+                        Dictionary<string, decimal> children = chunk.ToDictionary(c => c.Key, c => c.Value);
+                        DynamicObject boxRow = (DynamicObject)OrmUtils.Clone(row, false, true);
+                        BarCodeBillServiceHelper.Set(ctx, print, boxRow, "FQty", children.Values.Sum());
+                        BarCodeBillServiceHelper.Set(ctx, print, boxRow, "FMinPackCount", children.Values.Sum());
+                        BarCodeBillServiceHelper.Set(ctx, print, boxRow, "FCreateNumber", 1);
+                        BarCodeCreateResult created = BarCodeCreateByRule(ctx, print, box.Item1, new[] { new ExtendedDataEntity(boxRow, 0, 0) }, args.BillFormId);
+                        if (!created.AllDataRight) return created;
+                        string code = created.CodeNumbers[0].Value[0];
+                        Mark(ctx, args, new[] { code }, box.Item3, row);
+                        Pack(ctx, code, children);
+                        boxes[code] = children.Values.Sum();
+                    }
+                    level = boxes;
+                }
+            }
+            return result;
+        }
+
+        /// <summary>条码记来源渠道、来源单据类型与标签模板</summary>
+        private static void Mark(Context ctx, BarCodeCreateArgs args, string[] codes, string template, DynamicObject row)
+        {
+            DBUtils.Execute(ctx, "UPDATE T_BD_BARCODEMAIN SET FSRCCHANNEL=@channel, FBILLTYPE=@type, FBARCODEMODEL=@template WHERE FBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)",
+                new SqlParam("@channel", KDDbType.String, args.SourceChannel), new SqlParam("@type", KDDbType.String, Convert.ToString(row["FBillTypeId"])),
+                new SqlParam("@template", KDDbType.String, template ?? ""), new SqlParam("@codes", KDDbType.udt_nvarchartable, codes));
+        }
+
+        /// <summary>建包装单：箱码下的子条码，合计数量，子条码记所在包装</summary>
+        private static void Pack(Context ctx, string box, Dictionary<string, decimal> children)
+        {
+            List<string> ids = new List<string>();
+            List<DataTable> tables = new List<DataTable> { new DataTable(), new DataTable() };
+            tables[0].Columns.Add("FPACKAGING");
+            tables[1].Columns.Add("FID", typeof(int));
+            tables[1].Columns.Add("FENTRYID", typeof(int));
+            tables[1].Columns.Add("FBARCODE");
+            BarCodeBoxUpArgs boxUp = new BarCodeBoxUpArgs { PackageBarCode = box, ListChilds = children.Keys.ToList(), ListChildsQty = children.Values.ToList() };
+            DBUtils.Execute(ctx, BarCodePackingServiceHelper.GetPackInfoSQL(ctx, new List<BarCodeBoxUpArgs> { boxUp }, ref ids, ref tables).ToString());
+            DBUtils.Execute(ctx, "UPDATE T_UN_PACKAGING SET FSUMQTY=@qty, FENTRYCOUNT=@count WHERE FID=@id", new SqlParam("@qty", KDDbType.String, children.Values.Sum()),
+                new SqlParam("@count", KDDbType.Int32, children.Count), new SqlParam("@id", KDDbType.Int64, Convert.ToInt64(ids[0])));
+            DBUtils.Execute(ctx, "UPDATE T_BD_BARCODEMAIN SET FPACKAGEBARCODE=@box WHERE FBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)",
+                new SqlParam("@box", KDDbType.String, box), new SqlParam("@codes", KDDbType.udt_nvarchartable, children.Keys.ToArray()));
         }
 
         /// <summary>

@@ -7,9 +7,9 @@ using Newtonsoft.Json;
 
 namespace Kingdee.BOS
 {
-    public enum KDDbType { String, Int32, Int64, DateTime, udt_nvarchartable, udt_inttable, Object }
+    public enum KDDbType { String, Int32, Int64, DateTime, udt_nvarchartable, udt_inttable, Object, AnsiString = String }
 
-    public enum DatabaseType { MS_SQL_Server, Oracle }
+    public enum DatabaseType { MS_SQL_Server, Oracle, ORACLE = Oracle, Oracle12 }
 
     public class SqlParam
     {
@@ -23,6 +23,8 @@ namespace Kingdee.BOS
     {
         public long ID { get; set; }
         public string Name { get; set; }
+        public string AcctOrgType { get; set; }
+        public string FunctionIds { get; set; }
     }
 
     /// <summary>The current organisation and the user's language.</summary>
@@ -78,7 +80,7 @@ namespace Kingdee.BOS
 
 namespace Kingdee.BOS.Resource
 {
-    public enum SubSystemType { FIN, BASE, SCM, BD, SCMC, MFG, BOS, REPORTMGR }
+    public enum SubSystemType { FIN, BASE, SCM, BD, SCMC, MFG, BOS, REPORTMGR, FORM }
 
     public static class ResManager
     {

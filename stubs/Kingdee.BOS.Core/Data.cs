@@ -539,6 +539,15 @@ namespace Kingdee.BOS.Core.Permission
         public string Id { get; set; }
     }
 
+    /// <summary>An organisation of the user.</summary>
+    public class OrgInfo
+    {
+        public long Id { get; set; }
+        public string Name { get; set; }
+        public string AcctOrgType { get; set; }
+        public string FunctionIds { get; set; }
+    }
+
     public class PermissionAuthResult
     {
         public bool Passed { get; set; }
@@ -778,6 +787,13 @@ namespace Kingdee.BOS.ServiceHelper
         public static PermissionAuthResult FuncPermissionAuth(Context ctx, BusinessObject bo, string permissionItemId)
         {
             return new PermissionAuthResult { Passed = true };
+        }
+
+        /// <summary>The user's organisations: all.</summary>
+        public static List<OrgInfo> GetUserOrg(Context ctx)
+        {
+            return Database.Query("SELECT FORGID, FNAME FROM T_ORG_ORGANIZATIONS ORDER BY FORGID").Rows.Cast<DataRow>()
+                .Select(r => new OrgInfo { Id = Convert.ToInt64(r[0]), Name = Convert.ToString(r[1]) }).ToList();
         }
 
         /// <summary>The organisations where the user holds the permission: all.</summary>

@@ -70,6 +70,8 @@ namespace Kingdee.BOS.Core.Metadata
         /// <summary>The field that holds the bill number (ListSelectedRow.BillNo).</summary>
         public Field BillNoField { get; set; }
         public Field GetBillNoField() { return BillNoField; }
+        /// <summary>The bill's status field (key FDocumentStatus).</summary>
+        public Field GetBillStatusField() { return GetField("FDocumentStatus"); }
         /// <summary>The organisation field that owns the bill.</summary>
         public OrgField MainOrgField { get; set; }
         public Form GetForm() { return form; }

@@ -86,3 +86,4 @@ namespace Kingdee.K3.SCM.App.Stock.Report.Mark { internal static class Namespace
 namespace Kingdee.BOS.Core.ReportCommonEntity { internal static class NamespaceMarker { } }
 namespace Kingdee.K3.Core.SCM.Enums { internal static class NamespaceMarker { } }
 namespace Kingdee.K3.Core.SCM.NoteTemplate { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Metadata.ElementSubTypeService { internal static class NamespaceMarker { } }
