@@ -18,6 +18,7 @@ namespace K3Host
     {
         private static readonly List<FormView> views = new List<FormView>();
         private static ClientSession client;
+        private static UnintServer unint;
 
         private static FormView View
         {
@@ -121,6 +122,18 @@ namespace K3Host
                         break;
                     }
                 case "page": ((ReportView)View).ShowPage(int.Parse(a[1])); break;
+                case "unint":
+                    {
+                        // unint: the anti-counterfeit platform stand-in (started once) takes the configured organisations' URL; it prints what it received
+                        if (unint == null)
+                        {
+                            unint = UnintServer.Start();
+                            Database.Execute("UPDATE T_UN_ANTICOUNTERFEITINGORG SET FURL=@url", new[] { new Kingdee.BOS.SqlParam("@url", Kingdee.BOS.KDDbType.String, unint.Url) });
+                            Console.WriteLine("  unint " + unint.Url);
+                        }
+                        foreach (var r in unint.Received) Console.WriteLine("  received " + r.Item1 + " " + r.Item2.ToString(Newtonsoft.Json.Formatting.None));
+                        break;
+                    }
                 case "select":
                     if (View is ReportView report) report.SelectedDataRows = a.Skip(1).Select(r => report.Model.DataSource.Rows[int.Parse(r)]).ToArray();
                     else if (View is ListFormView) List.Select(a.Skip(1).Select(int.Parse).ToArray());

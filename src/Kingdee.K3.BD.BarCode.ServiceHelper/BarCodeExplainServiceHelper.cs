@@ -87,7 +87,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                     continue;
                 }
                 string sql = @"SELECT E.FENTRYBARCODE, E.FQTY, M.FNUMBER, (SELECT COUNT(1) FROM T_UN_PACKAGING C WHERE C.FPACKAGING=E.FENTRYBARCODE) FISPACKAGE
-                    FROM T_UN_PACKAGINGENTRY E LEFT JOIN T_BD_MATERIAL M ON M.FMATERIALID=E.FMATERIALID WHERE E.FID=@id ORDER BY E.FSEQ";
+                    FROM T_UN_PACKAGINGENTRY E LEFT JOIN T_BD_MATERIAL M ON M.FMATERIALID=E.FITEMID WHERE E.FID=@id ORDER BY E.FSEQ";
                 foreach (DynamicObject child in DBUtils.ExecuteDynamicObject(ctx, sql, null, null, System.Data.CommandType.Text, new SqlParam("@id", KDDbType.Int64, package["FID"])))
                 {
                     result.Add(PackingItem("barcode", Convert.ToString(child["FENTRYBARCODE"]), Convert.ToDecimal(child["FQTY"] ?? 0m), Convert.ToString(child["FNUMBER"]), Convert.ToInt32(child["FISPACKAGE"]) > 0));

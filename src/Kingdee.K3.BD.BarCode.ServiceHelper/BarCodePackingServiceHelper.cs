@@ -42,7 +42,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 {
                     long entryId = dbService.GetSequenceInt64(ctx, "T_UN_PACKAGINGENTRY", 1)[0];
                     tables[1].Rows.Add((int)id, (int)entryId, arg.ListChilds[i]);
-                    sql.AppendFormat("INSERT INTO T_UN_PACKAGINGENTRY (FENTRYID, FID, FSEQ, FENTRYBARCODE, FQTY, FMATERIALID, FLOT) SELECT {0}, {1}, {2}, '{3}', {4}, MAX(FMATERIALID), MAX(FLOT_TEXT) FROM T_BD_BARCODEMAIN WHERE FBARCODE='{3}';",
+                    sql.AppendFormat("INSERT INTO T_UN_PACKAGINGENTRY (FENTRYID, FID, FSEQ, FENTRYBARCODE, FQTY, FITEMID, FLOT_TEXT) SELECT {0}, {1}, {2}, '{3}', {4}, COALESCE(MAX(FMATERIALID),0), COALESCE(MAX(FLOT_TEXT),' ') FROM T_BD_BARCODEMAIN WHERE FBARCODE='{3}';",
                         entryId, id, i + 1, arg.ListChilds[i].Replace("'", "''"), i < arg.ListChildsQty.Count ? arg.ListChildsQty[i] : 0m);
                 }
             }

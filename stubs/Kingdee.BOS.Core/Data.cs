@@ -117,6 +117,11 @@ namespace Kingdee.BOS.App.Data
         public static string Translate(string sql)
         {
             sql = MergeToUpdate(StripComments(sql));
+            // SQL Server's UPDATE alias SET ... FROM table alias INNER JOIN ...: UPDATE table AS alias ... FROM the joined tables WHERE the first join's condition
+            sql = Regex.Replace(sql, @"\bUPDATE\s+(\w+)\s+SET\s+(.+?)\s+FROM\s+(\w+)\s+\1\s+INNER\s+JOIN\s+(\w+)\s+(\w+)\s+ON\s*\(([^()]*)\)(.*?)(?:\s+WHERE\s+([^;]*?))?\s*(;|$)",
+                m => string.Format("UPDATE {0} AS {1} SET {2} FROM {3} {4}{5} WHERE ({6}){7}{8}", m.Groups[3].Value, m.Groups[1].Value, Regex.Replace(m.Groups[2].Value, @"(^|,)\s*\w+\.(\w+)\s*=", "$1 $2="),
+                    m.Groups[4].Value, m.Groups[5].Value, m.Groups[7].Value, m.Groups[6].Value, m.Groups[8].Success ? " AND (" + m.Groups[8].Value + ")" : "", m.Groups[9].Value),
+                RegexOptions.IgnoreCase | RegexOptions.Singleline);
             sql = Regex.Replace(sql, @"\bIF\s+NOT\s+EXISTS\s*\(\s*SELECT\s+1\s+FROM\s+KSQL_USERTABLES\s+WHERE\s+KSQL_TABNAME\s*=\s*'(\w+)'\s*\)\s*CREATE\s+TABLE\s+\1\b", "CREATE TABLE IF NOT EXISTS $1", RegexOptions.IgnoreCase);
             var parts = Regex.Split(sql, "('(?:[^']|'')*')");
             for (int i = 0; i < parts.Length; i += 2)
