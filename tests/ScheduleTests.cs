@@ -77,18 +77,21 @@ INSERT INTO T_UN_BARCODELOG (FID, FBEGINTIME) VALUES (16071, now() - interval '4
             {
                 Sql(@"INSERT INTO T_UN_ANTICOUNTERFEITINGORG (FID, FUNINTORG, FURL, FAPPID, FAPPSECRET) VALUES (16081,'ORG16','" + unint.Url + @"','K3APP','K3SECRET');
 INSERT INTO T_UN_UNINTORG VALUES (16082,'ORG16');
-INSERT INTO T_BD_CUSTOMER (FCUSTID, FNUMBER) VALUES (16083,'CUST16'); INSERT INTO T_BD_CUSTOMER_L (FCUSTID, FNAME, FSHORTNAME) VALUES (16083,'客户','客');
+INSERT INTO T_BD_CUSTOMER (FCUSTID, FNUMBER, FMODIFYDATE) VALUES (16083,'CUST16','2026-12-01'); UPDATE T_UN_PACKAGING SET FMODIFYDATE='2026-12-01' WHERE FPACKAGING LIKE 'S__%'; INSERT INTO T_BD_CUSTOMER_L (FCUSTID, FNAME, FSHORTNAME) VALUES (16083,'客户','客');
 UPDATE T_BD_BARCODEMAIN SET FRANDOMCODE='X'||FBARCODE, FBARCODEINVSTATUS='1' WHERE FBARCODE IN ('SA001','SB001','SC001');
 INSERT INTO T_SAL_OUTSTOCK VALUES (16085,'XS16','2026-12-08',16083);
-INSERT INTO T_UN_SCANRSHEAD (FID, FBARCODE, FBILLFORMID, FBARCODEQTY, FBIZDATE, FBILLNUM, FBILLNUMBER, FPACKAGEBARCODE) VALUES (16086,'SA001','SAL_OUTSTOCK',2,'2026-12-08','XS16',16085,'SB001');");
+INSERT INTO T_UN_SCANRSHEAD (FID, FBARCODE, FBILLFORMID, FBARCODEQTY, FBIZDATE, FBILLNUM, FBILLNUMBER, FPACKAGEBARCODE, FMODIFYDATE) VALUES (16086,'SA001','SAL_OUTSTOCK',2,'2026-12-08','XS16',16085,'SB001','2026-12-08');");
                 new BarcodeSyncUnintScheduleService().Run(Client.Context, new Schedule());
                 Assert.Equal(new[] { "distributor?import", "barcode?import", "barcode?import_relation", "deliver?import_send" }, unint.Received.Select(r => r.Item1).ToArray());
-                Assert.Equal("1:1,2:3,3:2,4:1", Scalar("SELECT string_agg(FTYPEID || ':' || n, ',' ORDER BY FTYPEID) FROM (SELECT FTYPEID, COUNT(1) n FROM T_UN_SYNCUNINTRECORD WHERE FUNINTORGID=16082 GROUP BY FTYPEID) T"));
+                Assert.Equal("2:3,3:2,4:1", Scalar("SELECT string_agg(FTYPEID || ':' || n, ',' ORDER BY FTYPEID) FROM (SELECT FTYPEID, COUNT(1) n FROM T_UN_SYNCUNINTRECORD WHERE FUNINTORGID=16082 AND FTYPEID>1 GROUP BY FTYPEID) T"));
+                Assert.Equal(1L, Scalar("SELECT COUNT(1) FROM T_UN_SYNCUNINTRECORD WHERE FUNINTORGID=16082 AND FTYPEID=1 AND FDETAILSID=16083"));
                 Assert.Equal("CUST16", (string)unint.Received[3].Item2["data"][0]["to"]);
                 Assert.True((bool)Scalar("SELECT FTOKENEXPIRESIN > now() FROM T_UN_ANTICOUNTERFEITINGORG WHERE FID=16081"));
                 Sql("DELETE FROM T_UN_PACKAGINGENTRY WHERE FID IN (SELECT FID FROM T_UN_PACKAGING WHERE FPACKAGING='SC001'); DELETE FROM T_UN_PACKAGING WHERE FPACKAGING='SC001'");
+                int before = unint.Received.Count;
                 new BarcodeSyncUnintScheduleService().Run(Client.Context, new Schedule());
-                Assert.Equal("{\"row\":1,\"operation\":\"-\",\"packcode\":\"SC001\",\"barcode\":\"\"}", unint.Received.Last().Item2["data"][0].ToString(Newtonsoft.Json.Formatting.None));
+                Assert.Equal("barcode?import_relation {\"data\":[{\"row\":1,\"operation\":\"-\",\"packcode\":\"SC001\",\"barcode\":\"\"}]}",
+                    string.Join("|", unint.Received.Skip(before).Select(r => r.Item1 + " " + r.Item2.ToString(Newtonsoft.Json.Formatting.None))));
                 Assert.Equal(1L, Scalar("SELECT COUNT(1) FROM T_UN_SYNCUNINTRECORD WHERE FUNINTORGID=16082 AND FTYPEID=3"));
             }
         }
