@@ -117,7 +117,8 @@ namespace Kingdee.K3.BD.BarCode.Tests
             AssertLogged("showform UN_ScanConfigFiledsInfo params={\"FORMID\":\"BD_BarCodeMainFile\"}");
             var picker = Client.OpenShown();
             var keys = Enumerable.Range(0, picker.Model.GetEntryRowCount("FFieldInfo")).Select(i => picker.Model.GetValue("FFieldKey", i)).ToList();
-            Assert.Equal(new object[] { "FBILLCODE", "FBarCode", "FMaterialId", "FQty", "FLot", "FStockId", "FSerialNo", "FProductionDate", "FExpirationDate", "FBillDate", "FBarCodeRule", "FCreateOrgId", "FBarCodeModel", "FLastPrintUserId", "FLastPrintDate", "FForbidUserId", "FForbidDate", "FCreateDate", "FBarCodeType" }, keys);
+            Assert.Equal(new object[] { "FBILLCODE", "FBarCode", "FMaterialId", "FQty", "FLot", "FStockId", "FSerialNo", "FProductionDate", "FExpirationDate", "FBillDate", "FBarCodeRule", "FCreateOrgId", "FBarCodeModel", "FLastPrintUserId", "FLastPrintDate", "FForbidUserId", "FForbidDate", "FCreateDate", "FBarCodeType",
+                "FUnitId", "FStockOrgId", "FDeptId", "FWtCardNumber", "FWtAssetNumber", "FASSETNAME", "FASTSPECIFICATION", "FASSETTYPEID", "FASSETSTATUSID", "FWtPlace", "FWTINITCHECKER" }, keys);
             picker.ClickBarItem("tbButton_OK");
             AssertLogged("message: 字段选择错误，请重新选择！");
             picker.Model.SetValue("FIsSelect", true, keys.IndexOf("FBarCode"));
@@ -135,7 +136,8 @@ namespace Kingdee.K3.BD.BarCode.Tests
             var picker = Client.Open("UN_ScanConfigFiledsInfo", null, new Dictionary<string, object>
                 { { "FORMID", "BD_BarCodeMainFile" }, { "IgnoreFieldType", new List<string> { "BaseDataField", "QtyField" } } });
             var keys = Enumerable.Range(0, picker.Model.GetEntryRowCount("FFieldInfo")).Select(i => picker.Model.GetValue("FFieldKey", i));
-            Assert.Equal(new object[] { "FBILLCODE", "FBarCode", "FLot", "FStockLocId", "FAuxPropID", "FProductionDate", "FExpirationDate", "FBillDate", "FCreateOrgId", "FBarCodeModel", "FLastPrintDate", "FForbidDate", "FCreateDate", "FBarCodeType" }, keys);
+            Assert.Equal(new object[] { "FBILLCODE", "FBarCode", "FLot", "FStockLocId", "FAuxPropID", "FProductionDate", "FExpirationDate", "FBillDate", "FCreateOrgId", "FBarCodeModel", "FLastPrintDate", "FForbidDate", "FCreateDate", "FBarCodeType",
+                "FStockOrgId", "FWtCardNumber", "FWtAssetNumber", "FASSETNAME", "FASTSPECIFICATION" }, keys);
         }
     }
 }

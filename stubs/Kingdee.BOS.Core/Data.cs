@@ -645,6 +645,12 @@ namespace Kingdee.BOS.ServiceHelper
         }
 
         public static void Save(Context ctx, DynamicObject obj) { Save(ctx, FormOf(obj.DynamicObjectType), obj); }
+        /// <summary>Saves the objects as the form's Save operation does; a success.</summary>
+        public static Kingdee.BOS.Core.DynamicForm.IOperationResult Save(Context ctx, BusinessInfo info, DynamicObject[] objs, Kingdee.BOS.Orm.OperateOption option, string operationNumber)
+        {
+            foreach (var obj in objs) Save(ctx, info, obj, option, operationNumber);
+            return new Kingdee.BOS.Core.DynamicForm.OperationResult();
+        }
         public static void Save(Context ctx, DynamicObject[] objs) { foreach (var obj in objs) Save(ctx, obj); }
 
         private static BusinessInfo FormOf(DynamicObjectType type)
@@ -663,6 +669,8 @@ namespace Kingdee.BOS.ServiceHelper
         {
             return Load(ctx, formId, selector, filter);
         }
+
+        public static DynamicObject[] LoadFromCache(Context ctx, object[] pks, DynamicObjectType type) { return Load(ctx, pks, type); }
     }
 
     public static class QueryServiceHelper

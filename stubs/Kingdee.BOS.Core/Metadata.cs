@@ -457,7 +457,7 @@ namespace Kingdee.BOS.Core.Enums
 {
     public static class BOSEnums
     {
-        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3, SelBill = 4, NoShowAnyToolBar = 5, BD = 6, LOOKUPREFDATA_LISTWINFORM = 7, PageDefaultStyle = 8, NoPagerList = 9, List = 10, DetailList = 11, ListF7Bill = 12, AllOrHistory = 13 }
+        public enum Enu_ListType { BaseList = 1, SelBillList = 2, SelBaseList = 3, SelBill = 4, NoShowAnyToolBar = 5, BD = 6, LOOKUPREFDATA_LISTWINFORM = 7, PageDefaultStyle = 8, NoPagerList = 9, List = 10, DetailList = 11, ListF7Bill = 12, AllOrHistory = 13, OnlyList = 14 }
         public enum Enu_SummaryType { SUM = 1 }
     }
 }

@@ -87,3 +87,8 @@ namespace Kingdee.BOS.Core.ReportCommonEntity { internal static class NamespaceM
 namespace Kingdee.K3.Core.SCM.Enums { internal static class NamespaceMarker { } }
 namespace Kingdee.K3.Core.SCM.NoteTemplate { internal static class NamespaceMarker { } }
 namespace Kingdee.BOS.Core.Metadata.ElementSubTypeService { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Orm.Metadata.EntityElement { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Web.Core { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.Msg.PushMessage.WechatEntity { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.MultiLanguage { internal static class NamespaceMarker { } }
+namespace Kingdee.BOS.Core.ReportTemplate.Enum { internal static class NamespaceMarker { } }
