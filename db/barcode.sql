@@ -9,7 +9,7 @@ CREATE TABLE T_BD_BARCODEPRINTENTRYBILL (FENTRYID bigint PRIMARY KEY, FID bigint
   numeric(23,10), FCENTERCREATENUMBER int, FBIGCREATENUMBER int, FBARCODERULE bigint, FBARCODEBOXRULETOBILL bigint, FBARCODEFIELDRULETOBILL bigint,
   FCENTREBOXRULETOBILL bigint, FBIGBOXRULETOBILL bigint, FBARCODEMODELTOBILL varchar(100), FSRCINDEX int, FSRCENTRYINFO varchar(255), FSRCENTRYID varchar(255),
   FBILLCODE varchar(255), FBILLSEQ int, FOPBILLNO varchar(255), FBASEDATAID varchar(255), FBASEDATATYPE varchar(255), FCANCREATEQTY numeric(23,10), FSOURCEQTY
-  numeric(23,10), FBCLOT varchar(255));
+  numeric(23,10), FBCLOT varchar(255), FSTOCKID bigint DEFAULT 0, FSTOCKLOCID bigint DEFAULT 0);
 CREATE TABLE T_BD_BARCODEPRINTENTRYBAR (FENTRYID bigint PRIMARY KEY, FID bigint, FSEQ int, FBARCODECHECK char(1), FBARCODE varchar(255), FMATERIALID bigint,
   FQTY numeric(23,10), FBARCODERULE bigint, FBARCODEMODEL varchar(100), FSECURITYCODE varchar(255), FRANDOMCODE varchar(255), FLOWNO varchar(255), FSHORTFLOWNO
   varchar(255), FGUIDCODE varchar(255), FISLASTBOX char(1), FISPRINTED char(1), FCACULATECOUNTTOBAR varchar(255), FDOCUMENTSTATUS varchar(255), FBILLNAME
@@ -124,7 +124,7 @@ INSERT INTO T_BD_BARCODEITEM VALUES (4,'物料编码','FMaterialId','BaseData','
   (42,'系统日期','FNowDate','NowDate','C','1','BCI042','1'),(44,'年计数流水号','FFlowYear','FlowYear','C','1','BCI044','1'),
   (45,'月计数流水号','FFlowMonth','FlowMonth','C','1','BCI045','1'),(46,'日计数流水号','FFlowDate','FlowDate','C','1','BCI046','1'),
   (47,'计数流水号','FFlowNo','FlowNo','C','1','BCI047','1'),
-  (19,'数量','FQty','Const','C','1','BCI019','1');
+  (19,'数量','FQty','Const','C','1','BCI019','1'),(28,'仓库','FStockId','BaseData','C','1','BCI028','1'),(29,'仓位','FSTOCKLOCID','BaseData','C','1','BCI029','1');
 
 -- GS1 parse rules, function parse rules, aux property prefixes, picking strategies and the material settings they write
 CREATE TABLE T_UN_BARANALYZINGRULE (FID bigint PRIMARY KEY, FNUMBER varchar(255));

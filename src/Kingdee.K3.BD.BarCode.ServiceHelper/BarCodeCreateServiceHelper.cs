@@ -45,6 +45,14 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
+        /// 按条码规则为条码打印单（BD_BarCodePrint）的明细行生成条码，如库位条码
+        /// </summary>
+        public static BarCodeCreateResult BarCodeCreateByRule(Context ctx, long ruleId, ExtendedDataEntity[] rows)
+        {
+            return BarCodeCreateByRule(ctx, MetaDataServiceHelper.Load(ctx, "BD_BarCodePrint").BusinessInfo, ruleId, rows);
+        }
+
+        /// <summary>
         /// 称重打印：一次称重每行生成一个条码，数量为行上称得的净重；行上要装箱（装箱数 1）时，
         /// 未装箱的条码（barcodeList）与新条码按行的包装规则装成一箱，箱码在前、新条码为其明细
         /// </summary>
@@ -477,12 +485,21 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                     object material = row["MaterialId_Id"] ?? (Value(info, row, "FMaterialId") as DynamicObject)?["Id"];
                     string seq = Convert.ToString(Value(info, row, "FBILLSEQ"));
                     object[] columns = { ids[i], rows[i][0], Convert.ToString(Value(info, row, "FBILLCODE")), string.IsNullOrWhiteSpace(seq) ? null : seq,
-                        material == null || Convert.ToString(material) == "" ? 0L : material, result.CodeQtyDic[(string)rows[i][0]], ruleId, ctx.CurrentOrganizationInfo.ID, ctx.UserId, now };
+                        material == null || Convert.ToString(material) == "" ? 0L : material, result.CodeQtyDic[(string)rows[i][0]], ruleId, ctx.CurrentOrganizationInfo.ID, ctx.UserId, now,
+                        IdOf(info, row, "FStockId"), IdOf(info, row, "FSTOCKLOCID") };
                     values.Add("(" + string.Join(",", columns.Select((c, k) => "@p" + i + "_" + k)) + ")");
                     ps.AddRange(columns.Select((c, k) => new SqlParam("@p" + i + "_" + k, KDDbType.String, c)));
                 }
-                DBUtils.Execute(ctx, "INSERT INTO T_BD_BARCODEMAIN (FID, FBARCODE, FBILLCODE, FBILLSEQ, FMATERIALID, FQTY, FBARCODERULE, FCREATEORGID, FCREATORID, FCREATEDATE) VALUES " + string.Join(",", values), ps);
+                DBUtils.Execute(ctx, "INSERT INTO T_BD_BARCODEMAIN (FID, FBARCODE, FBILLCODE, FBILLSEQ, FMATERIALID, FQTY, FBARCODERULE, FCREATEORGID, FCREATORID, FCREATEDATE, FSTOCKID, FSTOCKLOCID) VALUES " + string.Join(",", values), ps);
             }
+        }
+
+        /// <summary>
+        /// 行上基础资料（仓库、仓位）的内码，没有为 0
+        /// </summary>
+        private static long IdOf(BusinessInfo info, DynamicObject row, string key)
+        {
+            return Value(info, row, key) is DynamicObject data ? Convert.ToInt64(data["Id"]) : 0L;
         }
 
         private static int ToInt(object value)

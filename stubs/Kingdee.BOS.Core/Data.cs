@@ -695,6 +695,11 @@ namespace Kingdee.BOS.ServiceHelper
         }
     }
 
+    public static class FormMetaDataCache
+    {
+        public static FormMetadata GetCachedFormMetaData(Context ctx, string formId) { return MetadataStore.Load(formId); }
+    }
+
     public static class MetaDataServiceHelper
     {
         public static FormMetadata GetFormMetaData(Context ctx, string formId) { return MetadataStore.Load(formId); }

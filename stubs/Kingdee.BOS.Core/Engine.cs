@@ -650,6 +650,7 @@ namespace Kingdee.BOS.Core.Engine
         public Control GetMainBarItem(string barItemKey) { return GetControl(barItemKey); }
         public void ShowNotificationMessage(string msg) { Client.Write("notification: " + msg); }
         public void SendDynamicFormAction(IDynamicFormView view) { }
+        public DynamicFormShowParameter ShowProcessForm(Action<FormResult> closed, bool showRate, string caption) { return ViewUtils.ShowProcessForm(this, closed, showRate, caption); }
         public void SetEnabled(Entity entity, object controlKey, bool enabled) { GetControl(entity.Key).Enabled = enabled; }
         public void SetFormTitle(LocaleValue title) { Client.Write("title " + title); }
         public void SetInnerTitle(LocaleValue title) { Client.Write("inner title " + title); }

@@ -228,6 +228,8 @@ namespace Kingdee.BOS.Core.DynamicForm
         void ShowNotificationMessage(string msg);
         /// <summary>Sends what another form did to the client.</summary>
         void SendDynamicFormAction(IDynamicFormView view);
+        /// <summary>Shows a progress form while a task runs (ViewUtils.ShowProcessForm).</summary>
+        DynamicFormShowParameter ShowProcessForm(Action<FormResult> closed, bool showRate, string caption);
         void SetFormTitle(LocaleValue title);
         void SetInnerTitle(LocaleValue title);
         void Close();

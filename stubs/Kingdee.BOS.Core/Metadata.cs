@@ -228,6 +228,8 @@ namespace Kingdee.BOS.Core.Metadata
                     field.Default = f["default"] is JValue d ? d.Value : null;
                     field.Entity = entity;
                     field.DynamicProperty = new DynamicProperty { Name = field.PropertyName, PropertyType = typeof(object) };
+                    var lookupId = (string)f["lookup"];
+                    if (lookupId != null) field.DynamicProperty.ComplexType = () => Load(lookupId)?.BusinessInfo.GetDynamicObjectType();
                     entity.DynamicObjectType.Properties.Add(field.DynamicProperty);
                     if (field is BaseDataField || field is RelatedFlexGroupField) entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = field.PropertyName + "_Id", PropertyType = typeof(object) });
                     if (field is LotField lot)

@@ -84,8 +84,17 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
         public DynamicPropertyCollection Properties { get; } = new DynamicPropertyCollection();
     }
 
-    public class DynamicProperty
+    /// <summary>A property holding another object: its type.</summary>
+    public interface IComplexProperty
     {
+        DynamicObjectType ComplexPropertyType { get; }
+    }
+
+    public class DynamicProperty : IComplexProperty
+    {
+        /// <summary>A base-data field's property: the head type of the form it references.</summary>
+        public DynamicObjectType ComplexPropertyType { get { return ComplexType?.Invoke(); } }
+        internal Func<DynamicObjectType> ComplexType { get; set; }
         public string Name { get; set; }
         public Type PropertyType { get; set; }
         /// <summary>The row type of an entry's collection property.</summary>
