@@ -261,7 +261,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>建包装单：箱码下的子条码，合计数量，子条码记所在包装</summary>
-        private static void Pack(Context ctx, string box, Dictionary<string, decimal> children)
+        internal static void Pack(Context ctx, string box, Dictionary<string, decimal> children)
         {
             List<string> ids = new List<string>();
             List<DataTable> tables = new List<DataTable> { new DataTable(), new DataTable() };

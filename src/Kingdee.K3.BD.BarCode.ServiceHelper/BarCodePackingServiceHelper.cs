@@ -78,16 +78,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 BarCodeCreateResult created = BarCodeCreateServiceHelper.CreatePackageBarCode(ctx, info, new ExtendedDataEntity(row, 0, 0), "BD_BarCodePrint", children);
                 if (!created.AllDataRight) return new ServiceOutArgs { _code = OutCodeItem.Fail, _msg = created.ErrInfo };
                 string box = created.BoxContrastNumbers[0].Value[""][0];
-                List<string> packagingIds = new List<string>();
-                List<DataTable> tables = new List<DataTable> { new DataTable(), new DataTable() };
-                tables[0].Columns.Add("FPACKAGING");
-                tables[1].Columns.Add("FID", typeof(int));
-                tables[1].Columns.Add("FENTRYID", typeof(int));
-                tables[1].Columns.Add("FBARCODE");
-                BarCodeBoxUpArgs boxUp = new BarCodeBoxUpArgs { PackageBarCode = box, ListChilds = children.Keys.ToList(), ListChildsQty = children.Values.ToList() };
-                DBUtils.Execute(ctx, GetPackInfoSQL(ctx, new List<BarCodeBoxUpArgs> { boxUp }, ref packagingIds, ref tables).ToString());
-                DBUtils.Execute(ctx, "UPDATE T_UN_PACKAGING SET FSUMQTY=@qty, FENTRYCOUNT=@count WHERE FID=@id", new SqlParam("@qty", KDDbType.String, children.Values.Sum()),
-                    new SqlParam("@count", KDDbType.Int32, children.Count), new SqlParam("@id", KDDbType.Int64, Convert.ToInt64(packagingIds[0])));
+                BarCodeCreateServiceHelper.Pack(ctx, box, children);
                 boxes.Add(box);
             }
             if (boxes.Count == 0) return new ServiceOutArgs { _code = OutCodeItem.Fail, _msg = "没有需要重装箱的条码！" };

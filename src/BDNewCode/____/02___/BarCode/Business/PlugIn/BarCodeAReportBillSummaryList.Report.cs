@@ -8,33 +8,47 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 {
     public partial class BarCodeAReportBillSummaryList
     {
-        /// <summary>
-        /// 汇总的一行报备数据写入盘点表：按卡片编码找到盘点表的资产行，写实盘数量；工作平台数据为初始时，再写报备的安放地、使用部门、使用人
-        /// </summary>
         private void UpCheckData(DynamicObject data, long id, DynamicObject countingReport, DynamicObject inventScheme)
         {
-            DynamicObject row = (countingReport["FEntity"] as DynamicObjectCollection).Where(FilterByOrg)
+            if (PostToCountingReport(data, countingReport, FilterByOrg, IsInitData))
+            {
+                SaveData(countingReport, "FA_CountingReport");
+            }
+        }
+
+        private bool UpReportStatus(string billNo)
+        {
+            return MarkReported(this.Context, billNo);
+        }
+
+        /// <summary>
+        /// 汇总的一行报备数据写入盘点表：按卡片编码找到盘点表的资产行，写实盘数量；工作平台数据为初始时，再写报备的安放地、使用部门、使用人。
+        /// 返回是否找到该行
+        /// </summary>
+        internal static bool PostToCountingReport(DynamicObject data, DynamicObject countingReport, Func<DynamicObject, bool> filterByOrg, Func<DynamicObject, bool> isInitData)
+        {
+            DynamicObject row = (countingReport["FEntity"] as DynamicObjectCollection).Where(filterByOrg)
                 .FirstOrDefault(p => Convert.ToString(p["CardCode"]) == Convert.ToString(data["FCARDCODING"]));
             if (row == null)
             {
-                return;
+                return false;
             }
             row["CountQty"] = data["FREPORTNUM"];
-            if (IsInitData(row))
+            if (isInitData(row))
             {
                 row["InitPositionId_Id"] = data["FREPORTPOSITION"];
                 row["InitUseDeptId_Id"] = data["FUSEDEPART"];
                 row["InitUserId_Id"] = data["FUSER"];
             }
-            SaveData(countingReport, "FA_CountingReport");
+            return true;
         }
 
         /// <summary>
         /// 汇报单标记为已汇报
         /// </summary>
-        private bool UpReportStatus(string billNo)
+        internal static bool MarkReported(Context ctx, string billNo)
         {
-            return DBUtils.Execute(this.Context, "UPDATE T_UN_AREPORTBILLSUMMARY SET FREPORTSTATUS='Y' WHERE FBILLNO=@FBillNo", new SqlParam("@FBillNo", KDDbType.String, billNo)) > 0;
+            return DBUtils.Execute(ctx, "UPDATE T_UN_AREPORTBILLSUMMARY SET FREPORTSTATUS='Y' WHERE FBILLNO=@FBillNo", new SqlParam("@FBillNo", KDDbType.String, billNo)) > 0;
         }
     }
 }
