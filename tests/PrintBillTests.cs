@@ -9,10 +9,11 @@ namespace Kingdee.K3.BD.BarCode.Tests
     /// <summary>Purchase orders and rules that the print and weighing bills take their rows from.</summary>
     public abstract class SourceTest : K3Test, IDisposable
     {
-        /// <summary>The order's field map and the default pack rule would make other forms' checks see a second one.</summary>
+        /// <summary>The order's field map and the default pack rule would make other forms' checks see a second one; a saved print bill gives new ones its source form.</summary>
         public void Dispose()
         {
             Sql("DELETE FROM T_BD_BARCODEITEMENTRY WHERE FID IN (4,8890,8891,8892) AND FENTRYID BETWEEN 88000 AND 89999; UPDATE T_BD_BARCODERULE SET FISDEFAULTPACKRULE='0' WHERE FID=8870;"
+                + "DELETE FROM T_BD_BARCODEPRINT;"
                 + "DELETE FROM T_BAS_SYSPARAMETER WHERE FPARAMETEROBJID='BD_BarCodeParameter' AND FKEY IN ('FAutoCreateBarCode','FAllowScanCreate','FIsPrintNoCanPrint')");
         }
 
@@ -130,6 +131,7 @@ INSERT INTO T_BD_TEMPLATECUSTPOLICY VALUES (8815,8815); INSERT INTO T_BD_TEMPLCU
             view.Model.SetValue("FTempRadioGroup", "1");
             view.Model.SetItemValueByID("FCustomer", "8815", -1);
             AssertLogged("combo FBarCodeModel = [TPC8815 客户标签]");
+            AssertLogged("changed FBarCodeModel = TPC8815");
             Assert.Equal("R8815", ((Kingdee.BOS.Orm.DataEntity.DynamicObject)view.Model.GetValue("FBarCodeRule"))["Number"]);
             view.F7("FBarCodeRule", -1, null);
             Assert.Equal("showform BD_BarCodeRule list lookup filter=FID IN (8815)", Last("showform"));
@@ -273,6 +275,24 @@ INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLEN
             Assert.Equal("1", Scalar("SELECT E.FISPRINTED FROM T_BD_BARCODEPRINTENTRYBAR E WHERE E.FBARCODE='" + view.Model.GetValue("FBARCODE", 0) + "'"));
             view.ClickEntryBarItem("tbPrintBarCode");
             AssertLogged("warning: 请先选择打印数据行！");
+        }
+
+        [Fact]
+        public void LabelsPrintedAreCountedAndTheReopenedBillMarksItsOwnPrintedRows()
+        {
+            Source(8819);
+            Sql("INSERT INTO T_BAS_SYSPARAMETER (FORGID, FPARAMETEROBJID, FKEY, FVALUE) VALUES (1,'BD_BarCodeParameter','FIsPrintNoCanPrint','True')");
+            var view = Generated(8819, 10);
+            view.Model.SetValue("FBarCodeCheck", true, 0);
+            view.Model.SetValue("FBarCodeCheck", true, 2);
+            view.Model.SetValue("FPrintNumber", 1, 0);
+            view.Model.SetValue("FPrintAddress", "Zebra");
+            view.ClickEntryBarItem("tbPrintBarCode");
+            view.Print(false);
+            Assert.Equal("B8819-0001:1 B8819-0002:0 B8819-0003:0", Scalar("SELECT string_agg(FBARCODE||':'||FPRINTCOUNT, ' ' ORDER BY FBARCODE) FROM T_BD_BARCODEMAIN WHERE FBILLCODE='PO8819'"));
+            Sql("UPDATE T_BAS_SYSPARAMETER SET FVALUE='False' WHERE FKEY='FIsPrintNoCanPrint'");
+            var reopened = Client.Open("BD_BarCodePrint", Scalar("SELECT FID FROM T_BD_BARCODEPRINTENTRYBAR WHERE FBARCODE='B8819-0001'").ToString());
+            Assert.Equal(new object[] { true, false, true }, Enumerable.Range(0, 3).Select(i => reopened.Model.GetValue("IsPrinted", i)).ToArray());
         }
 
         [Fact]

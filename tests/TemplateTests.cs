@@ -63,8 +63,34 @@ namespace Kingdee.K3.BD.BarCode.Tests
             AssertCombo("FBarCodeModelDefine", "T6202 自定义标签");
             org.Model.CreateNewEntryRow("FEntity");
             Assert.Equal(2, Client.Log.Count(l => l == "combo FBarCodeModel = [T6201 物料标签]"));
-            Client.Open("BD_BarCodeTemplateAssisPolicy");
+            var assist = Client.Open("BD_BarCodeTemplateAssisPolicy");
             Assert.Equal(3, Client.Log.Count(l => l == "combo FBarCodeModel = [T6201 物料标签]"));
+            Templates("BD_BarCodePrint", "T6201", "物料标签", "T6203", "组织标签", "T6204", "红色标签");
+            Templates("BD_BarCodePrintDefined", "T6202", "自定义标签", "T6205", "组织自定义");
+            org.Model.SetItemValueByID("FOrgId", "1", -1);
+            org.Model.SetValue("FBarCodeModel", "T6203", 0);
+            org.Model.SetValue("FBarCodeModelDefine", "T6205", 0);
+            org.DoOperation("Save");
+            assist.Model.SetValue("FAssistant", "红色");
+            assist.Model.CreateNewEntryRow("FEntity");
+            assist.Model.SetValue("FBarCodeModel", "T6204", 0);
+            assist.DoOperation("Save");
+            Sql("DELETE FROM T_BAS_SYSPARAMETER WHERE FKEY IN ('FTemplatePolicyType','FTemplatepercon'); INSERT INTO T_BAS_SYSPARAMETER (FORGID, FPARAMETEROBJID, FKEY, FVALUE) VALUES (1,'BD_BarCodeParameter','FTemplatePolicyType','1')");
+            try
+            {
+                var print = Client.Open("BD_BarCodePrint");
+                AssertCombo("FBarCodeModel", "T6203 组织标签");
+                AssertLogged("changed FBarCodeModel = T6203");
+                Client.Open("BD_BarCodePrintDefined");
+                AssertCombo("FBarCodeModelDefined", "T6205 组织自定义");
+                print.Model.SetValue("FTempRadioGroup", "2");
+                print.Model.SetValue("FAssistant", "红色");
+                Assert.Equal("changed FBarCodeModel = T6204", Last("changed FBarCodeModel"));
+            }
+            finally
+            {
+                Sql("DELETE FROM T_BAS_SYSPARAMETER WHERE FKEY='FTemplatePolicyType'");
+            }
         }
 
         [Theory]

@@ -119,12 +119,14 @@ INSERT INTO T_SCANCONFIGURATION (FID, FNAME, FSOURCEEBILL, FTARGETBILL, FBARCODE
 INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID, FID, FSEQ, FBARCODEPROPERTYID, FLENGTH, FALIGNTYPE, FADDCHAR, FPROJECTVALUE, FCODEITEM) VALUES (89251,8925,1,41,0,'R','','X8925-','1'),(89252,8925,2,47,3,'R','0','','1')");
             var view = Weighing(8924, "8925");
             view.Model.SetValue("FCartonSize", 2);
+            view.Model.SetValue("FTare", 0.5m);
             view.PortData(Ind570Ten);
             view.ClickButton("FBTNWEIGHTING");
             view.PortData(Ind570Eight);
             view.ClickButton("FBTNWEIGHTING");
             Assert.Equal("X8925-001", view.Model.GetValue("FBARCODE", 2));
-            Assert.Equal(18m, view.Model.GetValue("FBoxQtyToBar", 2));
+            Assert.Equal(17m, view.Model.GetValue("FBoxQtyToBar", 2));
+            Assert.Equal("9.50;7.50", view.Model.GetValue("FDetailQty", 2));
             Assert.Equal(2L, Scalar("SELECT COUNT(1) FROM T_BD_BARCODEMAIN WHERE FPACKAGEBARCODE='X8925-001'"));
         }
     
@@ -217,6 +219,7 @@ INSERT INTO T_BD_TEMPLATECUSTPOLICY VALUES (8932,8932); INSERT INTO T_BD_TEMPLCU
             view.Model.SetValue("FTempRadioGroup", "1");
             view.Model.SetItemValueByID("FCustomer", "8932", -1);
             AssertLogged("combo FBarCodeCustModel = [TPC8932 客户8932]");
+            AssertLogged("changed FBarCodeModel = TPC8932");
         }
     }
 }

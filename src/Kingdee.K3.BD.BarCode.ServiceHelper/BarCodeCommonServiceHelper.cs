@@ -31,7 +31,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         {
             string sql = "SELECT FID, FNAME FROM T_META_NOTETEMPLATE WHERE FFORMID=@FFORMID AND FFORBIDSTATUS='A' ORDER BY FID";
             return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, new SqlParam("@FFORMID", KDDbType.String, formId))
-                .Select(t => new EnumItem { Value = Convert.ToString(t["FID"]), Caption = new LocaleValue(Convert.ToString(t["FNAME"]), ctx.UserLocale.LCID) })
+                .Select(t => new EnumItem { EnumId = Convert.ToString(t["FID"]), Value = Convert.ToString(t["FID"]), Caption = new LocaleValue(Convert.ToString(t["FNAME"]), ctx.UserLocale.LCID) })
                 .ToList();
         }
 
@@ -42,7 +42,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         {
             string sql = "SELECT FID, FNAME FROM T_META_NOTETEMPLATE WHERE FSUBSYSID=@FSUBSYSID AND FFORBIDSTATUS='A' ORDER BY FID";
             return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, new SqlParam("@FSUBSYSID", KDDbType.String, subSystemId))
-                .Select(t => new EnumItem { Value = Convert.ToString(t["FID"]), Caption = new LocaleValue(Convert.ToString(t["FNAME"]), ctx.UserLocale.LCID) })
+                .Select(t => new EnumItem { EnumId = Convert.ToString(t["FID"]), Value = Convert.ToString(t["FID"]), Caption = new LocaleValue(Convert.ToString(t["FNAME"]), ctx.UserLocale.LCID) })
                 .ToList();
         }
 
@@ -61,25 +61,54 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         /// 单据名称只能选择设置了条码属性的单据
         /// </summary>
         /// <summary>
-        /// 组织、用户、辅助属性策略下的标签模板：未另设这些策略时即单据的全部有效模板
+        /// 组织策略（BD_BarCodeTemplateOrgPolicy）中当前组织的标签模板；无策略时为空
         /// </summary>
-        public static List<EnumItem> GetValidNoteTemplatesByBillId_Org(Context ctx, string formId) { return GetValidNoteTemplatesByBillId(ctx, formId); }
+        public static List<EnumItem> GetValidNoteTemplatesByBillId_Org(Context ctx, string formId)
+        {
+            return GetPolicyTemplates(ctx, formId, "FBARCODEMODEL", "T_BD_TEMPLORGPOLICYENTRY", "T_BD_TEMPLATEORGPOLICY", "FORGID",
+                new SqlParam("@key", KDDbType.Int64, ctx.CurrentOrganizationInfo.ID));
+        }
 
+        /// <summary>
+        /// 用户策略下的标签模板：未另设此策略时即单据的全部有效模板
+        /// </summary>
         public static List<EnumItem> GetValidNoteTemplatesByBillId_User(Context ctx, string formId) { return GetValidNoteTemplatesByBillId(ctx, formId); }
 
-        public static List<EnumItem> GetValidNoteTemplatesByBillIdDefine_Org(Context ctx, string formId) { return GetValidNoteTemplatesByBillId(ctx, formId); }
+        /// <summary>
+        /// 组织策略中当前组织的自定义打印模板（FBarCodeModelDefine）；无策略时为空
+        /// </summary>
+        public static List<EnumItem> GetValidNoteTemplatesByBillIdDefine_Org(Context ctx, string formId)
+        {
+            return GetPolicyTemplates(ctx, formId, "FBARCODEMODELDEFINE", "T_BD_TEMPLORGPOLICYENTRY", "T_BD_TEMPLATEORGPOLICY", "FORGID",
+                new SqlParam("@key", KDDbType.Int64, ctx.CurrentOrganizationInfo.ID));
+        }
 
-        public static List<EnumItem> GetValidNoteTemplatesByBillId_Assist(Context ctx, string formId, string assistId) { return GetValidNoteTemplatesByBillId(ctx, formId); }
+        /// <summary>
+        /// 辅助资料策略（BD_BarCodeTemplateAssisPolicy）中该辅助资料的标签模板；无策略时为空
+        /// </summary>
+        public static List<EnumItem> GetValidNoteTemplatesByBillId_Assist(Context ctx, string formId, string assistId)
+        {
+            return GetPolicyTemplates(ctx, formId, "FBARCODEMODEL", "T_BD_TEMPLASSISPOLICYENTRY", "T_BD_TEMPLATEASSISPOLICY", "FASSISTANT",
+                new SqlParam("@key", KDDbType.String, assistId ?? ""));
+        }
 
         /// <summary>
         /// 客户策略（BD_BarCodeTemplateCustPolicy）中该客户的有效标签模板
         /// </summary>
         public static List<EnumItem> GetValidNoteTemplatesByBillId_Customer(Context ctx, string formId, long custId)
         {
-            var custTemplates = DBUtils.ExecuteDynamicObject(ctx, @"SELECT E.FBARCODEMODEL FROM T_BD_TEMPLCUSTPOLICYENTRY E
-                INNER JOIN T_BD_TEMPLATECUSTPOLICY H ON H.FID=E.FID WHERE H.FCUSTOMER=@cust ORDER BY E.FSEQ", null, null, CommandType.Text,
-                new SqlParam("@cust", KDDbType.Int64, custId)).Select(t => Convert.ToString(t["FBARCODEMODEL"])).ToList();
-            return GetValidNoteTemplatesByBillId(ctx, formId).Where(t => custTemplates.Contains(t.Value)).ToList();
+            return GetPolicyTemplates(ctx, formId, "FBARCODEMODEL", "T_BD_TEMPLCUSTPOLICYENTRY", "T_BD_TEMPLATECUSTPOLICY", "FCUSTOMER",
+                new SqlParam("@key", KDDbType.Int64, custId));
+        }
+
+        /// <summary>
+        /// 策略表头键值下分录所列模板中单据的有效模板
+        /// </summary>
+        private static List<EnumItem> GetPolicyTemplates(Context ctx, string formId, string column, string entryTable, string headTable, string keyColumn, SqlParam key)
+        {
+            string sql = string.Format("SELECT E.{0} FROM {1} E INNER JOIN {2} H ON H.FID=E.FID WHERE H.{3}=@key ORDER BY E.FSEQ", column, entryTable, headTable, keyColumn);
+            var templates = DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, key).Select(t => Convert.ToString(t[column])).ToList();
+            return GetValidNoteTemplatesByBillId(ctx, formId).Where(t => templates.Contains(t.Value)).ToList();
         }
 
         /// <summary>

@@ -69,7 +69,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         public static void UpdatePrintCountToMain(Context ctx, string barCode, long userId, DateTime printDate, long ruleId, int printNumber, int times)
         {
             string sql = @"UPDATE T_BD_BARCODEMAIN SET FPRINTCOUNT=COALESCE(FPRINTCOUNT,0)+@count, FPRINTERID=@userId, FPRINTDATE=@date WHERE FBARCODE=@barCode";
-            DBUtils.Execute(ctx, sql, new[] { new SqlParam("@count", KDDbType.Int32, Math.Max(printNumber, 1) * times), new SqlParam("@userId", KDDbType.Int64, userId),
+            DBUtils.Execute(ctx, sql, new[] { new SqlParam("@count", KDDbType.Int32, printNumber * times), new SqlParam("@userId", KDDbType.Int64, userId),
                 new SqlParam("@date", KDDbType.DateTime, printDate), new SqlParam("@barCode", KDDbType.String, barCode) }.ToList());
         }
     }

@@ -237,6 +237,7 @@ namespace Kingdee.BOS.Core.Metadata
                         lot.LookUpObject.FormId = lot.LookUpObject.FormId ?? "BD_BatchMainFile";
                         entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = lot.TextPropertyName, PropertyType = typeof(string) });
                     }
+                    if (field is DecimalField dec && f["scale"] != null) dec.FieldScale = (int)f["scale"];
                     if (f["main"] != null) { info.MainOrgField = (OrgField)field; info.MainOrgField.IsMain = true; }
                     entity.Fields.Add(field);
                 }
@@ -408,7 +409,11 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     public class TextField : Field { }
     public class BillNoField : TextField { }
     public class MultiLangTextField : Field { }
-    public class DecimalField : Field { }
+    public class DecimalField : Field
+    {
+        /// <summary>Decimal places (metadata "scale").</summary>
+        public int FieldScale { get; set; } = 10;
+    }
     public class DateTimeField : Field { }
     public class CheckBoxField : Field { }
     public class ComboField : Field

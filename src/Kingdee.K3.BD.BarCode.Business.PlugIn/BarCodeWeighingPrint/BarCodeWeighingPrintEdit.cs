@@ -381,6 +381,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
         {
             base.OnInitialize(e);
             _permissionConst = this.View.BillBusinessInfo.GetForm().Id;
+            _qtyBarScale = ((DecimalField)this.View.BillBusinessInfo.GetField("FQtyToBar")).FieldScale;
             _noteTemplates = BarCodeCommonServiceHelper.GetValidNoteTemplatesByBillId(this.View.Context, "BD_BarCodePrint");
             InitBillNameFilter();
             InitCustParam(e);

@@ -316,7 +316,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 {
                     for (var i = 0; i < lstEntry.Count(); i++)
                     {
-                        ((IDynamicFormModel)View.Model).SetValue("IsPrinted", true, i);
+                        ((IDynamicFormModel)View.Model).SetValue("IsPrinted", true, this.Model.GetRowIndex(entity, lstEntry[i]));
                     }
                 }
                 View.UpdateView("FEntityToBar");
