@@ -124,7 +124,7 @@ INSERT INTO T_BD_BARCODEITEM VALUES (4,'物料编码','FMaterialId','BaseData','
   (42,'系统日期','FNowDate','NowDate','C','1','BCI042','1'),(44,'年计数流水号','FFlowYear','FlowYear','C','1','BCI044','1'),
   (45,'月计数流水号','FFlowMonth','FlowMonth','C','1','BCI045','1'),(46,'日计数流水号','FFlowDate','FlowDate','C','1','BCI046','1'),
   (47,'计数流水号','FFlowNo','FlowNo','C','1','BCI047','1'),
-  (19,'数量','FQty','Const','C','1','BCI019','1'),(28,'仓库','FStockId','BaseData','C','1','BCI028','1'),(29,'仓位','FSTOCKLOCID','BaseData','C','1','BCI029','1');
+  (19,'数量','FQTY','Const','C','1','BCI019','1'),(28,'仓库','FStockId','BaseData','C','1','BCI028','1'),(29,'仓位','FSTOCKLOCID','BaseData','C','1','BCI029','1');
 
 -- GS1 parse rules, function parse rules, aux property prefixes, picking strategies and the material settings they write
 CREATE TABLE T_UN_BARANALYZINGRULE (FID bigint PRIMARY KEY, FNUMBER varchar(255));
@@ -151,6 +151,8 @@ CREATE TABLE T_BD_TEMPLATEASSISPOLICY (FID bigint PRIMARY KEY, FASSISTANT varcha
 CREATE TABLE T_BD_TEMPLASSISPOLICYENTRY (FENTRYID bigint PRIMARY KEY, FID bigint, FSEQ int, FBARCODEMODEL varchar(100));
 CREATE TABLE T_UN_PDATEMPLATESETTING (FID bigint PRIMARY KEY);
 CREATE TABLE T_UN_PDAPACKAGINGTEMP (FID bigint PRIMARY KEY);
+CREATE TABLE T_UN_PDATEMPLATESETTINGENTRY (FENTRYID bigint PRIMARY KEY, FID bigint, FSEQ int, FBARCODEMODEL varchar(100));
+CREATE TABLE T_UN_PDAPACKAGINGTEMPENTRY (FENTRYID bigint PRIMARY KEY, FID bigint, FSEQ int, FPACKAGINGMODEL varchar(100));
 CREATE TABLE T_UN_AUTOCREBARCODESET (FID bigint PRIMARY KEY, FBARCODERULE1ST bigint, FBARCODEMODEL1ST varchar(100),
   FBARCODERULE2ND bigint, FBARCODEMODEL2ND varchar(100), FBARCODERULE3RD bigint, FBARCODEMODEL3RD varchar(100),
   FOBJECTTYPE varchar(100), FBILLDATE timestamp, FENABLESTATUS char(1) DEFAULT '1', FORGID bigint);

@@ -78,6 +78,8 @@ namespace Kingdee.K3.BD.BarCode.Tests
             view.ClickButton("FBTNCHECKSCANCONFIG");
             AssertLogged("showform BD_BarCodeRule bill status=ADDNEW");
             AssertLogged("showform UN_ScanCheck");
+            Client.OpenShown();
+            AssertLogged("opened UN_ScanCheck (dynamic, new)");
             view.DoOperation("FieldCheck");
             var results = Client.Log.Where(l => l.StartsWith("result ")).ToList();
             Assert.Equal(2, results.Count);

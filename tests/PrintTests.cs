@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Kingdee.BOS.Core.Engine;
 using Kingdee.BOS.Core.NotePrint;
 using Kingdee.K3.BD.BarCode.Business.PlugIn;
 using Xunit;
@@ -23,6 +24,8 @@ namespace Kingdee.K3.BD.BarCode.Tests
         {
             Client.OpenList("BD_BarCodePrint", "1=0").DoOperation("ArchiveList");
             AssertLogged("showform BD_ArchiveBarCodePrint list");
+            Sql("INSERT INTO T_UN_ARCHIVEBARCODELOG (FID, FFORMID, FBILLNO, FBEGINTIME) VALUES (7101,'BD_BarCodePrint','TM7101','2026-01-02')");
+            Assert.Contains(((ListFormView)Client.OpenShown()).Data, r => (string)r["BillNo"] == "TM7101");
         }
 
         [Fact]

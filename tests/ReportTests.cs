@@ -40,7 +40,7 @@ INSERT INTO T_BD_BARCODEINVENTORYDATAENTRY (FENTRYID, FID, FSEQ, FBARCODE, FISIN
 
         public void Dispose()
         {
-            Sql(@"DELETE FROM T_BD_MATERIAL WHERE FMATERIALID IN (15001,15002); DELETE FROM T_BD_MATERIALSTOCK WHERE FMATERIALID IN (15001,15002); DELETE FROM T_BD_STOCK WHERE FSTOCKID=15011;
+            Sql(@"DELETE FROM T_BD_MATERIAL WHERE FMATERIALID IN (15001,15002); DELETE FROM T_BD_SUPPLIER WHERE FSUPPLIERID=15101; DELETE FROM T_BD_MATERIALSTOCK WHERE FMATERIALID IN (15001,15002); DELETE FROM T_BD_STOCK WHERE FSTOCKID=15011;
 DELETE FROM T_BAS_FLEXVALUESDETAIL WHERE FID IN (15021,15022); DELETE FROM T_BD_LOTMASTER WHERE FLOTID=15031; DELETE FROM T_BD_UNIT WHERE FUNITID=15041; DELETE FROM T_BD_FLEXSITEMDETAILV WHERE FID=15051;
 DELETE FROM T_BD_BARCODEMAIN WHERE FID IN (15061,15062); DELETE FROM T_STK_INVENTORY WHERE FID LIKE 'I15-%'; DELETE FROM T_PRD_INSTOCK WHERE FID=15071; DELETE FROM T_PRD_INSTOCKENTRY WHERE FID=15071;
 DELETE FROM T_PRD_PICKMTRL WHERE FID=15072; DELETE FROM T_PRD_PICKMTRLDATA WHERE FID=15072; DELETE FROM T_SAL_OUTSTOCK WHERE FID=15073; DELETE FROM T_STK_INSTOCK WHERE FID=15074;
@@ -75,6 +75,8 @@ DELETE FROM T_STK_STKCOUNTINPUTENTRY WHERE FID=15092; DELETE FROM T_BD_BARCODEIN
             Assert.Equal("颜色:红,颜色:红", Column(report, "FAUXPROP"));
             report.ClickCell("FPRDINSTOCKBILLNO", 1);
             AssertLogged("showform PRD_INSTOCK bill status=VIEW pk=15071");
+            Sql("INSERT INTO T_BD_SUPPLIER (FSUPPLIERID, FMASTERID) VALUES (15101,15101); UPDATE T_UN_SCANRSHEAD SET FSUPPLY='15101' WHERE FID=15084");
+            Assert.Equal("R2", Column(ByLookup("ProductBarcodeTrackRpt", "FSupply", "15101"), "FBARCODE"));
         }
 
         [Fact]
@@ -101,6 +103,16 @@ DELETE FROM T_STK_STKCOUNTINPUTENTRY WHERE FID=15092; DELETE FROM T_BD_BARCODEIN
             var report = Run("BarcodeInventoryRpt", new Dictionary<string, object> { { "FBarcode", "R" } });
             Assert.Equal("R1 M15001 L15 原料仓 A-15021 5,R2 M15002  原料仓  3", string.Join(",", report.Model.DataSource.Rows.Cast<DataRow>()
                 .Select(r => string.Join(" ", r["FBARCODE"], r["FMATERIALID"], r["FLOT"], r["FSTOCKNAME"], r["FSTOCKLOCID"], Convert.ToDecimal(r["FBASEAVBQTY"]).ToString("0")))));
+            Assert.Equal("R1", Column(ByLookup("BarcodeInventoryRpt", "FLOT", "15031"), "FBARCODE"));
+        }
+
+        /// <summary>Runs a report through its filter form with a lookup field chosen.</summary>
+        private ReportView ByLookup(string formId, string field, string id)
+        {
+            var filter = Client.OpenReport(formId);
+            filter.Model.SetItemValueByID(field, id, -1);
+            filter.ClickButton("FBTNOK");
+            return Client.LastReport;
         }
 
         [Fact]

@@ -143,6 +143,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
         {
             Sql("INSERT INTO T_META_OBJECTTYPE VALUES ('PUR_PurchaseOrder') ON CONFLICT DO NOTHING; INSERT INTO T_BD_BARCODEITEM (FID, FNAME) VALUES (6251,'采购单号');"
                 + "INSERT INTO T_BD_BARCODEITEMENTRY (FENTRYID, FID, FSEQ, FBILLFORMID, FFIELDKEY) VALUES (6252,6251,1,'PUR_PurchaseOrder','FBillNo')");
+            Sql("DELETE FROM T_META_OBJECTTYPE_L WHERE FID='PUR_PurchaseOrder'; INSERT INTO T_META_OBJECTTYPE_L VALUES ('PUR_PurchaseOrder',2052,'采购订单')");
             var view = Client.Open("BD_BarCodeItem");
             view.Model.SetValue("FName", "单号");
             view.Model.CreateNewEntryRow("FEntity");
@@ -158,10 +159,11 @@ namespace Kingdee.K3.BD.BarCode.Tests
             Assert.Equal("FNote", view.Model.GetValue("FFieldKey", 0));
             view.Model.SetItemValueByID("FBILLFORMID", "PUR_PurchaseOrder", AddRow(view, "FEntity"));
             view.DoOperation("Save");
-            AssertLogged("error: 当前条码属性第【2】行存在重复的业务对象【】，不允许保存");
+            AssertLogged("error: 当前条码属性第【2】行存在重复的业务对象【采购订单】，不允许保存");
             view.Model.DeleteEntryRow("FEntity", 1);
             view.DoOperation("Save");
             Assert.Equal("表头.备注", Scalar("SELECT FFIELD FROM T_BD_BARCODEITEMENTRY WHERE FFIELDKEY='FNote'"));
+            Sql("DELETE FROM T_META_OBJECTTYPE_L WHERE FID='PUR_PurchaseOrder'");
         }
 
         [Fact]

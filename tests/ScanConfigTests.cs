@@ -17,7 +17,7 @@ INSERT INTO T_BAS_BILLTYPE VALUES ('BT72_PO','PO72','PUR_PurchaseOrder'),('BT72_
 INSERT INTO T_BD_BARCODEITEM (FID, FNAME, FBARCODEFIELDKEY, FTYPE, FDOCUMENTSTATUS) VALUES (7211,'单据编号','FBILLCODE','BillText','C'),(7212,'数量','FQTY','BillText','C'),(7213,'批号','FLOT','BillText','C') ON CONFLICT DO NOTHING;
 INSERT INTO T_BD_BARCODEITEMENTRY (FENTRYID, FID, FSEQ, FBILLFORMID, FFIELDKEY, FFIELDNAME) VALUES (7221,4,1,'PUR_PurchaseOrder','FMaterialId','物料编码'),
  (7222,4,2,'STK_InStock','FMaterialId','物料编码'),(7223,7211,1,'PUR_PurchaseOrder','FBillNo','单据编号'),(7224,7211,2,'STK_InStock','FBillNo','单据编号'),
- (7225,7212,1,'PUR_PurchaseOrder','FQty','数量'),(7226,7212,2,'STK_InStock','FRealQty','实收数量'),(7227,7213,1,'STK_InStock','FLot','批号') ON CONFLICT DO NOTHING");
+ (7225,7212,1,'PUR_PurchaseOrder','FQty','数量'),(7226,19,2,'STK_InStock','FRealQty','实收数量'),(7227,7213,1,'STK_InStock','FLot','批号') ON CONFLICT DO NOTHING");
         }
 
         /// <summary>A saved configuration with its field mapping (key:UNIndex:IsMatch).</summary>
@@ -201,7 +201,7 @@ INSERT INTO T_BD_BARCODEITEMENTRY (FENTRYID, FID, FSEQ, FBILLFORMID, FFIELDKEY, 
         public void CheckListReportsMappingMistakesAndOpensAConfig()
         {
             Config(7291, "STK_InStock", "STK_InStock", false, "FBillNo:1:0", "FScanQty:2:0");
-            var view = Client.Open("UN_ScanCheckList");
+            var view = Client.Open("UN_ScanCheck");
             int row = Enumerable.Range(0, view.Model.GetEntryRowCount("FEntity")).First(r => (string)view.Model.GetValue("FScanConfigId", r) == "7291");
             Assert.Equal("M7291", view.Model.GetValue("FModuleID", row));
             view.ClickBarItem("tbCheck");

@@ -65,10 +65,15 @@ FROM T_BD_BARCODEMAIN WHERE FID BETWEEN 13631 AND 13633"));
         public void CountListTakesTheCountBillAndBarcodesFromTheMasterFileAndTheScheme()
         {
             var view = Client.Open("BD_BarcodeInventoryData");
+            view.ClickBarItem("TBIMPORTBARCODE");
+            AssertLogged("error: 请先选择盘点单号!");
             view.F7("FStockCountNumber", -1, null);
             AssertLogged("showform STK_StockCountInput list lookup");
             Client.Return("[\"13661\"]");
             Assert.Equal("PD13661", view.Model.GetValue("FStockCountNumber"));
+            view.DoOperation("Save");
+            view.ClickBarItem("TBUPDATEINVENTORY");
+            AssertLogged("error: 未更新盘点清单，不允许更新盘点作业表！");
             view.F7("FBarCode", -1, null);
             Client.Return("[\"13632\",\"13631\",\"13634\"]");
             view.ClickBarItem("TBIMPORTBARCODE");
@@ -117,7 +122,10 @@ INSERT INTO T_STK_STKCOUNTINPUTSERIAL (FDETAILID, FENTRYID, FSEQ, FSERIALNO) VAL
             Assert.Equal("13601 13611 3,13602 13611 6", CountRows());
             Assert.Equal("S9 0 1 0,S3 1 0 1", Scalar("SELECT string_agg(FSERIALNO || ' ' || FSTATUS || ' ' || FISLOSS || ' ' || FISGAIN, ',' ORDER BY FSEQ) FROM T_STK_STKCOUNTINPUTSERIAL WHERE FENTRYID=136612"));
             Assert.Equal("保存单据成功!", Scalar("SELECT FEXEINFO FROM T_BD_BARCODEINVENTORYDATA WHERE FID=13671"));
-            Assert.Equal("C1 1 A 5 1 13611,C2 1 A 3 0 13611,C3 1 A 6 0 13612", Codes());
+            // the barcode quantities are written after the result
+            const string codes = "C1 1 A 5 1 13611,C2 1 A 3 0 13611,C3 1 A 6 0 13612";
+            for (int i = 0; i < 100 && Codes() != codes; i++) System.Threading.Thread.Sleep(100);
+            Assert.Equal(codes, Codes());
         }
 
         [Fact]

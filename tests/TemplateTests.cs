@@ -100,8 +100,12 @@ namespace Kingdee.K3.BD.BarCode.Tests
         {
             Templates(templateForm, "T" + table, "PDA标签");
             Sql("DELETE FROM " + table);
-            Client.Open(formId).DoOperation("Save");
+            var view = Client.Open(formId);
+            view.Model.CreateNewEntryRow("FEntity");
+            view.Model.SetValue(combo, "T" + table, 0);
+            view.DoOperation("Save");
             AssertCombo(combo, "T" + table + " PDA标签");
+            Assert.Equal("T" + table, Scalar("SELECT " + combo + " FROM " + table + "ENTRY"));
             Client.Open(formId).DoOperation("Save");
             AssertLogged("error: 已存在配置信息，不允许新增！");
             Assert.Equal(1L, Scalar("SELECT COUNT(*) FROM " + table));
@@ -111,7 +115,7 @@ namespace Kingdee.K3.BD.BarCode.Tests
         public void AutoCreateSettingChecksTheRulesOfTheThreeLevels()
         {
             Templates("BD_BarCodeMainFile", "T6301", "主档标签");
-            Sql(@"INSERT INTO T_BD_BARCODERULE VALUES (6301,'R6301'),(6302,'R6302');
+            Sql(@"INSERT INTO T_BD_BARCODERULE VALUES (6301,'R6301'),(6302,'R6302'); INSERT INTO T_META_OBJECTTYPE VALUES ('STK_InStock') ON CONFLICT DO NOTHING;
                   INSERT INTO T_BD_BARCODEITEM (FID, FBARCODEFIELDKEY) VALUES (6301,'FQty'),(6302,'FBILLCODE'),(6303,'FBillType');
                   INSERT INTO T_BD_BARCODERULEENTRY VALUES (6301,6301,1,6301),(6302,6301,2,6302),(6303,6302,1,6301),(6304,6302,2,6302),(6305,6302,3,6303)");
             var view = Client.Open("UN_AutoCreBarCodeSet");
@@ -129,8 +133,11 @@ namespace Kingdee.K3.BD.BarCode.Tests
             AssertNotLogged("saved");
             view.Model.SetItemValueByNumber("FBarCodeRule3rd", "R6302", -1);
             view.Model.SetValue("FBarCodeModel1st", "T6301");
+            view.Model.SetItemValueByID("FObjectType", "STK_InStock", -1);
+            view.Model.SetValue("FBillDate", new System.DateTime(2026, 12, 1));
+            view.Model.SetItemValueByID("FOrgId", "1", -1);
             view.DoOperation("Save");
-            Assert.Equal("T6301", Scalar("SELECT FBARCODEMODEL1ST FROM T_UN_AUTOCREBARCODESET WHERE FBARCODERULE1ST=6302 AND FBARCODERULE3RD=6302"));
+            Assert.Equal("T6301 STK_InStock 2026-12-01 1 1", Scalar("SELECT FBARCODEMODEL1ST||' '||FOBJECTTYPE||' '||FBILLDATE::date||' '||FENABLESTATUS||' '||FORGID FROM T_UN_AUTOCREBARCODESET WHERE FBARCODERULE1ST=6302 AND FBARCODERULE3RD=6302"));
         }
 
         [Fact]
