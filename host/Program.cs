@@ -48,7 +48,7 @@ namespace K3Host
                     Run(line);
                     ClientSession.WaitBackground();
                     // a report run by its filter form's OK is the form the user now works in
-                    if (client.LastReport != null && !views.Contains(client.LastReport)) views.Add(client.LastReport);
+                    if (client.LastReport != null && !client.LastReport.IsClosed && !views.Contains(client.LastReport)) views.Add(client.LastReport);
                 }
                 catch (Exception ex)
                 {

@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using System.Linq;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
 using Xunit;
 
@@ -167,6 +169,20 @@ INSERT INTO T_STK_STKCOUNTINPUTSERIAL (FDETAILID, FENTRYID, FSEQ, FSERIALNO) VAL
             view.ClickBarItem("TBBTNUPDATEPRODUCTIONDATE");
             Assert.Equal(new DateTime(2026, 1, 5), view.Model.GetValue("FInventoryProductionDate", 1));
             Assert.Null(view.Model.GetValue("FInventoryProductionDate", 0));
+        }
+
+        [Fact]
+        public void ResultReportsListTheNormalMovedUncountedAndSurplusCodes()
+        {
+            Sql("INSERT INTO T_BD_BARCODEINVENTORYDATAENTRY (FENTRYID, FID, FSEQ, FBARCODE, FISINVENTORY, FMATERIALID, FSTOCKID, FQTY, FINVENTORYSTOCKID) VALUES (136714,13671,4,'C7','1',13601,0,1,13613)");
+            var view = Client.Open("BD_BarcodeInventoryData", "13671");
+            var reports = new[] { "TBVIEWNORMALREPORT", "TBVIEWDIFFLOCREPORT", "TBVIEWNOORLESSREPORT", "TBVIEWSURPLUSREPORT" }.Select(key =>
+            {
+                view.ClickBarItem(key);
+                var report = (Kingdee.BOS.Core.Engine.ReportView)Client.OpenShown();
+                return string.Join(",", report.Model.DataSource.Rows.Cast<DataRow>().Select(r => r["FBARCODE"] + " " + r["FSTOCKNAME"] + " " + r["FINVENTORYSTOCKNAME"]));
+            }).ToArray();
+            Assert.Equal(new[] { "C2 CK13611 ", "C3 CK13612 CK13611", "C1 CK13611 ", "C7  CK13613" }, reports);
         }
     }
 }
