@@ -94,12 +94,14 @@ CREATE VIEW T_BD_STOCK_L AS SELECT FSTOCKID, 2052 AS FLOCALEID, COALESCE(FNAME, 
 CREATE VIEW T_BAS_FLEXVALUESENTRY_L AS SELECT FID AS FPKID, 2052 AS FLOCALEID, FNUMBER AS FNAME FROM T_BAS_FLEXVALUESDETAIL;
 -- SQL Server's NEWID()
 CREATE FUNCTION NEWID() RETURNS varchar AS 'SELECT gen_random_uuid()::varchar' LANGUAGE SQL VOLATILE;
--- bills the trace reports follow (number, date; production: the production order of each row), units
+-- bills the trace reports follow (number, date; production: the production order of each row; the rows a scan makes of an out-stock or picking bill), units
 CREATE TABLE T_PRD_INSTOCK (FID bigint PRIMARY KEY, FBILLNO varchar(255), FDATE timestamp);
 CREATE TABLE T_PRD_INSTOCKENTRY (FENTRYID bigint PRIMARY KEY, FID bigint, FSEQ int, FMOBILLNO varchar(255));
 CREATE TABLE T_PRD_PICKMTRL (FID bigint PRIMARY KEY, FBILLNO varchar(255), FDATE timestamp);
-CREATE TABLE T_PRD_PICKMTRLDATA (FENTRYID bigint PRIMARY KEY, FID bigint, FSEQ int, FMOBILLNO varchar(255));
+CREATE TABLE T_PRD_PICKMTRLDATA (FENTRYID bigint PRIMARY KEY, FID bigint, FSEQ int, FMOBILLNO varchar(255), FMATERIALID bigint, FLOT varchar(255), FSTOCKID bigint,
+  FACTUALQTY numeric(23,10));
 CREATE TABLE T_SAL_OUTSTOCK (FID bigint PRIMARY KEY, FBILLNO varchar(255), FDATE timestamp, FCUSTOMERID bigint);
+CREATE TABLE T_SAL_OUTSTOCKENTRY (FENTRYID bigint PRIMARY KEY, FID bigint, FSEQ int, FMATERIALID bigint, FLOT varchar(255), FSTOCKID bigint, FREALQTY numeric(23,10));
 CREATE TABLE T_STK_MISDELIVERY (FID bigint PRIMARY KEY, FBILLNO varchar(255), FDATE timestamp);
 CREATE TABLE T_STK_MISCELLANEOUS (FID bigint PRIMARY KEY, FBILLNO varchar(255), FDATE timestamp);
 CREATE TABLE T_STK_STKTRANSFERIN (FID bigint PRIMARY KEY, FBILLNO varchar(255), FDATE timestamp);
