@@ -77,10 +77,10 @@ DELETE FROM T_STK_INSTOCKENTRY WHERE FMATERIALID=11001; DELETE FROM T_STK_INSTOC
             Assert.Equal("3,,3", Scalar("SELECT string_agg(COALESCE(FCHECKSTATUS,''), ',' ORDER BY FID) FROM T_BD_BARCODEMAIN WHERE FID BETWEEN 11041 AND 11043"));
             list.Select(1);
             list.DoOperation("Forbid");
-            Assert.Equal("1", Scalar("SELECT FFORBIDUSERID || '' FROM T_BD_BARCODEMAIN WHERE FID=11042 AND FFORBIDDATE IS NOT NULL"));
+            Assert.Equal("1 B", Scalar("SELECT FFORBIDUSERID || ' ' || FFORBIDSTATUS FROM T_BD_BARCODEMAIN WHERE FID=11042 AND FFORBIDDATE IS NOT NULL"));
             list.Select(1);
             list.DoOperation("Enable");
-            Assert.Equal("0", Scalar("SELECT FFORBIDUSERID || '' FROM T_BD_BARCODEMAIN WHERE FID=11042 AND FFORBIDDATE IS NULL"));
+            Assert.Equal("0 A", Scalar("SELECT FFORBIDUSERID || ' ' || FFORBIDSTATUS FROM T_BD_BARCODEMAIN WHERE FID=11042 AND FFORBIDDATE IS NULL"));
             list.Select(0, 1);
             list.DoOperation("ClearScanning");
             Assert.Equal("0 1,0 1,1 ", Scalar("SELECT string_agg(FSCANNING || ' ' || COALESCE(FMODIFIERID || '',''), ',' ORDER BY FID) FROM T_BD_BARCODEMAIN WHERE FID BETWEEN 11041 AND 11043"));

@@ -63,7 +63,9 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID, FFIELDKEY) VAL
         public void GeneratesTheTickedRowsBarcodesAndWritesThemBackToTheSourceRow()
         {
             Source(8801);
+            Sql("INSERT INTO T_PUR_POORDERENTRY (FENTRYID, FID, FSEQ, FMATERIALID, FQTY) VALUES (88012,8801,2,8801,7)");
             var view = Picked(8801);
+            Assert.Equal(1, view.Model.GetEntryRowCount("FEntityToBill"));
             Assert.Equal("PO8801", view.Model.GetValue("FBILLCODE", 0));
             view.Model.SetValue("FBillCheckBox", true, 0);
             view.ClickEntryBarItem("tbCreBarCodeRow");

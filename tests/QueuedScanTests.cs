@@ -159,6 +159,9 @@ FROM T_UN_BARCODESTOCKUPLIST WHERE FSTOCKUPTYPE='Scan' AND FSOURCENO='SU14053'")
             list.Select(0);
             list.DoOperation("OpenStockUpList");
             AssertLogged("showform UN_BarCodeStockUpList list lookup filter= FID in ('14072','14073')  params={\"FStockUpType\":\"Scan\"}");
+            Client.OpenShown();
+            AssertLogged("opened UN_BarCodeStockUpList (list)");
+            AssertNotLogged("error:");
             list.DoOperation("CreateBill");
             Client.Reply(true);
             Assert.Equal("14001 5,14001 3", Bills());

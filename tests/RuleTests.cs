@@ -136,6 +136,11 @@ namespace Kingdee.K3.BD.BarCode.Tests
             Assert.Equal(new object[] { "FBillHead.FBillNo", "FBillNo", "FBillHead.FBillNo" }, new[] { "FField", "FFieldKey", "FFieldName" }.Select(k => view.Model.GetValue(k, 0)));
             view.Model.SetValue("FField", "typed", 0);
             Assert.Equal("FBillHead.FBillNo", view.Model.GetValue("FField", 0));
+            var unbound = Client.Open("BarCodeField");
+            unbound.Model.SetValue("FField", "FBillNo");
+            unbound.ClickButton("FBTNOK");
+            Assert.True(unbound.IsClosed);
+            AssertNotLogged("error:");
         }
 
         [Fact]

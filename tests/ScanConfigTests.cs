@@ -192,9 +192,9 @@ INSERT INTO T_BD_BARCODEITEMENTRY (FENTRYID, FID, FSEQ, FBILLFORMID, FFIELDKEY, 
             view.Model.SetValue("FIsMatch", true, 2);
             view.ClickBarItem("tbSave");
             AssertLogged("message: FRealQty字段不建议设置为【匹配项】或【建议匹配项】,请确认是否继续？ [YesNo]");
-            AssertNotLogged("saved UN_SCAN");
-            Client.Reply(true);
             AssertLogged("saved UN_SCAN " + view.Model.GetPKValue());
+            Client.Reply(true);
+            Assert.Equal(2, Client.Log.Count(l => l == "saved UN_SCAN " + view.Model.GetPKValue()));
         }
 
         [Fact]

@@ -153,6 +153,10 @@ INSERT INTO T_STK_STKCOUNTINPUTSERIAL (FDETAILID, FENTRYID, FSEQ, FSERIALNO) VAL
             AssertLogged("message: 条码【C2】为已盘！");
             view.ClickEntryBarItem("TBRENEWSTATUS");
             Assert.Equal("C1 2 B 5 1 13611,C2 1 A 3 0 13611,C3 1 A 4 0 13612", Codes());
+            view.GetControl<EntryGrid>("FEntity").SelectedRows = new[] { 1 };
+            view.ClickEntryBarItem("TBDELETEENTRY");
+            Assert.Equal("C2,C3", view.Model.GetValue("FBarCode", 0) + "," + view.Model.GetValue("FBarCode", 1));
+            view.GetControl<EntryGrid>("FEntity").SelectedRows = new[] { 0 };
             view.ClickEntryBarItem("TBDELETEENTRY");
             AssertLogged("message: 选择的条码包含已盘点的条码，确认是否需要删除。 [YesNo]");
             Client.Reply(true);

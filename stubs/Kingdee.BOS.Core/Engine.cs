@@ -171,7 +171,7 @@ namespace Kingdee.BOS.Core.Engine
             forms.RemoveAt(forms.Count - 1);
             var custom = f.Item1.CustomParams.ToDictionary(kv => kv.Key, kv => (object)kv.Value);
             foreach (var kv in f.Item1.CustomComplexParams) custom[kv.Key] = kv.Value;
-            var view = f.Item1 is ListShowParameter list ? OpenList(list.FormId, list.ListFilterParameter?.Filter)
+            var view = f.Item1 is ListShowParameter list ? OpenList(list.FormId, list.ListFilterParameter?.Filter, custom)
                 : f.Item1 is Kingdee.BOS.Core.Report.SysReportShowParameter report ? (report.IsShowFilter ? OpenReport(report.FormId, custom) : RunReport(report.FormId, null, custom, report.ReportFilterParameter))
                 : Open(f.Item1.FormId, f.Item1 is BillShowParameter bill && bill.Status != OperationStatus.ADDNEW ? bill.PKey : null, custom);
             if (!string.IsNullOrEmpty(f.Item1.PageId)) Views[f.Item1.PageId] = view;
@@ -364,14 +364,25 @@ namespace Kingdee.BOS.Core.Engine
         {
             var e = new BarItemClickEventArgs(key);
             if (!Fire(p => p.BarItemClick(e)) || e.Cancel) return;
-            // the bill's standard "new" button runs the New operation
+            // the bill's standard "new" and "save" buttons run the New and Save operations
             if (key.Equals("tbNew", StringComparison.OrdinalIgnoreCase)) DoOperation("New");
+            else if (key.Equals("tbSave", StringComparison.OrdinalIgnoreCase) && BusinessInfo.GetForm().Kind == "bill" && !(this is ListFormView)) DoOperation("Save");
             Fire(p => p.AfterBarItemClick(new AfterBarItemClickEventArgs(key)));
         }
         public void ClickEntryBarItem(string key)
         {
             var e = new BarItemClickEventArgs(key);
-            if (Fire(p => p.EntryBarItemClick(e)) && !e.Cancel) Fire(p => p.AfterEntryBarItemClick(new AfterBarItemClickEventArgs(key)));
+            if (!Fire(p => p.EntryBarItemClick(e)) || e.Cancel) return;
+            // the platform's delete-row item deletes the selected rows of the entry
+            if (key.Equals("TBDELETEENTRY", StringComparison.OrdinalIgnoreCase))
+            {
+                foreach (var grid in controls.Values.OfType<EntryGrid>().Where(g => BusinessInfo.GetEntity(g.Key) != null).ToList())
+                {
+                    foreach (int row in grid.SelectedRows.OrderByDescending(r => r)) Model.DeleteEntryRow(grid.Key, row);
+                    grid.SelectedRows = new int[0];
+                }
+            }
+            Fire(p => p.AfterEntryBarItemClick(new AfterBarItemClickEventArgs(key)));
         }
 
         /// <summary>The client runs the last print job: the plug-ins supply each label's data (every entity a data source,
@@ -516,6 +527,13 @@ namespace Kingdee.BOS.Core.Engine
                 Client.Write("deleted " + FormId + " " + string.Join(",", before.Ids ?? new object[0]));
                 Refresh();
             }
+            // the standard Forbid and Enable set the forbid status of the objects they run on
+            bool forbid = code.Equals("Forbid", StringComparison.OrdinalIgnoreCase);
+            if ((forbid || code.Equals("Enable", StringComparison.OrdinalIgnoreCase)) && before.Ids?.Length > 0 && BusinessInfo.Entrys[0].TableName != null)
+            {
+                DBUtils.Execute(Context, string.Format("UPDATE {0} SET FFORBIDSTATUS='{1}' WHERE {2} IN ({3})", BusinessInfo.Entrys[0].TableName, forbid ? "B" : "A",
+                    BusinessInfo.Entrys[0].EntryPkFieldName, string.Join(",", before.Ids.Select(id => "'" + Convert.ToString(id).Replace("'", "''") + "'"))));
+            }
             if (code.Equals("New", StringComparison.OrdinalIgnoreCase))
             {
                 Model.CreateNewData();
@@ -579,7 +597,12 @@ namespace Kingdee.BOS.Core.Engine
             Client.Write("return " + JsonConvert.SerializeObject(returnData));
         }
 
-        public void ReturnToParentWindow(FormResult result) { ReturnToParentWindow(result.ReturnData); }
+        /// <summary>A null result (a plug-in's ReturnToParentWindow(null)) returns nothing and closes the form.</summary>
+        public void ReturnToParentWindow(FormResult result)
+        {
+            if (result == null) Close();
+            else ReturnToParentWindow(result.ReturnData);
+        }
 
         public void AddAction(string actionName, object args) { Client.Write("action " + actionName + " " + JsonConvert.SerializeObject(args)); }
 

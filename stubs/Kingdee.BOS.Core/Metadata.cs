@@ -207,6 +207,8 @@ namespace Kingdee.BOS.Core.Metadata
                 entity.TableName = (string)e["table"];
                 entity.EntryPkFieldName = (string)e["pk"] ?? (isHead ? "FID" : "FENTRYID");
                 entity.DynamicObjectType = isHead ? headType : new DynamicObjectType { Name = entity.EntryName };
+                // the primary key property of the entity's rows
+                entity.DynamicObjectType.Properties.Add(new DynamicProperty { Name = "Id", PropertyType = typeof(object) });
                 if (!isHead)
                 {
                     entity.SeqFieldKey = "FSeq";
