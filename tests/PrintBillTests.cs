@@ -101,6 +101,8 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID, FFIELDKEY) VAL
             AssertLogged("message: 当前行【1】对应的单据和物料已经生成过条码！ [YesNo]");
             Client.Reply(true);
             Assert.Equal(2L, Scalar("SELECT COUNT(1) FROM T_BD_BARCODEMAIN WHERE FBILLCODE='PO8813'"));
+            // the order saved with the new barcode keeps the flag written by SQL
+            Assert.Equal("1", Scalar("SELECT FISCREBARCODE FROM T_PUR_POORDERENTRY WHERE FENTRYID=88131"));
             Sql("UPDATE T_BAS_SYSPARAMETER SET FVALUE='3' WHERE FKEY='FAllowScanCreate'");
             var view = Generated(8813, 25);
             AssertLogged("message: 当前行【1】对应的单据和物料已经生成过条码！");

@@ -394,17 +394,26 @@ namespace Kingdee.BOS.App.Data
             }
         }
 
-        /// <summary>Writes the rows of an entry anew under the parent's key, and their sub-entries' rows.</summary>
+        /// <summary>Writes the rows of an entry under the parent's key, and their sub-entries' rows: a row already in the table is updated
+        /// in place (only the metadata's columns, so columns that plug-ins wrote with SQL stay), a new one inserted, a removed one deleted with its sub-entries' rows.</summary>
         private static void WriteRows(BusinessInfo info, Entity entry, DynamicObject parent, string parentKey)
         {
             int seq = 1;
+            var kept = new List<long>();
+            var subs = info.Entrys.OfType<SubEntryEntity>().Where(s => s.ParentEntity == entry && s.TableName != null).ToList();
             foreach (var item in (DynamicObjectCollection)parent[entry.EntryName])
             {
-                if (Convert.ToInt64(item["Id"] ?? 0L) == 0) item["Id"] = Database.NextId();
+                bool isNew = Convert.ToInt64(item["Id"] ?? 0L) == 0;
+                if (isNew) item["Id"] = Database.NextId();
                 item["Seq"] = seq++;
-                Write(entry, item, entry.EntryPkFieldName, true, new SqlParam("@" + parentKey, KDDbType.Int64, parent["Id"]));
-                foreach (var sub in info.Entrys.OfType<SubEntryEntity>().Where(s => s.ParentEntity == entry && s.TableName != null)) WriteRows(info, sub, item, entry.EntryPkFieldName);
+                kept.Add(Convert.ToInt64(item["Id"]));
+                Write(entry, item, entry.EntryPkFieldName, isNew, new SqlParam("@" + parentKey, KDDbType.Int64, parent["Id"]));
+                foreach (var sub in subs) WriteRows(info, sub, item, entry.EntryPkFieldName);
             }
+            var ps = new[] { new SqlParam("@id", KDDbType.Int64, parent["Id"]), new SqlParam("@kept", KDDbType.udt_inttable, kept) };
+            string removed = string.Format("SELECT {0} FROM {1} WHERE {2}=@id AND {0}<>ALL(@kept)", entry.EntryPkFieldName, entry.TableName, parentKey);
+            foreach (var sub in subs) Database.Execute(string.Format("DELETE FROM {0} WHERE {1} IN ({2})", sub.TableName, entry.EntryPkFieldName, removed), ps);
+            Database.Execute(string.Format("DELETE FROM {0} WHERE {1} IN ({2})", entry.TableName, entry.EntryPkFieldName, removed), ps);
         }
 
         /// <summary>Deletes a bill's entry rows: the sub-entries' rows first.</summary>
@@ -487,7 +496,7 @@ namespace Kingdee.BOS.App.Data
             Database.Execute("DELETE FROM " + head.TableName + " WHERE " + head.EntryPkFieldName + "=@id", new[] { new SqlParam("@id", KDDbType.String, pk) });
         }
 
-        /// <summary>Inserts or updates the object; entries are written anew. New keys come from K3_SEQ.</summary>
+        /// <summary>Inserts or updates the object; entry rows are updated in place, new ones inserted, removed ones deleted. New keys come from K3_SEQ.</summary>
         public static void Save(BusinessInfo info, DynamicObject obj)
         {
             var head = info.Entrys[0];
@@ -496,7 +505,6 @@ namespace Kingdee.BOS.App.Data
             // a new bill without a number gets one from the form's coding rule: the form id and the key
             if (isNew && info.BillNoField != null && string.IsNullOrEmpty(Convert.ToString(obj[info.BillNoField.PropertyName]))) obj[info.BillNoField.PropertyName] = info.GetForm().Id + obj["Id"];
             Write(head, obj, head.EntryPkFieldName, isNew, null);
-            DeleteRows(info, obj["Id"]);
             foreach (var entry in info.Entrys.Skip(1).Where(e => e.TableName != null && !(e is SubEntryEntity))) WriteRows(info, entry, obj, head.EntryPkFieldName);
         }
 
