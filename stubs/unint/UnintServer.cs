@@ -1,5 +1,6 @@
 // Stand-in of the anti-counterfeit platform (防伪防窜平台) the sync schedule calls: a small HTTP server on 127.0.0.1.
-// It issues and refreshes tokens (/open/oauth/token, /open/oauth/refresh_token) and takes the imports under /open/brc/
+// It issues and refreshes tokens (/open/oauth/token, /open/oauth/refresh_token), signed with the application's secret so
+// that they stay valid across restarts until they expire, and takes the imports under /open/brc/
 // (distributor, barcode import and import_relation, deliver import_send and unsearch): it keeps each request and answers
 // each row of its "data": a row whose number, product code or box code is empty fails; code 200 when all rows pass, else 201
 // with data.info [{row, result, data}].
@@ -9,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
@@ -19,13 +21,11 @@ namespace Kingdee.BOS.Core.Engine
     public class UnintServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
-        private readonly HashSet<string> tokens = new HashSet<string>();
-        private readonly HashSet<string> refreshTokens = new HashSet<string>();
 
         /// <summary>The application id and secret the server knows.</summary>
         public string AppId { get; set; } = "K3APP";
         public string AppSecret { get; set; } = "K3SECRET";
-        /// <summary>The seconds a token lasts.</summary>
+        /// <summary>The seconds a token lasts; a refresh token lasts 30 days, as the caller reckons.</summary>
         public int ExpiresIn { get; set; } = 7200;
         public string Url { get; private set; }
         /// <summary>The imports received: path and action, and the body.</summary>
@@ -67,15 +67,13 @@ namespace Kingdee.BOS.Core.Engine
             {
                 if (path == "/open/oauth/token" || path == "/open/oauth/refresh_token")
                 {
-                    bool valid = query["appId"] == AppId && (path == "/open/oauth/token" ? query["appSecret"] == AppSecret : refreshTokens.Contains(query["refresh_token"] ?? ""));
+                    bool valid = query["appId"] == AppId && (path == "/open/oauth/token" ? query["appSecret"] == AppSecret : Valid("R", query["refresh_token"]));
                     if (!valid) return new JObject { ["result"] = false, ["msg"] = "invalid credentials" };
-                    string token = "T" + Guid.NewGuid().ToString("N"), refresh = "R" + Guid.NewGuid().ToString("N");
-                    tokens.Add(token);
-                    refreshTokens.Add(refresh);
+                    string token = Sign("T", ExpiresIn), refresh = Sign("R", 30 * 86400);
                     return new JObject { ["result"] = true, ["data"] = new JObject { ["token"] = token, ["refresh_token"] = refresh, ["expires_in"] = ExpiresIn } };
                 }
                 if (!path.StartsWith("/open/brc/")) return new JObject { ["code"] = 404, ["msg"] = "not found" };
-                if (!tokens.Contains(query["token"] ?? "")) return new JObject { ["code"] = 401, ["msg"] = "invalid token" };
+                if (!Valid("T", query["token"])) return new JObject { ["code"] = 401, ["msg"] = "invalid token" };
                 var request = JObject.Parse(body);
                 Received.Add(Tuple.Create(path.Substring("/open/brc/".Length) + "?" + query["action"], request));
                 var info = new JArray();
@@ -87,6 +85,25 @@ namespace Kingdee.BOS.Core.Engine
                 bool all = info.All(i => (bool)i["result"]);
                 return new JObject { ["code"] = all ? 200 : 201, ["data"] = new JObject { ["info"] = info } };
             }
+        }
+
+        /// <summary>A token of the kind (T token, R refresh token): kind.appId.expiry (unix seconds), then its HMAC-SHA256 with the secret.</summary>
+        private string Sign(string kind, int seconds)
+        {
+            return SignPayload(kind + "." + AppId + "." + (DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds));
+        }
+
+        private string SignPayload(string payload)
+        {
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(AppSecret)))
+                return payload + "." + BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(payload))).Replace("-", "");
+        }
+
+        private bool Valid(string kind, string token)
+        {
+            var parts = (token ?? "").Split('.');
+            return parts.Length == 4 && parts[0] == kind && parts[1] == AppId && long.TryParse(parts[2], out long expiry)
+                && expiry > DateTimeOffset.UtcNow.ToUnixTimeSeconds() && token == SignPayload(kind + "." + AppId + "." + parts[2]);
         }
 
         public void Dispose() { listener.Close(); }
