@@ -268,6 +268,19 @@ namespace Kingdee.BOS.Core.Bill.PlugIn
         public virtual void BeforeSave(BeforeSaveEventArgs e) { }
         public virtual void AfterSave(Kingdee.BOS.Core.DynamicForm.PlugIn.Args.AfterSaveEventArgs e) { }
     }
+
+    /// <summary>The platform's filter form BusinessFilter: the scheme it saves keeps the SchemaId and FormId (the filtered form) it was opened with.</summary>
+    public class BusinessFilterPlugIn : AbstractBillPlugIn
+    {
+        public override void BeforeSave(BeforeSaveEventArgs e)
+        {
+            foreach (var key in new[] { "SchemaId", "FormId" })
+            {
+                var value = this.View.OpenParameter.GetCustomParameter(key);
+                if (value != null) this.Model.SetValue("F" + key, value);
+            }
+        }
+    }
 }
 
 namespace Kingdee.BOS.Core.List.PlugIn.Args
