@@ -21,7 +21,7 @@ INSERT INTO T_UN_ASSETSREPORTBILL (FID,FBILLNO,FBILLSTATUS,FREPORTDATE,FREPORTUS
  (17031,'ZB17A','C','2026-12-01',17001,'K17A',1,17008,17004,17001),(17032,'ZB17B','A','2026-12-01',17001,'K17A',5,17008,17004,17001);
 INSERT INTO T_UN_AREPORTBATCH VALUES (17033,'PL17','C','2026-12-02',17001);
 INSERT INTO T_UN_AREPORTBATCHLIST (FENTRYID,FID,FSEQ,FCARDCODING,FREPORTNUM,FREPORTPOSITION,FUSEDEPART,FUSER) VALUES
- (170331,17033,1,'K17A',1,17008,17004,17001),(170332,17033,2,'K17B',2,17008,17004,17001);
+ (170331,17033,1,'K17A',1,17008,17004,0),(170332,17033,2,'K17B',2,17008,17004,17001);
 INSERT INTO T_UN_AREPORTBILLSUMMARY VALUES (17041,'HB17','PD17','2026-12-01','2026-12-02',0,'C','N'),(17042,'HB17B','PD17','2026-12-01','2026-12-02',17001,'A','N');");
         }
 
@@ -76,7 +76,7 @@ DELETE FROM T_UN_AREPORTBATCHLIST WHERE FCARDCODING LIKE 'K17%'; DELETE FROM T_U
             Client.Reply(true);
             AssertLogged("message: 执行结果：  单据：HB17B 上报成功！");
             Assert.Equal("Y", view.Model.GetValue("FReportStatus"));
-            // audited bills of the user in the period only; a row with counted data keeps its position and department
+            // audited bills of the user in the period only, K17A's two groups (other user) summed; a row with counted data keeps its position and department
             Assert.Equal("K17A 2 17008 17004,K17B 2 17007 17003", Counted());
             Assert.Equal("Y", Scalar("SELECT FREPORTSTATUS FROM T_UN_AREPORTBILLSUMMARY WHERE FID=17042"));
         }

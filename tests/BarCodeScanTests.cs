@@ -286,7 +286,7 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID,FID,FSEQ,FBILLID) VALUES (101417,10
         [Fact]
         public void BillSnListChecksEachSnBarcodeAgainstTheBillRow()
         {
-            Sql(@"INSERT INTO T_STK_INSTOCK VALUES (10161,'RK10161','BT10_IN',1,'A'); INSERT INTO T_STK_INSTOCKENTRY (FENTRYID,FID,FSEQ,FMATERIALID,FREALQTY) VALUES (101611,10161,1,10101,2);
+            Sql(@"INSERT INTO T_STK_INSTOCK VALUES (10161,'RK10161','BT10_IN',1,'A'); INSERT INTO T_STK_INSTOCKENTRY (FENTRYID,FID,FSEQ,FMATERIALID,FREALQTY) VALUES (101611,10161,1,10101,2),(101612,10161,2,10101,1);
 INSERT INTO T_SCANCONFIGURATION (FID,FBILLNO,FSOURCEEBILL,FTARGETBILL) VALUES (10171,'SC10171','STK_InStock','STK_InStock');
 INSERT INTO T_SCANCONFIGURATIONENTRY (FENTRYID,FID,FSEQ,FFIELDKEY,FISMATCH) VALUES (101711,10171,1,'FMaterialId','1');");
             var bill = Client.Open("STK_InStock", "10161");
@@ -310,6 +310,12 @@ INSERT INTO T_SCANCONFIGURATIONENTRY (FENTRYID,FID,FSEQ,FFIELDKEY,FISMATCH) VALU
             AssertLogged("showform UN_BillBarcodeList bill status=EDIT pk=" + list.Model.GetPKValue() + " params={\"_src_isedit\":\"1\"}");
             bill.ClickBarItem("SelectBillBarcodeList");
             AssertLogged("showform UN_BillBarcodeList list lookup filter= FBILLID='10161' ");
+            var second = Client.Open("UN_BillBarcodeList", null, new System.Collections.Generic.Dictionary<string, object> {
+                { "_src_isedit", "0" }, { "_src_pkId", "10161" }, { "_src_rowId", "101612" }, { "_src_formId", "STK_InStock" } });
+            second.F7("FSCANCONFIG", -1, null);
+            Client.Return("[\"10171\"]");
+            second.Model.SetValue("FBarCodeBillBarList", "SN10-1");
+            AssertLogged("error: 当前单据已存在该SN条码，请核实！");
         }
     }
 }

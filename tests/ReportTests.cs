@@ -126,6 +126,14 @@ DELETE FROM T_STK_STKCOUNTINPUTENTRY WHERE FID=15092; DELETE FROM T_BD_BARCODEIN
             report.ShowPage(2);
             rows.AddRange(Rows(report));
             Assert.Equal(new[] { "M15001 A-15021 10 5 5", "M15002  3 0 0", "M15002 A-15022 4 4 4" }, rows.OrderBy(r => r));
+            foreach (var material in new[] { 15001L, 15002L })
+            {
+                var filter = Client.OpenReport("InventoryReportRpt");
+                filter.Model.SetValue("FStockCountNumber", "PD15092");
+                filter.Model.SetItemValueByID("FMaterialNumber", material.ToString(), -1);
+                filter.ClickButton("FBTNOK");
+                Assert.Equal(material == 15001 ? 1 : 2, Rows(Client.LastReport).Count);
+            }
         }
 
         /// <summary>The page's rows: material, location name, book, uncounted and difference quantities.</summary>

@@ -304,8 +304,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                                                     ,T2.FSTOCKLOCNAME -- 仓位名称
                                                                     ,C.FCREATEDATE -- 创建时间
 
-                                ) T3
-                            ) T4 {filterWhere}
+                                ) T3 {filterWhere}
+                            ) T4
                         ");
 				DBUtils.ExecuteDynamicObject(base.Context, stringBuilder.ToString());
 				if (base.Context.DatabaseType == DatabaseType.Oracle)

@@ -63,7 +63,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     //是否条码
                     if (CheckIsBarcode(Barcode) == false) throw new Exception(ResManager.LoadKDString("SN条码不存在，请核实！", "f856b1fd1f384dae", ResourceSubSystem));
                     //是否重复
-                    if ((BillEntryId != "") && (IsAllScanRepeat(Barcode) == false) && (CheckIsHaveBarcode(Barcode, BillFromId, BillEntryId) == true)) throw new Exception(ResManager.LoadKDString("当前单据已存在该SN条码，请核实！", "7d44b5d41cef4262", ResourceSubSystem));
+                    if ((BillEntryId != "") && (IsAllScanRepeat(Barcode) == false) && (CheckIsHaveBarcode(Barcode, BillFromId, BillId) == true)) throw new Exception(ResManager.LoadKDString("当前单据已存在该SN条码，请核实！", "7d44b5d41cef4262", ResourceSubSystem));
                     if (IsAllScanRepeat(Barcode) == false && GetSNBarCodeList().Contains(Barcode)) throw new Exception(ResManager.LoadKDString("分录已存在该条码，请核实！", "f9786996b7054593", ResourceSubSystem));
                     //校验SN是否与原单匹配
                     if (BillEntryId != "" && !CheckScanConfiguration(Barcode, BillFromId, Convert.ToInt64(BillEntryId), FScanConfigID, Convert.ToInt64(BillId)))

@@ -368,9 +368,9 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn.ConnectUnint
                                                 INNER JOIN T_SAL_OUTSTOCK v  ON(t.FBILLID = v.FID)
                                                 WHERE t.FBILLTYPE=1;", tbMain[0]);
 
-                sql3 = string.Format(@"/*dialect*/UPDATE t SET t.FCUSTID = v.FCUSTOMERID,t.FBILLNO=v.FBILLNO
+                sql3 = string.Format(@"/*dialect*/UPDATE t SET t.FCUSTID = v.FRETCUSTID,t.FBILLNO=v.FBILLNO
                                                 FROM {0} t
-                                                INNER JOIN T_SAL_OUTSTOCK v  ON(t.FBILLID = v.FID)
+                                                INNER JOIN T_SAL_RETURNSTOCK v  ON(t.FBILLID = v.FID)
                                                 WHERE t.FBILLTYPE=2;", tbMain[0]);
                 stb1.Append(sql2);
                 stb1.Append(sql3);

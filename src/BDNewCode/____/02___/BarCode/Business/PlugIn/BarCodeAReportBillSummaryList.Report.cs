@@ -3,6 +3,7 @@ using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Orm.DataEntity;
 using System;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 {
@@ -22,7 +23,12 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
         }
 
         /// <summary>
-        /// 汇总的一行报备数据写入盘点表：按卡片编码找到盘点表的资产行，写实盘数量；工作平台数据为初始时，再写报备的安放地、使用部门、使用人。
+        /// 本次汇总已写入实盘数量的盘点表资产行：同一卡片的多组报备数量累加
+        /// </summary>
+        private static readonly ConditionalWeakTable<DynamicObject, object> postedRows = new ConditionalWeakTable<DynamicObject, object>();
+
+        /// <summary>
+        /// 汇总的一行报备数据写入盘点表：按卡片编码找到盘点表的资产行，写实盘数量（同一卡片的各组合计）；工作平台数据为初始时，再写报备的安放地、使用部门、使用人。
         /// 返回是否找到该行
         /// </summary>
         internal static bool PostToCountingReport(DynamicObject data, DynamicObject countingReport, Func<DynamicObject, bool> filterByOrg, Func<DynamicObject, bool> isInitData)
@@ -33,7 +39,16 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             {
                 return false;
             }
-            row["CountQty"] = data["FREPORTNUM"];
+            decimal qty = Convert.ToDecimal(data["FREPORTNUM"]);
+            if (postedRows.TryGetValue(row, out _))
+            {
+                qty += Convert.ToDecimal(row["CountQty"]);
+            }
+            else
+            {
+                postedRows.Add(row, null);
+            }
+            row["CountQty"] = qty;
             if (isInitData(row))
             {
                 row["InitPositionId_Id"] = data["FREPORTPOSITION"];
