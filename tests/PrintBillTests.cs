@@ -50,9 +50,10 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID, FFIELDKEY) VAL
         }
 
         /// <summary>The picked row ticked, in packs of {pack}, with its barcodes generated.</summary>
-        private FormView Generated(long id, decimal pack)
+        private FormView Generated(long id, decimal pack, string template = null)
         {
             var view = Picked(id);
+            if (template != null) view.Model.SetValue("FBarCodeModel", template);
             view.Model.SetValue("FMinPackCount", pack, 0);
             view.Model.SetValue("FBillCheckBox", true, 0);
             view.ClickEntryBarItem("tbCreBarCodeRow");
@@ -130,12 +131,12 @@ INSERT INTO T_BD_BARCODERULETOBILL (FENTRYID, FID, FSEQ, FBILLID, FFIELDKEY) VAL
             Source(8815);
             Sql(@"INSERT INTO T_BD_CUSTOMER VALUES (8815,'C8815',8815); INSERT INTO T_META_NOTETEMPLATE VALUES ('TPC8815','BD_BarCodePrint','客户标签','A');
 INSERT INTO T_BD_TEMPLATECUSTPOLICY VALUES (8815,8815); INSERT INTO T_BD_TEMPLCUSTPOLICYENTRY VALUES (8815,8815,1,'TPC8815','',8815)");
-            var view = Client.Open("BD_BarCodePrint");
-            view.Model.SetItemValueByID("FBillId", "PUR_PurchaseOrder", -1);
+            var view = Generated(8815, 25, "TPL8");
             view.Model.SetValue("FTempRadioGroup", "1");
             view.Model.SetItemValueByID("FCustomer", "8815", -1);
             AssertLogged("combo FBarCodeModel = [TPC8815 客户标签]");
             AssertLogged("changed FBarCodeModel = TPC8815");
+            Assert.Equal("TPC8815", view.Model.GetValue("FBarCodeModelToBar", 0));
             Assert.Equal("R8815", ((Kingdee.BOS.Orm.DataEntity.DynamicObject)view.Model.GetValue("FBarCodeRule"))["Number"]);
             view.F7("FBarCodeRule", -1, null);
             Assert.Equal("showform BD_BarCodeRule list lookup filter=FID IN (8815)", Last("showform"));

@@ -212,14 +212,19 @@ INSERT INTO T_SCANCONFIGURATIONENTRY (FENTRYID, FID, FSEQ, FFIELDKEY, FFIELDNAME
         [Fact]
         public void ACustomersTemplatesReplaceTheOthers()
         {
-            Scales();
             Sql(@"INSERT INTO T_BD_CUSTOMER VALUES (8932,'C8932',8932); INSERT INTO T_META_NOTETEMPLATE VALUES ('TPC8932','BD_BarCodePrint','客户8932','A');
 INSERT INTO T_BD_TEMPLATECUSTPOLICY VALUES (8932,8932); INSERT INTO T_BD_TEMPLCUSTPOLICYENTRY VALUES (8932,8932,1,'TPC8932','',0)");
-            var view = Client.Open("UN_BarCodeWeighingPrint");
+            var view = Weighing(8932);
+            view.Model.SetValue("FBarCodeModel", "TPL8");
+            view.Model.SetValue("FBarCodeCustModel", "TPL8");
+            view.PortData(Ind570Ten);
+            view.ClickButton("FBTNWEIGHTING");
             view.Model.SetValue("FTempRadioGroup", "1");
             view.Model.SetItemValueByID("FCustomer", "8932", -1);
             AssertLogged("combo FBarCodeCustModel = [TPC8932 客户8932]");
             AssertLogged("changed FBarCodeModel = TPC8932");
+            Assert.Equal("TPC8932", view.Model.GetValue("FBarCodeModelToBar", 0));
+            Assert.Equal("TPC8932", view.Model.GetValue("FBarCodeCustModelToBar", 0));
         }
     }
 }

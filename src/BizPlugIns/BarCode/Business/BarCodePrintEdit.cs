@@ -77,7 +77,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     var count5 = _noteTemplates.Where(p => p.EnumId.EqualsIgnoreCase(modeltobar)).ToList().Count();
                     if (count5 == 0)
                     {
-                        this.View.Model.SetValue("FBarCodeModelToBar", model, i);
+                        this.View.Model.SetValue("FBarCodeModelToBar", this.View.Model.GetValue("FBarCodeModel"), i);
                     }
                 }
             }

@@ -115,12 +115,12 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     //条码使用版本
                     if (_noteTemplates.Where(p => StringUtils.EqualsIgnoreCase(p.EnumId, modeltobar)).ToList().Count() == 0)
                     {
-                        this.View.Model.SetValue("FBarCodeModelToBar", model, i);
+                        this.View.Model.SetValue("FBarCodeModelToBar", this.View.Model.GetValue("FBarCodeModel"), i);
                     }
                     //条码自定义版本
                     if (_noteTemplates.Where(p => StringUtils.EqualsIgnoreCase(p.EnumId, custModelToBar)).ToList().Count() == 0)
                     {
-                        this.View.Model.SetValue("FBarCodeCustModelToBar", custModel, i);
+                        this.View.Model.SetValue("FBarCodeCustModelToBar", this.View.Model.GetValue("FBarCodeCustModel"), i);
                     }
                 }
             }
