@@ -160,11 +160,15 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                         else
                         {
                             SAps.Add(ResManager.LoadKDString("  单据：" + FBillNo + ResManager.LoadKDString(" 上报失败！", "7836996a45a8499e", "APP_ISVPAAC2016062210550"), "2fb8c17fbb4c4684", "APP_ISVPAAC2016062210550"));
+                            this.View.ShowMessage(string.Format(ResManager.LoadKDString("执行结果：{0}", "b01e9d8c9ac24bf7", "APP_ISVPAAC2016062210550"), string.Join("", SAps)));
+                            return false;
                         }
                     }
                     else
                     {
                         SAps.Add(ResManager.LoadKDString("  单据：" + FBillNo + ResManager.LoadKDString("  没有汇报数据", "2e3f2e3f2b674e31", "APP_ISVPAAC2016062210550"), "2fb8c17fbb4c4684", "APP_ISVPAAC2016062210550"));
+                        this.View.ShowMessage(string.Format(ResManager.LoadKDString("执行结果：{0}", "b01e9d8c9ac24bf7", "APP_ISVPAAC2016062210550"), string.Join("", SAps)));
+                        return false;
                     }
                     if (SAps.Count > 0)
                     {
@@ -287,6 +291,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             if (FErrmessage.Count > 0)
             {
                 this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("{0}", "2c1833f249014bf9", "APP_ISVPAAC2016062210550"), string.Join(",", FErrmessage)), "");
+                e.Cancel = true;
             }
         }
         public override void OnLoad(EventArgs e)
