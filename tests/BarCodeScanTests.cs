@@ -158,6 +158,11 @@ DELETE FROM T_SCANCONFIGURATION WHERE FID=10171; DELETE FROM T_SCANCONFIGURATION
             Params("[{\"FBillName\":\"SAL_OUTSTOCK\",\"FFIFO\":\"2\"}]");
             view.Model.SetValue("FScanCode", "B10-1");
             AssertLogged("message: 当前条码【B10-1】对应的日期不是最早日期！ [YesNo]");
+            Assert.Equal(0, view.Model.GetEntryRowCount("FScanDetailEntity"));
+            Client.Reply(true);
+            Assert.Equal(1, view.Model.GetEntryRowCount("FScanDetailEntity"));
+            view.Model.SetValue("FScanCode", "B10-1");
+            Client.Reply(false);
             Assert.Equal(1, view.Model.GetEntryRowCount("FScanDetailEntity"));
         }
 

@@ -633,7 +633,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                 {
                                     this.sourceBillFormId = this.createBillFormId;
                                 }
-                                if (this.doSourceBillInfo != null && this.sourceBillId == 0)
+                                if (this.doSourceBillInfo != null)
                                 {
                                     this.sourceBillId = Convert.ToInt64(this.doSourceBillInfo["Id"]);
                                 }
@@ -1188,11 +1188,12 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                         }
                                         else if (StringUtils.EqualsIgnoreCase(createSysParm.FFIFO, "2"))
                                         {
+                                            isBindToEntry = false;
                                             this.View.ShowMessage(string.Format(ResManager.LoadKDString("当前条码【{0}】对应的日期不是最早日期！", "a2910c5be946498f", "APP_ISVPAAC2016062210550"), barcode), MessageBoxOptions.YesNo, (result) =>
                                             {
                                                 if (result == MessageBoxResult.Yes)
                                                 {
-                                                    isBindToEntry = true;
+                                                    this.BindingScanResultToDetailEntity(doMaterialInfo, barcode, defaultScanNumber);
                                                 }
                                                 else if (result == MessageBoxResult.No)
                                                 {
