@@ -76,7 +76,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     for (int i = 0; i < selectRows.Count; i++)
                     {
                         string FDateStart = selectRows[i].DataRow["FDateStart"].ToString();
-                        string FDateEnd = Convert.ToDateTime(selectRows[i].DataRow["FDateEnd"]).AddDays(1).ToString(); ;
+                        string FDateEnd = string.IsNullOrWhiteSpace(Convert.ToString(selectRows[i].DataRow["FDateEnd"])) ? "" : Convert.ToDateTime(selectRows[i].DataRow["FDateEnd"]).AddDays(1).ToString(); ;
                         string FReportUser = selectRows[i].DataRow["FReportUser_Id"].ToString().Equals("0") ? "" : selectRows[i].DataRow["FReportUser_Id"].ToString();
                         string FBILLNOPD = selectRows[i].DataRow["FBILLNOPD"].ToString();
                         string strFilterBill = string.Format(" FBILLNO='{0}' ", FBILLNOPD.Replace("'", "''"));
@@ -117,8 +117,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                             DynamicObjectCollection reportData = DBUtils.ExecuteDynamicObject(Context, strSql, null, null, CommandType.Text, Params.ToArray());
                             if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(reportData) || reportData.Count < 1)
                             {
-                                this.View.ShowMessage(ResManager.LoadKDString("没有相关的报备信息！", "81ada8fa4dfd4557", "APP_ISVPAAC2016062210550"));
-                                return;
+                                BillNoList.Add(ResManager.LoadKDString("  单据：" + selectRows[i].DataRow["FBillNo"].ToString() + ResManager.LoadKDString("没有相关的报备信息！", "81ada8fa4dfd4557", "APP_ISVPAAC2016062210550"), "2fb8c17fbb4c4684" + i, "APP_ISVPAAC2016062210550"));
+                                continue;
                             }
                             long id = Convert.ToInt64(OrmUtils.GetPrimaryKeyValue(obj, true));
                             for (int j = 0; j < reportData.Count; j++)
@@ -136,7 +136,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                             }
                             else
                             {
-                                BillNoList.Add(ResManager.LoadKDString("  单据：" + selectRows[i].DataRow["FBillNo"].ToString() + ResManager.LoadKDString(" 上报成功！", "81d42d7ee9134a7d", "APP_ISVPAAC2016062210550"), "2fb8c17fbb4c4684" + i, "APP_ISVPAAC2016062210550"));
+                                BillNoList.Add(ResManager.LoadKDString("  单据：" + selectRows[i].DataRow["FBillNo"].ToString() + ResManager.LoadKDString(" 上报失败！", "7836996a45a8499e", "APP_ISVPAAC2016062210550"), "2fb8c17fbb4c4684" + i, "APP_ISVPAAC2016062210550"));
                             }
                         }
                         else
