@@ -32,6 +32,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             {
                 case "FBARCODE":
                     {
+                        e.Cancel = true;
                         ShowBarCodeForm();
                         break;
                     }
