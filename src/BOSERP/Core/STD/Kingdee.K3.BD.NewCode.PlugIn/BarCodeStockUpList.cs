@@ -106,7 +106,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                 {
                                     this._afterConfirm = true;
                                     ChangeStockSumQty((object[])e.Ids); //减去备货总数量
-                                    this.View.InvokeFormOperation(e.Operation.FormOperation.Id);
+                                    if (this._afterConfirm)
+                                        this.View.InvokeFormOperation(e.Operation.FormOperation.Id);
                                 }
                             }, "", MessageBoxType.Advise);
                             e.Cancel = true;
@@ -339,6 +340,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     if (createStatus.Equals("1"))  //不允许选择生成状态为“已生成”的记录
                     {
                         this.View.ShowErrMessage(ResManager.LoadKDString("不允许删除生成状态为“已生成”的记录！", "666bafa5219d47b5", "APP_ISVPAAC2016062210550"), "", MessageBoxType.Advise);
+                        this._afterConfirm = false;
                         return;
                     }
                     var isSummarized = Convert.ToBoolean(Convert.ToString(dynamicObject["FIsSummarized"]));
@@ -364,7 +366,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     {
                         //ids   "654,655,656" 要先移除当前id newstockId
                         var newStockId = Convert.ToString(stockUp["Id"]);
-                        var groupItem = arrSum.Where(p => ((object)p["A"]).ToString().Equals(newStockId)).FirstOrDefault();
+                        var groupItem = arrSum.Where(p => ((object)p["A"]).ToString().Equals(newStockId) && Convert.ToString(p["FSTOCKUPID"]).Split(',').Contains(newStockId)).FirstOrDefault();
                         if (!rs.ContainsKey(Convert.ToString(groupItem["FID"])))
                         {
                             var subIds = Convert.ToString(groupItem["FSTOCKUPID"]).Split(',');
@@ -416,7 +418,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
                                 if (dynamicObjects1 != null && dynamicObjects1.Count() > 0)
                                 {
-                                    string scanConfigId = Convert.ToString(dynamicObjects[0]["FSCANCONFIGID"]);
+                                    string scanConfigId = Convert.ToString(dynamicObjects1[0]["FSCANCONFIGID"]);
                                     //定义BarCodeStockUpService的实例，调用其方法
                                     BarCodeStockUpService barCodeStock = new BarCodeStockUpService();
                                     CreateBillModel createBillArgs = BarCodeBillServiceHelper.InitCreateBillArgs(Context, Convert.ToInt64(scanConfigId));
