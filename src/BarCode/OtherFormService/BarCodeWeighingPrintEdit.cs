@@ -63,7 +63,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 foreach (var i in frules)
                 {
                     var DicFields = BarCode.ServiceHelper.BarCodeCommonServiceHelper.GetBarCodeItemFieldDic(this.Context, _sFormId, Convert.ToInt32(i.Value));
-                    DicFieldStrMap = DicFieldStrMap.Union(DicFields).ToDictionary(p => p.Key, p => p.Value);
+                    DicFieldStrMap = DicFieldStrMap.Union(DicFields).GroupBy(p => p.Key).ToDictionary(g => g.Key, g => g.First().Value);
                 }
             }
 
