@@ -149,12 +149,13 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		{
 			var billId = Convert.ToString(this.View.Model.DataObject["Id"]);
 			var sql = @"MERGE INTO T_BD_BARCODEINVENTORYDATAENTRY T
-                            USING(SELECT T0.FID,T0.FENTRYID, T2.FPRODUCEDATE,T2.FEXPIRYDATE FROM T_BD_BARCODEINVENTORYDATAENTRY T0
+                            USING(SELECT T0.FID,T0.FENTRYID, MAX(T2.FPRODUCEDATE) AS FPRODUCEDATE,MAX(T2.FEXPIRYDATE) AS FEXPIRYDATE FROM T_BD_BARCODEINVENTORYDATAENTRY T0
                                     INNER JOIN T_BD_MATERIAL TM ON TM.FMATERIALID=T0.FMATERIALID
                                     INNER JOIN T_BD_MATERIALSTOCK TS ON TS.FMATERIALID=T0.FMATERIALID
                                     INNER JOIN T_BD_LOTMASTER T1 ON T0.FLOT_TEXT=T1.FNUMBER AND T0.FMATERIALID=T1.FMATERIALID
                                     INNER JOIN T_STK_INVENTORY T2 ON T1.FLOTID=T2.FLOT
-                                    WHERE T0.FID=@id  AND TS.FISKFPERIOD='1') V
+                                    WHERE T0.FID=@id  AND TS.FISKFPERIOD='1'
+                                    GROUP BY T0.FID,T0.FENTRYID) V
                              ON (T.FID=V.FID AND T.FENTRYID=V.FENTRYID)
                             WHEN MATCHED THEN
                                 UPDATE SET T.FINVENTORYPRODUCTIONDATE=V.FPRODUCEDATE,
@@ -368,6 +369,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						}).ToList();
 						var barcodePackDic = BarCodeScanServiceHelper.GetPackingBarcode(this.View.Context, barcodeStrs);
 						var barcodeLotDic = BarCodeScanServiceHelper.GetBarcodeLotDic(this.View.Context, barcodeStrs);
+						currFocusRow = this.Model.GetEntryRowCount(this.entryKey);
 						this.Model.BatchCreateNewEntryRow(this.entryKey, ((ICollection<ListSelectedRow>)datas).Count);
 
 
@@ -714,7 +716,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				, null, System.Data.CommandType.Text, new SqlParam[] { sqlParam });
 			if (datas != null && datas.Count() > 0)
 			{
-				this.View.ShowErrMessage(ResManager.LoadKDString("存在异常条码，不允许更新物料盘点作业表", "1a201735866e40c4", "APP_ISVPAAC2016062210550"));
+				throw new Exception(ResManager.LoadKDString("存在异常条码，不允许更新物料盘点作业表", "1a201735866e40c4", "APP_ISVPAAC2016062210550"));
 			}
 		}
 
@@ -1417,6 +1419,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			for (int rowIndex = 0; rowIndex < rows; rowIndex++)
 			{
 				Dictionary<string, object> dict = new Dictionary<string, object>();
+				currNumList.Clear();
 				// 获取条码
 				string barCodeEntryId = Convert.ToString(this.View.Model.GetEntryPKValue(this.entryKey, rowIndex));
 				string barCode = Convert.ToString(this.View.Model.GetValue("FBarCode", rowIndex));
