@@ -89,6 +89,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				        CaculateTime(dtstart, i, Resources.LoadKDString("条码生成完成", "8b2aa21f52404b8f", "APP_ISVPAAC2016062210550"));
 				        if (barcode.AllDataRight)
 				        {
+					        UpdateQtyToQuaty(barcode);
 					        if (_ctrlBatchCreate == false)
 					        {
 						        SetBarCodeValue(barcode.BoxContrastNumbers, barcode.SecurityCodes, sType,
@@ -223,6 +224,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 							CaculateTime(dtstart, i, Resources.LoadKDString("条码生成完成", "8b2aa21f52404b8f", "APP_ISVPAAC2016062210550"));
 							if (barcode.AllDataRight)
 							{
+								UpdateQtyToQuaty(barcode);
 								if (_ctrlBatchCreate)
 								{
 									continue;
@@ -237,8 +239,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 							}
 							else
 							{
-								this.View.ShowErrMessage(barcode.ErrInfo);
-								return;
+								throw new Exception(barcode.ErrInfo);
 
 							}
 						}
@@ -265,8 +266,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 							}
 							else
 							{
-								this.View.ShowErrMessage(barcode.ErrInfo);
-								return;
+								throw new Exception(barcode.ErrInfo);
 							}
                         }
 
