@@ -171,6 +171,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             }
             else
             {
+                this.IsSetFieldKey = true;
                 this.View.Model.SetValue("FField", "", RowIndex);
                 this.IsSetFieldKey = false;
                 this.View.Model.SetValue("FFieldKey", "", RowIndex);
