@@ -190,14 +190,15 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                             headFilterValue += Convert.ToString(rows[i][field.Field.PropertyName]);
                                         }
                                     }
-                                    if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(filterValues))
-                                    {
-                                        filterValues = headFilterValue;
-                                    }
-                                    else if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(filterValues) && !filterValues.Equals(headFilterValue))
-                                    {//选择的数据中存在无源单的业务，需确保相同扫描配置的数据中单据头字段的信息一致！
-                                        this.View.ShowErrMessage(ResManager.LoadKDString("选择的数据中存在无源单的业务，需确保相同扫描配置的数据中单据头字段的信息一致！", "4e880466f4a44225", "APP_ISVPAAC2016062210550"), "");
-                                    }
+                                }
+                                if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(filterValues))
+                                {
+                                    filterValues = headFilterValue;
+                                }
+                                else if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(filterValues) && !filterValues.Equals(headFilterValue))
+                                {//选择的数据中存在无源单的业务，需确保相同扫描配置的数据中单据头字段的信息一致！
+                                    this.View.ShowErrMessage(ResManager.LoadKDString("选择的数据中存在无源单的业务，需确保相同扫描配置的数据中单据头字段的信息一致！", "4e880466f4a44225", "APP_ISVPAAC2016062210550"), "");
+                                    return;
                                 }
                             }
                             string sbSrcType = rows[i]["FStockUpId"].ToString();
