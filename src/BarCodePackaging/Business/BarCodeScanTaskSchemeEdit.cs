@@ -31,7 +31,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				case "FTASKITEM":
 					if (Convert.ToBoolean(this.Model.GetValue("FFixedAllot")))
 					{
-						for (int k = 0; k <= this.View.Model.GetEntryRowCount("FEntity"); k++)
+						for (int k = 0; k < this.View.Model.GetEntryRowCount("FEntity"); k++)
 						{
 							if (Convert.ToBoolean(this.Model.GetValue("FFixedAllotEntry", k)))
 							{
@@ -50,7 +50,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 					if (Convert.ToBoolean(e.NewValue))
 					{
 						this.Model.SetValue("FFixedAllot", false);
-						for (int i = 0; i <= this.View.Model.GetEntryRowCount("FEntity"); i++)
+						for (int i = 0; i < this.View.Model.GetEntryRowCount("FEntity"); i++)
 						{
 							this.Model.SetValue("FTaskExecObjectEntry", "", i);
 							this.Model.SetValue("FTaskItemEntry", "", i);
@@ -62,7 +62,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 					if (Convert.ToBoolean(e.NewValue))
 					{
 						this.Model.SetValue("FAutoAllot", false);
-						for (int j = 0; j <= this.View.Model.GetEntryRowCount("FEntity"); j++)
+						for (int j = 0; j < this.View.Model.GetEntryRowCount("FEntity"); j++)
 						{
 							this.Model.SetValue("FTaskExecObjectEntry", this.Model.GetValue("FTaskExecObject"), j);
 							this.Model.SetValue("FTaskItemEntry", this.Model.GetValue("FTaskItem"), j);
@@ -173,7 +173,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
 		private void SetEntityFieldByHead(DataChangedEventArgs e)
 		{
-			for (int i = 0; i <= this.View.Model.GetEntryRowCount("FEntity"); i++)
+			for (int i = 0; i < this.View.Model.GetEntryRowCount("FEntity"); i++)
 			{
 				this.Model.SetValue(e.Field.Key + "Entry", e.NewValue, i);
 			}
