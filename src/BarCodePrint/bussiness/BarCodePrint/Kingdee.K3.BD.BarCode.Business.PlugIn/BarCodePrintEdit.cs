@@ -54,7 +54,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 foreach (var item in ePictureDestField)
                 {
                     var tmpMap = Kingdee.K3.BD.BarCode.ServiceHelper.BarCodeCommonServiceHelper.GetBarCodeItemFieldDic(this.Context, this._sFormId, Convert.ToInt32(item.Value));
-                    DicFieldStrMap = DicFieldStrMap.Union(tmpMap).ToDictionary(p => p.Key, p => p.Value);
+                    DicFieldStrMap = DicFieldStrMap.Union(tmpMap).GroupBy(p => p.Key).ToDictionary(g => g.Key, g => g.First().Value);
                 }
             }
 
@@ -385,7 +385,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     }
                     else
                     {
-                        for (int index = 0; index < this.listData.Count; index++)
+                        for (int index = 0; this.listData != null && index < this.listData.Count; index++)
                         {
                             var sourceEntryId = this.listData[index].EntryPrimaryKeyValue;
                             var tempIndex = 0;
