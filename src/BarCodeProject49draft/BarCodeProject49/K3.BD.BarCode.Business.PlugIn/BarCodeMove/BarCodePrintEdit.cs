@@ -88,10 +88,6 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     }
                 }
 
-                BarCodeLog.Info("CreateBillRows", "BatchCreateNewEntryRow");
-                ((IDynamicFormModel)this.View.Model).BatchCreateNewEntryRow("FEntityToBill", billDetils.Count());
-                BarCodeLog.Info("CreateBillRows", "BatchCreateNewEntryRow");
-
                 Field boxQtyValue = meta.BusinessInfo.GetField("FBoxQty") as Field;
                 string boxQty = "";   //箱容量
 
@@ -144,6 +140,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     billdetils = newbilldetils.ToList();
                 }
                 #endregion
+
+                BarCodeLog.Info("CreateBillRows", "BatchCreateNewEntryRow");
+                ((IDynamicFormModel)this.View.Model).BatchCreateNewEntryRow("FEntityToBill", billdetils.Count);
+                BarCodeLog.Info("CreateBillRows", "BatchCreateNewEntryRow");
 
                 #region  当前条码打印单序列号字段、物料内码的处理BaseDataField-过滤
                 foreach (DynamicObject dataObj in billdetils)
