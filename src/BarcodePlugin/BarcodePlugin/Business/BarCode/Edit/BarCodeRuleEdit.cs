@@ -448,7 +448,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 .Select(p => Convert.ToInt32(p["Seq"])).ToList();
             //重复的条码属性（注册字符除外）
             var lstRepeatProps = this.View.Model.GetEntityDataObject(ruleEntity)
-                .Where(p => !(p["BarCodePropertyId"] as DynamicObject)["Type"].Equals("RegChar"))
+                .Where(p => p["BarCodePropertyId"] != null && !(p["BarCodePropertyId"] as DynamicObject)["Type"].Equals("RegChar"))
                 .GroupBy(p => p["BarCodePropertyId_Id"])
                 .Where(g => g.Count() > 1)
                 .Select(g => new { Key = g.Key, Count = g.Count() }).ToList();
@@ -645,7 +645,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                         {
                             if (!StringUtils.EqualsIgnoreCase(sPropType, "FlowNo"))
                             {
-                                this.View.Model.SetValue("FLength", "0", iRow);
+                                this.View.Model.SetValue("FLength", "0", this.View.Model.GetEntityDataObject(ruleEntity).IndexOf(ruleRow));
                             }
                             if (iRow != lstRuleRows.Count - 1)
                             {
@@ -858,8 +858,9 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 case "TBSAVE":          //新增时保存
                 case "TBSPLITSUBMIT":   //提交
                 case "TBSUBMIT":        //新增时提交
+                    bool isDataChanged = this.Model.DataChanged;
                     SetBillNoExample();
-                    this.Model.DataChanged = false;
+                    this.Model.DataChanged = isDataChanged;
                     break;
                 default:
                     break;
