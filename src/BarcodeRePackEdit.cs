@@ -194,6 +194,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             {
                 GetBarcodes(array);
                 DeleteBarcode();
+                barcodes.Clear();
             }
             UNWLogger.Info(this.Context, "BarcodeRePackEdit SetValues", "绑定重装箱明细结束");
         }
@@ -211,15 +212,15 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
         void Remove(DynamicObjectCollection data)
         {
-            data.ForEach((item, index) =>
+            for (int index = data.Count - 1; index >= 0; index--)
             {
+                var item = data[index];
                 if (barcodes.Any(x => string.Equals(item.Get<string>("FBARCODE"), x, StringComparison.OrdinalIgnoreCase)))
                 {
-                    this.Model.DeleteEntryRow("FScanDataEntity", index);
                     rePackDetile.Remove(Convert.ToString(item["FBARCODE"]));
-                    Remove(data);
+                    this.Model.DeleteEntryRow("FScanDataEntity", index);
                 }
-            });
+            }
         }
 
         /// <summary>
