@@ -721,7 +721,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn.ConnectUnint
                                 syncIds.Add(Convert.ToInt32(Convert.ToString(outNodes[0]["FID"])));
                                 packCodeIdents.Add(packcode);
                                 row++;
-                                foreach (DynamicObject d in payloadPageData)
+                                foreach (DynamicObject d in outNodes)
                                 {
                                     JObject job = new JObject();
                                     job.Add(new JProperty("row", row));
@@ -970,7 +970,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn.ConnectUnint
                             if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(code) && code.Equals("200"))
                             {
                                 RefreshSyncRecord(context, unintOrgId, (int)SYNCTYPE.ScanRecord, syncIds);
-                            }else if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(code))
+                            }else if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(code) && resultOb["data"] is JObject)
                             {
                                 JObject dataOb = new JObject();
                                 dataOb = (resultOb["data"] as JObject);
