@@ -19,6 +19,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             switch (e.FieldKey.ToUpperInvariant())
             {
                 case "FSCANCONFIG":
+                    e.Cancel = true;
                     this.ShowSelectBillForm("UN_SCAN");
                     break;
             }
