@@ -108,6 +108,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                 }
                                 BusinessDataServiceHelper.Save(this.View.Context, us);
                             }
+                            break;
                         }
                     }
                 }
@@ -164,17 +165,17 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                                 val = dy.DynamicObjectType.Properties.Contains("Lot_Text") ? dy["Lot_Text"] : "";
                                                 key = string.Format("{0}_{1}", fKey, childKey);
                                                 if (!dobject.DynamicObjectType.Properties.Contains(key))
-                                                    break;
+                                                    continue;
                                                 dobject[key] = val; // 批号单列使用
-                                                break;
+                                                continue;
                                             }
                                             else // 批号作为实体使用
                                             {
                                                 key = string.Format("{0}_{1}", fKey, childKey);
                                                 if (!dobject.DynamicObjectType.Properties.Contains(key))
-                                                    break;
+                                                    continue;
                                                 dobject[key] = lot["Number"]; // 批号单列使用
-                                                break;
+                                                continue;
                                             }
                                         }
                                     }
