@@ -99,6 +99,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                 var ormFilter = Kingdee.BOS.Core.Metadata.OQLFilter.CreateHeadEntityFilter(filter);
                                 tempbilldata = BusinessDataServiceHelper.Load(this.Context, _sFormId, null, ormFilter).FirstOrDefault();
                             }
+                            if (tempbilldata == null)
+                            {
+                                continue;
+                            }
                             if (seq > 0)
                             {
                                 if (!entryName.IsNullOrEmptyOrWhiteSpace())
