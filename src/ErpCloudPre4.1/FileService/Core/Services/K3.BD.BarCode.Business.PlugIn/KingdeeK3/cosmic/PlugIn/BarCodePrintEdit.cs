@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
+using System.Transactions;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Core;
@@ -216,16 +217,26 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 							return;
 						}
 
-						string sqlText = "SELECT ISNULL(MAX(FBCLOT),0)+1 as NEWBCLOT  FROM T_UN_BARCODELOT;";
-						DynamicObject dynamicObject = DBUtils.ExecuteDynamicObject(base.Context, sqlText, null, null, CommandType.Text, new SqlParam[0]).FirstOrDefault();
-						string newLot = Convert.ToString(dynamicObject["NEWBCLOT"]).PadLeft(6, '0');
+						string newLot;
+						using (KDTransactionScope scope = new KDTransactionScope(TransactionScopeOption.Required))
+						{
+							string sqlText2 = string.Format("UPDATE T_UN_BARCODELOT SET FBCLOT=FBCLOT+1,FLASTUPDATETIME={0},FLASTUSERID={1};", (base.Context.DatabaseType == DatabaseType.MS_SQL_Server) ? "getdate()" : "sysdate", base.Context.UserId);
+							if (DBUtils.Execute(base.Context, sqlText2) == 0)
+							{
+								DBUtils.Execute(base.Context, string.Format("INSERT INTO T_UN_BARCODELOT(FBCLOT,FLASTUPDATETIME,FLASTUSERID) VALUES(1,{0},{1});", (base.Context.DatabaseType == DatabaseType.MS_SQL_Server) ? "getdate()" : "sysdate", base.Context.UserId));
+							}
+
+							string sqlText = "SELECT ISNULL(MAX(FBCLOT),0) as NEWBCLOT  FROM T_UN_BARCODELOT;";
+							DynamicObject dynamicObject = DBUtils.ExecuteDynamicObject(base.Context, sqlText, null, null, CommandType.Text, new SqlParam[0]).FirstOrDefault();
+							newLot = Convert.ToString(dynamicObject["NEWBCLOT"]).PadLeft(6, '0');
+							scope.Complete();
+						}
+
 						for (int i = 0; i < entryRowCount; i++)
 						{
 							this.Model.SetValue(field.Key, newLot, i);
 						}
 
-						string sqlText2 = (newLot == "000001") ? string.Format("INSERT INTO T_UN_BARCODELOT(FBCLOT,FLASTUPDATETIME,FLASTUSERID) VALUES(1,{0},{1});", (base.Context.DatabaseType == DatabaseType.MS_SQL_Server) ? "getdate()" : "sysdate", base.Context.UserId) : string.Format("UPDATE T_UN_BARCODELOT SET FBCLOT=FBCLOT+1,FLASTUPDATETIME={0},FLASTUSERID={1};", (base.Context.DatabaseType == DatabaseType.MS_SQL_Server) ? "getdate()" : "sysdate", base.Context.UserId);
-						DBUtils.Execute(base.Context, sqlText2);
 						break;
 					}
 
