@@ -638,15 +638,23 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                         }
                                         else if (field is DateField)
                                         {
-                                            if (fieldValue.Contains("."))
+                                            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(fieldValue)) continue;
+                                            double oaDate;
+                                            DateTime textDate;
+                                            if (!Double.TryParse(fieldValue, out oaDate))
                                             {
-                                                DateTime dateTime = DateTime.FromOADate(Double.Parse(fieldValue));
+                                                if (DateTime.TryParse(fieldValue, out textDate))
+                                                    fieldValue = textDate.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.DateTimeFormatInfo.InvariantInfo);
+                                            }
+                                            else if (fieldValue.Contains("."))
+                                            {
+                                                DateTime dateTime = DateTime.FromOADate(oaDate);
                                                 fieldValue = dateTime.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.DateTimeFormatInfo.InvariantInfo);
                                             }
                                             else
                                             {
 
-                                                fieldValue = DateTime.FromOADate(Double.Parse(fieldValue)).ToString("yyyy-MM-dd 00:00:00");
+                                                fieldValue = DateTime.FromOADate(oaDate).ToString("yyyy-MM-dd 00:00:00");
                                             }
                                             fieldValues.Add(FBARCODEFIELDKEY, fieldValue);
                                         }
