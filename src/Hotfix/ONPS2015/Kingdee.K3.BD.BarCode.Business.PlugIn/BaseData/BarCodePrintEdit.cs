@@ -186,8 +186,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
                 // 当前条码规则ID
                 var useRuleBarcodeId = barCodeRule != null ? Convert.ToInt64(barCodeRule["Id"]) : 0;
-                if (ruleidSet.Add(useRuleBarcodeId) || ruleBarCodeList == null || ruleBarCodeList.Count <= 0)
+                if (!ruleidSet.Contains(useRuleBarcodeId) || ruleBarCodeList == null || ruleBarCodeList.Count <= 0)
                 {
+                    ruleidSet.Clear();
+                    ruleidSet.Add(useRuleBarcodeId);
                     ruleBarCodeList = GetRuleBarcodeItem(useRuleBarcodeId);
                 }
                 #region 校验必有字段是否已经填写
