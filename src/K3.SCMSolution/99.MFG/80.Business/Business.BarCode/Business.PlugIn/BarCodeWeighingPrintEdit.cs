@@ -501,7 +501,7 @@ WHERE
                             }
                         }
                     }
-                    if (!matchedBySourceEntry)
+                    if (!matchedBySourceEntry && listData != null)
                     {
                         for (int j = 0; j < listData.Count(); j++)
                         {
