@@ -57,7 +57,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 { continue; }
                 else
                 {
-                    fieldDictionary.Add(_field, billRuleFields.Where(x => x.PropertyName.Equals(barcodeFieldkey)).FirstOrDefault());
+                    fieldDictionary[_field] = billRuleFields.Where(x => x.PropertyName.Equals(barcodeFieldkey)).FirstOrDefault();
                 }
             }
             int itemIndex = 0;
@@ -81,11 +81,11 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             barRowCount = 0;
             if (sType.Equals("TBCREBARCODEROW"))
             {
-                AllBoxContrastNumbers.ForEach(item => barRowCount += item.Value.SelectMany(x => x.Value).Count());
+                AllBoxContrastNumbers.ForEach(item => barRowCount += item.Value.SelectMany(x => x.Value).Count() + item.Value.Count(x => x.Value != null && !x.Key.IsNullOrEmptyOrWhiteSpace()));
             }
             else
             {
-                AllBoxContrastNumbers.ForEach(item => barRowCount += item.Value.SelectMany(x => x.Value).Distinct().Count());
+                AllBoxContrastNumbers.ForEach(item => barRowCount += item.Value.SelectMany(x => x.Value).Distinct().Count() + item.Value.Count(x => x.Value != null && !x.Key.IsNullOrEmptyOrWhiteSpace()));
             }
             base.View.Model.BatchCreateNewEntryRow("FEntityToBar", barRowCount);
             itemIndex = this.Model.GetEntryCurrentRowIndex("FEntityToBar");
