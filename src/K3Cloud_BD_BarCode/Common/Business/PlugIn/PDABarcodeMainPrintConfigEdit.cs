@@ -89,10 +89,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                             {
                                 this.Model.SetValue(string.Format("F{0}Field", type), field.Name.ToString(base.Context.UserLocale), rowCount);
                                 this.Model.SetValue(string.Format("F{0}FieldKey", type), field.Key, rowCount); //键值
-                                if (list.Count != 1)
+                                if (list.Count != 1 && fieldKey != list[list.Count - 1])
                                 {
-                                    this.Model.CreateNewEntryRow(string.Format("F{0}FieldEntity", type));
                                     rowCount++;
+                                    this.Model.InsertEntryRow(string.Format("F{0}FieldEntity", type), rowCount);
                                 }
                             }
                         }
