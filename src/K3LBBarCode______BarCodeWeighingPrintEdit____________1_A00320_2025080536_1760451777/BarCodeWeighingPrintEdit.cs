@@ -118,8 +118,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 }
                 if (dicBillMatIds.Count() > 0)
                 {
-                    string materialIds = string.Join(",", dicBillMatIds.Keys.Select(p => p.Split(',')[1]).ToArray());
-                    DynamicObjectCollection queryResult = BarCodePrintServiceHelper.IsPrintedBarCodes(this.Context, currBillNo, materialIds, _sFormId);
+                    foreach (string billNo in dicBillMatIds.Keys.Select(p => p.Split(',')[0]).Distinct().ToArray())
+                    {
+                    string materialIds = string.Join(",", dicBillMatIds.Keys.Where(p => p.Split(',')[0] == billNo).Select(p => p.Split(',')[1]).ToArray());
+                    DynamicObjectCollection queryResult = BarCodePrintServiceHelper.IsPrintedBarCodes(this.Context, billNo, materialIds, _sFormId);
                     foreach (DynamicObject dataObject in queryResult)
                     {
                         string strFBillCode = Convert.ToString(dataObject["FBILLCODE"]);
@@ -130,6 +132,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                             List<int> rows = dicBillMatIds[dicKey];
                             isCreateMsg = isCreateMsg + "," + string.Join<int>(",", rows);
                         }
+                    }
                     }
                 }
                 UNWLogger.Info(this.Context, "BarCode EntryBarItemClick", "isCreateMsg:" + isCreateMsg);
