@@ -51,7 +51,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 }
                 catch (Exception e)
                 {
-                    UNWLogger.Info(this.Context, "BarCodeOfflineConfigList", string.Format(ResManager.LoadKDString("生成离线库异常：{0}", "81ba74c3d6a44a84", "APP_ISVPAAC2016062210550", new object[0]), e.Message));
+                    string errMsg = string.Format(ResManager.LoadKDString("生成离线库异常：{0}", "81ba74c3d6a44a84", "APP_ISVPAAC2016062210550", new object[0]), e.Message);
+                    UNWLogger.Info(this.Context, "BarCodeOfflineConfigList", errMsg);
+                    this.View.ShowErrMessage(errMsg);
+                    this.View.SendDynamicFormAction(this.View);
                 }
                 finally
                 {
