@@ -301,7 +301,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     #endregion
 
                     // 先强制单据保存
-                    this.View.Model.Save(null);
+                    if (!this.View.InvokeFormOperation("Save"))
+                    {
+                        break;
+                    }
 
                     SavingPrintBarCode();
                     break;
