@@ -354,9 +354,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             }
             else
             {
-                strSQL = @"IF NOT EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = 'TM_ProductBarCodeTrackRptTB' ) 
-                           CREATE TABLE TM_ProductBarCodeTrackRptTB
-                           (FGUID VARCHAR(36) NOT NULL , 
+                strSQL = @" (FGUID VARCHAR(36) NOT NULL , 
                             FBARCODE NVARCHAR(2000) ,
                             FMATERIALID INT  NOT NULL DEFAULT(0),
                             FMaterialNumber NVARCHAR(80) ,	
@@ -395,10 +393,9 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                             , FITEMID NVARCHAR(50) 
                             , FSUPPLY  NVARCHAR(50) 
                             , FCUSTOMER  NVARCHAR(50) 
-            ) ;";
-                DBUtils.Execute(Context, strSQL);
+            ) ";
 
-                tmpRptName = "TM_ProductBarCodeTrackRptTB";
+                tmpRptName = DBUtils.CreateSessionTemplateTable(Context, "TM_ProductBarCodeTrackRptTB", strSQL);
             }
         }
         #endregion
