@@ -104,9 +104,10 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         /// </summary>
         internal static void Run(Context ctx, long id, string flag, string submitData)
         {
-            CreateBillImportArgs args = JsonConvert.DeserializeObject<CreateBillImportArgs>(submitData);
+            CreateBillImportArgs args = null;
             try
             {
+                args = JsonConvert.DeserializeObject<CreateBillImportArgs>(submitData);
                 CreateBillModel model = BarCodeBillServiceHelper.InitCreateBillArgs(ctx, args._DefaultSolutionId);
                 string billNo = flag == "Inventroy" || flag == "StockBill" ? UpdateBill(ctx, flag == "Inventroy" ? "STK_StockCountInput" : model.TargetBillFormId, args) : CreateBill(ctx, model, args);
                 foreach (JObject barcode in args._Info.EntryProperties.OfType<JObject>().SelectMany(e => (e["barcodeList"] as JArray ?? new JArray()).OfType<JObject>()))
@@ -125,7 +126,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             {
                 UNWLogger.Error(ctx, "BarCodeAsyncServiceHelper", "Run " + id, ex);
                 SetResult(ctx, id, -1, ex.Message);
-                if (flag == "Inventroy") UpdateInventoryDataResult(ctx, args._Billno, ex.Message, "E");
+                if (flag == "Inventroy" && args != null) UpdateInventoryDataResult(ctx, args._Billno, ex.Message, "E");
             }
         }
 
