@@ -83,13 +83,13 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 foreach (Field field in fields)
                 {
                     if (!values.TryGetValue(model.BarCodeFieldKeys[field.Key], out object value)) continue;
-                    DynamicObject target = field.Entity == entry ? entryRow : bill;
+                    DynamicObject target = field.Entity == entry ? entryRow : field.Entity is HeadEntity ? bill : null;
                     if (target == null || (target == bill && values != rows[0])) continue;
                     target[field is BaseDataField ? field.PropertyName + "_Id" : field.PropertyName] = value;
                 }
             }
-            BusinessDataServiceHelper.Save(ctx, info, bill);
-            return "";
+            var result = BusinessDataServiceHelper.Save(ctx, info, new[] { bill }, null, "");
+            return result.IsSuccess ? "" : string.Join(";", result.OperateResult.Select(e => e.Message).DefaultIfEmpty("保存失败"));
         }
 
         /// <summary>
