@@ -226,7 +226,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 DynamicObject row = rows[i].DataEntity;
                 string[] codes = result.CodeNumbers.First(c => c.Key == i).Value;
                 Mark(ctx, args, codes, args.BarCodeTemplate1st, row);
-                Dictionary<string, decimal> level = codes.ToDictionary(c => c, c => result.CodeQtyDic[c]);
+                Dictionary<string, decimal> level = codes.Distinct().ToDictionary(c => c, c => result.CodeQtyDic[c]);
                 foreach (var box in new[] { Tuple.Create(args.BarCodeRuleId2nd, "FCenterBoxQty", args.BarCodeTemplate2nd), Tuple.Create(args.BarCodeRuleId3rd, "FBigBoxQty", args.BarCodeTemplate3rd) })
                 {
                     int size = (int)ToDecimal(Value(print, row, box.Item2));
