@@ -59,7 +59,8 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         public static DynamicObjectCollection IsRepetPrinted(Context ctx, string billNos, string seqs, string formId)
         {
             string sql = string.Format(@"SELECT DISTINCT FBILLCODE, FBILLSEQ FROM T_BD_BARCODEMAIN WHERE FBILLCODE IN ('{0}') AND FBILLSEQ IN ({1})",
-                billNos, string.Join(",", seqs.Split(',').Select(s => Convert.ToInt32(s))));
+                string.Join("','", (billNos ?? "").Split(new[] { "','" }, StringSplitOptions.None).Select(b => b.Replace("'", "''"))),
+                string.Join(",", seqs.Split(',').Select(s => Convert.ToInt32(s))));
             return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text);
         }
 
