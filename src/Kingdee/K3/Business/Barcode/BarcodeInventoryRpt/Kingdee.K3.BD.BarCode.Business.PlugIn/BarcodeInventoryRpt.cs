@@ -269,8 +269,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             }
             else
             {
-                sqlCreate = @"IF NOT EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = 'TM_BarcodeInventoryRptTB' ) 
-                           CREATE TABLE TM_BarcodeInventoryRptTB
+                sqlCreate = @"
                            (FGUID VARCHAR(36) NOT NULL , 
                             FBARCODE NVARCHAR(255),                             --产品条码
                             FCHECKSTATUS NVARCHAR(20),                          --检验状态
@@ -283,9 +282,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                             FSTOCKNAME NVARCHAR(255),                           --仓库名称
                             FSTOCKLOCID NVARCHAR(20),                           --仓位
                             FBASEAVBQTY DECIMAL(23,10) NOT NULL DEFAULT(0)    --库存量（主单位）
-            ) ;";
-                DBUtils.Execute(this.Context, sqlCreate);
-                this.tmpRptName = "TM_BarcodeInventoryRptTB";
+            ) ";
+                this.tmpRptName = DBUtils.CreateSessionTemplateTable(this.Context, "TM_BarcodeInventoryRptTB", sqlCreate);
             }
         }
         #endregion
