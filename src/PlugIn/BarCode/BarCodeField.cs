@@ -127,8 +127,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
 		private bool CheckInput()
 		{
-			string text = base.View.Model.GetValue("FField").ToString();
-			string text2 = base.View.Model.GetValue("FBaseDataPropField").ToString();
+			string text = Convert.ToString(base.View.Model.GetValue("FField"));
+			string text2 = Convert.ToString(base.View.Model.GetValue("FBaseDataPropField"));
 			bool result;
 			if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(text))
 			{
