@@ -219,7 +219,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             }
             else if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(generatorType) && generatorType.Equals("2"))
             {
-                sql = "SELECT SUM(t2.FQTY) FROM T_BD_BARCODEPRINTENTRYBILL t1\r\n                       INNER JOIN T_BD_BARCODEPRINTENTRYBAR t2\r\n                       ON t1.FENTRYID=t2.FENTRYID\r\n                       WHERE t1.FBILLCODE=@billNo  AND  t2.FBARCODERULE=@ruleId";
+                sql = "SELECT SUM(t2.FQTY) FROM T_BD_BARCODEPRINTENTRYBILL t1\r\n                       INNER JOIN T_BD_BARCODEPRINTENTRYBAR t2\r\n                       ON t1.FENTRYID=t2.FENTRYID\r\n                       WHERE t1.FBILLCODE=@billNo  AND t1.FBILLSEQ=@entrySeq AND  t2.FBARCODERULE=@ruleId";
             }
             List<SqlParam> parameter = new List<SqlParam>();
             parameter.Add(new SqlParam("@billNo", KDDbType.String, billNo));
