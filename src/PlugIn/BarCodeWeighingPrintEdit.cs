@@ -107,9 +107,9 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                     BusinessInfo businessInfo = this.GetFormBusinessInfo(bdFormId);//基础资料的业务对象
                                     // base中基础资料字段值
                                     DynamicObject baseVal = dysorce[billField.PropertyName] as DynamicObject;
-                                    var sbaseid = Convert.ToString(baseVal["Id"]);//基础资料id
-                                    DynamicObject baseObj = GetBaseDataDynamicObject(bdFormId, sbaseid);
-                                    var bdSubFieldVal = GetBaseDataSubFieldValue(baseVal, businessInfo, bdSubFieldKey);
+                                    var sbaseid = baseVal == null ? string.Empty : Convert.ToString(baseVal["Id"]);//基础资料id
+                                    DynamicObject baseObj = baseVal == null ? null : GetBaseDataDynamicObject(bdFormId, sbaseid);
+                                    var bdSubFieldVal = baseObj == null ? (object)null : GetBaseDataSubFieldValue(baseObj, businessInfo, bdSubFieldKey);
                                     dybill[barCodeField.PropertyName] = bdSubFieldVal;
                                     dicFields.Remove(key);
                                     if (bdSubFieldVal != null
@@ -274,7 +274,11 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                     // base中基础资料字段值
                                     DynamicObject baseVal = dysorce[billField.PropertyName] as DynamicObject;
                                     var bdSubFieldVal = new object();
-                                    if (baseVal.DynamicObjectType.Properties.Contains(businessInfo.GetField(bdSubFieldKey).PropertyName))
+                                    if (baseVal == null)
+                                    {
+                                        bdSubFieldVal = null;
+                                    }
+                                    else if (baseVal.DynamicObjectType.Properties.Contains(businessInfo.GetField(bdSubFieldKey).PropertyName))
                                     {//基础资料子字段值直接能取到
                                         bdSubFieldVal = GetBaseDataSubFieldValue(baseVal, businessInfo, bdSubFieldKey);
                                     }
