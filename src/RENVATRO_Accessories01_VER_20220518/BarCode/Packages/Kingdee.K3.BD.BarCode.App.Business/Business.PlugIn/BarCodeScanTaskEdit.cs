@@ -352,7 +352,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 if (qtyFieldCount > 1 && srcBillIdList.Count() > 0 && !srcBillIdList.Contains(headId))
                 {
                     this.View.ShowErrMessage(ResManager.LoadKDString("当前扫描配置存在多个数量字段,不支持多单！", "f4dd450e4962400c", "APP_ISVPAAC2016062210550"));
-
+                    return;
                 }
                 if (isWhole && srcBillIdList.Contains(headId))
                 {
