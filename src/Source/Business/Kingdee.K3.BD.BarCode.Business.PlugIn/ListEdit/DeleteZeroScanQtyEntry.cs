@@ -48,7 +48,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     var temp = 0;
                     for (var i = 0; i < rowIndexes.Count(); i++)
                     {
-                        this.View.Model.DeleteEntryRow("FEntity", rowIndexes[i] - temp);
+                        this.View.Model.DeleteEntryRow(entity.Key, rowIndexes[i] - temp);
                         temp++;
                     }
                     this.View.UpdateView(entity.Key);
