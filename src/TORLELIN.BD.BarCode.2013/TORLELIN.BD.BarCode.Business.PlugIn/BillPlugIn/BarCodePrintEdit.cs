@@ -74,7 +74,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
             if (listView.Session != null && listView.Session.ContainsKey("Data_Collection"))
             {
-                Dictionary<string, ListSelectedRow> ReturnData = (listView.Session["returnData"] as Dictionary<string, object>)["ReturnData"] as Dictionary<string, ListSelectedRow>;
+                Dictionary<string, object> returnDataMap = listView.Session.ContainsKey("returnData") ? listView.Session["returnData"] as Dictionary<string, object> : null;
+                Dictionary<string, ListSelectedRow> ReturnData = (returnDataMap != null && returnDataMap.ContainsKey("ReturnData")) ? returnDataMap["ReturnData"] as Dictionary<string, ListSelectedRow> : null;
                 if (ReturnData != null && ReturnData.Count > 0)
                 {
                     ListSelectedRow data;
