@@ -231,7 +231,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						     AND u. FENTRYID IN (SELECT FMATCHENTRYID FROM  T_UN_BARCODESTOCKTAKING_CE WHERE FBARCODE IN(SELECT FBARCODE FROM T_UN_INVERTYLOSS WHERE FISBOOK=1 {0}) AND FID={1})   AND V.FENTRYID IN({2})) P
                                          ON M.FBARCODE=P.FBARCODE
                                          WHEN MATCHED THEN UPDATE SET  FSTOCKID=P.FSTOCKID,FSTOCKLOCID=P.FSTOCKLOCID ;"
-                                            , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : @" ",ID, distinctIdsStr);
+                                            , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : string.Format(@"  AND FMATHID={0}", ID),ID, distinctIdsStr);
                     }
                 }
                 else
@@ -244,7 +244,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						     AND u. FENTRYID IN (SELECT FMATCHENTRYID FROM  T_UN_BARCODESTOCKTAKING_CE WHERE FBARCODE IN(SELECT FBARCODE FROM T_UN_INVERTYLOSS WHERE FISBOOK=1 {0}) AND FID={1})) P
                                          ON M.FBARCODE=P.FBARCODE
                                          WHEN MATCHED THEN UPDATE SET  FSTOCKID=P.FSTOCKID,FSTOCKLOCID=P.FSTOCKLOCID ;"
-                                            , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : @" ",ID);
+                                            , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : string.Format(@"  AND FMATHID={0}", ID),ID);
                 }
                 if (entryIds2 != null && entryIds2.Count > 0)
                 {
@@ -256,7 +256,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						     AND u. FENTRYID IN (SELECT FMATCHENTRYID FROM  T_UN_BARCODESTOCKTAKING_CE WHERE FBARCODE IN(SELECT FBARCODE FROM T_UN_INVERTYLOSS WHERE FISBOOK=1 {0}) AND FID={1})   AND V.FENTRYID IN({2})) P
                                          ON M.FBARCODE=P.FBARCODE
                                          WHEN MATCHED THEN UPDATE SET  FSTOCKID=P.FSTOCKID,FSTOCKLOCID=P.FSTOCKLOCID ;"
-                                            , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : @" ",ID, nonDistinctIdsStr);
+                                            , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : string.Format(@"  AND FMATHID={0}", ID),ID, nonDistinctIdsStr);
                     }
       }
 
@@ -274,7 +274,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						 WHERE FBARCODE IN(SELECT FBARCODE FROM T_UN_INVERTYLOSS WHERE FISBOOK=1 {0} ) AND FID={1}  AND FENTRYID IN({2})) P
                                          ON M.FBARCODE=P.FBARCODE
                                          WHEN MATCHED THEN UPDATE SET  FQTY=P.FCODEQTY,FOUTQTY=0 ;"
-                                             , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : @" ",ID, distinctIdsStr);
+                                             , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : string.Format(@"  AND FMATHID={0}", ID),ID, distinctIdsStr);
                     }
                 }
                 else
@@ -286,7 +286,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						 WHERE FBARCODE IN(SELECT FBARCODE FROM T_UN_INVERTYLOSS WHERE FISBOOK=1 {0} ) AND FID={1}) P
                                          ON M.FBARCODE=P.FBARCODE
                                          WHEN MATCHED THEN UPDATE SET  FQTY=P.FCODEQTY,FOUTQTY=0 ;"
-                                             , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : @" ",ID);
+                                             , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : string.Format(@"  AND FMATHID={0}", ID),ID);
                 }
                 if (entryIds2 != null && entryIds2.Count > 0)
                 {
@@ -297,7 +297,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						 WHERE FBARCODE IN(SELECT FBARCODE FROM T_UN_INVERTYLOSS WHERE FISBOOK=1 {0} ) AND FID={1}  AND FENTRYID IN({2})) P
                                          ON M.FBARCODE=P.FBARCODE
                                          WHEN MATCHED THEN UPDATE SET  FQTY=P.FCODEQTY,FOUTQTY=0 ;"
-                                             , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : @" ",ID, nonDistinctIdsStr);
+                                             , type == 1 ? string.Format(@"  AND FID IN({0})", idsStr) : string.Format(@"  AND FMATHID={0}", ID),ID, nonDistinctIdsStr);
                     }
                
             }
