@@ -63,6 +63,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			{
 				ErrorNumber = ErrorNumber.TrimEnd(',');
 				this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("对应关系中已存在物料分组{0}的上级分组,设置重叠", "005d20cbbacc4b80", "APP_ISVPAAC2016062210550"), ErrorNumber));
+				e.Cancel = true;
 			}
 		}
 		public DynamicObject MaterialGroupDy(Context ctx, string mateialGroupId)
