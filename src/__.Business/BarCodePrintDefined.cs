@@ -259,6 +259,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                         for (int i = 1; i <= intNum + 1; i++)
                         {
                             bool nDelete = i == intNum + 1 ? true : false;
+                            createBatchOffset = (i - 1) * 1000;
                             //一次生成条码数量大于1000,尚未完结,分次生成条码
                             if (1000 * i < rowCount)
                             {
@@ -695,7 +696,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 ComboField cf = field as ComboField;
                 EnumObject enumObj = (EnumObject)cf.EnumObject;
                 EnumItem item = enumObj.Items.Where(p => p.Value.Equals(oriValue)).FirstOrDefault();
-                oriValue = item.Caption.ToString();
+                if (item != null)
+                {
+                    oriValue = item.Caption.ToString();
+                }
             }
             return oriValue;
         }
@@ -942,6 +946,11 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
         }
 
         private bool _isEditQty;
+
+        /// <summary>
+        /// 分次生成条码时当前批次首行在选中行中的位置
+        /// </summary>
+        private int createBatchOffset;
 
         /// <summary>
         /// 工具条新增（向上新增、向下新增）时设置特定行默认值
@@ -1676,7 +1685,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             int rowCount = this.View.Model.GetEntryRowCount("FBarCodePrintDEntity");
 
             //循环条码,封箱号，创建明细行
-            int rowIndex = 0;
+            int rowIndex = createBatchOffset;
             foreach (var CobjInfo in AllBoxContrastNumbers)
             {
                 //箱码号与条码的对照
