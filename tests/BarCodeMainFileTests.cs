@@ -192,7 +192,7 @@ INSERT INTO T_UN_PCPACKLIST VALUES (11091,'PC11091',11093,1,'0'),(11092,'PC11092
             box.F7("FUNBarCode", 0, null);
             AssertLogged("showform BD_BarCodeMainFile list lookup");
             Client.Return("[\"11041\",\"11043\"]");
-            Assert.Equal("B11-1 M11001 5,B11-3 M11001 2,", string.Join(",", Enumerable.Range(0, box.Model.GetEntryRowCount("FEntity")).Select(i =>
+            Assert.Equal("B11-1 M11001 5,B11-3 M11001 2", string.Join(",", Enumerable.Range(0, box.Model.GetEntryRowCount("FEntity")).Select(i =>
                 string.Join(" ", new[] { "FUNBarCode", "FUNMaterialId", "FUNQty" }.Select(k => Kingdee.BOS.Core.Engine.ClientSession.Display(box.Model.GetValue(k, i)))).Replace(" 0", " ").TrimEnd())));
         }
     }

@@ -32,6 +32,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             switch (e.FieldKey.ToUpper())
             {
                 case "FUNBARCODE":
+                    e.Cancel = true;
                     ShowBarCodeForm();
                     break;
             }
@@ -60,6 +61,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                         int index = View.Model.GetEntryCurrentRowIndex("FEntity");
                         DynamicObject selectedData;
                         string UNBarCode;
+                        int count = 0;
                         foreach (ListSelectedRow selectedRow in listViewSelected)
                         {
                             selectedData = ((DynamicObjectDataRow)selectedRow.DataRow).DynamicObject;
@@ -67,8 +69,12 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                             this.Model.SetValue("FUNBarCode", UNBarCode, index);
                             this.Model.SetValue("FUNMaterialId", selectedData["FMaterialId_Id"], index);
                             this.Model.SetValue("FUNQty", selectedData["FQTY"], index);
-                            index++;
-                            View.Model.CreateNewEntryRow("FEntity");//新增UN信息
+                            count++;
+                            if (count < listViewSelected.Count)
+                            {
+                                View.Model.CreateNewEntryRow("FEntity");//新增UN信息
+                                index = View.Model.GetEntryRowCount("FEntity") - 1;
+                            }
                         }
                         View.UpdateView("FEntity");
                     }
