@@ -321,12 +321,12 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                     BusinessInfo businessInfo = GetFormBusinessInfo(billFieldKey_FormId);
                                     //dy下的辅助资料
                                     Kingdee.BOS.Orm.DataEntity.DynamicObject dy = dySoruceObj[billField.PropertyName] as Kingdee.BOS.Orm.DataEntity.DynamicObject;
-                                    string baseDataId = Convert.ToString(dy["Id"]);
+                                    string baseDataId = dy == null ? null : Convert.ToString(dy["Id"]);
 
                                     //辅助资料对象
-                                    GetBaseDataDynamicObject(billFieldKey_FormId, baseDataId);
+                                    Kingdee.BOS.Orm.DataEntity.DynamicObject dyBaseData = dy == null ? null : GetBaseDataDynamicObject(billFieldKey_FormId, baseDataId);
                                     //从辅助资料获取子属性的数据
-                                    object val = GetBaseDataSubFieldValue(dy, businessInfo, billFieldKey_SubField);
+                                    object val = dyBaseData == null ? null : GetBaseDataSubFieldValue(dyBaseData, businessInfo, billFieldKey_SubField);
                                     dyBillLine[barCodeField.PropertyName] = val;
                                     nextDicFieldCorresMap.Remove(barCodeFieldKey);
                                     if (val != null && dySoruceObj.DynamicObjectType.Properties.Contains(billField.PropertyName + "_Id") && dyBillLine.DynamicObjectType.Properties.Contains(barCodeField.PropertyName + "_Id"))
@@ -465,11 +465,11 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                     //dy下的辅助资料
                                     Kingdee.BOS.Orm.DataEntity.DynamicObject dy = dySoruceObj[billField.PropertyName] as Kingdee.BOS.Orm.DataEntity.DynamicObject;
                                     object val = null;
-                                    if (dy.DynamicObjectType.Properties.Contains(businessInfo.GetField(billFieldKey_SubField).PropertyName))
+                                    if (dy != null && dy.DynamicObjectType.Properties.Contains(businessInfo.GetField(billFieldKey_SubField).PropertyName))
                                     {
                                         val = GetBaseDataSubFieldValue(dy, businessInfo, billFieldKey_SubField);
                                     }
-                                    else
+                                    else if (dy != null)
                                     {
                                         string baseDataId = Convert.ToString(dy["Id"]);
                                         //辅助资料对象
