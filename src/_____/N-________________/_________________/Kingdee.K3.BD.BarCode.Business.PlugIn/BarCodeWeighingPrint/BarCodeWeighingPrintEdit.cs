@@ -99,7 +99,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                 }
                                 else
                                 {
-                                    resultData[index][field.BarcodeFieldKey] = Convert.ToDecimal(resultData[index][field.BarcodeFieldKey].ToString()) + Convert.ToDecimal(stockUpDataBySrc[field.Field.PropertyName]);
+                                    resultData[index][field.BarcodeFieldKey] = Convert.ToDecimal(resultData[index][field.BarcodeFieldKey].ToString()) + Convert.ToDecimal(stockUpDataBySrc[field.Field.PropertyName + "ToBar"]);
                                 }
                             }
                         }
