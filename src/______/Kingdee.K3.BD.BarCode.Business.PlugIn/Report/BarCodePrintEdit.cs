@@ -102,7 +102,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 										}
 										else if (field.Equals("FMaterialIdToBar.FStockPlaceId") && itemValue.DynamicObjectType.Properties.Contains("MaterialStock") && itemValue["MaterialStock"] is DynamicObjectCollection materialStockCol)
 										{
-											value = materialStockCol[0];//默认取第一个物料库位关系数据
+											value = materialStockCol.FirstOrDefault();//默认取第一个物料库位关系数据
 										}
 										if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(value) && base.View.BusinessInfo.GetField(entityKey) is BaseDataField baseDataField)
 										{//文本值为空则 默认取基础资料默认数据包中的数据
@@ -329,7 +329,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
         public void GetImageByte(object value, ref object ret)
         {
             Guid gid = Guid.Empty;
-            bool isGuid = Guid.TryParse(value.ToString(), out gid);
+            bool isGuid = Guid.TryParse(Convert.ToString(value), out gid);
             if (!isGuid)//直接是文件路径
             {
                 string sUrl = ObjectUtils.Object2String(value);
@@ -437,7 +437,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				else
 				{//从自身获取值
 					var dObj = businessInfo.GetDynamicObjectType();
-					itemValue = BusinessDataServiceHelper.Load(base.Context, dObj, null).FirstOrDefault();
+					itemValue = BusinessDataServiceHelper.Load(base.Context, new object[] { itemValue["Id"] }, dObj).FirstOrDefault();
 					oriValue = BarCodeCommonService.GetItemValueFromBaseData(field, itemValue);
 				}
 				return oriValue;
