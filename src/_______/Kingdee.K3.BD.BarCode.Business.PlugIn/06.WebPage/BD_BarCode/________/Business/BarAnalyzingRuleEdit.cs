@@ -155,7 +155,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     break;
             }
 
-            return true;
+            return !string.IsNullOrWhiteSpace(filter);
         }
     }
 }
