@@ -161,7 +161,11 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             param.Add(new SqlParam("@name", KDDbType.String, name));
 
             DynamicObjectCollection result = DBUtils.ExecuteDynamicObject(this.Context, sql, null, null, CommandType.Text, param.ToArray());
-            if (result.Count() > 0) value = true;
+            if (result.Count() > 0)
+            {
+                string stored = Convert.ToString(result[0]["FVALUE"]).Trim();
+                value = StringUtils.EqualsIgnoreCase(stored, "true") || stored == "1";
+            }
 
             return value;
         }
