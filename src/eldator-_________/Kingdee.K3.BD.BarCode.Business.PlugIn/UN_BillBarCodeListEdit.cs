@@ -63,8 +63,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     //是否条码
                     if (CheckIsBarcode(Barcode) == false) throw new Exception(ResManager.LoadKDString("SN条码不存在，请核实！", "f856b1fd1f384dae", ResourceSubSystem));
                     //是否重复
-                    if ((BillEntryId != "") && (IsAllScanRepeat(Barcode) == false) && (CheckIsHaveBarcode(Barcode, BillFromId, BillId) == true)) throw new Exception(ResManager.LoadKDString("当前单据已存在该SN条码，请核实！", "7d44b5d41cef4262", ResourceSubSystem));
-                    if (IsAllScanRepeat(Barcode) == false && GetSNBarCodeList().Contains(Barcode)) throw new Exception(ResManager.LoadKDString("分录已存在该条码，请核实！", "f9786996b7054593", ResourceSubSystem));
+                    if ((BillEntryId != "") && (IsAllScanRepeat(BillFromId) == false) && (CheckIsHaveBarcode(Barcode, BillFromId, BillId) == true)) throw new Exception(ResManager.LoadKDString("当前单据已存在该SN条码，请核实！", "7d44b5d41cef4262", ResourceSubSystem));
+                    if (IsAllScanRepeat(BillFromId) == false && GetSNBarCodeList().Contains(Barcode)) throw new Exception(ResManager.LoadKDString("分录已存在该条码，请核实！", "f9786996b7054593", ResourceSubSystem));
                     //校验SN是否与原单匹配
                     if (BillEntryId != "" && !CheckScanConfiguration(Barcode, BillFromId, Convert.ToInt64(BillEntryId), FScanConfigID, Convert.ToInt64(BillId)))
                         throw new Exception("当前SN和原单单据不匹配，请核实！");
@@ -265,8 +265,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 string fieldname = field.FieldName;//字段名
                 Entity entity = field.Entity;//实体对象
                 string pk = entity.EntryPkFieldName;//主键
-                if (parententkeyname == tablename) entityId = billId;
-                string sql = $@"  SELECT {fieldname} FROM {tablename} WHERE {pk} = {entityId}   ";
+                long rowId = (parententkeyname == tablename) ? billId : entityId;
+                string sql = $@"  SELECT {fieldname} FROM {tablename} WHERE {pk} = {rowId}   ";
                 var result = DBUtils.ExecuteDynamicObject(base.Context, sql);
                 if (result.Count > 0)
                 {
