@@ -260,9 +260,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn {
             //oracle
             else {
                 // 建表语句
-                tableSchema = @" IF NOT EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = 'TM_RawMatBarCodeTrackRptTB' ) 
-                           CREATE TABLE TM_RawMatBarCodeTrackRptTB
-                           (FGUID VARCHAR(36) NOT NULL , 
+                tableSchema = @" (FGUID VARCHAR(36) NOT NULL , 
                             FBARCODE NVARCHAR(255) ,
                             FMATERIALID INT  NOT NULL DEFAULT(0),
                             FMaterialNumber NVARCHAR(80) ,	
@@ -285,9 +283,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn {
                             FStkInstockBillNo NVARCHAR(255) ,
                             FStkInstockId NVARCHAR(50) ,
                             FStkInStockDate DATETIME 
-            ) ; ";
-                DBUtils.Execute(this.Context, tableSchema);
-                tmpRptName = "TM_RawMatBarCodeTrackRptTB";
+            ) ";
+                tmpRptName = DBUtils.CreateSessionTemplateTable(this.Context, "TM_RawMatBarCodeTrackRptTB", tableSchema);
             }
         }
 
