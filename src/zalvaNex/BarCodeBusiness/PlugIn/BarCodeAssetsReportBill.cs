@@ -27,6 +27,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			switch (f7Filed)
 			{
 				case "FBARCODE":
+					e.Cancel = true;
 					ShowBarCodeForm();
 					break;
               default:
