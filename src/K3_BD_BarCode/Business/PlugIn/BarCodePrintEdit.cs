@@ -123,7 +123,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     }
                     else
                     {
-                        for (int i = 0; i < this.listData.Count; i++)
+                        for (int i = 0; this.listData != null && i < this.listData.Count; i++)
                         {
                             var entKey = this.listData[i].EntryPrimaryKeyValue;
                             int idx = 0;
