@@ -234,6 +234,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						string oqlFilterString = $"{billNoField.Key} = '{text3.Replace("'", "''")}' ";
 						OQLFilter filter = OQLFilter.CreateHeadEntityFilter(oqlFilterString);
 						dynamicObject = BusinessDataServiceHelper.Load(base.Context, _sFormId, null, filter).FirstOrDefault();
+						if (dynamicObject == null)
+						{
+							continue;
+						}
 					}
 					if (num > 0)
 					{
