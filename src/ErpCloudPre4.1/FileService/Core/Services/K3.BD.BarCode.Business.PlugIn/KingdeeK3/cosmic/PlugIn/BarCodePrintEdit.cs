@@ -159,7 +159,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 							return;
 						}
 
-						base.View.Model.Save();
+						if (!base.View.InvokeFormOperation("Save"))
+						{
+							break;
+						}
 						SavingPrintBarCode();
 						break;
 					}
