@@ -111,16 +111,16 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                         DynamicObject refValue = currentData[realName] as DynamicObject;
                                         if (refValue != null)
                                         {
-                                            break;
+                                            continue;
                                         }
                                         val = currentData.DynamicObjectType.Properties.Contains("Lot_Text") ? currentData["Lot_Text"] : "";
                                         strKey = string.Format("{0}_{1}" , formid , fieldkey);
                                         if (!dataRow.DynamicObjectType.Properties.Contains(strKey))
                                         {
-                                            break;
+                                            continue;
                                         }
                                         dataRow[strKey] = val;
-                                        break;
+                                        continue;
                                     }
                                 }
                             }
