@@ -69,6 +69,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             switch (e.FieldKey.ToUpperInvariant())
             {
                 case "FSCANCONFIG":
+                    e.Cancel = true;
                     ShowScanForm();
                     break;
                 case "FSRCBILLNO":

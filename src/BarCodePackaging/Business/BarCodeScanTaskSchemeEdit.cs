@@ -123,6 +123,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		{
 			if (e.FieldKey.ToUpperInvariant() == "FSCANCONFIG")
 			{
+				e.Cancel = true;
 				this.ShowScanForm(e.Row);
 			}
 		}

@@ -87,6 +87,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             switch (e.FieldKey.ToUpperInvariant())
             {
                 case "FSCANCONFIG":
+                    e.Cancel = true;
                     //打开表单的参数设置
                     ListSelBillShowParameter listParam = new ListSelBillShowParameter();
                     listParam.IsLookUp = true;//查询界面是否启用页签

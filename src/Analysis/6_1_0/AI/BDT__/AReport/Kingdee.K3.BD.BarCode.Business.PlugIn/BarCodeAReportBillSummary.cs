@@ -209,9 +209,11 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             switch (e.FieldKey.ToUpper())
             {
                 case "FBILLNOPD":
+                    e.Cancel = true;
                     ShowBarCodeForm();
                     break;
                 case "BTNDATAUP":
+                    e.Cancel = true;
                     ShowBarCodeForm();
                     break;
             }
