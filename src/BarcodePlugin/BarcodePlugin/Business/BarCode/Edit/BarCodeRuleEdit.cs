@@ -640,6 +640,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     {
                         DynamicObject ruleRow = lstRuleRows[iRow];
                         DynamicObject barCodeProperty = ruleRow["BarCodePropertyId"] as DynamicObject;
+                        if (barCodeProperty == null) continue;
                         string sPropType = Convert.ToString(barCodeProperty["Type"]);
                         if (bAnalytic)
                         {
@@ -1109,7 +1110,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     break;
             }
 
-            return true;
+            return !string.IsNullOrWhiteSpace(filter);
         }
 
         /// <summary>
