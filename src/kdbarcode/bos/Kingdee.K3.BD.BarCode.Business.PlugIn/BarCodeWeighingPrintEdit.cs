@@ -44,7 +44,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     var enumList = comboField.EnumObject as EnumObject;
                     var curEnum = enumList.Items.FirstOrDefault(p => p.Value.Equals(oriValue));
 
-                    oriValue = curEnum.Caption.ToString();
+                    if (curEnum != null)
+                    {
+                        oriValue = curEnum.Caption.ToString();
+                    }
                 }
                 else if (!(valField is GroupField) && ObjectUtils.IsNullOrEmptyOrWhiteSpace(oriValue))
                 {
