@@ -20,8 +20,16 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
             foreach (DynamicObject data in datas)
             {
                 string submitData = Convert.ToString(data["SubmitData"]);
-                var args = JsonConvert.DeserializeObject<CreateBillImportArgs>(submitData);
-                string flag = BarCodeAsyncServiceHelper.FlagOf(BarCodeBillServiceHelper.GetScanConfig(ctx, args._DefaultSolutionId));
+                string flag = "";
+                try
+                {
+                    var args = JsonConvert.DeserializeObject<CreateBillImportArgs>(submitData);
+                    flag = BarCodeAsyncServiceHelper.FlagOf(BarCodeBillServiceHelper.GetScanConfig(ctx, args._DefaultSolutionId));
+                }
+                catch (Exception)
+                {
+                    // 数据有误：Run 将其记为失败
+                }
                 BarCodeAsyncServiceHelper.Run(ctx, Convert.ToInt64(data["Id"]), flag, submitData);
             }
         }
