@@ -72,6 +72,13 @@ DELETE FROM T_UN_AREPORTBATCHLIST WHERE FCARDCODING LIKE 'K17%'; DELETE FROM T_U
             view.ClickBarItem("btnDataUp");
             AssertLogged("error: 只能已审核且未汇报的数据才可以汇报！");
             view.Model.SetValue("FBillStatus", "C");
+            // a counting bill number that matches no counting report leaves the bill unreported
+            view.Model.SetValue("FBILLNOPD", "PD17X");
+            view.ClickBarItem("btnDataUp");
+            Client.Reply(true);
+            AssertLogged("message: 执行结果：  单据：HB17B  没有汇报数据");
+            Assert.Equal("N", view.Model.GetValue("FReportStatus"));
+            view.Model.SetValue("FBILLNOPD", "PD17");
             view.ClickBarItem("btnDataUp");
             Client.Reply(true);
             AssertLogged("message: 执行结果：  单据：HB17B 上报成功！");
