@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using Kingdee.BOS.Core.NotePrint;
 using Xunit;
 
 namespace Kingdee.K3.BD.BarCode.Tests
@@ -60,6 +62,10 @@ DELETE FROM T_STK_INSTOCKENTRY WHERE FMATERIALID=11001; DELETE FROM T_STK_INSTOC
             list.DoOperation("Print");
             Assert.Contains(Client.Log, l => l.StartsWith("label T11MF FBarCode=B11-2 ") && l.EndsWith(" FLot.FNumber=L2 FBarCodeRule.FNumber=R11031"));
             Assert.Equal("1 1 1,3 1 1", Scalar("SELECT string_agg(FPRINTCOUNT || ' ' || FPRINTNUMBER || ' ' || FPRINTERID, ',' ORDER BY FID) FROM T_BD_BARCODEMAIN WHERE FID IN (11041,11042)"));
+            // a print of two jobs (two items in the print result) counts each bill once
+            list.Session["jobs"] = new List<PrintJob> { new PrintJob { PrintJobItems = new List<PrintJobItem> { new PrintJobItem("11041", "T11MF") } }, new PrintJob { PrintJobItems = new List<PrintJobItem> { new PrintJobItem("11042", "T11MF") } } };
+            list.DoOperation("Print");
+            Assert.Equal("2 2 1,4 2 1", Scalar("SELECT string_agg(FPRINTCOUNT || ' ' || FPRINTNUMBER || ' ' || FPRINTERID, ',' ORDER BY FID) FROM T_BD_BARCODEMAIN WHERE FID IN (11041,11042)"));
         }
 
         [Fact]

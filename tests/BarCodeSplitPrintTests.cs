@@ -171,6 +171,11 @@ INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID,FID,FSEQ,FBARCODEPROPERTYID,FLENGTH,
             view.Model.SetValue("FScanCode", "B12-3");
             view.Model.SetValue("FScanCode", "B12-3");
             AssertLogged("notification: 条码【B12-3】已存在重装明细中，不允许重复扫描");
+            // a code deleted and scanned again is not deleted with the next code
+            view.Model.SetValue("FDelteBarCode", true);
+            view.Model.SetValue("FScanCode", "B12-3");
+            view.Model.SetValue("FDelteBarCode", false);
+            view.Model.SetValue("FScanCode", "B12-3");
             view.Model.SetValue("FDelteBarCode", true);
             view.Model.SetValue("FScanCode", "B12-2");
             Assert.Equal("B12-1,B12-3", string.Join(",", Enumerable.Range(0, view.Model.GetEntryRowCount("FScanDataEntity")).Select(i => view.Model.GetValue("FBarcode", i))));

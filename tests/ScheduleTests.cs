@@ -86,6 +86,8 @@ INSERT INTO T_UN_SCANRSHEAD (FID, FBARCODE, FBILLFORMID, FBARCODEQTY, FBIZDATE, 
                 Assert.Equal("2:3,3:2,4:1", Scalar("SELECT string_agg(FTYPEID || ':' || n, ',' ORDER BY FTYPEID) FROM (SELECT FTYPEID, COUNT(1) n FROM T_UN_SYNCUNINTRECORD WHERE FUNINTORGID=16082 AND FTYPEID>1 GROUP BY FTYPEID) T"));
                 Assert.Equal(1L, Scalar("SELECT COUNT(1) FROM T_UN_SYNCUNINTRECORD WHERE FUNINTORGID=16082 AND FTYPEID=1 AND FDETAILSID=16083"));
                 Assert.Equal("CUST16", (string)unint.Received[3].Item2["data"][0]["to"]);
+                // each of the two packages carries only its own barcodes
+                Assert.Equal("SB001:,SB001:SA001,SB001:SA002,SC001:,SC001:SB001,SC001:SB002", string.Join(",", unint.Received[2].Item2["data"].Select(d => d["packcode"] + ":" + d["barcode"]).OrderBy(c => c)));
                 Assert.True((bool)Scalar("SELECT FTOKENEXPIRESIN > now() FROM T_UN_ANTICOUNTERFEITINGORG WHERE FID=16081"));
                 Sql("DELETE FROM T_UN_PACKAGINGENTRY WHERE FID IN (SELECT FID FROM T_UN_PACKAGING WHERE FPACKAGING='SC001'); DELETE FROM T_UN_PACKAGING WHERE FPACKAGING='SC001'");
                 int before = unint.Received.Count;
