@@ -92,7 +92,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						listShowParameter.CustomParams.Add("QueryMode", "1");
 						listShowParameter.CustomParams.Add("IsShowExit", "True");
 					}
-					string text = string.Empty;
+					string filter = string.Empty;
 					List<string> list = new List<string>
 					{
 						"PUR_PurchaseOrder",
@@ -101,26 +101,26 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 					};
 					if (list.Contains(_sFormId))
 					{
-						text = " t0.FCLOSESTATUS='A' ";
+						filter = " t0.FCLOSESTATUS='A' ";
 					}
 					if (_sFormId == "PRD_MO")
 					{
-						text = "  t1_A.FSTATUS!=6 ";
+						filter = "  t1_A.FSTATUS!=6 ";
 					}
 					if (_sFormId == "SUB_SUBREQORDER")
 					{
-						text = "  t1.FSTATUS!=6 ";
+						filter = "  t1.FSTATUS!=6 ";
 					}
-					if (!string.IsNullOrWhiteSpace(text))
+					if (!string.IsNullOrWhiteSpace(filter))
 					{
 						if (string.IsNullOrEmpty(listShowParameter.ListFilterParameter.Filter))
 						{
-							listShowParameter.ListFilterParameter.Filter = text;
+							listShowParameter.ListFilterParameter.Filter = filter;
 						}
 						else
 						{
 							IRegularFilterParameter listFilterParameter = listShowParameter.ListFilterParameter;
-							listFilterParameter.Filter = listFilterParameter.Filter + " AND " + text;
+							listFilterParameter.Filter = listFilterParameter.Filter + " AND " + filter;
 						}
 					}
 					base.View.ShowForm(listShowParameter, delegate(FormResult result)
@@ -132,8 +132,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		}
 		private void ApplyReturnData(FormResult ret)
 		{
-			Dictionary<long, string> dictionary = new Dictionary<long, string>();
-			HashSet<long> hashSet = new HashSet<long>();
+			Dictionary<long, string> billNoById = new Dictionary<long, string>();
+			HashSet<long> billIds = new HashSet<long>();
 			if (ret != null && ret.ReturnData != null && !string.IsNullOrWhiteSpace(ret.ReturnData.ToString()))
 			{
 				object returnData = ret.ReturnData;
@@ -145,18 +145,18 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 					{
 						DynamicObject dataEntity = ((DynamicObjectDataRow)item.DataRow).DynamicObject;
 						long key = Convert.ToInt64(dataEntity["FID"]);
-						if (hashSet.Count() <= 0 || hashSet.Contains(key))
+						if (billIds.Count() <= 0 || billIds.Contains(key))
 						{
-							if (!hashSet.Contains(key))
+							if (!billIds.Contains(key))
 							{
-								hashSet.Add(key);
+								billIds.Add(key);
 								string oqlFilterString = $" FID='{key}' ";
 								OQLFilter filter = OQLFilter.CreateHeadEntityFilter(oqlFilterString);
-								DynamicObject dynamicObject = BusinessDataServiceHelper.Load(base.Context, _sFormId, null, filter).FirstOrDefault();
-								if (!dictionary.ContainsKey(key))
+								DynamicObject bill = BusinessDataServiceHelper.Load(base.Context, _sFormId, null, filter).FirstOrDefault();
+								if (!billNoById.ContainsKey(key))
 								{
-									string stringValue = ((object)billNoField.DynamicProperty.GetValue(dynamicObject)).ToString();
-									dictionary.Add(key, stringValue);
+									string stringValue = ((object)billNoField.DynamicProperty.GetValue(bill)).ToString();
+									billNoById.Add(key, stringValue);
 								}
 							}
 							continue;
@@ -165,26 +165,26 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						return;
 					}
 					_isShowResult = 1;
-					base.View.Model.SetValue("FSrcBillNo", string.Join(",", dictionary.Values.ToArray()));
-					List<string> list2 = new List<string>();
-					foreach (ListSelectedRow item2 in listData)
+					base.View.Model.SetValue("FSrcBillNo", string.Join(",", billNoById.Values.ToArray()));
+					List<string> selectedIds = new List<string>();
+					foreach (ListSelectedRow selectedRow in listData)
 					{
-						if (item2.Selected && item2.PrimaryKeyValue != null && !string.IsNullOrWhiteSpace(item2.PrimaryKeyValue))
+						if (selectedRow.Selected && selectedRow.PrimaryKeyValue != null && !string.IsNullOrWhiteSpace(selectedRow.PrimaryKeyValue))
 						{
-							list2.Add(item2.PrimaryKeyValue);
+							selectedIds.Add(selectedRow.PrimaryKeyValue);
 						}
 					}
-					if (list2 == null || list2.Count() < 1)
+					if (selectedIds == null || selectedIds.Count() < 1)
 					{
 						return;
 					}
 					if (StringUtils.EqualsIgnoreCase(_sFormId, "STK_Inventory"))
 					{
-						_sourceId = "'" + string.Join("','", list2) + "'";
+						_sourceId = "'" + string.Join("','", selectedIds) + "'";
 					}
 					else
 					{
-						_sourceId = string.Join(",", list2);
+						_sourceId = string.Join(",", selectedIds);
 					}
 					_isFromBill = 1;
 					_billFormMetaData = MetaDataServiceHelper.Load(base.Context, _sFormId, true) as FormMetadata;
@@ -196,64 +196,64 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		{
 			Entity entity = base.View.BusinessInfo.GetEntity("FEntityToBar");
 			DynamicObjectCollection entityDataObject = ((IDynamicFormModel)base.View.Model).GetEntityDataObject(entity);
-			IEnumerable<IGrouping<object, DynamicObject>> enumerable = from b in entityDataObject
+			IEnumerable<IGrouping<object, DynamicObject>> billGroups = from b in entityDataObject
 			group b by b["BILLCODEToBar"];
 			Field billNoField = _billFormMetaData.BusinessInfo.GetBillNoField();
 			if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(billNoField))
 			{
 				return;
 			}
-			foreach (IGrouping<object, DynamicObject> item in enumerable)
+			foreach (IGrouping<object, DynamicObject> billGroup in billGroups)
 			{
-				DynamicObject dynamicObject = null;
-				foreach (DynamicObject item2 in item.ToList())
+				DynamicObject srcBill = null;
+				foreach (DynamicObject barRow in billGroup.ToList())
 				{
-					DynamicObject doRule = item2["BarCodeRule"] as DynamicObject;
+					DynamicObject doRule = barRow["BarCodeRule"] as DynamicObject;
 					string barcodeWriteBackKey = GetBarcodeWriteBackKey(doRule);
 					if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(barcodeWriteBackKey))
 					{
 						continue;
 					}
 					Field field = _billFormMetaData.BusinessInfo.GetField(barcodeWriteBackKey);
-					string text = string.Empty;
-					string text2 = string.Empty;
+					string propertyName = string.Empty;
+					string entryName = string.Empty;
 					if (field != null)
 					{
-						text = field.PropertyName;
-						text2 = field.Entity.EntryName;
+						propertyName = field.PropertyName;
+						entryName = field.Entity.EntryName;
 					}
-					if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(text))
+					if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(propertyName))
 					{
 						continue;
 					}
-					string text3 = Convert.ToString(item2["BILLCODEToBar"]);
-					int num = Convert.ToInt32(item2["BillSeqToBar"]);
-					string text4 = Convert.ToString(item2["BarCode"]);
-					if (dynamicObject == null)
+					string billNo = Convert.ToString(barRow["BILLCODEToBar"]);
+					int billSeq = Convert.ToInt32(barRow["BillSeqToBar"]);
+					string barCode = Convert.ToString(barRow["BarCode"]);
+					if (srcBill == null)
 					{
-						string oqlFilterString = $"{billNoField.Key} = '{text3.Replace("'", "''")}' ";
+						string oqlFilterString = $"{billNoField.Key} = '{billNo.Replace("'", "''")}' ";
 						OQLFilter filter = OQLFilter.CreateHeadEntityFilter(oqlFilterString);
-						dynamicObject = BusinessDataServiceHelper.Load(base.Context, _sFormId, null, filter).FirstOrDefault();
-						if (dynamicObject == null)
+						srcBill = BusinessDataServiceHelper.Load(base.Context, _sFormId, null, filter).FirstOrDefault();
+						if (srcBill == null)
 						{
 							continue;
 						}
 					}
-					if (num > 0)
+					if (billSeq > 0)
 					{
-						if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(text2) && DynamicObjectUtils.Contains(dynamicObject, text2) && dynamicObject[text2] != null && (dynamicObject[text2] as DynamicObjectCollection)[num - 1] != null && DynamicObjectUtils.Contains((dynamicObject[text2] as DynamicObjectCollection)[num - 1], text))
+						if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(entryName) && DynamicObjectUtils.Contains(srcBill, entryName) && srcBill[entryName] != null && (srcBill[entryName] as DynamicObjectCollection)[billSeq - 1] != null && DynamicObjectUtils.Contains((srcBill[entryName] as DynamicObjectCollection)[billSeq - 1], propertyName))
 						{
-							(dynamicObject[text2] as DynamicObjectCollection)[num - 1][text] = text4;
+							(srcBill[entryName] as DynamicObjectCollection)[billSeq - 1][propertyName] = barCode;
 						}
 					}
-					else if (DynamicObjectUtils.Contains(dynamicObject, text))
+					else if (DynamicObjectUtils.Contains(srcBill, propertyName))
 					{
-						dynamicObject[text] = text4;
+						srcBill[propertyName] = barCode;
 					}
 				}
-				if (dynamicObject != null)
+				if (srcBill != null)
 				{
-					BusinessDataServiceHelper.Save(base.Context, dynamicObject);
+					BusinessDataServiceHelper.Save(base.Context, srcBill);
 				}
 			}
 		}
@@ -265,13 +265,13 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				IEnumerable<DynamicObject> enumerable = doRule["BD_BARCODERULEENTRYToBill"] as DynamicObjectCollection;
 				foreach (DynamicObject item in enumerable)
 				{
-					string left = Convert.ToString(item["BillId_Id"]);
-					if (StringUtils.EqualsIgnoreCase(left, _sFormId))
+					string billFormId = Convert.ToString(item["BillId_Id"]);
+					if (StringUtils.EqualsIgnoreCase(billFormId, _sFormId))
 					{
-						string text = Convert.ToString(item["FieldKey"]);
-						if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(text))
+						string fieldKey = Convert.ToString(item["FieldKey"]);
+						if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(fieldKey))
 						{
-							result = text;
+							result = fieldKey;
 						}
 						break;
 					}
