@@ -105,8 +105,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 					{
 						this.View.Model.DeleteEntryData("FEntityToBill");
 						this.View.Model.DeleteEntryData("FEntityToBar");
-						string text = this.Model.GetValue("FTempRadioGroup").ToString();
-						if (text == "1")
+						string tempRadioGroup = this.Model.GetValue("FTempRadioGroup").ToString();
+						if (tempRadioGroup == "1")
 						{
 							SetCustRule(GetSrcCustMsterID());
 						}
@@ -174,22 +174,22 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						{
 							base.View.Model.DataObject
 						}, base.View.Model.BusinessInfo);
-						ExtendedDataEntity[] array = extendedDataEntitySet.FindByEntityKey("FEntityToBill").Where((ExtendedDataEntity p) => StringUtils.EqualsIgnoreCase(p.DataEntity["BillCheckBox"].ToString(), "True")).ToArray();
-						if (array.Count() < 1)
+						ExtendedDataEntity[] checkedBills = extendedDataEntitySet.FindByEntityKey("FEntityToBill").Where((ExtendedDataEntity p) => StringUtils.EqualsIgnoreCase(p.DataEntity["BillCheckBox"].ToString(), "True")).ToArray();
+						if (checkedBills.Count() < 1)
 						{
 							e.Cancel = true;
 							base.View.ShowWarnningMessage(ResManager.LoadKDString("请先选择源单明细行！", "0011019000003163", SubSystemType.SCM, new object[0]));
 							return;
 						}
 
-						if (array.Count() > 1)
+						if (checkedBills.Count() > 1)
 						{
 							e.Cancel = true;
 							base.View.ShowErrMessage(ResManager.LoadKDString("仅支持选择一个源单明细行进行复制", "a7144aece14441c4", "APP_ISVPAAC2016062210550", new object[0]));
 							return;
 						}
 
-						OpenBarcodePrintSplitCopyRowEdit(array.FirstOrDefault());
+						OpenBarcodePrintSplitCopyRowEdit(checkedBills.FirstOrDefault());
 						break;
 					}
 
@@ -223,8 +223,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 						string newLot;
 						using (KDTransactionScope scope = new KDTransactionScope(TransactionScopeOption.Required))
 						{
-							string sqlText2 = string.Format("UPDATE T_UN_BARCODELOT SET FBCLOT=FBCLOT+1,FLASTUPDATETIME={0},FLASTUSERID={1};", (base.Context.DatabaseType == DatabaseType.MS_SQL_Server) ? "getdate()" : "sysdate", base.Context.UserId);
-							if (DBUtils.Execute(base.Context, sqlText2) == 0)
+							string updateSql = string.Format("UPDATE T_UN_BARCODELOT SET FBCLOT=FBCLOT+1,FLASTUPDATETIME={0},FLASTUSERID={1};", (base.Context.DatabaseType == DatabaseType.MS_SQL_Server) ? "getdate()" : "sysdate", base.Context.UserId);
+							if (DBUtils.Execute(base.Context, updateSql) == 0)
 							{
 								DBUtils.Execute(base.Context, string.Format("INSERT INTO T_UN_BARCODELOT(FBCLOT,FLASTUPDATETIME,FLASTUSERID) VALUES(1,{0},{1});", (base.Context.DatabaseType == DatabaseType.MS_SQL_Server) ? "getdate()" : "sysdate", base.Context.UserId));
 							}
@@ -295,17 +295,17 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
         private StringBuilder CheckPrint()
         {
 			DynamicObjectCollection dynamicObjectCollection = base.View.Model.DataObject["BD_BARCODEPRINTENTRYBAR"] as DynamicObjectCollection;
-			DynamicObject[] array = dynamicObjectCollection.Where(p => StringUtils.EqualsIgnoreCase(p["BarCodeCheck"].ToString(), "True")).ToArray();
+			DynamicObject[] checkedBars = dynamicObjectCollection.Where(p => StringUtils.EqualsIgnoreCase(p["BarCodeCheck"].ToString(), "True")).ToArray();
 			StringBuilder stringBuilder = new StringBuilder();
-			if (array.Count() > 0)
+			if (checkedBars.Count() > 0)
 			{
-				var source = array.Where((DynamicObject p) => KUtil.Get<decimal>(p, "PrintNumber") == 0);
+				var zeroPrintBars = checkedBars.Where((DynamicObject p) => KUtil.Get<decimal>(p, "PrintNumber") == 0);
 				Action<DynamicObject, int> action = (p, r) =>
 				{
 					stringBuilder.AppendFormat(ResManager.LoadKDString("第【{0}】行 ,打印数不能为空！", "b1158e1effdf4a84", "APP_ISVPAAC2016062210550", new object[0]), r + 1).AppendLine();
 				};
 
-				Kingdee.K3.BD.NewCode.Core.Utils.Util.ForEach(source, action);
+				Kingdee.K3.BD.NewCode.Core.Utils.Util.ForEach(zeroPrintBars, action);
 			}
 			else
 			{
@@ -326,21 +326,21 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				{
 					base.View.Model.DataObject
 				}, base.View.Model.BusinessInfo);
-				var array = extendedDataEntitySet.FindByEntityKey("FEntityToBill").ToArray();
-				DynamicObject dynamicObject = array[entryCurrentRowIndex].DataEntity;
-				var dynamicObject2 = dynamicObject["BARCODEFIELDRULE"] as DynamicObject;
-				int num = 0;
-				if (dynamicObject2 != null)
+				var billRows = extendedDataEntitySet.FindByEntityKey("FEntityToBill").ToArray();
+				DynamicObject currentRow = billRows[entryCurrentRowIndex].DataEntity;
+				var fieldRule = currentRow["BARCODEFIELDRULE"] as DynamicObject;
+				int fieldRuleId = 0;
+				if (fieldRule != null)
 				{
-					num = Convert.ToInt32(dynamicObject2["Id"]);
+					fieldRuleId = Convert.ToInt32(fieldRule["Id"]);
 				}
 
-				int num2 = array.Count();
-				for (int i = 0; i < num2; i++)
+				int rowCount = billRows.Count();
+				for (int i = 0; i < rowCount; i++)
 				{
-					var dynamicObject3 = array[i].DataEntity;
-					dynamicObject3["BARCODEFIELDRULE"] = dynamicObject2;
-					dynamicObject3["BARCODEFIELDRULE_Id"] = Convert.ToString(num);
+					var billRow = billRows[i].DataEntity;
+					billRow["BARCODEFIELDRULE"] = fieldRule;
+					billRow["BARCODEFIELDRULE_Id"] = Convert.ToString(fieldRuleId);
 				}
 
 				base.View.UpdateView("FEntityToBill");
@@ -355,18 +355,18 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
         private void BarcodePacking(long packCodeRuleId, DynamicObject[] detailCodes)
         {
 			DynamicObjectType dynamicObjectType = base.View.BusinessInfo.GetEntryEntity("FEntityToBill").DynamicObjectType;
-			var dynamicObject = new DynamicObject(dynamicObjectType);
-			dynamicObject["CreateNumber"] = 1;
-			dynamicObject["BARCODERULE_Id"] = packCodeRuleId;
+			var packBillRow = new DynamicObject(dynamicObjectType);
+			packBillRow["CreateNumber"] = 1;
+			packBillRow["BARCODERULE_Id"] = packCodeRuleId;
 			ExtendedDataEntity[] source = new ExtendedDataEntity[]
 			{
-				new ExtendedDataEntity(dynamicObject, 0, 0)
+				new ExtendedDataEntity(packBillRow, 0, 0)
 			};
 			var barCodeCreateResult = new BarCodeCreateResult();
-			ExtendedDataEntity[] array = new ExtendedDataEntity[1];
-			Array.ConstrainedCopy(source, 0, array, 0, 1);
-			barCodeCreateResult = BarCodeCreateServiceHelper.BarCodeCreateByRule(base.Context, base.View.BusinessInfo, packCodeRuleId, array);
-			string packageBarCode_2 = "";
+			ExtendedDataEntity[] packEntities = new ExtendedDataEntity[1];
+			Array.ConstrainedCopy(source, 0, packEntities, 0, 1);
+			barCodeCreateResult = BarCodeCreateServiceHelper.BarCodeCreateByRule(base.Context, base.View.BusinessInfo, packCodeRuleId, packEntities);
+			string packageBarCode = "";
 			if (barCodeCreateResult.AllDataRight)
 			{
 				KeyValuePair<int, Dictionary<string, List<string>>> keyValuePair = barCodeCreateResult.BoxContrastNumbers[0];
@@ -374,21 +374,21 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				foreach (var serial in value)
 				{
 					List<string> list = serial.Value;
-					var source2 = list.Distinct().Where((string p) => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(p));
-					packageBarCode_2 = source2.ToList()[0].ToString();
+					var codes = list.Distinct().Where((string p) => !ObjectUtils.IsNullOrEmptyOrWhiteSpace(p));
+					packageBarCode = codes.ToList()[0].ToString();
 				}
 			}
 
-			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(packageBarCode_2))
+			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(packageBarCode))
 			{
-				var list2 = new List<string>();
+				var packagingIds = new List<string>();
 				var barCodeBoxUpArgs = new BarCodeBoxUpArgs();
 				barCodeBoxUpArgs.OperationType = 0L;
-				barCodeBoxUpArgs.PackageBarCode = packageBarCode_2;
-				foreach (DynamicObject dynamicObject2 in detailCodes)
+				barCodeBoxUpArgs.PackageBarCode = packageBarCode;
+				foreach (DynamicObject detailCode in detailCodes)
 				{
-					string barCode = Convert.ToString(dynamicObject2["BarCode"]);
-					decimal childQty = Convert.ToDecimal(Convert.ToString(dynamicObject2["QtyToBar"]));
+					string barCode = Convert.ToString(detailCode["BarCode"]);
+					decimal childQty = Convert.ToDecimal(Convert.ToString(detailCode["QtyToBar"]));
 					string childRemark = "";
 					barCodeBoxUpArgs.ListChilds.Add(barCode);
 					barCodeBoxUpArgs.ListChildsQty.Add(childQty);
@@ -396,32 +396,32 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				}
 
 				string[] packTables = DBServiceHelper.CreateTemporaryTableName(base.Context, 3);
-				string sqlText = string.Format("IF NOT EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = '{0}' ) \r\n                                                    CREATE TABLE {0}\r\n                                                    (\r\n                                                        FPACKAGING NVARCHAR(2000) NOT NULL DEFAULT ' '\r\n                                                    );", packTables[0]);
-				string sqlText2 = string.Format("IF NOT EXISTS(SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = '{0}')\r\n                                                    CREATE TABLE {0}\r\n                                                    (\r\n\t                                                    FID INT NOT NULL DEFAULT(0),\r\n                                                        FENTRYID INT NOT NULL DEFAULT(0),\r\n\t                                                    FBARCODE NVARCHAR(2000) NOT NULL DEFAULT ' '\r\n                                                    );", packTables[1]);
-				var dataTable = new DataTable();
-				dataTable.TableName = packTables[0];
-				dataTable.Columns.Add("FPACKAGING", typeof(string));
-				dataTable.BeginLoadData();
-				var dataTable2 = new DataTable();
-				dataTable2.TableName = packTables[1];
-				dataTable2.Columns.Add("FID", typeof(int));
-				dataTable2.Columns.Add("FENTRYID", typeof(int));
-				dataTable2.Columns.Add("FBARCODE", typeof(string));
-				dataTable2.BeginLoadData();
-				var list3 = new List<DataTable>
+				string packagingTableSql = string.Format("IF NOT EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = '{0}' ) \r\n                                                    CREATE TABLE {0}\r\n                                                    (\r\n                                                        FPACKAGING NVARCHAR(2000) NOT NULL DEFAULT ' '\r\n                                                    );", packTables[0]);
+				string barCodeTableSql = string.Format("IF NOT EXISTS(SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = '{0}')\r\n                                                    CREATE TABLE {0}\r\n                                                    (\r\n\t                                                    FID INT NOT NULL DEFAULT(0),\r\n                                                        FENTRYID INT NOT NULL DEFAULT(0),\r\n\t                                                    FBARCODE NVARCHAR(2000) NOT NULL DEFAULT ' '\r\n                                                    );", packTables[1]);
+				var packagingTable = new DataTable();
+				packagingTable.TableName = packTables[0];
+				packagingTable.Columns.Add("FPACKAGING", typeof(string));
+				packagingTable.BeginLoadData();
+				var barCodeTable = new DataTable();
+				barCodeTable.TableName = packTables[1];
+				barCodeTable.Columns.Add("FID", typeof(int));
+				barCodeTable.Columns.Add("FENTRYID", typeof(int));
+				barCodeTable.Columns.Add("FBARCODE", typeof(string));
+				barCodeTable.BeginLoadData();
+				var tables = new List<DataTable>
 				{
-					dataTable,
-					dataTable2
+					packagingTable,
+					barCodeTable
 				};
 				var stringBuilder = new StringBuilder();
 				stringBuilder = BarCodePackingServiceHelper.GetPackInfoSQL(base.Context, new List<BarCodeBoxUpArgs>
 				{
 					barCodeBoxUpArgs
-				}, ref list2, ref list3);
-				list3[0].EndLoadData();
-				DBServiceHelper.BulkInserts(base.Context, string.Empty, sqlText, list3[0]);
-				list3[1].EndLoadData();
-				DBServiceHelper.BulkInserts(base.Context, string.Empty, sqlText2, list3[1]);
+				}, ref packagingIds, ref tables);
+				tables[0].EndLoadData();
+				DBServiceHelper.BulkInserts(base.Context, string.Empty, packagingTableSql, tables[0]);
+				tables[1].EndLoadData();
+				DBServiceHelper.BulkInserts(base.Context, string.Empty, barCodeTableSql, tables[1]);
 				stringBuilder.AppendFormat("IF NOT EXISTS(SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = '{0}')\r\n                                        CREATE TABLE {0}\r\n                                        (\r\n                                            FPACKAGING NVARCHAR(2000) NOT NULL DEFAULT ' ',\r\n\t                                        FSUMQTY DECIMAL(23,10) NOT NULL DEFAULT 0,\r\n\t                                        FENTRYCOUNT INT NOT NULL DEFAULT 0\r\n                                        );", packTables[2]);
 				DBUtils.Execute(base.Context, stringBuilder.ToString());
 				try
@@ -433,9 +433,9 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 					DBServiceHelper.DeleteTemporaryTableName(base.Context, packTables);
 				}
 
-				if (list2 != null && list2.Count() > 0)
+				if (packagingIds != null && packagingIds.Count() > 0)
 				{
-					OpenUnPackagingForm(list2.FirstOrDefault());
+					OpenUnPackagingForm(packagingIds.FirstOrDefault());
 				}
 			}
 		}
