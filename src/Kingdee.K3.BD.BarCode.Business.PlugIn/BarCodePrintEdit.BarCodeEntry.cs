@@ -32,22 +32,22 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             BarCodeSysParamsModel _warehouseParameter = BarCodeCommonServiceHelper.GetBarCodeBillSystemParameters(this.Context, this.Context.CurrentOrganizationInfo.ID, this._sFormId);
             UNWLogger.Info(this.Context, "SetBarCodeValue", string.Format(ResManager.LoadKDString("生成条码分录数据开始", "c40bc32ce96a4219", "APP_ISVPAAC2016062210550", new object[0]), new object[0]));
             EntryEntity billEntry = (EntryEntity)this.View.BusinessInfo.GetEntity("FEntityToBill");
-            DynamicObject[] array = (from p in (from row in this.View.Model.GetEntityDataObject(billEntry)
+            DynamicObject[] checkedBillRows = (from p in (from row in this.View.Model.GetEntityDataObject(billEntry)
                                                 where row["BillCheckBox"].ToString().EqualsIgnoreCase("True")
                                                 select row).ToArray()
                                      select p).ToArray();
             var billRuleFields = billEntry.Fields;
-            string filterString1 = string.Format(" FID='{0}' ", this._sRuleId);
-            OQLFilter param1 = OQLFilter.CreateHeadEntityFilter(filterString1);
+            string ruleFilterString = string.Format(" FID='{0}' ", this._sRuleId);
+            OQLFilter ruleFilter = OQLFilter.CreateHeadEntityFilter(ruleFilterString);
             DynamicObject barCodeRule = null;
-            barCodeRule = BusinessDataServiceHelper.Load(this.Context, "BD_BarCodeRule", null, param1).FirstOrDefault<DynamicObject>();
+            barCodeRule = BusinessDataServiceHelper.Load(this.Context, "BD_BarCodeRule", null, ruleFilter).FirstOrDefault<DynamicObject>();
             DynamicObjectCollection dynamicObjectCollection = (DynamicObjectCollection)barCodeRule["BD_BARCODERULEENTRY"];
-            List<DynamicObject> source = (from p in dynamicObjectCollection
+            List<DynamicObject> sortedRuleEntries = (from p in dynamicObjectCollection
                                           select p).OrderBy((DynamicObject p) => p["Seq"]).ToList<DynamicObject>();
             EntryEntity barEntry = (EntryEntity)this.View.BusinessInfo.GetEntity("FEntityToBar");
             var barRuleFields = barEntry.Fields;
             var fieldDictionary = new Dictionary<Field, Field>();
-            foreach (DynamicObject ruleField in source)
+            foreach (DynamicObject ruleField in sortedRuleEntries)
             {
                 var barcodeFieldkey = ((DynamicObject)ruleField["BarCodePropertyId"])["BARCODEFIELDKEY"].ToString();
                 var _field = barRuleFields.FirstOrDefault(x => x.PropertyName.ToUpper() == barcodeFieldkey.ToUpper());
@@ -65,16 +65,16 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             List<string> existNumebrs = new List<string>();
             var barRowCount = 0;
             int proIncrement = 0;
-            int num3 = _proIncrement;
-            int num4 = 1;
+            int billProIncrement = _proIncrement;
+            int billProInterval = 1;
             if (AllBoxContrastNumbers.Count() > 0)
             {
-                num3 = (this._proIncrement / AllBoxContrastNumbers.Count());
+                billProIncrement = (this._proIncrement / AllBoxContrastNumbers.Count());
             }
-            if (num3 <= 0)
+            if (billProIncrement <= 0)
             {
-                num3 = 1;
-                num4 = AllBoxContrastNumbers.Count() / this._proIncrement;
+                billProIncrement = 1;
+                billProInterval = AllBoxContrastNumbers.Count() / this._proIncrement;
             }
             var dy = GetEnabled("BARCODE_PRINT_QUICKGENER");
             var DataBar = (DynamicObjectCollection)this.Model.DataObject["BD_BARCODEPRINTENTRYBAR"];
@@ -103,16 +103,16 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 {
                     fieldCodeys = fieldCodes[AllBoxlist.Key].Value;
                 }
-                int itemProIncrement = num3;
-                int num6 = 1;
+                int itemProIncrement = billProIncrement;
+                int itemProInterval = 1;
                 if (boxCount > 0)
                 {
-                    itemProIncrement = num3 / boxCount;
+                    itemProIncrement = billProIncrement / boxCount;
                 }
                 if (itemProIncrement <= 0)
                 {
                     itemProIncrement = 1;
-                    num6 = boxCount / num3;
+                    itemProInterval = boxCount / billProIncrement;
                 }
                 int itemJ = 0;
                 int processNumber = 0;
@@ -121,11 +121,11 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     DynamicObject FBillDataRow = null;
                     int position = -1;
                     decimal subBoxQty = 0;
-                    if (billIndex >= array.Count())
+                    if (billIndex >= checkedBillRows.Count())
                     {
                         break;
                     }
-                    FBillDataRow = array[billIndex];
+                    FBillDataRow = checkedBillRows[billIndex];
                     if (item.Value != null)
                     {
                         if (sType.Equals("TBCREBARCODEROW"))
@@ -136,27 +136,27 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                         {
                             barcodes = item.Value.Distinct().Where(p => !p.IsNullOrEmptyOrWhiteSpace()).ToList();
                         }
-                        bool flag1 = false;
+                        bool hasBoxCode = false;
                         if (!item.Key.IsNullOrEmptyOrWhiteSpace())
                         {
                             barcodes.Insert(0, item.Key);
-                            flag1 = true;
+                            hasBoxCode = true;
                         }
-                        int Count2 = barcodes.Where(p => !p.IsNullOrEmptyOrWhiteSpace()).ToList().Count();
+                        int barcodeCount = barcodes.Where(p => !p.IsNullOrEmptyOrWhiteSpace()).ToList().Count();
                         int subProIncrement = itemProIncrement;
-                        int num12 = 1;
-                        if (Count2 > 0)
+                        int subProInterval = 1;
+                        if (barcodeCount > 0)
                         {
-                            subProIncrement = itemProIncrement / Count2;
+                            subProIncrement = itemProIncrement / barcodeCount;
                         }
                         if (subProIncrement <= 0)
                         {
                             subProIncrement = 1;
-                            num12 = Count2 / itemProIncrement;
+                            subProInterval = barcodeCount / itemProIncrement;
                         }
                         int newItemj = 0;
-                        List<string> list3 = new List<string>();
-                        if (!flag1 && !_warehouseParameter.FThreeLevelPacking && !_warehouseParameter.FBarcodeOrderType.Equals("1"))
+                        List<string> existedBarcodes = new List<string>();
+                        if (!hasBoxCode && !_warehouseParameter.FThreeLevelPacking && !_warehouseParameter.FBarcodeOrderType.Equals("1"))
                         {
                             barcodes.Sort();
                         }
@@ -422,7 +422,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
                                         }
                                     }
-                                    else if (flag1)
+                                    else if (hasBoxCode)
                                     {
                                         //如果是装箱单，转换为条码表
                                         var boxQty = FBillDataRow["BoxQty"] != null ? Convert.ToDecimal(FBillDataRow["BoxQty"]) : 0;
@@ -454,7 +454,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                             View.Model.SetValue("FBarCodeModelToBar", BarCodeModel, itemIndex);
                                         }
 
-                                        flag1 = false;
+                                        hasBoxCode = false;
                                         position = itemIndex;
                                     }
                                     else
@@ -496,7 +496,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                     {
                                         EntryGrid entryGrid = this.View.GetControl<EntryGrid>("FEntityToBar");
                                         entryGrid.SetForecolor("FBarCode", "#FF0000", itemIndex);
-                                        list3.Add(barcode);
+                                        existedBarcodes.Add(barcode);
                                     }
                                     itemIndex++;
                                 }
@@ -507,9 +507,9 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                 }
                                 #endregion
                                 newItemj++;
-                                if (newItemj % num12 == 0)
+                                if (newItemj % subProInterval == 0)
                                 {
-                                    ((Dictionary<string, object>)this.View.Session)["ProcessRateValue"] = processNumber + newItemj % num12 * subProIncrement;
+                                    ((Dictionary<string, object>)this.View.Session)["ProcessRateValue"] = processNumber + newItemj % subProInterval * subProIncrement;
                                 }
                             }
                         }
@@ -535,17 +535,17 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                         }
                     }
                     itemJ++;
-                    if (itemJ % num6 == 0)
+                    if (itemJ % itemProInterval == 0)
                     {
-                        processNumber = proIncrement + itemJ % num6 * itemProIncrement;
+                        processNumber = proIncrement + itemJ % itemProInterval * itemProIncrement;
                         ((Dictionary<string, object>)this.View.Session)["ProcessRateValue"] = processNumber;
                     }
                 }
                 billIndex++;
 
-                if (billIndex % num4 == 0)
+                if (billIndex % billProInterval == 0)
                 {
-                    proIncrement = billIndex % num4 * num3;
+                    proIncrement = billIndex % billProInterval * billProIncrement;
                     ((Dictionary<string, object>)this.View.Session)["ProcessRateValue"] = proIncrement;
                 }
                 UNWLogger.Info(this.Context, "SetBarCodeValue", string.Format(ResManager.LoadKDString("源单分录{0}行 全部生成分录数据完成", "2fb244890b1043ab", "APP_ISVPAAC2016062210550", new object[0]), billIndex));
