@@ -40,34 +40,34 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		{
 			if (e.DataSourceId.Equals("FEntity", StringComparison.OrdinalIgnoreCase) && e.DataObjects.Count<DynamicObject>() > 0)
 			{
-				long num = Convert.ToInt64(e.DataObjects[0]["FID"]);
-				DynamicObject dynamicObject = this.GetDynamicObjectCollection(new object[] { num }).FirstOrDefault<DynamicObject>();
-				DynamicObjectCollection dynamicObjectCollection = dynamicObject["UN_PackagingEntry"] as DynamicObjectCollection;
+				long packagingId = Convert.ToInt64(e.DataObjects[0]["FID"]);
+				DynamicObject packaging = this.GetDynamicObjectCollection(new object[] { packagingId }).FirstOrDefault<DynamicObject>();
+				DynamicObjectCollection packagingEntries = packaging["UN_PackagingEntry"] as DynamicObjectCollection;
 				if (e.DataObjects.Count<DynamicObject>() > 0)
 				{
 					for (int i = 0; i < e.DataObjects.Count<DynamicObject>(); i++)
 					{
 						DynamicObject newObj = e.DataObjects[i];
-						DynamicObject dynamicObject2 = dynamicObjectCollection.FirstOrDefault((DynamicObject p) => Convert.ToInt64(p["Id"]) == Convert.ToInt64(newObj["FEntryID"]));
-						if (dynamicObject2 != null)
+						DynamicObject entryRow = packagingEntries.FirstOrDefault((DynamicObject p) => Convert.ToInt64(p["Id"]) == Convert.ToInt64(newObj["FEntryID"]));
+						if (entryRow != null)
 						{
 							if (e.Fields != null)
 							{
-								foreach (object obj in e.Fields)
+								foreach (object field in e.Fields)
 								{
-									string text = obj.ToString();
-									string text2 = "";
-									object obj2 = "";
-									if (text.Contains("."))
+									string printField = field.ToString();
+									string propertyName = "";
+									object lotText = "";
+									if (printField.Contains("."))
 									{
-										string text3 = text.Split(new char[] { '.' })[0];
-										string text4 = text.Split(new char[] { '.' })[1];
-										text2 = this.ListView.BillBusinessInfo.GetField(text3).PropertyName;
-										if (dynamicObject2[text2] as DynamicObject == null && (StringUtils.EqualsIgnoreCase(text2, "Lot") || StringUtils.EqualsIgnoreCase(text2, "FLot")))
+										string fieldKey = printField.Split(new char[] { '.' })[0];
+										string subKey = printField.Split(new char[] { '.' })[1];
+										propertyName = this.ListView.BillBusinessInfo.GetField(fieldKey).PropertyName;
+										if (entryRow[propertyName] as DynamicObject == null && (StringUtils.EqualsIgnoreCase(propertyName, "Lot") || StringUtils.EqualsIgnoreCase(propertyName, "FLot")))
 										{
-											obj2 = dynamicObject2["Lot_Text"];
-											text = string.Format("{0}_{1}", text3, text4);
-											newObj[text] = obj2;
+											lotText = entryRow["Lot_Text"];
+											printField = string.Format("{0}_{1}", fieldKey, subKey);
+											newObj[printField] = lotText;
 										}
 									}
 								}
