@@ -23,26 +23,26 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 					for (int i = 0; i < e.DataObjects.Count<DynamicObject>(); i++)
 					{
 						DynamicObject newObj = e.DataObjects[i];
-						DynamicObject dynamicObject = entityDataObject.FirstOrDefault((DynamicObject p) => Convert.ToInt64(p["Id"]) == Convert.ToInt64(newObj["FEntryID"]));
-						if (dynamicObject != null)
+						DynamicObject entryRow = entityDataObject.FirstOrDefault((DynamicObject p) => Convert.ToInt64(p["Id"]) == Convert.ToInt64(newObj["FEntryID"]));
+						if (entryRow != null)
 						{
 							if (e.Fields != null)
 							{
-								foreach (object obj in e.Fields)
+								foreach (object field in e.Fields)
 								{
-									string text = obj.ToString();
-									string text2 = "";
-									object obj2 = "";
-									if (text.Contains("."))
+									string printField = field.ToString();
+									string propertyName = "";
+									object lotText = "";
+									if (printField.Contains("."))
 									{
-										string text3 = text.Split(new char[] { '.' })[0];
-										string text4 = text.Split(new char[] { '.' })[1];
-										text2 = base.View.BusinessInfo.GetField(text3).PropertyName;
-										if (dynamicObject[text2] as DynamicObject == null && (StringUtils.EqualsIgnoreCase(text2, "Lot") || StringUtils.EqualsIgnoreCase(text2, "FLot")))
+										string fieldKey = printField.Split(new char[] { '.' })[0];
+										string subKey = printField.Split(new char[] { '.' })[1];
+										propertyName = base.View.BusinessInfo.GetField(fieldKey).PropertyName;
+										if (entryRow[propertyName] as DynamicObject == null && (StringUtils.EqualsIgnoreCase(propertyName, "Lot") || StringUtils.EqualsIgnoreCase(propertyName, "FLot")))
 										{
-											obj2 = dynamicObject["Lot_Text"];
-											text = string.Format("{0}_{1}", text3, text4);
-											newObj[text] = obj2;
+											lotText = entryRow["Lot_Text"];
+											printField = string.Format("{0}_{1}", fieldKey, subKey);
+											newObj[printField] = lotText;
 										}
 									}
 								}
