@@ -82,29 +82,29 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			DynamicObject customFilter = filter.FilterParameter.CustomFilter;
 			if (DynamicObjectUtils.Contains(customFilter, "FOrgId") && customFilter["FOrgId"] != null)
 			{
-				DynamicObject dynamicObject = customFilter["FOrgId"] as DynamicObject;
-				reportTitles.AddTitle("FOrgId", Convert.ToString(dynamicObject["Name"]));
+				DynamicObject org = customFilter["FOrgId"] as DynamicObject;
+				reportTitles.AddTitle("FOrgId", Convert.ToString(org["Name"]));
 			}
 			if (DynamicObjectUtils.Contains(customFilter, "FBillNo") && customFilter["FBillNo"] != null)
 			{
-				string text = customFilter["FBillNo"].ToString();
-				if (!string.IsNullOrEmpty(text))
+				string billNo = customFilter["FBillNo"].ToString();
+				if (!string.IsNullOrEmpty(billNo))
 				{
-					reportTitles.AddTitle("FBillNo", text);
+					reportTitles.AddTitle("FBillNo", billNo);
 				}
 			}
 			if (DynamicObjectUtils.Contains(customFilter, "FStockCountNumber") && customFilter["FStockCountNumber"] != null)
 			{
-				string text2 = customFilter["FStockCountNumber"].ToString();
-				if (!string.IsNullOrEmpty(text2))
+				string stockCountNumber = customFilter["FStockCountNumber"].ToString();
+				if (!string.IsNullOrEmpty(stockCountNumber))
 				{
-					reportTitles.AddTitle("FStockCountNumber", text2);
+					reportTitles.AddTitle("FStockCountNumber", stockCountNumber);
 				}
 			}
-			DynamicObject dynamicObject2 = customFilter["FMaterialNumber"] as DynamicObject;
-			if (dynamicObject2 != null)
+			DynamicObject material = customFilter["FMaterialNumber"] as DynamicObject;
+			if (material != null)
 			{
-				reportTitles.AddTitle("FMaterialNumber", Convert.ToString(dynamicObject2["Number"]));
+				reportTitles.AddTitle("FMaterialNumber", Convert.ToString(material["Number"]));
 			}
 			return reportTitles;
 		}
@@ -126,61 +126,61 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
 		protected override DataTable GetReportData(string tablename, IRptParams filter)
 		{
-			string arg = $"SELECT TOP 1 * FROM {tablename} ";
-			DataTable dataTable = DBUtils.ExecuteDataSet(base.Context, arg).Tables[0];
-			if (dataTable.Rows == null || dataTable.Rows.Count < 1)
+			string sql = $"SELECT TOP 1 * FROM {tablename} ";
+			DataTable firstRowTable = DBUtils.ExecuteDataSet(base.Context, sql).Tables[0];
+			if (firstRowTable.Rows == null || firstRowTable.Rows.Count < 1)
 			{
-				return dataTable;
+				return firstRowTable;
 			}
 			string groupLevelFieldName = base.ReportProperty.GroupSummaryInfoData.GroupLevelFieldName;
-			long num = filter.StartRow;
-			long num2 = filter.EndRow;
-			if (num2 == -1)
+			long startRow = filter.StartRow;
+			long endRow = filter.EndRow;
+			if (endRow == -1)
 			{
-				arg = $" SELECT * FROM {tablename} ";
+				sql = $" SELECT * FROM {tablename} ";
 			}
 			else
 			{
 				if ((filter.IsOnlyQuerySumData || IsNoDspSubtotalRow(filter) || IsNoDspSumtotalRow(filter)) && !string.IsNullOrWhiteSpace(filter.FilterParameter.GroupbyString))
 				{
-					ConvertStartEndRow(tablename, groupLevelFieldName, ref num, ref num2);
+					ConvertStartEndRow(tablename, groupLevelFieldName, ref startRow, ref endRow);
 				}
-				if (num < 0 && num2 < 0)
+				if (startRow < 0 && endRow < 0)
 				{
-					arg = $"SELECT * FROM {tablename} WHERE 1 <> 1";
+					sql = $"SELECT * FROM {tablename} WHERE 1 <> 1";
 				}
 				else
 				{
-					arg = $" SELECT * FROM {tablename} t0 WHERE {base.ReportProperty.IdentityFieldName} BETWEEN \r\n                (SELECT ISNULL(MAX({base.ReportProperty.IdentityFieldName}),{num.ToString()}) FROM {tablename} WHERE {base.ReportProperty.IdentityFieldName} <= {num.ToString()})  AND {num2.ToString()} ";
+					sql = $" SELECT * FROM {tablename} t0 WHERE {base.ReportProperty.IdentityFieldName} BETWEEN \r\n                (SELECT ISNULL(MAX({base.ReportProperty.IdentityFieldName}),{startRow.ToString()}) FROM {tablename} WHERE {base.ReportProperty.IdentityFieldName} <= {startRow.ToString()})  AND {endRow.ToString()} ";
 				}
 			}
-			DataTable dataTable2 = DBUtils.ExecuteDataSet(base.Context, arg).Tables[0];
-			DataTable dataTable3 = dataTable2.Clone();
-			dataTable3.TableName = "tmp_" + dataTable3.TableName;
-			if (dataTable2 == null || dataTable2.Rows.Count == 0)
+			DataTable pageTable = DBUtils.ExecuteDataSet(base.Context, sql).Tables[0];
+			DataTable resultTable = pageTable.Clone();
+			resultTable.TableName = "tmp_" + resultTable.TableName;
+			if (pageTable == null || pageTable.Rows.Count == 0)
 			{
-				return dataTable2;
+				return pageTable;
 			}
-			DataRow[] array = dataTable2.Select("", base.ReportProperty.IdentityFieldName);
-			for (int i = 0; i < array.Length; i++)
+			DataRow[] rows = pageTable.Select("", base.ReportProperty.IdentityFieldName);
+			for (int i = 0; i < rows.Length; i++)
 			{
-				if (array[i]["FSTOCKLOCID"] != DBNull.Value && Convert.ToInt64(array[i]["FSTOCKLOCID"]) > 0)
+				if (rows[i]["FSTOCKLOCID"] != DBNull.Value && Convert.ToInt64(rows[i]["FSTOCKLOCID"]) > 0)
 				{
-					array[i]["FSTOCKLOCNAME"] = RptCommon.GetStockLocExtValues(base.Context, flexStockLocMetadata, iserver, ref stockLocValues, ref stockLocDatas, Convert.ToInt64(array[i]["FSTOCKLOCID"]));
+					rows[i]["FSTOCKLOCNAME"] = RptCommon.GetStockLocExtValues(base.Context, flexStockLocMetadata, iserver, ref stockLocValues, ref stockLocDatas, Convert.ToInt64(rows[i]["FSTOCKLOCID"]));
 				}
 			}
-			DataRow[] array2 = (from w in array
-			where Convert.ToInt32(w[base.ReportProperty.IdentityFieldName]) >= num
+			DataRow[] pageRows = (from w in rows
+			where Convert.ToInt32(w[base.ReportProperty.IdentityFieldName]) >= startRow
 			select w).ToArray();
-			long num3 = filter.StartRow;
-			DataRow[] array3 = array2;
-			foreach (DataRow dataRow in array3)
+			long rowSeq = filter.StartRow;
+			DataRow[] rowsToImport = pageRows;
+			foreach (DataRow dataRow in rowsToImport)
 			{
-				dataRow[base.ReportProperty.IdentityFieldName] = num3;
-				dataTable3.ImportRow(dataRow);
-				num3++;
+				dataRow[base.ReportProperty.IdentityFieldName] = rowSeq;
+				resultTable.ImportRow(dataRow);
+				rowSeq++;
 			}
-			return dataTable3;
+			return resultTable;
 		}
 
 		private void ConvertStartEndRow(string tablename, string sumGroupKey, ref long startRow, ref long endRow)
@@ -188,8 +188,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			string sql = " SELECT ISNULL(COUNT(1), 0) FCNT FROM " + tablename + " WHERE @sumGroupKey > 0 ";
 			List<SqlParam> list = new List<SqlParam>();
 			list.Add(new SqlParam("@sumGroupKey", KDDbType.String, sumGroupKey));
-			int num = DBUtils.ExecuteScalar(base.Context, sql, 0, list.ToArray());
-			if (startRow > num)
+			int groupRowCount = DBUtils.ExecuteScalar(base.Context, sql, 0, list.ToArray());
+			if (startRow > groupRowCount)
 			{
 				startRow = -1L;
 				endRow = -1L;
@@ -209,7 +209,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		public override void BuilderReportSqlAndTempTable(IRptParams filter, string tableName)
 		{
 			string filterWhere = GetFilterWhere(filter);
-			string text = string.Format(KSQL_SEQ, OrderColumn(filter));
+			string seqColumn = string.Format(KSQL_SEQ, OrderColumn(filter));
 			using (new SessionScope())
 			{
 				if (base.Context.DatabaseType == DatabaseType.Oracle)
@@ -227,15 +227,15 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				{
 					stringBuilder.AppendLine($"INTO {tableName} ");
 				}
-				stringBuilder.AppendLine($" FROM \r\n                            (\r\n                                SELECT DISTINCT\r\n                                                FBILLNO -- 单据编号\r\n                                                ,FSTOCKCOUNTNUMBER -- 盘点单号\r\n                                                ,FORGID -- 组织ID\r\n                                                ,FORGNAME -- 组织\r\n                                                ,FSTOCKID -- 仓库ID\r\n                                                ,FSTOCKNUMBER -- 仓库编码\r\n                                                ,FSTOCKNAME -- 仓库名称\r\n                                                ,FSTOCKLOCID -- 仓位ID\r\n                                                ,FSTOCKLOCNUMBER -- 仓位编码\r\n                                                ,FSTOCKLOCNAME -- 仓位名称\r\n                                                ,FMATERIALID -- 物料ID\r\n                                                ,FMATERIALNUMBER -- 物料编码\r\n                                                ,FMATERIALNAME -- 物料名称\r\n                                                ,FLOTTEXT -- 批号\r\n                                                ,FACCTQTY-- 账存数量\r\n                                                ,FUNQTY -- 未盘数量\r\n                                                ,FQTY -- 已盘数量\r\n                                                ,FCOUNTQTY -- 实盘数量\r\n                                                ,FDIFFQTY-- 差异数量\r\n                                                ,FCREATEDATE -- 创建时间\r\n                                                ,{text}\r\n                                    FROM (\r\n                                        SELECT \r\n        \t                                BID.FBILLNO -- 单据编号\r\n        \t                                ,BID.FSTOCKCOUNTNUMBER -- 盘点单号\r\n        \t                                ,BID.FORGID -- 组织ID\r\n        \t                                ,OL.FNAME AS FORGNAME -- 组织\t\t\t\t\r\n                                            ,T2.FSTOCKID -- 仓库ID\r\n        \t                                ,T2.FSTOCKNUMBER -- 仓库编码\r\n        \t                                ,T2.FSTOCKNAME -- 仓库名称\r\n        \t                                ,T2.FSTOCKLOCID -- 仓位ID\r\n        \t                                ,T2.FSTOCKLOCNUMBER -- 仓位编码\r\n        \t                                ,T2.FSTOCKLOCNAME -- 仓位名称\r\n        \t                                ,T2.FMATERIALID -- 物料ID\r\n        \t                                ,T2.FMATERIALNUMBER -- 物料编码\r\n        \t                                ,T2.FMATERIALNAME -- 物料名称\r\n        \t                                ,T2.FLOT_Text AS FLOTTEXT -- 批号\t\t\r\n                                    ");
-				string text2 = ",ISNULL(CIE.FACCTQTY,0) AS FACCTQTY -- 账存数量\r\n        \t                                ,CASE WHEN ISNULL(CIE.FACCTQTY,0) - SUM(CAST(ISNULL(BIDE.FQTY,0) AS INT)) > 0 THEN  ISNULL(CIE.FACCTQTY,0) - SUM(CAST(ISNULL(BIDE.FQTY,0) AS INT))\r\n        \t                                ELSE 0 END\r\n        \t                                AS FUNQTY -- 未盘数量\r\n        \t                                ,SUM(ISNULL(BIDE.FQTY,0)) AS FQTY -- 已盘数量\r\n        \t                                ,ISNULL(CIE.FCOUNTQTY,0) AS FCOUNTQTY -- 实盘数量\r\n        \t                                ,ISNULL(CIE.FACCTQTY,0) - ISNULL(CIE.FCOUNTQTY,0) AS FDIFFQTY-- 差异数量\r\n                                            ,C.FCREATEDATE -- 创建时间\r\n                                            ";
+				stringBuilder.AppendLine($" FROM \r\n                            (\r\n                                SELECT DISTINCT\r\n                                                FBILLNO -- 单据编号\r\n                                                ,FSTOCKCOUNTNUMBER -- 盘点单号\r\n                                                ,FORGID -- 组织ID\r\n                                                ,FORGNAME -- 组织\r\n                                                ,FSTOCKID -- 仓库ID\r\n                                                ,FSTOCKNUMBER -- 仓库编码\r\n                                                ,FSTOCKNAME -- 仓库名称\r\n                                                ,FSTOCKLOCID -- 仓位ID\r\n                                                ,FSTOCKLOCNUMBER -- 仓位编码\r\n                                                ,FSTOCKLOCNAME -- 仓位名称\r\n                                                ,FMATERIALID -- 物料ID\r\n                                                ,FMATERIALNUMBER -- 物料编码\r\n                                                ,FMATERIALNAME -- 物料名称\r\n                                                ,FLOTTEXT -- 批号\r\n                                                ,FACCTQTY-- 账存数量\r\n                                                ,FUNQTY -- 未盘数量\r\n                                                ,FQTY -- 已盘数量\r\n                                                ,FCOUNTQTY -- 实盘数量\r\n                                                ,FDIFFQTY-- 差异数量\r\n                                                ,FCREATEDATE -- 创建时间\r\n                                                ,{seqColumn}\r\n                                    FROM (\r\n                                        SELECT \r\n        \t                                BID.FBILLNO -- 单据编号\r\n        \t                                ,BID.FSTOCKCOUNTNUMBER -- 盘点单号\r\n        \t                                ,BID.FORGID -- 组织ID\r\n        \t                                ,OL.FNAME AS FORGNAME -- 组织\t\t\t\t\r\n                                            ,T2.FSTOCKID -- 仓库ID\r\n        \t                                ,T2.FSTOCKNUMBER -- 仓库编码\r\n        \t                                ,T2.FSTOCKNAME -- 仓库名称\r\n        \t                                ,T2.FSTOCKLOCID -- 仓位ID\r\n        \t                                ,T2.FSTOCKLOCNUMBER -- 仓位编码\r\n        \t                                ,T2.FSTOCKLOCNAME -- 仓位名称\r\n        \t                                ,T2.FMATERIALID -- 物料ID\r\n        \t                                ,T2.FMATERIALNUMBER -- 物料编码\r\n        \t                                ,T2.FMATERIALNAME -- 物料名称\r\n        \t                                ,T2.FLOT_Text AS FLOTTEXT -- 批号\t\t\r\n                                    ");
+				string qtyColumns = ",ISNULL(CIE.FACCTQTY,0) AS FACCTQTY -- 账存数量\r\n        \t                                ,CASE WHEN ISNULL(CIE.FACCTQTY,0) - SUM(CAST(ISNULL(BIDE.FQTY,0) AS INT)) > 0 THEN  ISNULL(CIE.FACCTQTY,0) - SUM(CAST(ISNULL(BIDE.FQTY,0) AS INT))\r\n        \t                                ELSE 0 END\r\n        \t                                AS FUNQTY -- 未盘数量\r\n        \t                                ,SUM(ISNULL(BIDE.FQTY,0)) AS FQTY -- 已盘数量\r\n        \t                                ,ISNULL(CIE.FCOUNTQTY,0) AS FCOUNTQTY -- 实盘数量\r\n        \t                                ,ISNULL(CIE.FACCTQTY,0) - ISNULL(CIE.FCOUNTQTY,0) AS FDIFFQTY-- 差异数量\r\n                                            ,C.FCREATEDATE -- 创建时间\r\n                                            ";
 				if (base.Context.DatabaseType == DatabaseType.Oracle)
 				{
-					stringBuilder.AppendLine(text2.Replace("ISNULL", "NVL"));
+					stringBuilder.AppendLine(qtyColumns.Replace("ISNULL", "NVL"));
 				}
 				else
 				{
-					stringBuilder.AppendLine(text2);
+					stringBuilder.AppendLine(qtyColumns);
 				}
 				stringBuilder.AppendLine("FROM (\r\n        \t                                SELECT T1.FID\r\n        \t                                ,T1.FBILLNO\r\n        \t                                ,SO.FSTOCKID -- 仓库ID\r\n        \t                                ,SO.FNUMBER AS FSTOCKNUMBER -- 仓库编码\r\n        \t                                ,SOL.FNAME AS FSTOCKNAME -- 仓库名称\r\n        \t                                ,T1.FSTOCKLOCID -- 仓位ID\r\n        \t                                --,FVE.FNUMBER AS FSTOCKLOCNUMBER -- 仓位编码\r\n        \t                                ,'' AS FSTOCKLOCNUMBER -- 仓位编码\r\n        \t                                --,FVEL.FNAME AS FSTOCKLOCNAME -- 仓位名称\r\n        \t                                ,'' AS FSTOCKLOCNAME -- 仓位名称\r\n        \t                                ,M.FMATERIALID -- 物料ID\r\n        \t                                ,M.FNUMBER AS FMATERIALNUMBER -- 物料编码\r\n        \t                                ,ML.FNAME AS FMATERIALNAME -- 物料名称\r\n        \t                                ,T1.FLOT_Text -- 批号\t\t\r\n\r\n        \t                                FROM (\r\n        \t\t                                SELECT\r\n        \t\t                                CI.FID -- 物料盘点作业ID\r\n        \t\t                                ,CI.FBILLNO -- 物料盘点作业单号\r\n        \t\t                                ,CIE.FMATERIALID -- 物料ID\r\n        \t\t                                ,CIE.FSTOCKID -- 仓库ID\r\n        \t\t                                ,CIE.FSTOCKLOCID -- 仓位ID\r\n                                                , CIE.FLOT_TEXT-- 批号\r\n                                                FROM T_STK_STKCOUNTINPUT CI-- 物料盘点作业\r\n                                                LEFT JOIN T_STK_STKCOUNTINPUTENTRY CIE ON CI.FID = CIE.FID-- 物料盘点作业.明细信息\r\n                                                WHERE CIE.FMATERIALID IS NOT NULL\r\n\r\n                                                UNION\r\n\r\n                                                SELECT\r\n                                                CI.FID-- 物料盘点作业ID\r\n                                                , CI.FBILLNO-- 物料盘点作业单号\r\n                                                , BIDE.FMATERIALID-- 物料ID\r\n                                                , BIDE.FINVENTORYSTOCKID AS FSTOCKID-- 仓库ID\r\n                                                , BIDE.FINVENTORYSTOCKLOCID AS FSTOCKLOCID-- 仓位ID\r\n                                                ");
 				if (base.Context.DatabaseType == DatabaseType.Oracle)
@@ -323,34 +323,34 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			stringBuilder.AppendLine("Where 1 = 1 ");
 			if (DynamicObjectUtils.Contains(customFilter, "FOrgId_Id") && customFilter["FOrgId_Id"] != null)
 			{
-				int num = Convert.ToInt32(customFilter["FOrgId_Id"]);
-				if (num > 0)
+				int orgId = Convert.ToInt32(customFilter["FOrgId_Id"]);
+				if (orgId > 0)
 				{
-					stringBuilder.AppendLine($" AND FORGID  = {num}");
+					stringBuilder.AppendLine($" AND FORGID  = {orgId}");
 				}
 			}
 			if (DynamicObjectUtils.Contains(customFilter, "FBillNo") && customFilter["FBillNo"] != null)
 			{
-				string text = customFilter["FBillNo"].ToString();
-				if (!string.IsNullOrEmpty(text))
+				string billNo = customFilter["FBillNo"].ToString();
+				if (!string.IsNullOrEmpty(billNo))
 				{
-					stringBuilder.AppendLine($" AND FBILLNO LIKE '%{text.Replace("'", "''")}%' ");
+					stringBuilder.AppendLine($" AND FBILLNO LIKE '%{billNo.Replace("'", "''")}%' ");
 				}
 			}
 			if (DynamicObjectUtils.Contains(customFilter, "FStockCountNumber") && customFilter["FStockCountNumber"] != null)
 			{
-				string text2 = customFilter["FStockCountNumber"].ToString();
-				if (!string.IsNullOrEmpty(text2))
+				string stockCountNumber = customFilter["FStockCountNumber"].ToString();
+				if (!string.IsNullOrEmpty(stockCountNumber))
 				{
-					stringBuilder.AppendLine($" AND FSTOCKCOUNTNUMBER LIKE '%{text2.Replace("'", "''")}%' ");
+					stringBuilder.AppendLine($" AND FSTOCKCOUNTNUMBER LIKE '%{stockCountNumber.Replace("'", "''")}%' ");
 				}
 			}
 			if (DynamicObjectUtils.Contains(customFilter, "FMaterialNumber_Id") && customFilter["FMaterialNumber_Id"] != null)
 			{
-				int num2 = Convert.ToInt32(customFilter["FMaterialNumber_Id"]);
-				if (num2 > 0)
+				int materialId = Convert.ToInt32(customFilter["FMaterialNumber_Id"]);
+				if (materialId > 0)
 				{
-					stringBuilder.AppendLine($" AND FMATERIALID  = {num2}");
+					stringBuilder.AppendLine($" AND FMATERIALID  = {materialId}");
 				}
 			}
 			if (!string.IsNullOrEmpty(filter.FilterParameter.FilterString))
@@ -362,19 +362,19 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
 		private string OrderColumn(IRptParams filter)
 		{
-			string text = "";
-			string text2 = Convert.ToString(filter.FilterParameter.SortString);
-			text = ((!(text2 != "")) ? " FBILLNO DESC " : (" " + text2 + " "));
-			return text;
+			string orderBy = "";
+			string sortString = Convert.ToString(filter.FilterParameter.SortString);
+			orderBy = ((!(sortString != "")) ? " FBILLNO DESC " : (" " + sortString + " "));
+			return orderBy;
 		}
 
 		private void CreateRptTable(string tableName)
 		{
-			string text;
+			string createSql;
 			if (base.Context.DatabaseType == DatabaseType.Oracle)
 			{
-				text = string.Format("IF EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = '{0}' ) \r\n                            BEGIN\r\n                           DROP TABLE {0};\r\n                            END\r\n                           ELSE\r\n                           CREATE TABLE {0} (\r\n                                    FBILLNO NVARCHAR(255) -- 单据编号\r\n                                    ,FSTOCKCOUNTNUMBER NVARCHAR(255) -- 盘点单号\r\n                                    ,FORGNAME NVARCHAR(255) -- 组织\r\n                                    ,FSTOCKID INT NOT NULL DEFAULT(0) -- 仓库ID\r\n                                    ,FSTOCKNUMBER NVARCHAR(255) -- 仓库编码\r\n                                    ,FSTOCKNAME NVARCHAR(255) -- 仓库名称\r\n                                    ,FSTOCKLOCID INT NOT NULL DEFAULT(0) -- 仓位ID\r\n                                    ,FSTOCKLOCNUMBER NVARCHAR(255)  -- 仓位编码\r\n                                    ,FSTOCKLOCNAME NVARCHAR(255) -- 仓位名称\r\n                                    ,FMATERIALNUMBER NVARCHAR(255) -- 物料编码\r\n                                    ,FMATERIALNAME NVARCHAR(255) -- 物料名称\r\n                                    ,FLOTTEXT NVARCHAR(255)  -- 批号\r\n                                    ,FACCTQTY DECIMAL(18,2)-- 账存数量\r\n                                    ,FUNQTY DECIMAL(18,2) -- 未盘数量\r\n                                    ,FQTY DECIMAL(18,2) -- 已盘数量\r\n                                    ,FCOUNTQTY DECIMAL(18,2) -- 实盘数量\r\n                                    ,FDIFFQTY DECIMAL(18,2)-- 差异数量\r\n                                    ,FCREATEDATE DATETIME -- 创建日期\r\n                                    ,FIDENTITYID INT NOT NULL DEFAULT(0)\r\n                                    )", tableName);
-				DBUtils.Execute(base.Context, text);
+				createSql = string.Format("IF EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = '{0}' ) \r\n                            BEGIN\r\n                           DROP TABLE {0};\r\n                            END\r\n                           ELSE\r\n                           CREATE TABLE {0} (\r\n                                    FBILLNO NVARCHAR(255) -- 单据编号\r\n                                    ,FSTOCKCOUNTNUMBER NVARCHAR(255) -- 盘点单号\r\n                                    ,FORGNAME NVARCHAR(255) -- 组织\r\n                                    ,FSTOCKID INT NOT NULL DEFAULT(0) -- 仓库ID\r\n                                    ,FSTOCKNUMBER NVARCHAR(255) -- 仓库编码\r\n                                    ,FSTOCKNAME NVARCHAR(255) -- 仓库名称\r\n                                    ,FSTOCKLOCID INT NOT NULL DEFAULT(0) -- 仓位ID\r\n                                    ,FSTOCKLOCNUMBER NVARCHAR(255)  -- 仓位编码\r\n                                    ,FSTOCKLOCNAME NVARCHAR(255) -- 仓位名称\r\n                                    ,FMATERIALNUMBER NVARCHAR(255) -- 物料编码\r\n                                    ,FMATERIALNAME NVARCHAR(255) -- 物料名称\r\n                                    ,FLOTTEXT NVARCHAR(255)  -- 批号\r\n                                    ,FACCTQTY DECIMAL(18,2)-- 账存数量\r\n                                    ,FUNQTY DECIMAL(18,2) -- 未盘数量\r\n                                    ,FQTY DECIMAL(18,2) -- 已盘数量\r\n                                    ,FCOUNTQTY DECIMAL(18,2) -- 实盘数量\r\n                                    ,FDIFFQTY DECIMAL(18,2)-- 差异数量\r\n                                    ,FCREATEDATE DATETIME -- 创建日期\r\n                                    ,FIDENTITYID INT NOT NULL DEFAULT(0)\r\n                                    )", tableName);
+				DBUtils.Execute(base.Context, createSql);
 				return;
 			}
 			string sql = "(\r\n                                    FBILLNO NVARCHAR(255) -- 单据编号\r\n                                    ,FSTOCKCOUNTNUMBER NVARCHAR(255) -- 盘点单号\r\n                                    ,FORGNAME NVARCHAR(255) -- 组织\r\n                                    ,FSTOCKID INT NOT NULL DEFAULT(0) -- 仓库ID\r\n                                    ,FSTOCKNUMBER NVARCHAR(255) -- 仓库编码\r\n                                    ,FSTOCKNAME NVARCHAR(255) -- 仓库名称\r\n                                    ,FSTOCKLOCID INT NOT NULL DEFAULT(0) -- 仓位ID\r\n                                    ,FSTOCKLOCNUMBER NVARCHAR(255)  -- 仓位编码\r\n                                    ,FSTOCKLOCNAME NVARCHAR(255) -- 仓位名称\r\n                                    ,FMATERIALNUMBER NVARCHAR(255) -- 物料编码\r\n                                    ,FMATERIALNAME NVARCHAR(255) -- 物料名称\r\n                                    ,FLOTTEXT NVARCHAR(255)  -- 批号\r\n                                    ,FACCTQTY DECIMAL(18,2)-- 账存数量\r\n                                    ,FUNQTY DECIMAL(18,2) -- 未盘数量\r\n                                    ,FQTY DECIMAL(18,2) -- 已盘数量\r\n                                    ,FCOUNTQTY DECIMAL(18,2) -- 实盘数量\r\n                                    ,FDIFFQTY DECIMAL(18,2)-- 差异数量\r\n                                    ,FCREATEDATE DATETIME -- 创建日期\r\n                                    ,FIDENTITYID INT NOT NULL DEFAULT(0)\r\n                                    )";
