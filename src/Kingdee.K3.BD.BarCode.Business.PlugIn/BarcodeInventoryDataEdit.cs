@@ -1388,8 +1388,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			FormMetadata formMetadata = (FormMetadata)MetaDataServiceHelper.Load(this.Context, Convert.ToString(this.targetBill), true);
 			List<Field> field = formMetadata.BusinessInfo.GetFieldList();
 
-			Field field2 = field.FirstOrDefault((Field p) => p.Key == Convert.ToString(createQtyKey));
-			Entity entity = field2.Entity;
+			Field createQtyField = field.FirstOrDefault((Field p) => p.Key == Convert.ToString(createQtyKey));
+			Entity entity = createQtyField.Entity;
 			List<string> currNumList = new List<string>();
 			Dictionary<string, Dictionary<string, object>> dicts = new Dictionary<string, Dictionary<string, object>>();
 			var entryEntity = this.View.BusinessInfo.GetEntryEntity(this.entryKey);
@@ -1469,19 +1469,19 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 								{
 									continue;
 								}
-								var obj2 = this.View.Model.GetValue(inventoryFiledPropName, rowIndex);
-								if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj2))
+								var inventoryValue = this.View.Model.GetValue(inventoryFiledPropName, rowIndex);
+								if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(inventoryValue))
 								{
 									if (filed is LotField)
 									{
-										dict.Add(fieldKey + "_Text", obj2);
-										barCodeMsg += Convert.ToString(obj2);
+										dict.Add(fieldKey + "_Text", inventoryValue);
+										barCodeMsg += Convert.ToString(inventoryValue);
 									}
 									else
 									{
-										var obj3 = obj2 as DynamicObject;
-										dict.Add(fieldKey, obj3["Id"]);
-										barCodeMsg += Convert.ToString(obj3["Id"]);
+										var inventoryData = inventoryValue as DynamicObject;
+										dict.Add(fieldKey, inventoryData["Id"]);
+										barCodeMsg += Convert.ToString(inventoryData["Id"]);
 									}
 								}
 							}
@@ -1504,25 +1504,25 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 							}
 							else
 							{
-								var obj2 = Convert.ToString(this.View.Model.GetValue(inventoryFiledPropName, rowIndex));
-								if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(obj2))
+								var inventoryValue = Convert.ToString(this.View.Model.GetValue(inventoryFiledPropName, rowIndex));
+								if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(inventoryValue))
 								{
-									dict.Add(fieldKey, obj2);
-									barCodeMsg += Convert.ToString(obj2);
+									dict.Add(fieldKey, inventoryValue);
+									barCodeMsg += Convert.ToString(inventoryValue);
 								}
 							}
 						}
 						if (dicts.ContainsKey(barCodeMsg))
 						{
-							var dictionary2 = dicts[barCodeMsg];
+							var groupDict = dicts[barCodeMsg];
 							foreach (var item in currNumList)
 							{
-								decimal qty2 = Convert.ToDecimal(dictionary2[item]);
-								decimal qty3 = Convert.ToDecimal(dict[item]);
-								dictionary2[item] = qty2 + qty3;
+								decimal groupQty = Convert.ToDecimal(groupDict[item]);
+								decimal rowQty = Convert.ToDecimal(dict[item]);
+								groupDict[item] = groupQty + rowQty;
 							}
 
-							var barcodeList = dictionary2["barcode"] as List<Dictionary<string, string>>;
+							var barcodeList = groupDict["barcode"] as List<Dictionary<string, string>>;
 							var childDy1 = new Dictionary<string, string>();
 							childDy1.Add("barcode", barCode);
 							childDy1.Add("qty", Convert.ToString(qty));
