@@ -34,10 +34,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
       string upperKey = ((AbstractElement) e.Field).Key.ToUpperInvariant();
       if (upperKey == null || !(upperKey == "FRADIOGROUP"))
         return;
-      string str = Convert.ToString(e.NewValue).ToUpperInvariant();
-      if (str == null)
+      string radioValue = Convert.ToString(e.NewValue).ToUpperInvariant();
+      if (radioValue == null)
         return;
-      switch (str)
+      switch (radioValue)
       {
         case "1":
           this.SetQrcodeParseRuleEntry();
@@ -70,15 +70,15 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
     private void TestRule()
     {
-      string str1 = Convert.ToString(this.Model.GetValue("FBarcode"));
-      if (string.IsNullOrWhiteSpace(str1))
+      string barcode = Convert.ToString(this.Model.GetValue("FBarcode"));
+      if (string.IsNullOrWhiteSpace(barcode))
         return;
       DynamicObjectCollection dynamicObjectCollection = this.Model.DataObject["FEntity"] as DynamicObjectCollection;
-      string str2 = Convert.ToString(this.Model.GetValue("FRadioGroup"));
-      string str3 = string.Empty;
+      string parseMode = Convert.ToString(this.Model.GetValue("FRadioGroup"));
+      string fieldCaption = string.Empty;
       try
       {
-        if (str2 == "1")
+        if (parseMode == "1")
         {
           if (this.SplitChar.Length <= 0)
           {
@@ -86,54 +86,54 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
           }
           else
           {
-            string[] strArray = str1.Split(this.SplitChar[0]);
+            string[] strArray = barcode.Split(this.SplitChar[0]);
             for (int index = 0; index < dynamicObjectCollection.Count; ++index)
             {
-              string str4 = Convert.ToString((dynamicObjectCollection[index]["FField"] as DynamicObject)["Name"]);
-              str3 = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), (object) str4);
-              int num1 = Convert.ToInt32(dynamicObjectCollection[index]["FArrayIndex"]);
-              if (num1 > 0)
-                --num1;
-              string str6 = strArray[num1];
-              string str7 = Convert.ToString(dynamicObjectCollection[index]["FProcessFunction"]);
-              if (!string.IsNullOrWhiteSpace(str7))
-                str6 = ParsingScriptAccessor.Execute("v", strArray[num1], str7);
-              this.Model.SetValue("FResult", (object) str6.Trim(), index);
+              string fieldName = Convert.ToString((dynamicObjectCollection[index]["FField"] as DynamicObject)["Name"]);
+              fieldCaption = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), (object) fieldName);
+              int arrayIndex = Convert.ToInt32(dynamicObjectCollection[index]["FArrayIndex"]);
+              if (arrayIndex > 0)
+                --arrayIndex;
+              string fieldValue = strArray[arrayIndex];
+              string processFunction = Convert.ToString(dynamicObjectCollection[index]["FProcessFunction"]);
+              if (!string.IsNullOrWhiteSpace(processFunction))
+                fieldValue = ParsingScriptAccessor.Execute("v", strArray[arrayIndex], processFunction);
+              this.Model.SetValue("FResult", (object) fieldValue.Trim(), index);
             }
           }
         }
         else
         {
-          string str8 = str1;
+          string fieldValue = barcode;
           int entryCurrentRowIndex = this.Model.GetEntryCurrentRowIndex("FEntity");
-          string strA = Convert.ToString((this.Model.GetValue("FField", entryCurrentRowIndex) as DynamicObject)["Name"]);
-          str3 = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), (object) strA);
-          string v = Convert.ToString(this.Model.GetValue("FProcessFunction", entryCurrentRowIndex));
-          if (!string.IsNullOrWhiteSpace(v))
-            str8 = ParsingScriptAccessor.Execute("v", str1, v);
-          this.Model.SetValue("FResult", (object) str8.Trim(), entryCurrentRowIndex);
+          string fieldName = Convert.ToString((this.Model.GetValue("FField", entryCurrentRowIndex) as DynamicObject)["Name"]);
+          fieldCaption = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), (object) fieldName);
+          string processFunction = Convert.ToString(this.Model.GetValue("FProcessFunction", entryCurrentRowIndex));
+          if (!string.IsNullOrWhiteSpace(processFunction))
+            fieldValue = ParsingScriptAccessor.Execute("v", barcode, processFunction);
+          this.Model.SetValue("FResult", (object) fieldValue.Trim(), entryCurrentRowIndex);
           if (Convert.ToBoolean(Convert.ToInt32(this.Model.GetValue("FIsAnalyseTogether", entryCurrentRowIndex))))
           {
             int groupNo = Convert.ToInt32(this.Model.GetValue("FGroupNo", entryCurrentRowIndex));
             string fieldNumber = Convert.ToString((this.Model.GetValue("FField", entryCurrentRowIndex) as DynamicObject)["Number"]);
-            List<DynamicObject> list1 = dynamicObjectCollection.Where<DynamicObject>((Func<DynamicObject, bool>) (d => Convert.ToBoolean(Convert.ToInt32(d["FIsAnalyseTogether"])) && !StringUtils.EqualsIgnoreCase(Convert.ToString((d["FField"] as DynamicObject)["Number"]), fieldNumber) && Convert.ToInt32(d["FGroupNo"]) == groupNo)).ToList<DynamicObject>();
-            for (int index = 0; index < list1.Count; ++index)
+            List<DynamicObject> togetherRows = dynamicObjectCollection.Where<DynamicObject>((Func<DynamicObject, bool>) (d => Convert.ToBoolean(Convert.ToInt32(d["FIsAnalyseTogether"])) && !StringUtils.EqualsIgnoreCase(Convert.ToString((d["FField"] as DynamicObject)["Number"]), fieldNumber) && Convert.ToInt32(d["FGroupNo"]) == groupNo)).ToList<DynamicObject>();
+            for (int index = 0; index < togetherRows.Count; ++index)
             {
-              string str9 = str1;
-              int num = dynamicObjectCollection.IndexOf(list1[index]);
-              string str10 = Convert.ToString((this.Model.GetValue("FField", num) as DynamicObject)["Name"]);
-              str3 = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), (object) str10);
-              string v1 = Convert.ToString(this.Model.GetValue("FProcessFunction", num));
-              if (!string.IsNullOrWhiteSpace(v1))
-                str9 = ParsingScriptAccessor.Execute("v", str1, v1);
-              this.Model.SetValue("FResult", (object) str9.Trim(), num);
+              string togetherValue = barcode;
+              int togetherRowIndex = dynamicObjectCollection.IndexOf(togetherRows[index]);
+              string togetherFieldName = Convert.ToString((this.Model.GetValue("FField", togetherRowIndex) as DynamicObject)["Name"]);
+              fieldCaption = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), (object) togetherFieldName);
+              string togetherFunction = Convert.ToString(this.Model.GetValue("FProcessFunction", togetherRowIndex));
+              if (!string.IsNullOrWhiteSpace(togetherFunction))
+                togetherValue = ParsingScriptAccessor.Execute("v", barcode, togetherFunction);
+              this.Model.SetValue("FResult", (object) togetherValue.Trim(), togetherRowIndex);
             }
           }
         }
       }
       catch (Exception ex)
       {
-        this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("{0}解析异常：{1}", "951d9b52dd764954", "APP_ISVPAAC2016062210550"), (object) str3, (object) ex), "", MessageBoxType.Notice);
+        this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("{0}解析异常：{1}", "951d9b52dd764954", "APP_ISVPAAC2016062210550"), (object) fieldCaption, (object) ex), "", MessageBoxType.Notice);
       }
     }
 
@@ -141,10 +141,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
     {
       if (!(this.Model.OpenParameter.GetCustomParameter("DataObj") is DynamicObject customParameter))
         return;
-      string str = Convert.ToString(customParameter["FDataSplitChar"]);
-      if (string.IsNullOrWhiteSpace(str))
-        str = " ";
-      this.SplitChar = str.ToCharArray();
+      string dataSplitChar = Convert.ToString(customParameter["FDataSplitChar"]);
+      if (string.IsNullOrWhiteSpace(dataSplitChar))
+        dataSplitChar = " ";
+      this.SplitChar = dataSplitChar.ToCharArray();
       this.QrcodeParseRuleEntry = customParameter["FQrcodeParseRuleEntity"] as DynamicObjectCollection;
       this.FieldParseRuleEntry = customParameter["FFieldParseRuleEntity"] as DynamicObjectCollection;
     }
@@ -157,12 +157,12 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
         this.Model.BatchCreateNewEntryRow("FEntity", this.QrcodeParseRuleEntry.Count);
         for (int i = 0; i < this.QrcodeParseRuleEntry.Count; ++i)
         {
-          long int64 = Convert.ToInt64(this.QrcodeParseRuleEntry[i]["FQrcodeRuleField_Id"]);
-          int num = Convert.ToInt32(this.QrcodeParseRuleEntry[i]["FArrayIndex"]);
-          string str = Convert.ToString(this.QrcodeParseRuleEntry[i]["FQrcodeProcessFunction"]);
-          this.Model.SetItemValueByID("FField", (object) int64, i);
-          this.Model.SetItemValueByID("FProcessFunction", (object) str, i);
-          this.Model.SetItemValueByID("FArrayIndex", (object) num, i);
+          long fieldId = Convert.ToInt64(this.QrcodeParseRuleEntry[i]["FQrcodeRuleField_Id"]);
+          int arrayIndex = Convert.ToInt32(this.QrcodeParseRuleEntry[i]["FArrayIndex"]);
+          string processFunction = Convert.ToString(this.QrcodeParseRuleEntry[i]["FQrcodeProcessFunction"]);
+          this.Model.SetItemValueByID("FField", (object) fieldId, i);
+          this.Model.SetItemValueByID("FProcessFunction", (object) processFunction, i);
+          this.Model.SetItemValueByID("FArrayIndex", (object) arrayIndex, i);
         }
       }
       this.View.UpdateView("FEntity");
@@ -176,14 +176,14 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
         this.Model.BatchCreateNewEntryRow("FEntity", this.FieldParseRuleEntry.Count);
         for (int i = 0; i < this.FieldParseRuleEntry.Count; ++i)
         {
-          long int64 = Convert.ToInt64(this.FieldParseRuleEntry[i]["FFieldField_Id"]);
-          string str = Convert.ToString(this.FieldParseRuleEntry[i]["FFieldProcessFunction"]);
-          bool flag = Convert.ToBoolean(Convert.ToInt32(this.FieldParseRuleEntry[i]["FIsAnalyseTogether"]));
-          int num = Convert.ToInt32(this.FieldParseRuleEntry[i]["FGroupNo"]);
-          this.Model.SetItemValueByID("FField", (object) int64, i);
-          this.Model.SetItemValueByID("FProcessFunction", (object) str, i);
-          this.Model.SetValue("FGroupNo", (object) num, i);
-          this.Model.SetValue("FIsAnalyseTogether", (object) flag, i);
+          long fieldId = Convert.ToInt64(this.FieldParseRuleEntry[i]["FFieldField_Id"]);
+          string processFunction = Convert.ToString(this.FieldParseRuleEntry[i]["FFieldProcessFunction"]);
+          bool isAnalyseTogether = Convert.ToBoolean(Convert.ToInt32(this.FieldParseRuleEntry[i]["FIsAnalyseTogether"]));
+          int groupNo = Convert.ToInt32(this.FieldParseRuleEntry[i]["FGroupNo"]);
+          this.Model.SetItemValueByID("FField", (object) fieldId, i);
+          this.Model.SetItemValueByID("FProcessFunction", (object) processFunction, i);
+          this.Model.SetValue("FGroupNo", (object) groupNo, i);
+          this.Model.SetValue("FIsAnalyseTogether", (object) isAnalyseTogether, i);
         }
       }
       this.View.UpdateView("FEntity");
