@@ -74,13 +74,13 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
 		public override void DataChanged(DataChangedEventArgs e)
 		{
-			string text = e.Field.Key.ToUpperInvariant();
-			if (text != null)
+			string upperKey = e.Field.Key.ToUpperInvariant();
+			if (upperKey != null)
 			{
-				string text2;
-				if (!(text == "FBILLFORMID"))
+				string selectedFieldKey;
+				if (!(upperKey == "FBILLFORMID"))
 				{
-					if (!(text == "FFIELD"))
+					if (!(upperKey == "FFIELD"))
 					{
 						return;
 					}
@@ -93,13 +93,13 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				}
 				if (this.fieldType == "2")
 				{
-					text2 = ((e.NewValue == null) ? "" : e.NewValue.ToString());
-					if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(text2))
+					selectedFieldKey = ((e.NewValue == null) ? "" : e.NewValue.ToString());
+					if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(selectedFieldKey))
 					{
 						FormMetadata formMetaData = MetaDataServiceHelper.GetFormMetaData(base.Context, this.billFormID);
-						BaseDataField baseDataField = formMetaData.BusinessInfo.GetField(text2) as BaseDataField;
-						string a = baseDataField.LookUpObject.FormId;
-						this.SetSubFieldList(a);
+						BaseDataField baseDataField = formMetaData.BusinessInfo.GetField(selectedFieldKey) as BaseDataField;
+						string lookUpFormId = baseDataField.LookUpObject.FormId;
+						this.SetSubFieldList(lookUpFormId);
 					}
 				}
 			}
@@ -111,8 +111,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
 		public override void ButtonClick(ButtonClickEventArgs e)
 		{
-			string text = e.Key.ToUpperInvariant();
-			if (text != null && text == "FBTNOK" && this.CheckInput())
+			string upperKey = e.Key.ToUpperInvariant();
+			if (upperKey != null && upperKey == "FBTNOK" && this.CheckInput())
 			{
 				if (this.fieldType == "2")
 				{
@@ -127,15 +127,15 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
 		private bool CheckInput()
 		{
-			string text = Convert.ToString(base.View.Model.GetValue("FField"));
-			string text2 = Convert.ToString(base.View.Model.GetValue("FBaseDataPropField"));
+			string fieldValue = Convert.ToString(base.View.Model.GetValue("FField"));
+			string propFieldValue = Convert.ToString(base.View.Model.GetValue("FBaseDataPropField"));
 			bool result;
-			if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(text))
+			if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(fieldValue))
 			{
 				base.View.ShowMessage(ResManager.LoadKDString("字段值无效", "0011019000002950", SubSystemType.BASE, new object[0]), MessageBoxType.Notice);
 				result = false;
 			}
-			else if (this.fieldType == "2" && ObjectUtils.IsNullOrEmptyOrWhiteSpace(text2))
+			else if (this.fieldType == "2" && ObjectUtils.IsNullOrEmptyOrWhiteSpace(propFieldValue))
 			{
 				base.View.ShowMessage(ResManager.LoadKDString("字段值无效", "0011019000002950", SubSystemType.BASE, new object[0]), MessageBoxType.Notice);
 				result = false;
@@ -151,7 +151,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		{
 			string fieldKey = base.View.Model.GetValue("FField").ToString();
 			string subfieldKey = base.View.Model.GetValue("FBaseDataPropField").ToString();
-			string arg = string.Format("{0}{1}{2}", fieldKey, "^", subfieldKey);
+			string returnFieldKey = string.Format("{0}{1}{2}", fieldKey, "^", subfieldKey);
 			if (this.fieldList == null || this.subfieldList == null)
 			{
 				base.View.ReturnToParentWindow(null);
@@ -159,18 +159,18 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			else
 			{
 				Field field = this.fieldList.FirstOrDefault((Field p) => p.Key.Equals(fieldKey));
-				Field field2 = this.subfieldList.FirstOrDefault((Field p) => p.Key.Equals(subfieldKey));
-				if (field != null && field2 != null)
+				Field subField = this.subfieldList.FirstOrDefault((Field p) => p.Key.Equals(subfieldKey));
+				if (field != null && subField != null)
 				{
 					LocaleValue localeValue = field.Entity.Name.Clone() as LocaleValue;
 					localeValue.Merger(field.Name, ".", true);
-					LocaleValue other = field2.Entity.Name.Clone() as LocaleValue;
-					other.Merger(field2.Name, ".", true);
-					localeValue.Merger(other, "_", true);
+					LocaleValue subCaption = subField.Entity.Name.Clone() as LocaleValue;
+					subCaption.Merger(subField.Name, ".", true);
+					localeValue.Merger(subCaption, "_", true);
 					JSONObject jsonobject = new JSONObject();
 					jsonobject.Add("billFormID", this.billFormID);
 					jsonobject.Add("field", localeValue.ToString());
-					jsonobject.Add("fieldKey", arg);
+					jsonobject.Add("fieldKey", returnFieldKey);
 					jsonobject.Add("fieldName", localeValue);
 					base.View.ReturnToParentWindow(jsonobject);
 				}
@@ -214,14 +214,14 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			Field field = this.fieldList.FirstOrDefault((Field p) => p.Key.Equals(fieldKey));
 			if (field != null)
 			{
-				LocaleValue localeValue2 = field.Entity.Name.Clone() as LocaleValue;
-				localeValue2.Merger(field.Name, ".", true);
-				JSONObject jsonobject2 = new JSONObject();
-				jsonobject2.Add("billFormID", this.billFormID);
-				jsonobject2.Add("field", field.Entity.Name + "." + field.Name);
-				jsonobject2.Add("fieldKey", fieldKey);
-				jsonobject2.Add("fieldName", localeValue2);
-				base.View.ReturnToParentWindow(jsonobject2);
+				LocaleValue fieldCaption = field.Entity.Name.Clone() as LocaleValue;
+				fieldCaption.Merger(field.Name, ".", true);
+				JSONObject fieldJson = new JSONObject();
+				fieldJson.Add("billFormID", this.billFormID);
+				fieldJson.Add("field", field.Entity.Name + "." + field.Name);
+				fieldJson.Add("fieldKey", fieldKey);
+				fieldJson.Add("fieldName", fieldCaption);
+				base.View.ReturnToParentWindow(fieldJson);
 				return;
 			}
 			base.View.ReturnToParentWindow(null);
@@ -230,10 +230,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		public virtual bool AcceptBillTypeControl(Field field)
 		{
 			bool result = false;
-			string text = this.typeValue;
-			if (text != null)
+			string typeName = this.typeValue;
+			if (typeName != null)
 			{
-				switch (text)
+				switch (typeName)
 				{
 					case "BillText":
 						result = ((field is TextField || field is MultiLangTextField) && !(field is BasePropertyField) && !(field is RelatedFlexGroupField));
@@ -291,8 +291,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		private void SetTypeFieldList(string billFormID)
 		{
 			ComboFieldEditor comboFieldEditor = base.View.GetFieldEditor("FField", 0) as ComboFieldEditor;
-			List<EnumItem> list = new List<EnumItem>();
-			list.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
+			List<EnumItem> enumItems = new List<EnumItem>();
+			enumItems.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
 			{
 				EnumId = "",
 				Value = "",
@@ -304,23 +304,23 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				FormMetadata formMetaData = MetaDataServiceHelper.GetFormMetaData(base.Context, billFormID);
 				if (StringUtils.EqualsIgnoreCase(this.typeValue, "Seq"))
 				{
-					List<Entity> list2 = (from p in formMetaData.BusinessInfo.Entrys
+					List<Entity> seqEntities = (from p in formMetaData.BusinessInfo.Entrys
 						where p.SeqFieldKey != null
 						select p).ToList<Entity>();
 					this.dField = new Dictionary<string, KeyValuePair<string, object>>();
-					int num = 0;
-					foreach (Entity item in list2)
+					int seqIndex = 0;
+					foreach (Entity item in seqEntities)
 					{
-						LocaleValue other = item.Name.Clone() as LocaleValue;
-						other.Merger(ResManager.LoadKDString("序号", "0011019000003152", SubSystemType.BASE, new object[0]), ".", true);
-						list.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
+						LocaleValue caption = item.Name.Clone() as LocaleValue;
+						caption.Merger(ResManager.LoadKDString("序号", "0011019000003152", SubSystemType.BASE, new object[0]), ".", true);
+						enumItems.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
 						{
-							EnumId = item.SeqFieldKey + num.ToString(),
-							Value = item.SeqFieldKey + num.ToString(),
-							Caption = other
+							EnumId = item.SeqFieldKey + seqIndex.ToString(),
+							Value = item.SeqFieldKey + seqIndex.ToString(),
+							Caption = caption
 						});
-						this.dField.Add(item.SeqFieldKey + num.ToString(), new KeyValuePair<string, object>(item.EntryName + item.SeqFieldKey, other));
-						num++;
+						this.dField.Add(item.SeqFieldKey + seqIndex.ToString(), new KeyValuePair<string, object>(item.EntryName + item.SeqFieldKey, caption));
+						seqIndex++;
 					}
 				}
 				else
@@ -329,30 +329,30 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 					this.fieldList = (from p in fieldList
 					where this.AcceptBillTypeControl(p) && !(p is ProxyField)
 					select p).ToList<Field>();
-					foreach (Field field2 in this.fieldList)
+					foreach (Field field in this.fieldList)
 					{
-						LocaleValue other3 = field2.Entity.Name.Clone() as LocaleValue;
-						other3.Merger(field2.Name, ".", true);
-						list.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
+						LocaleValue fieldCaption = field.Entity.Name.Clone() as LocaleValue;
+						fieldCaption.Merger(field.Name, ".", true);
+						enumItems.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
 						{
-							EnumId = field2.Key,
-							Value = field2.Key,
-							Caption = other3
+							EnumId = field.Key,
+							Value = field.Key,
+							Caption = fieldCaption
 						});
 					}
 				}
 			}
-			list = (from p in list
+			enumItems = (from p in enumItems
 			orderby p.Caption
 			select p).ToList<EnumItem>();
-			comboFieldEditor.SetComboItems(list);
+			comboFieldEditor.SetComboItems(enumItems);
 		}
 
 		private void SetBaseDataFieldList(string billFormID)
 		{
 			ComboFieldEditor comboFieldEditor = base.View.GetFieldEditor("FField", 0) as ComboFieldEditor;
-			List<EnumItem> list = new List<EnumItem>();
-			list.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
+			List<EnumItem> enumItems = new List<EnumItem>();
+			enumItems.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
 			{
 				EnumId = "",
 				Value = "",
@@ -367,27 +367,27 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				select p).ToList<Field>();
 				foreach (Field field in this.fieldList)
 				{
-					LocaleValue other = field.Entity.Name.Clone() as LocaleValue;
-					other.Merger(field.Name, ".", true);
-					list.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
+					LocaleValue caption = field.Entity.Name.Clone() as LocaleValue;
+					caption.Merger(field.Name, ".", true);
+					enumItems.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
 					{
 						EnumId = field.Key,
 						Value = field.Key,
-						Caption = other
+						Caption = caption
 					});
 				}
 			}
-			list = (from p in list
+			enumItems = (from p in enumItems
 			orderby p.Caption
 			select p).ToList<EnumItem>();
-			comboFieldEditor.SetComboItems(list);
+			comboFieldEditor.SetComboItems(enumItems);
 		}
 
 		private void SetSubFieldList(string billFormID)
 		{
 			ComboFieldEditor comboFieldEditor = base.View.GetFieldEditor("FBaseDataPropField", 0) as ComboFieldEditor;
-			List<EnumItem> list = new List<EnumItem>();
-			list.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
+			List<EnumItem> enumItems = new List<EnumItem>();
+			enumItems.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
 			{
 				EnumId = "",
 				Value = "",
@@ -403,20 +403,20 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				select p).ToList<Field>();
 				foreach (Field field in this.subfieldList)
 				{
-					LocaleValue other = field.Entity.Name.Clone() as LocaleValue;
-					other.Merger(field.Name, ".", true);
-					list.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
+					LocaleValue caption = field.Entity.Name.Clone() as LocaleValue;
+					caption.Merger(field.Name, ".", true);
+					enumItems.Add(new EnumItem(new DynamicObject(EnumItem.EnumItemType))
 					{
 						EnumId = field.Key,
 						Value = field.Key,
-						Caption = other
+						Caption = caption
 					});
 				}
 			}
-			list = (from p in list
+			enumItems = (from p in enumItems
 			orderby p.Caption
 			select p).ToList<EnumItem>();
-			comboFieldEditor.SetComboItems(list);
+			comboFieldEditor.SetComboItems(enumItems);
 		}
 	}
 }
