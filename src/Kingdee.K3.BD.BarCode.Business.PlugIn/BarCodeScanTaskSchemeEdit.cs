@@ -24,8 +24,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		public override void DataChanged(DataChangedEventArgs e)
 		{
 			base.DataChanged(e);
-			string text = e.Field.Key.ToUpperInvariant();
-			switch (text)
+			string upperKey = e.Field.Key.ToUpperInvariant();
+			switch (upperKey)
 			{
 				case "FTASKEXECOBJECT":
 				case "FTASKITEM":
@@ -182,29 +182,29 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
 		private void Check(BeforeSaveEventArgs e)
 		{
-			Dictionary<string, int> dictionary = new Dictionary<string, int>();
+			Dictionary<string, int> rowByBillPair = new Dictionary<string, int>();
 			DynamicObjectCollection entityDataObject = this.Model.GetEntityDataObject(this.Model.BusinessInfo.GetEntryEntity("FEntity"));
 			foreach (DynamicObject dynamicObject in entityDataObject)
 			{
-				string text = dynamicObject["FSOURCEEBILL_Id"].ToString();
-				string text2 = dynamicObject["FBase_Id"].ToString();
-				if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(text) && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(text2))
+				string sourceBill = dynamicObject["FSOURCEEBILL_Id"].ToString();
+				string targetBill = dynamicObject["FBase_Id"].ToString();
+				if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(sourceBill) && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(targetBill))
 				{
-					int num = entityDataObject.IndexOf(dynamicObject) + 1;
-					string text3 = text + "-" + text2;
+					int rowSeq = entityDataObject.IndexOf(dynamicObject) + 1;
+					string billPair = sourceBill + "-" + targetBill;
 					if (!Convert.ToBoolean(dynamicObject["FAutoAllotEntry"]) && !Convert.ToBoolean(dynamicObject["FFixedAllotEntry"]))
 					{
-						this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("分录的第{0}行，必须选择分配方式！", "12f0c83b710147de", "APP_ISVPAAC2016062210550", new object[0]), num), "", MessageBoxType.Notice);
+						this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("分录的第{0}行，必须选择分配方式！", "12f0c83b710147de", "APP_ISVPAAC2016062210550", new object[0]), rowSeq), "", MessageBoxType.Notice);
 						e.Cancel = true;
 						break;
 					}
-					if (!dictionary.ContainsKey(text3))
+					if (!rowByBillPair.ContainsKey(billPair))
 					{
-						dictionary.Add(text3, num);
+						rowByBillPair.Add(billPair, rowSeq);
 					}
 					else
 					{
-						this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("分录的第{0}行和第{1}行同时存在相同的源单和目标单,不允许保存！", "e1d3038ba9e04686", "APP_ISVPAAC2016062210550", new object[0]), dictionary[text3], num), "", MessageBoxType.Notice);
+						this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("分录的第{0}行和第{1}行同时存在相同的源单和目标单,不允许保存！", "e1d3038ba9e04686", "APP_ISVPAAC2016062210550", new object[0]), rowByBillPair[billPair], rowSeq), "", MessageBoxType.Notice);
 						e.Cancel = true;
 						break;
 					}
