@@ -21,10 +21,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 		public override void BarItemClick(BarItemClickEventArgs e)
 		{
 			base.BarItemClick(e);
-			string text = e.BarItemKey.ToUpperInvariant();
-			if (!(text == "TBFORBIDBARCODELIST"))
+			string upperKey = e.BarItemKey.ToUpperInvariant();
+			if (!(upperKey == "TBFORBIDBARCODELIST"))
 			{
-				if (!(text == "TBRENEWSTATUSLIST"))
+				if (!(upperKey == "TBRENEWSTATUSLIST"))
 				{
 					return;
 				}
@@ -51,22 +51,22 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				this.ListView.ShowErrMessage(ResManager.LoadKDString("请选择单据分录数据！", "db1153716f5546ad", "APP_ISVPAAC2016062210550", new object[0]), "", MessageBoxType.Notice);
 				return;
 			}
-			List<string> list = new List<string>();
+			List<string> barCodes = new List<string>();
 			StringBuilder stringBuilder = new StringBuilder();
 			foreach (ListSelectedRow listSelectedRow in selectedRowsInfo)
 			{
 				DynamicObject dynamicObject = ((DynamicObjectDataRow)listSelectedRow.DataRow).DynamicObject;
 				if (dynamicObject.Contains("FBARCODE") && dynamicObject.Contains("FISINVENTORY"))
 				{
-					string text = Convert.ToString(dynamicObject["FBARCODE"]);
-					bool flag = Convert.ToBoolean(dynamicObject["FISINVENTORY"]);
-					if (!flag)
+					string barCode = Convert.ToString(dynamicObject["FBARCODE"]);
+					bool isInventory = Convert.ToBoolean(dynamicObject["FISINVENTORY"]);
+					if (!isInventory)
 					{
-						list.Add(text);
+						barCodes.Add(barCode);
 					}
 					else
 					{
-						stringBuilder.Append(text + ",");
+						stringBuilder.Append(barCode + ",");
 					}
 				}
 				else
@@ -75,15 +75,15 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 					return;
 				}
 			}
-			if (list.Count > 0)
+			if (barCodes.Count > 0)
 			{
-				BarCodeScanServiceHelper.UpdateBarCodeInvStatus(this.View.Context, list, "2", false);
+				BarCodeScanServiceHelper.UpdateBarCodeInvStatus(this.View.Context, barCodes, "2", false);
 				this.View.ShowMessage(ResManager.LoadKDString("恢复条码库存状态成功！", "d0f51a290d374f62", "APP_ISVPAAC2016062210550", new object[0]), MessageBoxType.Notice);
 			}
 			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(stringBuilder))
 			{
-				string text2 = stringBuilder.ToString().TrimEnd(new char[] { ',' });
-				this.View.ShowErrMessage(ResManager.LoadKDString("条码【", "24e08865db834876", "APP_ISVPAAC2016062210550", new object[0]) + text2 + ResManager.LoadKDString("】为已盘！", "27ee055d2f194c53", "APP_ISVPAAC2016062210550", new object[0]), "", MessageBoxType.Notice);
+				string inventoriedCodes = stringBuilder.ToString().TrimEnd(new char[] { ',' });
+				this.View.ShowErrMessage(ResManager.LoadKDString("条码【", "24e08865db834876", "APP_ISVPAAC2016062210550", new object[0]) + inventoriedCodes + ResManager.LoadKDString("】为已盘！", "27ee055d2f194c53", "APP_ISVPAAC2016062210550", new object[0]), "", MessageBoxType.Notice);
 			}
 		}
 
@@ -100,22 +100,22 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 				this.ListView.ShowErrMessage(ResManager.LoadKDString("请选择单据分录数据！", "db1153716f5546ad", "APP_ISVPAAC2016062210550", new object[0]), "", MessageBoxType.Notice);
 				return;
 			}
-			List<string> list = new List<string>();
+			List<string> barCodes = new List<string>();
 			StringBuilder stringBuilder = new StringBuilder();
 			foreach (ListSelectedRow listSelectedRow in selectedRowsInfo)
 			{
 				DynamicObject dynamicObject = ((DynamicObjectDataRow)listSelectedRow.DataRow).DynamicObject;
 				if (dynamicObject.Contains("FBARCODE") && dynamicObject.Contains("FISINVENTORY"))
 				{
-					string text = Convert.ToString(dynamicObject["FBARCODE"]);
-					bool flag = Convert.ToBoolean(dynamicObject["FISINVENTORY"]);
-					if (!flag)
+					string barCode = Convert.ToString(dynamicObject["FBARCODE"]);
+					bool isInventory = Convert.ToBoolean(dynamicObject["FISINVENTORY"]);
+					if (!isInventory)
 					{
-						list.Add(text);
+						barCodes.Add(barCode);
 					}
 					else
 					{
-						stringBuilder.Append(text + ",");
+						stringBuilder.Append(barCode + ",");
 					}
 				}
 				else
@@ -124,15 +124,15 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 					return;
 				}
 			}
-			if (list.Count > 0)
+			if (barCodes.Count > 0)
 			{
-				BarCodeScanServiceHelper.UpdateBarCodeForbidStatus(this.View.Context, list);
+				BarCodeScanServiceHelper.UpdateBarCodeForbidStatus(this.View.Context, barCodes);
 				this.View.ShowMessage(ResManager.LoadKDString("条码状态更新成功", "5332d9a4ee824b38", "APP_ISVPAAC2016062210550", new object[0]), MessageBoxType.Notice);
 			}
 			if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(stringBuilder))
 			{
-				string text2 = stringBuilder.ToString().TrimEnd(new char[] { ',' });
-				this.View.ShowErrMessage(ResManager.LoadKDString("条码【", "24e08865db834876", "APP_ISVPAAC2016062210550", new object[0]) + text2 + ResManager.LoadKDString("】为已盘！", "27ee055d2f194c53", "APP_ISVPAAC2016062210550", new object[0]), "", MessageBoxType.Notice);
+				string inventoriedCodes = stringBuilder.ToString().TrimEnd(new char[] { ',' });
+				this.View.ShowErrMessage(ResManager.LoadKDString("条码【", "24e08865db834876", "APP_ISVPAAC2016062210550", new object[0]) + inventoriedCodes + ResManager.LoadKDString("】为已盘！", "27ee055d2f194c53", "APP_ISVPAAC2016062210550", new object[0]), "", MessageBoxType.Notice);
 			}
 		}
 	}
