@@ -141,10 +141,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 {
                     DynamicObjectCollection billEntries = dynamicObject[entity.EntryName] as DynamicObjectCollection;
                     //过滤非条码单位的分录
-                    DynamicObject[] array1 = billEntries.Where((p => Convert.ToDecimal(p["MinPackCount"]) > 0)).ToArray();
+                    DynamicObject[] packEntries = billEntries.Where((p => Convert.ToDecimal(p["MinPackCount"]) > 0)).ToArray();
                     billEntries.Clear();
-                    foreach (DynamicObject dynamicObject2 in array1)
-                        billEntries.Add(dynamicObject2);
+                    foreach (DynamicObject packEntry in packEntries)
+                        billEntries.Add(packEntry);
                     if (billEntries != null && billEntries.Count() > 0)
                     {
                         dynamicObjects.Add(dynamicObject);
