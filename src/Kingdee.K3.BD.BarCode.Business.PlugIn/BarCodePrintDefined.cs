@@ -768,7 +768,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             {
                 //扫描条码
                 case "FSCANBARCODE":
-                    string strScanCodes = ((object)e.Value).ToString();
+                    string strScanCodes = e.Value.ToString();
                     //扫描框的内容为空，则返回
                     if (Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(strScanCodes))
                     {

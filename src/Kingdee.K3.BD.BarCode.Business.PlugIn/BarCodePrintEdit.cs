@@ -311,7 +311,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             {
                 Entity entity = this.View.BusinessInfo.GetEntity("FEntityToBar");
                 //过滤已打印的
-                List<DynamicObject> lstEntry = ((IDynamicFormModel)this.View.Model).GetEntityDataObject(entity).Where(p =>((object)p["IsPrinted"]).Equals(true)).ToList<DynamicObject>();
+                List<DynamicObject> lstEntry = ((IDynamicFormModel)this.View.Model).GetEntityDataObject(entity).Where(p =>p["IsPrinted"].Equals(true)).ToList<DynamicObject>();
                 if (lstEntry != null && lstEntry.Count > 0)
                 {
                     for (var i = 0; i < lstEntry.Count(); i++)

@@ -433,7 +433,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                 var barFormInfo = (FormMetadata)MetaDataServiceHelper.Load(Context, targetId);
                 if (Convert.ToString(subEntityData["FFieldKey"]).Trim() != "")
                 {
-                    var curfield = barFormInfo.BusinessInfo.GetField(((object)subEntityData["FFieldKey"]).ToString());
+                    var curfield = barFormInfo.BusinessInfo.GetField(subEntityData["FFieldKey"].ToString());
                     var curEntity = curfield.Entity;
                     string curFieldName = curfield.FieldName;
                     bool curFormInvFlag = Convert.ToBoolean(subEntityData["FFormInventory"]);

@@ -366,7 +366,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     {
                         //ids   "654,655,656" 要先移除当前id newstockId
                         var newStockId = Convert.ToString(stockUp["Id"]);
-                        var groupItem = arrSum.Where(p => ((object)p["A"]).ToString().Equals(newStockId) && Convert.ToString(p["FSTOCKUPID"]).Split(',').Contains(newStockId)).FirstOrDefault();
+                        var groupItem = arrSum.Where(p => p["A"].ToString().Equals(newStockId) && Convert.ToString(p["FSTOCKUPID"]).Split(',').Contains(newStockId)).FirstOrDefault();
                         if (!rs.ContainsKey(Convert.ToString(groupItem["FID"])))
                         {
                             var subIds = Convert.ToString(groupItem["FSTOCKUPID"]).Split(',');

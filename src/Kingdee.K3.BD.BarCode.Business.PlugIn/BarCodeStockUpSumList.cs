@@ -158,7 +158,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             int createdCount = 0;
             DynamicObject[] dynamicObjs = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.Load(base.Context, ids, this.ListView.BillBusinessInfo.GetDynamicObjectType());
             var stockSumIdDic = new Dictionary<long, List<string>>();
-            var resetData = dynamicObjs.GroupBy(p => (object)p["FScanConfigId"]).Select(p => p);
+            var resetData = dynamicObjs.GroupBy(p => p["FScanConfigId"]).Select(p => p);
             foreach (var item in resetData)
             {
                 string scanConfigId = Convert.ToString(item.Key);

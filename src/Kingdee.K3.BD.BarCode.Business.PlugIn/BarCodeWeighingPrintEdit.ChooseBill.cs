@@ -155,7 +155,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 								DynamicObject bill = BusinessDataServiceHelper.Load(base.Context, _sFormId, null, filter).FirstOrDefault();
 								if (!billNoById.ContainsKey(key))
 								{
-									string stringValue = ((object)billNoField.DynamicProperty.GetValue(bill)).ToString();
+									string stringValue = billNoField.DynamicProperty.GetValue(bill).ToString();
 									billNoById.Add(key, stringValue);
 								}
 							}

@@ -32,7 +32,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
         {
             Entity entityBar = this.View.BusinessInfo.GetEntity("FEntityToBar");
             DynamicObject[] barcodeDys = this.Model.GetEntityDataObject(entityBar)
-               .Where(p => ((object)p["BarCodeCheck"]).ToString().EqualsIgnoreCase("True"))
+               .Where(p => p["BarCodeCheck"].ToString().EqualsIgnoreCase("True"))
                .ToArray();
             if (barcodeDys != null && barcodeDys.Count() > 0)
             {

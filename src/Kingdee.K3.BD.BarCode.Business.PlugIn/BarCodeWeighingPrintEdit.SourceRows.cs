@@ -109,7 +109,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                     DynamicObject baseVal = dysorce[billField.PropertyName] as DynamicObject;
                                     var sbaseid = baseVal == null ? string.Empty : Convert.ToString(baseVal["Id"]);//基础资料id
                                     DynamicObject baseObj = baseVal == null ? null : GetBaseDataDynamicObject(bdFormId, sbaseid);
-                                    var bdSubFieldVal = baseObj == null ? (object)null : GetBaseDataSubFieldValue(baseObj, businessInfo, bdSubFieldKey);
+                                    var bdSubFieldVal = baseObj == null ? null : GetBaseDataSubFieldValue(baseObj, businessInfo, bdSubFieldKey);
                                     dybill[barCodeField.PropertyName] = bdSubFieldVal;
                                     dicFields.Remove(key);
                                     if (bdSubFieldVal != null

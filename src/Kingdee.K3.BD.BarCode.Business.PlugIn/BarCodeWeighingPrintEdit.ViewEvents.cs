@@ -26,7 +26,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             switch (e.Field.Key.ToUpperInvariant())
             {
                 case "FCUSTOMER":
-                    string sType = ((object)this.Model.GetValue("FTempRadioGroup")).ToString();
+                    string sType = this.Model.GetValue("FTempRadioGroup").ToString();
                     if (sType.Equals("1"))
                     {
                         int iNewCustomerId = 0;
@@ -54,7 +54,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                     }
                     break;
                 case "FASSISTANT":
-                    string sType1 = ((object)this.Model.GetValue("FTempRadioGroup")).ToString();
+                    string sType1 = this.Model.GetValue("FTempRadioGroup").ToString();
                     if (sType1.Equals("2"))
                     {
                         string iNewCustomerId = "";

@@ -538,7 +538,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 							List<string> existedBarCode = entryData.Select(p => Convert.ToString(p["BarCode"])).ToList();
 							var matchBarCodes = barcodeDatas.Where(p =>
 							{
-								return (object)p["BarCode"] != null && !existedBarCode.Contains(Convert.ToString(p["BarCode"]));
+								return p["BarCode"] != null && !existedBarCode.Contains(Convert.ToString(p["BarCode"]));
 							}).ToList();
 							if (matchBarCodes.Count == 0)
 							{
