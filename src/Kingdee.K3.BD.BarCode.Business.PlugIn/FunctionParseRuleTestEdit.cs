@@ -90,7 +90,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
             for (int index = 0; index < dynamicObjectCollection.Count; ++index)
             {
               string fieldName = Convert.ToString((dynamicObjectCollection[index]["FField"] as DynamicObject)["Name"]);
-              fieldCaption = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), (object) fieldName);
+              fieldCaption = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), fieldName);
               int arrayIndex = Convert.ToInt32(dynamicObjectCollection[index]["FArrayIndex"]);
               if (arrayIndex > 0)
                 --arrayIndex;
@@ -98,7 +98,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
               string processFunction = Convert.ToString(dynamicObjectCollection[index]["FProcessFunction"]);
               if (!string.IsNullOrWhiteSpace(processFunction))
                 fieldValue = ParsingScriptAccessor.Execute("v", strArray[arrayIndex], processFunction);
-              this.Model.SetValue("FResult", (object) fieldValue.Trim(), index);
+              this.Model.SetValue("FResult", fieldValue.Trim(), index);
             }
           }
         }
@@ -107,11 +107,11 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
           string fieldValue = barcode;
           int entryCurrentRowIndex = this.Model.GetEntryCurrentRowIndex("FEntity");
           string fieldName = Convert.ToString((this.Model.GetValue("FField", entryCurrentRowIndex) as DynamicObject)["Name"]);
-          fieldCaption = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), (object) fieldName);
+          fieldCaption = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), fieldName);
           string processFunction = Convert.ToString(this.Model.GetValue("FProcessFunction", entryCurrentRowIndex));
           if (!string.IsNullOrWhiteSpace(processFunction))
             fieldValue = ParsingScriptAccessor.Execute("v", barcode, processFunction);
-          this.Model.SetValue("FResult", (object) fieldValue.Trim(), entryCurrentRowIndex);
+          this.Model.SetValue("FResult", fieldValue.Trim(), entryCurrentRowIndex);
           if (Convert.ToBoolean(Convert.ToInt32(this.Model.GetValue("FIsAnalyseTogether", entryCurrentRowIndex))))
           {
             int groupNo = Convert.ToInt32(this.Model.GetValue("FGroupNo", entryCurrentRowIndex));
@@ -122,18 +122,18 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
               string togetherValue = barcode;
               int togetherRowIndex = dynamicObjectCollection.IndexOf(togetherRows[index]);
               string togetherFieldName = Convert.ToString((this.Model.GetValue("FField", togetherRowIndex) as DynamicObject)["Name"]);
-              fieldCaption = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), (object) togetherFieldName);
+              fieldCaption = string.Format(ResManager.LoadKDString("【{0}】字段", "c116930d3ac24375", "APP_ISVPAAC2016062210550"), togetherFieldName);
               string togetherFunction = Convert.ToString(this.Model.GetValue("FProcessFunction", togetherRowIndex));
               if (!string.IsNullOrWhiteSpace(togetherFunction))
                 togetherValue = ParsingScriptAccessor.Execute("v", barcode, togetherFunction);
-              this.Model.SetValue("FResult", (object) togetherValue.Trim(), togetherRowIndex);
+              this.Model.SetValue("FResult", togetherValue.Trim(), togetherRowIndex);
             }
           }
         }
       }
       catch (Exception ex)
       {
-        this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("{0}解析异常：{1}", "951d9b52dd764954", "APP_ISVPAAC2016062210550"), (object) fieldCaption, (object) ex), "", MessageBoxType.Notice);
+        this.View.ShowErrMessage(string.Format(ResManager.LoadKDString("{0}解析异常：{1}", "951d9b52dd764954", "APP_ISVPAAC2016062210550"), fieldCaption, ex), "", MessageBoxType.Notice);
       }
     }
 
@@ -160,9 +160,9 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
           long fieldId = Convert.ToInt64(this.QrcodeParseRuleEntry[i]["FQrcodeRuleField_Id"]);
           int arrayIndex = Convert.ToInt32(this.QrcodeParseRuleEntry[i]["FArrayIndex"]);
           string processFunction = Convert.ToString(this.QrcodeParseRuleEntry[i]["FQrcodeProcessFunction"]);
-          this.Model.SetItemValueByID("FField", (object) fieldId, i);
-          this.Model.SetItemValueByID("FProcessFunction", (object) processFunction, i);
-          this.Model.SetItemValueByID("FArrayIndex", (object) arrayIndex, i);
+          this.Model.SetItemValueByID("FField", fieldId, i);
+          this.Model.SetItemValueByID("FProcessFunction", processFunction, i);
+          this.Model.SetItemValueByID("FArrayIndex", arrayIndex, i);
         }
       }
       this.View.UpdateView("FEntity");
@@ -180,10 +180,10 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
           string processFunction = Convert.ToString(this.FieldParseRuleEntry[i]["FFieldProcessFunction"]);
           bool isAnalyseTogether = Convert.ToBoolean(Convert.ToInt32(this.FieldParseRuleEntry[i]["FIsAnalyseTogether"]));
           int groupNo = Convert.ToInt32(this.FieldParseRuleEntry[i]["FGroupNo"]);
-          this.Model.SetItemValueByID("FField", (object) fieldId, i);
-          this.Model.SetItemValueByID("FProcessFunction", (object) processFunction, i);
-          this.Model.SetValue("FGroupNo", (object) groupNo, i);
-          this.Model.SetValue("FIsAnalyseTogether", (object) isAnalyseTogether, i);
+          this.Model.SetItemValueByID("FField", fieldId, i);
+          this.Model.SetItemValueByID("FProcessFunction", processFunction, i);
+          this.Model.SetValue("FGroupNo", groupNo, i);
+          this.Model.SetValue("FIsAnalyseTogether", isAnalyseTogether, i);
         }
       }
       this.View.UpdateView("FEntity");
