@@ -179,10 +179,17 @@ INSERT INTO T_BD_BARCODERULEENTRY (FENTRYID,FID,FSEQ,FBARCODEPROPERTYID,FLENGTH,
             view.Model.SetValue("FDelteBarCode", true);
             view.Model.SetValue("FScanCode", "B12-2");
             Assert.Equal("B12-1,B12-3", string.Join(",", Enumerable.Range(0, view.Model.GetEntryRowCount("FScanDataEntity")).Select(i => view.Model.GetValue("FBarcode", i))));
+            const string boxes = @"SELECT string_agg(P.FPACKAGING || ':' || (SELECT string_agg(E.FENTRYBARCODE, ',' ORDER BY E.FSEQ) FROM T_UN_PACKAGINGENTRY E WHERE E.FID=P.FID), '|' ORDER BY P.FPACKAGING DESC)
+FROM T_UN_PACKAGING P WHERE P.FPACKAGING LIKE 'PK12-%' OR P.FPACKAGING LIKE 'P12-%'";
+            // no box code for the group: the codes stay in their boxes
+            Sql("UPDATE T_BD_BARCODERULE SET FISDEFAULTPACKRULE=0 WHERE FID=12012");
+            view.DoOperation("DoComfirm");
+            AssertLogged("message: 条码规则不存在，请先选择条码规则！");
+            Assert.Equal("PK12-2:B12-3|PK12-1:B12-1,B12-2", Scalar(boxes));
+            Sql("UPDATE T_BD_BARCODERULE SET FISDEFAULTPACKRULE=1 WHERE FID=12012");
             view.DoOperation("DoComfirm");
             AssertLogged("showform UN_Packaging list filter=FPACKAGING ='P12-001'");
-            Assert.Equal("PK12-1:B12-2|P12-001:B12-1,B12-3", Scalar(@"SELECT string_agg(P.FPACKAGING || ':' || (SELECT string_agg(E.FENTRYBARCODE, ',' ORDER BY E.FSEQ) FROM T_UN_PACKAGINGENTRY E WHERE E.FID=P.FID), '|' ORDER BY P.FPACKAGING DESC)
-FROM T_UN_PACKAGING P WHERE P.FPACKAGING LIKE 'PK12-%' OR P.FPACKAGING LIKE 'P12-%'"));
+            Assert.Equal("PK12-1:B12-2|P12-001:B12-1,B12-3", Scalar(boxes));
         }
     }
 }

@@ -50,7 +50,7 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
         }
 
         /// <summary>
-        /// 重装箱：_Info 的每组条码装入一个新箱（默认包装规则生成箱码）。条码先从原箱移出（原箱重算数量，空箱删除），
+        /// 重装箱：_Info 的每组条码装入一个新箱（默认包装规则先生成箱码，失败时原箱不动）。条码再从原箱移出（原箱重算数量，空箱删除），
         /// 再写入新箱的包装单及分录，条码主档记下箱码；返回新箱码，失败时返回原因
         /// </summary>
         public static ServiceOutArgs InvokeRePackAndPrintOfPda(Context ctx, BarcodeImportArgs args)
@@ -61,6 +61,10 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                 Dictionary<string, decimal> children = (group["_items"] as JArray ?? new JArray()).GroupBy(i => (string)i["_value"])
                     .ToDictionary(g => g.Key, g => g.Sum(i => decimal.TryParse((string)i["_qty"], out decimal qty) ? qty : 0m));
                 if (children.Count == 0) continue;
+                BusinessInfo info = MetaDataServiceHelper.Load(ctx, "BD_BarCodePrint").BusinessInfo;
+                DynamicObject row = new DynamicObject(info.GetEntity("FEntityToBill").DynamicObjectType);
+                BarCodeCreateResult created = BarCodeCreateServiceHelper.CreatePackageBarCode(ctx, info, new ExtendedDataEntity(row, 0, 0), "BD_BarCodePrint", children);
+                if (!created.AllDataRight) return new ServiceOutArgs { _code = OutCodeItem.Fail, _msg = created.ErrInfo };
                 SqlParam codes = new SqlParam("@codes", KDDbType.udt_nvarchartable, children.Keys.ToArray());
                 const string inCodes = "FENTRYBARCODE IN (SELECT FID FROM TABLE(fn_StrSplit(@codes,',',3)) SS)";
                 List<long> oldIds = DBUtils.ExecuteDynamicObject(ctx, "SELECT DISTINCT FID FROM T_UN_PACKAGINGENTRY WHERE " + inCodes, null, null, CommandType.Text, codes)
@@ -73,10 +77,6 @@ namespace Kingdee.K3.BD.BarCode.ServiceHelper
                         FENTRYCOUNT=(SELECT COUNT(1) FROM T_UN_PACKAGINGENTRY E WHERE E.FID=T_UN_PACKAGING.FID) WHERE FID IN ({0});
                         DELETE FROM T_UN_PACKAGING WHERE FID IN ({0}) AND FENTRYCOUNT=0;", ids));
                 }
-                BusinessInfo info = MetaDataServiceHelper.Load(ctx, "BD_BarCodePrint").BusinessInfo;
-                DynamicObject row = new DynamicObject(info.GetEntity("FEntityToBill").DynamicObjectType);
-                BarCodeCreateResult created = BarCodeCreateServiceHelper.CreatePackageBarCode(ctx, info, new ExtendedDataEntity(row, 0, 0), "BD_BarCodePrint", children);
-                if (!created.AllDataRight) return new ServiceOutArgs { _code = OutCodeItem.Fail, _msg = created.ErrInfo };
                 string box = created.BoxContrastNumbers[0].Value[""][0];
                 BarCodeCreateServiceHelper.Pack(ctx, box, children);
                 boxes.Add(box);
