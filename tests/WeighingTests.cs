@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Kingdee.BOS.Core.Engine;
 using Xunit;
 
@@ -87,6 +88,13 @@ INSERT INTO T_SCANCONFIGURATION (FID, FNAME, FSOURCEEBILL, FTARGETBILL, FBARCODE
             Assert.Equal(15.5m, view.Model.GetValue("FCanCreateQty", 0));
             Assert.Contains("\"printerAddress\":\"zebra\"", Last("action print"));
             Assert.Equal(code, Scalar("SELECT FBARCODE FROM T_PUR_POORDERENTRY WHERE FENTRYID=89221"));
+            // asked before a second barcode of the order's material: yes creates and prints it
+            Sql("INSERT INTO T_BAS_SYSPARAMETER (FORGID, FPARAMETEROBJID, FKEY, FVALUE) VALUES (1,'BD_BarCodeParameter','FAllowScanCreate','2')");
+            view.PortData(Ind570Eight);
+            view.ClickButton("FBTNWEIGHTING");
+            AssertLogged("message: 当前行【1】对应的单据和物料已经生成过条码！ [YesNo]");
+            Client.Reply(true);
+            Assert.Equal(2, Client.Log.Count(l => l.StartsWith("action print")));
         }
 
         [Fact]

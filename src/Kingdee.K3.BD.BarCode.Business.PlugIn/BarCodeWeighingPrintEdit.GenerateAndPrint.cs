@@ -150,6 +150,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                             if (result == MessageBoxResult.Yes)
                             {
                                 newRowIndex = SyncCreateBarCode(entitys, iCount, sType, barcodeDic);
+                                PrintBarCode("print", newRowIndex); //回调在调用方打印之后才执行，新条码在此打印
                             }
                         });
                     }
