@@ -185,9 +185,8 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 
 		private void ConvertStartEndRow(string tablename, string sumGroupKey, ref long startRow, ref long endRow)
 		{
-			string sql = " SELECT ISNULL(COUNT(1), 0) FCNT FROM " + tablename + " WHERE @sumGroupKey > 0 ";
+			string sql = " SELECT ISNULL(COUNT(1), 0) FCNT FROM " + tablename + " WHERE " + sumGroupKey + " > 0 ";
 			List<SqlParam> list = new List<SqlParam>();
-			list.Add(new SqlParam("@sumGroupKey", KDDbType.String, sumGroupKey));
 			int groupRowCount = DBUtils.ExecuteScalar(base.Context, sql, 0, list.ToArray());
 			if (startRow > groupRowCount)
 			{
@@ -214,6 +213,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			{
 				if (base.Context.DatabaseType == DatabaseType.Oracle)
 				{
+					tmpRptName = Kingdee.BOS.App.ServiceHelper.GetService<IDBService>().CreateTemporaryTableName(base.Context, 1)[0];
 					CreateRptTable(tmpRptName);
 				}
 				StringBuilder stringBuilder = new StringBuilder();
@@ -373,7 +373,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
 			string createSql;
 			if (base.Context.DatabaseType == DatabaseType.Oracle)
 			{
-				createSql = string.Format("IF EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = '{0}' ) \r\n                            BEGIN\r\n                           DROP TABLE {0};\r\n                            END\r\n                           ELSE\r\n                           CREATE TABLE {0} (\r\n                                    FBILLNO NVARCHAR(255) -- 单据编号\r\n                                    ,FSTOCKCOUNTNUMBER NVARCHAR(255) -- 盘点单号\r\n                                    ,FORGNAME NVARCHAR(255) -- 组织\r\n                                    ,FSTOCKID INT NOT NULL DEFAULT(0) -- 仓库ID\r\n                                    ,FSTOCKNUMBER NVARCHAR(255) -- 仓库编码\r\n                                    ,FSTOCKNAME NVARCHAR(255) -- 仓库名称\r\n                                    ,FSTOCKLOCID INT NOT NULL DEFAULT(0) -- 仓位ID\r\n                                    ,FSTOCKLOCNUMBER NVARCHAR(255)  -- 仓位编码\r\n                                    ,FSTOCKLOCNAME NVARCHAR(255) -- 仓位名称\r\n                                    ,FMATERIALNUMBER NVARCHAR(255) -- 物料编码\r\n                                    ,FMATERIALNAME NVARCHAR(255) -- 物料名称\r\n                                    ,FLOTTEXT NVARCHAR(255)  -- 批号\r\n                                    ,FACCTQTY DECIMAL(18,2)-- 账存数量\r\n                                    ,FUNQTY DECIMAL(18,2) -- 未盘数量\r\n                                    ,FQTY DECIMAL(18,2) -- 已盘数量\r\n                                    ,FCOUNTQTY DECIMAL(18,2) -- 实盘数量\r\n                                    ,FDIFFQTY DECIMAL(18,2)-- 差异数量\r\n                                    ,FCREATEDATE DATETIME -- 创建日期\r\n                                    ,FIDENTITYID INT NOT NULL DEFAULT(0)\r\n                                    )", tableName);
+				createSql = string.Format("IF EXISTS (SELECT 1 FROM KSQL_USERTABLES WHERE KSQL_TABNAME = '{0}' ) \r\n                            BEGIN\r\n                           DROP TABLE {0};\r\n                            END\r\n                           CREATE TABLE {0} (\r\n                                    FBILLNO NVARCHAR(255) -- 单据编号\r\n                                    ,FSTOCKCOUNTNUMBER NVARCHAR(255) -- 盘点单号\r\n                                    ,FORGNAME NVARCHAR(255) -- 组织\r\n                                    ,FSTOCKID INT NOT NULL DEFAULT(0) -- 仓库ID\r\n                                    ,FSTOCKNUMBER NVARCHAR(255) -- 仓库编码\r\n                                    ,FSTOCKNAME NVARCHAR(255) -- 仓库名称\r\n                                    ,FSTOCKLOCID INT NOT NULL DEFAULT(0) -- 仓位ID\r\n                                    ,FSTOCKLOCNUMBER NVARCHAR(255)  -- 仓位编码\r\n                                    ,FSTOCKLOCNAME NVARCHAR(255) -- 仓位名称\r\n                                    ,FMATERIALNUMBER NVARCHAR(255) -- 物料编码\r\n                                    ,FMATERIALNAME NVARCHAR(255) -- 物料名称\r\n                                    ,FLOTTEXT NVARCHAR(255)  -- 批号\r\n                                    ,FACCTQTY DECIMAL(18,2)-- 账存数量\r\n                                    ,FUNQTY DECIMAL(18,2) -- 未盘数量\r\n                                    ,FQTY DECIMAL(18,2) -- 已盘数量\r\n                                    ,FCOUNTQTY DECIMAL(18,2) -- 实盘数量\r\n                                    ,FDIFFQTY DECIMAL(18,2)-- 差异数量\r\n                                    ,FCREATEDATE DATETIME -- 创建日期\r\n                                    ,FIDENTITYID INT NOT NULL DEFAULT(0)\r\n                                    )", tableName);
 				DBUtils.Execute(base.Context, createSql);
 				return;
 			}
