@@ -1639,7 +1639,7 @@ namespace Kingdee.K3.BD.BarCode.Business.PlugIn
                                 long srcSubEntryId = 0;
                                 var oper = entity["OperNumber"].ToString();
                                 var badoper = doMaterial["OperNumber"].ToString();
-                                var seqNumber = obj["SeqNumber"].ToString();
+                                var seqNumber = doMaterial["SeqNumber"].ToString();
                                 if (StringUtils.EqualsIgnoreCase(oper, badoper) && StringUtils.EqualsIgnoreCase(oprSeq, seqNumber))
                                 {
                                     if (entity.DynamicObjectType.Properties.ContainsKey("Seq"))
